@@ -1,0 +1,9 @@
+namespace Torterix.Core;
+
+public sealed record EmailSignature(string Id, string Name, string Format, string Content)
+{
+    /// <summary>
+    /// Lists and pickers that render the object as text show only Name.
+    /// </summary>
+    public override string ToString() => Name;
+}

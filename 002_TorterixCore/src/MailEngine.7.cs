@@ -1,0 +1,162 @@
+using System.Net.Http.Headers;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using System.Text.Json;
+using MailKit;
+using MailKit.Net.Imap;
+using MailKit.Net.Pop3;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MimeKit;
+
+namespace Torterix.Core;
+
+public sealed partial class MailEngine : IDisposable {
+	public async Task<SyncProgress> Sync(
+		MailAccount account, IProgress<SyncProgress>? progress,
+		CancellationToken ct, bool inboxOnly = false, bool force = false) {
+		// NewInbox is cleared at the start of every sync, so it only ever holds this run's new
+		// inbox messages.
+		NewInbox.Clear();
+		if (IsGraph(account)) {
+			var graph = Graph;
+			var result = await graph.Sync(account, progress, ct, inboxOnly, force);
+			NewInbox.AddRange(graph.NewInbox);
+			return result;
+		}
+		progress?.Report(new SyncProgress("Checking mail", account.Email));
+		using var session = await Borrow(account, ct);
+		var client = session.Client;
+		var unsorted = new Dictionary<string, IMailFolder> { [client.Inbox.FullName] = client.Inbox };
+		// The folder list is rediscovered when forced, when none is cached, or when it is more
+		// than five minutes old. Inbox-only syncs never rediscover.
+		if (!inboxOnly && (force || session.Session.Folders == null ||
+			DateTime.UtcNow - session.Session.Discovered > TimeSpan.FromMinutes(5))) {
+			foreach (var ns in client.PersonalNamespaces)
+				foreach (var folder in await client.GetFoldersAsync(ns, false, ct))
+					if (Selectable(client, folder)) unsorted[folder.FullName] = folder;
+			// Well-known roles sort first. Unknown kinds get 6, so they come before the all-mail
+			// folder at 7, which usually repeats other folders.
+			session.Session.Folders = unsorted.Values
+				.OrderBy(f => Kind(f) switch {
+					"inbox" => 0, "sent" => 1, "drafts" => 2, "junk" => 3,
+					"trash" => 4, "archive" => 5, "all" => 7, _ => 6 })
+				.ToList();
+			session.Session.Discovered = DateTime.UtcNow;
+			database.SaveFolders(account.Id,
+				session.Session.Folders.Select(f => new MailFolder {
+					Id = NewReference(), AccountId = account.Id, Name = f.FullName,
+					DisplayName = f.Name, ParentName = f.DirectoryName,
+					Role = RoleOf(f.PathAttributes),
+				}));
+		}
+		var folders = inboxOnly ? new List<IMailFolder> { client.Inbox } : session.Session.Folders!;
+		var downloaded = 0;
+		var added = 0;
+		var checkedCount = 0;
+		var total = 0;
+		foreach (var folder in folders) {
+			AssertNetworkAccess(account);
+			using var measured = DiagnosticLog.Measure("imap.folder." + DiagnosticLog.Reference(account.Id + "/" + folder.FullName));
+			ct.ThrowIfCancellationRequested();
+			if (!Selectable(client, folder)) {
+				DiagnosticLog.Event("imap.container.skipped", DiagnosticLog.Reference(account.Id + "/" + folder.FullName),
+					attributes: (long)folder.Attributes);
+				continue;
+			}
+			// The inbox may still be open from earlier work. It is closed before STATUS is sent
+			// for other folders.
+			if (client.IsConnected && client.Inbox.IsOpen)
+				await client.Inbox.CloseAsync(false, ct);
+			var items = StatusItems.Count | StatusItems.UidNext | StatusItems.UidValidity;
+			var supportsCondStore = client.Capabilities.HasFlag(ImapCapabilities.CondStore);
+			if (supportsCondStore) items |= StatusItems.HighestModSeq;
+			await folder.StatusAsync(items, ct);
+			var folderKey = CheckpointKey(account, folder.FullName);
+			var checkpoint = database.GetState<FolderCheckpoint>(folderKey);
+			// ModSeq is stored as 0 when the server lacks CONDSTORE. The skip test reads 0 as
+			// unknown.
+			var current = new FolderCheckpoint(folder.UidValidity.ToString(), folder.UidNext?.Id,
+				folder.Count, supportsCondStore ? folder.HighestModSeq : 0, DateTimeOffset.UtcNow);
+			// Skip the folder only when UIDVALIDITY, UIDNEXT and count all match a saved
+			// checkpoint. With CONDSTORE on both sides, equal mod-sequences prove no flag changed.
+			// Without it, the skip lasts two minutes and a forced sync never uses it.
+			if (checkpoint != null && checkpoint.Validity == current.Validity &&
+				checkpoint.Next.HasValue && checkpoint.Next == current.Next && checkpoint.Count == current.Count &&
+				((checkpoint.ModSeq > 0 && current.ModSeq > 0 && checkpoint.ModSeq == current.ModSeq) ||
+				 ((checkpoint.ModSeq == 0 || current.ModSeq == 0) && !force && current.Checked - checkpoint.Checked < TimeSpan.FromMinutes(2)))) {
+				checkedCount += folder.Count;
+				total += folder.Count;
+				continue;
+			}
+			await folder.OpenAsync(FolderAccess.ReadOnly, ct);
+			var validity = folder.UidValidity.ToString();
+			var local = database.Inventory(account.Id, folder.FullName, validity);
+			var uids = await folder.SearchAsync(SearchQuery.All, ct);
+			total += uids.Count;
+			progress?.Report(new SyncProgress("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
+			// Newest UIDs are fetched first, 250 per round, so recent mail arrives and is reported
+			// before older mail.
+			foreach (var chunk in uids.Reverse().Chunk(250)) {
+				AssertNetworkAccess(account);
+				var fetch = MessageSummaryItems.UniqueId | MessageSummaryItems.Size | MessageSummaryItems.Flags;
+				if (client.Capabilities.HasFlag(ImapCapabilities.GMailExt1))
+					fetch |= MessageSummaryItems.GMailMessageId;
+				var summaries = await folder.FetchAsync(chunk, fetch, ct);
+				var pending = new List<IMessageSummary>();
+				var flags = new List<(string, bool, bool)>();
+				var gmail = new List<(ulong, string)>();
+				foreach (var summary in summaries) {
+					ct.ThrowIfCancellationRequested();
+					var uid = summary.UniqueId;
+					var state = summary.Flags ?? MessageFlags.None;
+					if (local.TryGetValue(uid.Id, out var id)) {
+						flags.Add((id, state.HasFlag(MessageFlags.Seen), state.HasFlag(MessageFlags.Flagged)));
+						if (summary.GMailMessageId is { } copy) gmail.Add((copy, id));
+					} else
+						pending.Add(summary);
+					// Only messages already in the local store count as checked. New messages are
+					// downloaded in batches instead.
+					if (local.ContainsKey(uid.Id)) checkedCount++;
+				}
+				database.FlagsBatch(flags);
+				database.LinkGmailCopies(account.Id, gmail);
+				// At most 25 messages or 8 MiB per batch, but at least one message per batch
+				var batch = new List<IMessageSummary>();
+				var bytes = 0L;
+				foreach (var candidate in pending) {
+					// A message larger than 8 MiB still goes into an empty batch by itself. The
+					// batch flushes before adding a message that would pass 25 messages or 8 MiB.
+					// For example, 3 MiB + 4 MiB + 2 MiB sends the first two together and starts a
+					// new batch with the 2 MiB message.
+					if (batch.Count == 25 || bytes + (long)(candidate.Size ?? 0) > 8 * 1024 * 1024 && batch.Count > 0) {
+						await SaveBatch(batch);
+						batch.Clear();
+						bytes = 0;
+					}
+					batch.Add(candidate);
+					bytes += candidate.Size ?? 0;
+				}
+				if (batch.Count > 0) await SaveBatch(batch);
+				progress?.Report(new SyncProgress("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
+			}
+			// All pages finished, so anything still inventoried but unseen was removed on the server
+			database.Reconcile(account.Id, folder.FullName, validity, uids.Select(u => u.Id).ToHashSet());
+			await folder.CloseAsync(false, ct);
+			// The checkpoint is saved only after the folder is fully processed, so a cancelled or
+			// failed run is checked again next time.
+			database.SetState(folderKey, current);
+		}
+		session.Complete();
+		var result = new SyncProgress(added == 0 ? "No new emails" : $"{added} new email{(added == 1 ? "" : "s")}",
+			downloaded == 0 ? "Your mail is up to date." : $"{downloaded:N0} messages saved on this PC.",
+			checkedCount, total, downloaded, added);
+		progress?.Report(result);
+		return result;
+	}
+}

@@ -1,0 +1,44 @@
+using Torterix.Core;
+using MimeKit;
+
+namespace Torterix.Core;
+
+/// <summary>One row of the message list.</summary>
+public sealed record MailRow(string Id, string AccountId, string Folder, long Uid, string Validity,
+    string Subject, string From, string To, DateTimeOffset Date, bool Read, bool Flagged, bool HasAttachments)
+{
+    /// <summary>
+    /// Unread rows get a dot; read rows show nothing.
+    /// </summary>
+    public string Status => Read ? "" : "●";
+    public string Attachment => HasAttachments ? "📎" : "";
+
+    /// <summary>What kinds of attachment this message carries — "ICS", "PDF", "JPG", …
+    /// Empty when unknown (older rows indexed before this was recorded).</summary>
+    public string AttachmentKinds { get; init; } = "";
+    public string SenderName
+    {
+        get
+        {
+            // Falls back to the raw From text when it won't parse or holds no mailbox, and to the
+            // bare address when the display name is empty.
+            if (InternetAddressList.TryParse(From, out var list) &&
+                list.Mailboxes.FirstOrDefault() is { } first)
+                return string.IsNullOrEmpty(first.Name) ? first.Address : first.Name;
+            return From;
+        }
+    }
+    public string ShortReceived => Date.LocalDateTime.ToString("g", Localization.Culture);
+
+    public string Received
+    {
+        get
+        {
+            var local = Date.LocalDateTime;
+            // Compares the date's own calendar day, not the local one, so near midnight a message
+            // can show only the time while its local date differs, or the reverse.
+            return local.ToString(Date.Date == DateTime.Today ? "HH:mm" : "dd MMM yyyy",
+                Localization.Culture);
+        }
+    }
+}
