@@ -213,17 +213,17 @@ public sealed partial class MailEngine : IDisposable {
         var reason = NetworkAccessPolicy?.Invoke();
         if (reason is not null) throw new MailAccessException(reason);
     }
-    private GmailMail Gmail => gmailClient ??= new GmailMail(abn, abo, abq, onDownloaded: NotifyInboxDownloaded,
-                                                            accountsForSpamProtection: () => AccountsForSpamProtection?.Invoke() ?? [],
-                                                            networkAccessPolicy: AssertNetworkAccess);
+    private GmailMail Gmail => gmailClient ??= new GmailMail(abn, abo, abq, inboxDownloaded: NotifyInboxDownloaded,
+                                                            spamAccounts: () => AccountsForSpamProtection?.Invoke() ?? [],
+                                                            networkAccess: () => AssertNetworkAccess());
     private static bool IsGmail(MailAccount account) => account.Provider == "google";
     // OAuth mailboxes that behave 'like Outlook through the Graph
     // API' rather than over IMAP, declared by the account, not
     // inferred from an address.
     private GraphMail Graph => graphClient ??= new GraphMail(abn,
-        new MicrosoftSignIn(abo.ConfigFile, abo.Persist), abr, onDownloaded: NotifyInboxDownloaded,
-                                                            accountsForSpamProtection: () => AccountsForSpamProtection?.Invoke() ?? [],
-                                                            networkAccessPolicy: AssertNetworkAccess);
+        new MicrosoftSignIn(abo.ConfigFile, abo.Persist), abr, inboxDownloaded: NotifyInboxDownloaded,
+                                                            spamAccounts: () => AccountsForSpamProtection?.Invoke() ?? [],
+                                                            mailboxAccess: AssertNetworkAccess);
     private static bool IsGraph(MailAccount account) =>
         account.Provider is "microsoft" or "outlook";
     public List<string> NewInbox { get; } = new();

@@ -245,7 +245,7 @@ public sealed partial class MailEngine:IDisposable{
                 // queued.
                 if(abn.Rules.FirstOrDefault(r=>r.Id==arrival.Rule.Id)!=arrival.Rule){abn.HoldSenderRuleAction(pending.Id,null);continue;}
                 var completed=new HashSet<string>{pending.Id};
-                try{await RunActionsCore([account],ct,completed,null,null,completed);}
+                try{await ApplyQueuedActions([account],completed,null,completed,ct,null);}
                 finally{abn.HoldSenderRuleAction(pending.Id,null);}
             }
             }finally{abn.ReleaseSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);}

@@ -159,4 +159,58 @@ public sealed partial class MailEngine : IDisposable {
 		progress?.Report(result);
 		return result;
 	}
+ // Queued-action runner written for another store API (PendingAction.Kind/Read/Flagged, MailRow.Keywords);
+ // ApplyQueuedActions (MailEngine.6.cs) runs the queue in the build.
+ async Task RunActionsCore(IReadOnlyList<MailAccount> accounts,CancellationToken ct,IReadOnlySet<string>? immediateActions,Func<bool>? shouldYield,IProgress<MailboxWorkProgress>? progress,IReadOnlySet<string>? freshSenderRuleActions){
+  // C-1: process actions sequentially per account. Parallel flag↔mark
+  // mutations against the same messages race (one worker's read marks a
+  // message the other worker is flagging) and ricochet across syncs.
+  app.QuarantineSuspiciousPendingActions(accounts.Where(account=>account.Enabled&&AccountAllowed(account)));abn.TrimQueueOverflow();
+  // This map includes allowed accounts that are disabled, so a row's own account can still be
+  // resolved.
+  var byId=accounts.Where(account=>AccountAllowed(account)).ToDictionary(a=>a.Id);
+  foreach(var account in accounts.Where(account=>account.Enabled&&AccountAllowed(account))){MailboxWorkProgress? report=null;
+   // Actions are snapshotted in creation order, so removals during the loop do not disturb
+   // iteration.
+   foreach(var action in abn.Actions.Where(action=>action.AccountId==account.Id).OrderBy(action=>action.Created).ToList()){ // actions can be removed by a concurrent processor or account removal
+    // The progress total is taken once, at this account's first action.
+    report??=progress is null?null:new MailboxWorkProgress(account.Email,abn.Actions.Count(candidate=>candidate.AccountId==account.Id));
+    ct.ThrowIfCancellationRequested(); // N-05
+    // This returns rather than breaks, so the remaining accounts also wait for the next batch.
+    if(shouldYield?.Invoke()==true)return; // automatic batches stop at safe action boundaries so user work can reobtain sessions
+    // The attempt is recorded even when the action is then skipped as held.
+    abn.MarkActionAttempt(account.Id,action.Id);
+    // Skipped actions stay queued and are not counted in progress.
+    if(abn.HeldMessageActionIds(account.Id).Contains(action.MessageId)||abn.AwaitingSpamActionIds(!action.AllowHeldMessage).Contains(action.Id)||abn.HeldSenderActionIds(!(freshSenderRuleActions?.Contains(action.Id)??false)).Contains(action.Id))
+     continue; // user-created actions bypass AI-held messages; automatic sender moves wait for final AI review.
+    var row=abn.Row(action.MessageId);
+// When the row is missing or belongs to another account, the action is removed whatever the
+// fallback move does. immediateActions must not be empty, because First() throws on an empty set.
+if(row is null||row.AccountId!=account.Id||action.AccountId!=account.Id){if(action.Kind=="move"&&!string.IsNullOrEmpty(action.Destination)){ // no local row: still try the server move
+    var fallback=abn.Row(action.MessageId);if(fallback is not null&&fallback.AccountId==account.Id)await Move(account,fallback,action.Destination,false,ct);
+    else await Task.Run(()=>IMailStoreExtensions.TryMoveByMessageId(account,action.MessageId,action.Destination,ct));}abn.RemoveAction(account.Id,action.Id);if(action.Id==immediateActions?.First())break;continue;}
+    try{var armAccount=byId.GetValueOrDefault(row.AccountId)??account;
+        // Read and flag state are sent only when they differ from the row, which avoids redundant
+        // server writes.
+        if(row.IsRead!=action.Read)await MarkRead(armAccount,row,action.Read,ct);
+        if(row.IsFlagged!=action.Flagged)await ChangeFlag(armAccount,row,action.Flagged,ct);
+        const string changedKeyword="$Torterix-Handled", restoredKeyword="$Torterix-Inbox";
+        bool HasKeyword(string value)=>row.Keywords.Split(',').Contains(value,StringComparer.OrdinalIgnoreCase);
+        // A restored message loses both markers on the server and locally. Empty keyword entries
+        // are dropped at the same time.
+        if(row.Validity!="local"&&HasKeyword(restoredKeyword)){await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,changedKeyword,ct));await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,restoredKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Where(key=>key is not ""and not"$Torterix-Handled"and not"$Torterix-Inbox"))};abn.SaveRows(armAccount.Id,row.Folder,[row]);}
+        // Marking a message unread tags it as handled once. The keyword is not appended again if
+        // it is already present.
+        if(row.Validity!="local"&&action.Read==false&&!HasKeyword(changedKeyword)){await Task.Run(()=>IMailStoreExtensions.SetKeyword(armAccount,row,changedKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Concat([changedKeyword]))};abn.SaveRows(armAccount.Id,row.Folder,[row]);}
+       if(action.Kind=="move"&&action.Destination!=null)await Move(armAccount,row,action.Destination,false,ct,action.AllowHeldMessage);
+       abn.RemoveAction(account.Id,action.Id);
+       var refreshed=abn.Row(row.Id)??row;
+       // Rules are re-run on the row as it now stands. A sender-exact move can re-enter
+       // RunActionsCore through ApplyRules.
+       if(refreshed.AccountId==account.Id)await ApplyRules(account,[refreshed],ct);
+       abn.HoldStaleSenderRuleActions(account.Id,MailboxAllowed);if(action.Id==immediateActions?.First())break;}
+    catch(OperationCanceledException){throw;} // cooperative shutdown is not an action failure
+    catch(Exception ex){abn.MarkActionFailure(account.Id,action.Id,ex);} // action stays; next sync will retry (W1)
+    if(report is not null)progress!.Report(report with{Completed=report.Completed+1});
+}}}
 }

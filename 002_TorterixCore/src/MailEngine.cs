@@ -21,6 +21,8 @@ public sealed partial class MailEngine : IDisposable
     private int connections, reuses;
     private MailStore store;
     private GoogleSignIn? google; private X509Certificate2? googleCertificate; private HttpClient? http, oauthHttp; private GraphMail? graphClient; private GmailMail? gmailClient;
+    // The engine's other parts name these fields abn…abr: store, google, trust root, Gmail and Graph clients.
+    private ref MailStore abn => ref store; private ref GoogleSignIn? abo => ref google; private ref X509Certificate2? abp => ref googleCertificate; private ref HttpClient? abq => ref http; private ref HttpClient? abr => ref oauthHttp;
     private (HashSet<string> Jobs, HashSet<string> Server) BusyFolderReferences(MailAccount account)
     {
         // Only pending or unresolved move, copy, trash and delete actions mark a message as busy.
@@ -108,7 +110,7 @@ public sealed partial class MailEngine : IDisposable
         var items = job.Plan.Items; var local = account.LocalOnly || plan.Folder.Path == "TORTERIX Local Trash";
         // Maps each item's key to its list slot so Status can swap in the updated record.
         // ToDictionary throws if two items share a key.
-        var indexes = items.Select((item, index) => (key: Key(item), index)).ToDictionary(i => i.key, i => i.index, StringComparer.Ordinal);
+        var indexes = items.Select((item, index) => (key: ItemKey(item), index)).ToDictionary(i => i.key, i => i.index, StringComparer.Ordinal);
         void Save()
         {
             // Any uncertain item turns the saved job into review, even when the caller just set it
@@ -116,8 +118,8 @@ public sealed partial class MailEngine : IDisposable
             if (items.Any(i => i.Status == "uncertain")) job = job with { Status = "review" };
             store.SaveFolderEmptyJob(job);
         }
-        FolderEmptyItem Current(FolderEmptyItem item) => items[indexes[Key(item)]];
-        void Status(FolderEmptyItem item, string status) { items[indexes[Key(item)]] = item with { Status = status }; }
+        FolderEmptyItem Current(FolderEmptyItem item) => items[indexes[ItemKey(item)]];
+        void Status(FolderEmptyItem item, string status) { items[indexes[ItemKey(item)]] = item with { Status = status }; }
         try
         {
             progress?.Report(new("Checking server folder…", ""));
@@ -154,7 +156,7 @@ public sealed partial class MailEngine : IDisposable
                     {
                         var outcomes = await Task.WhenAll(remote.Select(async item =>
                         {
-                            try { await Graph.EmptyFolderDelete(account, item.Remote, ct); return (item, (Exception?)null); }
+                            try { await Graph.EmptyFolderDelete(account, plan.Folder, item.Remote, ct); return (item, (Exception?)null); }
                             catch (Exception ex) { return (item, ex); }
                         }));
                         // Cache rows are dropped only for deletes that succeeded. Failed items
@@ -229,6 +231,32 @@ public sealed partial class MailEngine : IDisposable
         }
     }
     public (int Created, int Reused) ConnectionCounts => (Volatile.Read(ref connections), Volatile.Read(ref reuses));
+    /// <summary>
+    /// Returns a lease that holds the account's gate; only one command runs on an account's shared
+    /// IMAP client at a time. The gate is released when the lease is disposed, or here if
+    /// connecting fails.
+    /// </summary>
+    private async Task<SessionLease> Borrow(MailAccount account, CancellationToken ct)
+    {
+        var session = sessions.GetOrAdd(account.Id, _ => new());
+        await session.Gate.WaitAsync(ct);
+        try
+        {
+            // A client is reused only if the account configuration is unchanged; a changed host or
+            // credential forces a new connection.
+            var reusable = session.Client != null && session.Configuration == account.Configuration && (session.Client.IsConnected || session.Client.IsAuthenticated);
+            // A NOOP checks that the pooled socket still works before it is handed out. If it
+            // fails, the client is replaced rather than the error being passed on.
+            try { if (reusable) { using var timing = DiagnosticLog.Measure("imap.reuse." + DiagnosticLog.Reference(account.Id)); await session.Client!.NoOpAsync(ct); session.LastUsed = DateTime.UtcNow; Interlocked.Increment(ref reuses); return new(session); } }
+            catch { reusable = false; }
+            if (!reusable) session.Client?.Dispose();
+            // If Connect throws, the old disposed client stays in the session until the next
+            // attempt replaces it.
+            session.Client = await Connect(account, ct); session.Configuration = account.Configuration; session.LastUsed = DateTime.UtcNow;
+            return new(session);
+        }
+        catch { session.Gate.Release(); throw; }
+    }
     public void CloseConnections()
     {
         graphClient?.Dispose(); graphClient = null;
@@ -283,5 +311,203 @@ public sealed partial class MailEngine : IDisposable
     {
         if (folder.UidValidity.ToString() != row.Validity)
             throw new InvalidOperationException(Localization.T("Mailbox identity changed. Get mail before modifying this message."));
+    }
+
+    /// <summary>
+    /// Forwards reports to the callback on the calling thread, unlike Progress&lt;T&gt;, which
+    /// posts to a captured context. This keeps the "last" variable in Sync current.
+    /// </summary>
+    private sealed class InlineProgress(Action<SyncProgress> report) : IProgress<SyncProgress>
+    {
+        public void Report(SyncProgress value) => report(value);
+    }
+
+    /// <summary>
+    /// Retries once after a connection-type failure, with a fresh session; a second failure is
+    /// reported as one clear error.
+    /// </summary>
+    public async Task<SyncProgress> Sync(MailAccount account, IProgress<SyncProgress>? progress, CancellationToken ct, bool inboxOnly = false, bool force = false)
+    {
+        // Manual and automatic checks must share one server session per account. Several outstanding
+        // keep-alive commands can make strict servers return BAD even though the shared client will recover.
+        var last = new SyncProgress("Checking mail", "", 0, 0, 0, 0);
+        var relay = new InlineProgress(p => { last = p; progress?.Report(p); });
+        while (true)
+        {
+            try { return await SyncOnce(account, relay, ct, inboxOnly, force); }
+            catch (Exception error) when (!ct.IsCancellationRequested && NetworkStatus.RetryableFailure(error))
+            {
+                // One reconnect is a recoverable sync event, whether scheduled or manually forced. It is logged
+                // and announced here so every caller gets the same honest user-facing explanation.
+                var identity = DiagnosticLog.Reference(account.Id);
+                DiagnosticLog.Event("sync.retry", identity, error: error);
+                var again = last with { Stage = "Reconnecting", Detail = Localization.T("Connection was interrupted. Retrying…") };
+                last = again; progress?.Report(again);
+                // Pools can contain now-irrecoverable connections left by the provider. Discard only this account's
+                // shared sessions and authenticate once afresh so a manual check succeeds without needing the user
+                // to repeat the sync after hitting a stale pooled socket.
+                if (sessions.TryRemove(account.Id, out var borrowed))
+                {
+                    // Do not steal the per-account gate from an unfinished stale sync; the retry below opens the
+                    // fresh replacement that this call owns.
+                    await borrowed.Gate.WaitAsync(CancellationToken.None);
+                    try { borrowed.Client?.Dispose(); borrowed.Client = null; } finally { borrowed.Gate.Release(); }
+                }
+                await Task.Delay(TimeSpan.FromSeconds(1), ct);
+                var again2 = last with { Stage = "Reconnecting", Detail = Localization.T("Reconnected. Resuming…") };
+                last = again2; progress?.Report(again2);
+                try { return await SyncOnce(account, relay, ct, inboxOnly, force); }
+                catch (Exception retry)
+                {
+                    DiagnosticLog.Event("sync.retry.failed", identity, error: retry);
+                    throw new InvalidOperationException(Localization.T("The mail server was unavailable for several attempts. Some folders may already be saved; run Get Mail again to continue."), retry);
+                }
+            }
+        }
+    }
+
+    private async Task<SyncProgress> SyncOnce(MailAccount account, IProgress<SyncProgress>? progress, CancellationToken ct, bool inboxOnly, bool force)
+    {
+        NewInbox.Clear(); if (IsGraph(account)) { var graph = Graph; var result = await graph.Sync(account, progress, ct, inboxOnly, force); NewInbox.AddRange(graph.NewInbox); return result; }
+        progress?.Report(new("Checking mail", account.Email, 0, 0, 0, 0));
+        using var lease = await Borrow(account, ct); var client = lease.Client;
+        var folders = new Dictionary<string, IMailFolder> { [client.Inbox.FullName] = client.Inbox };
+        // Folder discovery is cached for 5 minutes per session unless the sync is forced.
+        if (!inboxOnly && (force || lease.Session.Folders == null || DateTime.UtcNow - lease.Session.Discovered > TimeSpan.FromMinutes(5)))
+        {
+            foreach (var ns in client.PersonalNamespaces)
+                foreach (var folder in await client.GetFoldersAsync(ns, cancellationToken: ct))
+                    if (Selectable(client, folder)) folders[folder.FullName] = folder;
+            // Discovery is the expensive part on ordinary IMAP hosts. Cache it for this session so routine polling
+            // only asks the server about folders it can actually contain, then spends its time on new messages.
+            lease.Session.Folders = [.. folders.Values.OrderBy(f => Kind(f) switch { "inbox" => 0, "sent" => 1, "drafts" => 2, "junk" => 3, "trash" => 4, "archive" => 5, "all" => 7, _ => 6 })];
+            lease.Session.Discovered = DateTime.UtcNow;
+            _store.SaveFolders(account.Id, lease.Session.Folders.Select(f => new MailFolder(account.Id, f.FullName, f.Name, Kind(f), 0)));
+        }
+        var ordered = inboxOnly ? [client.Inbox] : (IReadOnlyList<IMailFolder>)lease.Session.Folders!;
+        int downloaded = 0, added = 0, checkedCount = 0, total = 0;
+        foreach (var folder in ordered)
+        {
+            using var folderTiming = DiagnosticLog.Measure("imap.folder." + DiagnosticLog.Reference(account.Id + "/" + folder.FullName));
+            ct.ThrowIfCancellationRequested();
+            // Namespace prefixes are containers, not messages; Gmail's virtual [Gmail] root makes all-mail scans impossible.
+            if (!Selectable(client, folder)) { DiagnosticLog.Event("imap.container.skipped", DiagnosticLog.Reference(account.Id + "/" + folder.FullName), value: (int)folder.Attributes); continue; }
+            // The inbox is closed before another folder is checked, because MailKit allows only
+            // one open folder per client.
+            if (client.IsConnected && client.Inbox.IsOpen) await client.Inbox.CloseAsync(false, ct);
+            var items = StatusItems.Count | StatusItems.UidNext | StatusItems.UidValidity;
+            bool checkpointed = client.Capabilities.HasFlag(ImapCapabilities.CondStore);
+            if (checkpointed) items |= StatusItems.HighestModSeq;
+            await folder.StatusAsync(items, ct);
+            var checkpointKey = CheckpointKey(account, folder.FullName);
+            var previous = _store.GetState<FolderCheckpoint>(checkpointKey);
+            var current = new FolderCheckpoint(folder.UidValidity.ToString(), folder.UidNext?.Id, folder.Count, checkpointed ? folder.HighestModSeq : 0, DateTimeOffset.UtcNow);
+            // The folder counts as unchanged only if UIDVALIDITY, UIDNEXT and count all match and
+            // either both mod-sequences are non-zero and equal, or, without CONDSTORE, the last
+            // check was under 2 minutes ago and the sync is not forced.
+            bool unchanged = previous is { } && previous.Validity == current.Validity && previous.Next is { } next && next == current.Next && previous.Count == current.Count && ((previous.ModSeq > 0 && current.ModSeq > 0 && previous.ModSeq == current.ModSeq) || ((previous.ModSeq == 0 || current.ModSeq == 0) && (!force && current.Checked - previous.Checked < TimeSpan.FromMinutes(2))));
+            if (unchanged) { checkedCount += folder.Count; total += folder.Count; continue; }
+            await folder.OpenAsync(FolderAccess.ReadOnly, ct);
+            var validity = folder.UidValidity.ToString();
+            var known = _store.Inventory(account.Id, folder.FullName, validity);
+            var ids = await folder.SearchAsync(SearchQuery.All, ct); total += ids.Count;
+            progress?.Report(new("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
+            // Newest UIDs come first in chunks of 250, so recent mail shows up before an old
+            // backlog.
+            foreach (var range in ids.Reverse().Chunk(250))
+            {
+                var flags = MessageSummaryItems.UniqueId | MessageSummaryItems.Flags | MessageSummaryItems.Size;
+                if (client.Capabilities.HasFlag(ImapCapabilities.GMailExt1)) flags |= MessageSummaryItems.GMailMessageId;
+                var summaries = await folder.FetchAsync(range, flags, ct);
+                // Existing messages can change independently via another Mail app. Refresh their cached
+                // read/star state here even when their bodies are already local.
+                var toFetch = new List<IMessageSummary>();
+                var batch = new List<IMessageSummary>(); long batchBytes = 0;
+                var linkedCopies = new List<(ulong GmailId, string MailId)>();
+                var localFlagRows = new List<(string Id, bool Read, bool Flagged)>();
+                foreach (var summary in summaries)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var uid = summary.UniqueId; var messageFlags = summary.Flags ?? MessageFlags.None;
+                    if (known.TryGetValue(uid.Id, out var id))
+                    {
+                        localFlagRows.Add((id, messageFlags.HasFlag(MessageFlags.Seen), messageFlags.HasFlag(MessageFlags.Flagged)));
+                        if (summary.GMailMessageId is { } gmailId) linkedCopies.Add((gmailId, id));
+                    }
+                    else toFetch.Add(summary);
+                    if (known.ContainsKey(uid.Id)) checkedCount++;
+                }
+                _store.FlagsBatch(localFlagRows);
+                _store.LinkGmailCopies(account.Id, linkedCopies);
+                foreach (var summary in toFetch)
+                {
+                    // A fetch batch closes at 25 messages or before it would pass 8 MiB (8_388_608
+                    // bytes). One large message still forms a batch of its own.
+                    if (batch.Count >= 25 || (batch.Count > 0 && batchBytes + (long)(summary.Size ?? 0) > 8_388_608))
+                    { await FetchBatch(folder); batch.Clear(); batchBytes = 0; }
+                    batch.Add(summary);
+                    batchBytes += summary.Size ?? 0;
+                }
+                if (batch.Count > 0) await FetchBatch(folder);
+                progress?.Report(new("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
+                async Task FetchBatch(IMailFolder folder)
+                {
+                    var contents = new List<MailStore.Download>();
+                    var byUid = batch.ToDictionary(s => s.UniqueId.Id);
+                    // A Gmail message already stored under another label is reused instead of being downloaded again.
+                    foreach (var summary in batch)
+                    {
+                        if (summary.GMailMessageId is not { } gmailId || _store.GmailCopy(account.Id, gmailId) is not { } copy) continue;
+                        var copyFlags = summary.Flags ?? MessageFlags.None;
+                        contents.Add(new(summary.UniqueId.Id, MimeMessage.Load(new MemoryStream(copy)), copy, copyFlags.HasFlag(MessageFlags.Seen), copyFlags.HasFlag(MessageFlags.Flagged), gmailId));
+                    }
+                    async Task Consume(ImapFolder _folder, int _index, UniqueId uid, Stream stream, CancellationToken token)
+                    {
+                        // MailKit owns and closes `stream`; keep a private copy before loading the MIME message.
+                        using var raw = new MemoryStream();
+                        await stream.CopyToAsync(raw, token);
+                        raw.Position = 0;
+                        var message = await MimeMessage.LoadAsync(raw, token);
+                        var flags = byUid[uid.Id].Flags ?? MessageFlags.None;
+                        contents.Add(new(uid.Id, message, raw.ToArray(), flags.HasFlag(MessageFlags.Seen), flags.HasFlag(MessageFlags.Flagged), byUid[uid.Id].GMailMessageId));
+                    }
+                    // Messages already filled from a Gmail copy under another label are not
+                    // downloaded again.
+                    var knownInBatch = contents.Select(c => c.Uid).ToHashSet();
+                    var wanted = batch.Where(s => !knownInBatch.Contains(s.UniqueId.Id)).Select(s => s.UniqueId).ToList();
+                    progress?.Report(new("Receiving mail", folder.FullName, checkedCount, total, downloaded, added));
+                    // The callback aggregates a complete batch so SQLite performs one transaction rather than one per message.
+                    if (wanted.Count > 0) await ((IImapFolder)folder).GetStreamsAsync(wanted, Consume, ct);
+                    // If the server skipped any UID, the batch fails instead of saving a partial
+                    // inventory that would later look complete.
+                    if (contents.Count != batch.Count) throw new IOException(Localization.T("The host did not return every requested message. Check mail again to continue."));
+                    _store.SaveBatch(account, folder.FullName, validity, contents);
+                    downloaded += contents.Count;
+                    if (folder == client.Inbox)
+                    {
+                        added += contents.Count;
+                        // Inbox ids are reported only after SaveBatch, so subscribers always find
+                        // the rows in the store.
+                        var ids = contents.Select(m => MailStore.Identity(account.Id, folder.FullName, validity, m.Uid)).ToArray();
+                        NewInbox.AddRange(ids);
+                        NotifyInboxDownloaded(account, ids);
+                    }
+                    checkedCount += contents.Count;
+                    progress?.Report(new("Receiving mail", folder.FullName, checkedCount, total, downloaded, added));
+                }
+            }
+            // Removal by other clients is folder-specific, so every UID missing from the current folder must be
+            // removed from the cache—including many Inbox messages.
+            _store.Reconcile(account.Id, folder.FullName, validity, ids.Select(u => u.Id).ToHashSet());
+            await folder.CloseAsync(false, ct);
+            // Persist the checkpoint only after this folder's inventory has been reconciled. An interruption before
+            // this point simply falls back to the bounded full scan next time.
+            _store.SetState(checkpointKey, current);
+        }
+        lease.Complete();
+        // "downloaded" counts messages in every folder, while "added" counts only new inbox mail.
+        var result = new SyncProgress(added > 0 ? $"{added} new email{(added == 1 ? "" : "s")}" : "No new emails", downloaded == 0 ? "Your mail is up to date." : $"{downloaded:N0} messages saved on this PC.", checkedCount, total, downloaded, added);
+        progress?.Report(result);
+        return result;
     }
 }
