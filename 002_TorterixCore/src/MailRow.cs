@@ -16,6 +16,9 @@ public sealed record MailRow(string Id, string AccountId, string Folder, long Ui
     /// <summary>What kinds of attachment this message carries — "ICS", "PDF", "JPG", …
     /// Empty when unknown (older rows indexed before this was recorded).</summary>
     public string AttachmentKinds { get; init; } = "";
+    /// <summary>0 for ordinary mail, 1 for a "displayed" read receipt, 2 for any other receipt
+    /// (see ReadReceipts.Kind).</summary>
+    public int ReceiptKind { get; init; }
     public string SenderName
     {
         get

@@ -262,7 +262,7 @@ public sealed partial class MailStore
 	}
 	public void IndexReadReceipt(string id,MimeMessage message)
 	{
-		if(ReadReceipts.Kind(message)==MailReadReceiptKind.Unrelated)return;
+		if(ReadReceipts.Kind(message)==0)return;
 		using var db=Open();using var transaction=db.BeginTransaction();
 		// The message is indexed only if its row is already stored.
 		using(var exists=db.CreateCommand()){exists.CommandText="SELECT 1 FROM native_messages WHERE id=$id";Parameter(exists,"$id",id);if(exists.ExecuteScalar()!=null)IndexMessage(db,id,message);}
