@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
+using NativeLibrary = System.Runtime.InteropServices.NativeLibrary;
 
 namespace Torterix.Core;
 

@@ -9,7 +9,6 @@ using Microsoft.Data.Sqlite;
 namespace Torterix.Core;
 
 public sealed partial class MailStore {
-    public string FilePath { get; }
     /// <summary>
     /// An id that is not already in the list is ignored, not added.
     /// </summary>
@@ -223,80 +222,5 @@ public sealed partial class MailStore {
         using var db = Open(); using var c = db.CreateCommand();
         c.CommandText = "SELECT remote FROM native_graph WHERE id=$id";
         Parameter(c, "$id", id); return c.ExecuteScalar() as string;
-    }
-    public string SaveGraph(MailAccount account, string folder, string remote, MimeMessage message, byte[] raw,
-        bool read, bool flagged) {
-        using var db = Open();
-        using var txn = db.BeginTransaction();
-        using var find = db.CreateCommand();
-        find.CommandText = "SELECT uid FROM native_messages WHERE id=(SELECT id FROM native_graph WHERE account=$a AND folder=$f AND remote=$r)";
-        Parameter(find, "$a", account.Id); Parameter(find, "$f", folder); Parameter(find, "$r", remote);
-        var existing = find.ExecuteScalar();
-        uint uid;
-        // A message that is already known keeps its uid, so re-saving it does not renumber it. A
-        // new one gets max+1 within the account and folder, starting at 1 for an empty folder.
-        if (existing is not null) {
-            uid = Convert.ToUInt32(existing);
-        } else {
-            using var next = db.CreateCommand();
-            next.CommandText = "SELECT coalesce(max(uid),0)+1 FROM native_messages WHERE account=$a AND folder=$f";
-            Parameter(next, "$a", account.Id); Parameter(next, "$f", folder);
-            uid = Convert.ToUInt32(next.ExecuteScalar());
-        }
-        var id = WriteMessage(db, account, folder, uid, "graph", message, raw, read, flagged);
-        using var bind = db.CreateCommand();
-        // Re-saving an existing id updates only remote; its account and folder binding stay as
-        // they were.
-        bind.CommandText = "INSERT INTO native_graph VALUES($id,$a,$f,$r) ON CONFLICT(id) DO UPDATE SET remote=excluded.remote";
-        Parameter(bind, "$id", id); Parameter(bind, "$a", account.Id); Parameter(bind, "$f", folder); Parameter(bind, "$r", remote);
-        bind.ExecuteNonQuery();
-        txn.Commit();
-        return id;
-    }
-    public void RemoveGraph(string id) {
-        using var db = Open(); using var c = db.CreateCommand();
-        c.CommandText = "DELETE FROM native_messages WHERE id=$id;DELETE FROM native_text WHERE id=$id;DELETE FROM native_media WHERE id=$id;DELETE FROM native_attachment_icons WHERE id=$id;DELETE FROM native_graph WHERE id=$id";
-        Parameter(c, "$id", id); c.ExecuteNonQuery();
-    }
-    public void ReconcileGraph(string account, string folder, IReadOnlySet<string> present) {
-        using var db = Open(); using var c = db.CreateCommand();
-        c.CommandText = "SELECT id,remote FROM native_graph WHERE account=$a AND folder=$f";
-        Parameter(c, "$a", account); Parameter(c, "$f", folder);
-        var remove = new List<string>();
-        using (var r = c.ExecuteReader())
-            while (r.Read()) if (!present.Contains(r.GetString(1))) remove.Add(r.GetString(0));
-        foreach (var id in remove) RemoveGraph(id);
-    }
-    public void TrashLocal(MailRow row) {
-        // Trashing something already in local trash does nothing.
-        if (row.Folder == "TORTERIX Local Trash") return;
-        using var db = Open();
-        using var transaction = db.BeginTransaction();
-        using var command = db.CreateCommand();
-        // The update matches on folder and validity as well as id, so a row changed since it was
-        // read updates nothing and the trash move fails instead of overwriting newer state.
-        command.CommandText = "UPDATE native_messages SET folder=$trash,validity='local' WHERE id=$id AND account=$account AND folder=$folder AND validity=$validity";
-        Parameter(command, "$trash", "TORTERIX Local Trash");
-        Parameter(command, "$id", row.Id); Parameter(command, "$account", row.AccountId);
-        Parameter(command, "$folder", row.Folder); Parameter(command, "$validity", row.Validity);
-        if (command.ExecuteNonQuery() != 1) throw new InvalidOperationException(Localization.T("The local message changed before cleanup."));
-        using var folder = db.CreateCommand();
-        // The trash folder is created on first use; later calls leave the existing entry alone.
-        folder.CommandText = "INSERT OR IGNORE INTO native_folders VALUES($account,$path,$value)";
-        Parameter(folder, "$account", row.AccountId); Parameter(folder, "$path", "TORTERIX Local Trash");
-        Parameter(folder, "$value", Json.Write(new MailFolder(row.AccountId, "TORTERIX Local Trash", "Local Trash", "local", 0)));
-        folder.ExecuteNonQuery();
-        transaction.Commit();
-    }
-    public Dictionary<string, (int count, int unread)> FolderCounts(string account) {
-        using var db = Open(); using var c = db.CreateCommand();
-        // Messages flagged as AI spam sources are left out, and so are their copies under other
-        // labels that share the same account and remote.
-        c.CommandText = "SELECT folder,count(*),sum(CASE WHEN seen=0 THEN 1 ELSE 0 END) FROM native_messages m WHERE account=$a AND NOT EXISTS(SELECT 1 FROM native_ai_spam_sources s WHERE s.source=m.id) AND NOT EXISTS(SELECT 1 FROM native_graph x JOIN native_graph y ON x.account=y.account AND x.remote=y.remote JOIN native_ai_spam_sources s ON s.source=y.id WHERE x.id=m.id) GROUP BY folder";
-        Parameter(c, "$a", account);
-        using var r = c.ExecuteReader();
-        var result = new Dictionary<string, (int, int)>();
-        while (r.Read()) result[r.GetString(0)] = (r.GetInt32(1), r.GetInt32(2));
-        return result;
     }
 }

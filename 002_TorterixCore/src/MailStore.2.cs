@@ -96,7 +96,7 @@ public sealed partial class MailStore
         Parameter(c, "$n", Math.Clamp(limit, 1, 1000));
         using var r = c.ExecuteReader(); var list = new List<AiSpamRecord>();
         while (r.Read()) list.Add(Json.Read<AiSpamRecord>(r.GetString(0)));
-        return list.Select(Spamify).ToList();
+        return list.Select(WithLiveReplyStatus).ToList();
     }
 
     internal AiSpamRecord? QuarantineAiSpam(MailRow row, string key, string sender, AiSpamVerdict verdict, MimeMessage? reply, string replyStatus)
@@ -261,5 +261,13 @@ public sealed partial class MailStore
             if (sent != null) RememberAiSpamAccepted(connection, sent);
         }
         t.Commit();
+    }
+
+    private AiSpamRecord WithLiveReplyStatus(AiSpamRecord record)
+    {
+        // An empty job id means no reply was queued, so the stored status stands.
+        if (record.ReplyJobId.Length == 0) return record;
+        // Missing outgoing jobs and unknown states keep the stored status text.
+        return record with { ReplyStatus = GetOutgoing(record.ReplyJobId)?.Status switch { "accepted" => "Sent: outgoing server accepted the reply.", "uncertain" => "Delivery uncertain: check Sent before retrying.", "submitting" => "Sending reply…", "connecting" => "Connecting to send reply…", "queued" => "Reply queued in Outbox.", "held" => "Reply held for review after restore.", "cancelled" => "Reply cancelled.", "failed" => "Reply failed; review Outbox.", _ => record.ReplyStatus } };
     }
 }

@@ -124,7 +124,7 @@ public sealed partial class MailStore
     /// Remote copies of one message in different folders share a key of account plus remote id.
     /// Local rows are keyed by their own row id.
     /// </summary>
-    private static string CleanupKey(CleanupMetadata value) => Json.Write([value.Row.AccountId,
+    private static string CleanupKey(CleanupMetadata value) => Json.Write<string[]>([value.Row.AccountId,
         value.Remote.Length > 0 ? "remote" : "local", value.Remote.Length > 0 ? value.Remote : value.Row.Id]);
 
     public SenderCleanupPreview PreviewSenderCleanup(SenderCleanupScope request, IReadOnlyList<MailAccount> accounts, string ownJob = null, IReadOnlyList<string> messageIds = null)
@@ -137,7 +137,7 @@ public sealed partial class MailStore
         // and folders below always find them.
         var scope = request with { Sender = sender, Accounts = request.Accounts.Distinct().Where(id => accounts.Any(a => a.Id == id)).ToList() };
         var folders = scope.Accounts.ToDictionary(id => id, id => Folders(id).ToDictionary(
-            f => f.Role == FolderRole.Trash ? "\u00000" + f.Path : f.Role == FolderRole.Archive ? "\u00001" + f.Path : f.Path,
+            f => f.Kind == "trash" ? "\u00000" + f.Path : f.Kind == "archive" ? "\u00001" + f.Path : f.Path,
             f => f.Path, StringComparer.Ordinal), StringComparer.Ordinal);
         var busy = new HashSet<string>();
         using (var db = Open())
@@ -162,8 +162,8 @@ public sealed partial class MailStore
             CleanupMetadata selected;
             if (scope.TrashOnly)
             {
-                selected = copies.FirstOrDefault(m => m.AiSpamProtected 
-                    || m.Row.Folder == (folders[account.Id].GetValueOrDefault("\u00000" + account.Trash) ?? account.Trash) && (!scope.KeepStarred || !m.Row.Flagged));
+                selected = copies.FirstOrDefault(m => !m.Visible 
+                    || folders[account.Id].ContainsKey("\u00000" + m.Row.Folder) && (!scope.KeepStarred || !m.Row.Flagged));
                 if (selected == null) continue;
                 // In Trash mode a starred copy anywhere protects the whole group, even when an
                 // unstarred copy sits in Trash.
@@ -172,13 +172,13 @@ public sealed partial class MailStore
             else
             {
                 // One protected or starred copy excludes the whole message.
-                if (copies.Any(m => m.AiSpamProtected) || scope.KeepStarred && copies.Any(m => m.Row.Flagged)) { protectedCount++; continue; }
+                if (copies.Any(m => !m.Visible) || scope.KeepStarred && copies.Any(m => m.Row.Flagged)) { protectedCount++; continue; }
                 // Preference: a copy already in Trash, then a local copy, then a remote copy in
                 // Archive or Trash. Groups with none of these are dropped without being counted.
-                selected = copies.FirstOrDefault(m => m.Row.Folder == (folders[account.Id].GetValueOrDefault("\u00000" + account.Trash) ?? account.Trash))
+                selected = copies.FirstOrDefault(m => folders[account.Id].ContainsKey("\u00000" + m.Row.Folder))
                     ?? copies.FirstOrDefault(m => account.LocalOnly || m.Row.Validity == "local")
-                    ?? copies.FirstOrDefault(m => m.Remote.Length > 0 && (folders[account.Id].TryGetValue("\u00001" + account.Archive, out var a) && m.Row.Folder == a
-                        || folders[account.Id].TryGetValue("\u00000" + account.Trash, out var t) && m.Row.Folder == t));
+                    ?? copies.FirstOrDefault(m => m.Remote.Length > 0 && (folders[account.Id].ContainsKey("\u00001" + m.Row.Folder)
+                        || folders[account.Id].ContainsKey("\u00000" + m.Row.Folder)));
                 if (selected == null) continue;
             }
             // Busy groups are counted as active rather than protected.

@@ -194,16 +194,6 @@ public sealed partial class MailStore
     /// </summary>
     public static string ContactsCsv(IEnumerable<Contact> contacts) => "\uFEFFName,Email,Company,Phone,Notes,BuddyIcon\r\n" + string.Join("\r\n", contacts.Select(c => string.Join(',', new[] { c.Name, c.Email, c.Company, c.Phone, c.Notes, c.BuddyIconId }.Select(Quote)))) + "\r\n";
     /// <summary>
-    /// This reverses the apostrophe Quote adds to phone numbers. For example, "'+1 (555) 010-2000"
-    /// comes back as "+1 (555) 010-2000", while other text keeps its apostrophe.
-    /// </summary>
-    static string CsvPhone(string value) => value.StartsWith("'+", StringComparison.Ordinal) && value.Skip(2).All(c => char.IsDigit(c) || " ()-".Contains(c)) ? value[1..] : value;
-    /// <summary>
-    /// A cell starting with =, +, @ or - gets a leading apostrophe, so spreadsheets read it as
-    /// text.
-    /// </summary>
-    static string Quote(string value) => "\"" + ((value.Length > 0 && "=+@-".Contains(value[0])) ? "'" : "") + value.Replace("\"", "\"\"") + "\"";
-    /// <summary>
     /// A record with no reply job is returned unchanged. A missing outgoing job or an unknown
     /// status keeps the stored ReplyStatus.
     /// </summary>
@@ -222,5 +212,4 @@ public sealed partial class MailStore
             _ => record.ReplyStatus
         }
     };
-    public sealed record Download(uint Uid, MimeMessage Message, byte[] Raw, bool Read, bool Flagged, ulong? GmailId = null);
 }

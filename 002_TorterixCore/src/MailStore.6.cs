@@ -129,6 +129,8 @@ public sealed partial class MailStore
     }
     private static void EnsureSenderRuleArrivalSchema(SqliteConnection db)
     {
+        // One arrival per message and rule; one seen identity per account.
+        using (var create = db.CreateCommand()) { create.CommandText = "CREATE TABLE IF NOT EXISTS native_sender_arrivals(message TEXT NOT NULL,account TEXT NOT NULL,rule TEXT NOT NULL,snapshot TEXT NOT NULL,ambiguous INTEGER NOT NULL,status TEXT NOT NULL,remote TEXT NOT NULL DEFAULT '',PRIMARY KEY(message,rule));\nCREATE TABLE IF NOT EXISTS native_sender_seen(account TEXT NOT NULL,identity TEXT NOT NULL,PRIMARY KEY(account,identity));"; create.ExecuteNonQuery(); }
         using var info = db.CreateCommand(); info.CommandText = "PRAGMA table_info(native_sender_arrivals)";
         var remote = false;
         using (var reader = info.ExecuteReader())

@@ -24,14 +24,6 @@ public sealed partial class MailStore
 
     // Prevent spreadsheet formula execution while preserving the recipient text.
     private static string Quote(string value) => "\"" + (value.Length > 0 && "=+@-".Contains(value[0]) ? "'" : "") + value.Replace("\"", "\"\"") + "\"";
-
-    private AiSpamRecord WithLiveReplyStatus(AiSpamRecord record)
-    {
-        // An empty job id means no reply was queued, so the stored status stands.
-        if (record.ReplyJobId.Length == 0) return record;
-        // Missing outgoing jobs and unknown states keep the stored status text.
-        return record with { ReplyStatus = GetOutgoing(record.ReplyJobId)?.Status switch { "accepted" => "Sent: outgoing server accepted the reply.", "uncertain" => "Delivery uncertain: check Sent before retrying.", "submitting" => "Sending reply…", "connecting" => "Connecting to send reply…", "queued" => "Reply queued in Outbox.", "held" => "Reply held for review after restore.", "cancelled" => "Reply cancelled.", "failed" => "Reply failed; review Outbox.", _ => record.ReplyStatus } };
-    }
 }
 
 
