@@ -122,5 +122,3 @@ public static class Autoconfig
     static bool SafeHost(string host)=>host.Contains('.') && !System.Net.IPAddress.TryParse(host,out _)
         && !host.EndsWith(".local",StringComparison.OrdinalIgnoreCase) && Uri.CheckHostName(host)==UriHostNameType.Dns;
 }
-
-public sealed record Discovery(MailAccount Account,string Provider,string Note,bool Microsoft=false);

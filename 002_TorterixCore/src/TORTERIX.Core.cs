@@ -97,4 +97,6 @@ public static class Autoconfig
     /// </summary>
     static bool SafeHost(string host) => host.Contains('.') && !IPAddress.TryParse(host, out _) && !host.EndsWith(".local", StringComparison.OrdinalIgnoreCase) && Uri.CheckHostName(host) == UriHostNameType.Dns;
 }
+
+public sealed record Discovery(MailAccount Account,string Provider,string Note,bool Microsoft=false);
 public sealed class PreparedRestore : IDisposable { public required string Directory { get; init; } public required BackupReview Review { get; init; } public required List<MailAccount> Accounts { get; init; } public void Dispose() { if (System.IO.Directory.Exists(Directory)) System.IO.Directory.Delete(Directory, true); } }
