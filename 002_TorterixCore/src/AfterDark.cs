@@ -44,3 +44,9 @@ public sealed record PackOffer(
 
 public sealed record AfterDarkReply(AfterDarkState State, string? Grant);
 public sealed record AfterDarkCharacter(string Id, string Name, string Sha256, long Bytes, int PoseCount = 4);
+    public sealed record AfterDarkCatalog(string Pack, List<AfterDarkCharacter> Characters, string Grant);
+    /// <summary>
+    /// AccessSource is "subscription" when a caller leaves it out; every other claim must be
+    /// supplied.
+    /// </summary>
+    public sealed record AfterDarkClaims(int V, string Iss, string Aud, string Sub, string Device, string Pack, long Iat, long Exp, int Revision, bool Paid, bool Adult, string Consent, string Environment, string AccessSource = "subscription");

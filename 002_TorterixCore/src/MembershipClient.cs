@@ -7,9 +7,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Torterix.Core;
-public sealed record MembershipReply(MembershipState State, string Lease);
-public sealed record MembershipClaims(int V, string Iss, string Aud, string Sub, string Device, string Plan,
-    long Iat, long Exp, long AccessUntil, List<string> Features);
 public sealed class MembershipClient : IDisposable
 {
     /// <summary>

@@ -32,6 +32,9 @@ using static System.Convert;
 
 namespace Torterix.Core;
 
+public sealed record MembershipReply(MembershipState State, string Lease);
+public sealed record MembershipClaims(int V, string Iss, string Aud, string Sub, string Device, string Plan,
+    long Iat, long Exp, long AccessUntil, List<string> Features);
 public sealed class MembershipClient : IDisposable
 {
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TORTERIX membership lease v1");
