@@ -23,7 +23,9 @@ public sealed record CorporateOrder(
     long? DeliveredAt = null,
     string Note = "",
     string DeliveryUrl = "",
-    string DeliverySha256 = "")
+    string DeliverySha256 = "",
+    string NativePackUrl = "",
+    string NativePackSha256 = "")
 {
     /// <summary>
     /// Unknown states fall through as the raw string. The paid label is fixed text and does not
