@@ -1362,7 +1362,7 @@ sealed class NativeHtmlView : Border, IDisposable
                 replacement = "";
                 byte[] data = []; string type = "";
                 if (source.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
-                    Signatures.TryImageData(source, ref data, ref type);
+                    Signatures.TryImageData(source, out data, out type);
                 else
                 {
                     // Check only the MIME part matching this image reference rather
@@ -1391,7 +1391,7 @@ sealed class NativeHtmlView : Border, IDisposable
                     byte[] checkedData = []; string checkedType = "";
                     // The built data URL is checked again before use; a rejected picture is
                     // replaced by its alt text.
-                    if (Signatures.TryImageData(candidate, ref checkedData, ref checkedType)) { replacement = candidate; promoted += data.Length; }
+                    if (Signatures.TryImageData(candidate, out checkedData, out checkedType)) { replacement = candidate; promoted += data.Length; }
                 }
                 // Results are cached per source, so repeated references are decoded and counted
                 // once.

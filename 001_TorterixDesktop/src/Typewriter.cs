@@ -12,7 +12,7 @@ internal static class Typewriter
     {
         Key.Return => TypingStroke.Return,
         Key.Space => TypingStroke.Space,
-        Key.Back or Key.Delete => TypingStroke.Delete,
+        Key.Back or Key.Delete => TypingStroke.Backspace,
         >= Key.D0 and <= Key.Z or >= Key.NumPad0 and <= Key.NumPad9 => TypingStroke.Key,
         _ when key.ToString().StartsWith("Oem") => TypingStroke.Key,
         _ => null

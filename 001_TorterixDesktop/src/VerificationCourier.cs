@@ -73,7 +73,7 @@ internal sealed class VerificationCourierArtwork : Canvas, IDisposable
         var atOwnMachine = new Point(leftX, 54);
         if (bob is null || butler is null) return (default, atOwnMachine, elapsed >= 18_000);
         // From 16 s on, the timeline is told to stream from the 16 s mark.
-        var frame = RetroTimeline.At(butler, elapsed, reduced: reduced, streaming: elapsed >= 16_000 ? 16_000 : null);
+        var frame = RetroTimeline.At(butler, elapsed, false, false, 0, reduced, elapsed >= 16_000 ? 16_000 : null);
         var floor = butler.Scenes[frame.Scene].FloorTop(frame.Frame, Height, bob.Height);
         var x = leftX + signWidth;
         bob.Show(frame); Canvas.SetLeft(bob, x); Canvas.SetTop(bob, floor);

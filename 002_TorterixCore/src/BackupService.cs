@@ -28,7 +28,7 @@ public static class BackupService
         return cipher;
     }
 
-    public static void Create(MailStore store, IReadOnlyList<MailAccount> accounts, string destination, string password, CancellationToken ct)
+    public static void Create(MailStore store, IReadOnlyList<MailAccount> accounts, string destination, string password, CancellationToken ct = default)
     {
         if (password.Length < 12 || Encoding.UTF8.GetByteCount(password) > 1024) throw new ArgumentException(Localization.T("Use a backup password of at least 12 characters (maximum 1,024 UTF-8 bytes)."));
         var stage = Path.Combine(Path.GetDirectoryName(store.FilePath)!, "backup-" + Guid.NewGuid().ToString("N"));
@@ -91,6 +91,91 @@ public static class BackupService
         // Cancellation is checked per 128 KiB chunk; the size limit counts bytes read so far and
         // throws as soon as the running total exceeds max.
         while ((n = input.Read(buffer)) > 0) { ct.ThrowIfCancellationRequested(); total += n; if (total > max) throw new InvalidDataException(Localization.T("Backup is too large.")); output.Write(buffer, 0, n); }
+    }
+
+    public static PreparedRestore Inspect(string file, string password, string profile, CancellationToken ct = default)
+    {
+        var stage = Path.Combine(profile, "restore-stage-" + Guid.NewGuid().ToString("N"));
+        byte[]? key = null;
+        Directory.CreateDirectory(stage);
+        try
+        {
+            JsonElement manifest;
+            var mailPath = Path.Combine(stage, Files[0]);
+            using (var input = File.OpenRead(file))
+            {
+                var header = new byte[Magic.Length + 16 + 12];
+                if (input.ReadAtLeast(header, header.Length, false) != header.Length || !header.AsSpan(0, Magic.Length).SequenceEqual(Magic))
+                    throw new InvalidDataException(Localization.T("This is not a TORTERIX backup."));
+                var passwordBytes = Encoding.UTF8.GetBytes(password);
+                try { key = SCrypt.Generate(passwordBytes, header[Magic.Length..(Magic.Length + 16)], 32768, 8, 1, 32); }
+                finally { CryptographicOperations.ZeroMemory(passwordBytes); }
+                try
+                {
+                    using var decrypted = new CipherStream(input, Cipher(false, key, header[(Magic.Length + 16)..], header), null);
+                    var length = new byte[4]; decrypted.ReadExactly(length);
+                    var size = BinaryPrimitives.ReadInt32BigEndian(length);
+                    if (size is <= 0 or > MaxManifest) throw new InvalidCipherTextException();
+                    var manifestJson = new byte[size]; decrypted.ReadExactly(manifestJson);
+                    using (var document = JsonDocument.Parse(manifestJson)) manifest = document.RootElement.Clone();
+                    CryptographicOperations.ZeroMemory(manifestJson);
+                    // The database behind the manifest may not exceed the size the manifest states;
+                    // GCM authenticates the whole file when the stream reaches its end.
+                    var max = manifest.TryGetProperty("mailDatabaseBytes", out var bytes) && bytes.TryGetInt64(out var stated) ? stated : long.MaxValue;
+                    using var output = new FileStream(manifest.TryGetProperty("dataKey", out _) ? mailPath : Path.Combine(stage, "legacy.sqlite"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                    Copy(decrypted, output, ct, max);
+                }
+                catch (Exception e) when (e is InvalidCipherTextException or JsonException or EndOfStreamException)
+                {
+                    throw new InvalidDataException(Localization.T("The backup password is wrong or the backup is damaged."), e);
+                }
+            }
+            List<MailAccount> accounts;
+            var legacy = !manifest.TryGetProperty("dataKey", out var dataKeyValue);
+            if (!legacy)
+            {
+                accounts = Json.Read<List<MailAccount>>(manifest.GetProperty("accounts").GetRawText());
+                var dataKey = Convert.FromBase64String(dataKeyValue.GetString() ?? "");
+                try { MailDatabase.ImportKey(stage, dataKey); }
+                finally { CryptographicOperations.ZeroMemory(dataKey); }
+            }
+            else
+            {
+                // Older backups carry their accounts in the manifest and a plain legacy mail file,
+                // which is converted into a new native store in the stage.
+                var legacyPath = Path.Combine(stage, "legacy.sqlite");
+                accounts = ReadLegacyAccounts(manifest);
+                ImportLegacy(legacyPath, stage, accounts, ct);
+                ImportLegacyOutbox(manifest, stage);
+                SqliteConnection.ClearAllPools();
+                File.Delete(legacyPath);
+            }
+            new AccountVault(stage).Save(accounts);
+            var store = new MailStore(stage);
+            // Restored mail starts offline with every private collection switched off, and nothing
+            // restored resumes sending or cleanup before the user has reviewed it.
+            var settings = store.Settings;
+            settings.Offline = true; settings.AfterDarkEnabled = settings.SuperheroesEnabled = settings.HollywoodEnabled = false;
+            store.Settings = settings;
+            foreach (var job in store.Outbox().Where(j => j.Status is not ("accepted" or "cancelled" or "held" or "uncertain")))
+                store.DeliveryStatus(job.Id, job.Status is "connecting" or "submitting" ? "uncertain" : "held", "Imported backup. Review before sending.");
+            store.RecoverSenderCleanup(true);
+            store.RecoverSenderRuleArrivals(true);
+            var created = manifest.TryGetProperty("createdAt", out var createdValue) && createdValue.TryGetDateTimeOffset(out var at) ? at : File.GetLastWriteTimeUtc(file);
+            var review = new BackupReview(store.Count, accounts.Count, store.Drafts().Count, created, legacy);
+            MailStore.ClearPools();
+            return new PreparedRestore { Directory = stage, Review = review, Accounts = accounts };
+        }
+        catch
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(stage, true);
+            throw;
+        }
+        finally
+        {
+            if (key is not null) CryptographicOperations.ZeroMemory(key);
+        }
     }
 
     public static string Restore(PreparedRestore prepared, string profile)
@@ -375,3 +460,5 @@ public static class BackupService
 
     sealed record Journal(string Stage, string Recovery, List<string> Originals, List<string> Installed);
 }
+
+public sealed record BackupReview(int Messages, int Accounts, int Drafts, DateTimeOffset Created, bool Legacy);

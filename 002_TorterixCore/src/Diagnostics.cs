@@ -99,15 +99,15 @@ public sealed class DiagnosticLog : IDisposable
     }
 
     public static void Event(string name, string? operation = null, double? milliseconds = null,
-        long? count = null, Exception? error = null)
+        long? count = null, Exception? exception = null)
     {
         // When no log has started, or it is disposed, events are dropped silently, so callers
         // never need to check Current.
         if (Current is not { } log || Volatile.Read(ref log.disposed) != 0) return;
-        var frames = error is null ? null : new StackTrace(error).GetFrames()
+        var frames = exception is null ? null : new StackTrace(exception).GetFrames()
             .Take(12).Select(f => f.GetMethod()).Select(m => m?.DeclaringType?.FullName + "." + m?.Name).ToArray();
         var entry = new Entry(DateTimeOffset.UtcNow, name, operation, milliseconds, count,
-            error?.GetType().FullName, error?.HResult, frames,
+            exception?.GetType().FullName, exception?.HResult, frames,
             name is "ui.stalled" or "health" ? string.Join(",", log.active.OrderBy(p => p.Key).Select(p => p.Value).Take(16)) : null);
         // When the queue is full (2048 entries), the entry is counted in Dropped rather than
         // blocking the caller.
@@ -287,7 +287,7 @@ public sealed class ResponsivenessMonitor : IDisposable
         }
         catch (Exception error)
         {
-            DiagnosticLog.Event("ui.probe.failed", error: error);
+            DiagnosticLog.Event("ui.probe.failed", exception: error);
             Interlocked.Exchange(ref pending, 0);   // never left in a false stalled state
         }
     }

@@ -51,4 +51,5 @@ public sealed record Draft(
     /// Starts empty rather than null, so callers can append without a null check, unlike InReplyTo.
     /// </summary>
     public List<string> References { get; set; } = [];
+    public QuotedLetter? Quote { get; set; }
 }

@@ -13,6 +13,7 @@ public sealed record Character(string Id, string Name, string Species, string Ed
     public string Key => Edition + ":" + Id;
     public string Color { get; init; } = "#F5F7F1";
     public string Trait { get; init; } = "";
+    public RetroNotifier? Retro { get; init; }
     /// <summary>
     /// Sprite size defaults to 512 by 512 when not set.
     /// </summary>

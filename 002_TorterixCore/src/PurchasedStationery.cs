@@ -127,7 +127,7 @@ public sealed class PurchasedStationery
     {
         // Designs are recorded once per package and only for packages some current order owns.
         if (!HasPackage(delivery.Hash) || receipts.Designs.ContainsKey(delivery.Hash)) return false;
-        var values = StationeryPacks.Merge([], delivery.Pack, nativeCatalog: false).Select(Key).ToList();
+        var values = StationeryPacks.Merge([], delivery.Pack, false).Select(Key).ToList();
         var next = new Dictionary<string, List<string>>(receipts.Designs) { [delivery.Hash] = values };
         Commit(receipts with { Designs = next });
         return true;

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using AngleSharp;
+using AngleSharp.Dom;
 using AngleSharp.Html.Parser;
 using MimeKit;
 
@@ -206,7 +207,7 @@ public static class StationeryTemplates
         draft.CustomStationery = Validate(item);
         draft.Letter = null;
         draft.Paper = "plain";
-        draft.Card = draft.CardAnimation = draft.CardDesign = null;
+        draft.Card = draft.CardAnimation = null; draft.CardDesign = null;
         draft.CardGreeting = draft.CardSubject = draft.CardTitle = "";
         draft.Font = draft.CustomStationery.Font;
         draft.FontSize = draft.CustomStationery.FontSize;
