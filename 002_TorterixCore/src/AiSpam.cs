@@ -87,7 +87,3 @@ public sealed record AiSpamRecord(
     string Key, string AccountId, string LocalMessageId, string OriginalMessageId,
     string Sender, string Subject, DateTimeOffset Created, double Score,
     string Summary, string ReplyJobId, string ReplyStatus, bool IsRestored);
-
-public sealed record AiSpamTrainingExample(string Id, string Text, bool IsSpam);
-
-public sealed record AiSpamVerdict(bool IsSpam, double Score, string Summary, List<string> Cues);
