@@ -63,8 +63,8 @@ public static class AccountChecks
                 // Diagnostic identity excludes subject, sender and body.
                 DiagnosticLog.Event(
                     "mail.account-check.failed",
-                    reference: DiagnosticLog.Reference(account.Id),
-                    error: exception);
+                    operation: DiagnosticLog.Reference(account.Id),
+                    exception: exception);
                 failures.Add(new AccountCheckFailure(account.Id, exception));
             }
         }

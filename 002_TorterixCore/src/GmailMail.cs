@@ -12,6 +12,7 @@ public sealed partial class GmailMail : IDisposable
     public sealed class GmailError : IOException
     {
         public HttpStatusCode Status { get; }
+        public GmailError(HttpStatusCode status) : base(Localization.Format("Google Mail rejected the request ({0}). Nothing else was changed.", (int)status)) => Status = status;
     }
 
     const string Base = "https://gmail.googleapis.com/gmail/v1/users/me/";
@@ -54,10 +55,12 @@ public sealed partial class GmailMail : IDisposable
         foreach (var (mailbox, path) in mailStore.GmailMemberships(account.Id, id)) if (!memberships.Contains(path)) mailStore.RemoveGraph(mailbox);
     }
 
-    public async Task Modify(MailAccount account, MailRow row, string action, string? destination, bool value, CancellationToken ct)
+    public async Task Modify(MailAccount account, MailRow row, string action, string? destination, bool value, CancellationToken ct, bool automaticSenderMove = false)
     {
         if (row.AccountId != account.Id) throw new InvalidOperationException(Localization.T("The message belongs to a different account."));
         string remote = mailStore.GmailRemote(row.Id) ?? throw new InvalidOperationException(Localization.T("Get mail to finish indexing this account before changing the message."));
+        // An automatic sender move is made only while Google still lists the message in the inbox.
+        if (automaticSenderMove) { using var current = await Get(account, $"messages/{Uri.EscapeDataString(remote)}?format=minimal", ct); if (action != "move" || !Labels(current.RootElement).Contains("INBOX")) throw new SenderRuleConflictException("This message is no longer in the server inbox. Check its current folder before moving it."); }
         // Delete is permanent on the server and the local copy is removed only after the server
         // call succeeds.
         string query = $"messages/{Uri.EscapeDataString(remote)}"; if (action == "delete") { using (await Request(account, query, HttpMethod.Delete, null, ct, retry: false)) { } mailStore.GmailRemoveMessage(account.Id, remote); return; }
@@ -453,7 +456,7 @@ public sealed partial class GmailMail : IDisposable
 
         SyncProgress Result()
         {
-            var result = new SyncProgress(NewInbox.Count == 0 ? Localization.T("No new emails") : Localization.T("{0} new email{1}", NewInbox.Count, NewInbox.Count == 1 ? "" : "s"), Localization.T("All folders are saved on this PC."), checkedCount, checkedCount, downloaded, NewInbox.Count);
+            var result = new SyncProgress(NewInbox.Count == 0 ? Localization.T("No new emails") : Localization.Format("{0} new email{1}", NewInbox.Count, NewInbox.Count == 1 ? "" : "s"), Localization.T("All folders are saved on this PC."), checkedCount, checkedCount, downloaded, NewInbox.Count);
             progress?.Report(result);
             return result;
         }

@@ -123,7 +123,7 @@ public sealed partial class MailEngine : IDisposable {
                         var states = summaries.ToDictionary(s => s.UniqueId.Id);
                         var completed = selected.Where(c => states.TryGetValue((uint)c.Row.Uid, out var s) && s.Flags.HasValue && s.Flags.Value.HasFlag(MessageFlags.Seen) == group.Key.Value).ToArray();
                         // The local read state changes only for server-confirmed rows.
-                        abn.ReadBatch(completed.Select(c => c.Row.Id), group.Key.Value);
+                        abn.FlagsBatch(completed.Select(c => (c.Row.Id, group.Key.Value, c.Row.Flagged)).ToList());
                         foreach (var item in selected)
                             results.Add(item.Action with { Status = completed.Any(c => c.Action.Id == item.Action.Id) ? "complete" : "held", Error = completed.Any(c => c.Action.Id == item.Action.Id) ? "" : "The server did not confirm this read status. Refresh and review the message." });
                     } else if (uids.Length != 0) {
@@ -237,7 +237,7 @@ public sealed partial class MailEngine : IDisposable {
         // after it.
         foreach (Action<MailAccount, IReadOnlyList<string>> subscriber in InboxDownloaded.GetInvocationList()) {
             try { subscriber(account, ids); }
-            catch (Exception ex) { DiagnosticLog.Event("mail.arrival-effect.failed", ex: ex); }
+            catch (Exception ex) { DiagnosticLog.Event("mail.arrival-effect.failed", exception: ex); }
         }
     }
 
@@ -302,7 +302,7 @@ public sealed partial class MailEngine : IDisposable {
                 // certificate cannot succeed and only spams remote
                 // logs. This exits only this mailbox's live-listening
                 // worker; timer polling and sends continue independently.
-                DiagnosticLog.Event("imap.listen.rejected", DiagnosticLog.Reference(account.Id), ex: ex);
+                DiagnosticLog.Event("imap.listen.rejected", DiagnosticLog.Reference(account.Id), exception: ex);
                 unavailable?.Invoke(ex is AuthenticationException ? Localization.T("Live listening needs attention: sign-in was rejected.")
                                                                   : Localization.T("Live listening needs attention: the secure connection could not be verified."));
                 break;
@@ -310,7 +310,7 @@ public sealed partial class MailEngine : IDisposable {
                 // Any other interruption is typically transient (network
                 // sleep, server shutdown). Do not inspect exception text or
                 // provider diagnostics to classify it.
-                DiagnosticLog.Event("imap.listen.retry", DiagnosticLog.Reference(account.Id), null, backoff, ex: ex);
+                DiagnosticLog.Event("imap.listen.retry", DiagnosticLog.Reference(account.Id), null, backoff, exception: ex);
                 unavailable?.Invoke(Localization.F($"Live connection interrupted. Retrying in {backoff} seconds; scheduled mail checks remain active."));
                 try { await Task.Delay(TimeSpan.FromSeconds(backoff), ct); }
                 catch (OperationCanceledException) { break; }   // the app closed during the wait

@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Net.Mail;
+using MailKit;
 namespace Torterix.Core;
 public sealed partial class MailEngine:IDisposable{
     private sealed class CommandSession{

@@ -170,4 +170,16 @@ public sealed partial class MailEngine : IDisposable
             progress?.Report(new MailboxWorkProgress("Applying selected mailbox changes…", "", completed.Count, total, completed.Count, completed.Count, completed.Count));
         }
     }
+
+    /// <summary>
+    /// Only folder changes (move, copy, trash, delete) that are queued, running or awaiting review
+    /// block later commands, so identities are worked out only while one of them stands.
+    /// </summary>
+    private bool FolderOperationsHaveQueuedIdentities => store.Actions.Any(a => a.Action is "move" or "copy" or "trash" or "delete" && a.Status is "queued" or "running" or "held" or "uncertain");
+
+    /// <summary>
+    /// Gmail messages are keyed by their remote id, so copies under different labels count as one
+    /// message; others by their message id. The account prefix keeps accounts apart.
+    /// </summary>
+    private string? ActionIdentity(PendingAction action) => action.AccountId + ":" + (store.GmailRemote(action.MessageId) ?? action.MessageId);
 }

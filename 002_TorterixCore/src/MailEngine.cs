@@ -340,7 +340,7 @@ public sealed partial class MailEngine : IDisposable
                 // One reconnect is a recoverable sync event, whether scheduled or manually forced. It is logged
                 // and announced here so every caller gets the same honest user-facing explanation.
                 var identity = DiagnosticLog.Reference(account.Id);
-                DiagnosticLog.Event("sync.retry", identity, error: error);
+                DiagnosticLog.Event("sync.retry", identity, exception: error);
                 var again = last with { Stage = "Reconnecting", Detail = Localization.T("Connection was interrupted. Retrying…") };
                 last = again; progress?.Report(again);
                 // Pools can contain now-irrecoverable connections left by the provider. Discard only this account's
@@ -359,7 +359,7 @@ public sealed partial class MailEngine : IDisposable
                 try { return await SyncOnce(account, relay, ct, inboxOnly, force); }
                 catch (Exception retry)
                 {
-                    DiagnosticLog.Event("sync.retry.failed", identity, error: retry);
+                    DiagnosticLog.Event("sync.retry.failed", identity, exception: retry);
                     throw new InvalidOperationException(Localization.T("The mail server was unavailable for several attempts. Some folders may already be saved; run Get Mail again to continue."), retry);
                 }
             }
@@ -368,7 +368,7 @@ public sealed partial class MailEngine : IDisposable
 
     private async Task<SyncProgress> SyncOnce(MailAccount account, IProgress<SyncProgress>? progress, CancellationToken ct, bool inboxOnly, bool force)
     {
-        NewInbox.Clear(); if (IsGraph(account)) { var graph = Graph; var result = await graph.Sync(account, progress, ct, inboxOnly, force); NewInbox.AddRange(graph.NewInbox); return result; }
+        NewInbox.Clear(); if (IsGraph(account)) { var graph = Graph; var synced = await graph.Sync(account, progress, ct, inboxOnly, force); NewInbox.AddRange(graph.NewInbox); return synced; }
         progress?.Report(new("Checking mail", account.Email, 0, 0, 0, 0));
         using var lease = await Borrow(account, ct); var client = lease.Client;
         var folders = new Dictionary<string, IMailFolder> { [client.Inbox.FullName] = client.Inbox };
@@ -382,7 +382,7 @@ public sealed partial class MailEngine : IDisposable
             // only asks the server about folders it can actually contain, then spends its time on new messages.
             lease.Session.Folders = [.. folders.Values.OrderBy(f => Kind(f) switch { "inbox" => 0, "sent" => 1, "drafts" => 2, "junk" => 3, "trash" => 4, "archive" => 5, "all" => 7, _ => 6 })];
             lease.Session.Discovered = DateTime.UtcNow;
-            _store.SaveFolders(account.Id, lease.Session.Folders.Select(f => new MailFolder(account.Id, f.FullName, f.Name, Kind(f), 0)));
+            store.SaveFolders(account.Id, lease.Session.Folders.Select(f => new MailFolder(account.Id, f.FullName, f.Name, Kind(f), 0)));
         }
         var ordered = inboxOnly ? [client.Inbox] : (IReadOnlyList<IMailFolder>)lease.Session.Folders!;
         int downloaded = 0, added = 0, checkedCount = 0, total = 0;
@@ -391,7 +391,7 @@ public sealed partial class MailEngine : IDisposable
             using var folderTiming = DiagnosticLog.Measure("imap.folder." + DiagnosticLog.Reference(account.Id + "/" + folder.FullName));
             ct.ThrowIfCancellationRequested();
             // Namespace prefixes are containers, not messages; Gmail's virtual [Gmail] root makes all-mail scans impossible.
-            if (!Selectable(client, folder)) { DiagnosticLog.Event("imap.container.skipped", DiagnosticLog.Reference(account.Id + "/" + folder.FullName), value: (int)folder.Attributes); continue; }
+            if (!Selectable(client, folder)) { DiagnosticLog.Event("imap.container.skipped", DiagnosticLog.Reference(account.Id + "/" + folder.FullName), count: (int)folder.Attributes); continue; }
             // The inbox is closed before another folder is checked, because MailKit allows only
             // one open folder per client.
             if (client.IsConnected && client.Inbox.IsOpen) await client.Inbox.CloseAsync(false, ct);
@@ -400,7 +400,7 @@ public sealed partial class MailEngine : IDisposable
             if (checkpointed) items |= StatusItems.HighestModSeq;
             await folder.StatusAsync(items, ct);
             var checkpointKey = CheckpointKey(account, folder.FullName);
-            var previous = _store.GetState<FolderCheckpoint>(checkpointKey);
+            var previous = store.GetState<FolderCheckpoint>(checkpointKey);
             var current = new FolderCheckpoint(folder.UidValidity.ToString(), folder.UidNext?.Id, folder.Count, checkpointed ? folder.HighestModSeq : 0, DateTimeOffset.UtcNow);
             // The folder counts as unchanged only if UIDVALIDITY, UIDNEXT and count all match and
             // either both mod-sequences are non-zero and equal, or, without CONDSTORE, the last
@@ -409,7 +409,7 @@ public sealed partial class MailEngine : IDisposable
             if (unchanged) { checkedCount += folder.Count; total += folder.Count; continue; }
             await folder.OpenAsync(FolderAccess.ReadOnly, ct);
             var validity = folder.UidValidity.ToString();
-            var known = _store.Inventory(account.Id, folder.FullName, validity);
+            var known = store.Inventory(account.Id, folder.FullName, validity);
             var ids = await folder.SearchAsync(SearchQuery.All, ct); total += ids.Count;
             progress?.Report(new("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
             // Newest UIDs come first in chunks of 250, so recent mail shows up before an old
@@ -437,8 +437,8 @@ public sealed partial class MailEngine : IDisposable
                     else toFetch.Add(summary);
                     if (known.ContainsKey(uid.Id)) checkedCount++;
                 }
-                _store.FlagsBatch(localFlagRows);
-                _store.LinkGmailCopies(account.Id, linkedCopies);
+                store.FlagsBatch(localFlagRows);
+                store.LinkGmailCopies(account.Id, linkedCopies);
                 foreach (var summary in toFetch)
                 {
                     // A fetch batch closes at 25 messages or before it would pass 8 MiB (8_388_608
@@ -457,7 +457,7 @@ public sealed partial class MailEngine : IDisposable
                     // A Gmail message already stored under another label is reused instead of being downloaded again.
                     foreach (var summary in batch)
                     {
-                        if (summary.GMailMessageId is not { } gmailId || _store.GmailCopy(account.Id, gmailId) is not { } copy) continue;
+                        if (summary.GMailMessageId is not { } gmailId || store.GmailCopy(account.Id, gmailId) is not { } copy) continue;
                         var copyFlags = summary.Flags ?? MessageFlags.None;
                         contents.Add(new(summary.UniqueId.Id, MimeMessage.Load(new MemoryStream(copy)), copy, copyFlags.HasFlag(MessageFlags.Seen), copyFlags.HasFlag(MessageFlags.Flagged), gmailId));
                     }
@@ -481,7 +481,7 @@ public sealed partial class MailEngine : IDisposable
                     // If the server skipped any UID, the batch fails instead of saving a partial
                     // inventory that would later look complete.
                     if (contents.Count != batch.Count) throw new IOException(Localization.T("The host did not return every requested message. Check mail again to continue."));
-                    _store.SaveBatch(account, folder.FullName, validity, contents);
+                    store.SaveBatch(account, folder.FullName, validity, contents);
                     downloaded += contents.Count;
                     if (folder == client.Inbox)
                     {
@@ -498,11 +498,11 @@ public sealed partial class MailEngine : IDisposable
             }
             // Removal by other clients is folder-specific, so every UID missing from the current folder must be
             // removed from the cache—including many Inbox messages.
-            _store.Reconcile(account.Id, folder.FullName, validity, ids.Select(u => u.Id).ToHashSet());
+            store.Reconcile(account.Id, folder.FullName, validity, ids.Select(u => u.Id).ToHashSet());
             await folder.CloseAsync(false, ct);
             // Persist the checkpoint only after this folder's inventory has been reconciled. An interruption before
             // this point simply falls back to the bounded full scan next time.
-            _store.SetState(checkpointKey, current);
+            store.SetState(checkpointKey, current);
         }
         lease.Complete();
         // "downloaded" counts messages in every folder, while "added" counts only new inbox mail.

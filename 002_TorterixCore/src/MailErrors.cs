@@ -18,7 +18,7 @@ public sealed class MailVerificationException(string stage, Exception inner) : A
 public sealed class QuarantinedMessageException(string message) : InvalidOperationException(message);
 
 /// <summary>Stored application data that no longer matches what it refers to; the message names the fault.</summary>
-public sealed class ApplicationDataException(string message) : InvalidDataException(message);
+public sealed class ApplicationDataException(string message) : InvalidOperationException(message);
 
 /// <summary>The AI spam classifier could not give a verdict, so the mail must not be treated as checked.</summary>
 public sealed class AiSpamClassificationUnavailableException(string message) : InvalidOperationException(message);
