@@ -67,6 +67,9 @@ public sealed partial class GraphMail : IDisposable
     /// </summary>
     public static void ValidateUrl(string url) { if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme != "https" || uri.Host != "graph.microsoft.com" || uri.Port != 443 || !uri.AbsolutePath.StartsWith("/v1.0/me/", StringComparison.Ordinal) || uri.UserInfo.Length > 0) throw new InvalidDataException(Localization.T("Invalid Microsoft Graph continuation link.")); }
     private sealed partial class GraphError : IOException { public HttpStatusCode Status { get; } }
+    private sealed partial class GraphError { public GraphError(HttpStatusCode status) : base(Localization.T("Microsoft rejected the message action. Nothing else was changed.")) => Status = status; }
+    /// <summary>Graph's well-known folder names, by the kind the store gives each folder.</summary>
+    private static readonly Dictionary<string, string> WellKnownFolders = new() { ["inbox"] = "inbox", ["drafts"] = "drafts", ["sent"] = "sentitems", ["junk"] = "junkemail", ["trash"] = "deleteditems", ["archive"] = "archive" };
     private async Task<HttpResponseMessage> Request(MailAccount account, string url, HttpMethod method, HttpContent? content, CancellationToken ct, Action? beforeSend = null)
     {
         onMailboxAccess?.Invoke(account);
@@ -165,7 +168,7 @@ public sealed partial class GraphMail : IDisposable
                     string[] one;
                     string? following;
                     {
-                        progress.Report(new(processed, totalDownloaded, null, index, ordered.Length, folderName));
+                        progress.Report(new("Receiving mail", folderName, index, ordered.Length, totalDownloaded));
                         using HttpResponseMessage response = await Request(account, requestUrl, HttpMethod.Get, null, ct); using JsonDocument json = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
                         JsonElement root = json.RootElement, value = root.GetProperty("value");
                         // Only ids seen in the first pass are downloaded. Messages that arrive
@@ -217,7 +220,7 @@ public sealed partial class GraphMail : IDisposable
                             try
                             {
                                 MemoryStream input = new(mime[id]);
-                                MimeMessage message = await MimeMessage.LoadAsync(input, ParserOptions.Default, ct);
+                                MimeMessage message = await MimeMessage.LoadAsync(ParserOptions.Default, input, ct);
                                 bool unread = false, flagged = false; int attachments = 0; bool draft = false;
                                 // Read and flag state come only from these MIME headers. When a
                                 // header is absent the message is stored read and unflagged.
@@ -225,9 +228,11 @@ public sealed partial class GraphMail : IDisposable
                                 if ((message.Headers["X-Torterix-Flagged"] ?? "0") == "1") flagged = true;
                                 // A message with no Date header is stamped with the current time.
                                 DateTime reference = message.Date == default ? DateTime.UtcNow : message.Date.UtcDateTime;
-                                // inserted counts only rows SaveGraph reports as new. The other
-                                // counters count every parsed message.
-                                inserted += mailStore.SaveGraph(account, folder.Path, id, message, mime[id], unread, flagged, attachments, draft, reference) is not null ? 1 : 0; ids++; downloaded++; totalDownloaded++; if (folder.Kind == "inbox") NewInbox.Add(id);
+                                // inserted counts only rows that were not stored before. The other
+                                // counters count every parsed message. Inbox arrivals are reported
+                                // by their stored id.
+                                string? known = mailStore.GraphIdentity(account.Id, folder.Path, id); string saved = mailStore.SaveGraph(account, folder.Path, id, message, mime[id], !unread, flagged);
+                                inserted += known is null ? 1 : 0; ids++; downloaded++; totalDownloaded++; if (folder.Kind == "inbox" && known is null) NewInbox.Add(saved);
                             }
                             catch (ApplicationDataException e) when (e.Message == "invalid-application-uri") { throw new IOException(Localization.T("Mailbox data changed during synchronization. Get mail again."), e); }
                             catch (QuarantinedMessageException) { }
@@ -236,7 +241,7 @@ public sealed partial class GraphMail : IDisposable
                             {
                                 // ids is not incremented on failure, and ids % 25 also holds while
                                 // ids is 0. Early failures therefore report on every attempt.
-                                ++processed; if (processed is 1 or 5 or 15 or 50 or 100 || (ids % 25 == 0)) progress.Report(new(processed, totalDownloaded, null, index, ordered.Length, folderName));
+                                ++processed; if (processed is 1 or 5 or 15 or 50 or 100 || (ids % 25 == 0)) progress.Report(new("Receiving mail", folderName, index, ordered.Length, totalDownloaded));
                             }
                         }
                     }
@@ -245,12 +250,14 @@ public sealed partial class GraphMail : IDisposable
                 // This runs only when every page and batch of the folder succeeded. Any throw
                 // above lands in the folder-level catch and leaves the local mirror untouched. The
                 // mirror uses the id snapshot from the first pass.
-                mailStore.MirrorRemote(account.Id, folder.Path, serverPage);
+                mailStore.ReconcileGraph(account.Id, folder.Path, serverPage);
             }
             catch (Exception e) when (e is not OperationCanceledException and not AiSpamClassificationUnavailableException) { failures++; }
         }
         // The callback receives the shared list, which the next Sync clears.
-        onInboxDownloaded?.Invoke(account, NewInbox); discovered[account.Id] = DateTime.UtcNow; return new(processed, totalDownloaded, inserted, ordered.Length, ordered.Length, "", failures);
+        onInboxDownloaded?.Invoke(account, NewInbox); discovered[account.Id] = DateTime.UtcNow;
+        return new(inserted == 0 ? Localization.T("No new emails") : Localization.Format("{0} new email{1}", inserted, inserted == 1 ? "" : "s"),
+            failures == 0 ? Localization.T("All folders are saved on this PC.") : Localization.Format("{0} messages or folders could not be saved. Get mail again to retry.", failures), ordered.Length, ordered.Length, totalDownloaded, inserted);
     }
 
     /// <summary>Changes read/flag or moves a row on Microsoft Graph, then mirrors the same state only after success.
@@ -358,4 +365,13 @@ public sealed partial class GraphMail : IDisposable
     /// Reads in 128 KB chunks and throws before the output would pass max.
     /// </summary>
     static async Task<byte[]> Bounded(HttpContent content, int max, CancellationToken ct) { using MemoryStream output = new(); await using Stream input = await content.ReadAsStreamAsync(ct); byte[] buffer = new byte[128 * 1024]; int n; while ((n = await input.ReadAsync(buffer, ct)) > 0) { if (output.Length + n > max) throw new InvalidDataException(Localization.T("Microsoft MIME exceeds the 256 MB safety limit.")); output.Write(buffer, 0, n); } return output.ToArray(); }
+}
+
+/// <summary>Remote pictures in a message body: the http(s) image addresses that MailImageCache would still have to check.</summary>
+internal static class UncheckedImageScan
+{
+    public static List<Uri> Scan(string html) =>
+        new AngleSharp.Html.Parser.HtmlParser().ParseDocument(html).QuerySelectorAll("img[src]")
+            .Select(image => Uri.TryCreate(image.GetAttribute("src"), UriKind.Absolute, out Uri? uri) ? uri : null)
+            .OfType<Uri>().Where(MailImageCache.Allowed).Distinct().ToList();
 }

@@ -128,7 +128,7 @@ public sealed partial class MailEngine:IDisposable{
         await source.CloseAsync(false,ct);imap.Complete();}
         await Move(account,row,destination,false,ct,false);
     }
-    public static MimeKit.MimeMessage Compose(MailAccount account,string to,string subject,string body,IEnumerable<string> attachments)
+    public static MimeKit.MimeMessage Compose(MailAccount account,string to,string subject,string body,IEnumerable<string>? attachments=null)
     {
         var recipients=MimeKit.InternetAddressList.Parse(to);
         if(recipients.Mailboxes.Count()==0)throw new FormatException(Localization.T("Enter a recipient email address."));
@@ -137,7 +137,7 @@ public sealed partial class MailEngine:IDisposable{
         var builder=new MimeKit.BodyBuilder{TextBody=body};long size=0;
         // The limit is 20,971,520 bytes, which is 20 × 1024 × 1024. Sizes are summed before each
         // file is read, so the file that crosses the limit is never loaded.
-        foreach(string path in attachments){size+=new FileInfo(path).Length;if(size>20_971_520)throw new InvalidOperationException(Localization.T("Attachments must total 20 MB or less."));builder.Attachments.Add(Path.GetFileName(path),AttachmentFiles.Read(path));}
+        foreach(string path in attachments??[]){size+=new FileInfo(path).Length;if(size>20_971_520)throw new InvalidOperationException(Localization.T("Attachments must total 20 MB or less."));builder.Attachments.Add(Path.GetFileName(path),AttachmentFiles.Read(path));}
         message.Body=builder.ToMessageBody();return message;
     }
     public async Task Send(MailAccount account,MimeKit.MimeMessage message,CancellationToken ct)

@@ -242,6 +242,9 @@ public sealed partial class MailEngine : IDisposable
         await session.Gate.WaitAsync(ct);
         try
         {
+            // MailboxAllowed and the network policy are checked again after the wait, just before
+            // a socket is handed out, so queued work cannot reopen a mailbox that was disabled.
+            AssertNetworkAccess(account);
             // A client is reused only if the account configuration is unchanged; a changed host or
             // credential forces a new connection.
             var reusable = session.Client != null && session.Configuration == account.Configuration && (session.Client.IsConnected || session.Client.IsAuthenticated);
