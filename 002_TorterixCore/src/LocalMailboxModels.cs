@@ -37,4 +37,11 @@ public sealed record MailRule(string Id, string Name, string Field, string Conta
 
 /// <summary>Changes waiting to be sent to the mail server when it is reachable again.</summary>
 public sealed record PendingAction(string Id, string AccountId, string MessageId, string Action, string Destination, bool Value,
-    DateTimeOffset Created, string Status = "queued", string Error = "");
+    DateTimeOffset Created, string Status = "queued", string Error = "")
+{
+    /// <summary>Set on an action that waits for a later run instead of the next one.</summary>
+    public bool Deferred { get; init; }
+
+    /// <summary>The actions the engine can carry out on a mail server.</summary>
+    public static bool SupportedMailAction(string action) => action is "read" or "flag" or "move" or "copy" or "trash" or "delete";
+}

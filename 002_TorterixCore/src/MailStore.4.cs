@@ -190,6 +190,14 @@ public sealed partial class MailStore
         // repeats the same flags.
         using var db=Open();using var c=db.CreateCommand();c.CommandText="UPDATE native_messages SET seen=$s,flagged=$f WHERE id=$id AND (seen<>$s OR flagged<>$f)";Parameter(c,"$id",id);Parameter(c,"$s",read);Parameter(c,"$f",flagged);c.ExecuteNonQuery();
     }
+    /// <summary>Sets only the read state of the given rows, in one transaction.</summary>
+    public void ReadBatch(IEnumerable<string> ids,bool read)
+    {
+        using var db=Open();using var transaction=db.BeginTransaction();using var c=db.CreateCommand();
+        c.CommandText="UPDATE native_messages SET seen=$s WHERE id=$id AND seen<>$s";Parameter(c,"$s",read);var id=c.Parameters.Add("$id",SqliteType.Text);
+        foreach(var value in ids){id.Value=value;c.ExecuteNonQuery();}
+        transaction.Commit();
+    }
 	/// <summary>
 	/// Queued or running local read/flag actions override the server values, so a sync does not
 	/// undo changes the server has not yet received. The latest matching action wins. An empty
