@@ -1,0 +1,113 @@
+using MimeKit;
+using Torterix.Core;
+
+namespace Torterix.Core.Tests;
+
+/// <summary>
+/// The mail store opens only with its own protection: a DPAPI-held key and the SQLCipher engine,
+/// both Windows-only. A fact marked for the other kind of system is skipped.
+/// </summary>
+public sealed class PlatformFactAttribute : FactAttribute
+{
+    public PlatformFactAttribute(bool windows)
+    {
+        if (OperatingSystem.IsWindows() != windows)
+            Skip = windows ? "The mail store needs Windows credential protection and the SQLCipher engine." : "Checks the refusal on systems without Windows credential protection.";
+    }
+}
+
+public class StoreTests
+{
+    static string NewProfile()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "torterix-store-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(directory);
+        return directory;
+    }
+
+    static string Save(MailStore store, MailAccount account, uint uid, string subject, string body)
+    {
+        using var message = new MimeMessage { Subject = subject, Date = DateTimeOffset.UtcNow, Body = new TextPart("plain") { Text = body } };
+        message.From.Add(new MailboxAddress("Robin", "robin@example.invalid"));
+        message.To.Add(new MailboxAddress("Jamie", account.Email));
+        using var raw = new MemoryStream();
+        message.WriteTo(raw);
+        return store.SaveMessage(account, "INBOX", uid, "local", message, raw.ToArray(), false, false);
+    }
+
+    [PlatformFact(windows: true)]
+    public void SavedMailIsFoundMovedDeletedAndStillThereAfterReopening()
+    {
+        var profile = NewProfile();
+        var account = new MailAccount { Id = "home", Email = "jamie@example.invalid", LocalOnly = true };
+        var store = new MailStore(profile);
+        store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox")]);
+        var keep = Save(store, account, 1, "Garden party", "Bring the lemonade.");
+        var drop = Save(store, account, 2, "Invoice", "Pay by Friday.");
+
+        Assert.Equal(keep, Assert.Single(store.Query(account.Id, "INBOX", new MailQuery("lemonade"))).Id);
+        store.TrashLocal(store.Row(drop)!);
+        Assert.Equal(drop, Assert.Single(store.Query(account.Id, "TORTERIX Local Trash", new MailQuery())).Id);
+        store.Remove(drop);
+
+        var reopened = new MailStore(profile);
+        Assert.Null(reopened.Row(drop));
+        Assert.Equal("Garden party", Assert.Single(reopened.Query(account.Id, "INBOX", new MailQuery("garden"))).Subject);
+        Assert.False(MailDatabase.Plain(reopened.FilePath));
+    }
+
+    [PlatformFact(windows: false)]
+    public void WithoutWindowsProtectionTheStoreRefusesAndWritesNoMailFile()
+    {
+        var profile = NewProfile();
+        Assert.Throws<PlatformNotSupportedException>(() => new MailStore(profile));
+        Assert.False(File.Exists(Path.Combine(profile, "TORTERIX-Mail.sqlite")));
+    }
+
+    [Fact]
+    public void OnlyAStandardSqliteHeaderCountsAsAPlainDatabase()
+    {
+        var profile = NewProfile();
+        var plain = Path.Combine(profile, "plain.sqlite");
+        File.WriteAllBytes(plain, [.. "SQLite format 3\0"u8, .. new byte[4080]]);
+        var encrypted = Path.Combine(profile, "encrypted.sqlite");
+        File.WriteAllBytes(encrypted, Enumerable.Range(0, 4096).Select(i => (byte)(i * 37 + 11)).ToArray());
+        var empty = Path.Combine(profile, "empty.sqlite");
+        File.WriteAllBytes(empty, []);
+
+        Assert.True(MailDatabase.Plain(plain));
+        Assert.False(MailDatabase.Plain(encrypted));
+        Assert.False(MailDatabase.Plain(empty));
+        Assert.False(MailDatabase.Plain(Path.Combine(profile, "missing.sqlite")));
+    }
+
+    [Fact]
+    public void AtomicWriteReplacesTheWholeFileAndLeavesNothingBeside()
+    {
+        var profile = NewProfile();
+        var file = Path.Combine(profile, "accounts.dpapi");
+        File.WriteAllBytes(file, new byte[1000]);
+        Profile.AtomicWrite(file, [1, 2, 3]);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(file));
+        Assert.Equal([file], Directory.GetFiles(profile));
+    }
+
+    [Fact]
+    public void ExportedContactsCannotRunAsFormulasAndReadBackWithTheirPhoneNumbers()
+    {
+        var csv = MailStore.ContactsCsv([new Contact("1", "=HYPERLINK(\"http://x.invalid\")", "robin@example.invalid") { Phone = "+1 (555) 010-2000" }]);
+        Assert.Contains("\"'=HYPERLINK(", csv);
+        var contact = Assert.Single(MailStore.ParseCsv(csv));
+        Assert.Equal("robin@example.invalid", contact.Email);
+        Assert.Equal("+1 (555) 010-2000", contact.Phone);
+        Assert.StartsWith("'=", contact.Name);
+    }
+
+    [Fact]
+    public void AMessageIdChangesWithTheFolderValidityAndSurvivesColonsInTheFolderName()
+    {
+        var first = MailStore.Identity("home", "Work:Projects", "1", 7);
+        Assert.Equal(4, first.Split(':').Length);
+        Assert.NotEqual(first, MailStore.Identity("home", "Work:Projects", "2", 7));
+    }
+}
