@@ -27,11 +27,16 @@ public class SpamTests
     }
 
     [Fact]
-    public void TooLittleTextIsNeverCalledSpam()
+    public void AHighScoreFromAFewWordsIsNeverEnoughForSpam()
     {
-        var verdict = new AiSpamClassifier().Predict(Mail("Prize", "free cash"));
-        Assert.False(verdict.IsSpam);
-        Assert.Equal(50.0, verdict.Score);
+        var classifier = new AiSpamClassifier();
+        var tooShort = classifier.Predict(Mail("Prize", "free"));
+        Assert.Equal((false, 50.0), (tooShort.IsSpam, tooShort.Score));
+        // Three spammy words push the probability past the threshold, but without enough
+        // independent evidence the message stays in the inbox.
+        var few = classifier.Predict(Mail("Prize", "free cash"));
+        Assert.True(few.Score > AiSpamClassifier.DefaultThreshold);
+        Assert.False(few.IsSpam);
     }
 
     [Fact]
