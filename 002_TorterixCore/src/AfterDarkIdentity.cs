@@ -85,7 +85,7 @@ internal sealed class SharedPaidIdentity
             // SMB can briefly publish an existing-but-unreadable file. Retry that transient state,
             // but never erase or “heal” a legitimate customer key from another synchronized device.
             if(ex is IOException)loaded=false;
-            DiagnosticLog.Event("account.identity-unavailable",error:ex);
+            DiagnosticLog.Event("account.identity-unavailable",exception:ex);
         }
         return current;} } }
     void Save(AfterDarkIdentity identity)

@@ -65,7 +65,7 @@ public sealed class PurchasedStationery
             // corporate sync rebuilds it from the orders.
             receipts = new([], []);
             Reindex();
-            DiagnosticLog.Event("stationery.receipt-unavailable", error: ex);
+            DiagnosticLog.Event("stationery.receipt-unavailable", exception: ex);
         }
     }
     /// <summary>
