@@ -39,8 +39,9 @@ public sealed record MailRule(string Id, string Name, string Field, string Conta
 public sealed record PendingAction(string Id, string AccountId, string MessageId, string Action, string Destination, bool Value,
     DateTimeOffset Created, string Status = "queued", string Error = "")
 {
-    /// <summary>A change set aside for later; the queue runner passes over it.</summary>
+    /// <summary>Set on an action that waits for a later run instead of the next one.</summary>
     public bool Deferred { get; init; }
-    /// <summary>The changes the queue runner applies to a mailbox.</summary>
+
+    /// <summary>The actions the engine can carry out on a mail server.</summary>
     public static bool SupportedMailAction(string action) => action is "read" or "flag" or "move" or "copy" or "trash" or "delete";
 }
