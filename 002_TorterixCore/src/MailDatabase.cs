@@ -65,7 +65,7 @@ public static class MailDatabase
     /// <summary>The data key, creating it on first use when <paramref name="create" /> is requested.</summary>
     public static byte[] Key(string directory, bool create = false)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException("Windows credential protection is required.");
         }
@@ -86,8 +86,8 @@ public static class MailDatabase
                 CryptographicOperations.ZeroMemory(generated);
             }
         }
-        // Unprotect fails for an envelope made under another Windows account.
-        var value = ProtectedData.Unprotect(File.ReadAllBytes(file), Entropy, DataProtectionScope.CurrentUser);
+        // Unprotect fails for an envelope made under another account.
+        var value = PlatformProtection.Unprotect(File.ReadAllBytes(file), Entropy);
         // Any length other than 32 is rejected, and the buffer is wiped before throwing.
         if (value.Length != 32)
         {
@@ -99,7 +99,7 @@ public static class MailDatabase
 
     public static void ImportKey(string directory, byte[] key)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException("Windows credential protection is required.");
         }
@@ -109,7 +109,7 @@ public static class MailDatabase
         }
         Directory.CreateDirectory(directory);
         // Written atomically so that a crash cannot leave a truncated key envelope.
-        Profile.AtomicWrite(Path.Combine(directory, KeyFile), ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser));
+        Profile.AtomicWrite(Path.Combine(directory, KeyFile), PlatformProtection.Protect(key, Entropy));
     }
 
     public static SqliteConnection Open(string file, bool readOnly = false, bool allowPlain = false)

@@ -13,7 +13,7 @@ public static class PlatformProtection
     [DllImport("torterix-macos", CallingConvention = CallingConvention.Cdecl)] static extern nint torterix_os_version();
     [DllImport("torterix-macos", CallingConvention = CallingConvention.Cdecl)] static extern void torterix_free(nint value);
 
-    public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS();
+    public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() || OperatingSystem.IsLinux();
 
     /// <summary>
     /// The 32-byte Keychain key is fetched once and cached for the process; a failed fetch clears
@@ -25,7 +25,7 @@ public static class PlatformProtection
         {
             if (master is not null) return master;
             var value = new byte[32];
-            var status = torterix_keychain_master(value, create ? 1 : 0);
+            var status = OperatingSystem.IsLinux() ? LinuxMaster(value, create) : torterix_keychain_master(value, create ? 1 : 0);
             if (status != 0)
             {
                 CryptographicOperations.ZeroMemory(value);
@@ -33,6 +33,21 @@ public static class PlatformProtection
             }
             return master = value;
         }
+    }
+
+    /// <summary>
+    /// Linux has no Keychain here: the 32-byte key is kept in a file only the current user may read;
+    /// without create a missing key fails like a missing Keychain item.
+    /// </summary>
+    static int LinuxMaster(byte[] value, bool create)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORTERIX", "protection.key");
+        if (File.Exists(file)) { var stored = File.ReadAllBytes(file); if (stored.Length != value.Length) return -2; stored.CopyTo(value, 0); return 0; }
+        if (!create) return -1;
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        RandomNumberGenerator.Fill(value);
+        using (var stream = new FileStream(file, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })) stream.Write(value);
+        return 0;
     }
 
     /// <summary>
@@ -44,7 +59,7 @@ public static class PlatformProtection
     public static byte[] Protect(byte[] data, byte[]? entropy)
     {
         if (OperatingSystem.IsWindows()) return ProtectedData.Protect(data, entropy, DataProtectionScope.CurrentUser);
-        if (!OperatingSystem.IsMacOS()) throw new PlatformNotSupportedException("A supported current-user credential store is required.");
+        if (!OperatingSystem.IsMacOS() && !OperatingSystem.IsLinux()) throw new PlatformNotSupportedException("A supported current-user credential store is required.");
         var key = MacKey(entropy, true);
         // Layout: 5-byte "AMKP1" tag, 12-byte nonce at 5, 16-byte GCM tag at 17, ciphertext from
         // 33; 10 bytes of data give 43 bytes.
@@ -58,7 +73,7 @@ public static class PlatformProtection
     public static byte[] Unprotect(byte[] data, byte[]? entropy)
     {
         if (OperatingSystem.IsWindows()) return ProtectedData.Unprotect(data, entropy, DataProtectionScope.CurrentUser);
-        if (!OperatingSystem.IsMacOS()) throw new PlatformNotSupportedException("A supported current-user credential store is required.");
+        if (!OperatingSystem.IsMacOS() && !OperatingSystem.IsLinux()) throw new PlatformNotSupportedException("A supported current-user credential store is required.");
         if (data.Length < 33 || !data.AsSpan(0, 5).SequenceEqual("AMKP1"u8)) throw new CryptographicException("This is not a Mac protected profile. Import a complete password-protected TORTERIX backup instead.");
         // Unprotect never asks the Keychain to create a key, so a missing key fails instead of
         // silently replacing the one old data needs.

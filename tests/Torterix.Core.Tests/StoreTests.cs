@@ -3,19 +3,6 @@ using Torterix.Core;
 
 namespace Torterix.Core.Tests;
 
-/// <summary>
-/// The mail store opens only with its own protection: a DPAPI-held key and the SQLCipher engine,
-/// both Windows-only. A fact marked for the other kind of system is skipped.
-/// </summary>
-public sealed class PlatformFactAttribute : FactAttribute
-{
-    public PlatformFactAttribute(bool windows)
-    {
-        if (OperatingSystem.IsWindows() != windows)
-            Skip = windows ? "The mail store needs Windows credential protection and the SQLCipher engine." : "Checks the refusal on systems without Windows credential protection.";
-    }
-}
-
 public class StoreTests
 {
     static string NewProfile()
@@ -35,7 +22,7 @@ public class StoreTests
         return store.SaveMessage(account, "INBOX", uid, "local", message, raw.ToArray(), false, false);
     }
 
-    [PlatformFact(windows: true)]
+    [Fact]
     public void SavedMailIsFoundMovedDeletedAndStillThereAfterReopening()
     {
         var profile = NewProfile();
@@ -54,14 +41,6 @@ public class StoreTests
         Assert.Null(reopened.Row(drop));
         Assert.Equal("Garden party", Assert.Single(reopened.Query(account.Id, "INBOX", new MailQuery("garden"))).Subject);
         Assert.False(MailDatabase.Plain(reopened.FilePath));
-    }
-
-    [PlatformFact(windows: false)]
-    public void WithoutWindowsProtectionTheStoreRefusesAndWritesNoMailFile()
-    {
-        var profile = NewProfile();
-        Assert.Throws<PlatformNotSupportedException>(() => new MailStore(profile));
-        Assert.False(File.Exists(Path.Combine(profile, "TORTERIX-Mail.sqlite")));
     }
 
     [Fact]
