@@ -74,7 +74,7 @@ public static class AccountChecks
     }
 }
 
-/// <summary>DPAPI-backed account envelope for V1.</summary>
+/// <summary>Account envelope for V1, protected for the current user (DPAPI on Windows, PlatformProtection's key elsewhere).</summary>
 public sealed class AccountVault
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TORTERIX Native credentials v1");
@@ -87,7 +87,7 @@ public sealed class AccountVault
 
     /// <summary>
     /// A missing file yields an empty list on every platform. Only an existing file requires
-    /// Windows.
+    /// a supported platform protection.
     /// </summary>
     public List<MailAccount> Load()
     {
@@ -95,14 +95,13 @@ public sealed class AccountVault
         {
             return [];
         }
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException(Localization.T(
                 "A platform credential-store adapter is required before Linux/macOS release."));
         }
         byte[] protectedBytes = File.ReadAllBytes(file);
-        byte[] bytes = ProtectedData.Unprotect(
-            protectedBytes, Entropy, DataProtectionScope.CurrentUser);
+        byte[] bytes = PlatformProtection.Unprotect(protectedBytes, Entropy);
         try
         {
             return Json.Read<List<MailAccount>>(Encoding.UTF8.GetString(bytes));
@@ -116,7 +115,7 @@ public sealed class AccountVault
 
     public void Save(IReadOnlyList<MailAccount> accounts)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException(Localization.T(
                 "A platform credential-store adapter is required before Linux/macOS release."));
@@ -124,8 +123,7 @@ public sealed class AccountVault
         byte[] plainText = Encoding.UTF8.GetBytes(Json.Write(accounts));
         try
         {
-            byte[] protectedBytes = ProtectedData.Protect(
-                plainText, Entropy, DataProtectionScope.CurrentUser);
+            byte[] protectedBytes = PlatformProtection.Protect(plainText, Entropy);
             Profile.AtomicWrite(file, protectedBytes);
         }
         finally

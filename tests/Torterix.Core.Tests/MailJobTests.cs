@@ -22,11 +22,11 @@ public class MailJobTests
         ImapHost = Host, ImapPort = 993, SmtpHost = Host, SmtpPort = 587, SmtpStartTls = true
     };
 
-    static (MailStore Store, MailEngine Engine) Open()
+    static (MailStore Store, MailEngine Engine, string Profile) Open()
     {
         var profile = Path.Combine(Path.GetTempPath(), "torterix-mailjobs-" + Guid.NewGuid().ToString("N"));
         var store = new MailStore(profile);
-        return (store, new MailEngine(store, new GoogleSignIn(Path.Combine(profile, "oauth-clients.json"), () => { })));
+        return (store, new MailEngine(store, new GoogleSignIn(Path.Combine(profile, "oauth-clients.json"), () => { })), profile);
     }
 
     static string Unique(string what) => $"{what} {Guid.NewGuid():N}";
@@ -64,9 +64,12 @@ public class MailJobTests
     [Fact]
     public async Task AnAccountIsCheckedAndAWrongPasswordIsRefusedAtItsStage()
     {
-        var (_, engine) = Open();
+        var (_, engine, profile) = Open();
         using var _engine = engine;
         await engine.Verify(Box("alice"), None);
+        // A checked account is kept in the profile's protected vault and signs in again from there.
+        new AccountVault(profile).Save([Box("alice")]);
+        await engine.Verify(Assert.Single(new AccountVault(profile).Load()), None);
         var incoming = await Assert.ThrowsAsync<MailVerificationException>(() => engine.Verify(Box("alice") with { Id = "wrong", Password = "not-the-password" }, None));
         Assert.Equal("incoming", incoming.Stage);
         var outgoing = await Assert.ThrowsAsync<MailVerificationException>(() => engine.Verify(Box("alice") with { Id = "smtp", SmtpUsername = "bob@torterix.test" }, None));
@@ -76,7 +79,7 @@ public class MailJobTests
     [Fact]
     public async Task SentMailArrivesWithItsAttachmentAndIsFiledInSentAndAReplyThreads()
     {
-        var (store, engine) = Open();
+        var (store, engine, _) = Open();
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Garden plans");
@@ -106,7 +109,7 @@ public class MailJobTests
     [Fact]
     public async Task MessageChangesReachTheServer()
     {
-        var (store, engine) = Open();
+        var (store, engine, _) = Open();
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Changes");
@@ -161,7 +164,7 @@ public class MailJobTests
     [Fact]
     public async Task AQueuedDeliveryIsRetriedAfterAFailureButNeverResentWhenUncertain()
     {
-        var (store, engine) = Open();
+        var (store, engine, _) = Open();
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Retry");
@@ -194,7 +197,7 @@ public class MailJobTests
     [Fact]
     public async Task SenderRulesAndBlockedSendersMoveArrivingMailOnTheServer()
     {
-        var (store, engine) = Open();
+        var (store, engine, _) = Open();
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Rules");
@@ -224,7 +227,7 @@ public class MailJobTests
     [Fact]
     public async Task DownloadedMailIsSearchedExportedAndImportedAndDraftsAreKept()
     {
-        var (store, engine) = Open();
+        var (store, engine, _) = Open();
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Picnic");
