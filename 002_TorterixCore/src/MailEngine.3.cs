@@ -276,7 +276,9 @@ public sealed partial class MailEngine : IDisposable {
                     // being held open indefinitely.
                     using var done = new CancellationTokenSource(TimeSpan.FromMinutes(8));
                     var dirty = false;
-                    void changedCount(object? sender, EventArgs e) => dirty = true;
+                    // A change in the inbox count ends this IDLE round at once, so the caller is
+                    // notified without waiting for the renewal.
+                    void changedCount(object? sender, EventArgs e) { dirty = true; done.Cancel(); }
                     client.Inbox.CountChanged += changedCount;
                     using var abort = new CancellationTokenSource();
                     // App cancellation ends the current IDLE through the done token, and the

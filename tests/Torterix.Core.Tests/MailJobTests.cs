@@ -85,11 +85,18 @@ public class MailJobTests
         var subject = Unique("Garden plans");
         var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-plan.txt");
         File.WriteAllText(file, "Tomatoes by the fence.");
+        // Bob's live listener (IMAP IDLE) hears the arrival.
+        using var listening = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        TaskCompletionSource ready = new(), heard = new();
+        var watch = engine.Watch(bob, () => heard.TrySetResult(), listening.Token, () => ready.TrySetResult());
+        await ready.Task.WaitAsync(listening.Token);
         var draft = new Draft(Guid.NewGuid().ToString("N"), alice.Id, bob.Email, subject, "See the plan attached.", [file]);
         await engine.Send(alice, MailEngine.Compose(alice, draft, "<p>See the <b>plan</b> attached.</p>"), None);
         Assert.All(store.Outbox(), job => Assert.Equal("accepted", job.Status));
         Assert.Contains("Sent", await FoldersHolding(alice, subject));
 
+        await heard.Task.WaitAsync(listening.Token);
+        listening.Cancel(); await watch;
         var row = await Arrived(engine, store, bob, "INBOX", subject);
         Assert.True(row.HasAttachments);
         using var received = store.Message(row.Id);
