@@ -135,14 +135,22 @@ public class MailJobTests
         await engine.RunActions([bob], None);
         Assert.All(store.Actions.Where(a => a.AccountId == bob.Id), a => Assert.Equal("complete", a.Status));
 
-        // A new folder, then move, copy, trash and permanent delete.
+        // A new folder, then move and copy one by one, and two to Trash at once (the bulk path).
         var folder = "Plans " + Guid.NewGuid().ToString("N")[..8];
         await engine.CreateFolder(bob, folder, None);
         var archive = store.Folders(bob.Id).Single(f => f.Kind == "archive").Path;
-        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive), Action(rows[3], "trash"), Action(rows[4], "delete") };
-        store.EnqueueActions(moves);
-        await engine.RunActions([bob], None, moves.Select(a => a.Id).ToHashSet());
-        Assert.All(store.Actions.Where(a => moves.Any(m => m.Id == a.Id)), a => Assert.Equal(("complete", ""), (a.Status, a.Error)));
+        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive) };
+        var trashed = new[] { Action(rows[3], "trash"), Action(rows[4], "trash") };
+        foreach (var batch in new[] { moves, trashed })
+        {
+            store.EnqueueActions(batch);
+            await engine.RunActions([bob], None, batch.Select(a => a.Id).ToHashSet());
+        }
+        Assert.All(store.Actions.Where(a => a.AccountId == bob.Id), a => Assert.Equal(("complete", ""), (a.Status, a.Error)));
+        // Permanently deleted from Trash.
+        var inTrash = store.Query(bob.Id, "Trash", new MailQuery($"{subject} #5")).Single();
+        store.EnqueueAction(Action(inTrash, "delete"));
+        await engine.RunActions([bob], None);
 
         Assert.Equal(["INBOX"], await FoldersHolding(bob, $"{subject} #1"));
         Assert.Equal([folder], await FoldersHolding(bob, $"{subject} #2"));
