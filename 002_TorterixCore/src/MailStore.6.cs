@@ -245,6 +245,19 @@ public sealed partial class MailStore
             actions.Add(action); Actions = actions;
         }
     }
+    /// <summary>
+    /// Archive (or back to Inbox) for one message, as a rule's archive does it: a move to this
+    /// account's folder of that kind, queued for the host. A message already in that folder needs
+    /// no host pass and comes back complete.
+    /// </summary>
+    public PendingAction ApplyAction(string id, string kind, string folder)
+    {
+        var row = Row(id) ?? throw new FileNotFoundException(Localization.T("Message is not downloaded."));
+        var destination = Folders(row.AccountId).FirstOrDefault(f => f.Kind == kind)?.Path ?? throw new InvalidOperationException(Localization.T("Your host has no folder for this. Nothing was moved."));
+        var action = new PendingAction(Guid.NewGuid().ToString("N"), row.AccountId, id, "move", destination, false, DateTimeOffset.UtcNow);
+        if (folder == destination) return action with { Status = "complete" };
+        EnqueueAction(action); return action;
+    }
     public void EnqueueActions(IEnumerable<PendingAction> batch)
     {
         var values = batch.ToList(); if (values.Count == 0) return;

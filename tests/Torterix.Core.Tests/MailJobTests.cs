@@ -120,9 +120,9 @@ public class MailJobTests
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Changes");
-        for (var n = 1; n <= 5; n++) await engine.Send(alice, MailEngine.Compose(alice, bob.Email, $"{subject} #{n}", "Body " + n), None);
-        await Arrived(engine, store, bob, "INBOX", subject + " #5");
-        var rows = Enumerable.Range(1, 5).Select(n => store.Query(bob.Id, "INBOX", new MailQuery($"{subject} #{n}")).Single()).ToArray();
+        for (var n = 1; n <= 6; n++) await engine.Send(alice, MailEngine.Compose(alice, bob.Email, $"{subject} #{n}", "Body " + n), None);
+        await Arrived(engine, store, bob, "INBOX", subject + " #6");
+        var rows = Enumerable.Range(1, 6).Select(n => store.Query(bob.Id, "INBOX", new MailQuery($"{subject} #{n}")).Single()).ToArray();
         // The folders are discovered with their special uses.
         Assert.Equal(["archive", "drafts", "inbox", "junk", "sent", "trash"], store.Folders(bob.Id).Select(f => f.Kind).Where(k => k != "folder").Order());
 
@@ -135,11 +135,11 @@ public class MailJobTests
         await engine.RunActions([bob], None);
         Assert.All(store.Actions.Where(a => a.AccountId == bob.Id), a => Assert.Equal("complete", a.Status));
 
-        // A new folder, then move and copy one by one, and two to Trash at once (the bulk path).
+        // A new folder, then move, copy and archive one by one, and two to Trash at once (the bulk path).
         var folder = "Plans " + Guid.NewGuid().ToString("N")[..8];
         await engine.CreateFolder(bob, folder, None);
         var archive = store.Folders(bob.Id).Single(f => f.Kind == "archive").Path;
-        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive) };
+        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive), store.ApplyAction(rows[5].Id, "archive", rows[5].Folder) };
         var trashed = new[] { Action(rows[3], "trash"), Action(rows[4], "trash") };
         foreach (var batch in new[] { moves, trashed })
         {
@@ -157,6 +157,7 @@ public class MailJobTests
         Assert.Equal(["Archive", "INBOX"], (await FoldersHolding(bob, $"{subject} #3")).Order());
         Assert.Equal(["Trash"], await FoldersHolding(bob, $"{subject} #4"));
         Assert.Empty(await FoldersHolding(bob, $"{subject} #5"));
+        Assert.Equal([archive], await FoldersHolding(bob, $"{subject} #6"));
         using (var client = new ImapClient())
         {
             await client.ConnectAsync(Host, 993, true); await client.AuthenticateAsync(bob.Username, bob.Password);
