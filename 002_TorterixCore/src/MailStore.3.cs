@@ -175,6 +175,9 @@ public sealed partial class MailStore
         return counts;
     }
 
+    /// <summary>Every unsent draft saved on this PC, with its attachments.</summary>
+    public int ClearDrafts()=>RemoveDrafts(Drafts().Select(d=>d.Id));
+
     public int RemoveDrafts(IEnumerable<string>ids)
     {
         // Attachments of the selected drafts are collected before their rows are deleted, since

@@ -277,5 +277,8 @@ public class MailJobTests
         Assert.Equal("Turn left at the mill.", System.Text.Encoding.UTF8.GetString(AttachmentFiles.Read(Assert.Single(saved.Attachments))));
         store.RemoveDraft(draft.Id);
         Assert.DoesNotContain(store.Drafts(), d => d.Id == draft.Id);
+        store.SaveDraft(draft with { Attachments = [] }); store.SaveDraft(draft with { Id = "second", Attachments = [] });
+        Assert.Equal(2, store.ClearDrafts());
+        Assert.Empty(store.Drafts());
     }
 }
