@@ -172,9 +172,8 @@ static class Graph
         static GraphBox Box(HttpContext context) => (GraphBox)context.Items["box"]!;
         static bool Immutable(HttpRequest request) => request.Headers["Prefer"].ToString().Contains("IdType=\"ImmutableId\"", StringComparison.OrdinalIgnoreCase);
 
-        IResult Me(HttpContext c) => Results.Json(new { id = Box(c).Address, mail = Box(c).Address, userPrincipalName = Box(c).Address, displayName = Box(c).Address.Split('@')[0] });
-        api.MapGet("/me", Me);
-        api.MapGet("/me/", Me);
+        // Matches /me and /me/ alike.
+        api.MapGet("/me", (HttpContext c) => Results.Json(new { id = Box(c).Address, mail = Box(c).Address, userPrincipalName = Box(c).Address, displayName = Box(c).Address.Split('@')[0] }));
         api.MapGet("/me/mailFolders", (HttpContext c) => Page(c.Request, "/me/mailFolders", Box(c).Folders(GraphBox.Root)));
         api.MapPost("/me/mailFolders", async (HttpContext c) => await CreateFolder(c, GraphBox.Root));
         api.MapGet("/me/mailFolders/{folder}/childFolders", (HttpContext c, string folder) =>
