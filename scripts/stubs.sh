@@ -8,7 +8,7 @@
 #   bash scripts/stubs.sh stop      stop the stand-in this script started
 #
 # What it keeps is in /var/lib/torterix-stubs (TORTERIX_STUBS_DIR overrides it): fixture-key (the secret of the test
-# routes), feed/ (the update feed files it serves), codes/ (the last sign-in code e-mailed to each address),
+# routes), feed/ (the update feed files it serves; stubs/feed/ is copied there), codes/ (the last sign-in code e-mailed to each address),
 # stubs.log and stubs.pid. Runs as root (it writes /etc/hosts and listens on port 443).
 set -euo pipefail
 
@@ -65,6 +65,8 @@ urllib.request.urlopen("https://updates.example/stubs/health", timeout=2).read()
 start() {
     mkdir -p "$STATE/feed" "$STATE/codes"
     chmod 700 "$STATE"
+    # The project's own feed files, if it has any, are what the feed serves.
+    if [ -d "$ROOT/stubs/feed" ]; then cp -f "$ROOT/stubs/feed/"* "$STATE/feed/" 2>/dev/null || true; fi
     local hosts=("${HOSTS[@]}")
     mapfile -t -O "${#hosts[@]}" hosts < <(vendor_hosts)
     add_hosts "${hosts[@]}"
