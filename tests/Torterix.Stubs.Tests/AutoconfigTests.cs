@@ -1,0 +1,19 @@
+using Torterix.Core;
+
+namespace Torterix.Stubs.Tests;
+
+public class AutoconfigTests
+{
+    [Fact]
+    public async Task LocalDomainFillsTheAccount()
+    {
+        // The MX look-up names no known provider, so the ISP database answer fills the account.
+        var found = await Autoconfig.Find("alice@torterix.test", CancellationToken.None);
+        Assert.NotNull(found);
+        var account = found.Account;
+        Assert.Equal(("mail.torterix.test", 993, false), (account.ImapHost, account.ImapPort, account.ImapStartTls));
+        Assert.Equal(("mail.torterix.test", 587, true), (account.SmtpHost, account.SmtpPort, account.SmtpStartTls));
+        Assert.Equal(("alice@torterix.test", "alice@torterix.test"), (account.Username, account.SmtpUsername));
+        Assert.Equal("TORTERIX test mail", found.Provider);
+    }
+}
