@@ -33,6 +33,16 @@ var office = app.Services.GetRequiredService<PostOffice>();
 var google = new OAuthServer("google", office);
 var microsoft = new OAuthServer("microsoft", office);
 
+// A body that is not JSON where JSON is expected is the caller's error, as the real services answer it.
+app.Use(async (context, next) =>
+{
+    try { await next(context); }
+    catch (System.Text.Json.JsonException) when (!context.Response.HasStarted)
+    {
+        context.Response.StatusCode = 400;
+        await context.Response.WriteAsJsonAsync(new { error = "Invalid JSON." });
+    }
+});
 app.MapGet("/stubs/health", () => Results.Ok(new { ok = true }));
 Installations.Map(app);
 Membership.Map(app, new MembershipStore(state, config["keys"], office, app.Logger), fixture);
