@@ -24,17 +24,10 @@ public sealed class BackupExportTests : IDisposable
         return message;
     }
 
-    [Fact]
+    [PlatformFact(windows: true)]
     public void ABackupIsMadeAndRestored()
     {
         var profile = Path.Combine(folder, "profile");
-        if (!OperatingSystem.IsWindows())
-        {
-            // The mail file is keyed with a Windows-protected data key; elsewhere the store refuses
-            // to open, so there is no mail to back up.
-            Assert.Throws<PlatformNotSupportedException>(() => new MailStore(profile));
-            return;
-        }
         var store = new MailStore(profile);
         var account = new MailAccount { Id = "a1", Name = "Me", Email = "bob@example.org" };
         var message = Letter();
@@ -66,6 +59,28 @@ public sealed class BackupExportTests : IDisposable
         File.WriteAllText(file, "not a backup at all");
         Assert.Throws<InvalidDataException>(() => BackupService.Inspect(file, "correct horse battery staple", profile));
         Assert.Empty(Directory.GetFileSystemEntries(profile));
+    }
+
+    [Fact]
+    public void AnInterruptedRestorePutsTheOriginalProfileBack()
+    {
+        var profile = Directory.CreateDirectory(Path.Combine(folder, "profile")).FullName;
+        var recovery = "restore-recovery-" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(Path.Combine(profile, recovery));
+        File.WriteAllText(Path.Combine(profile, recovery, "TORTERIX-Mail.sqlite"), "original mail");
+        File.WriteAllText(Path.Combine(profile, "TORTERIX-Mail.sqlite"), "restored mail");
+        File.WriteAllText(Path.Combine(profile, "TORTERIX-Mail.sqlite-wal"), "restored log");
+        File.WriteAllText(Path.Combine(profile, "accounts.dpapi"), "restored accounts");
+        var journal = Path.Combine(profile, "native-restore.json");
+        File.WriteAllText(journal, Json.Write(new { stage = "restore-stage-" + Guid.NewGuid().ToString("N"), recovery, originals = new[] { "TORTERIX-Mail.sqlite" }, installed = new[] { "TORTERIX-Mail.sqlite", "accounts.dpapi" } }));
+        BackupService.Recover(profile);
+        Assert.Equal("original mail", File.ReadAllText(Path.Combine(profile, "TORTERIX-Mail.sqlite")));
+        Assert.False(File.Exists(Path.Combine(profile, "accounts.dpapi")));
+        Assert.False(File.Exists(Path.Combine(profile, "TORTERIX-Mail.sqlite-wal")));
+        Assert.False(File.Exists(journal));
+        // A journal naming anything outside the profile's own recovery folders is refused.
+        File.WriteAllText(journal, Json.Write(new { stage = "restore-stage-" + Guid.NewGuid().ToString("N"), recovery = "../elsewhere", originals = Array.Empty<string>(), installed = Array.Empty<string>() }));
+        Assert.Throws<InvalidDataException>(() => BackupService.Recover(profile));
     }
 
     [Fact]
