@@ -72,7 +72,7 @@ public sealed class AiSpamWorkflow
 					MimeKit.MimeMessage? answer = null;
 					if (!banned && reply.Recipient is not null)
 					{
-						answer = MailEngine.Compose(account, reply.Recipient, "Automatic response", options.ReplyText, []);
+						answer = MailEngine.Compose(account, reply.Recipient, "Automatic response", options.ReplyText);
 						// These headers mark the answer as automated, so compliant receivers
 						// neither auto-reply to it nor treat it as personal mail.
 						answer.Headers.Add("Auto-Submitted", "auto-replied");
