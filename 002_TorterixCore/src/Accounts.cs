@@ -87,7 +87,7 @@ public sealed class AccountVault
 
     /// <summary>
     /// A missing file yields an empty list on every platform. Only an existing file requires
-    /// Windows.
+    /// the platform's protection.
     /// </summary>
     public List<MailAccount> Load()
     {
@@ -95,14 +95,14 @@ public sealed class AccountVault
         {
             return [];
         }
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException(Localization.T(
                 "A platform credential-store adapter is required before Linux/macOS release."));
         }
         byte[] protectedBytes = File.ReadAllBytes(file);
-        byte[] bytes = ProtectedData.Unprotect(
-            protectedBytes, Entropy, DataProtectionScope.CurrentUser);
+        byte[] bytes = PlatformProtection.Unprotect(
+            protectedBytes, Entropy);
         try
         {
             return Json.Read<List<MailAccount>>(Encoding.UTF8.GetString(bytes));
@@ -116,7 +116,7 @@ public sealed class AccountVault
 
     public void Save(IReadOnlyList<MailAccount> accounts)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException(Localization.T(
                 "A platform credential-store adapter is required before Linux/macOS release."));
@@ -124,8 +124,8 @@ public sealed class AccountVault
         byte[] plainText = Encoding.UTF8.GetBytes(Json.Write(accounts));
         try
         {
-            byte[] protectedBytes = ProtectedData.Protect(
-                plainText, Entropy, DataProtectionScope.CurrentUser);
+            byte[] protectedBytes = PlatformProtection.Protect(
+                plainText, Entropy);
             Profile.AtomicWrite(file, protectedBytes);
         }
         finally

@@ -24,7 +24,7 @@ public sealed class BackupExportTests : IDisposable
         return message;
     }
 
-    [PlatformFact(windows: true)]
+    [Fact]
     public void ABackupIsMadeAndRestored()
     {
         var profile = Path.Combine(folder, "profile");
