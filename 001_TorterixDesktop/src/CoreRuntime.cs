@@ -776,6 +776,37 @@ private sealed class LoginFlow
 		await form.form.ShowDialog(dialog);
 	}
 }
+  private sealed class ManualServerForm {
+    public TextBox ip;
+    public TextBox sp;
+    public TextBox incoming;
+    public TextBox outgoing;
+    public TextBox username;
+    public CheckBox start;
+    public Window form;
+    public TextBlock msg;
+    public fh owner;
+    internal void Apply(){
+      int imapPort,smtpPort=0;
+      try{
+        // Only the standard ports are accepted: IMAP 143 or 993 and SMTP 465 or 587. Any other
+        // number or non-numeric text is refused.
+        if(!int.TryParse(ip.Text,out imapPort)||imapPort is not (143 or 993)||!int.TryParse(sp.Text,out smtpPort)||smtpPort is not (465 or 587))
+          throw new ArgumentException(Localization.T("Use IMAP 993/143 and SMTP 465/587."));
+        // Each host only has to be a name or address that Uri.CheckHostName can classify; whether
+        // it resolves is not checked here.
+        foreach(string host in new[]{incoming.Text,outgoing.Text})
+          if(Uri.CheckHostName(host)==UriHostNameType.Unknown)throw new ArgumentException(Localization.T("Enter valid server names."));
+        // SMTP STARTTLS follows the port (587 uses it, 465 does not), while IMAP STARTTLS comes
+        // from the checkbox.
+        owner.manual=new MailAccount{Email=owner.email.Text.Trim(),Username=username.Text??owner.email.Text,ImapHost=incoming.Text.Trim(),SmtpHost=outgoing.Text.Trim(),ImapPort=imapPort,ImapStartTls=start.IsChecked==true,SmtpPort=smtpPort,SmtpStartTls=smtpPort==587};
+        // Clearing the discovered settings makes the manual account the one the next step uses.
+        owner.found=null;
+        owner.next.Content=Localization.T("Use server settings");
+        form.Close();
+      }catch(Exception e){msg.Text=e.Message;}
+    }
+  }
 private sealed partial class LoginAttempt
 {
 	public MailAccount account;

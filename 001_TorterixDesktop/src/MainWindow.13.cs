@@ -562,3 +562,10 @@ public sealed partial class MainWindow : Window {
 	internal Task CartoonGallery(Window? parent = null, Action<InlineCartoon>? insert = null) =>
 		OpenCreativeLibrary("Animations", parent, insert is null ? null : item => insert(item.Cartoon(AppContext.BaseDirectory)));
 }
+
+internal static class SpamUiControlExtensions {
+    /// <summary>
+    /// Runs the setup on the control and returns the same instance so it can be configured inline.
+    /// </summary>
+    public static T Also<T>(this T control, Action<T> configure) { configure(control); return control; }
+}

@@ -209,10 +209,3 @@ public sealed partial class MainWindow:Window{
     /// </summary>
     private static string AiSpamReplyCaption(string value)=>Localization.T(value switch{"accepted"or"sent"=>"Reply accepted by outgoing server","prepared"or"queued"or"connecting"=>"Reply queued","submitting"=>"Reply delivery in progress","uncertain"=>"Reply needs review · delivery uncertain","held"=>"Reply held for review","failed"=>"Reply needs attention","cancelled"=>"Reply cancelled","disabled"or"off"=>"Automatic reply is off","none"or""=>"No automatic reply",_=>value.Replace('_',' ')});
 }
-
-internal static class SpamUiControlExtensions {
-    /// <summary>
-    /// Runs the setup on the control and returns the same instance so it can be configured inline.
-    /// </summary>
-    public static T Also<T>(this T control, Action<T> configure) { configure(control); return control; }
-}

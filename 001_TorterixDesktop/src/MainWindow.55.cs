@@ -71,13 +71,6 @@ public sealed partial class MainWindow : Window
         w.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemsSource is IEnumerable<MailAccount>);
     internal static TextBox FindMessageBox(Window w) =>
         w.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "Write your message…");
-    internal static string VisibleText(Window window)
-    {
-        // Forces a layout pass so newly added text blocks are present in the visual tree before
-        // reading.
-        window.UpdateLayout();
-        return string.Join('\n', window.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
-    }
     internal static T FindByAutomationName<T>(Window window, string name) where T : Control
     {
         window.UpdateLayout();
@@ -94,8 +87,6 @@ public sealed partial class MainWindow : Window
     { Header = name, ItemsSource = items };
     internal static void AddIconButton(Panel panel, string icon, string label, Action action) => panel.Children.Add(
         ReaderToolButton(label, action, icon, ReaderButtonKind.Icon, null));
-    internal static string AllText(Window window) =>
-        string.Join("\n", window.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
     internal static Button FindButton(Window window, string text) =>
         window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text));
     internal static void ClickButton(Window window, string text) =>

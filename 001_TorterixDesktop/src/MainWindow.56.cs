@@ -21,9 +21,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window {
-	private sealed record LocalMailEntry(string Id, string AccountId, string Account, string To, string Subject, string Preview, string Saved, string State, string Detail, DateTimeOffset Date, Draft Draft, string Kind, bool HasAttachments);
 	private sealed record PackPreview(string Id, string Name, string Role, string Color);
-	private sealed record CodeArrival(MailAccount Account, string[] Ids, bool PreviouslySynced, int Generation, int Epoch);
 	private sealed record FontSample(string Font, int Weight, double Size, string Text, double Width, double Height, int Style = 0, double RawWidth = 0, double RawHeight = 0, double Scale = 1);
 	private sealed class RetroDelivery(Window window, Character character, RetroNotifierStage stage) {
 		internal Window Window = window; internal Character Character = character; internal RetroNotifierStage Stage = stage; internal double? OpenedAt; internal RetroFrame? Frame;

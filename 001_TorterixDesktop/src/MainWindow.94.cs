@@ -144,6 +144,7 @@ public sealed partial class MainWindow : Window
     MembershipLook? membershipDesignPreview;
     MembershipClient? membership;
     Window? membershipDialog;
+    bool membershipPrompted;
     long membershipLastRefresh;
     Action<Uri>? membershipBillingOpenedForQa;
     DispatcherTimer? membershipTimer;
@@ -156,6 +157,7 @@ public sealed partial class MainWindow : Window
     readonly IReadOnlyList<NotificationSound> notificationSounds;
     readonly SemaphoreSlim notifierPackGate = new(1, 1);
     Window? notifierPicker;
+    readonly CreativeCatalog catalog;
     readonly (CreativeCatalog Catalog, RetroCollection Retro) deliveryCollections;
     Window? notifier;
     double? notifierQaMilliseconds;

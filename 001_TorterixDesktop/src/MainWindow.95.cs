@@ -116,7 +116,6 @@ public sealed partial class MainWindow : Window
     MembershipLook membershipDesignPreview;
     MembershipClient membership;
     Window membershipDialog;
-    bool membershipPrompted;
     long membershipLastRefresh;
     Action<Uri> membershipBillingOpenedForQa;
     DispatcherTimer membershipTimer;
@@ -125,7 +124,6 @@ public sealed partial class MainWindow : Window
     readonly IReadOnlyList<NotificationSound> notificationSounds;
     readonly SemaphoreSlim notifierPackGate = new(1, 1);
     Window notifierPicker;
-    readonly CreativeCatalog catalog;
     Window notifier;
     double? notifierQaMilliseconds;
     IReadOnlyList<MailRow> notifierRows;

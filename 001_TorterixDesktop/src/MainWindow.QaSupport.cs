@@ -212,12 +212,6 @@ public sealed partial class MainWindow : Window
         return stream.ToArray();
     }
 
-    internal static void ClickButton(Control root, string name)
-    {
-        var button = root.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == name);
-        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-    }
-
     internal static MimeKit.MimePart AttachmentPart(string name, byte[] data, string mime = "application/octet-stream")
     {
         return new MimeKit.MimePart(MimeKit.ContentType.Parse(mime))
@@ -263,16 +257,6 @@ public sealed partial class MainWindow : Window
     {
         // Matches on Name, not on the automation name, unlike the lookups above.
         return window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == name);
-    }
-
-    internal static async Task WaitUntil(Func<bool> ready)
-    {
-        for (int i = 0; i < 240; i++)
-        {
-            if (ready()) return;
-            await Task.Delay(50);
-        }
-        throw new Exception("Company workflow timed out.");
     }
 
     internal static bool LogosLoaded(Control root)
@@ -330,14 +314,6 @@ public sealed partial class MainWindow : Window
     {
         if (!valid) throw new Exception(label);
         report.checks.Add(label);
-    }
-
-    internal static async Task WaitUntil(Func<bool> ready, string label)
-    {
-        // Up to 100 tries at 30 ms, about 3 seconds, and then a TimeoutException carrying the
-        // label.
-        for (int i = 0; i < 100 && !ready(); i++) await Task.Delay(30);
-        if (!ready()) throw new TimeoutException(label);
     }
 
     internal static Avalonia.Input.IAsyncDataTransfer FileTransfer(Avalonia.Input.DataTransferItem item)
