@@ -62,10 +62,10 @@ public sealed partial class GraphMail : IDisposable
     /// </summary>
     public void Dispose() { if (fixture == null) http.Dispose(); }
     /// <summary>
-    /// Accepts only https on graph.microsoft.com, port 443, under /v1.0/me/, with no user info.
-    /// Anything else throws.
+    /// Accepts only https on graph.microsoft.com, port 443, under /v1.0/me/ or the /v1.0/$batch
+    /// endpoint, with no user info. Anything else throws.
     /// </summary>
-    public static void ValidateUrl(string url) { if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme != "https" || uri.Host != "graph.microsoft.com" || uri.Port != 443 || !uri.AbsolutePath.StartsWith("/v1.0/me/", StringComparison.Ordinal) || uri.UserInfo.Length > 0) throw new InvalidDataException(Localization.T("Invalid Microsoft Graph continuation link.")); }
+    public static void ValidateUrl(string url) { if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme != "https" || uri.Host != "graph.microsoft.com" || uri.Port != 443 || !uri.AbsolutePath.StartsWith("/v1.0/me/", StringComparison.Ordinal) && uri.AbsolutePath != "/v1.0/$batch" || uri.UserInfo.Length > 0) throw new InvalidDataException(Localization.T("Invalid Microsoft Graph continuation link.")); }
     private sealed partial class GraphError : IOException { public HttpStatusCode Status { get; } }
     private sealed partial class GraphError { public GraphError(HttpStatusCode status) : base(Localization.T("Microsoft rejected the message action. Nothing else was changed.")) => Status = status; }
     /// <summary>Graph's well-known folder names, by the kind the store gives each folder.</summary>
@@ -181,9 +181,10 @@ public sealed partial class GraphMail : IDisposable
                         following = root.TryGetProperty("@odata.nextLink", out JsonElement next) ? next.GetString() : null;
                         if (following != null) ValidateUrl(following);
                     }
-                    for (int start = 0; start < one.Length; start += 25)
+                    // Graph takes at most 20 requests in one $batch.
+                    for (int start = 0; start < one.Length; start += 20)
                     {
-                        string[] selected = one[start..Math.Min(one.Length, start + 25)];
+                        string[] selected = one[start..Math.Min(one.Length, start + 20)];
                         var requests = selected.Select(m => new { id = m, method = "GET", url = $"me/messages/{m}/$value", headers = new { Prefer = "IdType=\"ImmutableId\"" } }).ToArray();
                         using HttpRequestMessage batch = new(HttpMethod.Post, $"{Base}/$batch") { Content = new StringContent(Json.Write(new { requests }), Encoding.UTF8, "application/json") };
                         using HttpResponseMessage response = await Request(account, $"{Base}/$batch", HttpMethod.Post, batch.Content, ct); using JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
