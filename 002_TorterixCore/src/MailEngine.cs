@@ -372,6 +372,7 @@ public sealed partial class MailEngine : IDisposable
     private async Task<SyncProgress> SyncOnce(MailAccount account, IProgress<SyncProgress>? progress, CancellationToken ct, bool inboxOnly, bool force)
     {
         NewInbox.Clear(); if (IsGraph(account)) { var graph = Graph; var synced = await graph.Sync(account, progress, ct, inboxOnly, force); NewInbox.AddRange(graph.NewInbox); return synced; }
+        if (IsGmail(account)) { var gmail = Gmail; var synced = await gmail.Sync(account, progress, ct, force); NewInbox.AddRange(gmail.NewInbox); return synced; }
         progress?.Report(new("Checking mail", account.Email, 0, 0, 0, 0));
         using var lease = await Borrow(account, ct); var client = lease.Client;
         var folders = new Dictionary<string, IMailFolder> { [client.Inbox.FullName] = client.Inbox };
