@@ -62,7 +62,7 @@ public sealed class InstallationAccess : IDisposable
         http.Timeout = TimeSpan.FromSeconds(8);
         if (Configured)
         {
-            if (!OperatingSystem.IsWindows())
+            if (!PlatformProtection.IsSupported)
                 throw new PlatformNotSupportedException(Localization.T("Windows installation protection is required."));
             endpoint = ValidateEndpoint(options.Endpoint, allowLocalhost);
             if (options.PolicyPublicKeyPem.Length == 0)
@@ -70,8 +70,8 @@ public sealed class InstallationAccess : IDisposable
             if (File.Exists(file))
                 try
                 {
-                    identity = Json.Read<InstallationIdentity>(Encoding.UTF8.GetString(ProtectedData.Unprotect(
-                        File.ReadAllBytes(file), Entropy, DataProtectionScope.CurrentUser)));
+                    identity = Json.Read<InstallationIdentity>(Encoding.UTF8.GetString(PlatformProtection.Unprotect(
+                        File.ReadAllBytes(file), Entropy)));
                 }
                 catch
                 {
@@ -232,10 +232,10 @@ public sealed class InstallationAccess : IDisposable
     void Save()
     {
         if (identity == null) return;
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
+        if (!PlatformProtection.IsSupported) throw new PlatformNotSupportedException();
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        Profile.AtomicWrite(file, ProtectedData.Protect(
-            JsonSerializer.SerializeToUtf8Bytes(identity, Json.Options), Entropy, DataProtectionScope.CurrentUser));
+        Profile.AtomicWrite(file, PlatformProtection.Protect(
+            JsonSerializer.SerializeToUtf8Bytes(identity, Json.Options), Entropy));
     }
 
     public async Task ReportMembership(MembershipClient membership, CancellationToken ct)
