@@ -4,12 +4,14 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Torterix.Core;
 
 namespace Torterix.Installation;
 
 /// <summary>
-/// Journal of install, update and uninstall events, stored per directory under DPAPI for the
-/// current user and sequence-numbered so that reported events can be acknowledged and pruned.
+/// Journal of install, update and uninstall events, stored per directory under PlatformProtection
+/// (DPAPI on Windows) for the current user and sequence-numbered so that reported events can be
+/// acknowledged and pruned.
 /// </summary>
 public static class InstallationJournal
 {
@@ -56,7 +58,7 @@ public static class InstallationJournal
     }
     private static LifecycleJournal Read(string directory)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException();
         }
@@ -67,14 +69,14 @@ public static class InstallationJournal
             // sequence 1.
             return new LifecycleJournal(0, null);
         }
-        byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser);
+        byte[] bytes = PlatformProtection.Unprotect(File.ReadAllBytes(path), Entropy);
         return JsonSerializer.Deserialize(bytes, LifecycleJson.Default.LifecycleJournal)
             ?? throw new InvalidDataException("Invalid lifecycle journal");
     }
 
     private static void Write(string directory, LifecycleJournal journal)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!PlatformProtection.IsSupported)
         {
             throw new PlatformNotSupportedException();
         }
@@ -86,7 +88,7 @@ public static class InstallationJournal
         try
         {
             byte[] plain = JsonSerializer.SerializeToUtf8Bytes(journal, LifecycleJson.Default.LifecycleJournal);
-            File.WriteAllBytes(temporary, ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser));
+            File.WriteAllBytes(temporary, PlatformProtection.Protect(plain, Entropy));
             // Replacing in one move means readers see either the old file or the new one, never a
             // partial one.
             File.Move(temporary, path, true);
