@@ -15,5 +15,12 @@ public class AutoconfigTests
         Assert.Equal(("mail.torterix.test", 587, true), (account.SmtpHost, account.SmtpPort, account.SmtpStartTls));
         Assert.Equal(("alice@torterix.test", "alice@torterix.test"), (account.Username, account.SmtpUsername));
         Assert.Equal("TORTERIX test mail", found.Provider);
+
+        // The account as filled signs in to the local mail servers (scripts/mail-servers.sh) with its password.
+        account.Id = "autoconfig-" + Guid.NewGuid().ToString("N")[..8];
+        account.Password = "alice-password";
+        using var google = new GoogleSignIn(StandIn.DesktopFile("oauth-clients.json"), () => { });
+        using var engine = new MailEngine(new MailStore(StandIn.NewProfile()), google);
+        await engine.Verify(account, CancellationToken.None);
     }
 }

@@ -1,26 +1,33 @@
 using System.Net;
-using System.Net.Http.Json;
 using Torterix.Core;
 
 namespace Torterix.Stubs.Tests;
 
 public class LicenceTests
 {
+    /// <summary>Notes the status of each answer on its way back to the program's client.</summary>
+    sealed class Answers() : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false })
+    {
+        public List<HttpStatusCode> Seen { get; } = [];
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            Seen.Add(response.StatusCode);
+            return response;
+        }
+    }
+
     [Fact]
-    public async Task InstallationReportIsRefused()
+    public async Task InstallationCheckIsRefused()
     {
         var options = Json.Read<OperationsClientOptions>(File.ReadAllText(StandIn.DesktopFile("operations-client.json")));
         Assert.True(options.Configured);
-        // Off Windows the installation protection the check needs is missing, so the check refuses before it reports.
-        if (!OperatingSystem.IsWindows())
-            Assert.Throws<PlatformNotSupportedException>(() => new InstallationAccess(StandIn.NewProfile(), "1.0.0", options));
-        // The report InstallationAccess sends, to the origin it validates: the service refuses it and signs no policy.
-        using var http = new HttpClient();
-        using var response = await http.PostAsJsonAsync(new Uri(InstallationAccess.ValidateEndpoint(options.Endpoint), "/v1/installations/report"),
-            new { id = Guid.NewGuid().ToString("N"), secret = new string('a', 64), version = "1.0.0", platform = "linux", channel = options.Channel, sequence = 0, events = Array.Empty<object>() }, Json.Options);
-        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
-        var receipt = Json.Read<InstallationReceipt>(await response.Content.ReadAsStringAsync());
-        Assert.False(receipt.Ok);
-        Assert.Null(receipt.Policy);
+        var answers = new Answers();
+        using var access = new InstallationAccess(StandIn.NewProfile(), "1.0.0", options, answers);
+        await access.Check(false, CancellationToken.None, force: true);
+        // The service refused the report and signed no policy, so the check stays unpassed.
+        Assert.Equal([HttpStatusCode.Forbidden], answers.Seen);
+        Assert.Equal("TORTERIX needs to verify this installation. Connect to the internet and retry the access check.", access.Problem);
+        Assert.Null(access.TrialEndsAt);
     }
 }

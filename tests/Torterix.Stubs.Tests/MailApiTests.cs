@@ -30,16 +30,14 @@ public class MailApiTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
-    static byte[] Mime(string from, string to, string subject)
+    static MimeMessage Mime(string from, string to, string subject)
     {
         var message = new MimeMessage();
         message.From.Add(MailboxAddress.Parse(from));
         message.To.Add(MailboxAddress.Parse(to));
         message.Subject = subject;
         message.Body = new TextPart("plain") { Text = "Sent through the stand-in.\n" };
-        using var bytes = new MemoryStream();
-        message.WriteTo(bytes);
-        return bytes.ToArray();
+        return message;
     }
 
     /// <summary>Syncs until a row with the subject is in the folder; delivery runs after the send call answers.</summary>
@@ -59,27 +57,27 @@ public class MailApiTests
     {
         string profile = StandIn.NewProfile(), clients = StandIn.DesktopFile("oauth-clients.json"), run = Guid.NewGuid().ToString("N")[..8];
         var store = new MailStore(profile);
-        var google = new GoogleSignIn(clients, () => { });
-        var microsoft = new MicrosoftSignIn(clients, () => { });
+        // As the desktop builds them: the engine holds the Google sign-in and makes the Gmail and Graph adapters itself.
+        using var google = new GoogleSignIn(clients, () => { });
+        using var engine = new MailEngine(store, google);
         var carol = new MailAccount { Id = "gmail-" + run, Email = $"carol.{run}@gmail.com", Provider = "google" };
         var dave = new MailAccount { Id = "graph-" + run, Email = $"dave.{run}@outlook.com", Provider = "microsoft" };
         await Browse(() => google.SignIn(carol, CancellationToken.None));
-        await Browse(() => microsoft.SignIn(dave, CancellationToken.None));
-        using var gmail = new GmailMail(store, google);
-        using var graph = new GraphMail(store, microsoft);
-        await gmail.Verify(carol, CancellationToken.None);
-        await graph.Verify(dave, CancellationToken.None);
+        await Browse(() => new MicrosoftSignIn(clients, () => { }).SignIn(dave, CancellationToken.None));
+        await engine.Verify(carol, CancellationToken.None);
+        await engine.Verify(dave, CancellationToken.None);
+        Task Sync(MailAccount account) => engine.Sync(account, null, CancellationToken.None, force: true);
 
         // Gmail sends to the Microsoft mailbox; Graph syncs it into the inbox, Gmail syncs its sent copy.
-        await gmail.Send(carol, new Outgoing("out-" + run, carol.Id, Mime(carol.Email, dave.Email, "From Gmail " + run), "queued", ""), CancellationToken.None);
-        var received = await Arrived(store, dave, "inbox", "From Gmail " + run, () => graph.Sync(dave, new Progress<SyncProgress>(), CancellationToken.None, force: true));
+        await engine.Send(carol, Mime(carol.Email, dave.Email, "From Gmail " + run), CancellationToken.None);
+        var received = await Arrived(store, dave, "inbox", "From Gmail " + run, () => Sync(dave));
         Assert.Contains(carol.Email, received.From);
-        await Arrived(store, carol, "gmail:SENT", "From Gmail " + run, () => gmail.Sync(carol, null, CancellationToken.None));
+        await Arrived(store, carol, "gmail:SENT", "From Gmail " + run, () => Sync(carol));
 
-        // Graph answers; Gmail syncs the reply into its inbox, unread.
-        await graph.Send(dave, new Outgoing("back-" + run, dave.Id, Mime(dave.Email, carol.Email, "From Graph " + run), "queued", ""), CancellationToken.None);
-        var reply = await Arrived(store, carol, "INBOX", "From Graph " + run, () => gmail.Sync(carol, null, CancellationToken.None));
+        // Graph answers; Gmail syncs the reply into its inbox, unread, and Graph its sent copy.
+        await engine.Send(dave, Mime(dave.Email, carol.Email, "From Graph " + run), CancellationToken.None);
+        var reply = await Arrived(store, carol, "INBOX", "From Graph " + run, () => Sync(carol));
         Assert.False(reply.Read);
-        await Arrived(store, dave, "sentitems", "From Graph " + run, () => graph.Sync(dave, new Progress<SyncProgress>(), CancellationToken.None, force: true));
+        await Arrived(store, dave, "sentitems", "From Graph " + run, () => Sync(dave));
     }
 }

@@ -18,7 +18,10 @@ static class StandIn
         }
     }
 
-    /// <summary>An endpoint file the desktop program embeds or ships (operations-client.json, after-dark-client.json, oauth-clients.json).</summary>
+    /// <summary>A file of the project, by its path from the repository's root.</summary>
+    public static string RepositoryFile(string path) => Path.Combine(Root, path);
+
+    /// <summary>An endpoint file the desktop program embeds or ships (operations-client.json, after-dark-client.json, oauth-clients.json, update-public-key.pem).</summary>
     public static string DesktopFile(string name) => Directory.EnumerateFiles(Path.Combine(Root, "001_TorterixDesktop"), name, SearchOption.AllDirectories)
         .First(p => !p.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}") && !p.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}"));
 
