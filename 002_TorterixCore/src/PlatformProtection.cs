@@ -42,12 +42,16 @@ public static class PlatformProtection
     static int LinuxMaster(byte[] value, bool create)
     {
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TORTERIX", "protection.key");
-        if (File.Exists(file)) { var stored = File.ReadAllBytes(file); if (stored.Length != value.Length) return -2; stored.CopyTo(value, 0); return 0; }
-        if (!create) return -1;
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        RandomNumberGenerator.Fill(value);
-        using (var stream = new FileStream(file, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite })) stream.Write(value);
-        return 0;
+        if (!File.Exists(file))
+        {
+            if (!create) return -1;
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            var created = RandomNumberGenerator.GetBytes(value.Length);
+            // Another process that created the key first wins; its key is read below.
+            try { using var stream = new FileStream(file, new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }); stream.Write(created); }
+            catch (IOException) when (File.Exists(file)) { }
+        }
+        var stored = File.ReadAllBytes(file); if (stored.Length != value.Length) return -2; stored.CopyTo(value, 0); return 0;
     }
 
     /// <summary>
