@@ -74,7 +74,7 @@ public static class AccountChecks
     }
 }
 
-/// <summary>Account envelope for V1, protected for the current user (DPAPI on Windows, PlatformProtection's key elsewhere).</summary>
+/// <summary>DPAPI-backed account envelope for V1.</summary>
 public sealed class AccountVault
 {
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TORTERIX Native credentials v1");
@@ -87,7 +87,7 @@ public sealed class AccountVault
 
     /// <summary>
     /// A missing file yields an empty list on every platform. Only an existing file requires
-    /// a supported platform protection.
+    /// the platform's protection.
     /// </summary>
     public List<MailAccount> Load()
     {
@@ -101,7 +101,8 @@ public sealed class AccountVault
                 "A platform credential-store adapter is required before Linux/macOS release."));
         }
         byte[] protectedBytes = File.ReadAllBytes(file);
-        byte[] bytes = PlatformProtection.Unprotect(protectedBytes, Entropy);
+        byte[] bytes = PlatformProtection.Unprotect(
+            protectedBytes, Entropy);
         try
         {
             return Json.Read<List<MailAccount>>(Encoding.UTF8.GetString(bytes));
@@ -123,7 +124,8 @@ public sealed class AccountVault
         byte[] plainText = Encoding.UTF8.GetBytes(Json.Write(accounts));
         try
         {
-            byte[] protectedBytes = PlatformProtection.Protect(plainText, Entropy);
+            byte[] protectedBytes = PlatformProtection.Protect(
+                plainText, Entropy);
             Profile.AtomicWrite(file, protectedBytes);
         }
         finally
