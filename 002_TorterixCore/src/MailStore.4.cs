@@ -122,11 +122,14 @@ public sealed partial class MailStore
     {
         using var timing = DiagnosticLog.Measure("store.save-batch");
         DiagnosticLog.Event("store.batch", count: batch.Count);
+        // Mail downloaded into the inbox is an arrival for the account's sender-folder rules.
+        var inbox=folder.Equals("INBOX",StringComparison.OrdinalIgnoreCase)||Folders(account.Id).Any(f=>f.Path==folder&&f.Kind=="inbox");
         using var db=Open();
         using var tx=db.BeginTransaction();
         foreach(var item in batch)
         {
             var id=WriteMessage(db,account,folder,item.Uid,validity,item.Message,item.Raw,item.Read,item.Flagged);
+            if(inbox)QueueSenderRuleArrival(db,id,account,item.Message,false);
             if(item.GmailId is { } gmailId)
             {
                 using var link=db.CreateCommand();

@@ -232,8 +232,21 @@ public class MailJobTests
         await engine.ApplyRules(bob, store.Query(bob.Id, "INBOX", new MailQuery(subject)), None);
         Assert.Equal(["Junk"], await FoldersHolding(bob, subject + " offer"));
 
+        // "Always move mail from this sender": an arrival after the first sync is moved by the
+        // sender rules pass that follows the inbox rules, as the account check runs them.
+        var folder = "From Alice " + Guid.NewGuid().ToString("N")[..8];
+        await engine.CreateFolder(bob, folder, None);
+        store.Blocked = [];
+        store.Rules = [new MailRule("r2", "Alice", "sender-exact", alice.Email, "move", folder) { AccountId = bob.Id }];
+        store.SetState("synced:" + bob.Id, true);
+        await engine.Send(alice, MailEngine.Compose(alice, bob.Email, subject + " letter", "Dear Bob."), None);
+        await Arrived(engine, store, bob, "INBOX", subject + " letter");
+        await engine.ApplyRules(bob, engine.NewInbox.Select(store.Row).OfType<MailRow>(), None, true, true);
+        await engine.ProcessSenderRuleArrivals(bob, None);
+        Assert.Equal([folder], await FoldersHolding(bob, subject + " letter"));
+
         // With the access check refusing, no rule reaches the server.
-        store.Blocked = []; engine.NetworkAccessPolicy = () => "Access check needed.";
+        engine.NetworkAccessPolicy = () => "Access check needed.";
         var refused = await Assert.ThrowsAsync<MailAccessException>(() => engine.ApplyRules(bob, store.Query(bob.Id, archive, new MailQuery(subject)), None));
         Assert.Equal("Access check needed.", refused.Message);
         await Assert.ThrowsAsync<MailAccessException>(() => engine.Send(alice, MailEngine.Compose(alice, bob.Email, subject, "Never sent."), None));
