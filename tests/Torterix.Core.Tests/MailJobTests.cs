@@ -120,9 +120,9 @@ public class MailJobTests
         using var _engine = engine;
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Changes");
-        for (var n = 1; n <= 6; n++) await engine.Send(alice, MailEngine.Compose(alice, bob.Email, $"{subject} #{n}", "Body " + n), None);
-        await Arrived(engine, store, bob, "INBOX", subject + " #6");
-        var rows = Enumerable.Range(1, 6).Select(n => store.Query(bob.Id, "INBOX", new MailQuery($"{subject} #{n}")).Single()).ToArray();
+        for (var n = 1; n <= 7; n++) await engine.Send(alice, MailEngine.Compose(alice, bob.Email, $"{subject} #{n}", "Body " + n), None);
+        await Arrived(engine, store, bob, "INBOX", subject + " #7");
+        var rows = Enumerable.Range(1, 7).Select(n => store.Query(bob.Id, "INBOX", new MailQuery($"{subject} #{n}")).Single()).ToArray();
         // The folders are discovered with their special uses.
         Assert.Equal(["archive", "drafts", "inbox", "junk", "sent", "trash"], store.Folders(bob.Id).Select(f => f.Kind).Where(k => k != "folder").Order());
 
@@ -132,14 +132,15 @@ public class MailJobTests
         store.QueueReadActionsAndMark(read, [rows[0].Id, rows[1].Id], true);
         await engine.RunActions([bob], None, read.Select(a => a.Id).ToHashSet());
         store.EnqueueAction(Action(rows[0], "flag"));
+        store.EnqueueAction(Action(rows[2], "read"));
         await engine.RunActions([bob], None);
         Assert.All(store.Actions.Where(a => a.AccountId == bob.Id), a => Assert.Equal("complete", a.Status));
 
-        // A new folder, then move, copy and archive one by one, and two to Trash at once (the bulk path).
+        // A new folder, then move, copy, archive and trash one by one, and two to Trash at once (the bulk path).
         var folder = "Plans " + Guid.NewGuid().ToString("N")[..8];
         await engine.CreateFolder(bob, folder, None);
         var archive = store.Folders(bob.Id).Single(f => f.Kind == "archive").Path;
-        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive), store.ApplyAction(rows[5].Id, "archive", rows[5].Folder) };
+        var moves = new[] { Action(rows[1], "move", false, folder), Action(rows[2], "copy", false, archive), store.ApplyAction(rows[5].Id, "archive", rows[5].Folder), Action(rows[6], "trash") };
         var trashed = new[] { Action(rows[3], "trash"), Action(rows[4], "trash") };
         foreach (var batch in new[] { moves, trashed })
         {
@@ -158,13 +159,14 @@ public class MailJobTests
         Assert.Equal(["Trash"], await FoldersHolding(bob, $"{subject} #4"));
         Assert.Empty(await FoldersHolding(bob, $"{subject} #5"));
         Assert.Equal([archive], await FoldersHolding(bob, $"{subject} #6"));
+        Assert.Equal(["Trash"], await FoldersHolding(bob, $"{subject} #7"));
         using (var client = new ImapClient())
         {
             await client.ConnectAsync(Host, 993, true); await client.AuthenticateAsync(bob.Username, bob.Password);
             await client.Inbox.OpenAsync(FolderAccess.ReadOnly);
             var flags = (await client.Inbox.FetchAsync(await client.Inbox.SearchAsync(SearchQuery.SubjectContains(subject)), MessageSummaryItems.Envelope | MessageSummaryItems.Flags)).ToDictionary(m => m.Envelope.Subject, m => m.Flags!.Value);
             Assert.Equal(MessageFlags.Seen | MessageFlags.Flagged, flags[$"{subject} #1"] & (MessageFlags.Seen | MessageFlags.Flagged));
-            Assert.Equal(MessageFlags.None, flags[$"{subject} #3"] & MessageFlags.Seen);
+            Assert.Equal(MessageFlags.Seen, flags[$"{subject} #3"] & (MessageFlags.Seen | MessageFlags.Flagged));
         }
 
         // Emptying Trash is reviewed first, then cleared on the server.
@@ -174,6 +176,7 @@ public class MailJobTests
         var job = await engine.EmptyFolder(bob, plan, null, None);
         Assert.Equal("complete", job.Status);
         Assert.Empty(await FoldersHolding(bob, $"{subject} #4"));
+        Assert.Empty(await FoldersHolding(bob, $"{subject} #7"));
         Assert.Empty(store.Query(bob.Id, trash.Path, new MailQuery(subject)));
     }
 
