@@ -61,6 +61,23 @@ public class MailJobTests
         return found;
     }
 
+    /// <summary>Takes this run's mail (and folders) off the server again, so the mailboxes stay small.</summary>
+    static async Task Tidy(MailAccount account, string subject, params string[] folders)
+    {
+        using var client = new ImapClient();
+        await client.ConnectAsync(Host, 993, true);
+        await client.AuthenticateAsync(account.Username, account.Password);
+        foreach (var folder in await client.GetFoldersAsync(client.PersonalNamespaces[0]))
+        {
+            if (folders.Contains(folder.FullName)) { await folder.DeleteAsync(); continue; }
+            await folder.OpenAsync(FolderAccess.ReadWrite);
+            var found = await folder.SearchAsync(SearchQuery.SubjectContains(subject));
+            if (found.Count > 0) { await folder.AddFlagsAsync(found, MessageFlags.Deleted, true); await folder.ExpungeAsync(found); }
+            await folder.CloseAsync();
+        }
+        await client.DisconnectAsync(true);
+    }
+
     [Fact]
     public async Task AnAccountIsCheckedAndAWrongPasswordIsRefusedAtItsStage()
     {
@@ -111,6 +128,7 @@ public class MailJobTests
         await engine.Send(bob, MailEngine.Compose(bob, reply, "<p>Lovely.</p>"), None);
         var answer = await Arrived(engine, store, alice, "INBOX", "Re: " + subject);
         Assert.Equal(received.MessageId, store.Message(answer.Id).InReplyTo);
+        await Tidy(alice, subject); await Tidy(bob, subject);
     }
 
     [Fact]
@@ -178,6 +196,7 @@ public class MailJobTests
         Assert.Empty(await FoldersHolding(bob, $"{subject} #4"));
         Assert.Empty(await FoldersHolding(bob, $"{subject} #7"));
         Assert.Empty(store.Query(bob.Id, trash.Path, new MailQuery(subject)));
+        await Tidy(alice, subject); await Tidy(bob, subject, folder);
     }
 
     [Fact]
@@ -211,6 +230,7 @@ public class MailJobTests
         engine.RecoverInterruptedJobs();
         Assert.Equal(("queued", "uncertain"), (store.GetOutgoing("connecting")!.Status, store.GetOutgoing("submitting")!.Status));
         await Assert.ThrowsAsync<InvalidOperationException>(() => engine.Deliver(alice, store.GetOutgoing("submitting")!, None));
+        await Tidy(alice, subject); await Tidy(bob, subject);
     }
 
     [Fact]
@@ -254,6 +274,7 @@ public class MailJobTests
         Assert.Equal("Access check needed.", refused.Message);
         await Assert.ThrowsAsync<MailAccessException>(() => engine.Send(alice, MailEngine.Compose(alice, bob.Email, subject, "Never sent."), None));
         Assert.Equal([archive], await FoldersHolding(bob, subject + " newsletter"));
+        await Tidy(alice, subject); await Tidy(bob, subject, folder);
     }
 
     [Fact]
@@ -296,5 +317,6 @@ public class MailJobTests
         store.SaveDraft(draft with { Attachments = [] }); store.SaveDraft(draft with { Id = "second", Attachments = [] });
         Assert.Equal(2, store.ClearDrafts());
         Assert.Empty(store.Drafts());
+        await Tidy(alice, subject); await Tidy(bob, subject);
     }
 }
