@@ -257,16 +257,17 @@ public class MailJobTests
 
         // "Always move mail from this sender": an arrival after the first sync is moved by the
         // sender rules pass that follows the inbox rules, as the account check runs them.
-        var folder = "From Alice " + Guid.NewGuid().ToString("N")[..8];
+        // (Bob writes to himself here, so no other mail in his inbox matches the rule.)
+        var folder = "Notes " + Guid.NewGuid().ToString("N")[..8];
         await engine.CreateFolder(bob, folder, None);
         store.Blocked = [];
-        store.Rules = [new MailRule("r2", "Alice", "sender-exact", alice.Email, "move", folder) { AccountId = bob.Id }];
+        store.Rules = [new MailRule("r2", "Notes to self", "sender-exact", bob.Email, "move", folder) { AccountId = bob.Id }];
         store.SetState("synced:" + bob.Id, true);
-        await engine.Send(alice, MailEngine.Compose(alice, bob.Email, subject + " letter", "Dear Bob."), None);
+        await engine.Send(bob, MailEngine.Compose(bob, bob.Email, subject + " letter", "Remember the milk."), None);
         await Arrived(engine, store, bob, "INBOX", subject + " letter");
         await engine.ApplyRules(bob, engine.NewInbox.Select(store.Row).OfType<MailRow>(), None, true, true);
         await engine.ProcessSenderRuleArrivals(bob, None);
-        Assert.Equal([folder], await FoldersHolding(bob, subject + " letter"));
+        Assert.Equal([folder, "Sent"], (await FoldersHolding(bob, subject + " letter")).Order());
 
         // With the access check refusing, no rule reaches the server.
         engine.NetworkAccessPolicy = () => "Access check needed.";
