@@ -139,8 +139,8 @@ public class MailJobTests
         var alice = Box("alice"); var bob = Box("bob");
         var subject = Unique("Changes");
         for (var n = 1; n <= 7; n++) await engine.Send(alice, MailEngine.Compose(alice, bob.Email, $"{subject} #{n}", "Body " + n), None);
-        await Arrived(engine, store, bob, "INBOX", subject + " #7");
-        var rows = Enumerable.Range(1, 7).Select(n => store.Query(bob.Id, "INBOX", new MailQuery($"{subject} #{n}")).Single()).ToArray();
+        var rows = new MailRow[7];
+        for (var n = 1; n <= 7; n++) rows[n - 1] = await Arrived(engine, store, bob, "INBOX", $"{subject} #{n}");
         // The folders are discovered with their special uses.
         Assert.Equal(["archive", "drafts", "inbox", "junk", "sent", "trash"], store.Folders(bob.Id).Select(f => f.Kind).Where(k => k != "folder").Order());
 
