@@ -95,8 +95,8 @@ public sealed partial class MainWindow : Window
         }
         async Task Shot(Window target, string name)
         {
-            if (string.IsNullOrWhiteSpace(Program.ScreenshotDirectory)) return;
-            Directory.CreateDirectory(Program.ScreenshotDirectory); await NativeQa.Capture(target, profile, name, 1); images.Add(Path.Combine(Program.ScreenshotDirectory, name + ".png"));
+            if (string.IsNullOrWhiteSpace(Program.QaFolder)) return;
+            Directory.CreateDirectory(Program.QaFolder); await NativeQa.Capture(target, profile, name, 1); images.Add(Path.Combine(Program.QaFolder, name + ".png"));
         }
         static string TextOf(Window target) => string.Join("\n", target.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? ""));
         try

@@ -13,6 +13,15 @@ public sealed partial class MainWindow : Window
 {
     public MainWindow(string profile)
     {
+        // The window's own parts exist before anything below uses them; ShowWorkspace lays them
+        // out and wires their handlers.
+        lifetime=new();operation=new();stationeryShelves=new();rows=new();digital=new();
+        status=new();accountLabel=new();allCount=new();unreadCount=new();avatarName=new();accountPicker=new();folders=new();cardList=new();search=new();table=new();reader=new();body=new();moreMail=new();
+        root=new Grid{RowDefinitions=new("Auto,Auto,*,Auto")};
+        searchDelay=new(){Interval=TimeSpan.FromMilliseconds(300)};
+        catalog=CreativeCatalog.Load(Path.Combine(AppContext.BaseDirectory,"assets/catalog.json"));
+        creativeLibrary=CreativeLibrary.Load(Path.Combine(AppContext.BaseDirectory,"assets/creative-library.json"));
+        notificationSounds=NotificationSounds.Load(AppContext.BaseDirectory);
         // Notifier selection is normalized right after the settings load, before anything below
         // reads it.
         this.profile=profile; store=new(profile); vault=new(profile); accounts=vault.Load(); settings=store.Settings; NormalizeNotifierSelection();
@@ -23,7 +32,7 @@ public sealed partial class MainWindow : Window
         engine.InboxDownloaded+=VerificationInboxDownloaded;
         engine.AccountsForSpamProtection=()=>accounts.Where(account=>account.Receive).ToArray();
         PrepareInstallationAccess();
-        store.GuardianAccess=()=>WorkspaceGuardian.AccessAllowsStorage(profile);
+        store.GuardianAccess=HasSubscription;
         engine.MailboxAllowed=AllowMailboxNetwork;
         RefreshMailboxPlan();
         PrepareAfterDark();
@@ -36,19 +45,19 @@ public sealed partial class MainWindow : Window
         top.Children.Add(credit);root.Children.Add(top);
         var tools=new Grid{ColumnDefinitions=new("*,248"),Background=Ui.Toolbar(settings.Theme)};
         var toolPanel=new StackPanel{Orientation=Orientation.Horizontal,Spacing=2,Margin=new(10,7)};
-        toolPanel.Children.Add(Tool(Localization.T("Write"),"write",()=>ComposeMail(null,false)));
-        getMail=Tool(Localization.T("Get mail"),"mail",()=>RefreshSelected());
+        toolPanel.Children.Add(Tool(Localization.T("Write"),"write",ComposeNewMail));
+        getMail=Tool(Localization.T("Get mail"),"mail",CheckOrCancelSync);
         toolPanel.Children.Add(getMail);
         toolPanel.Children.Add(new Border{Width=1,Height=44,Background=Ui.Line,Margin=new(8,0)});
-        toolPanel.Children.Add(Tool(Localization.T("Reply"),"reply",()=>Reply(false)));
-        toolPanel.Children.Add(Tool(Localization.T("Forward"),"forward",()=>Reply(true)));
-        toolPanel.Children.Add(Tool(Localization.T("Delete"),"delete",()=>DeleteMessage()));
+        toolPanel.Children.Add(Tool(Localization.T("Reply"),"reply",ComposeWithModifier));
+        toolPanel.Children.Add(Tool(Localization.T("Forward"),"forward",ComposeAlternate));
+        toolPanel.Children.Add(Tool(Localization.T("Delete"),"delete",DeleteSelectedMail));
         toolPanel.Children.Add(new Border{Width=1,Height=44,Background=Ui.Line,Margin=new(8,0)});
-        toolPanel.Children.Add(Tool(Localization.T("Contacts"),"contacts",()=>ContactsWindow(null)));
-        toolPanel.Children.Add(Tool(Localization.T("Notifier"),"paw",()=>EmailSignalSettings()));
+        toolPanel.Children.Add(Tool(Localization.T("Contacts"),"contacts",OpenContacts));
+        toolPanel.Children.Add(Tool(Localization.T("Notifier"),"paw",OpenNotifierPicker));
         toolPanel.Children.Add(Tool(Localization.T("Stationery"),"flower",CreativeGallery));
-        toolPanel.Children.Add(Tool(Localization.T("Skins"),"sun",()=>Emojis()));
-        toolPanel.Children.Add(Tool(Localization.T("Gallery"),"heart",()=>VirtualGifts()));
+        toolPanel.Children.Add(Tool(Localization.T("Skins"),"sun",OpenAppearance));
+        toolPanel.Children.Add(Tool(Localization.T("Gallery"),"heart",OpenCartoonGallery));
         var toolScroller=new ScrollViewer{Content=toolPanel,ClipToBounds=true,HorizontalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,VerticalScrollBarVisibility=Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled};
         tools.Children.Add(toolScroller);
         digital.Margin=new(0,9,12,9);Grid.SetColumn(digital,1);tools.Children.Add(digital);
@@ -63,31 +72,208 @@ public sealed partial class MainWindow : Window
         Content=root;
         // The setting is clamped to 1–60 minutes. A stored 0 or 240 becomes 1 or 60.
         poll=new(){Interval=TimeSpan.FromMinutes(Math.Clamp(settings.CheckMinutes,1,60))};
-        // Each tick restarts the account listeners first. A full refresh runs only when
-        // store.Due() reports one is owed, so a short interval does not force a fetch every
-        // minute.
-        poll.Tick+=async(_,_)=>{await StartAccountListenersAsync(false);if(store.Due())await RefreshAccounts();};
+        poll.Tick+=OnAutoCheckTimer;
         poll.Start();
         // The "all accounts" choice is always the first picker item, ahead of the real accounts.
         // The list is built at open time, from the accounts loaded in the constructor.
-        Opened+=async(_,_)=>{accountPicker.ItemsSource=new[]{allAccountsChoice}.Concat(accounts).ToArray();
-            await QualityCheckpoint("work-ready");ResumeActivationIfNeeded();await RefreshAccounts();};
-        Closing+=async(_,args)=>
-        {
-            // Closing is cancelled while a quality checkpoint runs, so the window stays open until
-            // it finishes. Otherwise FinishClosingAsync runs before the window closes.
-            if(QualityCheckpointRunning)args.Cancel=true;
-            else await FinishClosingAsync();
-        };
-        // Keeps the clock's top and bottom margin in step with the window margin. The right margin
-        // shrinks from 12 to 7 while RightPressed is true.
-        PropertyChanged+=(_,args)=>{if(args.Property==MarginProperty)digital.Margin=new(0,MarginTop,RightPressed?7:12,MarginBottom);};
+        Opened+=(_,_)=>accountPicker.ItemsSource=new[]{allAccountsChoice}.Concat(accounts).ToArray();
+        // Startup (the QA runs, services, workspace, mail check and launch arguments) runs once
+        // the window is open.
+        Opened+=OnWindowOpened;
+        Closing+=OnWindowClosing;
+        PropertyChanged+=OnWindowStateChanged;
         // Cancels the lifetime and after-dark tokens and stops polling before the Google client
         // and the operation are disposed. afterDarkCancel is disposed here, so nothing may cancel
         // it after Closed.
-        Closed+=(_,_)=>{creativeLibrary.ReleaseCache();lifetime.Cancel();poll.Stop();afterDarkCancel.Cancel();afterDarkCancel.Dispose();google.Dispose();operation.Dispose();};
-        // F5 starts a refresh without awaiting it, so the key handler returns at once.
-        KeyDown+=(_,args)=>{if(args.Key==Avalonia.Input.Key.F5){_=RefreshSelected();args.Handled=true;}else if(args.Key==Avalonia.Input.Key.Delete){DeleteMessage();args.Handled=true;}};
+        Closed+=(_,_)=>{lifetime.Cancel();poll.Stop();afterDarkCancel.Cancel();afterDarkCancel.Dispose();google.Dispose();operation.Dispose();};
+        Closed+=DisposeResponsiveness;
+        // F5 checks mail and the command-key shortcuts write, reply, forward and search; Delete on
+        // the message list is handled by the list itself.
+        base.KeyDown+=OnKeyboardShortcut;
+    }
+
+    // The toolbar, auto-check timer, tray and keyboard handlers of this window.
+    internal void SaveVault()
+    {
+        this.vault.Save(this.accounts);
+    }
+
+    internal IReadOnlyList<MailAccount> GetAccounts()
+    {
+        return this.accounts;
+    }
+
+    internal bool HasSubscription()
+    {
+        return this.HasSubscriptionFeatures;
+    }
+
+    internal void ComposeNewMail()
+    {
+        this.Compose(false, false);
+    }
+
+    internal void CheckOrCancelSync()
+    {
+        // An installation problem takes priority over everything. A running sync is cancelled
+        // rather than started twice.
+        if (this.InstallationProblem is not null)
+        {
+            this.InstallationDialog();
+        }
+        else if (this.syncCancel is not null)
+        {
+            this.syncCancel.Cancel();
+        }
+        else
+        {
+            this.CheckMail(null, true);
+        }
+    }
+
+    internal void ComposeWithModifier()
+    {
+        this.Compose(true, false);
+    }
+
+    internal void ComposeAlternate()
+    {
+        this.Compose(false, true);
+    }
+
+    internal void DeleteSelectedMail()
+    {
+        this.DeleteSelected();
+    }
+
+    internal void OpenContacts()
+    {
+        this.ContactsDialog();
+    }
+
+    internal void OpenNotifierPicker()
+    {
+        this.ChooseNotifier();
+    }
+
+    internal void OpenAppearance()
+    {
+        this.AppearanceDialog();
+    }
+
+    internal void OpenCartoonGallery()
+    {
+        this.CartoonGallery();
+    }
+
+    internal void OnAutoCheckTimer(object a, System.EventArgs b)
+    {
+        // Timed checks are skipped while a sync is running or offline mode is set.
+        if (this.settings.AutoCheck && this.syncCancel is null && !this.settings.Offline)
+        {
+            this.CheckMail(null, false);
+        }
+    }
+
+    internal async void OnStartupAsync(object a, EventArgs b)
+    {
+        await CompositionQa.Entry(this, this.profile);
+    }
+
+    internal Task RunCompositionQa()
+    {
+        return CompositionQa.Entry(this, this.profile);
+    }
+
+    internal Task RunNativeQa()
+    {
+        return NativeQa.Run(this, this.profile);
+    }
+
+    internal void OnWindowClosing(object a, WindowClosingEventArgs e)
+    {
+        // Until closing is set, every close request is cancelled here and turned into a tray
+        // minimise or CloseSafely.
+        if (!this.closing)
+        {
+            e.Cancel = true;
+            if (this.settings.CloseToTray)
+            {
+                this.MinimizeToTaskbar();
+            }
+            else
+            {
+                var ignored = this.CloseSafely();
+            }
+        }
+    }
+
+    internal void OnWindowStateChanged(object a, Avalonia.AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == WindowStateProperty && this.WindowState == WindowState.Minimized)
+        {
+            // Deferred to the dispatcher, so the state is read again after this change
+            // notification finishes.
+            Avalonia.Threading.Dispatcher.UIThread.Post(MinimizeToTrayIfNeeded);
+        }
+    }
+
+    internal void MinimizeToTrayIfNeeded()
+    {
+        // Hides only when the tray has a NativeMenuExporter and the window is still minimised
+        // and not closing.
+        if (!this.closing && this.WindowState == WindowState.Minimized && this.settings.TrayOnlyWhenMinimized && this.tray?.NativeMenuExporter is not null)
+        {
+            this.ShowInTaskbar = false;
+            this.Hide();
+            DiagnosticLog.Event("window.minimize.tray");
+        }
+    }
+
+    internal void DisposeResponsiveness(object a, EventArgs b)
+    {
+        this.responsiveness?.Dispose();
+    }
+
+    internal void OnKeyboardShortcut(object a, Avalonia.Input.KeyEventArgs e)
+    {
+        // F5 checks mail with no modifier required.
+        if (e.Key == Avalonia.Input.Key.F5)
+        {
+            var ignored = this.CheckMail(null, true);
+            e.Handled = true;
+        }
+        else if (Ui.Command(e.KeyModifiers))
+        {
+            switch (e.Key)
+            {
+                case Avalonia.Input.Key.N:
+                    this.Compose();
+                    break;
+                case Avalonia.Input.Key.R:
+                    // Shift with the command key passes true as the second Compose argument.
+                    this.Compose(true, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+                    break;
+                case Avalonia.Input.Key.F:
+                    this.Compose(forward: true);
+                    break;
+                default:
+                    if (e.Key is Avalonia.Input.Key.K)
+                    {
+                        this.search.Focus();
+                    }
+                    else
+                    {
+                        // Unhandled command keys return without setting Handled, so they keep
+                        // propagating.
+                        return;
+                    }
+
+                    break;
+            }
+
+            e.Handled = true;
+        }
     }
 
     Button Tool(string text,string icon,Action action){var b=Ui.Flat("",action);b.Content=ToolContent(text,icon);b.Padding=new(9,3);b.MinWidth=60;Avalonia.Automation.AutomationProperties.SetName(b,text);return b;}

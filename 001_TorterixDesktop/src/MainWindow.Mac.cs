@@ -296,7 +296,7 @@ public sealed partial class MainWindow
         }
         catch (Exception error)
         {
-            DiagnosticLog.Event("mac.activation.failed", error: error);
+            DiagnosticLog.Event("mac.activation.failed", exception: error);
             if (Program.IsQa)
                 File.WriteAllText(
                     Path.Combine(profile, "mac-activation-report.json"),

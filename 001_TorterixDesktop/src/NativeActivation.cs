@@ -68,14 +68,14 @@ internal static class NativeActivation
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception exception) when (exception is IOException or OperationCanceledException or JsonException)
             {
-                DiagnosticLog.Event("activation.listener.retry", error: exception);
+                DiagnosticLog.Event("activation.listener.retry", exception: exception);
                 // Waits a second so repeated failures do not spin.
                 try { await Task.Delay(1000, ct).ConfigureAwait(false); } catch (OperationCanceledException) { break; }
             }
             catch (Exception exception)
             {
                 // Never die silently.
-                DiagnosticLog.Event("activation.listener.failed", error: exception);
+                DiagnosticLog.Event("activation.listener.failed", exception: exception);
                 break;
             }
         }

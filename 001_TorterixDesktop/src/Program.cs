@@ -9,6 +9,11 @@ internal static class Program
 {
     public static string[] Args = [];
     /// <summary>
+    /// The isolated native-qa-* profile folder that QA runs write their reports and captures to;
+    /// null outside QA.
+    /// </summary>
+    public static string? QaFolder => IsQa ? Profile.Resolve(Args) : null;
+    /// <summary>
     /// True when any listed test switch is present, so QA mode can only come from the process
     /// arguments; with no arguments it is false.
     /// </summary>

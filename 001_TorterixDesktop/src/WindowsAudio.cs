@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading;
+using Torterix.Core;
 
 namespace Torterix.Desktop;
 
@@ -124,7 +125,7 @@ static class WindowsAudio
                 Interlocked.Increment(ref errors);
                 // Any failure blocks new typing streams for 3000 ms.
                 Interlocked.Exchange(ref retryAfter, Environment.TickCount64 + 3000);
-                DiagnosticLog.Event("typing.audio-unavailable", error: e);
+                DiagnosticLog.Event("typing.audio-unavailable", exception: e);
             }
             finally { if (player != 0) MacNative.torterix_typing_stop(player); Finished = true; }
         }
