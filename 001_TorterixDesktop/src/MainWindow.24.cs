@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Input;
 using Avalonia.Threading;
 using MimeKit;
 using SkiaSharp;
@@ -22,6 +23,7 @@ public sealed partial class MainWindow : Window
         catalog=CreativeCatalog.Load(Path.Combine(AppContext.BaseDirectory,"assets/catalog.json"));
         creativeLibrary=CreativeLibrary.Load(Path.Combine(AppContext.BaseDirectory,"assets/creative-library.json"));
         notificationSounds=NotificationSounds.Load(AppContext.BaseDirectory);
+        deliveryCollections=(catalog,RetroCollection.Load(Path.Combine(AppContext.BaseDirectory,"assets/notifiers/incredimail-retro/collection.json")));
         // Notifier selection is normalized right after the settings load, before anything below
         // reads it.
         this.profile=profile; store=new(profile); vault=new(profile); accounts=vault.Load(); settings=store.Settings; NormalizeNotifierSelection();
@@ -291,6 +293,17 @@ public sealed partial class MainWindow : Window
         // has been localized once.
         p.Children.Add(new TextBlock{Text=Localization.T(text),FontSize=11,Foreground=letter?Brush.Parse("#294D3E"):Ui.Ink,TextWrapping=Avalonia.Media.TextWrapping.Wrap,MaxWidth=85,TextAlignment=Avalonia.Media.TextAlignment.Center});
         return p;
+    }
+
+    RetroCollection retroCollection=>deliveryCollections.Retro;
+    /// <summary>
+    /// A saved notifier choice that names no character of the catalog (a retired or removed one)
+    /// falls back to the original Butler Bob.
+    /// </summary>
+    void NormalizeNotifierSelection()
+    {
+        if(catalog.Characters.Any(c=>c.Edition==settings.NotifierEdition&&c.Id==settings.Animal))return;
+        settings.NotifierEdition=RetroCollection.Edition;settings.Animal=CreativeAccess.ButlerBobId;store.Settings=settings;
     }
 
     bool AllAccountsSelected=>(accountPicker.SelectedItem as MailAccount)?.Id==AllAccountsId;

@@ -24,6 +24,81 @@ internal static class Ui
     /// </summary>
     public static readonly SolidColorBrush Ink=new(Color.Parse("#25435A")), Muted=new(Color.Parse("#688298")), Line=new(Color.Parse("#CEDDE9")), Blue=new(Color.Parse("#137CB8")), Pale=new(Color.Parse("#F0F6FC")), Coral=new(Color.Parse("#EA6549")), Canvas=new(Colors.White);
     /// <summary>
+    /// Green marks a success and Bad a problem. Teal, Cream and Paper are the quieter surfaces
+    /// and accents of dialogs. Accent and Border are the selected and plain outlines of a choice;
+    /// they and MagpieMuted are the shared brushes above under their other names, so they follow
+    /// the theme.
+    /// </summary>
+    public static readonly SolidColorBrush Green=new(Color.Parse("#2E7D4F")), Bad=new(Color.Parse("#B03D30")), Teal=new(Color.Parse("#236B61")), Cream=new(Color.Parse("#FFF7E6")), Paper=new(Color.Parse("#FFFDF1")), Accent=Blue, Border=Line, MagpieMuted=Muted;
+    /// <summary>
+    /// The platform's command key: Command on macOS and Control elsewhere. Other modifiers, such
+    /// as Shift for "reply all", may be held too unless exact is set.
+    /// </summary>
+    public static bool Command(Avalonia.Input.KeyModifiers modifiers,bool exact=false){var command=OperatingSystem.IsMacOS()?Avalonia.Input.KeyModifiers.Meta:Avalonia.Input.KeyModifiers.Control;return exact?modifiers==command:modifiers.HasFlag(command);}
+    /// <summary>
+    /// A label named by its key, for example "DisplayName": the key's words, localized.
+    /// </summary>
+    public static string L(string key)=>Torterix.Core.Localization.T(System.Text.RegularExpressions.Regex.Replace(key,"(?<=[a-z])(?=[A-Z])"," ").ToLowerInvariant() is var words&&words.Length>0?char.ToUpperInvariant(words[0])+words[1..]:words);
+    /// <summary>Text made safe to place inside HTML.</summary>
+    public static string E(string text)=>System.Net.WebUtility.HtmlEncode(text);
+    public static TextBlock Bold(string text)=>new(){Text=text,FontSize=12,FontWeight=FontWeight.Bold,Foreground=Ink};
+    public static CheckBox Check(string caption,bool value=false)=>new(){Content=caption,IsChecked=value,Foreground=Ink};
+    public static StackPanel Row(params Control[] children){var panel=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};foreach(var child in children)panel.Children.Add(child);return panel;}
+    /// <summary>
+    /// A captioned text box; every edit hands the new text to changed.
+    /// </summary>
+    public static StackPanel Field(string caption,string? value,Action<string> changed){var box=Input(caption,value??"");box.TextChanged+=(_,_)=>changed(box.Text??"");var panel=new StackPanel{Spacing=4};panel.Children.Add(Text(caption,12,Muted));panel.Children.Add(box);return panel;}
+    /// <summary>
+    /// A captioned choice among fixed values; picking one hands it to changed. A value that is not
+    /// among the choices leaves nothing selected.
+    /// </summary>
+    public static StackPanel Combo(string caption,string? value,string[] choices,Action<string> changed){var box=new ComboBox{ItemsSource=choices,SelectedItem=choices.FirstOrDefault(c=>c==value),MinHeight=38,HorizontalAlignment=HorizontalAlignment.Stretch};box.SelectionChanged+=(_,_)=>{if(box.SelectedItem is string choice)changed(choice);};var panel=new StackPanel{Spacing=4};panel.Children.Add(Text(caption,12,Muted));panel.Children.Add(box);return panel;}
+    /// <summary>
+    /// An icon drawn like Icon. With autoSizing it takes the size of its container (a Viewbox)
+    /// instead of a fixed size.
+    /// </summary>
+    public static PathIcon IconGlyph(string name,double size=23,bool autoSizing=false){var icon=Icon(name,size);if(autoSizing){icon.Width=double.NaN;icon.Height=double.NaN;}return icon;}
+    /// <summary>
+    /// A flat icon button that opens the given web address.
+    /// </summary>
+    public static Button IconButton(string url,double size=23){var b=Flat("",()=>WindowsDesktop.Open(url));b.Content=Icon("settings",size);ToolTip.SetTip(b,url);Avalonia.Automation.AutomationProperties.SetName(b,url);return b;}
+    /// <summary>
+    /// Makes any control act as a button: a click (press and release on it) runs action.
+    /// </summary>
+    public static T Clickable<T>(T control,Action action) where T:Control{control.Cursor=new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);control.PointerReleased+=(_,e)=>{if(e.InitialPressMouseButton==Avalonia.Input.MouseButton.Left)action();};return control;}
+    public static Image Logo()=>new(){Source=new Avalonia.Media.Imaging.Bitmap(Path.Combine(AppContext.BaseDirectory,"assets","logo.png")),Width=39,Height=39,HorizontalAlignment=HorizontalAlignment.Left};
+    public enum MessageButtons{Ok,OkCancel}
+    /// <summary>
+    /// A modal message over owner. OK gives true; Cancel or closing the window gives false.
+    /// </summary>
+    public static async Task<bool> MessageAsync(Window owner,string message,string title,MessageButtons buttons=MessageButtons.Ok)
+    {
+        var dialog=new Window{Title=title,Width=460,Height=220,CanResize=false,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Canvas,Foreground=Ink};
+        var text=Text(message);text.TextWrapping=TextWrapping.Wrap;
+        var actions=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8,HorizontalAlignment=HorizontalAlignment.Right};
+        if(buttons==MessageButtons.OkCancel)actions.Children.Add(Button(Torterix.Core.Localization.T("Cancel"),()=>dialog.Close(false)));
+        actions.Children.Add(Button(Torterix.Core.Localization.T("OK"),()=>dialog.Close(true),true));
+        var content=Column(Text(title,18),text,actions);content.Margin=new Thickness(22);dialog.Content=content;
+        return await dialog.ShowDialog<bool>(owner);
+    }
+    /// <summary>
+    /// A modal question over the active window (else the main window) with one button per choice
+    /// plus a cancel button.
+    /// Gives the chosen value, or null for cancel or a closed window.
+    /// </summary>
+    public static async Task<string?> Choose(string title,string message,string cancel,IEnumerable<(string Label,string Value)> choices)
+    {
+        var lifetime=Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+        var owner=lifetime?.Windows.FirstOrDefault(w=>w.IsActive)??lifetime?.MainWindow;
+        var dialog=new Window{Title=title,Width=460,Height=220,CanResize=false,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Canvas,Foreground=Ink};
+        var text=Text(message);text.TextWrapping=TextWrapping.Wrap;
+        var actions=new WrapPanel{HorizontalAlignment=HorizontalAlignment.Right};
+        actions.Children.Add(Button(cancel,()=>dialog.Close(null)));
+        foreach(var (label,value) in choices)actions.Children.Add(Button(label,()=>dialog.Close(value),actions.Children.Count==1));
+        var content=Column(Text(title,18),text,actions);content.Margin=new Thickness(22);dialog.Content=content;
+        return await dialog.ShowDialog<string?>(owner!);
+    }
+    /// <summary>
     /// A null choice is localized as the empty string. Text sizes of 20 and above are drawn
     /// semibold.
     /// </summary>
@@ -80,7 +155,7 @@ internal static class Ui
             if(!seen.Add(control))continue;
             if(control is TextBlock text)Remap(text.Foreground,v=>text.Foreground=v,letter);
             if(control is TemplatedControl tc){Remap(tc.Foreground,v=>tc.Foreground=v,letter);Remap(tc.Background,v=>tc.Background=v,letter);Remap(tc.BorderBrush,v=>tc.BorderBrush=v,letter);}
-            if(control is Border b){Remap(b.Background,v=>b.Background=v,letter);Remap(b.BorderBrush,v=>b.BorderBrush=v,letter);}
+            if(control is Avalonia.Controls.Border b){Remap(b.Background,v=>b.Background=v,letter);Remap(b.BorderBrush,v=>b.BorderBrush=v,letter);}
             // Templated visual children are not walked. Only logical children reachable through
             // Children, Child, Content or Items are visited.
             if(control is Panel panel)foreach(var child in panel.Children)stack.Push(child);
@@ -101,7 +176,7 @@ internal static class Ui
     static void Remap(IBrush? value,Action<IBrush?> apply,(IBrush Ink,IBrush Muted,IBrush Line)p){var mapped=Map(value,p);if(value!=mapped)apply(mapped);}
     /// <summary>Surface separators are part of the palette, not a control style. Sharing one
     /// constant keeps such lines consistent while still letting controls opt in locally.</summary>
-    public static Border LineBorder(Control child,IBrush? background=null)=>new Border{Child=child,BorderBrush=Line,BorderThickness=new Thickness(0,0,0,1),Background=background??Canvas};
+    public static Avalonia.Controls.Border LineBorder(Control child,IBrush? background=null)=>new Avalonia.Controls.Border{Child=child,BorderBrush=Line,BorderThickness=new Thickness(0,0,0,1),Background=background??Canvas};
     /// <summary>
     /// This is read once at type initialization. A missing or malformed icons.json fails the first
     /// use of Ui.

@@ -235,6 +235,7 @@ public sealed class DiagnosticGate
         Interlocked.Exchange(ref held, null)?.Dispose();
         gate.Release();
     }
+    public void Dispose() => gate.Dispose();
 }
 
 // Centralize stall diagnostics here.
