@@ -785,7 +785,7 @@ private sealed class LoginFlow
     public CheckBox start;
     public Window form;
     public TextBlock msg;
-    public fh owner;
+    public LoginFlow login;
     internal void Apply(){
       int imapPort,smtpPort=0;
       try{
@@ -799,10 +799,10 @@ private sealed class LoginFlow
           if(Uri.CheckHostName(host)==UriHostNameType.Unknown)throw new ArgumentException(Localization.T("Enter valid server names."));
         // SMTP STARTTLS follows the port (587 uses it, 465 does not), while IMAP STARTTLS comes
         // from the checkbox.
-        owner.manual=new MailAccount{Email=owner.email.Text.Trim(),Username=username.Text??owner.email.Text,ImapHost=incoming.Text.Trim(),SmtpHost=outgoing.Text.Trim(),ImapPort=imapPort,ImapStartTls=start.IsChecked==true,SmtpPort=smtpPort,SmtpStartTls=smtpPort==587};
+        login.manual=new MailAccount{Email=login.email.Text.Trim(),Username=username.Text??login.email.Text,ImapHost=incoming.Text.Trim(),SmtpHost=outgoing.Text.Trim(),ImapPort=imapPort,ImapStartTls=start.IsChecked==true,SmtpPort=smtpPort,SmtpStartTls=smtpPort==587};
         // Clearing the discovered settings makes the manual account the one the next step uses.
-        owner.found=null;
-        owner.next.Content=Localization.T("Use server settings");
+        login.found=null;
+        login.next.Content=Localization.T("Use server settings");
         form.Close();
       }catch(Exception e){msg.Text=e.Message;}
     }
@@ -812,5 +812,14 @@ private sealed partial class LoginAttempt
 	public MailAccount account;
 
 	public LoginFlow login;
+
+	/// <summary>
+	/// Addresses are compared ignoring case.
+	/// </summary>
+	internal bool IsSameMailbox(MailAccount a) => a.Email.Equals(account.Email, StringComparison.OrdinalIgnoreCase);
+
+	internal Task VerifyConnection() => login.owner.engine.Verify(account, login.cancel.Token);
+
+	internal bool HasSameId(MailAccount a) => a.Id == account.Id;
 }
 }

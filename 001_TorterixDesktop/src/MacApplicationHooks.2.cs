@@ -12,7 +12,7 @@ internal static class MacApplicationHooks
     {
         main.StartMacSystemEvents();
 
-        main.Opened += (_, _) => Dispatcher.UIThread.Post(main.ShowMacUpdateOutcome);
+        main.Opened += (_, _) => Dispatcher.UIThread.Post(() => _ = main.ShowMacUpdateOutcome());
 
         // Activation only works where the lifetime feature exists; elsewhere no handler is
         // attached.

@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window {
                 var message = MailEngine.Compose(account, "friend@example.invalid", "Fictional saved letter", "Available offline");
                 // One saved letter per account, under INBOX uid 1. That makes four stored
                 // messages, three of them outside the local-only archive.
-                using var raw = new MemoryStream(); message.WriteTo(raw); store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray());
+                using var raw = new MemoryStream(); message.WriteTo(raw); store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray(), false, false);
             }
             // The delays give layout and the flyout time to render before the visual tree is
             // searched.

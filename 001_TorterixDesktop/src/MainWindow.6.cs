@@ -131,7 +131,7 @@ public sealed partial class MainWindow : Window
             };
             using var raw = new MemoryStream();
             message.WriteTo(raw);
-            string? id = store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray(), false);
+            string? id = store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray(), false, false);
             // Hash of the raw message as saved, compared at the end to prove that viewing never
             // rewrites it.
             var original = SHA256.HashData(raw.ToArray());

@@ -167,6 +167,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     static readonly PackPreview[] HollywoodPreviews = JsonSerializer.Deserialize<PackPreview[]>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "assets/pack-previews/hollywood.json")), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
 
+    /// <summary>
+    /// The checks gathered by a run whose Assert and Check below record into it.
+    /// </summary>
+    struct QaReport { public List<string> checks; }
+    struct PolishReport { public List<string> checks; }
+
     static void Assert(bool value, string name, ref QaReport report)
     {
         // The check throws before recording, so the report lists only checks that passed. The same

@@ -16,7 +16,28 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class SignatureEditor
     {
-        internal bool DefaultApplies(MailAccount a) => a.Id == (accountId ?? hks.Active?.Id) && !a.LocalOnly;
+        public MainWindow owner;
+        public string? accountId;
+        public Action<EmailSignature>? insert;
+        public Window dialog;
+        public EmailSignature? selected;
+        public bool loading, busy, closed;
+        public int previousMode;
+        public ListBox list;
+        public TextBox name, text;
+        public ComboBox mode, account, fonts, sizes, colours;
+        public SignatureRichEditor rich;
+        public Border editorBorder, preview;
+        public CheckBox autoNew, autoReplies;
+        public TextBlock error, imageHint;
+        public NativeHtmlView? previewView;
+        public WrapPanel toolbar, imageTools;
+        public NumericUpDown width;
+        public DispatcherTimer debounce;
+        public IBrush ink, muted;
+        public string[] palette;
+
+        internal bool DefaultApplies(MailAccount a) => a.Id == (accountId ?? owner.Active?.Id) && !a.LocalOnly;
 
         internal void ShowError(Exception ex) { if (!closed) error.Text = ex.Message; }
 
@@ -86,7 +107,7 @@ public sealed partial class MainWindow : Window
         {
             // Boxes are ticked only when this mailbox's default points to the signature being
             // edited; any other pairing shows both unchecked.
-            var item = hks.settings.SignatureDefaults.FirstOrDefault(d => d.AccountId == (account.SelectedItem as MailAccount)?.Id && d.SignatureId == selected?.Id);
+            var item = owner.settings.SignatureDefaults.FirstOrDefault(d => d.AccountId == (account.SelectedItem as MailAccount)?.Id && d.SignatureId == selected?.Id);
             autoNew.IsChecked = item?.NewMessages ?? false;
             autoReplies.IsChecked = item?.Replies ?? false;
         }
@@ -128,7 +149,7 @@ public sealed partial class MainWindow : Window
         internal void Refresh()
         {
             list.Items.Clear();
-            foreach (var item in hks.settings.Signatures)
+            foreach (var item in owner.settings.Signatures)
             {
                 var panel = Ui.Column(Ui.Text(item.Name, 14, ink), Ui.Text(item.Format == "html" ? Localization.T("Formatted signature") : Localization.T("Written signature"), 11, muted));
                 panel.Spacing = 4;
@@ -136,7 +157,7 @@ public sealed partial class MainWindow : Window
             }
             // Rebuilding the list drops the selection, so it is found again by Id.
             if (selected != null) list.SelectedItem = list.Items.OfType<ListBoxItem>().FirstOrDefault(i => (i.Tag as EmailSignature)?.Id == selected.Id);
-            if (hks.settings.Signatures.Count == 0)
+            if (owner.settings.Signatures.Count == 0)
             {
                 var handwriting = Ui.Text(Localization.T("Every letter deserves\na lovely ending.\n\nCreate your first signature."), 13, muted);
                 handwriting.TextWrapping = TextWrapping.Wrap;
@@ -170,30 +191,30 @@ public sealed partial class MainWindow : Window
                 { error.Text = Localization.T("Give your signature a name and add your words or an image."); return null; }
                 // Names must be unique, ignoring case; comparing with the same Id lets a signature
                 // be saved again under its own name.
-                if (hks.settings.Signatures.Any(s => s.Id != item.Id && s.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)))
+                if (owner.settings.Signatures.Any(s => s.Id != item.Id && s.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)))
                 { error.Text = Localization.T("Choose a different name for this signature."); return null; }
                 // HTML content is stored as the output of Signatures.Html rather than as the raw
                 // markup that was entered.
                 if (item.Format == "html") item = item with { Content = Signatures.Html(item, false, false) };
                 // Remove then add so saving an existing Id replaces it instead of adding a
                 // duplicate entry.
-                hks.settings.Signatures.RemoveAll(s => s.Id == item.Id);
-                hks.settings.Signatures.Add(item);
+                owner.settings.Signatures.RemoveAll(s => s.Id == item.Id);
+                owner.settings.Signatures.Add(item);
                 if (account.SelectedItem is MailAccount mailbox)
                 {
-                    var existing = hks.settings.SignatureDefaults.FirstOrDefault(d => d.AccountId == mailbox.Id);
+                    var existing = owner.settings.SignatureDefaults.FirstOrDefault(d => d.AccountId == mailbox.Id);
                     // Each mailbox holds at most one default entry, so any earlier entry is
                     // replaced even when it pointed to another signature.
                     if (autoNew.IsChecked == true || autoReplies.IsChecked == true)
                     {
-                        hks.settings.SignatureDefaults.RemoveAll(d => d.AccountId == mailbox.Id);
-                        hks.settings.SignatureDefaults.Add(new SignatureDefault(mailbox.Id, item.Id,
+                        owner.settings.SignatureDefaults.RemoveAll(d => d.AccountId == mailbox.Id);
+                        owner.settings.SignatureDefaults.Add(new SignatureDefault(mailbox.Id, item.Id,
                             autoNew.IsChecked == true, autoReplies.IsChecked == true));
                     }
-                    else if (existing?.SignatureId == item.Id) hks.settings.SignatureDefaults.RemoveAll(d => d.AccountId == mailbox.Id);
+                    else if (existing?.SignatureId == item.Id) owner.settings.SignatureDefaults.RemoveAll(d => d.AccountId == mailbox.Id);
                 }
                 // Assigning the store's Settings is the step that persists the change.
-                hks.store.Settings = hks.settings;
+                owner.store.Settings = owner.settings;
                 selected = item;
                 Refresh(); error.Text = Localization.T("Signature saved. Ready for your next little hello."); return item;
             }
@@ -224,7 +245,7 @@ public sealed partial class MainWindow : Window
 
         internal async void AddLink()
         {
-            var prompt = hks.Dialog(Localization.T("Add a signature link"), 470, 200);
+            var prompt = owner.Dialog(Localization.T("Add a signature link"), 470, 200);
             var url = Ui.Input("https://example.com");
             var ok = Ui.Button(Localization.T("Insert link"), () => { try { rich.Link(url.Text ?? ""); prompt.Close(); } catch (Exception ex) { error.Text = ex.Message; } });
             prompt.Content = Ui.Column(Ui.Text(Localization.T("Where should this link go?"), 18), url, ok); ((StackPanel)prompt.Content!).Margin = new Thickness(20);
@@ -272,10 +293,10 @@ public sealed partial class MainWindow : Window
             // while busy.
             if (selected == null || busy) return;
             var id = selected.Id;
-            hks.settings.Signatures.RemoveAll(s => s.Id == id);
+            owner.settings.Signatures.RemoveAll(s => s.Id == id);
             // Also remove mailbox defaults that point to the deleted signature.
-            hks.settings.SignatureDefaults.RemoveAll(s => s.SignatureId == id);
-            hks.store.Settings = hks.settings; Select(null); Refresh();
+            owner.settings.SignatureDefaults.RemoveAll(s => s.SignatureId == id);
+            owner.store.Settings = owner.settings; Select(null); Refresh();
         }
 
         internal void Choose(object? sender, SelectionChangedEventArgs e)

@@ -3,7 +3,10 @@ public sealed partial class MainWindow:Window
 {
  private sealed partial class lm
  {
-  internal Task Deliver()=>fio.fhv.fgv.engine.Deliver(extra,fio.dormant,default);
+  public MainWindow window;
+  public MailAccount extra;
+  public Outgoing dormant;
+  internal Task Deliver()=>window.engine.Deliver(extra,dormant,default);
  }
 
  private sealed class AfterDarkChecks
@@ -253,9 +256,9 @@ public sealed partial class MainWindow:Window
   }
   internal void Click(Window w,string name)
   {
-   var button=bxu(w,name);
+   var button=Button(w,name);
    Check(button.IsEffectivelyEnabled,name+" is enabled");
-   button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+   button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
   }
   internal async Task Capture(Window w,string name)
   {
@@ -282,14 +285,14 @@ public sealed partial class MainWindow:Window
    response.EnsureSuccessStatusCode();
    return Torterix.Core.Json.Read<Dictionary<string,long>>(await response.Content.ReadAsStringAsync());
   }
-  internal bool CodeSent()=>File.Exists(local.CodeFile)&&bxt(dialog).Contains("Check your email");
-  internal bool WrongCodeShown()=>bxu(dialog,"Verify account").IsEffectivelyEnabled&&bxt(dialog).Contains("That code does not match");
-  internal bool Verified()=>screenshots.window.membership.SignedIn&&bxt(dialog).Contains("Account verified");
-  internal bool SignedIn()=>bxt(dialog).Contains("You are signed in")&&bxu(dialog,"Refresh licence").IsEffectivelyEnabled;
+  internal bool CodeSent()=>File.Exists(local.CodeFile)&&Texts(dialog).Contains("Check your email");
+  internal bool WrongCodeShown()=>Button(dialog,"Verify account").IsEffectivelyEnabled&&Texts(dialog).Contains("That code does not match");
+  internal bool Verified()=>screenshots.window.membership.SignedIn&&Texts(dialog).Contains("Account verified");
+  internal bool SignedIn()=>Texts(dialog).Contains("You are signed in")&&Button(dialog,"Refresh licence").IsEffectivelyEnabled;
   internal bool GrantApplied()=>File.Exists(Path.Combine(flow,"grant-applied.json"));
-  internal bool PaidLicence()=>screenshots.window.membership.Paid&&screenshots.window.InstallationProblem==null&&bxu(dialog,"Refresh licence").IsEffectivelyEnabled;
+  internal bool PaidLicence()=>screenshots.window.membership.Paid&&screenshots.window.InstallationProblem==null&&Button(dialog,"Refresh licence").IsEffectivelyEnabled;
   internal bool GrantRevoked()=>File.Exists(Path.Combine(flow,"grant-revoked.json"));
-  internal bool LicenceRevoked()=>!screenshots.window.membership.Paid&&screenshots.window.InstallationProblem!=null&&bxu(dialog,"Refresh licence").IsEffectivelyEnabled;
+  internal bool LicenceRevoked()=>!screenshots.window.membership.Paid&&screenshots.window.InstallationProblem!=null&&Button(dialog,"Refresh licence").IsEffectivelyEnabled;
  }
 
  private sealed partial class na
@@ -315,7 +318,7 @@ public sealed partial class MainWindow:Window
    }
    if(name.StartsWith("about-"))
    {
-    opened.GetVisualDescendants().OfType<Button>().Single(b=>Equals(b.Content,Localization.T("Help & support"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    opened.GetVisualDescendants().OfType<Button>().Single(b=>Equals(b.Content,Localization.T("Help & support"))).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     await Task.Delay(180);
     var help=opened.OwnedWindows.Single(w=>w.Title==Localization.T("Mac help…"));
     Check(help.IsVisible,"About help opens the Mac guide above its owner");

@@ -35,7 +35,7 @@ internal static class NativeUpdateQa
             byte[] raw;
             // The same serialized bytes back both the stored message and the outbox entry.
             using (var memory = new MemoryStream()) { message.WriteTo(memory); raw = memory.ToArray(); }
-            before.SaveMessage(account, "INBOX", 1, "17", message, raw);
+            before.SaveMessage(account, "INBOX", 1, "17", message, raw, false, false);
             // Resume requires exactly one outbox entry that is still "accepted", so a resend or a
             // duplicate fails the run.
             before.Queue(new("accepted", account.Id, raw, "accepted", "Already sent. Never resend."));
