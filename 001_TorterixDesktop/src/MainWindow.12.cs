@@ -169,6 +169,13 @@ public sealed partial class MainWindow : Window
     private async Task RunCorporateQa()
     {
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        Button CorporateQaButton(Window window, string caption) => window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, caption));
+        void CorporateQaClick(Window window, string caption) => CorporateQaButton(window, caption).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         try
         {
             var order = new Core.CorporateOrder("cs_fixture", "Example Studio", "team@example.invalid",
@@ -188,12 +195,12 @@ public sealed partial class MainWindow : Window
             membershipBillingOpenedForQa = url => opened = url;
             corporateSignedInForQa = false;
             var first = CorporateSettings();
-            await Wait(() => CorporateQaExists);
+            await UntilAvailable(() => CorporateQaExists);
             // Short pause so the dialog finishes layout before its text and images are read.
             await Task.Delay(80);
             var dialog = corporateDialog!;
-            Check(QaText(dialog).Contains("US$249 · one time"), "Native corporate window shows the approved one-time fee");
-            Check(QaText(dialog).Contains("Three letterheads. Five complete e-cards. Ten matching stickers."),
+            Check(Texts(dialog).Contains("US$249 · one time"), "Native corporate window shows the approved one-time fee");
+            Check(Texts(dialog).Contains("Three letterheads. Five complete e-cards. Ten matching stickers."),
                 "Native window explains all 18 custom deliverables");
             Check(!((InputElement?)CorporateQaButton(dialog, "Order corporate design · US$249 one time"))!.IsEnabled,
                 "Unsigned customers cannot start checkout");
@@ -206,9 +213,9 @@ public sealed partial class MainWindow : Window
             await first;
             corporateSignedInForQa = true;
             var second = CorporateSettings();
-            await Wait(() => CorporateQaExists);
+            await UntilAvailable(() => CorporateQaExists);
             var window = corporateDialog!;
-            await Wait(() => window.GetVisualDescendants().OfType<TabControl>().Any());
+            await UntilAvailable(() => window.GetVisualDescendants().OfType<TabControl>().Any());
             // Selects the first tab, which holds the order form, before looking up its text boxes.
             // Single fails if a name is missing or repeated.
             window.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 0;
@@ -219,7 +226,7 @@ public sealed partial class MainWindow : Window
             window.GetVisualDescendants().OfType<TextBox>().Single(x => x.Name == "CorporateBrief")
                 .Text = "Navy and cream. Three letterheads and five complete cards.";
             CorporateQaClick(window, "Order corporate design · US$249 one time");
-            await Wait(() => BusyDialog.HasVisibleDialog);
+            await UntilAvailable(() => BusyDialog.HasVisibleDialog);
             Check(opened!.Host == "checkout.stripe.com", "Only a trusted Stripe checkout is opened");
             Check(submitted?.Business == "Example Studio" && submitted.Brief.Contains("complete cards"),
                 "Native form submits the customer's actual design brief");
@@ -231,8 +238,8 @@ public sealed partial class MainWindow : Window
             // expected to show the review stage.
             order = order with { Stage = "review", Note = "Your three paper designs are ready for review." };
             CorporateQaClick(window, "Refresh orders");
-            await Wait(() => QaText(window).Contains("Ready for your review"));
-            Check(QaText(window).Contains("Ready for your review"),
+            await UntilAvailable(() => Texts(window).Contains("Ready for your review"));
+            Check(Texts(window).Contains("Ready for your review"),
                 "Admin progress and customer note appear in the app");
             var pack = new Core.StationeryPack("TORTERIX.StationeryPack", 1, "corporate-mac-fixture", "Mac company paper",
                 "Example Studio", "1.0.0", "Synthetic downloaded company paper.",
@@ -250,10 +257,10 @@ public sealed partial class MainWindow : Window
                 DeliveryUrl = "https://messenger.cymedex.com/releases/TORTERIX-Corporate-example-studio-Setup-1.0.0.exe",
                 DeliverySha256 = new('a', 64), DeliveredAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
             CorporateQaClick(window, "Refresh orders");
-            await Wait(() => ((InputElement?)CorporateQaButton(window, "Download your finished pack"))!.IsEnabled);
+            await UntilAvailable(() => ((InputElement?)CorporateQaButton(window, "Download your finished pack"))!.IsEnabled);
             Check(((InputElement?)CorporateQaButton(window, "Download your finished pack"))!.IsEnabled,
                 "Completed corporate order exposes its delivery action");
-            Check(QaText(window).Contains("SHA-256:"), "Customer can see the delivery checksum");
+            Check(Texts(window).Contains("SHA-256:"), "Customer can see the delivery checksum");
             await NativeQa.Capture(window, profile, "corporate-delivered");
             // Shrinks the window so the capture shows the scrolling layout at 650 by 650.
             window.Width = 650;
@@ -267,9 +274,9 @@ public sealed partial class MainWindow : Window
             if (OperatingSystem.IsMacOS())
             {
                 CorporateQaClick(window, "Download your finished pack");
-                await Wait(() => window.OwnedWindows.Any(w => w.Title == "Install company stationery"));
+                await UntilAvailable(() => window.OwnedWindows.Any(w => w.Title == "Install company stationery"));
                 CreativeQa.Click(window.OwnedWindows.Single(w => w.Title == "Install company stationery"), "Install designs");
-                await Wait(() => downloads == 1);
+                await UntilAvailable(() => downloads == 1);
                 Check(downloads == 1 && store.Settings.CustomStationery.Single(
                     stationery => stationery.ExportedFrom == "Example Studio").PackVersion == pack.Version,
                     "Mac corporate download verifies and installs the actual delivered pack through customer review");

@@ -24,6 +24,19 @@ public sealed partial class MainWindow : Window
     private async Task RunDraftsQa()
     {
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task WaitFor(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), name);
+        }
+        List<LocalMailEntry> LocalMessages() => localMailTable?.ItemsSource?.Cast<LocalMailEntry>().ToList() ?? new List<LocalMailEntry>();
+        Button FindAction(Control root, string name) => root.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == name);
         try
         {
             var first = new MailAccount { Id = "draft-first", Email = "first@example.invalid" };
@@ -105,8 +118,8 @@ public sealed partial class MainWindow : Window
             var otherEditor = draftEditors["b"];
             // This simulates the OS hiding owned windows while Avalonia still reports them
             // visible. Resuming must detect the native hidden state, not just IsVisible.
-            Check(HideWritingWindowsNatively(), "Windows hides both owned writing windows");
-            await WaitFor(() => replyEditor.IsVisible && IsWindowHiddenNatively(replyEditor.TryGetPlatformHandle()!.Handle),
+            Check(QaShowOwnedWindows(TryGetPlatformHandle()!.Handle, false), "Windows hides both owned writing windows");
+            await WaitFor(() => replyEditor.IsVisible && !IsDraftWindowVisible(replyEditor.TryGetPlatformHandle()!.Handle),
                 "The owned window can be hidden by Windows while Avalonia still considers it visible");
             Click(localPreviewPanel, "Continue writing");
             await WaitFor(() => replyEditor.IsVisible && replyEditor.WindowState == WindowState.Normal,
@@ -114,7 +127,7 @@ public sealed partial class MainWindow : Window
             await WaitFor(() => accounts.Count == 2 && replyEditor.TryGetPlatformHandle() is not null,
                 "The selected reply becomes the active writing window");
             // Only the selected draft's window is restored. Draft "b" stays natively hidden.
-            Check(!IsWindowHiddenNatively(otherEditor.TryGetPlatformHandle()!.Handle),
+            Check(IsDraftWindowVisible(otherEditor.TryGetPlatformHandle()!.Handle),
                 "Resuming the reply leaves the other hidden draft alone");
             replyEditor.WindowState = WindowState.Minimized;
             await WaitFor(() => replyEditor.WindowState == WindowState.Minimized,
@@ -253,7 +266,7 @@ public sealed partial class MainWindow : Window
                                 && FolderRow(folder).GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "1"),
                 "Saving in the composer immediately updates the sidebar and menu");
             composer.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Send")
-                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             // Sending while offline moves the draft into the outbox. The draft count drops to 0
             // and one queued item appears.
             await WaitFor(() => LocalMessages().Count == 0 && store.Outbox().Count == 1,
@@ -340,6 +353,11 @@ public sealed partial class MainWindow : Window
         "AI Spam Guardian" => "Screen new messages on this computer and teach the Guardian which senders belong in your inbox.",
         _ => "This feature is included with an TORTERIX membership."
     });
+
+    /// <summary>
+    /// The active window among root and the windows it owns, or null when none of them is active.
+    /// </summary>
+    static Window? ActiveWindow(Window root) => root.IsActive ? root : root.OwnedWindows.Select(ActiveWindow).FirstOrDefault(w => w is not null);
 
     internal async Task OfferUpgrade(string featureName)
     {

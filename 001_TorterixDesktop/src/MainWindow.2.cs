@@ -10,6 +10,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MailKit;
+using MailFolder = Torterix.Core.MailFolder;
 using MimeKit;
 using System.IO.Compression;
 
@@ -92,6 +93,30 @@ public sealed partial class MainWindow : Window {
     /// </summary>
     async Task RunAccountSyncQa() {
         var checks = new List<string>();
+        void RecordCheck(bool value, string name)
+        {
+            // A failed check throws at once with the check name as the message; only passing names
+            // are appended, so checks lists successes in order.
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        // Polls up to 300 times at 25 ms, about 7.5 s, then records the final reading, so a
+        // condition that is still false throws with its name.
+        async Task WaitForCondition(Func<bool> predicate, string name)
+        {
+            for (int i = 0; i < 300 && !predicate(); i++) await Task.Delay(25);
+            RecordCheck(predicate(), name);
+        }
+        // A stand-in listener that never finishes unless it is cancelled, so the checks can see
+        // whether pausing retires it.
+        AccountListener StartAccountListener2(string id)
+        {
+            var stop = new CancellationTokenSource();
+            var listener = new AccountListener(stop, Task.Delay(-1, stop.Token));
+            accountListeners[id] = listener;
+            watchTasks.Add(listener.Work);
+            return listener;
+        }
         try {
             var personal = new MailAccount { Id = "pause-personal", Name = "Personal", Email = "personal@example.invalid", Provider = "google" };
             var work = new MailAccount { Id = "pause-work", Name = "Work", Email = "work@example.invalid", Provider = "microsoft" };
@@ -112,7 +137,7 @@ public sealed partial class MainWindow : Window {
             // searched.
             ShowWorkspace(); await Task.Delay(160);
             var sync = this.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Sync accounts");
-            sync.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent)); await Task.Delay(150);
+            sync.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); await Task.Delay(150);
             var panel = (Control)accountSyncFlyout!.Content!;
             // Switches are keyed by their Tag, which is expected to be the account Id.
             var toggles = panel.GetVisualDescendants().OfType<ToggleSwitch>().ToDictionary(t => (string)t.Tag!);
@@ -122,23 +147,23 @@ public sealed partial class MainWindow : Window {
                 "An offline archive cannot accidentally be switched into syncing");
             toggles[personal.Id].IsChecked = false; await WaitForCondition(() => personal.SyncPaused, "Turning off Personal pauses only that account");
             toggles[work.Id].IsChecked = false; await WaitForCondition(() => work.SyncPaused, "A second account can be paused independently");
-            RecordCheck(AccountChecks.Receiving(accounts).Select(a => a.Id).SequenceEqual([family.Id]),
+            RecordCheck(Torterix.Core.AccountChecks.Receiving(accounts).Select(a => a.Id).SequenceEqual([family.Id]),
                 "Scheduled checks select only the remaining enabled account across Google, Microsoft and IMAP");
             var afterRestart = vault.Load();
             RecordCheck(afterRestart.Single(a => a.Id == personal.Id).SyncPaused && afterRestart.Single(a => a.Id == work.Id).SyncPaused && !afterRestart.Single(a => a.Id == family.Id).SyncPaused,
                 "Pause preferences survive encrypted account-vault reload without changing credentials");
             var visited = new List<string>();
-            var report = await AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1)); });
+            var report = await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
             RecordCheck(report.Checked == 1 && report.Failures.Count == 0 && visited.SequenceEqual([family.Id]), "A mail-check cycle skips paused accounts without connection errors");
             // A targeted check naming a paused account must still visit nothing.
-            visited.Clear(); await AccountChecks.Run(accounts, personal.Id, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1)); });
+            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, personal.Id, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
             RecordCheck(visited.Count == 0, "A stale arrival notification cannot restart a paused account");
             // Any network or sign-in attempt increments the counter, so zero proves that paused
             // accounts never reach the network.
             var networkAttempts = 0; engine.NetworkAccessPolicy = () => { networkAttempts++; return "Paused account was still contacted"; };
             foreach (var provider in new[] { "google", "microsoft", "imap" }) {
                 var paused = new MailAccount { Id = "guard-" + provider, Provider = provider, SyncPaused = true };
-                await engine.Sync(paused);
+                await engine.Sync(paused, null, default);
                 // The listener callback throws if it is ever invoked for a paused account.
                 await engine.Watch(paused, () => throw new Exception("Paused listener fired"), default);
             }
@@ -154,11 +179,11 @@ public sealed partial class MainWindow : Window {
             using var bitmap = new RenderTargetBitmap(new PixelSize((int)layer.Bounds.Width, (int)layer.Bounds.Height));
             bitmap.Render(layer); bitmap.Save(Path.Combine(profile, "account-sync-quick-switches.png"));
             accountSyncFlyout!.Hide(); await SetAccountSync(personal, true);
-            RecordCheck(!personal.SyncPaused && AccountChecks.CanReceive(personal) && resumedAccountSync.Contains(personal.Id),
+            RecordCheck(!personal.SyncPaused && Torterix.Core.AccountChecks.CanReceive(personal) && resumedAccountSync.Contains(personal.Id),
                 "Resuming marks the account for a full-folder check from its saved sync state");
             var personalListener = StartAccountListener2(personal.Id); var familyListener = StartAccountListener2(family.Id);
             var downloadStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); visited.Clear();
-            var running = AccountChecks.Run(accounts, null, async (account, token) => {
+            var running = Torterix.Core.AccountChecks.Run(accounts, null, async (account, token) => {
                 visited.Add(account.Id);
                 return await RunPausableAccountCheck(account, token, async _ => {
                     await downloadStarted.Task; return new AccountCheckResult(0, 0, false);
@@ -169,12 +194,12 @@ public sealed partial class MainWindow : Window {
             RecordCheck(personalListener.Work.IsCompleted && !familyListener.Work.IsCompleted && accountListeners.ContainsKey(family.Id), "Pausing stops only the selected background listener while another account remains connected");
             RecordCheck(interrupted.Checked == 1 && interrupted.Failures.Count == 0 && visited.SequenceEqual([personal.Id, family.Id]), "An active account download is cancelled and the same cycle continues checking the other enabled account");
             await StopAccountListener(family.Id); personal.SyncPaused = false; work.SyncPaused = false; family.SyncPaused = false;
-            visited.Clear(); await AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1)); });
+            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
             RecordCheck(visited.SequenceEqual([personal.Id, family.Id]), "Pausing an account waiting its turn prevents it from connecting later in the current cycle");
             using var cancelled = new CancellationTokenSource();
             // Here the shared token is cancelled, not the account paused. The resulting
             // OperationCanceledException must reach the caller.
-            var cancellation = RunPausableAccountCheck(personal, cancelled.Token, token => { cancelled.Cancel(); token.ThrowIfCancellationRequested(); return Task.FromResult(new AccountCheckResult()); });
+            var cancellation = RunPausableAccountCheck(personal, cancelled.Token, token => { cancelled.Cancel(); token.ThrowIfCancellationRequested(); return Task.FromResult(new AccountCheckResult(0, 0)); });
             var propagated = false; try { await cancellation; } catch (OperationCanceledException) { propagated = true; }
             RecordCheck(propagated, "Global cancellation still propagates instead of being mistaken for an individual pause");
             await SetAccountSync(personal, false); await SetAccountSync(family, false);
@@ -185,7 +210,7 @@ public sealed partial class MainWindow : Window {
             // run.
             store.EnqueueAction(new PendingAction("paused-read", personal.Id, uiLetter.Id, "read", null, true, DateTimeOffset.UtcNow, "queued", ""));
             await engine.RunActions(accounts); RecordCheck(store.Actions.Single(a => a.Id == "paused-read").Status == "queued", "Server changes for a paused account wait safely until syncing resumes");
-            var draft = new Draft("paused-sender", personal.Id, "friend@example.invalid", "Explicitly queued letter", "Sending stays independent of receiving");
+            var draft = new Draft("paused-sender", personal.Id, "friend@example.invalid", "Explicitly queued letter", "Sending stays independent of receiving", []);
             var composed = MailEngine.Compose(personal, draft, catalog.Html(draft));
             QueueDelivery(personal, composed, draft.Id);
             RecordCheck(store.Outbox().Count == 1 && store.Outbox().Single().Status == "queued", "Pausing receiving does not prevent the user from composing and queuing a message");

@@ -14,6 +14,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using MailKit;
+using MailFolder = Torterix.Core.MailFolder;
 using MailKit.Security;
 using MimeKit;
 using DataGridControl = Avalonia.Controls.DataGrid;
@@ -26,7 +27,7 @@ public sealed partial class MainWindow : Window
     {
         // Holding the shared operation lock keeps other mailbox operations from running while the
         // queued item is read, copied into Drafts and cancelled.
-        await operation.WaitAsync(default, nameof(ReturnOutgoingToDrafts));
+        await operation.WaitAsync(default(CancellationToken), nameof(ReturnOutgoingToDrafts));
         try
         {
             Outgoing? item = store.GetOutgoing(id);
@@ -83,6 +84,25 @@ public sealed partial class MainWindow : Window
 
     async System.Threading.Tasks.Task RunLocalMailboxQa(List<string> checks, List<string> images)
     {
+        void Require(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task RuntimeCheck(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Require(ready(), name);
+        }
+        List<LocalMailEntry> LocalMailRows() => localMailTable?.ItemsSource?.Cast<LocalMailEntry>().ToList() ?? new List<LocalMailEntry>();
+        async Task CaptureScreenshot(string name)
+        {
+            // The short delay lets layout and rendering settle before the capture.
+            await Task.Delay(100);
+            await NativeQa.Capture(this, profile, name, 1);
+            images.Add(name + ".png");
+        }
         MailAccount jamie = new() { Id = "draft-jamie", Name = "Jamie", Email = "jamie@example.invalid" };
         MailAccount morgan = new() { Id = "draft-morgan", Name = "Morgan", Email = "morgan@example.invalid" };
         accounts = [jamie, morgan];

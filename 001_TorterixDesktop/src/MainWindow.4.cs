@@ -152,7 +152,7 @@ public sealed partial class MainWindow : Window
             var current = accounts.ToList();
             // The worker polls the interaction counter through Volatile.Read because the UI thread
             // changes it.
-            detected = await Task.Run(() => AccountChecks.Receiving(current)
+            detected = await Task.Run(() => Torterix.Core.AccountChecks.Receiving(current)
                 .SelectMany(account => new AiSpamWorkflow(store).Process(account, current, lifetime.Token,
                     () => Volatile.Read(ref interactiveMailActions) > 0).Detected)
                 .ToList());

@@ -54,6 +54,17 @@ public sealed partial class MainWindow : Window
  private async Task RunAttachmentFilesQa()
  {
   var checks = new List<string>();
+  void Ensure(bool value, string name)
+  {
+   if (!value) throw new Exception(name);
+   checks.Add(name);
+  }
+  async Task RunUntil(Func<bool> ready, string name)
+  {
+   // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+   for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+   Ensure(ready(), name);
+  }
   try
   {
    settings = new UserSettings { Offline = true, Sound = false, AutoCheck = false, CheckOnStartup = false, LiveListening = false, AutomaticUpdates = false, AutoMarkRead = false, SetupComplete = true };
@@ -80,25 +91,25 @@ public sealed partial class MainWindow : Window
     }
     pdfDocument.Close();
    }
-   using var pdf = AttachmentFile("Three-page document.pdf", pdfBytes.ToArray(), "application/pdf");
+   using var pdf = Attachment("Three-page document.pdf", pdfBytes.ToArray(), "application/pdf");
    var pdfView = new PdfAttachmentPreview(pdf, (_, _, _) => Task.CompletedTask);
    pdfView.Show(this);
    await RunUntil(() => pdfView.Busy is false && pdfView.Problem.Length == 0 && pdfView.PageCount == 3, "A real three-page PDF renders inside TORTERIX from memory");
    Ensure(pdfView.PageCount == 3 && pdfView.Page == 0, "PDF page count and initial page are correct");
    await NativeQa.Capture(pdfView, profile, "pdf-preview");
-   Button(pdfView, "Next page");
+   Click(pdfView, "Next page");
    await RunUntil(() => pdfView.Busy is false && pdfView.Page == 1, "Next page renders the second PDF page");
-   Button(pdfView, "Previous page");
+   Click(pdfView, "Previous page");
    await RunUntil(() => pdfView.Busy is false && pdfView.Page == 0, "Previous page returns to the first PDF page");
    var originalZoom = pdfView.Zoom;
-   Button(pdfView, "Zoom in");
+   Click(pdfView, "Zoom in");
    await RunUntil(() => pdfView.Busy is false && pdfView.Zoom > originalZoom, "PDF zoom rerenders the page");
-   Button(pdfView, "Fit to window");
+   Click(pdfView, "Fit to window");
    await RunUntil(() => pdfView.Busy is false && pdfView.Problem.Length == 0, "PDF fit-to-window rerenders cleanly");
    pdfView.Navigate(1);
    pdfView.Close();
    Ensure(pdfView.IsVisible is false, "Closing while a PDF render is queued does not leave a window");
-   using (var bad = AttachmentFile("Broken.pdf", "bad PDF"u8.ToArray(), "application/pdf"))
+   using (var bad = Attachment("Broken.pdf", "bad PDF"u8.ToArray(), "application/pdf"))
    {
     var badView = new PdfAttachmentPreview(bad, (_, _, _) => Task.CompletedTask);
     badView.Show(this);
@@ -108,43 +119,43 @@ public sealed partial class MainWindow : Window
 
    var notesName = "Notes.txt";
    byte[] notes = "A readable attachment.\nSecond line: café ไทย."u8.ToArray();
-   using (var text = AttachmentFile(notesName, notes, "text/plain"))
+   using (var text = Attachment(notesName, notes, "text/plain"))
    {
     var notesStream = AttachmentPreviewData.Read(text);
     Ensure(AttachmentPreviewData.Text(text, notesStream).Contains("café ไทย"), "Unicode text attachments preview without losing characters");
     var htmlName = "Page.html";
     var htmlBytes = "<script>fetch('https://example.invalid')</script><p>Document text</p>"u8.ToArray();
-    using var html = AttachmentFile(htmlName, htmlBytes, "text/html");
+    using var html = Attachment(htmlName, htmlBytes, "text/html");
     var htmlView = new AttachmentPreviewWindow(html, (_, _, _) => Task.CompletedTask);
     htmlView.Show(this);
     await RunUntil(() => htmlView.Ready || htmlView.Problem.Length > 0, "HTML attachments open as inert source text");
     var htmlTextBox = htmlView.GetVisualDescendants().OfType<TextBox>().Single();
     Ensure(htmlTextBox.Text!.Contains("<script>"), "Attached HTML is never executed or allowed to fetch remote resources");
     htmlView.Close();
-    byte[] docBytes = ZipBytes(("word/document.xml", "<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body><w:p><w:r><w:t>Quarterly business notes</w:t></w:r></w:p><w:p><w:r><w:t>A useful document attachment.</w:t></w:r></w:p></w:body></w:document>"));
-    using var doc = AttachmentFile("Business notes.docx", docBytes, "application/octet-stream");
+    byte[] docBytes = ZipFixture(("word/document.xml", "<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body><w:p><w:r><w:t>Quarterly business notes</w:t></w:r></w:p><w:p><w:r><w:t>A useful document attachment.</w:t></w:r></w:p></w:body></w:document>"));
+    using var doc = Attachment("Business notes.docx", docBytes, "application/octet-stream");
     Ensure(AttachmentPreviewData.Text(doc, docBytes).Contains("Quarterly business notes"), "Word document text is readable without launching Office");
-    byte[] sheetBytes = ZipBytes(("xl/sharedStrings.xml", "<sst><si><t>Revenue</t></si></sst>"), ("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row><c r='A1' t='s'><v>0</v></c><c r='B1'><v>249</v></c></row></sheetData></worksheet>"));
-    using var sheet = AttachmentFile("Accounts.xlsx", sheetBytes, "application/octet-stream");
+    byte[] sheetBytes = ZipFixture(("xl/sharedStrings.xml", "<sst><si><t>Revenue</t></si></sst>"), ("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row><c r='A1' t='s'><v>0</v></c><c r='B1'><v>249</v></c></row></sheetData></worksheet>"));
+    using var sheet = Attachment("Accounts.xlsx", sheetBytes, "application/octet-stream");
     string sheetText = AttachmentPreviewData.Text(sheet, sheetBytes);
     Ensure(sheetText.Contains("Revenue") && sheetText.Contains("249"), "Spreadsheet preview resolves shared strings and cell values");
-    byte[] odtBytes = ZipBytes(("content.xml", "<office:document xmlns:office='urn:office' xmlns:text='urn:text'><text:p>Hello <text:span>customer</text:span>.</text:p></office:document>"));
-    using var odt = AttachmentFile("Letter.odt", odtBytes, "application/octet-stream");
+    byte[] odtBytes = ZipFixture(("content.xml", "<office:document xmlns:office='urn:office' xmlns:text='urn:text'><text:p>Hello <text:span>customer</text:span>.</text:p></office:document>"));
+    using var odt = Attachment("Letter.odt", odtBytes, "application/octet-stream");
     Ensure(AttachmentPreviewData.Text(odt, AttachmentPreviewData.Read(odt)).Contains("Hello customer."), "OpenDocument text preserves ordinary and styled text together");
-    using var archive = AttachmentFile("Documents.zip", ZipBytes(("../not-extracted.txt", "data"), ("folder/hello.txt", "hello")), "application/zip");
+    using var archive = Attachment("Documents.zip", ZipFixture(("../not-extracted.txt", "data"), ("folder/hello.txt", "hello")), "application/zip");
     string archiveText = AttachmentPreviewData.Text(archive, AttachmentPreviewData.Read(archive));
     Ensure(archiveText.Contains("../not-extracted.txt") && archiveText.Contains("folder/hello.txt"), "ZIP entries can be inspected without extracting paths or files");
-    using (var unsafeDoc = AttachmentFile("Bad.docx", ZipBytes(("word/document.xml", "<!DOCTYPE x [<!ENTITY y SYSTEM 'https://example.invalid/secret'>]><document><p>&y;</p></document>")), "application/octet-stream"))
+    using (var unsafeDoc = Attachment("Bad.docx", ZipFixture(("word/document.xml", "<!DOCTYPE x [<!ENTITY y SYSTEM 'https://example.invalid/secret'>]><document><p>&y;</p></document>")), "application/octet-stream"))
     {
      try { AttachmentPreviewData.Text(unsafeDoc, AttachmentPreviewData.Read(unsafeDoc)); throw new Exception("DTD accepted"); }
      catch (XmlException) { checks.Add("Office XML rejects DTDs and external entities"); }
     }
     foreach (var name in new[] { "program.exe", "shortcut.lnk", "website.url", "script.ps1", "help.chm", "installer.msi" })
     {
-     using var installer = AttachmentFile(name, "MZ"u8.ToArray(), "application/octet-stream");
+     using var installer = Attachment(name, "MZ"u8.ToArray(), "application/octet-stream");
      Ensure(AttachmentPreviewData.Blocked(installer) && AttachmentExternalOpen.Allowed(installer) is false, "Program execution is unavailable for " + name);
     }
-    using (var unknown = AttachmentFile("Unknown.bin", new byte[] { 0, 1, 2, 3 }, "application/octet-stream"))
+    using (var unknown = Attachment("Unknown.bin", new byte[] { 0, 1, 2, 3 }, "application/octet-stream"))
     {
      Ensure(AttachmentPreviewData.Text(unknown, AttachmentPreviewData.Read(unknown)).Contains("00 01 02 03"), "Unrecognized binaries have a read-only file summary");
     }
@@ -197,7 +208,7 @@ public sealed partial class MainWindow : Window
     }
     foreach (var (name, bytes, type) in new (string, byte[], string)[] { ("Audio.wav", wav, "audio/wav"), ("Audio.mp3", File.ReadAllBytes(Path.Combine(fixture, "sample.mp3")), "audio/mpeg"), ("Video.mp4", File.ReadAllBytes(Path.Combine(fixture, "sample.mp4")), "video/mp4") })
     {
-     using var mediaPart = AttachmentFile(name, bytes, type);
+     using var mediaPart = Attachment(name, bytes, type);
      var view = new AttachmentPreviewWindow(mediaPart, (_, _, _) => Task.CompletedTask);
      view.Show(this);
      await RunUntil(() => view.Ready || view.Problem.Length > 0, "Native media decoder responds for " + name);
@@ -205,10 +216,10 @@ public sealed partial class MainWindow : Window
      Ensure(view.Media.Playing is false, "Opening " + name + " does not autoplay");
      Ensure(view.Media.Duration > 1, "Media duration is available for " + name);
      if (name.EndsWith("mp4")) Ensure(view.Media.VideoWidth > 0 && view.Media.VideoHeight > 0, "Video decoder produces a real video surface");
-     Button(view, "Play");
+     Click(view, "Play");
      await Task.Delay(450);
      Ensure(view.Media.Playing && view.Media.Position > 0, "Play advances actual media time for " + name);
-     Button(view, "Pause");
+     Click(view, "Pause");
      Ensure(view.Media.Playing is false, "Pause works for " + name);
      view.Media.Seek(1);
      await Task.Delay(180);
@@ -223,27 +234,27 @@ public sealed partial class MainWindow : Window
     var mixed = new Multipart("mixed");
     mixed.Add(new TextPart("plain") { Text = "PDFs, recordings and documents can be previewed directly from this message." });
     mixed.Add(pdf); mixed.Add(text); mixed.Add(doc); mixed.Add(sheet); mixed.Add(archive);
-    mixed.Add(AttachmentFile("Clip.mp4", File.ReadAllBytes(Path.Combine(fixture, "sample.mp4")), "video/mp4"));
+    mixed.Add(Attachment("Clip.mp4", File.ReadAllBytes(Path.Combine(fixture, "sample.mp4")), "video/mp4"));
     message.Body = mixed;
     message.From.Add(new MailboxAddress("Jamie", "jamie@example.invalid")); message.To.Add(MailboxAddress.Parse(accounts[0].Email));
     store.SaveFolders(accounts[0].Id, [new(accounts[0].Id, "INBOX", "Inbox", "inbox")]);
     using var raw = new MemoryStream();
     message.WriteTo(raw);
-    int id = store.SaveMessage(accounts[0], "INBOX", 1, "1", message, raw.ToArray(), false, false);
+    string id = store.SaveMessage(accounts[0], "INBOX", 1, "1", message, raw.ToArray(), false, false);
     QaReload(); Width = 1350; Height = 900;
     await RunUntil(() => rows.Any(x => x.Id == id), "Fixture email appears in the inbox");
     table.SelectedItem = rows.Single(x => x.Id == id);
     await RunUntil(() => reader.Children.OfType<Button>().Count(button => (string?)button.Tag == "open-attachment") == 6, "Every non-image attachment has a direct preview action");
-    Button(reader, "Preview attachment: Three-page document.pdf");
+    Click(reader, "Preview attachment: Three-page document.pdf");
     await RunUntil(() => OwnedWindows.OfType<PdfAttachmentPreview>().Any(), "PDF opens from the real inbox attachment card");
     OwnedWindows.OfType<PdfAttachmentPreview>().Single().Close();
-    Button(reader, "Open attachment: " + notesName);
+    Click(reader, "Open attachment: " + notesName);
     await RunUntil(() => OwnedWindows.OfType<AttachmentPreviewWindow>().Any(), "Clicking a document filename opens its preview");
     await NativeQa.Capture(OwnedWindows.OfType<AttachmentPreviewWindow>().Single(), profile, "text-preview");
     OwnedWindows.OfType<AttachmentPreviewWindow>().Single().Close();
     if (Program.Args.Contains("--qa-attachment-visual"))
     {
-     using var visualVideo = AttachmentFile("Video.mp4", File.ReadAllBytes(Path.Combine(fixture, "sample.mp4")), "video/mp4");
+     using var visualVideo = Attachment("Video.mp4", File.ReadAllBytes(Path.Combine(fixture, "sample.mp4")), "video/mp4");
      var visual = new AttachmentPreviewWindow(visualVideo, (_, _, _) => Task.CompletedTask) { Title = "TORTERIX video attachment — visual QA" };
      visual.Show(this);
      await RunUntil(() => visual.Ready, "Visual QA video is ready");

@@ -26,6 +26,17 @@ public sealed partial class MainWindow : Window
     async Task RunAttachmentPreviewQa()
     {
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task Wait(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), name);
+        }
         try
         {
             // Forces offline, silent, non-syncing settings so that the self-test cannot reach the
@@ -43,9 +54,9 @@ public sealed partial class MainWindow : Window
             store.SaveFolders(account.Id, [new MailFolder(account.Id, "INBOX", "Inbox", "inbox", 0)]);
             // A JPEG labelled application/octet-stream checks that the format is detected from the
             // bytes rather than the MIME type.
-            using var jpeg = Attachment("Holiday photo.jpg", PictureBytes(SKEncodedImageFormat.Jpeg), "application/octet-stream");
-            using var png = Attachment("Beach illustration.png", PictureBytes(SKEncodedImageFormat.Png), "image/png");
-            using var webp = Attachment("Picture.webp", PictureBytes(SKEncodedImageFormat.Webp), "image/webp");
+            using var jpeg = Attachment("Holiday photo.jpg", CreateTestJpeg(SKEncodedImageFormat.Jpeg), "application/octet-stream");
+            using var png = Attachment("Beach illustration.png", CreateTestJpeg(SKEncodedImageFormat.Png), "image/png");
+            using var webp = Attachment("Picture.webp", CreateTestJpeg(SKEncodedImageFormat.Webp), "image/webp");
             using (var preview = ImageAttachmentPreview.Decode(jpeg).Bitmap)
                 Check(preview.PixelSize is { Width: 1280, Height: 800 },
                     "JPEG with a generic MIME type decodes from its real content without saving");
@@ -67,7 +78,7 @@ public sealed partial class MainWindow : Window
             Control card;
             // PNG bytes under an .exe name check that the file name, not the content, decides
             // whether a preview button appears.
-            using (var executable = Attachment("run.exe", PictureBytes(SKEncodedImageFormat.Png), "image/png")) card = AttachmentCard(executable, "run.exe", this);
+            using (var executable = Attachment("run.exe", CreateTestJpeg(SKEncodedImageFormat.Png), "image/png")) card = AttachmentCard(executable, "run.exe", this);
             Check(!card.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetName(b)?.StartsWith("Preview image:") == true), "Executable filenames never gain image preview actions");
             using (var corrupt = Attachment("Broken.jpg", "not an image"u8.ToArray(), "application/octet-stream"))
             try { ImageAttachmentPreview.Decode(corrupt); throw new("Invalid image accepted"); }
@@ -92,7 +103,7 @@ public sealed partial class MainWindow : Window
                 try { ImageAttachmentPreview.Decode(oversizedTransfer); throw new("Oversized MIME accepted"); }
                 catch (InvalidDataException) { checks.Add("Decoded MIME bytes are bounded during transfer decoding"); }
             }
-            var jpegBytes = PictureBytes(SKEncodedImageFormat.Jpeg);
+            var jpegBytes = CreateTestJpeg(SKEncodedImageFormat.Jpeg);
             foreach (var orientation in Enumerable.Range(1, 8))
             {
                 byte[] exif = [0x45,0x78,0x69,0x66,0,0,0x49,0x49,0x2a,0,8,0,0,0,1,0,0x12,0x01,3,0,1,0,0,0,(byte)orientation,0,0,0,0,0,0,0];

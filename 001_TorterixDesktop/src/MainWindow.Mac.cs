@@ -18,6 +18,22 @@ public sealed partial class MainWindow
         // Holds the description of each passed check. The list is written to the report on both
         // success and failure.
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task WaitFor(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), name);
+        }
+        // A control counts as fully visible when its whole box lies inside the window.
+        bool FullyVisible(Window window, Control control) => control.IsEffectivelyVisible && control.TranslatePoint(default, window) is { } corner
+            && corner.X >= 0 && corner.Y >= 0 && corner.X + control.Bounds.Width <= window.Bounds.Width + 1 && corner.Y + control.Bounds.Height <= window.Bounds.Height + 1;
+        TextBox TextBoxWithPrompt(Window window, string prompt) => window.GetVisualDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == prompt);
+        string Text(Window window) => Texts(window);
         var discovered = 0;
         var attempts = new List<(string Incoming, string Outgoing, bool Password)>();
         var networkAttempts = 0;
@@ -309,6 +325,17 @@ public sealed partial class MainWindow
     private async Task RunMacDeliverySoundQa()
     {
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task WaitFor(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), name);
+        }
         var clips = new List<object>();
         try
         {
@@ -442,7 +469,7 @@ public sealed partial class MainWindow
                 {
                     notifier!.GetVisualDescendants().OfType<Button>()
                         .Single(button => AutomationProperties.GetAutomationId(button) == "RetroOpenMail")
-                        .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                        .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                     await Task.Delay(4500);
                 }
                 notifier?.Close();

@@ -22,7 +22,7 @@ static class WindowsAudio
 
         public Playback(string file, int volume) : this(File.ReadAllBytes(file), volume) { }
 
-        public Playback(byte[] bytes, int volume)
+        public Playback(byte[] bytes, int volume = 100)
         {
             player = MacNative.torterix_audio_play(bytes, bytes.Length, Math.Clamp(volume, 0, 100) / 100d);
             if (player == 0) throw new InvalidOperationException("The Mac audio device could not play this sound.");
