@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
             Check(FolderRow(folder).GetVisualDescendants().OfType<TextBlock>()
                     .Any(t => t.Text == "3"),
                 "The sidebar renders a numeric Drafts badge");
-            localMailTable.SelectedItem = LocalMessages().Single(m => m.DraftId == reply.Id);
+            localMailTable.SelectedItem = LocalMessages().Single(m => m.Draft?.Id == reply.Id);
             Click(localPreviewPanel, "Continue writing");
             await WaitFor(() => draftEditors.TryGetValue(reply.Id, out _), "Continue writing in All accounts opens the saved reply window");
             var replyEditor = draftEditors[reply.Id];
@@ -187,11 +187,11 @@ public sealed partial class MainWindow : Window
             // list but not the sidebar count.
             accountPicker.SelectedItem = first;
             OpenLocalFolder("__drafts");
-            await WaitFor(() => localMailTable.Items.Cast<LocalMailEntry>().Count(m => m.DraftId is not null) == 2
+            await WaitFor(() => LocalMessages().Count(m => m.Draft?.Id is not null) == 2
                                 && FolderRow(folder).GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "2"),
                 "Account selection changes the draft count and list together");
             search.Text = "Birthday";
-            await WaitFor(() => localMailTable.Items.Cast<LocalMailEntry>().Count(m => m.DraftId is not null) == 1
+            await WaitFor(() => LocalMessages().Count(m => m.Draft?.Id is not null) == 1
                                 && FolderRow(folder).GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "2"),
                 "Searching keeps the full account draft counter");
             Click(mailSurface, "Delete all drafts…");
@@ -228,7 +228,7 @@ public sealed partial class MainWindow : Window
             Click(mailSurface, "Delete 2 drafts");
             // After deletion only "later" remains for the first account. The picker still has 3
             // choices (all plus two accounts), and the search is cleared.
-            await WaitFor(() => localMailTable.Items.Cast<LocalMailEntry>().Count(m => m.DraftId is not null) == 1
+            await WaitFor(() => LocalMessages().Count(m => m.Draft?.Id is not null) == 1
                                 && accountPicker.ItemCount == 3 && search.Text == ""
                                 && FolderRow(folder).GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "1"),
                 "Bulk deletion removes only the reviewed account snapshot and updates both counters");

@@ -165,12 +165,12 @@ namespace Torterix.Desktop
                 await NativeQa.Capture(first,profile,"free-guardian-upgrade");
                 await OfferUpgrade("Notifiers");
                 Check(ReferenceEquals(first,upgradeDialog),"Repeated clicks reuse the upgrade window");
-                first.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="KeepFree").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                first.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="KeepFree").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 await opening;
                 Check(upgradeDialog==null&&aiSpamSettingsWindow==null,"Keep using Free dismisses the offer without entering the Guardian");
                 var backup=BackupDialog();await SpinUntil(()=>upgradeDialog!=null,"Backup upgrade dialog");
                 upgradeDialog!.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="ViewPlans")
-                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 await SpinUntil(()=>membershipDialog!=null,"Membership plan choice");
                 Check(membershipDialog!.GetVisualDescendants().OfType<Button>().Any(b=>b.IsEffectivelyVisible&&(b.Content?.ToString()?.Contains("45")??false)),
                     "View plans opens the real Standard and VIP membership chooser");

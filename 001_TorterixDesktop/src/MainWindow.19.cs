@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Torterix.Core;
 using Torterix.Desktop;
 using Torterix.Testing;
@@ -81,6 +82,20 @@ public sealed partial class MainWindow : Window
     private async Task RunHollywoodQa()
     {
         var checks = new List<string>();
+        void Check(bool value, string label)
+        {
+            // A failed check throws with its label, so the run stops at the first failure and checks holds
+            // only the labels that passed.
+            if (!value) throw new Exception(label);
+            checks.Add(label);
+        }
+        async Task Eventually(Func<bool> done, string label)
+        {
+            // Polls at most 100 times at 50 ms, giving up after about 5 seconds, then checks once
+            // more so a condition that turns true on the last delay still passes.
+            for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
+            Check(done(), label);
+        }
         try
         {
             var fixture = LocalPackFixture.Read(Program.Args, profile);
@@ -105,11 +120,17 @@ public sealed partial class MainWindow : Window
             var options = new AfterDarkOptions(fixture.Endpoint, new Dictionary<string, string> { ["qa"] = fixture.PublicKey }, "after-dark-1");
             // The three clients share profile, endpoint and key and differ only in Pack, which is
             // what lets the run show that one pack's access never unlocks another.
-            afterDark = new(profile, options, AllowLocalEndpoint: true);
-            superheroes = new(profile, options with { Pack = "superheroes-1" }, AllowLocalEndpoint: true);
-            hollywood = new(profile, options with { Pack = "hollywood-scandals-1" }, AllowLocalEndpoint: true);
+            afterDark = new(profile, options, test: true);
+            superheroes = new(profile, options with { Pack = "superheroes-1" }, test: true);
+            hollywood = new(profile, options with { Pack = "hollywood-scandals-1" }, test: true);
             using var helper = new HttpClient();
             helper.DefaultRequestHeaders.Add("X-Fixture-Key", fixture.AdminToken);
+            // The fixture's paid switch takes "paid"; its pack policy takes "enabled".
+            async Task SetHollywood(string route, bool value)
+            {
+                using var response = await helper.PostAsJsonAsync<object>(fixture.Endpoint + "/fixture/" + route, route == "paid" ? new { paid = value } : new { enabled = value });
+                response.EnsureSuccessStatusCode();
+            }
             await SetHollywood("paid", false);
             await SetHollywood("hollywood-policy", true);
 
@@ -140,6 +161,12 @@ public sealed partial class MainWindow : Window
 
             using var admin = new HttpClient();
             admin.DefaultRequestHeaders.Authorization = new("Bearer", fixture.AdminToken);
+            // A grant names its length in days and a note; other actions name only the person.
+            async Task DownloadFixture(string action, string id, int? days = null, string? note = null)
+            {
+                using var response = await admin.PostAsJsonAsync<object>(fixture.AdminEndpoint + "/v1/admin/hollywood-scandals", days is null ? new { action, id } : new { action, id, days, note });
+                response.EnsureSuccessStatusCode();
+            }
             using var page = await admin.GetAsync($"{fixture.AdminEndpoint}/v1/admin/hollywood-scandals?search=hollywood-test");
             page.EnsureSuccessStatusCode();
             using var snapshot = JsonDocument.Parse(await page.Content.ReadAsStringAsync());

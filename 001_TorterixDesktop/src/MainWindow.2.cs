@@ -153,10 +153,10 @@ public sealed partial class MainWindow : Window {
             RecordCheck(afterRestart.Single(a => a.Id == personal.Id).SyncPaused && afterRestart.Single(a => a.Id == work.Id).SyncPaused && !afterRestart.Single(a => a.Id == family.Id).SyncPaused,
                 "Pause preferences survive encrypted account-vault reload without changing credentials");
             var visited = new List<string>();
-            var report = await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
+            var report = await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); }, default);
             RecordCheck(report.Checked == 1 && report.Failures.Count == 0 && visited.SequenceEqual([family.Id]), "A mail-check cycle skips paused accounts without connection errors");
             // A targeted check naming a paused account must still visit nothing.
-            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, personal.Id, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
+            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, personal.Id, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); }, default);
             RecordCheck(visited.Count == 0, "A stale arrival notification cannot restart a paused account");
             // Any network or sign-in attempt increments the counter, so zero proves that paused
             // accounts never reach the network.
@@ -188,13 +188,13 @@ public sealed partial class MainWindow : Window {
                 return await RunPausableAccountCheck(account, token, async _ => {
                     await downloadStarted.Task; return new AccountCheckResult(0, 0, false);
                 });
-            });
+            }, default);
             await downloadStarted.Task; await SetAccountSync(personal, false);
             var interrupted = await running;
             RecordCheck(personalListener.Work.IsCompleted && !familyListener.Work.IsCompleted && accountListeners.ContainsKey(family.Id), "Pausing stops only the selected background listener while another account remains connected");
             RecordCheck(interrupted.Checked == 1 && interrupted.Failures.Count == 0 && visited.SequenceEqual([personal.Id, family.Id]), "An active account download is cancelled and the same cycle continues checking the other enabled account");
             await StopAccountListener(family.Id); personal.SyncPaused = false; work.SyncPaused = false; family.SyncPaused = false;
-            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); });
+            visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); }, default);
             RecordCheck(visited.SequenceEqual([personal.Id, family.Id]), "Pausing an account waiting its turn prevents it from connecting later in the current cycle");
             using var cancelled = new CancellationTokenSource();
             // Here the shared token is cancelled, not the account paused. The resulting

@@ -91,7 +91,7 @@ public sealed partial class MainWindow : Window
             // A button matches on string content or on any nested TextBlock text. First throws if
             // none matches, which fails the whole run.
             Button button = root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == text || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
-            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         }
         async Task Shot(Window target, string name)
         {

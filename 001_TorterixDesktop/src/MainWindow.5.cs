@@ -121,8 +121,8 @@ public sealed partial class MainWindow : Window
    byte[] notes = "A readable attachment.\nSecond line: café ไทย."u8.ToArray();
    using (var text = Attachment(notesName, notes, "text/plain"))
    {
-    var notesStream = AttachmentPreviewData.Read(text);
-    Ensure(AttachmentPreviewData.Text(text, notesStream).Contains("café ไทย"), "Unicode text attachments preview without losing characters");
+    var notesStream = AttachmentPreviewData.Read(text, default);
+    Ensure(AttachmentPreviewData.Text(text, notesStream, default).Contains("café ไทย"), "Unicode text attachments preview without losing characters");
     var htmlName = "Page.html";
     var htmlBytes = "<script>fetch('https://example.invalid')</script><p>Document text</p>"u8.ToArray();
     using var html = Attachment(htmlName, htmlBytes, "text/html");
@@ -134,20 +134,20 @@ public sealed partial class MainWindow : Window
     htmlView.Close();
     byte[] docBytes = ZipFixture(("word/document.xml", "<w:document xmlns:w='http://schemas.openxmlformats.org/wordprocessingml/2006/main'><w:body><w:p><w:r><w:t>Quarterly business notes</w:t></w:r></w:p><w:p><w:r><w:t>A useful document attachment.</w:t></w:r></w:p></w:body></w:document>"));
     using var doc = Attachment("Business notes.docx", docBytes, "application/octet-stream");
-    Ensure(AttachmentPreviewData.Text(doc, docBytes).Contains("Quarterly business notes"), "Word document text is readable without launching Office");
+    Ensure(AttachmentPreviewData.Text(doc, docBytes, default).Contains("Quarterly business notes"), "Word document text is readable without launching Office");
     byte[] sheetBytes = ZipFixture(("xl/sharedStrings.xml", "<sst><si><t>Revenue</t></si></sst>"), ("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row><c r='A1' t='s'><v>0</v></c><c r='B1'><v>249</v></c></row></sheetData></worksheet>"));
     using var sheet = Attachment("Accounts.xlsx", sheetBytes, "application/octet-stream");
-    string sheetText = AttachmentPreviewData.Text(sheet, sheetBytes);
+    string sheetText = AttachmentPreviewData.Text(sheet, sheetBytes, default);
     Ensure(sheetText.Contains("Revenue") && sheetText.Contains("249"), "Spreadsheet preview resolves shared strings and cell values");
     byte[] odtBytes = ZipFixture(("content.xml", "<office:document xmlns:office='urn:office' xmlns:text='urn:text'><text:p>Hello <text:span>customer</text:span>.</text:p></office:document>"));
     using var odt = Attachment("Letter.odt", odtBytes, "application/octet-stream");
-    Ensure(AttachmentPreviewData.Text(odt, AttachmentPreviewData.Read(odt)).Contains("Hello customer."), "OpenDocument text preserves ordinary and styled text together");
+    Ensure(AttachmentPreviewData.Text(odt, AttachmentPreviewData.Read(odt, default), default).Contains("Hello customer."), "OpenDocument text preserves ordinary and styled text together");
     using var archive = Attachment("Documents.zip", ZipFixture(("../not-extracted.txt", "data"), ("folder/hello.txt", "hello")), "application/zip");
-    string archiveText = AttachmentPreviewData.Text(archive, AttachmentPreviewData.Read(archive));
+    string archiveText = AttachmentPreviewData.Text(archive, AttachmentPreviewData.Read(archive, default), default);
     Ensure(archiveText.Contains("../not-extracted.txt") && archiveText.Contains("folder/hello.txt"), "ZIP entries can be inspected without extracting paths or files");
     using (var unsafeDoc = Attachment("Bad.docx", ZipFixture(("word/document.xml", "<!DOCTYPE x [<!ENTITY y SYSTEM 'https://example.invalid/secret'>]><document><p>&y;</p></document>")), "application/octet-stream"))
     {
-     try { AttachmentPreviewData.Text(unsafeDoc, AttachmentPreviewData.Read(unsafeDoc)); throw new Exception("DTD accepted"); }
+     try { AttachmentPreviewData.Text(unsafeDoc, AttachmentPreviewData.Read(unsafeDoc, default), default); throw new Exception("DTD accepted"); }
      catch (XmlException) { checks.Add("Office XML rejects DTDs and external entities"); }
     }
     foreach (var name in new[] { "program.exe", "shortcut.lnk", "website.url", "script.ps1", "help.chm", "installer.msi" })
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
     }
     using (var unknown = Attachment("Unknown.bin", new byte[] { 0, 1, 2, 3 }, "application/octet-stream"))
     {
-     Ensure(AttachmentPreviewData.Text(unknown, AttachmentPreviewData.Read(unknown)).Contains("00 01 02 03"), "Unrecognized binaries have a read-only file summary");
+     Ensure(AttachmentPreviewData.Text(unknown, AttachmentPreviewData.Read(unknown, default), default).Contains("00 01 02 03"), "Unrecognized binaries have a read-only file summary");
     }
     string? external = null;
     bool encryptedCopies = false;

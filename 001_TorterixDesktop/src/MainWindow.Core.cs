@@ -147,14 +147,14 @@ public sealed partial class MainWindow : Window
             // Picks any language other than the current one so that saving is a real change.
             var alternate = language == "en" ? "de" : "en";
             selector.GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem = Localization.Languages.First(l => l.Code == alternate);
-            selector.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Localization.T("Save language"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            selector.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Localization.T("Save language"))).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await languageDialog;
             await Task.Delay(100);
             var restartPrompt = OwnedWindows.Last();
             // The choice is stored but the running language stays the same until a restart, which
             // is what makes dismissing with "Later" consistent.
             Check(new MailStore(profile).Settings.Language == alternate && Localization.Language == language, "Language selector persists the choice and offers a safe restart");
-            restartPrompt.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Localization.T("Later"))).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            restartPrompt.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Localization.T("Later"))).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             // Puts back the original language that the selector just overwrote in the profile, so
             // later checks and the backup see it.
             settings.Language = language;
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
             var trial = MembershipLook.Create(false, 30, DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeMilliseconds(), null, false, false, "", false, false);
             Check(trial.Label == Localization.Format("Trial · {0} days", 30)
                 && trial.Description.Contains(DateTimeOffset.UtcNow.AddDays(30).ToString("dd MMM yyyy", Localization.Culture)), "Trial status uses translated labels and local date formatting");
-            Compose(false, false, null, false, null, null, null, null);
+            Compose(false, false, null, false, null, null, null);
             await Task.Delay(250);
             var composer = OwnedWindows.Last();
             Check(composer.GetVisualDescendants().OfType<TextBox>().Any(b => b.PlaceholderText == Localization.T("Recipient")), "Composer recipient field is translated");

@@ -330,7 +330,7 @@ public sealed partial class MainWindow
             if (!value) throw new Exception(name);
             checks.Add(name);
         }
-        async Task WaitFor(Func<bool> ready, string name)
+        async Task WaitFor(Func<bool> ready, string name = "The expected state is reached")
         {
             // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
             for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
