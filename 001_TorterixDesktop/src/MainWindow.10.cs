@@ -32,6 +32,8 @@ public sealed partial class MainWindow : Window
         // change together with this value.
         int width = 160;
         var checks = new List<string>();
+        // A passing check gives back its label for the report; a failing one throws with it.
+        string Gate(bool ok, string label) => ok ? label : throw new Exception(label);
         try
         {
             // Replaces the loaded accounts and settings with a single saved fixture account.

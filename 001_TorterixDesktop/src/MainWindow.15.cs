@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window
                 // The fixed delays give the new window time to open. The newest owned window is
                 // assumed to be it.
                 var reopenedStudio = OwnedWindows.Last();
-                Check(ComposerBody(reopenedStudio).Text!.Contains("real editable")
+                Check(AddressBox(reopenedStudio).Text!.Contains("real editable")
                       && reopenedStudio.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<NativeHtmlView>().Any(),
                       "A fresh process reopens the drafted company layout with its editable words");
                 reopenedStudio.Close();
@@ -60,20 +60,20 @@ public sealed partial class MainWindow : Window
             Compose();
             await Task.Delay(180);
             var composer = OwnedWindows.Last();
-            ComposerBody(composer).Text = "Dear Morgan,\n\nThese are real editable words inside my own company paper.\n\nWarm wishes,";
+            AddressBox(composer).Text = "Dear Morgan,\n\nThese are real editable words inside my own company paper.\n\nWarm wishes,";
             composer.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "Subject").Text = "Custom corporate QA";
             CreativeQa.Click(composer, "My stationery…");
             await WaitUntil(() => composer.OwnedWindows.Any());
             var studio = composer.OwnedWindows.Last();
             const string initialStudioHtml = "<table style=\"width:100%;border-collapse:collapse;background-color:#ffffff\"><tr><td style=\"padding:28px;border-bottom:4px solid #198499\"><h1 style=\"font-family:Arial;color:#174454\">Your company</h1><p style=\"color:#647784\">A little more personal. A lot more professional.</p></td></tr><tr><td style=\"padding:32px\">{{message}}</td></tr><tr><td style=\"padding:20px 28px;background-color:#eef6f8;color:#647784;font-size:12px\">Your company · Your website · Your contact details</td></tr></table>";
-            Check(studio.Title == "My stationery" && ByName(studio, "StationeryHtml").Text.Contains("{{message}}"), "The native composer opens the stationery studio with a usable company starter");
+            Check(studio.Title == "My stationery" && TextBoxNamed(studio, "StationeryHtml").Text.Contains("{{message}}"), "The native composer opens the stationery studio with a usable company starter");
             var logo = await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "assets/logo.png"));
             var logoImg = "<img width='96' alt='Orbit logo' src='data:image/png;base64," + Convert.ToBase64String(logo) + "'>";
-            ByName(studio, "StationeryName").Text = "Orbit Studio";
+            TextBoxNamed(studio, "StationeryName").Text = "Orbit Studio";
             // The starter has one h1, so the logo is inserted exactly once, just above the
             // heading.
             var editedStudioHtml = initialStudioHtml.Replace("<h1", logoImg + "<h1");
-            ByName(studio, "StationeryHtml").Text = editedStudioHtml;
+            TextBoxNamed(studio, "StationeryHtml").Text = editedStudioHtml;
             await Task.Delay(700);
             File.WriteAllText(Path.Combine(profile, "studio-debug.json"), Json.Write(studio.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray()));
             await NativeQa.Capture(studio, profile, "my-stationery-preview-debug");
@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
             Check(store.Settings.CustomStationery.Single().Name == "Orbit Studio", "Saving a design persists it in the encrypted local settings");
             await Task.Delay(200);
             var canvas = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
-            var body = ComposerBody(composer);
+            var body = AddressBox(composer);
             var writingPoint = body.TranslatePoint(new(), canvas)!.Value;
             Check(body.Bounds.Width > 200 && writingPoint.Y >= 0 && writingPoint.Y + 30 < canvas.Bounds.Height, "Custom company paper has a visible native writing area inside its actual layout");
             var currentFont = composer.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "ComposerFont").SelectedItem as string;
@@ -106,10 +106,10 @@ public sealed partial class MainWindow : Window
             CreativeQa.Click(composer, "My stationery…");
             await Task.Delay(150);
             studio = composer.OwnedWindows.Last();
-            Check(ByName(studio, "StationeryName").Text == "Orbit Studio", "The saved company design is available for reuse");
+            Check(TextBoxNamed(studio, "StationeryName").Text == "Orbit Studio", "The saved company design is available for reuse");
             CreativeQa.Click(studio, "Duplicate design");
-            ByName(studio, "StationeryName").Text = "My personal note";
-            ByName(studio, "StationeryHtml").Text = "<div style=\"padding:24px;background-color:#fff6e8;border:2px solid #e7b481;border-radius:12px\"><h1 style=\"font-family:Georgia;color:#a85743;text-align:center\">A little note, just for you</h1><p style=\"text-align:center;font-size:24px\">✿ ♡ ✿</p><div style=\"padding:24px;background-color:#fffdf7\">{{message}}</div><p style=\"text-align:center;color:#a85743\">Sent with a smile ♡</p></div>";
+            TextBoxNamed(studio, "StationeryName").Text = "My personal note";
+            TextBoxNamed(studio, "StationeryHtml").Text = "<div style=\"padding:24px;background-color:#fff6e8;border:2px solid #e7b481;border-radius:12px\"><h1 style=\"font-family:Georgia;color:#a85743;text-align:center\">A little note, just for you</h1><p style=\"text-align:center;font-size:24px\">✿ ♡ ✿</p><div style=\"padding:24px;background-color:#fffdf7\">{{message}}</div><p style=\"text-align:center;color:#a85743\">Sent with a smile ♡</p></div>";
             await Task.Delay(500);
             CreativeQa.Click(studio, "Save design");
             // Saving the duplicate adds a second design next to the company one.
@@ -125,12 +125,12 @@ public sealed partial class MainWindow : Window
             CreativeQa.Click(studio, "Save & use");
             await WaitUntil(() => !composer.OwnedWindows.Any());
             await Task.Delay(180);
-            Check(ComposerBody(composer).Text == draft.Body, "Switching to a personal design preserves every typed word");
+            Check(AddressBox(composer).Text == draft.Body, "Switching to a personal design preserves every typed word");
             await NativeQa.Capture(composer, profile, "my-stationery-writing-personal-note");
             CreativeQa.Click(composer, "Clear design");
             await Task.Delay(100);
             // The canvas captured earlier is the same control after the design is cleared.
-            Check(canvas.PaperBackground is ISolidColorBrush paper && paper.Color == Colors.White && ComposerBody(composer).Text == draft.Body, "Clear design restores blank white paper without losing text or reusing disposed images");
+            Check(canvas.PaperBackground is ISolidColorBrush paper && paper.Color == Colors.White && AddressBox(composer).Text == draft.Body, "Clear design restores blank white paper without losing text or reusing disposed images");
             CreativeQa.Click(composer, "My stationery…");
             await Task.Delay(140);
             studio = composer.OwnedWindows.Last();
@@ -144,12 +144,12 @@ public sealed partial class MainWindow : Window
             await Task.Delay(140);
             studio = composer.OwnedWindows.Last();
             CreativeQa.Click(studio, "Duplicate design");
-            ByName(studio, "StationeryName").Text = "Visual layout";
+            TextBoxNamed(studio, "StationeryName").Text = "Visual layout";
             var mode = studio.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "StationeryMode");
             mode.SelectedIndex = 1;
             await Task.Delay(100);
             var rich = studio.GetVisualDescendants().OfType<SignatureRichEditor>().Single();
-            File.WriteAllText(Path.Combine(profile, "rich-debug.json"), Json.Write(new { rich.NativeReady, rich.ImageCount, rich.Html.Length, marker = rich.Html.Contains("{{message}}"), hint = ByName(studio, "StationeryName").Text }));
+            File.WriteAllText(Path.Combine(profile, "rich-debug.json"), Json.Write(new { rich.NativeReady, rich.ImageCount, rich.Html.Length, marker = rich.Html.Contains("{{message}}"), hint = TextBoxNamed(studio, "StationeryName").Text }));
             await NativeQa.Capture(studio, profile, "my-stationery-visual-editor");
             // The one expected image is the embedded logo.
             Check(rich.NativeReady && rich.Html.Contains("{{message}}") && rich.ImageCount == 1,
@@ -163,8 +163,8 @@ public sealed partial class MainWindow : Window
             await Task.Delay(100);
             // The width of 80 comes from ResizeImage(80) and must appear in the HTML source after
             // switching back.
-            Check(ByName(studio, "StationeryHtml").Text.Contains("width=\"80\"") &&
-                  ByName(studio, "StationeryHtml").Text.Contains("{{message}}"),
+            Check(TextBoxNamed(studio, "StationeryHtml").Text.Contains("width=\"80\"") &&
+                  TextBoxNamed(studio, "StationeryHtml").Text.Contains("{{message}}"),
                   "Formatted HTML paste and image resize survive switching back to HTML source");
             CreativeQa.Click(studio, "Save design");
             await WaitUntil(() => settings.CustomStationery.Count == 3);
@@ -173,9 +173,9 @@ public sealed partial class MainWindow : Window
             // Deleting the visual-layout copy brings the library back to two designs.
             CreativeQa.Click(studio.OwnedWindows.Last(), "Delete design");
             await WaitUntil(() => settings.CustomStationery.Count == 2);
-            ByName(studio, "StationeryName").Text = "Broken design";
+            TextBoxNamed(studio, "StationeryName").Text = "Broken design";
             // Two writing markers break the rule of exactly one, so saving must be refused.
-            ByName(studio, "StationeryHtml").Text = "<p>{{message}}</p><p>{{message}}</p>";
+            TextBoxNamed(studio, "StationeryHtml").Text = "<p>{{message}}</p><p>{{message}}</p>";
             CreativeQa.Click(studio, "Save design");
             await Task.Delay(120);
             Check(store.Settings.CustomStationery.Count == 2 && studio.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.Contains("exactly one") == true),
@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
             Compose(false, false, savedDraft, false, null, null, null);
             await Task.Delay(160);
             composer = OwnedWindows.Last();
-            Check(ComposerBody(composer).Text == draft.Body
+            Check(AddressBox(composer).Text == draft.Body
                   && composer.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<NativeHtmlView>().Any(),
                   "Reopening a custom HTML draft restores its editable company layout");
             composer.Close();

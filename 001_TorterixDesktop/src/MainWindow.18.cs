@@ -30,7 +30,7 @@ namespace Torterix.Desktop
         event Action? mailboxPlanChanged;
 
         bool MailboxOnline(string? id){var plan=mailboxPlan;return id==plan.FreeId||(plan.Multiple&&HasSubscriptionFeatures);}
-        bool MailboxCanReceive(MailAccount account)=>MailboxOnline(account.Id)&&AccountChecks.CanReceive(account);
+        bool MailboxCanReceive(MailAccount account)=>MailboxOnline(account.Id)&&Torterix.Core.AccountChecks.CanReceive(account);
         /// <summary>
         /// A reconnect of the current Free mailbox is allowed even when another mailbox could not
         /// be added.
@@ -148,6 +148,8 @@ namespace Torterix.Desktop
                 throw new InvalidOperationException("Use an isolated Free edition test profile.");
             var checks=new List<string>();
             void Check(bool ok,string what){if(!ok)throw new InvalidOperationException(what);checks.Add(what);}
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            async Task SpinUntil(Func<bool> ready,string what){for(int i=0;i<160&&!ready();i++)await Task.Delay(25);Check(ready(),what);}
             var report=Path.Combine(profile,"free-edition-report.json");
             try
             {
@@ -202,7 +204,7 @@ namespace Torterix.Desktop
                 Check(!store.AiSpamReplyMaySend("ai-spam-reply:fixture",new[]{account})&&store.AiSpamReplyMaySend("ordinary-mail",new[]{account}),
                     "Unpaid automated spam replies cannot be sent and ordinary mail stays eligible");
                 await CheckFreeMailboxQa();
-                await CheckFreeCreativeQa();
+                await QaFreeCreative();
                 SetSubscriptionForQa(true);
                 var memberBackup=BackupDialog();await SpinUntil(()=>OwnedWindows.Any(w=>w.Title==Localization.T("Backup & restore")),"Member backup controls");
                 OwnedWindows.Single(w=>w.Title==Localization.T("Backup & restore")).Close();await memberBackup;

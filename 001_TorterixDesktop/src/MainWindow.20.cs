@@ -82,6 +82,8 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  async Task WaitFor(Func<bool> done,string name){for(var n=0;n<400&&!done();n++)await Task.Delay(25);Check(done(),name);}
  string Cache(MailAccount account,string uid)=>store.CacheNew(new(account.Id,"Inbox",uid,"<"+uid+"@keyboard.qa.invalid>","Friend","Tester",new DateTimeOffset(2026,7,25,10,0,0,TimeSpan.Zero),"Delete selected letter "+uid,"A synthetic letter for keyboard deletion.",false,false,0));
  void Release()=>deleteKeyHeld=false;
+ // Raises one Delete key press on the control and returns the event, so the caller can see whether it was handled.
+ KeyEventArgs PressDelete(Control target,KeyModifiers modifiers){var press=new KeyEventArgs{RoutedEvent=InputElement.KeyDownEvent,Key=Key.Delete,KeyModifiers=modifiers,Source=target};target.RaiseEvent(press);return press;}
  try{settings=new(){Offline=false,AutoCheck=false,CheckOnStartup=false,LiveListening=false,AutoMarkRead=false,AutomaticUpdates=false,Sound=false,Animations=false,SetupComplete=true};store.Settings=settings;engine.NetworkAccessPolicy=()=>"External network forbidden in keyboard QA.";accounts=[new(){Id="keyboard-google",Provider="google",Email="google@fixture.invalid",Name="Fictional Gmail",Default=true},new(){Id="keyboard-microsoft",Provider="microsoft",Email="microsoft@fixture.invalid",Name="Fictional Microsoft"}];vault.Save(accounts);foreach(var account in accounts)store.SaveFolders(account.Id,[new(account.Id,"INBOX","Inbox","inbox",0),new(account.Id,"Trash","Trash","trash",0)]);
  var one=Cache(accounts[0],"11");var two=Cache(accounts[0],"12");var keep=Cache(accounts[0],"13");var work=Cache(accounts[1],"21");QaReload();accountPicker.SelectedItem=allAccountsChoice;await WaitFor(()=>rows.Count==4,"Combined message list loads all four fictional emails");
  // Continuations run asynchronously so that SetResult does not run the deletion's continuation
@@ -95,12 +97,12 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  await operation.WaitAsync();using var download=new CancellationTokenSource();
  activeMailDownload=download;var reading=Task.Run(async()=>{try{await Task.Delay(Timeout.Infinite,download.Token);}catch(OperationCanceledException){}});
  table.SelectedItems.Clear();foreach(var id in new[]{one,two,work})table.SelectedItems.Add(rows.Single(r=>r.Id==id));
- table.Focus();var pressed=bxq(table,KeyModifiers.None);
+ table.Focus();var pressed=PressDelete(table,KeyModifiers.None);
  await WaitFor(()=>calls==1,"Keyboard Delete obtains the command lane while a download is in progress");
  Check(pressed.Handled&&download.IsCancellationRequested&&reading.IsCompleted,"Delete handles the key and cancels only the synthetic read operation before applying server changes");
  Check(selectedIds.ToHashSet().SetEquals(new[]{one,two,work}),"Keyboard Delete captures every selected message and its owning account across mailboxes");
  // No Release between these presses, so they act as a held key repeating.
- for(var n=0;n<4;n++)bxq(table,KeyModifiers.None);
+ for(var n=0;n<4;n++)PressDelete(table,KeyModifiers.None);
  // Three queued actions means one per selected message from the single accepted batch.
  Check(calls==1&&store.Actions.Count==3,"Held-key repeats and repeated clicks do not submit duplicate deletion batches");
  Check(store.Row(one)!=null&&store.Row(work)!=null,"Selected emails stay cached until the server acknowledgement");
@@ -109,17 +111,17 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  await WaitFor(()=>rows.Count==1,"The message list refreshes immediately after acknowledged deletion");
  Check(store.Row(keep)!=null&&store.Row(one)==null&&store.Rows(accounts[0].Id,"Trash","",0,500).Count==2&&store.Rows(accounts[1].Id,"Trash","",0,500).Count==1,"Only selected emails leave Inbox and remain readable in their own Trash folders");
  // The key still counts as held after the refresh, so the remaining message must survive.
- bxq(table,KeyModifiers.None);
+ PressDelete(table,KeyModifiers.None);
  Check(calls==1,"A held Delete key cannot consume the next email after the list refreshes");
  Release();activeMailDownload=null;
- search.Focus();bxq(search,KeyModifiers.None);
+ search.Focus();PressDelete(search,KeyModifiers.None);
  Check(calls==1&&store.Row(keep)!=null,"Delete in the search text field never deletes a message");
- table.Focus();bxq(table,KeyModifiers.Control);
+ table.Focus();PressDelete(table,KeyModifiers.Control);
  Check(calls==1,"Modified text-deletion shortcuts do not trigger mailbox Delete");
  Release();
  settings.Offline=true;store.Settings=settings;accountPicker.SelectedItem=accounts[0];
  await WaitFor(()=>rows.Count==1,"The single Gmail mailbox is available for offline testing");
- table.SelectedItem=rows.Single();table.Focus();bxq(table,KeyModifiers.None);
+ table.SelectedItem=rows.Single();table.Focus();PressDelete(table,KeyModifiers.None);
  await WaitFor(()=>store.Actions.Count>0,"Offline Delete finishes queuing without waiting on a provider");
  Check(calls==1&&store.Actions.Any(action=>action.MessageId==keep)&&store.Row(keep)!=null,"Offline Delete remains visibly queued and never claims a server acknowledgement");
  Release();
@@ -128,7 +130,7 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  var local=new MailAccount{Id="keyboard-local",Email="local@fixture.invalid",Name="Local letters",LocalOnly=true};accounts.Add(local);vault.Save(accounts);store.SaveFolders(local.Id,[new(local.Id,"INBOX","Inbox","inbox",0)]);var localId=Cache(local,"1");QaReload();
  accountPicker.SelectedItem=accounts.Single(account=>account.Id==local.Id);
  await WaitFor(()=>rows.Count==1&&rows.Any(row=>row.Id==localId),"Local-only mailbox loads its fictional letter");
- table.SelectedItem=rows.Single();table.Focus();bxq(table,KeyModifiers.None);
+ table.SelectedItem=rows.Single();table.Focus();PressDelete(table,KeyModifiers.None);
  await WaitFor(()=>!rows.Any(row=>row.Id==localId),"Local Delete moves the message to recoverable Local Trash");
  Check(calls==1&&store.Message(localId).TextBody.Contains("synthetic")&&store.Actions.Count==0,"Local Delete preserves complete mail and submits no provider command");
  Release();
@@ -136,7 +138,7 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  settings.Offline=false;settings.Layout="modern";store.Settings=settings;Cache(accounts[0],"31");Cache(accounts[0],"32");QaReload();accountPicker.SelectedItem=accounts[0];
  await WaitFor(()=>rows.Count==3,"Modern layout loads the remaining Gmail messages");
  cardList.SelectedItems.Clear();foreach(var row in rows.Where(row=>row.Id!=keep))cardList.SelectedItems.Add(row);
- cardList.Focus();bxq(cardList,KeyModifiers.None);
+ cardList.Focus();PressDelete(cardList,KeyModifiers.None);
  await WaitFor(()=>selectedIds.Count==2,"Modern card-list Delete handles multiple selected emails");
  Check(selectedIds.Count==2&&store.Row(keep)!=null,"Modern layout preserves its unselected email");
  Release();

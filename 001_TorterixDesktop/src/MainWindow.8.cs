@@ -61,18 +61,18 @@ public sealed partial class MainWindow : Window
             stage = "apply"; watch.Restart(); CreativeQa.Click(composer, "Use " + design.Name); await Task.Delay(150);
             durations["applyCompanyPaperMs"] = watch.Elapsed.TotalMilliseconds;
             var canvas = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
-            var words = editableModel(composer);
+            var words = AddressBox(composer);
             await Task.Delay(150);
             check(!composer.OwnedWindows.Any() && canvas.GetVisualDescendants().OfType<NativeHtmlView>().Any(), "One click applies the installed design without opening its source editor");
             var imageBorders = canvas.GetVisualDescendants().OfType<Border>().Where(b => b.Background is ImageBrush).ToList();
             check(imageBorders.Count == 4 && imageBorders.Count(b => b.Bounds.Height > 100) >= 2, "The original header, footer and side artwork retain their real layout");
-            check(embeddedBrandingImageBrushes(canvas), "The company signature logo and all three software logos render as actual images");
+            check(LogosLoaded(canvas), "The company signature logo and all three software logos render as actual images");
             // One distinct source means the artwork is decoded once and shared by all four
             // regions.
             check(imageBorders.Select(b => ((ImageBrush)b.Background!).Source).Distinct().Count() == 1, "All four company artwork regions share one decoded image");
             stage = "typing"; words.Focus(); words.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "Dear customer,\nThis is editable company paper." });
             check(words.Text.StartsWith("Dear customer,"), "Native text input types into the company's writing area");
-            raiseKey(words, Key.A, OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control);
+            KeyDown(words, Key.A, OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control);
             check(words.IsFocused && Math.Abs(words.SelectionEnd - words.SelectionStart) == words.Text.Length, "Ctrl+A selects the editable letter rather than the surrounding letterhead");
             words.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "Replacement words stay editable." });
             check(words.Text == "Replacement words stay editable.", "Typing replaces only the selected letter text");
@@ -86,12 +86,12 @@ public sealed partial class MainWindow : Window
             // The reading pane's clipboard writer is replaced so any copy it performs is captured
             // instead of reaching the system clipboard.
             canvas.GetVisualDescendants().OfType<NativeHtmlView>().First().Selection.ClipboardWriter = value => { copy = value; return Task.CompletedTask; };
-            raiseKey(words, Key.C, OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control);
+            KeyDown(words, Key.C, OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control);
             check(copy == "", "The reading pane does not intercept the writing area's copy shortcut");
             var areaInCanvas = words.TranslatePoint(default, canvas)!.Value;
             check(words.Bounds.Width > 400 && areaInCanvas.Y >= 0 && areaInCanvas.Y + 30 < canvas.Bounds.Height,
                 "The letter uses its full central column without double percentage scaling or empty gutters");
-            await captureWindow(composer, profile, "company-gallery-editable-letter");
+            await NativeQa.Capture(composer, profile, "company-gallery-editable-letter");
             // The timer is paused around the full-canvas render, because that deliberate work
             // would otherwise count as a "typing" stall.
             pulse.Stop();
@@ -116,25 +116,25 @@ public sealed partial class MainWindow : Window
             check(File.GetLastWriteTimeUtc(Path.Combine(profile, "TORTERIX-Mail.sqlite")) == draftBefore, "An idle company draft does not rewrite its embedded artwork on the autosave tick");
             stage = "studio";
             watch.Restart(); CreativeQa.Click(composer, "My stationery…");
-            await waitFor(() => composer.OwnedWindows.Any());
-            var studio = composer.OwnedWindows.Last(); await waitFor(() => studio.GetVisualDescendants().OfType<NativeHtmlView>().Any());
+            await UntilAvailable(() => composer.OwnedWindows.Any());
+            var studio = composer.OwnedWindows.Last(); await UntilAvailable(() => studio.GetVisualDescendants().OfType<NativeHtmlView>().Any());
             durations["openStudioMs"] = watch.Elapsed.TotalMilliseconds;
             var source = studio.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "StationeryHtml");
             check(source.Text.Length < 40_000 && !source.Text.Contains("base64,"), "The source editor lays out readable HTML instead of megabytes of base64");
             check(studio.GetVisualDescendants().OfType<NativeHtmlView>().Single().BlockedImages == 0, "The compact source still renders every embedded picture offline");
-            await captureWindow(studio, profile, "company-compact-source-preview");
-            CreativeQa.Click(studio, "Save & use"); await waitFor(() => !composer.OwnedWindows.Any());
+            await NativeQa.Capture(studio, profile, "company-compact-source-preview");
+            CreativeQa.Click(studio, "Save & use"); await UntilAvailable(() => !composer.OwnedWindows.Any());
             check(store.Settings.CustomStationery.Single().Html == originalHtml, "Reusing an unchanged design preserves its saved artwork exactly");
             stage = "gallery";
             // Three round trips show the design is still listed after being reused from the
             // gallery.
             for (var i = 0; i < 3; i++)
             {
-                CreativeQa.Click(composer, "Open full gallery…"); await waitFor(() => composer.OwnedWindows.Any());
+                CreativeQa.Click(composer, "Open full gallery…"); await UntilAvailable(() => composer.OwnedWindows.Any());
                 var gallery = composer.OwnedWindows.Last(); await Task.Delay(100);
                 check(gallery.GetVisualDescendants().OfType<Button>().Any(b => b.Name == "CustomPaper_" + design.Id), "Company paper remains available in the full gallery, pass " + (i + 1));
-                if (i == 0) await captureWindow(gallery, profile, "company-full-gallery");
-                CreativeQa.Click(gallery, "Use " + design.Name); await waitFor(() => !composer.OwnedWindows.Any());
+                if (i == 0) await NativeQa.Capture(gallery, profile, "company-full-gallery");
+                CreativeQa.Click(gallery, "Use " + design.Name); await UntilAvailable(() => !composer.OwnedWindows.Any());
             }
             stage = "save before reopen";
             CreativeQa.Click(composer, "Save draft"); await Task.Delay(75);
@@ -142,21 +142,21 @@ public sealed partial class MainWindow : Window
             stage = "reopen"; Compose(false, false, store.Drafts().Single()); await Task.Delay(200);
             // This compares against the body from the first save, so the gallery passes and the
             // re-save must not have changed the text.
-            composer = base.OwnedWindows.Last(); check(editableModel(composer).Text == draft.Body && composer.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<NativeHtmlView>().Any(), "Reopening the saved draft restores both the letter and editable company paper");
+            composer = base.OwnedWindows.Last(); check(AddressBox(composer).Text == draft.Body && composer.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<NativeHtmlView>().Any(), "Reopening the saved draft restores both the letter and editable company paper");
             if (Program.Args.Contains("--qa-company-interactive"))
             {
                 File.WriteAllText(Path.Combine(profile, "interactive-ready.json"), Json.Write(new { Pid = Environment.ProcessId, WindowTitle = composer.Title }));
                 // This waits at most 2400 × 50 ms = 120 s for the external driver to create
                 // `interactive-done`. After a timeout the text check below fails.
                 for (var i = 0; i < 2400 && !File.Exists(Path.Combine(profile, "interactive-done")); i++) await Task.Delay(50);
-                check(editableModel(composer).Text == "Real keyboard test on company paper.", "Actual Windows keyboard input, selection and replacement work inside the installed paper");
-                await captureWindow(composer, profile, "company-real-keyboard");
+                check(AddressBox(composer).Text == "Real keyboard test on company paper.", "Actual Windows keyboard input, selection and replacement work inside the installed paper");
+                await NativeQa.Capture(composer, profile, "company-real-keyboard");
             }
             stage = "outgoing";
-            CreativeQa.Click(composer, "Preview letter"); await waitFor(() => composer.OwnedWindows.Any());
+            CreativeQa.Click(composer, "Preview letter"); await UntilAvailable(() => composer.OwnedWindows.Any());
             var outgoing = composer.OwnedWindows.Last();
-            check(outgoing.GetVisualDescendants().OfType<NativeHtmlView>().Single().BlockedImages == 0 && embeddedBrandingImageBrushes(outgoing), "Outgoing preview displays all four company and software logos without sending an email");
-            await captureWindow(outgoing, profile, "company-offline-outgoing");
+            check(outgoing.GetVisualDescendants().OfType<NativeHtmlView>().Single().BlockedImages == 0 && LogosLoaded(outgoing), "Outgoing preview displays all four company and software logos without sending an email");
+            await NativeQa.Capture(outgoing, profile, "company-offline-outgoing");
             outgoing.Close(); composer.Close();
             pulse.Stop();
             // DefaultIfEmpty yields 0 when no tick was recorded, where Max on an empty list would

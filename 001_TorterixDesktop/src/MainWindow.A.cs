@@ -22,6 +22,10 @@ public sealed partial class MainWindow
 {
     private sealed partial class StationeryStudioRun
     {
+        public MainWindow owner;
+        public string file, exported;
+        public Window studio, composer;
+        public StationeryPack pack;
         public Task<string> ImportPath() => Task.FromResult(@file);
         public bool StudioHasDialog() => studio.OwnedWindows.Any();
         public bool IsPackTitle(TextBlock t) => t.Text == pack.Name;
@@ -31,7 +35,7 @@ public sealed partial class MainWindow
         /// An import counts as complete once exactly two custom stationery templates are saved and
         /// no dialog is still open over the studio.
         /// </summary>
-        public bool PackImported() => fyg.fyd.store.Settings.CustomStationery.Count == 2 && !studio.OwnedWindows.Any();
+        public bool PackImported() => owner.store.Settings.CustomStationery.Count == 2 && !studio.OwnedWindows.Any();
         public bool InPack(StationeryTemplate d) => d.PackId == pack.Id;
         public Task<string> ExportPath() => Task.FromResult(exported);
         public bool StudioShowsExportDialog() => studio.OwnedWindows.Any();

@@ -42,20 +42,20 @@ public partial class MainWindow
             var disclosure = GoogleDataDisclosure();
             // The dialog opens asynchronously, so the test waits for the owned window before
             // looking inside it.
-            await Settle(() => OwnedWindows.Count != 0);
+            await Until(() => OwnedWindows.Count != 0);
             var notice = OwnedWindows.Last();
             var text = string.Join(" ", notice.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
             Assert(text.Contains("personalize only your own spam detector") && text.Contains("permanently delete") && text.Contains("Remote email images"), "Pre-consent disclosure explains local personalization, destructive access and remote hosts");
             Assert(notice.GetVisualDescendants().OfType<Button>().Any(b => Equals(b.Content, "Read the privacy policy")), "Privacy policy is available before Google consent");
             await NativeQa.Capture(notice, profile, "google-data-disclosure");
-            await Click(notice, "Cancel");
+            await ClickCaption(notice, "Cancel");
             // Awaiting the task after clicking Cancel yields the dialog's result; false means
             // authorization must not start.
             var cancelled = await disclosure;
             Assert(!cancelled, "Cancel leaves Gmail authorization unopened");
             disclosure = GoogleDataDisclosure();
-            await Settle(() => OwnedWindows.Count != 0);
-            await Click(OwnedWindows.Last(), "Continue to Google");
+            await Until(() => OwnedWindows.Count != 0);
+            await ClickCaption(OwnedWindows.Last(), "Continue to Google");
             var granted = await disclosure;
             Assert(granted, "Continue grants only the local disclosure step; this test opens no OAuth browser");
 
@@ -65,51 +65,51 @@ public partial class MainWindow
             message.From.Add(global::MimeKit.MailboxAddress.Parse("sender@example.invalid"));
             message.Body = new global::MimeKit.TextPart("plain") { Text = "Synthetic test text only" };
             using var stream = new MemoryStream(); message.WriteTo(stream);
-            var messageId = store.SaveMessage(account, "INBOX", 1, "1", message, stream.ToArray(), read: false, filtered: false);
+            var messageId = store.SaveMessage(account, "INBOX", 1, "1", message, stream.ToArray(), read: false, flagged: false);
             store.MarkAiSpam(messageId);
             // Captured before the reset so the later comparison proves that resetting learning
             // leaves mail in place.
             var originalMessageCount = store.Count;
             Assert(store.AiSpamLearningCount == 1, "Synthetic manual correction supplies one resettable example");
             var guardian = AiSpamDialog();
-            await Settle(() => OwnedWindows.Count != 0);
+            await Until(() => OwnedWindows.Count != 0);
             var guardianWindow = OwnedWindows.Last();
-            await Click(guardianWindow, "Reset learned corrections");
-            await Settle(() => guardianWindow.OwnedWindows.Count != 0);
+            await ClickCaption(guardianWindow, "Reset learned corrections");
+            await Until(() => guardianWindow.OwnedWindows.Count != 0);
             var resetPrompt = guardianWindow.OwnedWindows.Last();
             // The prompt text can render after the window appears, so the test waits for the
             // sentence rather than only the window.
-            await Settle(() => resetPrompt.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text != null && t.Text.Contains("Messages, quarantine and sender controls stay unchanged")));
+            await Until(() => resetPrompt.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text != null && t.Text.Contains("Messages, quarantine and sender controls stay unchanged")));
             // The prompt's text is saved before the assertion, so it is still on disk if the check
             // below fails.
             File.WriteAllText(Path.Combine(profile, "reset-dialog-text.json"), Json.Write(resetPrompt.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray()));
             Assert(resetPrompt.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text.Contains("Messages, quarantine and sender controls stay unchanged")), "Reset confirmation states what it erases");
-            await Click(resetPrompt, "Cancel");
+            await ClickCaption(resetPrompt, "Cancel");
             // Checked right after Cancel: the learned example count must still be 1.
             Assert(store.AiSpamLearningCount == 1, "Cancelling reset preserves the learned example");
-            await Click(guardianWindow, "Reset learned corrections");
-            await Settle(() => guardianWindow.OwnedWindows.Count != 0);
+            await ClickCaption(guardianWindow, "Reset learned corrections");
+            await Until(() => guardianWindow.OwnedWindows.Count != 0);
             // The same button label appears on the confirmation prompt, so this click confirms the
             // reset inside the nested window.
-            await Click(guardianWindow.OwnedWindows.Last(), "Reset learned corrections");
-            await Settle(() => store.AiSpamLearningCount == 0);
+            await ClickCaption(guardianWindow.OwnedWindows.Last(), "Reset learned corrections");
+            await Until(() => store.AiSpamLearningCount == 0);
             Assert(store.Count == originalMessageCount, "Confirmed reset erases learning without deleting mail");
             await NativeQa.Capture(guardianWindow, profile, "google-learning-reset");
             guardianWindow.Close(); await guardian;
 
             var accountPanel = AccountsDialog();
-            await Settle(() => OwnedWindows.Count != 0);
+            await Until(() => OwnedWindows.Count != 0);
             var panel = OwnedWindows.Last();
-            await Click(panel, "Remove");
-            await Settle(() => panel.OwnedWindows.Count != 0);
+            await ClickCaption(panel, "Remove");
+            await Until(() => panel.OwnedWindows.Count != 0);
             var removal = panel.OwnedWindows.Last();
             // Waits until both removal options have rendered, because All over an empty set would
             // pass vacuously.
-            await Settle(() => removal.GetVisualDescendants().OfType<CheckBox>().Count() == 2);
+            await Until(() => removal.GetVisualDescendants().OfType<CheckBox>().Count() == 2);
             Assert(removal.GetVisualDescendants().OfType<CheckBox>().All(c => c.IsChecked == true), "Removal defaults to keeping the offline archive and revoking Google access");
             Assert(removal.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text != null && t.Text.Contains("Your saved backups and exports are separate copies")), "Removal distinguishes profile data from independent backups and exports");
             await NativeQa.Capture(removal, profile, "google-account-removal");
-            await Click(removal, "Cancel");
+            await ClickCaption(removal, "Cancel");
             Assert(accounts.Count == 1 && store.Count == originalMessageCount, "Cancelling account removal preserves synthetic mail and its account");
             panel.Close(); await accountPanel;
             File.WriteAllText(Path.Combine(profile, "compliance-ui-report.json"), Json.Write(new { pass = true, checks, network = true, unauthorized = false, listenedRequests = 0 }));

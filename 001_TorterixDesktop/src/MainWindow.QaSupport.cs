@@ -316,6 +316,12 @@ public sealed partial class MainWindow : Window
         return Ui.LineBorder(grid);
     }
 
+    static void Check(bool valid, string label, List<string> checks)
+    {
+        if (!valid) throw new Exception(label);
+        checks.Add(label);
+    }
+
     static void Check(bool valid, string label, ref PolishReport report)
     {
         if (!valid) throw new Exception(label);

@@ -193,6 +193,11 @@ internal static class NativeQa
         Environment.Exit(report.TryGetValue("pass", out var pass) && pass is true ? 0 : 1);
     }
 
+    /// <summary>
+    /// A line for the person watching a held QA run, written to the trace log.
+    /// </summary>
+    internal static void Log(string message) => System.Diagnostics.Trace.WriteLine(message);
+
     internal static async Task Capture(Avalonia.Visual visual, string directory, string name, double scale = 1)
     {
         // Rendering runs on the UI thread at render priority so it sees finished layout.
