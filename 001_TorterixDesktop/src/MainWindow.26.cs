@@ -40,6 +40,29 @@ public sealed partial class MainWindow : Window
         // The first failed condition throws and ends the run, so the report's checks list holds
         // only the conditions that passed, in order.
         void Check(bool condition, string name) { if (!condition) throw new InvalidDataException(name); checks.Add(name); }
+        async Task WaitForAsync(Func<bool> ok, string label)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            // This polls every 40 ms for up to 20 seconds. The condition is evaluated once more
+            // afterwards, so a state reached just after the last poll still passes.
+            while (!ok() && watch.ElapsedMilliseconds < 20000) await Task.Delay(40);
+            Check(ok(), label);
+        }
+        void PressButton(Window w, string name)
+        {
+            var button = Button(w, name);
+            // The click event is raised directly on the button, not through pointer input, so the
+            // enabled state is asserted first. A click on a disabled button then fails the run
+            // instead of going unnoticed.
+            Check(button.IsEffectivelyEnabled, name + " is enabled");
+            button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        }
+        async Task Shot(Window w, string name)
+        {
+            await Task.Delay(100);
+            await NativeQa.Capture(w, profile, name);
+            images.Add(name + ".png");
+        }
         try
         {
             var local = LocalPackFixture.Read(Program.Args, profile);

@@ -235,6 +235,9 @@ public sealed partial class MainWindow : Window
 
     internal async Task QaCombinedInbox()
     {
+        // Waits up to about 4 seconds; the checks after each wait decide whether the state was
+        // reached.
+        async Task Wait(Func<bool> ready) { for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25); }
         var primary = accounts[0];
         primary.Default = true;
         var work = new MailAccount { Id = "work-inbox-fixture", Email = "work@example.invalid", Name = "Jamie at work", Provider = "microsoft" };

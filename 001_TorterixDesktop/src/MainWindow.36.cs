@@ -9,7 +9,11 @@ public sealed partial class MainWindow:Window{
  /// a failing report and exits with code 1, while full success writes a passing report and exits
  /// with code 0.
  /// </summary>
- async Task RunReadReceiptQa(){var checks=new List<string>();int networkAttempts=0;void Check(bool ok,string item){if(!ok)throw new InvalidOperationException(item);checks.Add(item);}try{
+ async Task RunReadReceiptQa(){var checks=new List<string>();int networkAttempts=0;void Check(bool ok,string item){if(!ok)throw new InvalidOperationException(item);checks.Add(item);}
+  // Polls up to 150 times at 40 ms, about six seconds, then checks once more so a timeout is
+  // reported under the given name.
+  async Task WaitForUi(Func<bool> condition,string item){for(int i=0;i<150&&!condition();i++)await Task.Delay(40);Check(condition(),item);}
+  try{
   // Every network request is counted and refused, so the final check can prove no mail server was
   // contacted.
   settings=new UserSettings{Offline=true,AutoCheck=false,CheckOnStartup=false,LiveListening=false,AutomaticUpdates=false,Sound=false,SetupComplete=true,AutoMarkRead=false};store.Settings=settings;engine.NetworkAccessPolicy=()=>{networkAttempts++;return "Read receipt QA requires offline mode.";};

@@ -19,6 +19,17 @@ public sealed partial class MainWindow : Window
     private async Task RunRetroNotifierQa()
     {
         var checks = new List<string>();
+        void Require(bool value, string label)
+        {
+            if (!value) throw new Exception(label);
+            checks.Add(label);
+        }
+        async Task Wait(Func<bool> ready, string label)
+        {
+            // Up to 100 polls at 30 ms, about three seconds, before the final check.
+            for (int i = 0; i < 100 && !ready(); i++) await Task.Delay(30);
+            Require(ready(), label);
+        }
         try
         {
             // The fixture settings turn off checking, sound and auto-hide. This way a notifier

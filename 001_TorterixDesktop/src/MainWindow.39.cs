@@ -34,6 +34,17 @@ public sealed partial class MainWindow : Window
             if (!passed) throw new InvalidOperationException(description);
             checks.Add(description);
         }
+        async Task WaitFor(Func<bool> ready, string description)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), description);
+        }
+        bool IsShown(Control control) => control.IsEffectivelyVisible && control.Bounds.Width > 0 && control.Bounds.Height > 0;
+        // On screen means the whole control lies inside the window, so nothing needs scrolling.
+        bool IsOnScreen(Window window, Control control) => control.TranslatePoint(default, window) is { } corner
+            && corner.X >= 0 && corner.Y >= 0 && corner.X + control.Bounds.Width <= window.Bounds.Width + 1 && corner.Y + control.Bounds.Height <= window.Bounds.Height + 1;
+        void ClickLabelled(Window window, string label) => window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
         try
         {
@@ -72,7 +83,7 @@ public sealed partial class MainWindow : Window
             var cancelled = CreateSenderFolderRule();
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Automatically move this sender"), "The selected message opens the sender rule dialog");
             var dialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
-            var destinations = FindNamed<ComboBox>(dialog, "Sender rule destination");
+            var destinations = Control<ComboBox>(dialog, "Sender rule destination");
             var options = ((IEnumerable<MailFolder>)destinations.ItemsSource).ToList();
             Check(WindowText(dialog).Contains("friend@sender.example") && WindowText(dialog).Contains(work.Email)
                 && options.All(f => f.AccountId == work.Id) && options.Any(f => f.Path == "WorkArchive") && options.All(f => f.Path != "HomeArchive"),
@@ -92,10 +103,10 @@ public sealed partial class MainWindow : Window
                 "The selected destination folder name is visibly rendered");
             Check(!WindowText(dialog).Contains("Choose a folder in this mailbox"),
                 "Selecting a valid folder clears the earlier validation error");
-            Check(IsShown(FindNamed<CheckBox>(dialog, "Enable sender folder rule")) && IsShown(FindNamed<CheckBox>(dialog, "Review existing sender messages")),
+            Check(IsShown(Control<CheckBox>(dialog, "Enable sender folder rule")) && IsShown(Control<CheckBox>(dialog, "Review existing sender messages")),
                 "Enable and review options are visible at the normal dialog size");
             var modalCancel = dialog.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Cancel"));
-            Check(IsOnScreen(dialog, FindNamed<Button>(dialog, "Save sender folder rule")) && IsOnScreen(dialog, modalCancel),
+            Check(IsOnScreen(dialog, Control<Button>(dialog, "Save sender folder rule")) && IsOnScreen(dialog, modalCancel),
                 "Save and Cancel remain visible in the rule dialog");
             await NativeQa.Capture(dialog, profile, "sender-folder-rule-dialog");
             ClickLabelled(dialog, "Cancel");
@@ -106,13 +117,13 @@ public sealed partial class MainWindow : Window
             var create = CreateSenderFolderRule();
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Automatically move this sender"), "The rule can be reopened after cancellation");
             dialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
-            destinations = FindNamed<ComboBox>(dialog, "Sender rule destination");
+            destinations = Control<ComboBox>(dialog, "Sender rule destination");
             destinations.SelectedItem = ((IEnumerable<MailFolder>)destinations.ItemsSource).Single(f => f.Path == "WorkArchive");
-            FindNamed<CheckBox>(dialog, "Review existing sender messages").IsChecked = true;
+            Control<CheckBox>(dialog, "Review existing sender messages").IsChecked = true;
             ClickNamed(dialog, "Save sender folder rule");
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Review existing messages"), "Saving the rule opens the optional existing-message review");
             var review = OwnedWindows.Single(w => w.Title == "Review existing messages");
-            var reviewRows = ((IEnumerable<string>)FindNamed<ListBox>(review, "Existing sender messages").ItemsSource).ToList();
+            var reviewRows = ((IEnumerable<string>)Control<ListBox>(review, "Existing sender messages").ItemsSource).ToList();
             // Expected count 2: messages 1 and 2 from the exact sender in the Work INBOX. Messages
             // 3, 4 and the home message are excluded by sender, folder and account.
             Check(reviewRows.Count == 2 && reviewRows.Any(e => e.Contains("Work inbox one")) && reviewRows.Any(e => e.Contains("Work inbox two"))
@@ -138,10 +149,10 @@ public sealed partial class MainWindow : Window
             dialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
             Check(WindowText(dialog).Contains("Update automatic rule"),
                 "An existing sender rule is updated instead of duplicated");
-            Check((FindNamed<CheckBox>(dialog, "Enable sender folder rule").IsChecked == false) &&
-                  ((FindNamed<ComboBox>(dialog, "Sender rule destination").SelectedItem as MailFolder)?.Path == "WorkArchive"),
+            Check((Control<CheckBox>(dialog, "Enable sender folder rule").IsChecked == false) &&
+                  ((Control<ComboBox>(dialog, "Sender rule destination").SelectedItem as MailFolder)?.Path == "WorkArchive"),
                 "A paused rule stays paused and retains its destination while editing");
-            FindNamed<CheckBox>(dialog, "Review existing sender messages").IsChecked = true;
+            Control<CheckBox>(dialog, "Review existing sender messages").IsChecked = true;
             ClickNamed(dialog, "Save sender folder rule");
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Review existing messages"), "The existing-message review can be reopened");
             review = OwnedWindows.Single(w => w.Title == "Review existing messages");
@@ -227,7 +238,7 @@ public sealed partial class MainWindow : Window
             var googleRule = CreateSenderFolderRule();
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Automatically move this sender"), "The Gmail sender-rule dialog opens");
             var googleDialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
-            var googleOptions = ((IEnumerable<MailFolder>)FindNamed<ComboBox>(googleDialog, "Sender rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
+            var googleOptions = ((IEnumerable<MailFolder>)Control<ComboBox>(googleDialog, "Sender rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
             // Only the user label and Archive may be offered. The other system labels are
             // excluded.
             Check(googleOptions.SetEquals(new[] { "gmail:Label_123", "gmail:ARCHIVE" }),
@@ -242,7 +253,7 @@ public sealed partial class MainWindow : Window
             googleDialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
             // An existing destination outside the allowed set is still shown as selected, so
             // editing does not silently change it.
-            Check((FindNamed<ComboBox>(googleDialog, "Sender rule destination").SelectedItem as MailFolder)?.Path == "gmail:TRASH",
+            Check((Control<ComboBox>(googleDialog, "Sender rule destination").SelectedItem as MailFolder)?.Path == "gmail:TRASH",
                 "A previously saved Gmail system destination remains visible while editing");
             ClickLabelled(googleDialog, "Cancel"); await editGoogle;
             // Record equality with the original instance: cancelling the edit must leave every
@@ -258,25 +269,25 @@ public sealed partial class MainWindow : Window
             var rule = rulesDialog.OwnedWindows.Single(w => w.Title == "Message rule");
             // The match field is set before the mailbox, because the allowed actions and
             // destinations depend on both.
-            FindNamed<ComboBox>(rule, "Rule match field").SelectedItem = "sender-exact";
-            FindNamed<ComboBox>(rule, "Rule mailbox").SelectedItem = google;
-            var actions = ((IEnumerable<string>)FindNamed<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
-            var destinationsForRule = ((IEnumerable<MailFolder>)FindNamed<ComboBox>(rule, "Rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
+            Control<ComboBox>(rule, "Rule match field").SelectedItem = "sender-exact";
+            Control<ComboBox>(rule, "Rule mailbox").SelectedItem = google;
+            var actions = ((IEnumerable<string>)Control<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
+            var destinationsForRule = ((IEnumerable<MailFolder>)Control<ComboBox>(rule, "Rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
             // For exact-sender rules only move, read and flag are offered. Gmail destinations are
             // limited the same way as in the sender dialog.
             Check(actions.SetEquals(new[] { "move", "read", "flag" }) && destinationsForRule.SetEquals(new[] { "gmail:Label_123", "gmail:ARCHIVE" }),
                 "New exact Gmail rules cannot use unsafe direct actions or unsupported system destinations");
-            FindNamed<ComboBox>(rule, "Rule mailbox").SelectedItem = work;
-            actions = ((IEnumerable<string>)FindNamed<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
-            destinationsForRule = ((IEnumerable<MailFolder>)FindNamed<ComboBox>(rule, "Rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
+            Control<ComboBox>(rule, "Rule mailbox").SelectedItem = work;
+            actions = ((IEnumerable<string>)Control<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
+            destinationsForRule = ((IEnumerable<MailFolder>)Control<ComboBox>(rule, "Rule destination").ItemsSource).Select(f => f.Path).ToHashSet();
             // For IMAP, INBOX is left out but ordinary folders, including non-archive ones like
             // Receipts, stay as destinations.
             Check(actions.SetEquals(new[] { "move", "read", "flag" }) && destinationsForRule.SetEquals(new[] { "WorkArchive", "Receipts" }),
                 "Exact IMAP rules keep normal folders while excluding direct destructive actions");
             // Switching to a non-exact field must bring back trash and junk, so existing rules of
             // that kind remain editable.
-            FindNamed<ComboBox>(rule, "Rule match field").SelectedItem = "subject";
-            actions = ((IEnumerable<string>)FindNamed<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
+            Control<ComboBox>(rule, "Rule match field").SelectedItem = "subject";
+            actions = ((IEnumerable<string>)Control<ComboBox>(rule, "Rule action").ItemsSource).ToHashSet();
             Check(actions.Contains("trash") && actions.Contains("junk"),
                 "Legacy non-exact rules retain their existing actions");
             // Closing both windows completes the dialog task. Awaiting it ensures no UI work is

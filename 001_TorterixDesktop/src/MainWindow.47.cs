@@ -132,7 +132,7 @@ public sealed partial class MainWindow
             for (var i = 0; i < motionTimes.Length; i++) { codeCourierQaTime = motionTimes[i]; await Task.Delay(40); await NativeQa.Capture(popup, motionDirectory, $"frame-{i:000}", 1); }
             codeCourierQaTime = 1800; await Task.Delay(40);
             Check(motionTimes.Length == 88, "The real native courier renders entry, held sign and exit animation frames");
-            ClickCourier(popup, "Copy code");
+            Click(popup, "Copy code");
             await QaUntil(() => copied.Count == 1, "Copy code works only after a deliberate click");
             Check(copied[0] == "482619" && CourierControl<Button>(popup, "Code copied").Content?.ToString() == "Copied ✓", "Copy action writes the exact code and confirms success");
             var paused = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(popup).OfType<VerificationCourierStage>().Single().Pose;
@@ -156,12 +156,12 @@ public sealed partial class MainWindow
             // Two deliveries from other accounts must queue behind the visible Gmail code, not
             // open windows of their own.
             await QaUntil(() => waitingCodes.Count == 2, "Separate account deliveries queue without overlapping windows");
-            ClickCourier(popup, "Dismiss");
+            Click(popup, "Dismiss");
             // The queue is first in, first out. Dismissing shows the IMAP code and leaves only the
             // Microsoft account waiting.
             await QaUntil(() => codeCourierWindow != null && waitingCodes.Count == 1 && waitingCodes[0].AccountId == accounts[2].Id, "Dismissing opens the queued IMAP code");
             await AssertScreenshot(codeCourierWindow!, "verification-courier-imap");
-            ClickCourier(codeCourierWindow!, "Dismiss");
+            Click(codeCourierWindow!, "Dismiss");
             await QaUntil(() => codeCourierWindow != null && waitingCodes.Count == 0, "The queued Microsoft code follows the IMAP code");
             // Empties the window and queues so the replay test starts from nothing visible.
             ClearVerificationCodes(); await Task.Delay(60);
@@ -199,13 +199,13 @@ public sealed partial class MainWindow
             var settingsTask = VerificationCourierDialog();
             await QaUntil(() => codeCourierSettings != null, "The courier has its own native settings page");
             await AssertScreenshot(codeCourierSettings!, "verification-courier-settings");
-            ClickCourier(codeCourierSettings!, "Preview verification courier");
+            Click(codeCourierSettings!, "Preview verification courier");
             await QaUntil(() => codeCourierWindow != null && CourierText(codeCourierWindow!).Contains("456-734") && CourierText(codeCourierWindow!).Contains("NOT A REAL SIGN-IN"), "Settings preview opens an explicit fictional courier");
             Check(CourierText(codeCourierWindow!).Contains("PRACTICE DELIVERY") && CourierText(codeCourierWindow!).Contains("NOT A REAL SIGN-IN"), "Preview clearly labels its fictional code");
             // The preview is cleared before switching off, so the later null check reflects the
             // setting and not a leftover preview.
             ClearVerificationCodes(); ((CheckBox)CourierControl<CheckBox>(codeCourierSettings!, "Enable verification code courier")).IsChecked = false;
-            ClickCourier(codeCourierSettings!, "Save courier settings"); await settingsTask;
+            Click(codeCourierSettings!, "Save courier settings"); await settingsTask;
             Check(!store.Settings.VerificationCodeCourier && !settings.VerificationCodeCourier, "The settings off switch persists and closes private deliveries");
             var disabled = InboxArrival(accounts[0], 5, "482619", "Your verification code");
             VerificationInboxDownloaded(accounts[0], new[] { disabled }); await Task.Delay(100);

@@ -43,6 +43,8 @@ public sealed partial class MainWindow : Window
             });
 
             void Check(bool ok, string name) => checks.Add(name + ": " + (ok ? "PASSED" : "FAILED"));
+            // Polls at most 160 times at 25 ms, about 4 seconds, then records the final reading.
+            async Task WaitFor(Func<bool> ready, string name) { for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25); Check(ready(), name); }
             // A fresh vault instance reads from disk, so this proves the credential survives a
             // reopen and is not just held in memory.
             Check(new AccountVault(profile).Load().Single().Password == "synthetic-mac-password", "Keychain-backed vault reopens the synthetic credential");

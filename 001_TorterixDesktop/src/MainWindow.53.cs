@@ -35,7 +35,12 @@ using System.Threading.Tasks;
 
 namespace Torterix.Desktop;
 public sealed partial class MainWindow : Window {
-    private async Task RunMacSystemQa(){var checks=new List<string>();var evidence=new Dictionary<string,object>();var stage="initialize";try{
+    private async Task RunMacSystemQa(){var checks=new List<string>();var evidence=new Dictionary<string,object>();var stage="initialize";
+    // A failure names the stage it happened in; only passed checks are recorded.
+    void Check(bool ok,string name){if(!ok)throw new InvalidOperationException(name+" ("+stage+")");checks.Add(name);}
+    // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+    async Task WaitFor(Func<bool> ready,string name){for(int i=0;i<160&&!ready();i++)await Task.Delay(25);Check(ready(),name);}
+    try{
     // The settings are replaced and network access is refused through the policy before any UI
     // opens. This keeps every later step offline and keeps the user's real settings out of the
     // run.

@@ -19,6 +19,11 @@ public sealed partial class MainWindow : Window
         if (!Program.Args.Contains("--qa-free-edition") || !Path.GetFileName(profile).StartsWith("native-qa-", StringComparison.Ordinal))
             throw new InvalidOperationException("Free creative QA requires the isolated Free edition scenario.");
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
         var fixture = Path.Combine(profile, "free-creative-checks.json");
         // Every field captured here is put back in the finally block; a new override added to this
         // run needs its own capture and restore there, or a later session keeps the test value.

@@ -29,6 +29,11 @@ public sealed partial class MainWindow : Window
     async Task RunActivationQa()
     {
         List<string> checks = [];
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
         try
         {
             var fixture = LocalPackFixture.Read(Program.Args, profile);

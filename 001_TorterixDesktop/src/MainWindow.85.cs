@@ -29,6 +29,18 @@ public sealed partial class MainWindow : Window
     {
         var checks = new List<string>();
         var images = new List<string>();
+        void Verify(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task CaptureSurface(Window window, string name)
+        {
+            // The short delay lets layout and rendering settle before the capture.
+            await Task.Delay(100);
+            await NativeQa.Capture(window, profile, name, 1);
+            images.Add(name + ".png");
+        }
         try
         {
             // Runs only with an explicit --profile whose folder name starts with "native-qa-".

@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
                     await report.Shot(window, superheroes ? "superheroes-shop" : "after-dark-shop");
                     foreach (var pack in characters)
                     {
-                        NamedButton(window, $"Try {pack.Name} on desktop");
+                        Click(window, $"Try {pack.Name} on desktop");
                         await report.WaitFor(() => packPreviewWindow?.IsVisible == true, $"{pack.Name} demo runs without sign-in, payment or activation");
                         await Task.Delay(1400);
                         report.Check(packPreviewWindow!.GetVisualDescendants().OfType<TextBlock>().Any(t => (t.Text ?? "").Contains("DEMO · sample message")),
@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
                         await CheckPackPerformance(pack.Id, packPreviewWindow!, report.checks);
                         // Only the first character of each gallery is photographed.
                         if (pack == characters[0]) await report.Shot(packPreviewWindow!, $"{pack.Id}-desktop-demo");
-                        NamedButton(packPreviewWindow!, "Close demo");
+                        Click(packPreviewWindow!, "Close demo");
                         // This is read right after the click, so it passes only if closing the
                         // demo clears packPreviewWindow synchronously.
                         report.Check(packPreviewWindow is null && !settings.AfterDarkEnabled && !settings.SuperheroesEnabled, "Closing a demo leaves both paid packs locked");
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
                 var signText = string.Join('\n', notifier!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
                 report.Check(signText.Contains("Jamie Chen") && signText.Contains("jamie@example.invalid") && signText.Contains("you@example.invalid"),
                     "The sign names the sender, sender address and receiving mailbox");
-                await report.Shot(notifier, "persistent-sender-sign"); NamedButton(notifier!, "Dismiss");
+                await report.Shot(notifier, "persistent-sender-sign"); Click(notifier!, "Dismiss");
                 report.Check(notifier == null, "Manual dismissal closes the persistent notifier");
                 // 86_400_000 ms is 24 hours. The pose is checked with reduced motion both on and
                 // off.
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
                 var optionsWindow = OwnedWindows.Last();
                 // Single throws unless exactly one checkbox has this label, which fails the run.
                 optionsWindow.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Automatically dismiss new-mail notifiers")).IsChecked = false;
-                NamedButton(optionsWindow, "Save options"); await options;
+                Click(optionsWindow, "Save options"); await options;
                 // The delay should stay 5 after auto-hide is unchecked, so the two settings must
                 // be saved independently.
                 report.Check(!store.Settings.NotifierAutoHide && store.Settings.NotifierAutoHideSeconds == 5, "Notifier persistence and delay save through the real Options screen");

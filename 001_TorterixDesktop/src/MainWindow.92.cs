@@ -21,6 +21,17 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         // Collects the description of each check as it runs; the same list is serialized into the
         // report on both the success and the failure path.
         var checks = new System.Collections.Generic.List<string>();
+        void check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        async Task Eventually(Func<bool> ready, string name)
+        {
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
+            check(ready(), name);
+        }
         try
         {
             // Every background activity is switched off and read-marking disabled so that nothing

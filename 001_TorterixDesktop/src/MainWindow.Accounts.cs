@@ -25,6 +25,19 @@ public sealed partial class MainWindow
             !Path.GetFileName(profile).StartsWith("native-qa-", StringComparison.Ordinal))
             throw new InvalidOperationException("Mailbox QA requires an isolated Free edition profile.");
         var checks = new List<string>();
+        void Check(bool value, string name)
+        {
+            if (!value) throw new Exception(name);
+            checks.Add(name);
+        }
+        // The work must finish within ten seconds; a hang fails the check under its name.
+        async Task WithTimeout(Func<Task> work, string name)
+        {
+            var running = work();
+            Check(await Task.WhenAny(running, Task.Delay(10000)) == running, name);
+            await running;
+        }
+        TextBox Field(Window window, string prompt) => window.GetVisualDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == prompt);
         // Originals are captured before anything is replaced so the finally block can restore them
         // even if a check throws partway.
         var originalSettings = settings;

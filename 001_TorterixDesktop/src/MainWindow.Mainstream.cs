@@ -33,6 +33,9 @@ public sealed partial class MainWindow
             // failing report, so later steps never run on broken state.
             if (!pass) throw new Exception(description);
         }
+        // Waits up to about 4 seconds; the checks after each wait decide whether the state was
+        // reached.
+        async Task WaitForQa(Func<bool> ready) { for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25); }
         try
         {
             // Resume mode runs in a second process against the profile written by the main run,

@@ -86,6 +86,14 @@ public sealed partial class MainWindow
             }
             checks.Add(label);
         }
+        // Captures the surface into the profile after layout settles and gives back the image's
+        // file name for the report.
+        async Task<string> Capture(Avalonia.Visual surface, string name)
+        {
+            await Task.Delay(100);
+            await NativeQa.Capture(surface, profile, name, 1);
+            return name + ".png";
+        }
         try
         {
             // Settings are switched to offline with checks, listening and updates off, so nothing
