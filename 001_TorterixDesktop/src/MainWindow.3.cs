@@ -76,8 +76,9 @@ public sealed partial class MainWindow : Window
         var go = Ui.Button(Localization.T("Let's go!"), Dismiss, true); go.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; go.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center; go.Background = gold; go.Foreground = Brush.Parse("#172331"); go.FontWeight = FontWeight.Bold; go.MinHeight = 45; content.Children.Add(go);
         // The audio and replay state is per window and is reset here before the replay and mute
         // handlers can use it.
+        WindowsAudio.Playback? audio = null; bool mutedHere = false, played = false; int playGeneration = 0; Stopwatch watch = null!; DispatcherTimer timer = null!;
         audio = null; mutedHere = false; playGeneration = 0; watch = Stopwatch.StartNew(); played = false;
-        var replay = Ui.Flat(Localization.T("Celebrate again"), () => { TriggerCue(true); stage.Trigger(); });
+        var replay = Ui.Flat(Localization.T("Celebrate again"), () => { TriggerCue(true); stage.Seconds = 0; stage.InvalidateVisual(); });
         replay.Foreground = mist; var mute = Ui.Flat(Localization.T("Mute"), () => { mutedHere = true; StopCue(); }); mute.Foreground = mist;
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, Spacing = 18 };
         row.Children.Add(replay); row.Children.Add(mute); content.Children.Add(row);
@@ -96,6 +97,57 @@ public sealed partial class MainWindow : Window
         // A 33 ms interval is about 30 ticks per second. Dismiss is reached from the button, the
         // keys and the Closed event alike.
         timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) }; timer.Tick += Tick; window.Closed += (_, _) => Dismiss(); window.Show(); timer.Start(); return window;
+
+        TextBlock T(string text, double size, IBrush? ink = null)
+        {
+            var block = Ui.Text(text, size, ink ?? cream);
+            block.TextAlignment = TextAlignment.Center; block.TextWrapping = TextWrapping.Wrap; block.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
+            return block;
+        }
+        void Dismiss()
+        {
+            timer.Stop(); StopCue();
+            // A newer celebration may already be stored, so the fields are cleared only when they
+            // still point at this window.
+            if (ReferenceEquals(activationWindow, window)) { activationWindow = null; displayedActivation = null; }
+            window.Close();
+        }
+        void StopCue()
+        {
+            // Bumping the generation makes a sound still being read drop its result instead of
+            // starting playback.
+            playGeneration++; audio?.Dispose(); audio = null;
+        }
+        // A replay restarts the animation clock before the sound starts again.
+        async void TriggerCue(bool restart)
+        {
+            if (restart) watch.Restart();
+            StopCue();
+            if (mutedHere || !settings.Sound || CreativeCatalog.QuietAt(settings, TimeOnly.FromDateTime(DateTime.Now))) return;
+            var generation = playGeneration;
+            // With Spoken on the product's welcome is played, otherwise its music.
+            var file = MediaPath("assets/sounds/activation/" + notice.Product + (settings.Spoken ? "-welcome" : "-music") + ".wav");
+            try
+            {
+                // The file is read off the UI thread; generation, visibility and quiescing are
+                // checked again after the await because any of them may have changed.
+                var bytes = await Task.Run(() => File.ReadAllBytes(file));
+                if (generation != playGeneration || !window.IsVisible || quiescing) return;
+                audio = WindowsAudio.Play(bytes, settings.Volume, Program.IsQa);
+            }
+            catch (Exception error) { DiagnosticLog.Event("activation.audio-unavailable", exception: error); }
+        }
+        void Tick(object? sender, EventArgs e)
+        {
+            // The window closes when quiescing, when a private notification cannot be shown outside
+            // QA, or, outside preview, once Until has passed. An Until of 0 or less never expires.
+            if (quiescing || !WindowsDesktop.CanShowPrivateNotification && !Program.IsQa || !preview && notice.Until > 0 && notice.Until <= ActivationNow) { window.Close(); return; }
+            // Quiet hours or sound being turned off stop audio that is already playing.
+            if (CreativeCatalog.QuietAt(settings, TimeOnly.FromDateTime(DateTime.Now)) || !settings.Sound) StopCue();
+            stage.Seconds = watch.Elapsed.TotalSeconds; stage.InvalidateVisual();
+            // The sound starts once, about 200 ms after the animation clock starts.
+            if (!played && watch.ElapsedMilliseconds > 200) { played = true; TriggerCue(false); }
+        }
     }
 
 
