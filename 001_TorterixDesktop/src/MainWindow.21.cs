@@ -169,11 +169,11 @@ public sealed partial class MainWindow : Window
             Require(TextOf(dialog).Contains("Licence active") && !TextOf(dialog).Contains("1970"), "The native form displays the activated licence expiry correctly");
             await Shot(dialog, "02-owner-activated-in-app");
             dialog.Close();
-            await engine.Verify(account); checks.Add("Activated licence permits a real local TLS IMAP and SMTP connection");
+            await engine.Verify(account, default); checks.Add("Activated licence permits a real local TLS IMAP and SMTP connection");
             // The fixture mailbox holds exactly two messages. 500 is only the page size.
             await engine.Sync(account, null, default, true, false); Require(store.Rows(account.Id, "INBOX", "", 0, 500).Count == 2, "Activated licence downloads both complete fixture emails");
             using (MimeMessage message = MailEngine.Compose(account, "receiver@example.invalid", "Local licence activation test", "Fictional transport test. No external recipient.", Array.Empty<string>()))
-                await engine.Send(account, message);
+                await engine.Send(account, message, default);
             Require((await Configure("stats"))["smtpAccepted"] == 1, "Activated licence sends one real message to the isolated local SMTP server");
             File.WriteAllText(Path.Combine(flow, "app-activated.json"), "online-mail-verified");
             await WaitFor(() => File.Exists(Path.Combine(flow, "licence-revoked.json")), "Admin revokes the owner licence through its native form");
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
             int saved = store.Count;
             // The generic exception marks an unexpected success. It is not a MailAccessException,
             // so it escapes to the outer catch and the run fails.
-            try { await engine.Verify(account); throw new Exception("Revoked licence connected to mail"); }
+            try { await engine.Verify(account, default); throw new Exception("Revoked licence connected to mail"); }
             catch (MailAccessException) { checks.Add("Revoked licence blocks incoming and outgoing connection verification before transport"); }
             try { await engine.Sync(account, null, default, true, false); throw new Exception("Revoked licence synced mail"); }
             catch (MailAccessException) { checks.Add("Revoked licence blocks sync"); }
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
                     message.WriteTo(raw);
                     job = new("held-after-revocation", account.Id, raw.ToArray(), "prepared", "");
                     store.Queue(job);
-                    try { await engine.Deliver(account, job); throw new Exception("Revoked licence submitted SMTP"); }
+                    try { await engine.Deliver(account, job, default); throw new Exception("Revoked licence submitted SMTP"); }
                     catch (MailAccessException) { Require(store.Outbox().Single(j => j.Id == job.Id).Status == "prepared", "Revocation holds the queued message without losing or submitting it"); }
                 }
             }

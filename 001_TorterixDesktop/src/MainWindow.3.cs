@@ -73,10 +73,10 @@ public sealed partial class MainWindow : Window
             ? "After Dark · Superheroes · Hollywood Scandals\nCorporate custom stationery is separate."
             : notice.Product == "standard" ? "Your saved mail and settings are right where you left them."
             : "Choose this collection in Tools whenever you're ready."), 11, mist));
+        WindowsAudio.Playback? audio = null; bool mutedHere = false, played = false; int playGeneration = 0; Stopwatch watch = null!; DispatcherTimer timer = null!;
         var go = Ui.Button(Localization.T("Let's go!"), Dismiss, true); go.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; go.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center; go.Background = gold; go.Foreground = Brush.Parse("#172331"); go.FontWeight = FontWeight.Bold; go.MinHeight = 45; content.Children.Add(go);
         // The audio and replay state is per window and is reset here before the replay and mute
         // handlers can use it.
-        WindowsAudio.Playback? audio = null; bool mutedHere = false, played = false; int playGeneration = 0; Stopwatch watch = null!; DispatcherTimer timer = null!;
         audio = null; mutedHere = false; playGeneration = 0; watch = Stopwatch.StartNew(); played = false;
         var replay = Ui.Flat(Localization.T("Celebrate again"), () => { TriggerCue(true); stage.Seconds = 0; stage.InvalidateVisual(); });
         replay.Foreground = mist; var mute = Ui.Flat(Localization.T("Mute"), () => { mutedHere = true; StopCue(); }); mute.Foreground = mist;

@@ -37,6 +37,7 @@ public sealed partial class MainWindow : Window
             for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25);
             Check(ready(), name);
         }
+        T? descendant<T>(Visual root, Func<T, bool> match) where T : Visual => root.GetVisualDescendants().OfType<T>().FirstOrDefault(match);
         try
         {
             // Forces offline, silent, non-syncing settings so that the self-test cannot reach the
@@ -57,15 +58,15 @@ public sealed partial class MainWindow : Window
             using var jpeg = Attachment("Holiday photo.jpg", CreateTestJpeg(SKEncodedImageFormat.Jpeg), "application/octet-stream");
             using var png = Attachment("Beach illustration.png", CreateTestJpeg(SKEncodedImageFormat.Png), "image/png");
             using var webp = Attachment("Picture.webp", CreateTestJpeg(SKEncodedImageFormat.Webp), "image/webp");
-            using (var preview = ImageAttachmentPreview.Decode(jpeg).Bitmap)
+            using (var preview = ImageAttachmentPreview.Decode(jpeg, default).Bitmap)
                 Check(preview.PixelSize is { Width: 1280, Height: 800 },
                     "JPEG with a generic MIME type decodes from its real content without saving");
-            using (var preview = ImageAttachmentPreview.Decode(png).Bitmap)
+            using (var preview = ImageAttachmentPreview.Decode(png, default).Bitmap)
                 Check(preview.PixelSize.Width == 1280, "PNG preview is supported");
-            using (var preview = ImageAttachmentPreview.Decode(webp).Bitmap)
+            using (var preview = ImageAttachmentPreview.Decode(webp, default).Bitmap)
                 Check(preview.PixelSize.Width == 1280, "WebP preview is supported");
             using (var gif = Attachment("Motion.gif", Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"), "image/gif"))
-                using (var preview = ImageAttachmentPreview.Decode(gif).Bitmap)
+                using (var preview = ImageAttachmentPreview.Decode(gif, default).Bitmap)
                     Check(preview.PixelSize.Width == 1, "GIF attachments have a readable first-frame preview");
             using (var cancelled = new CancellationTokenSource())
             {
@@ -81,11 +82,11 @@ public sealed partial class MainWindow : Window
             using (var executable = Attachment("run.exe", CreateTestJpeg(SKEncodedImageFormat.Png), "image/png")) card = AttachmentCard(executable, "run.exe", this);
             Check(!card.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetName(b)?.StartsWith("Preview image:") == true), "Executable filenames never gain image preview actions");
             using (var corrupt = Attachment("Broken.jpg", "not an image"u8.ToArray(), "application/octet-stream"))
-            try { ImageAttachmentPreview.Decode(corrupt); throw new("Invalid image accepted"); }
+            try { ImageAttachmentPreview.Decode(corrupt, default); throw new("Invalid image accepted"); }
             catch (InvalidDataException) { checks.Add("Corrupt and mislabeled files fail safely"); }
             using (var active = Attachment("Vector.svg", "<svg xmlns='http://www.w3.org/2000/svg'><script>alert(1)</script><image href='https://example.invalid/track'/></svg>"u8.ToArray(), "image/svg+xml"))
             {
-                try { ImageAttachmentPreview.Decode(active); throw new("Active vector document accepted"); }
+                try { ImageAttachmentPreview.Decode(active, default); throw new("Active vector document accepted"); }
                 catch (InvalidDataException) { checks.Add("SVG is never executed or allowed to load remote resources"); }
             }
             // 20001 pixels wide is used to exceed the dimension bound while keeping the encoded
@@ -94,13 +95,13 @@ public sealed partial class MainWindow : Window
             using (var bytes = wide.Encode(SKEncodedImageFormat.Png, 90))
             using (var oversized = Attachment("Oversized.png", bytes.ToArray(), "image/png"))
             {
-                try { ImageAttachmentPreview.Decode(oversized); throw new("Oversized image accepted"); }
+                try { ImageAttachmentPreview.Decode(oversized, default); throw new("Oversized image accepted"); }
                 catch (InvalidDataException) { checks.Add("Decoded dimensions are bounded before allocating the preview bitmap"); }
             }
             // One byte over 25 MiB, to hit the transfer-size limit exactly at its boundary.
             using (var oversizedTransfer = Attachment("Huge.jpg", new byte[25 * 1024 * 1024 + 1], "application/octet-stream"))
             {
-                try { ImageAttachmentPreview.Decode(oversizedTransfer); throw new("Oversized MIME accepted"); }
+                try { ImageAttachmentPreview.Decode(oversizedTransfer, default); throw new("Oversized MIME accepted"); }
                 catch (InvalidDataException) { checks.Add("Decoded MIME bytes are bounded during transfer decoding"); }
             }
             var jpegBytes = CreateTestJpeg(SKEncodedImageFormat.Jpeg);
@@ -115,7 +116,7 @@ public sealed partial class MainWindow : Window
                 stream.Write(exif);
                 stream.Write(jpegBytes, 2, jpegBytes.Length - 2);
                 using var file = Attachment("Camera.jpg", stream.ToArray(), "application/octet-stream");
-                var image = ImageAttachmentPreview.Decode(file);
+                var image = ImageAttachmentPreview.Decode(file, default);
                 using (image.Bitmap)
                     Check(image.Width == (orientation >= 5 ? 800 : 1280)
                         && image.Height == (orientation >= 5 ? 1280 : 800),

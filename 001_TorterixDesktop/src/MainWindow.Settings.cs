@@ -105,16 +105,16 @@ public sealed partial class MainWindow
                 // Six sample times spread across the performance, from 200 ms to 9600 ms. At least
                 // five distinct frames among them means the walk, perform, deliver, react and
                 // leave phases all occur.
-                var all=new double[]{200,650,2300,3400,8600,9600}.Select(t=>NotifierPose.At(character,t,1000,440)).ToList();
+                var all=new double[]{200,650,2300,3400,8600,9600}.Select(t=>NotifierPose.At(character,t,1000,440,false,false)).ToList();
                 Check(all.Select(p=>p.Frame).Distinct().Count()>=5, character.Name+" walks or flies, performs, delivers, reacts and leaves", checks);
                 // Frame must stay within 0 to 5, matching the six anchors checked above.
                 foreach(var p in all) Check(double.IsFinite(p.X)&&double.IsFinite(p.Y)&&p.Y>=0&&p.Frame is>=0 and <6, character.Name+" has valid on-screen animation coordinates", checks);
                 // The trailing true argument asks for reduced motion; at 2500 ms no gag may play.
-                Check(!NotifierPose.At(character,2500,1000,440,true).Gag, character.Name+" respects reduced motion", checks);
+                Check(!NotifierPose.At(character,2500,1000,440,true,false).Gag, character.Name+" respects reduced motion", checks);
                 var bob=new StackPanel{Orientation=Avalonia.Layout.Orientation.Horizontal,Background=Avalonia.Media.Brushes.White};
                 // Stages are kept in a list so they can be disposed once the capture window
                 // closes.
-                var stages=new System.Collections.Generic.List<NotifierStage>(); foreach(var t in new double[]{2500,3400,8600}){var pose=NotifierPose.At(character,t,350,350);var stage=new NotifierStage(character){Width=350,Height=350,Pose=pose,Time=t,PerformanceMilliseconds=t};stages.Add(stage);bob.Children.Add(stage);}
+                var stages=new System.Collections.Generic.List<NotifierStage>(); foreach(var t in new double[]{2500,3400,8600}){var pose=NotifierPose.At(character,t,350,350,false,false);var stage=new NotifierStage(character){Width=350,Height=350,Pose=pose,Time=t,PerformanceMilliseconds=t};stages.Add(stage);bob.Children.Add(stage);}
                 var window=new Window{Title=character.Name+" choreography",Width=1070,Height=400,Content=bob}; window.Show(this); await System.Threading.Tasks.Task.Delay(100);
                 await NativeQa.Capture(window, profile, "crew-"+character.Id); window.Close(); foreach(var stage in stages) stage.Dispose();
             }
