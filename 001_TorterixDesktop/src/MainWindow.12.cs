@@ -159,6 +159,17 @@ public sealed partial class MainWindow : Window
         refreshDefaults = refreshComposerToolbar;
         refreshComposerToolbar();
         return panel;
+
+        // A toolbar button whose translated tip is both its tooltip and its accessible name; it is
+        // added to the given panel.
+        Button Tool(Panel parent, string text, string tip, Action action)
+        {
+            var button = Ui.Button(text, action);
+            ToolTip.SetTip(button, Core.Localization.T(tip));
+            AutomationProperties.SetName(button, Core.Localization.T(tip));
+            parent.Children.Add(button);
+            return button;
+        }
     }
     internal Task QaSignatures() => SignaturesDialog();
     internal void QaComposeDraft(Core.Draft draft) => Compose(false, false, draft);

@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
                 // Single throws if more than one saved design carries this pack name, which fails
                 // the run.
                 ExpectCheck(
-                    store.Settings.CustomStationery.Single(d => d.PackName == "CEDAR STATIONERS").PackVersion == "1.0.0",
+                    store.Settings.CustomStationery.Single(d => d.PackPublisher == "CEDAR STATIONERS").PackVersion == "1.0.0",
                     "Confirmed installation adds a versioned company design without replacing the personal import");
                 var exported = Path.Combine(profile, "exported.torterixstationery");
                 QaStationeryPicker = () => Task.FromResult<string?>(exported);

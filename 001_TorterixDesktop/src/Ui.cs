@@ -24,12 +24,12 @@ internal static class Ui
     /// </summary>
     public static readonly SolidColorBrush Ink=new(Color.Parse("#25435A")), Muted=new(Color.Parse("#688298")), Line=new(Color.Parse("#CEDDE9")), Blue=new(Color.Parse("#137CB8")), Pale=new(Color.Parse("#F0F6FC")), Coral=new(Color.Parse("#EA6549")), Canvas=new(Colors.White);
     /// <summary>
-    /// Green marks a success and Bad a problem. Teal, Cream and Paper are the quieter surfaces
+    /// Green marks a success and Bad a problem. Teal and Cream are the quieter surfaces
     /// and accents of dialogs. Accent and Border are the selected and plain outlines of a choice;
     /// they and MagpieMuted are the shared brushes above under their other names, so they follow
     /// the theme.
     /// </summary>
-    public static readonly SolidColorBrush Green=new(Color.Parse("#2E7D4F")), Bad=new(Color.Parse("#B03D30")), Teal=new(Color.Parse("#236B61")), Cream=new(Color.Parse("#FFF7E6")), Paper=new(Color.Parse("#FFFDF1")), Accent=Blue, Border=Line, MagpieMuted=Muted;
+    public static readonly SolidColorBrush Green=new(Color.Parse("#2E7D4F")), Bad=new(Color.Parse("#B03D30")), Teal=new(Color.Parse("#236B61")), Cream=new(Color.Parse("#FFF7E6")), Accent=Blue, Border=Line, MagpieMuted=Muted;
     /// <summary>
     /// The platform's command key: Command on macOS and Control elsewhere. Other modifiers, such
     /// as Shift for "reply all", may be held too unless exact is set.
@@ -42,7 +42,6 @@ internal static class Ui
     /// <summary>Text made safe to place inside HTML.</summary>
     public static string E(string text)=>System.Net.WebUtility.HtmlEncode(text);
     public static TextBlock Bold(string text)=>new(){Text=text,FontSize=12,FontWeight=FontWeight.Bold,Foreground=Ink};
-    public static CheckBox Check(string caption,bool value=false)=>new(){Content=caption,IsChecked=value,Foreground=Ink};
     public static StackPanel Row(params Control[] children){var panel=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};foreach(var child in children)panel.Children.Add(child);return panel;}
     /// <summary>
     /// A captioned text box; every edit hands the new text to changed.
@@ -58,10 +57,6 @@ internal static class Ui
     /// instead of a fixed size.
     /// </summary>
     public static PathIcon IconGlyph(string name,double size=23,bool autoSizing=false){var icon=Icon(name,size);if(autoSizing){icon.Width=double.NaN;icon.Height=double.NaN;}return icon;}
-    /// <summary>
-    /// A flat icon button that opens the given web address.
-    /// </summary>
-    public static Button IconButton(string url,double size=23){var b=Flat("",()=>WindowsDesktop.Open(url));b.Content=Icon("settings",size);ToolTip.SetTip(b,url);Avalonia.Automation.AutomationProperties.SetName(b,url);return b;}
     /// <summary>
     /// Makes any control act as a button: a click (press and release on it) runs action.
     /// </summary>
@@ -100,9 +95,9 @@ internal static class Ui
     }
     /// <summary>
     /// A null choice is localized as the empty string. Text sizes of 20 and above are drawn
-    /// semibold.
+    /// semibold unless a weight is given.
     /// </summary>
-    public static readonly FuncDataTemplate<string> LocalizedChoice=new((value,_)=>Text(Torterix.Core.Localization.T(value ?? ""))); public static TextBlock Text(string text,double size=13,IBrush? color=null)=>new(){Text=text,FontSize=size,FontWeight=size>=20?FontWeight.SemiBold:FontWeight.Regular,Foreground=color??Ink};
+    public static readonly FuncDataTemplate<string> LocalizedChoice=new((value,_)=>Text(Torterix.Core.Localization.T(value ?? ""))); public static TextBlock Text(string text,double size=13,IBrush? color=null,FontWeight? weight=null)=>new(){Text=text,FontSize=size,FontWeight=weight??(size>=20?FontWeight.SemiBold:FontWeight.Regular),Foreground=color??Ink};
     public static IBrush Toolbar(string theme)=>new LinearGradientBrush{StartPoint=new RelativePoint(0,0,RelativeUnit.Relative),EndPoint=new RelativePoint(0,1,RelativeUnit.Relative),GradientStops={new(Color.Parse(theme=="dark"?"#263A4A":"#FFFFFF"),0),new(Color.Parse(theme=="dark"?"#1B2E3D":"#E9F2FA"),1)}};
     /// <summary>
     /// A null character as PasswordChar means the text is shown unmasked.
