@@ -198,7 +198,7 @@ namespace Torterix.Desktop
                 Check(store.Message(free).Subject=="Ordinary mail 302"&&!store.IsAiSpamPending(free),"Free receives mail without scheduling a spam scan");
                 // Scanned==0 shows that the downgrade dropped the pending item from 301 and did
                 // not move it.
-                Check(!store.IsAiSpamPending(paid)&&new AiSpamWorkflow(store).Process(account,new[]{account}).Scanned==0,
+                Check(!store.IsAiSpamPending(paid)&&new AiSpamWorkflow(store).Process(account,new[]{account},default).Scanned==0,
                     "Downgrading clears pending screening without moving messages");
                 Check(store.AiSpamOptions.Enabled&&!store.GuardianAvailable,"The member's Guardian preference survives the downgrade");
                 Check(!store.AiSpamReplyMaySend("ai-spam-reply:fixture",new[]{account})&&store.AiSpamReplyMaySend("ordinary-mail",new[]{account}),

@@ -48,6 +48,8 @@ public sealed record UserSettings
     public int TypingVolume { get; set; } = 35;
     public bool AutoCheck { get; set; } = true;
     public string MailboxAccountId { get; set; } = "";
+    /// <summary>The one mailbox a Free profile keeps connected; empty until one is chosen.</summary>
+    public string FreeMailboxId { get; set; } = "";
     public bool CheckOnStartup { get; set; } = true;
     public bool AutoMarkRead { get; set; } = true;
     /// <summary>
