@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window
             settings.Language = (choice.SelectedItem as AppLanguage)?.Code ?? Torterix.Core.Localization.Languages[0].Code;
             // The settings are saved before the restart offer. The offer is not awaited, so this
             // dialog closes first.
-            vault.SaveSettings(settings); dialog.Close(); _ = OfferLanguageRestart();
+            store.Settings = settings; dialog.Close(); _ = OfferLanguageRestart();
         }, true));
         await dialog.ShowDialog(this);
     }
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
                 response.EnsureSuccessStatusCode();
                 return await response.Content.ReadFromJsonAsync<Dictionary<string, long>>();
             }
-            OperationsClientOptions options = new(local.AdminEndpoint, local.PublicKey, "beta", true, false);
+            OperationsClientOptions options = new(local.AdminEndpoint, local.PublicKey, "beta", true);
             AfterDarkOptions memberOptions = new(local.Endpoint, new Dictionary<string, string> { ["fixture"] = local.PublicKey }, "after-dark-1");
             string activation = Path.Combine(profile, "activation");
             installationAccess = new(activation, AppVersion, options, null, true, fixture["deviceHash"], Now);
