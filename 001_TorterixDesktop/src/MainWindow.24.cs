@@ -16,7 +16,7 @@ public sealed partial class MainWindow : Window
     {
         // The window's own parts exist before anything below uses them; ShowWorkspace lays them
         // out and wires their handlers.
-        lifetime=new();operation=new();stationeryShelves=new();rows=new();digital=new();
+        lifetime=new();afterDarkCancel=new();operation=new();stationeryShelves=new();rows=new();digital=new();
         status=new();accountLabel=new();allCount=new();unreadCount=new();avatarName=new();accountPicker=new();folders=new();cardList=new();search=new();table=new();reader=new();body=new();moreMail=new();
         root=new Grid{RowDefinitions=new("Auto,Auto,*,Auto")};
         searchDelay=new(){Interval=TimeSpan.FromMilliseconds(300)};
