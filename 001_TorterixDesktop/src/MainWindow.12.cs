@@ -177,6 +177,9 @@ public sealed partial class MainWindow : Window
     /// Scripted check of the corporate window. Every outcome writes corporate-ui-report.json into
     /// the profile and ends the process, with exit code 0 on success and 1 on any exception.
     /// </summary>
+    // The corporate window is open once its single-dialog slot is filled.
+    bool CorporateQaExists => corporateDialog is not null;
+
     private async Task RunCorporateQa()
     {
         var checks = new List<string>();
