@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Threading;
+using Torterix.Core;
 
 namespace Torterix.Desktop;
 
@@ -21,7 +22,7 @@ static class WindowsAudio
 
         public Playback(string file, int volume) : this(File.ReadAllBytes(file), volume) { }
 
-        public Playback(byte[] bytes, int volume)
+        public Playback(byte[] bytes, int volume = 100)
         {
             player = MacNative.torterix_audio_play(bytes, bytes.Length, Math.Clamp(volume, 0, 100) / 100d);
             if (player == 0) throw new InvalidOperationException("The Mac audio device could not play this sound.");
@@ -124,7 +125,7 @@ static class WindowsAudio
                 Interlocked.Increment(ref errors);
                 // Any failure blocks new typing streams for 3000 ms.
                 Interlocked.Exchange(ref retryAfter, Environment.TickCount64 + 3000);
-                DiagnosticLog.Event("typing.audio-unavailable", error: e);
+                DiagnosticLog.Event("typing.audio-unavailable", exception: e);
             }
             finally { if (player != 0) MacNative.torterix_typing_stop(player); Finished = true; }
         }
