@@ -14,9 +14,17 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ExportStationeryHandler
     {
+        public MainWindow Owner = default!;
+        public Window dialog = default!;
+        public TextBox title = default!;
+        public TextBox publisher = default!;
+        public TextBox version = default!;
+        public TextBlock problem = default!;
+        public List<(StationeryTemplate, CheckBox)> rows = default!;
+
         internal async void ExportCompanyStationery()
         {
-            if (!Owner.AllowCreative()) return;
+            if (!Owner.AllowCreative(null)) return;
 
             try
             {
@@ -47,7 +55,7 @@ public sealed partial class MainWindow : Window
                         "torterixstationery");
                 // Check permission again, because it may have changed while the file picker was
                 // open.
-                if (path is null || !Owner.AllowCreative()) return;
+                if (path is null || !Owner.AllowCreative(null)) return;
                 // Writing runs off the UI thread. False means the subscription gate refused the
                 // write, so the upgrade offer is shown and the dialog stays open.
                 if (!await Task.Run(() => StationeryPacks.TryWrite(path, pack, IsSubscribed)))
@@ -450,12 +458,12 @@ public sealed partial class MainWindow : Window
 
         internal void SaveDesign()
         {
-            RunBusy(SaveDesignAction ??= SaveDesignAsync);
+            RunBusy(SaveDesignAction ??= InstallPackAsync);
         }
 
         internal void SaveAndUse()
         {
-            RunBusy(SaveAndUseAction ??= SaveAndUseAsync);
+            RunBusy(SaveAndUseAction ??= ExportHtmlAsync);
         }
 
         internal void OnModeChanged(object? sender, SelectionChangedEventArgs e)

@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
                 saveContext.item = BuildTemplate();
                 statusText.Text = Localization.T("Preparing stationery and embedding pictures…");
                 saveContext.captured = saveContext.item;
-                saveContext.item = await Task.Run<StationeryTemplate>(saveContext.SaveAsync, lifetime.Token);
+                saveContext.item = await Task.Run<StationeryTemplate>(saveContext.RequireEmbeddedImages, lifetime.Token);
                 if (!Owner.AllowCreative(null)) return null;
                 // Names must be unique regardless of case, for example "Spring" and "spring". The
                 // design's own entry is excluded.

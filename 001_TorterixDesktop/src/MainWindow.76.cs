@@ -22,8 +22,7 @@ public sealed partial class MainWindow : Window
 		internal async Task<StationeryTemplate> RequireEmbeddedImages() {
 			// The with-copy gets the embedded Html, so captured keeps its original markup and can
 			// be embedded again.
-			var current = captured with { };
-			current.Html = await StationeryImport.Embed(captured.Html, Window5.Owner.profile, null, Window5.lifetime.Token);
+			var current = captured with { Html = await StationeryImport.Embed(captured.Html, Window5.Owner.profile, null, Window5.lifetime.Token) };
 			return StationeryTemplates.Validate(current);
 		}
 	}
@@ -173,6 +172,9 @@ public sealed partial class MainWindow : Window
 
 		internal bool MembershipDialogPresent() => Host.membershipDialog != null;
 	}
+
+	// The QA control endpoint takes an empty JSON object as its request body.
+	private sealed record StatsRequest;
 
 	private sealed class ControlClient
 	{

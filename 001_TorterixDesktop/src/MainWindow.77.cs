@@ -25,12 +25,11 @@ using System.Diagnostics;
 using MimeKit;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows = Avalonia.Controls.Window;
 using Px = Avalonia.Input.Pointer;
 
 namespace Torterix.Desktop;
 
-public sealed partial class MainWindow : Windows {
+public sealed partial class MainWindow : Window {
   private sealed partial class CopyCodeScope {
   internal async void CopyCode() {
     // Outside preview, the window is closed instead of copying when code notices are off or the
@@ -62,7 +61,7 @@ public sealed partial class MainWindow : Windows {
   /// the end, so it still passes if it becomes true right at the deadline.
   /// </summary>
   internal async Task WaitUntil(Func<bool> done, string name, int milliseconds = 6000) { var watch = Stopwatch.StartNew(); while (!done() && watch.ElapsedMilliseconds < milliseconds) await Task.Delay(25); Verify(done(), name); }
-  internal async Task CaptureShot(Windows window, string name) { await Task.Delay(100); await NativeQa.Capture(window, Owner.profile, name, 1d); images.Add(name + ".png"); }
+  internal async Task CaptureShot(Window window, string name) { await Task.Delay(100); await NativeQa.Capture(window, Owner.profile, name, 1d); images.Add(name + ".png"); }
   /// <summary>
   /// A subject containing "6-digit" switches to the alternate HTML template. The provider decides
   /// how the message is stored: Google uses the uid in hex (255 becomes "ff"), Microsoft uses
@@ -91,14 +90,14 @@ public sealed partial class MainWindow : Windows {
   public MainWindow Owner;
   public List<string> images;
   internal void Verify(bool pass, string name) { if (!pass) throw new InvalidOperationException(name); checks.Add(name); }
-  internal void ClickButton(Windows window, string caption) { var button = MainWindow.bvg(window, caption); Verify(button.IsEnabled, caption + " is available"); button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
+  internal void ClickButton(Window window, string caption) { var button = Control<Button>(window, caption); Verify(button.IsEnabled, caption + " is available"); button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
   internal async Task WaitUntil(Func<bool> complete, string description, int timeout = 6000) { var clock = Stopwatch.StartNew(); while (!complete() && clock.ElapsedMilliseconds < timeout) await Task.Delay(30); Verify(complete(), description); }
   /// <summary>
   /// For the AI Spam Guardian window, the height is nudged by one pixel and restored to force a
   /// fresh layout. That window's content is then rendered directly at 96 × scale DPI. Pixel sizes
   /// truncate, so a width of 400.6 at scale 2 gives 801 pixels.
   /// </summary>
-  internal async Task CaptureSurface(Windows window, string name, double scale = 1d) { if (window.Title == "AI Spam Guardian") { var h = window.Height; window.Height = h + 1; await Task.Delay(50); window.Height = h; } await Task.Delay(100); window.UpdateLayout(); foreach (var visual in window.GetVisualDescendants()) visual.InvalidateVisual(); window.InvalidateVisual(); await Task.Delay(80); if (window.Title == "AI Spam Guardian" && window.Content is Control surface) await Dispatcher.UIThread.InvokeAsync(() => { using var bitmap = new RenderTargetBitmap(new PixelSize((int)(surface.Bounds.Width * scale), (int)(surface.Bounds.Height * scale)), new Vector(96 * scale, 96 * scale)); bitmap.Render(surface); bitmap.Save(Path.Combine(Owner.profile, name + ".png"), new PngBitmapEncoderOptions()); }, DispatcherPriority.Render); else await NativeQa.Capture(window, Owner.profile, name, scale); images.Add(name + ".png"); }
+  internal async Task CaptureSurface(Window window, string name, double scale = 1d) { if (window.Title == "AI Spam Guardian") { var h = window.Height; window.Height = h + 1; await Task.Delay(50); window.Height = h; } await Task.Delay(100); window.UpdateLayout(); foreach (var visual in window.GetVisualDescendants()) visual.InvalidateVisual(); window.InvalidateVisual(); await Task.Delay(80); if (window.Title == "AI Spam Guardian" && window.Content is Control surface) await Dispatcher.UIThread.InvokeAsync(() => { using var bitmap = new RenderTargetBitmap(new PixelSize((int)(surface.Bounds.Width * scale), (int)(surface.Bounds.Height * scale)), new Vector(96 * scale, 96 * scale)); bitmap.Render(surface); bitmap.Save(Path.Combine(Owner.profile, name + ".png"), new PngBitmapEncoderOptions()); }, DispatcherPriority.Render); else await NativeQa.Capture(window, Owner.profile, name, scale); images.Add(name + ".png"); }
   /// <summary>
   /// The sender domain is the text after the last '@'. Without an '@', the whole sender is used.
   /// The Authentication-Results header is added only when authenticated is true, and its authority
@@ -120,14 +119,14 @@ public sealed partial class MainWindow : Windows {
   }
   private sealed class QaScenarioState {
   public List<string> sources;
-  public Windows dialog;
+  public Window dialog;
   public AiSpamRecord restored;
   public AiSpamQaChecks QaChecks;
   public Func<AiSpamRecord, bool> RestoredMatchPredicate;
   public Func<AiSpamBan, bool> BanPredicate;
   internal bool IsNotSource(MailRow x) => !sources.Contains(x.Id);
-  internal bool SaveEnabled() => MainWindow.bvg(dialog, "Save changes").IsEnabled;
-  internal bool SaveEnabledAgain() => MainWindow.bvg(dialog, "Save changes").IsEnabled;
+  internal bool SaveEnabled() => Control<Button>(dialog, "Save changes").IsEnabled;
+  internal bool SaveEnabledAgain() => Control<Button>(dialog, "Save changes").IsEnabled;
   /// <summary>
   /// Both predicates are cached on first use. The check passes only when the record is restored,
   /// the sender is trusted, and no ban for that sender remains.
@@ -222,7 +221,7 @@ public sealed partial class MainWindow : Windows {
   public DatePicker until;
   public CheckBox all;
   public TextBox words;
-  public Windows dialog;
+  public Window dialog;
   /// <summary>
   /// The picked end date is moved one day later so the filter includes that whole day, e.g. picking
   /// the 5th sends the 6th at midnight as the bound. AllFolders is set only when the box is
@@ -244,7 +243,7 @@ public sealed partial class MainWindow : Windows {
   /// matches, so a profile switched during indexing keeps its own list. Cancellation ends quietly,
   /// and other failures are logged rather than rethrown, so awaiting callers never see them.
   /// </summary>
-  internal async Task RunIndexing() { try { using (DiagnosticLog.Measure("mail.index")) await Task.Run(() => Owner.store.IndexMissing(token)); if (!Owner.closing && generation == Owner.profileGeneration) Owner.ReloadRows(); } catch (OperationCanceledException) { } catch (Exception ex) { DiagnosticLog.Event("mail.index.failed", error: ex); } }
+  internal async Task RunIndexing() { try { using (DiagnosticLog.Measure("mail.index")) await Task.Run(() => Owner.store.IndexMissing(token)); if (!Owner.closing && generation == Owner.profileGeneration) Owner.ReloadRows(); } catch (OperationCanceledException) { } catch (Exception ex) { DiagnosticLog.Event("mail.index.failed", exception: ex); } }
   internal void IndexMissing() => Owner.store.IndexMissing(token);
   }
   private sealed class MailListLoader {
