@@ -105,6 +105,30 @@ public sealed partial class MainWindow
         }
 
         /// <summary>
+        /// Serializes every guardian change with other mail operations through the shared operation
+        /// lock, then runs the change off the UI thread.
+        /// </summary>
+        internal async Task AiSpamOperation(Action change)
+        {
+            // Waiting for the lock can take a while; app shutdown cancels the wait through the
+            // lifetime token.
+            await fsy.operation.WaitAsync(fsy.lifetime.Token, "AiSpamDialog");
+            try
+            {
+                // These checks come after acquiring the lock because the window may close or the
+                // profile may switch while waiting.
+                if (dialogGone) throw new OperationCanceledException(Localization.T("The guardian window closed before the change could be saved."));
+                // A changed profile generation, or a profile that is quiescing, means this
+                // dialog's data belongs to another profile, so the change is refused.
+                if (generation != fsy.profileGeneration || fsy.quiescing) throw new InvalidOperationException(Localization.T("The mail profile changed. Reopen AI Spam Guardian before saving."));
+                // The lock is held until the change finishes, and it is released even when the
+                // change throws.
+                await Task.Run(change, fsy.lifetime.Token);
+            }
+            finally { fsy.operation.Release(); }
+        }
+
+        /// <summary>
         /// Marks the dialog gone so any operation still queued on the lock fails instead of saving.
         /// </summary>
         internal void DialogClosed(object? source, EventArgs e)

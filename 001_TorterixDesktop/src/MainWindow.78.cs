@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
             {
                 // The selected ban is captured before the await, so the refresh that follows acts
                 // on the right sender even if the selection changes.
-                await AiSpamOperation(() => window.store.UnbanAiSpam(selected.Sender));
+                await SaveOperation(() => window.store.UnbanAiSpam(selected.Sender));
                 banDetail.Text = Localization.Format("{0} is unbanned and trusted. Use Not spam in Recent detections to restore a message too.", new object[] { selected.Sender });
                 // Every list is refreshed because unbanning also adds the sender to the trusted
                 // list.
@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window
             if (trustedList.SelectedItem is not ListBoxItem { Tag: string sender }) return;
             try
             {
-                await AiSpamOperation(() => window.store.UntrustAiSpam(sender));
+                await SaveOperation(() => window.store.UntrustAiSpam(sender));
                 trustedDetail.Text = Localization.Format("{0} will be checked normally on future arrivals. Existing messages are unchanged.", new object[] { sender });
                 refreshAll();
             }
@@ -522,30 +522,6 @@ public sealed partial class MainWindow : Window
                 RefreshBans();
                 RefreshTrusted();
             }
-        }
-
-        /// <summary>
-        /// Serializes every guardian change with other mail operations through the shared operation
-        /// lock, then runs the change off the UI thread.
-        /// </summary>
-        internal async Task AiSpamOperation(Action change)
-        {
-            // Waiting for the lock can take a while; app shutdown cancels the wait through the
-            // lifetime token.
-            await window.operation.WaitAsync(window.lifetime.Token, "AiSpamDialog");
-            try
-            {
-                // These checks come after acquiring the lock because the window may close or the
-                // profile may switch while waiting.
-                if (dialogGone) throw new OperationCanceledException(Localization.T("The guardian window closed before the change could be saved."));
-                // A changed profile generation, or a profile that is quiescing, means this
-                // dialog's data belongs to another profile, so the change is refused.
-                if (generation != window.profileGeneration || window.quiescing) throw new InvalidOperationException(Localization.T("The mail profile changed. Reopen AI Spam Guardian before saving."));
-                // The lock is held until the change finishes, and it is released even when the
-                // change throws.
-                await Task.Run(change, window.lifetime.Token);
-            }
-            finally { window.operation.Release(); }
         }
 
         internal void CloseDialog() => dialog.Close();

@@ -16,7 +16,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class AiSpamActions
+    private sealed partial class AiSpamSettingsDialog
     {
         async void SaveAiOptions()
         {
@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
                     try
                     {
                         await SaveOperation(window.store.ResetAiSpamLearning);
-                        RefreshSpamDial();
+                        ShowModelReset();
                         prompt.Close();
                     }
                     catch (Exception e) { await window.Info(Localization.T("AI learning"), e.Message); }
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
         {
             using var stream = new MemoryStream();
             ((MimePart)entity).Content.DecodeTo(stream);
-            Owner.Require(stream.ToArray().AsSpan().SequenceEqual(SampleImageBytes(SKEncodedImageFormat.Png)), "Save callback receives the unchanged original image bytes");
+            Owner.Require(stream.ToArray().AsSpan().SequenceEqual(CreateTestJpeg(SKEncodedImageFormat.Png)), "Save callback receives the unchanged original image bytes");
             savedOriginal++;
             return Task.CompletedTask;
         }
