@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window
             Check(picker.GetVisualDescendants().OfType<ComboBox>().Single(b => AutomationProperties.GetName(b) == Localization.T("Notifier collection")).SelectedItem?.ToString() == "IncrediMail Retro Notifiers", "Free picker opens with Bob's collection");
             // UiAction wraps a step expected to be refused; the picker must stay usable afterwards
             // for the Bob selection that follows.
-            await UiAction(() => picker.Act(Localization.T("Set notifier")), "A costume cannot be selected or previewed on Free");
+            await UiAction(() => CreativeQa.Click(picker, Localization.T("Set notifier")), "A costume cannot be selected or previewed on Free");
             SelectCharacter(picker, "butler-bob");
             // Preview cleanup must not zero saved paid notifier or rotation preferences.
             Check(retroDelivery?.Character.Id == "butler-bob" && settings.Animal == "mochi" && settings.AfterDarkEnabled && settings.RandomNotifiers,
@@ -71,6 +71,13 @@ public sealed partial class MainWindow : Window
             // every 50 ms and throws after 30 seconds with the step name, so a hung UI fails with
             // a readable message.
             await manager; async Task WaitFor(Func<bool> condition, string name) { var until = DateTimeOffset.UtcNow.AddSeconds(30); while (!condition()) { if (DateTimeOffset.UtcNow > until) throw new InvalidOperationException(name + " timed out."); await Task.Delay(50); } }
+            // A check that fails throws with its name; only passing checks are recorded.
+            void Check(bool ok, string name) { if (!ok) throw new InvalidOperationException(name); checks.Add(name); }
+            // A refused step must raise the membership offer; the offer is closed again so the
+            // run can go on.
+            async Task UiAction(Action action, string name) { action(); await WaitFor(() => upgradeDialog is not null, name); Check(upgradeDialog is not null, name); upgradeDialog!.Close(); }
+            // Picker tiles carry the character id as their tag; clicking one plays its preview.
+            void SelectCharacter(Window window, string id) => window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Tag, id)).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
             await UiAction(() => RetroNotifiers.AddPack(this), "An unowned pack cannot play a desktop performance on Free");
             Check(packPreviewWindow is null, "No blocked pack preview was created");
@@ -94,12 +101,12 @@ public sealed partial class MainWindow : Window
             Check(cartoons.Count==1 && cartoons[0].Id=="courier-classic-pip" && cartoons[0].Kind=="Animations", "Only the normal Pip animation can be inserted from the entire shipped gallery");
             var inserted = CartoonGallery();
             await WaitFor(() => OwnedWindows.Any(w => w.Title == Localization.T("Creative gallery")), "Creative gallery opens"); var gallery = OwnedWindows.Last(w => w.Title == Localization.T("Creative gallery"));
-            await UiAction(() => gallery.Action("Count Pip"), "Count Pip stays locked in the full gallery");
+            await UiAction(() => CreativeQa.Click(gallery, "Count Pip"), "Count Pip stays locked in the full gallery");
             Check(gallery.IsVisible && !draftEditors.Any(), "A blocked gallery item leaves the gallery open");
             // The locked "Count Pip" attempt comes first so the allowed insert also shows the
             // gallery still works after a refusal.
             CreativeQa.Click(gallery, "Use courier-classic-pip"); await inserted;
-            await WaitFor(() => draftEditors.Values.OfType<DraftWindow>().Any(), "Free Pip opens a composer");
+            await WaitFor(() => draftEditors.Values.Any(), "Free Pip opens a composer");
             var writer = draftEditors.Values.Last(); var canvas = writer.GetVisualDescendants().OfType<LetterCanvas>().Single();
             Check(canvas.IllustrationCount==1, "Free Pip is inserted into a new email");
             var subject = writer.GetVisualDescendants().OfType<TextBox>().Single(t=>t.PlaceholderText==Localization.T("Subject")); subject.Text="Free creative fixture";
@@ -112,7 +119,7 @@ public sealed partial class MainWindow : Window
             // insert, so each adds one illustration: the counts go from 1 to 2 to 3.
             var file = await writer.StorageProvider.TryGetFileFromPathAsync(new(MediaPath("assets/logo.png"))) ?? throw new InvalidDataException("Missing isolated photo fixture");
             var photo = file;
-            canvas.ClipboardFixture = () => Task.FromResult<IAsyncDataTransfer?>(new DataTransfer(new DataTransferItem(DataFormat.File).WithValue(photo!.TryGetLocalPath()!)));
+            canvas.ClipboardFixture = () => { var data = new DataTransfer(); data.Add(DataTransferItem.CreateFile(photo!)); return Task.FromResult<IAsyncDataTransfer?>(data); };
             source.ContextMenu!.Items.OfType<MenuItem>().Single(i=>Equals(i.Header,Localization.T("Paste"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             await WaitFor(() => canvas.IllustrationCount==2 && canvas.CartoonCount==2, "Free context-menu paste inserts a personal image");
             canvas.ImagePickerFixture = _ => Task.FromResult<IReadOnlyList<IStorageFile>>([photo]);
@@ -139,7 +146,7 @@ public sealed partial class MainWindow : Window
             const string paperLabel = "Use pip-letter";
             await WaitFor(() => paperShelf.GetVisualDescendants().OfType<Button>().Any(b=>AutomationProperties.GetName(b)==paperLabel), "The visible Letters shelf contains Pip’s Special Delivery");
             var paperTile = paperShelf.GetVisualDescendants().OfType<Button>().Single(b=>AutomationProperties.GetName(b)==paperLabel);
-            await UiAction(() => paperTile.Act(), "Pip letterhead is locked in the Style Box");
+            await UiAction(() => paperTile.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)), "Pip letterhead is locked in the Style Box");
             CreativeQa.Click(writer, "Save draft");
             var draft = store.Drafts().Single(d=>d.Subject==subject.Text);
             // Three cartoons means Pip plus two photos; two unpinned entries are the photos. Paper
@@ -195,7 +202,7 @@ public sealed partial class MainWindow : Window
 
             // A design created by a paid tester remains readable/editable after redemption ends.
             var creativeLetter = creativeLibrary.Items.Single(i=>i.Kind=="Letters" && i.Id=="pip-letter");
-            Compose(false,false,null,false,null,creativeLetter,null); await WaitFor(() => draftEditors.Values.OfType<DraftWindow>().Any(), "Paid stationery opens a writer");
+            Compose(false,false,null,false,null,creativeLetter,null); await WaitFor(() => draftEditors.Values.Any(), "Paid stationery opens a writer");
             writer = draftEditors.Values.Last();
             writer.GetVisualDescendants().OfType<TextBox>().Single(t=>t.PlaceholderText==Localization.T("Subject")).Text="Prior paid design";
             canvas = writer.GetVisualDescendants().OfType<LetterCanvas>().Single(); canvas.GetVisualDescendants().OfType<LetterTextBox>().First().Text="Keep this old design.";
@@ -207,7 +214,7 @@ public sealed partial class MainWindow : Window
             // Membership ends before reopening, so the save exercises Free handling of paid
             // content already in the draft.
             SetSubscriptionForQa(false); Compose(false,false,styled,false,null,null,null);
-            await WaitFor(() => draftEditors.Values.OfType<DraftWindow>().Any(), "Existing paid draft reopens on Free");
+            await WaitFor(() => draftEditors.Values.Any(), "Existing paid draft reopens on Free");
             writer = draftEditors.Values.Last();
             CreativeQa.Click(writer,"Save draft"); writer.Close();
             var reopened = store.Drafts().Single(d=>d.Subject=="Prior paid design");
@@ -226,7 +233,7 @@ public sealed partial class MainWindow : Window
             // those exact bytes; the amount 24900 is in the order's "usd" currency.
             var order = new CorporateOrder("creative-order","Fixture studio",owner.Email,"","",24900,"usd","paid","delivered","fixture",0,0,null,null,"","","")
                 { NativePackUrl = "https://downloads.example/releases/TORTERIX-Corporate-creative-Stationery-1.0.0.torterixstationery", NativePackSha256 = delivery.Hash };
-            corporateSignedInForQa=true;await ApplyPurchasedPaperOrders([order]);
+            corporateSignedInForQa=true;await ApplyPurchasedPaperOrders([order], lifetime.Token);
             var prompt = InstallStationeryPack(purchasedPath);
             await WaitFor(() => OwnedWindows.Any(w => w.Title == Localization.T("Install company stationery")), "A purchased pack reaches the real review on Free");
             CreativeQa.Click(OwnedWindows.Last(w => w.Title == Localization.T("Install company stationery")), Localization.T("Install designs"));
@@ -237,7 +244,7 @@ public sealed partial class MainWindow : Window
             // Clearing the cached receipts makes CanUsePaper rebuild them, as after a restart.
             purchasedPapers=null; // Force the receipt to be rebuilt as after a restart.
             Check(CanUsePaper(owned), "The account-bound purchase receipt reopens from protected storage while offline");
-            Compose(false,false,null,false,null,null,owned); await WaitFor(() => draftEditors.Values.OfType<DraftWindow>().Any(), "Owned stationery opens the writer on Free");
+            Compose(false,false,null,false,null,null,owned); await WaitFor(() => draftEditors.Values.Any(), "Owned stationery opens the writer on Free");
             writer = draftEditors.Values.Last();
             writer.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<LetterTextBox>().First().Text="Writing with purchased paper.";
             writer.GetVisualDescendants().OfType<TextBox>().Single(t=>t.PlaceholderText==Localization.T("Subject")).Text="Free with company paper";
@@ -248,7 +255,7 @@ public sealed partial class MainWindow : Window
             // checksum no longer matches the order.
             var different = Path.Combine(profile,"different-creative.torterixstationery"); StationeryPacks.Write(different,pack with { Description="Different bytes for the same ID" });
             await UiAction(() => ImportStationeryPack(this,[different],StationeryPacks.ReadDelivery(different)), "A pack with a copied identity and another checksum cannot use the purchase");
-            await ApplyPurchasedPaperOrders([order with { PaymentState="refunded" }]);
+            await ApplyPurchasedPaperOrders([order with { PaymentState="refunded" }], lifetime.Token);
             // A refund must withdraw use of the paper while the installed design stays in
             // settings.
             Check(!CanUsePaper(owned) && settings.CustomStationery.Any(p=>p.PackId==pack.Id), "A refunded order removes reusable access and preserves the saved design");

@@ -22,6 +22,7 @@ public sealed record CreativeItem(string Id, string Kind, string Name, string Ca
 	public string Accent { get; init; } = "#8D9F74";
 	public string Font { get; init; } = "serif";
 	public List<string> Keywords { get; init; } = new();
+	public string Edition { get; init; } = "";
 
 	/// <summary>
 	/// Each call draws a fresh Guid, so applying a card twice gives two distinct inline ids.

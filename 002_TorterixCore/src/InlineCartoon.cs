@@ -9,4 +9,5 @@ public sealed record InlineCartoon(string Id, string Name, byte[] Png, int Offse
     public string MediaType { get; init; } = "image/png";
     public int Width { get; init; } = 144;
     public string Alignment { get; init; } = "left";
+    public bool Pinned { get; init; }
 }
