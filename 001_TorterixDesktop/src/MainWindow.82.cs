@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
                     var online = !mailboxPlanChanging && !settings.Offline && InstallationProblem is null;
                     var runner = new SenderCleanupRunner(store, senderCleanupQaTrash ?? engine.Trash,
                         () => ct.IsCancellationRequested, senderCleanupQaDelete ?? engine.PermanentDelete);
-                    processed = await Task.Run(() => runner.RunAsync(snapshot, plan, multiple, online, ct), ct);
+                    processed = await Task.Run(new CleanupBatch { runner = runner, snapshot = snapshot, online = online, plan = plan, multiple = multiple, loop = new CleanupLoop { owner = this, ct = ct } }.RunBatch, ct);
                 }
                 finally { operation.Release(); }
                 // A pass that processed nothing ends the loop; otherwise another pass runs, since
@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         // 650 copies of one message, each a minute older than the last, fill the folder so the
         // list opens sorted newest first.
         store.SaveBatch(account, "Notification", "1",
-            Enumerable.Range(1, 650).Select(n => new MailStore.Download(new MailSummary(0, (uint)n, "1", "", DateTimeOffset.UtcNow.AddMinutes(-n)), e => e.WriteAllBytesAsync(raw))).ToArray());
+            Enumerable.Range(1, 650).Select(n => { var copy = MimeMessage.Load(new MemoryStream(raw)); copy.Date = DateTimeOffset.UtcNow.AddMinutes(-n); return new MailStore.Download((uint)n, copy, raw, false, false); }).ToArray());
         var folders = ((ItemsControl)this.folders).ItemsSource!.Cast<MailFolder>().ToList();
         var inbox = folders.Single(f => f.Path == "INBOX");
         var notification = folders.Single(f => f.Path == "Notification");
@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
             // The counters are reset so the next check covers only the new arrival's refresh.
             listChanges = 0; exposedEmpty = false;
             UpdateStatus(new SyncProgress("Receiving mail", "Fixture sync", 1, 1, 1, 0));
-            await until(() => Complete && rows.Count == 651 && rows[0].Key == arrivedId && rows[0].Folder == "Notification",
+            await until(() => Complete && rows.Count == 651 && rows[0].Id == arrivedId && rows[0].Folder == "Notification",
                 "Sync progress shows a new arrival at the top of Notification");
             check(listChanges == 1 && !exposedEmpty, "A new arrival publishes the refreshed folder in one update");
             check((table.SelectedItem as MailRow)?.Id == selected && htmlView == selectedPreview,

@@ -38,7 +38,7 @@ public sealed class SenderCleanupRunner(
     Func<bool>? remoteAllowed = null,
     Func<MailAccount, MailRow, System.Threading.CancellationToken, System.Threading.Tasks.Task>? permanentDelete = null)
 {
-    public async System.Threading.Tasks.Task<int> RunBatch(IReadOnlyList<MailAccount> accounts, bool online, System.Threading.CancellationToken ct, int limit = 10, Func<bool>? shouldYield = null)
+    public async System.Threading.Tasks.Task<int> RunBatch(IReadOnlyList<MailAccount> accounts, bool online, System.Threading.CancellationToken ct, int limit = 10, Func<bool>? shouldYield = null, string? mailboxId = null)
     {
         var processed = 0;
         foreach (var job in store.SenderCleanupJobs().Where(j => j.Status == "queued"))
@@ -53,9 +53,10 @@ public sealed class SenderCleanupRunner(
                 ct.ThrowIfCancellationRequested();
                 if (!item.Local)
                 {
-                    // Remote items wait while offline or when remote actions are disallowed; they
-                    // stay queued, so the completion probe below keeps the job open.
-                    if (!online || remoteAllowed?.Invoke() == false) continue;
+                    // Remote items wait while offline, when remote actions are disallowed, or when
+                    // the mailbox plan names another mailbox; they stay queued, so the completion
+                    // probe below keeps the job open.
+                    if (!online || remoteAllowed?.Invoke() == false || mailboxId is not null && item.Row.AccountId != mailboxId) continue;
                 }
                 // Claiming before the eligibility check means an item that fails the check is
                 // still moved out of "queued" and counted, so it is never picked up again.
