@@ -42,22 +42,22 @@ public sealed partial class MainWindow : Window
         // The limit grows by 500 per page, so page 2 asks for 1,500 rows; a result that fills the
         // limit means more may exist.
         var limit = (page + 1) * 500;
-        try { using var timing = DiagnosticLog.Measure("ui.load-message-list"); var result = await Task.Run(() => { var messages = unified && !unifiedSpam ? store.Inbox(active, inboxAccounts, query, limit) : unifiedSpam ? store.SearchByFolder(active, "__ai_spam", query, limit, true) : store.Search(active, folder!, query, limit); return (messages, store.FolderCounts(active)); });
+        try { using var timing = DiagnosticLog.Measure("ui.load-message-list"); var loader = new MailListLoader { Owner = this, unifiedSpam = unifiedSpam, unified = unified, inboxAccounts = inboxAccounts, query = query, limit = limit, account = active, folder = folder! }; var result = await Task.Run(loader.LoadRows);
         // Drop results if another load started meanwhile, the profile changed, or the window is
         // closing; otherwise a slower, older query could overwrite a newer list.
         if (token != queryVersion || profileToken != profileGeneration || closing) return;
         var selected = (table.SelectedItem as MailRow)?.Id;
         // Checked rows are refreshed with the new row data so bulk actions see current values.
-        foreach (var row in result.messages) if (checkedMessages.Contains(row.Id)) checkedRows[row.Id] = row;
+        foreach (var row in result.rows) if (checkedMessages.Contains(row.Id)) checkedRows[row.Id] = row;
         // The folder template is only rebuilt when counts really change, since rebuilding redraws
         // every folder entry.
-        if (!folderCounts.OrderBy(p => p.Key).SequenceEqual(result.Item2.OrderBy(p => p.Key))) { folderCounts = result.Item2; folders.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<MailFolder>((f, _) => Folder(f!)); }
+        if (!folderCounts.OrderBy(p => p.Key).SequenceEqual(result.counts.OrderBy(p => p.Key))) { folderCounts = result.counts; folders.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<MailFolder>(loader.CreateFolderRow); }
         var counts = folderCounts.GetValueOrDefault(folder); allCount.Text = counts.Total.ToString("N0", Localization.Culture); unreadCount.Text = counts.Unread.ToString("N0", Localization.Culture);
-        moreMail.IsVisible = result.messages.Count >= limit;
+        moreMail.IsVisible = result.rows.Count >= limit;
         // Do not replace an unchanged row collection. Reassigning ItemsSource resets
         // the DataGrid's virtualization state and requires a second scroll to reveal
         // emails that are already present in Avalonia's internal row model.
-        if (rows.SequenceEqual(result.messages))
+        if (rows.SequenceEqual(result.rows))
         {
             if (reader.Children.Count == 0 && table.SelectedItem is MailRow)
                 await ShowSelected();
@@ -70,12 +70,12 @@ public sealed partial class MainWindow : Window
         {
             // With the same ids in the same order, rows are replaced in place so the grid keeps
             // its scroll and selection state.
-            if (rows.Select(r => r.Id).SequenceEqual(result.messages.Select(r => r.Id)))
+            if (rows.Select(r => r.Id).SequenceEqual(result.rows.Select(r => r.Id)))
             {
-                for (var i = 0; i < result.messages.Count; i++)
-                    if (rows[i] != result.messages[i]) rows[i] = result.messages[i];
+                for (var i = 0; i < result.rows.Count; i++)
+                    if (rows[i] != result.rows[i]) rows[i] = result.rows[i];
             }
-            else rows.ReplaceAll(result.messages);
+            else rows.ReplaceAll(result.rows);
             table.SelectedItems.Clear();
             foreach (var item in rows.Where(r => selection.Contains(r.Id))) table.SelectedItems.Add(item);
             // Keep the previously focused message if it survived the refresh, else fall back to
