@@ -16,7 +16,6 @@ using Torterix.Core;
 using MailKitSmtpClient = global::MailKit.Net.Smtp.SmtpClient;
 using MailKitSecureSocketOptions = global::MailKit.Security.SecureSocketOptions;
 using Torterix.Testing;
-using CoreSmtpClient = Torterix.Core.SmtpClient;
 
 namespace Torterix.Desktop;
 
@@ -29,6 +28,12 @@ public sealed partial class MainWindow : Window
     async Task RunActivationQa()
     {
         List<string> checks = [];
+        // A failing check throws with its name; only checks that pass are recorded.
+        void Check(bool ok, string name)
+        {
+            if (!ok) throw new InvalidOperationException(name);
+            checks.Add(name);
+        }
         try
         {
             var fixture = LocalPackFixture.Read(Program.Args, profile);
@@ -70,10 +75,10 @@ public sealed partial class MainWindow : Window
                 options,
                 () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var code = await membership.RequestCode(
-                "activation-test@example.invalid");
+                "activation-test@example.invalid", lifetime.Token);
             await membership.VerifyCode(
                 code,
-                File.ReadAllText(fixture.CodeFile));
+                File.ReadAllText(fixture.CodeFile), false, lifetime.Token);
             ObserveMembershipActivation();
             Check(
                 !membership.Paid
@@ -148,6 +153,8 @@ public sealed partial class MainWindow : Window
             using var admin = new HttpClient();
             admin.DefaultRequestHeaders.Authorization =
                 new("Bearer", fixture.AdminToken);
+            Task PostAdminAsync(string route, object body) =>
+                new AdminPoster { admin = admin, local = fixture }.PostAdminAsync(route, body);
             var account = membership.AccountSubject;
             // One expiry, in Unix milliseconds, is reused for every grant because later checks
             // compare Until and AccessUntil for exact equality.
