@@ -29,6 +29,10 @@ public sealed partial class MainWindow : Window
     {
         var checks = new List<string>();
         var images = new List<string>();
+        var qa = new AiSpamQaChecks { checks = checks, Owner = this, images = images };
+        void Verify(bool pass, string name) => qa.Verify(pass, name);
+        Task CaptureSurface(Window window, string name, double scale = 1d) => qa.CaptureSurface(window, name, scale);
+        string BuildSpamMessage(MailAccount account, uint uid, string sender, string subject, string body, bool authenticated = true) => qa.BuildSpamMessage(account, uid, sender, subject, body, authenticated);
         try
         {
             // Runs only with an explicit --profile whose folder name starts with "native-qa-".
@@ -78,7 +82,7 @@ public sealed partial class MainWindow : Window
             foreach (var account in accounts)
             {
                 // Scans run on the thread pool so the UI thread stays free for the later UI steps.
-                AiSpamBatch batch = await Task.Run(() => guardian.ScanAccount(account));
+                AiSpamBatch batch = await Task.Run(() => new AiSpamWorkflow(store).Process(account, accounts, lifetime.Token, null));
                 detected.AddRange(batch.Detected);
             }
             Verify(detected.Count == 4, "Four varied fictional spam messages are detected across Gmail, IMAP and Microsoft stores");
@@ -103,7 +107,7 @@ public sealed partial class MainWindow : Window
             var unified = store.UnifiedInbox(accounts.Select(a => a.Id), new MailQuery("", "all", "newest", null, null, null, null, false), 0, 500);
             // Item2.Item1 == 4 counts three genuine invoices plus the Gmail history message, with
             // all four spam sources excluded.
-            Verify(unified.Item1.All(row => !sources.Contains(row.MessageId)) && unified.Item2.Item1 == 4, "The combined inbox excludes spam sources while retaining history and genuine mail");
+            Verify(unified.Item1.All(row => !sources.Contains(row.Id)) && unified.Item2.Item1 == 4, "The combined inbox excludes spam sources while retaining history and genuine mail");
             await CaptureSurface(this, "ai-spam-unified-folder");
 
             // Left running until the dialog closes, then awaited below.
@@ -129,7 +133,7 @@ public sealed partial class MainWindow : Window
 
             var tabs = dialog.GetVisualDescendants().OfType<TabControl>().Single();
             tabs.SelectedIndex = 1; await Task.Delay(80);
-            Verify(Block(dialog).Contains("Reply queued in Outbox") && Block(dialog).Contains("receiver authentication server is not trusted"), "Review history distinguishes queued replies from an unauthenticated Microsoft sender’s skipped reply");
+            Verify(Texts(dialog).Contains("Reply queued in Outbox") && Texts(dialog).Contains("receiver authentication server is not trusted"), "Review history distinguishes queued replies from an unauthenticated Microsoft sender’s skipped reply");
             await CaptureSurface(dialog, "ai-spam-recent-detections");
             var list = dialog.GetVisualDescendants().OfType<ListBox>().Single();
             // A Gmail detection is chosen because its sender still has a queued reply for the
@@ -142,7 +146,7 @@ public sealed partial class MainWindow : Window
             Verify(!store.IsAiSpamHidden(restored.OriginalMessageId) && store.AiSpamTrustedSenders().Contains(restored.Sender) && store.AiSpamBans().All(x => x.Sender != restored.Sender), "Restoring removes the ban, trusts the exact sender and returns the inbox message");
             Verify(store.GetOutgoing(restored.ReplyJobId)?.Status == "cancelled", "Restoring a mistake cancels its unsent automatic reply");
             tabs.SelectedIndex = 2; await Task.Delay(80);
-            Verify(Block(dialog).Contains(restored.Sender) && Block(dialog).Contains("trusted exceptions"), "Sender controls display the corrected sender as an explicit trusted exception");
+            Verify(Texts(dialog).Contains(restored.Sender) && Texts(dialog).Contains("trusted exceptions"), "Sender controls display the corrected sender as an explicit trusted exception");
             await CaptureSurface(dialog, "ai-spam-sender-controls");
 
             tabs.SelectedIndex = 0; await Task.Delay(60);
@@ -151,7 +155,7 @@ public sealed partial class MainWindow : Window
             // A blank reply should change nothing, so a fixed delay is used instead of waiting for
             // a change.
             reply.Text = ""; ClickButton(dialog, "Save changes"); await Task.Delay(90);
-            Verify(store.AiSpamOptions.ReplyText == oldReply && Block(dialog).Contains("Write your automatic reply"), "Blank reply validation leaves saved settings and the existing reply unchanged");
+            Verify(store.AiSpamOptions.ReplyText == oldReply && Texts(dialog).Contains("Write your automatic reply"), "Blank reply validation leaves saved settings and the existing reply unchanged");
             // The reply text is put back before saving, or the blank-text validation would block
             // disabling replies.
             reply.Text = oldReply; Control<CheckBox>(dialog, "Send my automatic reply").IsChecked = false;
@@ -176,7 +180,7 @@ public sealed partial class MainWindow : Window
             await Task.Delay(1150);
             await CaptureSurface(aiSpamNoticeWindow!, "ai-spam-robot-popup");
             Verify(store.Outbox().Select(x => (x.Id, x.Status)).SequenceEqual(outboxBefore), "Previewing the robot never queues, sends or changes an email");
-            Verify(!Block(aiSpamNoticeWindow!).Contains("Reply sent"), "The detection preview never claims an email was sent");
+            Verify(!Texts(aiSpamNoticeWindow!).Contains("Reply sent"), "The detection preview never claims an email was sent");
             aiSpamNoticeWindow!.Close();
             settings.Quiet = true; ShowAiSpamNotice(noticeRecord, false);
             // Relies on closing the previous notice having reset aiSpamNoticeWindow to null.

@@ -70,6 +70,7 @@ public sealed record UserSettings
     /// Stored as a percentage, so the default 55 means 55 percent of the space, not 0.55.
     /// </summary>
     public double PreviewPercent { get; set; } = 55;
+    public double AiSpamProtectionSensitiveness { get; set; }
     public string Layout { get; set; } = "classic";
     public string Sort { get; set; } = "newest";
     public List<string> HiddenColumns { get; set; } = new();
