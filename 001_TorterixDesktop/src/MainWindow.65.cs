@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
         if (Program.Args.Contains("--qa-custom-stationery")) { await RunSubscribedFixture(RunCustomStationeryQa); return; }
         if (Program.Args.Contains("--qa-stationery")) { await RunSubscribedFixture(RunStationeryQa); return; }
         if (Program.Args.Contains("--qa-composition")) { await RunSubscribedFixture(() => CompositionQa.Entry(this, profile)); return; }
-        if (Program.Args.Contains("--qa-lifecycle")) { await RunMacLifecycleQa(); return; }
+        if (Program.Args.Contains("--qa-lifecycle")) { await RunLifecycleQa(); return; }
         if (Program.Args.Contains("--qa-sync")) { await RunSubscribedFixture(RunSyncQa); return; }
         // Resume is not awaited, so this handler returns as soon as Resume itself returns.
         if (Program.Args.Contains("--qa-update-resume")) { NativeUpdateQa.Resume(this, profile); return; }

@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
     /// Seeds fixture accounts and mail, scans them, drives the AI spam UI and records each check.
     /// It always ends the process: exit 0 with an ok report, or exit 1 with an error report.
     /// </summary>
-    private async Task QaAiSpamAsync()
+    private async Task RunAiSpamQa()
     {
         var checks = new List<string>();
         var images = new List<string>();

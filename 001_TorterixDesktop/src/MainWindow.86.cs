@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
     /// by the steps before it, so the order cannot change. The first failed check ends the run, and
     /// every path writes the report and then exits the process.
     /// </summary>
-    private async Task RunBulkSelectionQaAsync()
+    private async Task RunBulkSelectionQa()
     {
         var checks = new List<string>();
         var networkAttempts = 0;

@@ -22,7 +22,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    async Task BulkFixtureSmoke()
+    async Task RunBulkSelectionServerQa()
     {
         var checks = new List<string>();
 

@@ -8,7 +8,7 @@ public sealed partial class MainWindow : Window
 {
     // Delivery-preview QA: runs against isolated offline settings with external
     // mail prohibited, and writes its report next to the profile.
-    async Task RunDeliveryPreviewQaAsync()
+    async Task RunDeliveryPreviewQa()
     {
         // The checks and screenshot lists are shared by the success and failure reports, so a
         // crash still records the checks that ran before it.

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
     /// paste, insert, undo, preview, save and send, then writes a JSON report and exits the process
     /// with 0 on success or 1 on the first failed check.
     /// </summary>
-    private async Task InlineReplyFixtureAsync()
+    private async Task RunInlineReplyQa()
     {
         var checks = new List<string>();
         var report = Path.Combine(profile, "inline-reply-report.json");

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window {
 	/// Seeds two mailboxes, empties the first one's Junk against the fixture server, then writes a
 	/// report and ends the process with 0 on success and 1 on any exception.
 	/// </summary>
-	private async Task QaAsync() {
+	private async Task RunMailboxProgressQa() {
 		var runner = new CheckRunner2 { Host = this, checks = new List<string>() };
 		try {
 			var harness = new EmptyFolderHarness { Checks = runner };
