@@ -18,6 +18,8 @@ using MimeKit;
 using SkiaSharp;
 using Border = Avalonia.Controls.Border;
 using Button = Avalonia.Controls.Button;
+using MailFolder = Torterix.Core.MailFolder;
+using MailStore = Torterix.Core.MailStore;
 using CheckBox = Avalonia.Controls.CheckBox;
 using ComboBox = Avalonia.Controls.ComboBox;
 using Control = Avalonia.Controls.Control;
@@ -103,15 +105,15 @@ public sealed partial class MainWindow : Window
             // 500 rows the list first shows, so select-all has to reach rows that were never
             // displayed.
             var batch = Enumerable.Range(1, 705).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray();
-            store.SaveBatch(account, "INBOX", "1", batch, wakeCheck: false);
+            store.SaveBatch(account, "INBOX", "1", batch);
             // A message in Archive at UID 900 must stay untouched by every Inbox bulk action.
-            var other = store.SaveMessage(account, "Archive", 900, "1", message, raw, wakeCheck: false);
+            var other = store.SaveMessage(account, "Archive", 900, "1", message, raw, false, false);
             ShowWorkspace();
 
             // Only 500 of the 705 rows are shown, so the select-all checks below prove that
             // selection goes beyond the loaded page.
             await WaitAsync(() => table.ItemsSource is System.Collections.ICollection { Count: 500 }, "The list initially loads 500 of 705 messages");
-            await CheckNotificationFolderRefresh(account, Expect, WaitAsync);
+            await QaNotificationListAnchorAsync(account, WaitAsync, Expect);
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
             await WaitAsync(() => checkedMessages.Count == 705, "The header selects all 705 downloaded messages, including those beyond the first page");
             Expect(SelectedRows().Count() == 705 && allMatchingSelected && status.Text.Contains("705"), "Bulk actions see the full selection and its size is visible");
@@ -140,9 +142,9 @@ public sealed partial class MainWindow : Window
             await WaitAsync(() => checkedMessages.Count == 705, "The full view can be selected for deletion");
             // This message arrives after the selection was taken. The delete must follow that
             // snapshot and leave the new message alone.
-            var late = store.SaveMessage(account, "INBOX", 999, "1", message, raw, wakeCheck: false);
+            var late = store.SaveMessage(account, "INBOX", 999, "1", message, raw, false, false);
             await DeleteSelected();
-            await WaitAsync(() => store.Actions.Count(a => a.Action == "move" && a.Status == "queued" && a.Target == "Trash") == 705, "Delete queues exactly the 705 selected messages");
+            await WaitAsync(() => store.Actions.Count(a => a.Action == "move" && a.Status == "queued" && a.Destination == "Trash") == 705, "Delete queues exactly the 705 selected messages");
             // The message ID's last ':'-separated segment is unescaped and compared with the UID.
             // Neither 999 (the late arrival) nor 900 (Archive) may show up in the queued deletion.
             Expect(store.Actions.All(a => Uri.UnescapeDataString(a.MessageId.Split(':')[^1]) is not ("999" or "900")) && store.Row(late) is not null && store.Row(other) is not null, "A later arrival and another folder are excluded from the deletion snapshot");
