@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
             accounts.Add(second);
             vault.Save(accounts);
             store.SaveFolders(second.Id, new[] { new MailFolder(second.Id, "INBOX", "Inbox", "inbox") });
-            store.SaveBatch(second, "INBOX", "1", Enumerable.Range(1, 3).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray(), wakeCheck: false);
+            store.SaveBatch(second, "INBOX", "1", Enumerable.Range(1, 3).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray());
             settings.Layout = "modern";
             store.Settings = settings;
             ShowWorkspace();
@@ -204,12 +204,12 @@ public sealed partial class MainWindow : Window
             // This separate store in its own directory keeps the trigger away from the main
             // fixture's database.
             var atomicStore = new MailStore(Path.Combine(profile, "atomic"));
-            atomicStore.SaveBatch(account, "INBOX", "1", new[] { new MailStore.Download(1, message, raw, false, false), new MailStore.Download(2, message, raw, false, false) }, wakeCheck: false);
+            atomicStore.SaveBatch(account, "INBOX", "1", new[] { new MailStore.Download(1, message, raw, false, false), new MailStore.Download(2, message, raw, false, false) });
             var atomicOne = MailStore.Identity(account.Id, "INBOX", "1", 1);
             var atomicTwo = MailStore.Identity(account.Id, "INBOX", "1", 2);
             // The trigger aborts any update of seen on UID 2. The bulk read then fails after UID 1
             // may already be marked, which tests that the whole operation rolls back.
-            using (var atomicDb = MailDatabase.Open(atomicStore.FilePath, writable: false, wal: false))
+            using (var atomicDb = MailDatabase.Open(atomicStore.FilePath))
             using (var trigger = atomicDb.CreateCommand()) { trigger.CommandText = "CREATE TRIGGER reject_second_read BEFORE UPDATE OF seen ON native_messages WHEN OLD.uid=2 BEGIN SELECT RAISE(ABORT,'fixture rollback'); END"; trigger.ExecuteNonQuery(); }
             try
             {

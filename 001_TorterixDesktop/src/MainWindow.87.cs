@@ -57,9 +57,9 @@ public sealed partial class MainWindow : Window
             vault.Save(accounts);
             engine.NetworkAccessPolicy = () => "";
             var expected = counts.GetValueOrDefault("count", 24);
-            await engine.Sync(account);
+            await engine.Sync(account, null, lifetime.Token);
             ShowWorkspace();
-            await WaitFor(() => InboxHeading()?.Text?.Contains("INBOX") == true && table.ItemsSource is IEnumerable<MailRow> mail && mail.Count() == expected && mail.Select(item => item.Uid).SequenceEqual(Enumerable.Range(1, expected)),
+            await WaitFor(() => InboxHeading()?.Text?.Contains("INBOX") == true && table.ItemsSource is IEnumerable<MailRow> mail && mail.Count() == expected && mail.Select(item => item.Uid).SequenceEqual(Enumerable.Range(1, expected).Select(uid => (long)uid)),
                 "The local IMAP server's fictional messages appear in Inbox");
             using var ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(profile, "fixture-ca.pem")));
 
