@@ -12,7 +12,7 @@ public sealed partial class MainWindow : Window
     {
         // The checks and screenshot lists are shared by the success and failure reports, so a
         // crash still records the checks that ran before it.
-        var report = new QaReportContext { Owner = this, checks = new List<string>(), images = new List<string>() };
+        var report = new VisualQa { owner = this, checks = new List<string>(), images = new List<string>() };
         // The outer finally runs in every mode, including the early returns, so leftover windows
         // are closed and CloseSafely always runs.
         try
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
                 report.Check(!settings.NotifierAutoHide, "New and migrated settings keep new-mail notifiers until dismissed");
                 if (Program.Args.Contains("--qa-film-show"))
                 {
-                    var closeWaiter = new PreviewCloseWaiter();
+                    var closeWaiter = new ToastPreviewState();
                     settings.Sound = true;
                     settings.Volume = 35;
                     packDemoQaSeconds = null;
@@ -53,7 +53,7 @@ public sealed partial class MainWindow : Window
                     // inline inside the Closed handler. The source must exist before the handler
                     // is attached.
                     closeWaiter.dismissed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                    previewWindow.Closed += closeWaiter.OnClosed;
+                    previewWindow.Closed += closeWaiter.OnDismissed;
                     await Task.Delay(350);
                     File.WriteAllText(Path.Combine(profile, "hd-preview-state.json"), Json.Write(new
                     {
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
                 {
                     var dialog = AfterDarkSettings(superheroes, false);
                     // Superheroes is checked first, then After Dark.
-                    await report.WaitFor(() => afterDarkDialog != null, $"The {(superheroes ? "Superheroes" : "After Dark")} gallery opens without an account");
+                    await report.Wait(() => afterDarkDialog != null, $"The {(superheroes ? "Superheroes" : "After Dark")} gallery opens without an account");
                     var window = afterDarkDialog!;
                     await Task.Delay(120);
                     var characters = superheroes ? HeroPreviews : CosplayPreviews;
@@ -95,15 +95,15 @@ public sealed partial class MainWindow : Window
                     await report.Shot(window, superheroes ? "superheroes-shop" : "after-dark-shop");
                     foreach (var pack in characters)
                     {
-                        NamedButton(window, $"Try {pack.Name} on desktop");
-                        await report.WaitFor(() => packPreviewWindow?.IsVisible == true, $"{pack.Name} demo runs without sign-in, payment or activation");
+                        CreativeQa.Click(window, $"Try {pack.Name} on desktop");
+                        await report.Wait(() => packPreviewWindow?.IsVisible == true, $"{pack.Name} demo runs without sign-in, payment or activation");
                         await Task.Delay(1400);
                         report.Check(packPreviewWindow!.GetVisualDescendants().OfType<TextBlock>().Any(t => (t.Text ?? "").Contains("DEMO · sample message")),
                             "The demo is labelled and shows sample sender details");
                         await CheckPackPerformance(pack.Id, packPreviewWindow!, report.checks);
                         // Only the first character of each gallery is photographed.
                         if (pack == characters[0]) await report.Shot(packPreviewWindow!, $"{pack.Id}-desktop-demo");
-                        NamedButton(packPreviewWindow!, "Close demo");
+                        CreativeQa.Click(packPreviewWindow!, "Close demo");
                         // This is read right after the click, so it passes only if closing the
                         // demo clears packPreviewWindow synchronously.
                         report.Check(packPreviewWindow is null && !settings.AfterDarkEnabled && !settings.SuperheroesEnabled, "Closing a demo leaves both paid packs locked");
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
                 var signText = string.Join('\n', notifier!.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
                 report.Check(signText.Contains("Jamie Chen") && signText.Contains("jamie@example.invalid") && signText.Contains("you@example.invalid"),
                     "The sign names the sender, sender address and receiving mailbox");
-                await report.Shot(notifier, "persistent-sender-sign"); NamedButton(notifier!, "Dismiss");
+                await report.Shot(notifier, "persistent-sender-sign"); CreativeQa.Click(notifier!, "Dismiss");
                 report.Check(notifier == null, "Manual dismissal closes the persistent notifier");
                 // 86_400_000 ms is 24 hours. The pose is checked with reduced motion both on and
                 // off.
@@ -133,14 +133,14 @@ public sealed partial class MainWindow : Window
                     $"Persistent pose keeps the sign visible with reduced motion {reduced}");
                 settings.NotifierAutoHide = true; settings.NotifierAutoHideSeconds = 5;
                 ShowNotifier(1, false, [sample]);
-                await report.WaitFor(() => notifier is null, "Opt-in auto-hide completes its exit after the selected delay");
+                await report.Wait(() => notifier is null, "Opt-in auto-hide completes its exit after the selected delay");
                 notifierQaMilliseconds = null;
                 var options = Options("Notifiers"); await Task.Delay(150);
                 // This assumes the Options window is the most recently owned window.
                 var optionsWindow = OwnedWindows.Last();
                 // Single throws unless exactly one checkbox has this label, which fails the run.
                 optionsWindow.GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "Automatically dismiss new-mail notifiers")).IsChecked = false;
-                NamedButton(optionsWindow, "Save options"); await options;
+                CreativeQa.Click(optionsWindow, "Save options"); await options;
                 // The delay should stay 5 after auto-hide is unchecked, so the two settings must
                 // be saved independently.
                 report.Check(!store.Settings.NotifierAutoHide && store.Settings.NotifierAutoHideSeconds == 5, "Notifier persistence and delay save through the real Options screen");
