@@ -23,7 +23,7 @@ using AngleSharp;
 using AngleSharp.Dom;
 using MimeKit;
 using Torterix.Core;
-using HttpDocument = Torterix.Core.CookieHttpClient.HttpDocument;
+using Path = System.IO.Path;
 
 namespace Torterix.Desktop;
 
@@ -44,6 +44,26 @@ public sealed partial class MainWindow : Window
         {
             if (!passed) throw new InvalidOperationException(description);
             checks.Add(description);
+        }
+        // The clipboard fixture hands the canvas one item, as the system clipboard would.
+        static IAsyncDataTransfer ClipboardContents(DataTransferItem item)
+        {
+            var data = new DataTransfer();
+            data.Add(item);
+            return data;
+        }
+        // The paste shortcut (Cmd+V on macOS, Ctrl+V elsewhere) is raised on the editor itself.
+        static void PrivateClipboardShortcut(Control editor) => editor.RaiseEvent(new KeyEventArgs
+        {
+            RoutedEvent = InputElement.KeyDownEvent, Key = Key.V,
+            KeyModifiers = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control
+        });
+        // The decoded content of a MIME part, as a receiving client sees it.
+        static byte[] Bytes(MimePart part)
+        {
+            using var stream = new MemoryStream();
+            part.Content.DecodeTo(stream);
+            return stream.ToArray();
         }
 
         try
@@ -95,12 +115,12 @@ public sealed partial class MainWindow : Window
             message.To.Add(MailboxAddress.Parse(account.Email));
             message.Cc.Add(MailboxAddress.Parse("another@example.invalid"));
             using var raw = new MemoryStream();
-            message.WriteTo(raw); store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray(), false);
+            message.WriteTo(raw); store.SaveMessage(account, "INBOX", 1, "1", message, raw.ToArray(), false, false);
 
             // A genuine plain-text original must not be treated as formatted, so its visible text
             // stays identical to the raw body.
             using var plain = new MimeMessage { Body = new TextPart("plain") { Text = "Line one\n  indented line two." } };
-            Check(ReceivedMessageBody.FormattedSource(plain) is null && ReceivedMessageBody.VisibleText(plain) == plain.TextBody,
+            Check(ReceivedMessageBody.FormattedSource(plain) is null && ReceivedMessageBody.VisibleText(plain, ReceivedMessageBody.FormattedSource(plain)) == plain.TextBody,
                 "Plain-text originals retain their deliberate line breaks and indentation");
 
             // The same HTML placed in a text/plain part must still be recognised as markup and
@@ -157,7 +177,7 @@ public sealed partial class MainWindow : Window
             editor.SelectionStart = 7;
             editor.SelectionEnd = 16;
             using var firstBitmap = new Bitmap(logoPath);
-            canvas.ClipboardFixture = () => Task.FromResult<IAsyncDataTransfer?>(ClipboardContents(DataTransferItem.CreateBitmap(firstBitmap)));
+            canvas.ClipboardFixture = () => Task.FromResult<IAsyncDataTransfer?>(ClipboardContents(DataTransferItem.Create(DataFormat.Bitmap, firstBitmap)));
             PrivateClipboardShortcut(editor);
             await WaitUntil(() => canvas.Capture(draft).Cartoons.Count == 1, "Clipboard shortcut did not insert image");
             // Short pause so any follow-up edits from the paste settle before the state is
