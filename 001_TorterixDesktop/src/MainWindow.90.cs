@@ -85,7 +85,7 @@ public sealed partial class MainWindow
             message.To.Add(MimeKit.MailboxAddress.Parse(account.Email));
             using var stream = new System.IO.MemoryStream();
             message.WriteTo(stream);
-            store.SaveMessage(account, "INBOX", 1, "fixture", message, stream.ToArray(), seen: true, index: false);
+            store.SaveMessage(account, "INBOX", 1, "fixture", message, stream.ToArray(), true, false);
             store.SaveDraft(new Draft("language-draft", account.Id, "friend@example.invalid", "Inbox", "Save", []));
             Width = 1180; Height = 760;
             ShowWorkspace();
@@ -223,13 +223,13 @@ public sealed partial class MainWindow
             await NativeQa.Capture(this, profile, "drafts-" + language);
             var backup = System.IO.Path.Combine(profile, "language.torterixbackup");
             var envelopePassword = "verify-envelope-password";
-            await Task.Run(async () =>
+            await Task.Run(() =>
             {
-                await store.ExportEphemeralAsync(backup, envelopePassword, _ => { });
+                BackupService.Create(store, accounts, backup, envelopePassword);
             });
             // The restore is prepared from the encrypted backup just exported, using the same
             // password.
-            using (var prepared = await Task.Run(() => store.PrepareEphemeralRestore(backup, envelopePassword)))
+            using (var prepared = await Task.Run(() => BackupService.Inspect(backup, envelopePassword, profile)))
             {
                 try
                 {
