@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window {
 					runner.RecordCheck(!emptyButton.IsEnabled && progressServer.Mutations == 0,
 						"No mutation occurs before explicit confirmation");
 					confirm.IsChecked = true;
-					InvokeButtonNamed(review, "Empty reviewed folders");
+					Click(review, "Empty reviewed folders");
 					// A timeout throws here and ends in the failure report.
 					await harness.batchReady.Task.WaitAsync(TimeSpan.FromSeconds(10));
 					await runner.WaitForCondition(runner.IsMailboxComplete, "The live popup paints 100 acknowledged server removals");
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window {
 						"Progress buttons fit without clipping");
 					// Stop must be requested before the held batch is released, so the job pauses
 					// after that batch and does not move on to the next one.
-					InvokeButtonNamed(mailboxWork, "Stop after current batch");
+					Click(mailboxWork, "Stop after current batch");
 					harness.release.Set();
 					await runner.WaitForCondition(runner.IsMailboxIdle, "Stop finishes the current acknowledged batch");
 					runner.RecordCheck(progressServer.Ids.Count == 150
@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window {
 					var resume = mailboxWork.OwnedWindows.Last();
 					resume.GetVisualDescendants().OfType<CheckBox>().Single(
 						c => AutomationProperties.GetName(c) == "Confirm permanent folder empty").IsChecked = true;
-					InvokeButtonNamed(resume, "Empty reviewed folders");
+					Click(resume, "Empty reviewed folders");
 					await resumeTask;
 					// The limit of 500 covers all 250 seeded Junk rows.
 					runner.RecordCheck(progressServer.Ids.Count == 0
