@@ -15,7 +15,7 @@ using Torterix.Core;
 
 public sealed partial class MainWindow : Window
 {
-    private void CharacterPicker()
+    internal async Task ChooseNotifier()
     {
         // Pack access is checked against the account service, so the picker refuses to open unless
         // the API base uses HTTPS.
@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
 
         // The first render runs before the edition handler is attached. Changing the edition
         // clears the selection text and rechecks access.
-        Render();editions.SelectionChanged+=(_,_)=>{ if(!closed){selected.Text="";_=RefreshAccess();}};dialog.ShowDialog(this);
+        Render();editions.SelectionChanged+=(_,_)=>{ if(!closed){selected.Text="";_=RefreshAccess();}};notifierPicker=dialog;await dialog.ShowDialog(this);
     }
 
 }
