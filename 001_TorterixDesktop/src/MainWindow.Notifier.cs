@@ -14,7 +14,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class NotifierSession
+    private sealed partial class NotifierWindowState
     {
         /// <summary>
         /// The window closes before the next notifier is chosen, so WindowClosed has cleared this
@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         internal void CloseAndChooseNext()
         {
             window.Close();
-            hdj.ChooseNotifier();
+            main.ChooseNotifier();
         }
 
         /// <summary>
@@ -37,16 +37,16 @@ public sealed partial class MainWindow : Window
             // The scene is recorded before any early return, so Tick sees it as handled and does
             // not retry a silent or muted scene on every frame.
             audioScene = scene;
-            if (scene == "HaveMail" || !hdj.settings.Sound || CreativeCatalog.QuietAt(hdj.settings, TimeOnly.FromDateTime(DateTime.Now))) return;
+            if (scene == "HaveMail" || !main.settings.Sound || CreativeCatalog.QuietAt(main.settings, TimeOnly.FromDateTime(DateTime.Now))) return;
             var clip = item.Scenes[scene];
-            var path = MediaPath(hdj.settings.Spoken ? clip.Sound : clip.Effects);
+            var path = MediaPath(main.settings.Spoken ? clip.Sound : clip.Effects);
             // ReadMail keeps the scene's own media path; every other scene goes through the
             // client's notification audio choice.
-            if (scene != "ReadMail") path = hdj.NotificationAudioFile(path);
+            if (scene != "ReadMail") path = main.NotificationAudioFile(path);
             // A playback failure is shown in the status bar rather than thrown, so the timer keeps
             // animating without sound.
-            try { audio = WindowsAudio.Play(path, hdj.settings.Volume, Program.IsQa); }
-            catch (Exception error) { hdj.status.Text = Localization.Format("Notifier sound: {0}", error.Message); }
+            try { audio = WindowsAudio.Play(path, main.settings.Volume, Program.IsQa); }
+            catch (Exception error) { main.status.Text = Localization.Format("Notifier sound: {0}", error.Message); }
         }
 
         internal void Tick()
@@ -54,11 +54,11 @@ public sealed partial class MainWindow : Window
             // Access is checked again on every tick, so the notifier closes at once when the
             // character stops being usable or, on macOS, when private notifications are not
             // allowed.
-            if (!CreativeAccess.CanUseNotifier(character, hdj.HasSubscriptionFeatures) || OperatingSystem.IsMacOS() && !WindowsDesktop.CanShowPrivateNotification) { window.Close(); return; }
+            if (!CreativeAccess.CanUseNotifier(character, main.HasSubscriptionFeatures) || OperatingSystem.IsMacOS() && !WindowsDesktop.CanShowPrivateNotification) { window.Close(); return; }
             // A preview always auto-hides after 4000 ms. Otherwise the user setting is clamped to
             // 5–120 seconds, so a setting of 300 hides after 120000 ms and a setting of 2 hides
             // after 5000 ms.
-            var current = RetroTimeline.At(item, Elapsed(), moreMail, preview || hdj.settings.NotifierAutoHide, preview ? 4000d : Math.Clamp(hdj.settings.NotifierAutoHideSeconds, 5, 120) * 1000d, reduced, delivery.OpenedAt);
+            var current = RetroTimeline.At(item, Elapsed(), moreMail, preview || main.settings.NotifierAutoHide, preview ? 4000d : Math.Clamp(main.settings.NotifierAutoHideSeconds, 5, 120) * 1000d, reduced, delivery.OpenedAt);
             delivery.Frame = current;
             stage.Show(current);
             bubble.IsVisible = current.Bubble;
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
             if (audioScene != scene) TransitionTo(scene);
             // Muting or entering quiet hours while a clip is playing stops it on the next tick,
             // not only at the next scene change.
-            if (!hdj.settings.Sound || CreativeCatalog.QuietAt(hdj.settings, TimeOnly.FromDateTime(DateTime.Now)))
+            if (!main.settings.Sound || CreativeCatalog.QuietAt(main.settings, TimeOnly.FromDateTime(DateTime.Now)))
             {
                 audio?.Dispose();
                 audio = null;
@@ -93,6 +93,10 @@ public sealed partial class MainWindow : Window
 
         internal void TimerTick(object? _, EventArgs e) => Tick();
 
+        // The notifier's own context menu (open mail, dismiss, replay, sounds, always on top,
+        // choose notifier) is shown at the window.
+        internal void ShowMenu() => window.ContextMenu?.Open(window);
+
         internal void StagePointerPressed(object? _, PointerPressedEventArgs e)
         {
             if (e.GetCurrentPoint(stage).Properties.IsLeftButtonPressed) ShowMenu();
@@ -105,11 +109,11 @@ public sealed partial class MainWindow : Window
             stage.Dispose();
             // The shared fields are cleared only while they still point at this session, so a
             // newer notifier opened in the meantime keeps its state.
-            if (ReferenceEquals(hdj.retroDelivery, delivery)) hdj.retroDelivery = null;
-            if (ReferenceEquals(hdj.notifier, window))
+            if (ReferenceEquals(main.retroDelivery, delivery)) main.retroDelivery = null;
+            if (ReferenceEquals(main.notifier, window))
             {
-                hdj.notifier = null;
-                hdj.notifierRows = [];
+                main.notifier = null;
+                main.notifierRows = [];
             }
         }
     }
@@ -378,7 +382,7 @@ public sealed partial class MainWindow : Window
             }
             foreach (var job in jobs)
             {
-                var row = new CleanupJobRow { state = this, job = job };
+                var row = new SenderCleanupJobActions { cleanup = this, job = job };
                 var title = Ui.Text(row.job.Scope.TrashOnly ? Localization.T("Empty Trash") : row.job.Sender, 17, null);
                 title.TextWrapping = TextWrapping.Wrap;
                 var created = Ui.Text(row.job.Status.ToUpperInvariant() + " · " + DateTimeOffset.Parse(row.job.Created).LocalDateTime.ToString("g", Localization.Culture), 10, Ui.Muted);
@@ -394,10 +398,10 @@ public sealed partial class MainWindow : Window
                 var actions = new WrapPanel();
                 if (row.job.Status == "queued") actions.Children.Add(Ui.Button(Localization.T("Pause"), row.Pause, false));
                 if (row.job.Status is "paused" or "held") actions.Children.Add(Ui.Button(Localization.T("Resume remaining"), row.Resume, false));
-                if (row.job.Remaining > 0 && row.job.Status is not ("cancelled" or "complete")) actions.Children.Add(Ui.Button(Localization.T("Cancel remaining"), row.CancelRemaining, false));
-                if (row.job.Uncertain > 0) actions.Children.Add(Ui.Button(Localization.T(row.job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), row.ReviewInterrupted, false));
+                if (row.job.Remaining > 0 && row.job.Status is not ("cancelled" or "complete")) actions.Children.Add(Ui.Button(Localization.T("Cancel remaining"), row.Cancel, false));
+                if (row.job.Uncertain > 0) actions.Children.Add(Ui.Button(Localization.T(row.job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), row.Review, false));
                 if (row.job.Status == "complete") actions.Children.Add(Ui.Button(Localization.T("Empty Trash…"), row.EmptyTrash, false));
-                if (row.job.LocalDone > 0 && !row.job.Scope.Permanent) actions.Children.Add(Ui.Button(Localization.T("Restore local emails"), row.RestoreLocal, false));
+                if (row.job.LocalDone > 0 && !row.job.Scope.Permanent) actions.Children.Add(Ui.Button(Localization.T("Restore local emails"), row.Restore, false));
                 var detail = Ui.Text(row.job.Detail, 11, Ui.Muted);
                 detail.TextWrapping = TextWrapping.Wrap;
                 detail.IsVisible = row.job.Detail.Length > 0;
@@ -409,7 +413,7 @@ public sealed partial class MainWindow : Window
                 if (historyVisible && row.job.Status == "complete" && row.job.Scope.ReviewEmptyTrash && !row.job.Scope.Permanent)
                 {
                     owner.store.ConsumeTrashReview(row.job.Id);
-                    Dispatcher.UIThread.Post(row.OfferEmptyTrash);
+                    Dispatcher.UIThread.Post(row.EmptyRemainingTrash);
                 }
             }
         }
