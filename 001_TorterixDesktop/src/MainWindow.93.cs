@@ -43,8 +43,8 @@ public sealed partial class MainWindow : Window {
             bitmap.Save(path);
             images.Add(path);
         }
-        string Insert(MailAccount account, uint uid, string folder, bool read, string sender, string source) =>
-            store.AddMessage(account.Id, folder, uid, sender, "Sender cleanup fixture " + uid, read, source);
+        string Insert(MailAccount account, uint uid, string folder, bool star, string sender, string source) =>
+            new CleanupQa { checks = checks, owner = this, images = images }.SaveFixtureMessage(account, uid, folder, star, sender, source);
         try {
             // Automatic checks, listening and updates are off so no background work changes the
             // store while counts are asserted.
@@ -98,37 +98,37 @@ public sealed partial class MainWindow : Window {
             await WaitFor(() => senderCleanupWindow is not null, "Native sender cleanup dialog opens");
             Window dialog = senderCleanupWindow!;
             await Task.Delay(100);
-            Assert(QaFind<TextBox>(dialog, "Cleanup sender address").Text == "newsletter@post.example" && QaFind<ComboBox>(dialog, "Cleanup mailbox").SelectedItem is MailAccount { Id: "cleanup-home" }, "Selected message preselects its exact sender and receiving account");
-            Assert(!QaFind<Button>(dialog, "Move sender emails to Trash").IsEnabled && store.SenderCleanupJobs().Count == 0, "Opening cleanup never changes mail or enables removal before preview");
-            QaClick(dialog, "Preview sender cleanup");
+            Assert(Control<TextBox>(dialog, "Cleanup sender address").Text == "newsletter@post.example" && Control<ComboBox>(dialog, "Cleanup mailbox").SelectedItem is MailAccount { Id: "cleanup-home" }, "Selected message preselects its exact sender and receiving account");
+            Assert(!Control<Button>(dialog, "Move sender emails to Trash").IsEnabled && store.SenderCleanupJobs().Count == 0, "Opening cleanup never changes mail or enables removal before preview");
+            Click(dialog, "Preview sender cleanup");
             // Home scope: uids 1–4 match; 5 is protected, 6 is in Sent and 7 is another sender,
             // giving 4.
-            await WaitFor(() => QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Preview enables an explicit recoverable Trash action");
-            Assert(QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Preview counts received folders and protects starred and Sent mail");
+            await WaitFor(() => Control<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Preview enables an explicit recoverable Trash action");
+            Assert(Control<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Preview counts received folders and protects starred and Sent mail");
             await Shot(dialog, "sender-cleanup-preview");
-            QaFind<CheckBox>(dialog, "Cleanup all accounts").IsChecked = true;
-            Assert(!QaFind<Button>(dialog, "Move sender emails to Trash").IsEnabled, "Changing scope invalidates an old preview");
-            QaClick(dialog, "Preview sender cleanup");
+            Control<CheckBox>(dialog, "Cleanup all accounts").IsChecked = true;
+            Assert(!Control<Button>(dialog, "Move sender emails to Trash").IsEnabled, "Changing scope invalidates an old preview");
+            Click(dialog, "Preview sender cleanup");
             // All accounts adds the studio account's two Inbox messages: 4 + 2 = 6.
-            await WaitFor(() => QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "All-account preview completes");
-            Assert(QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "All-account preview covers both mailboxes without matching another sender");
-            QaFind<CheckBox>(dialog, "Cleanup Inbox only").IsChecked = true;
-            QaClick(dialog, "Preview sender cleanup");
+            await WaitFor(() => Control<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "All-account preview completes");
+            Assert(Control<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "All-account preview covers both mailboxes without matching another sender");
+            Control<CheckBox>(dialog, "Cleanup Inbox only").IsChecked = true;
+            Click(dialog, "Preview sender cleanup");
             // Inbox only leaves home uids 1 and 2 plus studio uids 1 and 2, giving 4.
-            await WaitFor(() => QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Inbox-only preview completes");
-            Assert(QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Inbox-only preview excludes Archive and Junk in both accounts");
-            QaFind<CheckBox>(dialog, "Cleanup Inbox only").IsChecked = false;
-            QaClick(dialog, "Preview sender cleanup");
-            await WaitFor(() => QaFind<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "Full received-folder preview returns");
+            await WaitFor(() => Control<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Inbox-only preview completes");
+            Assert(Control<TextBlock>(dialog, "Cleanup preview count").Text == "4 emails ready to clear", "Inbox-only preview excludes Archive and Junk in both accounts");
+            Control<CheckBox>(dialog, "Cleanup Inbox only").IsChecked = false;
+            Click(dialog, "Preview sender cleanup");
+            await WaitFor(() => Control<TextBlock>(dialog, "Cleanup preview count").Text == "6 emails ready to clear", "Full received-folder preview returns");
             // The confirm button must fit inside the dialog at both a compact and a tall size.
             foreach (var size in new[] { new Size(660, 600), new Size(1000, 850) }) {
                 dialog.Width = size.Width; dialog.Height = size.Height;
                 await Task.Delay(100);
-                var confirm = QaFind<Button>(dialog, "Move sender emails to Trash");
+                var confirm = Control<Button>(dialog, "Move sender emails to Trash");
                 Assert(confirm.TranslatePoint(new Point(), dialog) is { Y: >= 0 } p && p.Y + confirm.Bounds.Height <= dialog.Bounds.Height, $"Confirmation remains visible at {size.Width} × {size.Height}");
                 await Shot(dialog, $"sender-cleanup-{(int)size.Width}"); }
             dialog.Width = 860; dialog.Height = 780;
-            QaClick(dialog, "Move sender emails to Trash");
+            Click(dialog, "Move sender emails to Trash");
             await WaitFor(() => store.SenderCleanupJobs().FirstOrDefault()?.Status == "completed", "Confirmed cleanup runs in the background and completes locally while offline");
             // Moving to Trash keeps all 9 rows and leaves the protected message in Inbox.
             Assert(store.Count == 9 && store.Row(starred)?.Folder == "INBOX" && network == 0, "Cleanup preserves all complete messages and protected mail without network access");
@@ -143,23 +143,23 @@ public sealed partial class MainWindow : Window {
             // Switches back to the first tab before changing the action and previewing again.
             dialog.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 0;
             await Task.Delay(100);
-            QaFind<ComboBox>(dialog, "Cleanup action").SelectedIndex = 1;
-            QaClick(dialog, "Preview sender cleanup");
-            await WaitFor(() => QaFind<Button>(dialog, "Delete sender emails permanently").IsEnabled, "Permanent deletion has its own reviewed preview");
-            QaClick(dialog, "Delete sender emails permanently");
+            Control<ComboBox>(dialog, "Cleanup action").SelectedIndex = 1;
+            Click(dialog, "Preview sender cleanup");
+            await WaitFor(() => Control<Button>(dialog, "Delete sender emails permanently").IsEnabled, "Permanent deletion has its own reviewed preview");
+            Click(dialog, "Delete sender emails permanently");
             await WaitFor(() => dialog.OwnedWindows.Count > 0, "Permanent cleanup asks for a separate irreversible confirmation");
             var confirmation = dialog.OwnedWindows.Last();
-            Assert(!QaFind<Button>(confirmation, "Confirm delete reviewed emails").IsEnabled, "Permanent deletion starts disabled until the user acknowledges the reviewed scope");
+            Assert(!Control<Button>(confirmation, "Confirm delete reviewed emails").IsEnabled, "Permanent deletion starts disabled until the user acknowledges the reviewed scope");
             await Shot(confirmation, "sender-cleanup-permanent-confirmation");
             CreativeQa.Click(confirmation, "Cancel");
             await WaitFor(() => dialog.OwnedWindows.Count == 0, "Cancelling permanent deletion closes its confirmation");
             // Cancelling must leave the 9 rows and the single completed job from the Trash move.
             Assert(store.Count == 9 && store.SenderCleanupJobs().Count == 1, "Cancel permanently deleting leaves all downloaded mail and jobs unchanged");
-            QaClick(dialog, "Delete sender emails permanently");
+            Click(dialog, "Delete sender emails permanently");
             await WaitFor(() => dialog.OwnedWindows.Count > 0, "The same reviewed deletion can be reopened after cancellation");
             confirmation = dialog.OwnedWindows.Last();
-            QaFind<CheckBox>(confirmation, "Confirm permanent cleanup").IsChecked = true;
-            QaClick(confirmation, "Confirm delete reviewed emails");
+            Control<CheckBox>(confirmation, "Confirm permanent cleanup").IsChecked = true;
+            Click(confirmation, "Confirm delete reviewed emails");
             // Scope is still all accounts with Inbox only unchecked, so 6 of 9 rows go and 3
             // remain: uids 5, 6 and 7.
             await WaitFor(() => store.Count == 3, "Confirmed permanent cleanup lowers the saved-PC count instead of creating Trash copies");
@@ -181,8 +181,8 @@ public sealed partial class MainWindow : Window {
             // Added after the confirmation opened, so it lies outside the reviewed set. The count
             // becomes 6, and emptying removes only the 2 reviewed rows, leaving 4.
             var late = Insert(accounts[0], 77, "Trash", false, "late-arrival@post.example", "local");
-            QaFind<CheckBox>(emptyConfirmation, "Confirm permanent cleanup").IsChecked = true;
-            QaClick(emptyConfirmation, "Confirm delete reviewed emails");
+            Control<CheckBox>(emptyConfirmation, "Confirm permanent cleanup").IsChecked = true;
+            Click(emptyConfirmation, "Confirm delete reviewed emails");
             await emptyTrash;
             await WaitFor(() => store.Count == 4, "Empty Trash removes its reviewed messages and updates the saved count");
             Assert(store.Row(late) != null, "A message added to Trash after confirmation preview is preserved");
@@ -191,11 +191,11 @@ public sealed partial class MainWindow : Window {
             Insert(accounts[0], 88, "INBOX", false, "newsletter@post.example", "local");
             dialog.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 0;
             await Task.Delay(100);
-            QaFind<ComboBox>(dialog, "Cleanup action").SelectedIndex = 0;
-            QaFind<CheckBox>(dialog, "Review empty Trash after cleanup").IsChecked = true;
-            QaClick(dialog, "Preview sender cleanup");
-            await WaitFor(() => QaFind<Button>(dialog, "Move sender emails to Trash").IsEnabled, "The optional post-cleanup Trash review remains an independent choice");
-            QaClick(dialog, "Move sender emails to Trash");
+            Control<ComboBox>(dialog, "Cleanup action").SelectedIndex = 0;
+            Control<CheckBox>(dialog, "Review empty Trash after cleanup").IsChecked = true;
+            Click(dialog, "Preview sender cleanup");
+            await WaitFor(() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled, "The optional post-cleanup Trash review remains an independent choice");
+            Click(dialog, "Move sender emails to Trash");
             await WaitFor(() => dialog.OwnedWindows.Count > 0, "A completed Trash cleanup opens the requested review instead of deleting silently");
             CreativeQa.Click(dialog.OwnedWindows.Last(), "Cancel");
             await WaitFor(() => dialog.OwnedWindows.Count == 0, "The user can keep Trash by cancelling its follow-up review");
@@ -220,10 +220,10 @@ public sealed partial class MainWindow : Window {
             await WaitFor(() => dialog.OwnedWindows.Count == 1, "Interrupted-move review opens a separate native dialog");
             var review = dialog.OwnedWindows.Single();
             await Task.Delay(100);
-            Assert(!QaFind<Button>(review, "Release reviewed cleanup items").IsEnabled, "Uncertain moves cannot be released before explicit review");
+            Assert(!Control<Button>(review, "Release reviewed cleanup items").IsEnabled, "Uncertain moves cannot be released before explicit review");
             await Shot(review, "sender-cleanup-review");
-            QaFind<CheckBox>(review, "Confirm interrupted cleanup review").IsChecked = true;
-            QaClick(review, "Release reviewed cleanup items");
+            Control<CheckBox>(review, "Confirm interrupted cleanup review").IsChecked = true;
+            Click(review, "Release reviewed cleanup items");
             await WaitFor(() => store.SenderCleanupJobs().Single(job => job.Id == interrupted).Status != "interrupted", "Reviewed uncertainty can be released for a future fresh preview");
             // The counter is still 1, showing that release made no second move attempt.
             Assert(network == 1 && store.SenderCleanupJobs().Single(job => job.Id == interrupted).Skipped == 1, "Releasing a reviewed move never retries it or sends mail");

@@ -204,17 +204,17 @@ public sealed partial class MainWindow : Window
             throw new InvalidOperationException("UI cleanup must never contact a provider.");
         }
 
-        internal bool MoveEnabledFirst() => FindNamed<Button>(dialog, "Move sender emails to Trash").IsEnabled;
+        internal bool MoveEnabledFirst() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled;
 
-        internal bool MoveEnabledSecond() => FindNamed<Button>(dialog, "Move sender emails to Trash").IsEnabled;
+        internal bool MoveEnabledSecond() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled;
 
-        internal bool MoveEnabledThird() => FindNamed<Button>(dialog, "Move sender emails to Trash").IsEnabled;
+        internal bool MoveEnabledThird() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled;
 
-        internal bool MoveEnabledFourth() => FindNamed<Button>(dialog, "Move sender emails to Trash").IsEnabled;
+        internal bool MoveEnabledFourth() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled;
 
         internal bool RestoreOffered() => dialog.GetVisualDescendants().OfType<Button>().Any(b => b.Content?.ToString() == "Restore local emails");
 
-        internal bool DeleteEnabled() => FindNamed<Button>(dialog, "Delete sender emails permanently").IsEnabled;
+        internal bool DeleteEnabled() => Control<Button>(dialog, "Delete sender emails permanently").IsEnabled;
 
         internal bool ConfirmationOpen() => dialog.OwnedWindows.Any();
 
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Window
 
         internal bool ThirdConfirmationOpen() => dialog.OwnedWindows.Any();
 
-        internal bool MoveEnabledFifth() => FindNamed<Button>(dialog, "Move sender emails to Trash").IsEnabled;
+        internal bool MoveEnabledFifth() => Control<Button>(dialog, "Move sender emails to Trash").IsEnabled;
 
         internal bool FourthConfirmationOpen() => dialog.OwnedWindows.Any();
 
