@@ -79,7 +79,7 @@ public sealed partial class MainWindow : Window
             // Picker tiles carry the character id as their tag; clicking one plays its preview.
             void SelectCharacter(Window window, string id) => window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Tag, id)).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
-            await UiAction(() => RetroNotifiers.AddPack(this), "An unowned pack cannot play a desktop performance on Free");
+            await UiAction(() => ShowPackPreview(HeroPreviews[0], true, false), "An unowned pack cannot play a desktop performance on Free");
             Check(packPreviewWindow is null, "No blocked pack preview was created");
             // The private-code gate and clipboard writer are swapped for stubs so the copy lands
             // in a local variable instead of the system clipboard; both are restored in finally.
@@ -153,9 +153,9 @@ public sealed partial class MainWindow : Window
             // must stay "plain" because the Pip letterhead was refused.
             Check(draft.Paper=="plain" && draft.Letter is null && draft.Cartoons.Count==3 && draft.Cartoons.Count(image=>!image.Pinned)==2 && draft.Body.Contains("Hello from Free.") && draft.TextStyles.Any(s=>s.Bold == true), "Free plain paper preserves styled text, Pip and both personal photos");
             writer.Close();
-            await UiAction(() => settings.CustomStationery = [StationeryTemplates.Import("free-paper","Blocked",Personalization.DefaultBody)], "Personal stationery management requires membership");
+            await UiAction(() => settings.CustomStationery = [StationeryTemplates.Import("free-paper","Blocked",StationeryTemplates.Personal)], "Personal stationery management requires membership");
             // The empty byte map means the refusal has to happen before any pack content is read.
-            await UiAction(() => ImportStationeryPack(this, ["pending"], new Dictionary<string, IReadOnlyList<byte>>()), "Opening a stationery pack checks access before reading its bytes");
+            await UiAction(() => InstallStationeryPack("pending", this), "Opening a stationery pack checks access before reading its bytes");
             SetSubscriptionForQa(true);
             // Restoring membership must bring back the saved preferences untouched by the Free
             // period.
@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window
             // Changing only the description keeps the pack ID but changes the bytes, so the
             // checksum no longer matches the order.
             var different = Path.Combine(profile,"different-creative.torterixstationery"); StationeryPacks.Write(different,pack with { Description="Different bytes for the same ID" });
-            await UiAction(() => ImportStationeryPack(this,[different],StationeryPacks.ReadDelivery(different)), "A pack with a copied identity and another checksum cannot use the purchase");
+            await UiAction(() => InstallStationeryPack(different, this), "A pack with a copied identity and another checksum cannot use the purchase");
             await ApplyPurchasedPaperOrders([order with { PaymentState="refunded" }], lifetime.Token);
             // A refund must withdraw use of the paper while the installed design stays in
             // settings.
