@@ -86,6 +86,12 @@ public sealed partial class MainWindow
             }
             checks.Add(label);
         }
+        // Each capture is written into the profile folder; the report lists its file name.
+        async Task<string> Capture(Window window, string name, double scale = 1)
+        {
+            await NativeQa.Capture(window, profile, name, scale);
+            return name + ".png";
+        }
         try
         {
             // Settings are switched to offline with checks, listening and updates off, so nothing
