@@ -431,7 +431,7 @@ public sealed partial class MainWindow : Window
                     account == null ? "" :
                     account.Id == AllAccountsId ? Localization.T("All accounts") :
                     account.Email + (!account.LocalOnly && !MailboxOnline(account.Id) ? Localization.T(" · saved mail") :
-                    !account.LocalOnly && !AccountChecks.CanReceive(account) ? Localization.T(" · paused") : ""));
+                    !account.LocalOnly && !Torterix.Core.AccountChecks.CanReceive(account) ? Localization.T(" · paused") : ""));
                 text.TextTrimming = global::Avalonia.Media.TextTrimming.CharacterEllipsis;
                 ToolTip.SetTip(text, text.Text);
                 return text;
@@ -463,7 +463,7 @@ public sealed partial class MainWindow : Window
             MinWidth = 100
         };
         AutomationProperties.SetName(toggle, Localization.Format("Sync {0}", account.Email));
-        var switchTo = Ui.Button(Localization.T("Use on Free"), () => _ = SelectMailboxAsync(account, false));
+        var switchTo = Ui.Button(Localization.T("Use on Free"), () => _ = UseFreeMailbox(account));
         AutomationProperties.SetName(switchTo, Localization.Format("Use {0} on Free", account.Email));
         var text = Ui.Column(name, detail);
         text.Spacing = 4;
