@@ -21,6 +21,61 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
         // Collects the description of each check as it runs; the same list is serialized into the
         // report on both the success and the failure path.
         var checks = new System.Collections.Generic.List<string>();
+        // A failing check throws with its description; only passed checks reach the report.
+        void check(bool ok, string description)
+        {
+            if (!ok) throw new InvalidOperationException(description);
+            checks.Add(description);
+        }
+        // Polls every 25 ms for up to six seconds, then checks once more.
+        async Task Eventually(Func<bool> condition, string description)
+        {
+            for (var i = 0; i < 240 && !condition(); i++) await Task.Delay(25);
+            check(condition(), description);
+        }
+        // One HTML fixture message from the account's own address in its Inbox; returns its id.
+        string message(MailAccount account, uint uid, string html)
+        {
+            using var mail = new MimeKit.MimeMessage { Subject = "Reader model test", Date = DateTimeOffset.Now.AddMinutes(-uid), Body = new MimeKit.TextPart("html") { Text = html } };
+            mail.From.Add(MimeKit.MailboxAddress.Parse(account.Email));
+            mail.To.Add(MimeKit.MailboxAddress.Parse(account.Email));
+            using var raw = new MemoryStream();
+            mail.WriteTo(raw);
+            return store.SaveMessage(account, "INBOX", uid, "1", mail, raw.ToArray(), false, false);
+        }
+        // Reader commands are found by their automation name, which follows the current action.
+        Avalonia.Controls.Button Button(Avalonia.Controls.Control root, string name) =>
+            root.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => Avalonia.Automation.AutomationProperties.GetName(b) == name);
+        // A button is too narrow when it is arranged smaller than it asks to be.
+        bool TooNarrow(Avalonia.Controls.Button button) => button.IsEffectivelyVisible && button.Bounds.Width + 0.5 < button.DesiredSize.Width;
+        // A command wraps within the reading pane when its right edge stays inside the pane.
+        bool WrapsInPane(Avalonia.Controls.Button button) =>
+            button.TranslatePoint(new Avalonia.Point(button.Bounds.Width, 0), reader) is { } right && right.X <= reader.Bounds.Width + 1;
+        // One routed mouse gesture from one character position to another in a paragraph.
+        void Drag(Avalonia.Controls.SelectableTextBlock block, int from, int to)
+        {
+            var pointer = new Avalonia.Input.Pointer(8733, Avalonia.Input.PointerType.Mouse, true);
+            var start = block.TranslatePoint(block.TextLayout.HitTestTextPosition(from).Center, this)!.Value;
+            var end = block.TranslatePoint(block.TextLayout.HitTestTextPosition(to).Center, this)!.Value;
+            block.RaiseEvent(new Avalonia.Input.PointerPressedEventArgs(block, pointer, this, start, 1,
+                new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.LeftMouseButton, Avalonia.Input.PointerUpdateKind.LeftButtonPressed),
+                Avalonia.Input.KeyModifiers.None, 1));
+            block.RaiseEvent(new Avalonia.Input.PointerEventArgs(Avalonia.Input.InputElement.PointerMovedEvent, block, pointer, this, end, 2,
+                new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.LeftMouseButton, Avalonia.Input.PointerUpdateKind.Other),
+                Avalonia.Input.KeyModifiers.None));
+            block.RaiseEvent(new Avalonia.Input.PointerReleasedEventArgs(block, pointer, this, end, 3,
+                new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PointerUpdateKind.LeftButtonReleased),
+                Avalonia.Input.KeyModifiers.None, Avalonia.Input.MouseButton.Left));
+        }
+        // A click in a paragraph clears its selection; the window's whole-message copy then runs.
+        void ClickInside(Avalonia.Controls.SelectableTextBlock block)
+        {
+            Drag(block, 0, 0);
+            Click(block.GetVisualAncestors().OfType<Avalonia.Controls.Window>().First(), "Copy all text");
+        }
+        // Each owner window and file type gets its own export path in the profile.
+        string QaOpenSave(Avalonia.Controls.Window owner, string extension) =>
+            System.IO.Path.Combine(profile, (ReferenceEquals(owner, this) ? "reader-export" : "reader-window-export") + "." + extension);
         try
         {
             // Every background activity is switched off and read-marking disabled so that nothing
@@ -68,7 +123,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
             // Waits until both inboxes have merged into the combined list, one row per account.
             await Eventually(() => rows.Count == 2, "Both fixture inboxes populate the combined view");
-            table.SelectedItem = rows.Single(r => r.Number == 1);
+            table.SelectedItem = rows.Single(r => r.Uid == 1);
             // Three SelectableTextBlock controls, one per paragraph of the first fixture, are a
             // precondition: later steps index parts[0] to parts[2].
             await Eventually(() => htmlView?.GetVisualDescendants().OfType<Avalonia.Controls.SelectableTextBlock>().Count() == 3, "HTML message renders three selectable paragraphs");
@@ -177,6 +232,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 "Ctrl+A selects the entire formatted email");
             await NativeQa.Capture(this, profile, "reader-continuous-selection", 1d);
             string[] toolNames = ["Copy all text", "Select text", "Plain text", "Save HTML…", "Save JSON…"];
+            // Every reader command is present under its automation name.
+            bool ContainsAll(Avalonia.Controls.Control root) => toolNames.All(name =>
+                root.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Any(b => Avalonia.Automation.AutomationProperties.GetName(b) == name));
             check(ContainsAll(previewToolbar) && !reader.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Any(TooNarrow),
                 "Selection, clipboard and export commands stay on the fixed toolbar");
             view.Selection.ClipboardWriter = oldWriter;
@@ -251,7 +309,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             Click(popup, "Formatted email");
             check(detached.ShowingHtml, "The separate message toolbar restores HTML");
             // Choosing the second message is expected to bring the row count to three.
-            table.SelectedItem = rows.Single(r => r.Number == 2);
+            table.SelectedItem = rows.Single(r => r.Uid == 2);
             await Eventually(() => rows.Count == 3, "The real inbox preview uses the repaired column widths and heading");
             // Export dialogs are replaced by QaOpenSave, which gives each owner and extension a
             // predictable path to check.
@@ -302,6 +360,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             popup = OwnedWindows.Last();
             await Eventually(() => popup is MessageWindow { HasRepairedReaderLayout: true }, "The real separate window uses the repaired layout");
             double toolbarLine = Button(popup, "Select text").TranslatePoint(new Avalonia.Point(), popup)!.Value.Y;
+            // A command shows on the toolbar row when it sits on the same line as Select text.
+            bool ShowsReaderButton(string name) =>
+                Button(popup, name).TranslatePoint(new Avalonia.Point(), popup) is { } at && Math.Abs(at.Y - toolbarLine) < 1;
             check(toolNames.All(ShowsReaderButton), "All reader commands fit on one toolbar row at the normal message-window width");
             await NativeQa.Capture(popup, profile, "incoming-message-window", 1d);
             // 390 pixels forces the narrow layout; the button labels must then be neither trimmed
@@ -323,7 +384,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             settings.PreviewPercent = 25;
             Width = 1010;
             ShowWorkspace();
-            table.SelectedItem = rows.Single(r => r.Number == 1 && r.Sender == "Sam");
+            table.SelectedItem = rows.Single(r => r.Uid == 1 && r.SenderName == "Sam");
             await Eventually(() => toolNames.All(name => htmlView!.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Where(b => Avalonia.Automation.AutomationProperties.GetName(b) == name).All(b => !TooNarrow(b))),
                 "The toolbar survives a workspace rebuild into a narrow side-by-side pane");
@@ -334,8 +395,8 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             ShowWorkspace();
 
             table.SelectedItems.Clear();
-            table.SelectedItems.Add(rows.Single(r => r.Number == 1 && r.Sender == "jamie@example.invalid"));
-            table.SelectedItems.Add(rows.Single(r => r.Number == 1 && r.Sender == "sam@example.invalid"));
+            table.SelectedItems.Add(rows.Single(r => r.Uid == 1 && r.SenderName == "jamie@example.invalid"));
+            table.SelectedItems.Add(rows.Single(r => r.Uid == 1 && r.SenderName == "sam@example.invalid"));
             // Taking the operation gate holds back the spam move, so the in-progress animation can
             // be checked before the move is committed.
             await operation.WaitAsync();
