@@ -93,6 +93,10 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // The message list has taken the results of its latest load.
+    int loadedQueryVersion = -1;
+    bool Complete => loadedQueryVersion == queryVersion;
+
     async Task QaNotificationListAnchorAsync(MailAccount account, Func<Func<bool>, string, Task> until,
         Action<bool, string> check)
     {

@@ -46,6 +46,7 @@ public sealed partial class MainWindow : Window
         // Drop results if another load started meanwhile, the profile changed, or the window is
         // closing; otherwise a slower, older query could overwrite a newer list.
         if (token != queryVersion || profileToken != profileGeneration || closing) return;
+        loadedQueryVersion = token;
         var selected = (table.SelectedItem as MailRow)?.Id;
         // Checked rows are refreshed with the new row data so bulk actions see current values.
         foreach (var row in result.rows) if (checkedMessages.Contains(row.Id)) checkedRows[row.Id] = row;
