@@ -18,6 +18,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
@@ -42,6 +43,10 @@ public sealed partial class MainWindow : Window
             }
             checks.Add(name);
         }
+
+        // The heading of the selected folder in the folder list.
+        TextBlock? InboxHeading() => (folders.ContainerFromItem(folders.SelectedItem!) as ListBoxItem)?
+            .GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.TextTrimming == TextTrimming.CharacterEllipsis);
 
         try
         {
