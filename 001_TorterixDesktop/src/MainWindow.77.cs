@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window {
   public MainWindow Owner;
   public List<string> images;
   internal void Verify(bool pass, string name) { if (!pass) throw new InvalidOperationException(name); checks.Add(name); }
-  internal void ClickButton(Window window, string caption) { var button = Control<Button>(window, caption); Verify(button.IsEnabled, caption + " is available"); button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
+  internal void ClickButton(Window window, string caption) { var button = Control<Button>(window, caption); Verify(button.IsEnabled, caption + " is available"); button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); }
   internal async Task WaitUntil(Func<bool> complete, string description, int timeout = 6000) { var clock = Stopwatch.StartNew(); while (!complete() && clock.ElapsedMilliseconds < timeout) await Task.Delay(30); Verify(complete(), description); }
   /// <summary>
   /// For the AI Spam Guardian window, the height is nudged by one pixel and restored to force a

@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
             activationWindow!.GetVisualDescendants().OfType<Button>()
                 .Single(x => x.Content?.ToString() == "Celebrate again")
                 .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(
-                    Button.ClickEvent));
+                    Avalonia.Controls.Button.ClickEvent));
             Check(
                 ActivationHistory.Pending.Count == 0,
                 "Replay is visual/audio only and does not change entitlements or deduplication");

@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
             // The late message is flagged as read so the unread filter excludes it. That gives the
             // check below a row that must stay unselected.
             store.Flags(late, true, false);
-            filterButtons["unread"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            filterButtons["unread"].RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await WaitAsync(() => checkedMessages.Count == 0, "Changing the filter clears the previous selection");
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
             await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailSearchQuery { Filter = "unread" }, 0, 10000).Count(), "Select all respects the active unread filter");

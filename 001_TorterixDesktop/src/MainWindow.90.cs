@@ -129,7 +129,7 @@ public sealed partial class MainWindow
                 Localization.Languages.First(option => option.Code == alternate);
             languageWindow.GetVisualDescendants().OfType<Button>()
                 .Single(b => Equals(b.Content, Localization.T("Save language")))
-                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await languageDialog;
             await Task.Delay(100);
             var saveMessage = OwnedWindows.Last();
@@ -140,7 +140,7 @@ public sealed partial class MainWindow
             // Dismiss only; do not restart the QA process.
             saveMessage.GetVisualDescendants().OfType<Button>()
                 .Single(b => Equals(b.Content, Localization.T("Later")))
-                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             // Restore the temporary fixture without scheduling an app restart.
             settings.Language = language;
             // The original language is written back so the backup below is checked against the

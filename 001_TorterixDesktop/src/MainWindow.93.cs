@@ -136,7 +136,7 @@ public sealed partial class MainWindow : Window {
             await WaitFor(() => dialog.GetVisualDescendants().OfType<Button>().Any(b => b.Content?.ToString() == "Restore local emails"), "History exposes recovery after completed moves");
             // The button is found by its content, so its click is raised directly rather than
             // through the automation-name helper.
-            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content?.ToString() == "Restore local emails").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content?.ToString() == "Restore local emails").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await WaitFor(() => store.Rows(accounts[0].Id, "Archive", "", 0, 500).Count == 1, "History restores local emails to their original folders");
             Assert(store.Row(selected)?.Folder == "INBOX" && store.Rows(accounts[0].Id, "Archive", "", 0, 500).Count == 1, "Restored local mail returns to Inbox and Archive");
             await Shot(dialog, "sender-cleanup-restored");
@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Window {
             // One attempt that fails marks one item skipped, and the worker does not retry it.
             await WaitFor(() => network == 1 && store.SenderCleanupJobs().Any(job => job.Id == interrupted && job.Skipped == 1), "A failed move pauses the native background worker");
             await WaitFor(() => dialog.GetVisualDescendants().OfType<Button>().Any(b => b.Content?.ToString() == "Review interrupted moves…"), "Cleanup history exposes interrupted-move review");
-            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content?.ToString() == "Review interrupted moves…").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content?.ToString() == "Review interrupted moves…").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await WaitFor(() => dialog.OwnedWindows.Count == 1, "Interrupted-move review opens a separate native dialog");
             var review = dialog.OwnedWindows.Single();
             await Task.Delay(100);

@@ -151,7 +151,7 @@ public sealed partial class MainWindow
                 // Raising the click event directly opens the dialog without pointer input; the
                 // dialog may appear asynchronously, so the loop below polls up to 2000 ms in 20 ms
                 // steps.
-                membershipBadge.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                membershipBadge.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 var panel = Stopwatch.StartNew();
                 while (membershipDialog == null && panel.ElapsedMilliseconds < 2000)
                 {
@@ -217,7 +217,7 @@ public sealed partial class MainWindow
             ApplyAppearance();
             ShowWorkspace();
             images.Add(await Capture(this, "workspace-licensed-dark"));
-            membershipBadge.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            membershipBadge.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             // Unlike the state loop, this relies on a fixed 100 ms wait for the dialog rather than
             // polling.
             await Task.Delay(100);
