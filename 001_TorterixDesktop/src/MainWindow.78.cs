@@ -20,6 +20,8 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class SelectedRowFilter
     {
+        public string selected = "";
+
         /// <summary>
         /// Only the row whose Id equals the selected value passes; every other row is filtered out.
         /// </summary>
@@ -403,7 +405,7 @@ public sealed partial class MainWindow : Window
             {
                 // The selected ban is captured before the await, so the refresh that follows acts
                 // on the right sender even if the selection changes.
-                await ApplyChange(() => window.store.UnbanAiSpam(selected.Sender));
+                await SaveOperation(() => window.store.UnbanAiSpam(selected.Sender));
                 banDetail.Text = Localization.Format("{0} is unbanned and trusted. Use Not spam in Recent detections to restore a message too.", new object[] { selected.Sender });
                 // Every list is refreshed because unbanning also adds the sender to the trusted
                 // list.
@@ -458,7 +460,7 @@ public sealed partial class MainWindow : Window
             if (trustedList.SelectedItem is not ListBoxItem { Tag: string sender }) return;
             try
             {
-                await ApplyChange(() => window.store.UntrustAiSpam(sender));
+                await SaveOperation(() => window.store.UntrustAiSpam(sender));
                 trustedDetail.Text = Localization.Format("{0} will be checked normally on future arrivals. Existing messages are unchanged.", new object[] { sender });
                 refreshAll();
             }

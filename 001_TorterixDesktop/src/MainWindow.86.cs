@@ -18,6 +18,8 @@ using MimeKit;
 using SkiaSharp;
 using Border = Avalonia.Controls.Border;
 using Button = Avalonia.Controls.Button;
+using MailFolder = Torterix.Core.MailFolder;
+using MailStore = Torterix.Core.MailStore;
 using CheckBox = Avalonia.Controls.CheckBox;
 using ComboBox = Avalonia.Controls.ComboBox;
 using Control = Avalonia.Controls.Control;
@@ -47,7 +49,7 @@ public sealed partial class MainWindow : Window
     /// by the steps before it, so the order cannot change. The first failed check ends the run, and
     /// every path writes the report and then exits the process.
     /// </summary>
-    private async Task RunBulkSelectionQaAsync()
+    private async Task RunBulkSelectionQa()
     {
         var checks = new List<string>();
         var networkAttempts = 0;
@@ -103,15 +105,15 @@ public sealed partial class MainWindow : Window
             // 500 rows the list first shows, so select-all has to reach rows that were never
             // displayed.
             var batch = Enumerable.Range(1, 705).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray();
-            store.SaveBatch(account, "INBOX", "1", batch, wakeCheck: false);
+            store.SaveBatch(account, "INBOX", "1", batch);
             // A message in Archive at UID 900 must stay untouched by every Inbox bulk action.
-            var other = store.SaveMessage(account, "Archive", 900, "1", message, raw, wakeCheck: false);
+            var other = store.SaveMessage(account, "Archive", 900, "1", message, raw, false, false);
             ShowWorkspace();
 
             // Only 500 of the 705 rows are shown, so the select-all checks below prove that
             // selection goes beyond the loaded page.
             await WaitAsync(() => table.ItemsSource is System.Collections.ICollection { Count: 500 }, "The list initially loads 500 of 705 messages");
-            await CheckNotificationFolderRefresh(account, Expect, WaitAsync);
+            await QaNotificationListAnchorAsync(account, WaitAsync, Expect);
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
             await WaitAsync(() => checkedMessages.Count == 705, "The header selects all 705 downloaded messages, including those beyond the first page");
             Expect(SelectedRows().Count() == 705 && allMatchingSelected && status.Text.Contains("705"), "Bulk actions see the full selection and its size is visible");
@@ -140,9 +142,9 @@ public sealed partial class MainWindow : Window
             await WaitAsync(() => checkedMessages.Count == 705, "The full view can be selected for deletion");
             // This message arrives after the selection was taken. The delete must follow that
             // snapshot and leave the new message alone.
-            var late = store.SaveMessage(account, "INBOX", 999, "1", message, raw, wakeCheck: false);
+            var late = store.SaveMessage(account, "INBOX", 999, "1", message, raw, false, false);
             await DeleteSelected();
-            await WaitAsync(() => store.Actions.Count(a => a.Action == "move" && a.Status == "queued" && a.Target == "Trash") == 705, "Delete queues exactly the 705 selected messages");
+            await WaitAsync(() => store.Actions.Count(a => a.Action == "move" && a.Status == "queued" && a.Destination == "Trash") == 705, "Delete queues exactly the 705 selected messages");
             // The message ID's last ':'-separated segment is unescaped and compared with the UID.
             // Neither 999 (the late arrival) nor 900 (Archive) may show up in the queued deletion.
             Expect(store.Actions.All(a => Uri.UnescapeDataString(a.MessageId.Split(':')[^1]) is not ("999" or "900")) && store.Row(late) is not null && store.Row(other) is not null, "A later arrival and another folder are excluded from the deletion snapshot");
@@ -168,7 +170,7 @@ public sealed partial class MainWindow : Window
             // The late message is flagged as read so the unread filter excludes it. That gives the
             // check below a row that must stay unselected.
             store.Flags(late, true, false);
-            filterButtons["unread"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            filterButtons["unread"].RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await WaitAsync(() => checkedMessages.Count == 0, "Changing the filter clears the previous selection");
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
             await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailSearchQuery { Filter = "unread" }, 0, 10000).Count(), "Select all respects the active unread filter");
@@ -180,7 +182,7 @@ public sealed partial class MainWindow : Window
             accounts.Add(second);
             vault.Save(accounts);
             store.SaveFolders(second.Id, new[] { new MailFolder(second.Id, "INBOX", "Inbox", "inbox") });
-            store.SaveBatch(second, "INBOX", "1", Enumerable.Range(1, 3).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray(), wakeCheck: false);
+            store.SaveBatch(second, "INBOX", "1", Enumerable.Range(1, 3).Select(uid => new MailStore.Download((uint)uid, message, raw, false, false)).ToArray());
             settings.Layout = "modern";
             store.Settings = settings;
             ShowWorkspace();
@@ -202,12 +204,12 @@ public sealed partial class MainWindow : Window
             // This separate store in its own directory keeps the trigger away from the main
             // fixture's database.
             var atomicStore = new MailStore(Path.Combine(profile, "atomic"));
-            atomicStore.SaveBatch(account, "INBOX", "1", new[] { new MailStore.Download(1, message, raw, false, false), new MailStore.Download(2, message, raw, false, false) }, wakeCheck: false);
+            atomicStore.SaveBatch(account, "INBOX", "1", new[] { new MailStore.Download(1, message, raw, false, false), new MailStore.Download(2, message, raw, false, false) });
             var atomicOne = MailStore.Identity(account.Id, "INBOX", "1", 1);
             var atomicTwo = MailStore.Identity(account.Id, "INBOX", "1", 2);
             // The trigger aborts any update of seen on UID 2. The bulk read then fails after UID 1
             // may already be marked, which tests that the whole operation rolls back.
-            using (var atomicDb = MailDatabase.Open(atomicStore.FilePath, writable: false, wal: false))
+            using (var atomicDb = MailDatabase.Open(atomicStore.FilePath))
             using (var trigger = atomicDb.CreateCommand()) { trigger.CommandText = "CREATE TRIGGER reject_second_read BEFORE UPDATE OF seen ON native_messages WHEN OLD.uid=2 BEGIN SELECT RAISE(ABORT,'fixture rollback'); END"; trigger.ExecuteNonQuery(); }
             try
             {

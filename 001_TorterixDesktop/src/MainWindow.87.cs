@@ -18,11 +18,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    async Task BulkFixtureSmoke()
+    async Task RunBulkSelectionServerQa()
     {
         var checks = new List<string>();
 
@@ -43,6 +44,10 @@ public sealed partial class MainWindow : Window
             checks.Add(name);
         }
 
+        // The heading of the selected folder in the folder list.
+        TextBlock? InboxHeading() => (folders.ContainerFromItem(folders.SelectedItem!) as ListBoxItem)?
+            .GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.TextTrimming == TextTrimming.CharacterEllipsis);
+
         try
         {
             var counts = Json.Read<Dictionary<string, int>>(File.ReadAllText(Path.Combine(profile, "bulk-fixture.json")));
@@ -57,9 +62,9 @@ public sealed partial class MainWindow : Window
             vault.Save(accounts);
             engine.NetworkAccessPolicy = () => "";
             var expected = counts.GetValueOrDefault("count", 24);
-            await engine.Sync(account);
+            await engine.Sync(account, null, lifetime.Token);
             ShowWorkspace();
-            await WaitFor(() => InboxHeading()?.Text?.Contains("INBOX") == true && table.ItemsSource is IEnumerable<MailRow> mail && mail.Count() == expected && mail.Select(item => item.Uid).SequenceEqual(Enumerable.Range(1, expected)),
+            await WaitFor(() => InboxHeading()?.Text?.Contains("INBOX") == true && table.ItemsSource is IEnumerable<MailRow> mail && mail.Count() == expected && mail.Select(item => item.Uid).SequenceEqual(Enumerable.Range(1, expected).Select(uid => (long)uid)),
                 "The local IMAP server's fictional messages appear in Inbox");
             using var ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(profile, "fixture-ca.pem")));
 
