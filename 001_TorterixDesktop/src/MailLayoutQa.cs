@@ -1,4 +1,5 @@
 using Torterix.Core;
+using Avalonia;
 using Avalonia.Layout;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;

@@ -129,7 +129,7 @@ sealed class NativeHtmlView : Border, IDisposable
         {
             imageStatus.Text = Localization.T("External pictures have not been loaded.");
             imageStatus.TextWrapping = TextWrapping.Wrap;
-            imageStatus.VerticalAlignment = VerticalAlignment.Center;
+            imageStatus.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             var notice = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 12 };
             notice.Children.Add(imageStatus);
             if (this.cache is not null)
@@ -200,7 +200,7 @@ sealed class NativeHtmlView : Border, IDisposable
             if (data is null && RemoteUri(source) is { } uri)
             {
                 var imageLocation = new Border { Child = Ui.Text(e.GetAttribute("alt") is { Length: > 0 } alt ? alt : Localization.T("Picture"), 11, MailMuted),
-                    Padding = new(4), HorizontalAlignment = HorizontalAlignment.Left };
+                    Padding = new(4), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
                 // The alt text or placeholder stays until the picture arrives, then this border's
                 // child is replaced.
                 AddRemote(uri, bytes => imageLocation.Child = Picture(bytes, e));
@@ -280,7 +280,7 @@ sealed class NativeHtmlView : Border, IDisposable
         if (bytes.AsSpan(0, 6).SequenceEqual("GIF89a"u8) || bytes.AsSpan(0, 6).SequenceEqual("GIF87a"u8))
         {
             var animated = new AnimatedArtwork(bytes, true) { Width = width, Height = Math.Min(700, width * info.Height / info.Width),
-                HorizontalAlignment = HorizontalAlignment.Left };
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
             animations.Add(animated); return animated;
         }
         using var stream = new MemoryStream(bytes);
@@ -289,7 +289,7 @@ sealed class NativeHtmlView : Border, IDisposable
         images.Add(image);
         var control = new Image { Source = image, Stretch = Stretch.Uniform, MaxWidth = width,
             MaxHeight = double.TryParse(e.GetAttribute("height"), out var height) ? Math.Clamp(height, 1, 700) : 700,
-            HorizontalAlignment = HorizontalAlignment.Left };
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
         Control? container = null;
         EventHandler<SizeChangedEventArgs>? resized = null;
         void Fit()
@@ -622,7 +622,7 @@ sealed class NativeHtmlView : Border, IDisposable
         var css = MailCss(e);
         var align = css.GetValueOrDefault("margin")?.Contains("auto") == true || css.GetValueOrDefault("margin-left") == "auto" && css.GetValueOrDefault("margin-right") == "auto" ? "center" :
             e.TagName == "TABLE" ? e.GetAttribute("align") ?? Alignment(e.ParentElement ?? e) : Alignment(e);
-        control.HorizontalAlignment = align.ToLowerInvariant() switch { "center" => HorizontalAlignment.Center, "right" => HorizontalAlignment.Right, _ => HorizontalAlignment.Left };
+        control.HorizontalAlignment = align.ToLowerInvariant() switch { "center" => Avalonia.Layout.HorizontalAlignment.Center, "right" => Avalonia.Layout.HorizontalAlignment.Right, _ => Avalonia.Layout.HorizontalAlignment.Left };
     }
 
     static FontFamily MailFont(string value)
@@ -962,9 +962,9 @@ sealed class NativeHtmlView : Border, IDisposable
             Apply(cell, e);
             // Column widths are table properties, not necessarily per-cell ones.
             cell.WidthPercent = null; cell.PreferredWidth = null;
-            cell.HorizontalAlignment = HorizontalAlignment.Stretch;
+            cell.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             panel.VerticalAlignment = (MailCss(e).GetValueOrDefault("vertical-align") ?? e.GetAttribute("valign")) switch
-            { "top" => VerticalAlignment.Top, "bottom" => VerticalAlignment.Bottom, _ => VerticalAlignment.Center };
+            { "top" => Avalonia.Layout.VerticalAlignment.Top, "bottom" => Avalonia.Layout.VerticalAlignment.Bottom, _ => Avalonia.Layout.VerticalAlignment.Center };
             // Any positive border attribute draws the same thin grid line; its number only
             // switches it on.
             if (int.TryParse(table.GetAttribute("border"), out var borderWidth) && borderWidth > 0) { cell.BorderBrush = Brush.Parse("#CCD5DB"); cell.BorderThickness = new(.5); }
@@ -972,7 +972,7 @@ sealed class NativeHtmlView : Border, IDisposable
             Grid.SetColumnSpan(cell, item.ColumnSpan); Grid.SetRowSpan(cell, item.RowSpan);
             grid.Children.Add(cell);
         }
-        var outer = new MailLayoutBox { Child = grid, HorizontalAlignment = HorizontalAlignment.Left };
+        var outer = new MailLayoutBox { Child = grid, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
         Apply(outer, table);
         // A table with a declared width is positioned by the layout box instead of alignment.
         if (string.IsNullOrWhiteSpace(width)) AlignMedia(outer, table);
@@ -1055,7 +1055,7 @@ sealed class NativeHtmlView : Border, IDisposable
         if (target is not Border border) return;
         if (MailBackground(element) is { } background) border.Background = background;
         if (css.TryGetValue("padding", out var padding)) border.Padding = Sides(padding, true);
-        if (css.TryGetValue("margin", out var margin)) { border.Margin = Sides(margin); if (margin.Contains("auto")) border.HorizontalAlignment = HorizontalAlignment.Center; }
+        if (css.TryGetValue("margin", out var margin)) { border.Margin = Sides(margin); if (margin.Contains("auto")) border.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center; }
         (string Property, Thickness Value, Action<Thickness> Assign)[] edges = [("padding", border.Padding, v => border.Padding = v), ("margin", border.Margin, v => border.Margin = v)];
         void SetEdge(string property, int edge = -1)
         {
