@@ -131,7 +131,7 @@ public sealed partial class MainWindow
                         AllFolders = all.IsChecked == true
                     };
                     dialog.Close();
-                    Load();
+                    ReloadRows();
                 }, true),
             Ui.Button(Localization.T("Clear"), () =>
                 {
@@ -140,7 +140,7 @@ public sealed partial class MainWindow
                     // search box too, because the dialog's word field was seeded from it.
                     mailQuery = new MailQuery { Folder = mailQuery.Folder };
                     dialog.Close();
-                    Load();
+                    ReloadRows();
                 })) };
         await dialog.ShowDialog(this);
     }

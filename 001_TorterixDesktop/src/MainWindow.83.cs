@@ -16,7 +16,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    async void Load()
+    async void ReloadRows()
     {
         ResetSelectionIfScopeChanged();
         if (emptyTrashFolderButton != null) emptyTrashFolderButton.IsVisible = IsTrashFolder(folders.SelectedItem as MailFolder);
