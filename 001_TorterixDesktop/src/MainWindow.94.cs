@@ -150,8 +150,8 @@ public sealed partial class MainWindow : Window
     DispatcherTimer? membershipTimer;
     bool membershipRefreshing;
     Action? membershipChanged;
-    Func<Window, string, string, Task<string?>>? chooseExportFile;
-    Func<Window, string, Task>? writeMessageClipboard;
+    Func<Window, string, string, Task<string?>>? chooseExportFile = (owner, title, extension) => Ui.File(owner, true, title, extension);
+    Func<Window, string, Task>? writeMessageClipboard = async (owner, text) => { if (TopLevel.GetTopLevel(owner)?.Clipboard is { } clipboard) await clipboard.SetTextAsync(text); };
     WrapPanel? previewToolbar;
     IReadOnlyList<Button> previewTools = [];
     readonly IReadOnlyList<NotificationSound> notificationSounds;
