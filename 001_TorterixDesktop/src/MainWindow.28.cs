@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            var labelBrush = kind == ReaderButtonKind.Copy ? Brushes.White : Ui.Ink;
+            IBrush labelBrush = kind == ReaderButtonKind.Copy ? Brushes.White : Ui.Ink;
             if (kind == ReaderButtonKind.Copy)
             {
                 button.Classes.Add("reader-copy"); button.BorderBrush = button.Background =  Brush.Parse("#126876"); button.Foreground = labelBrush; button.FontWeight = FontWeight.SemiBold;
@@ -220,10 +220,11 @@ public sealed partial class MainWindow : Window
             new MailFolder(work.Id, "Sent", "Sent mail", "sent")
         ]);
         store.SaveFolders(archive.Id, [new MailFolder(archive.Id, "INBOX", "Inbox", "inbox")]);
-        QaMessage(work, "Provider inbox", 1, "Combined work letter one");
-        QaMessage(work, "Provider inbox", 2, "Combined work letter two");
-        QaMessage(work, "Sent", 3, "Sent must stay out of the combined inbox");
-        QaMessage(archive, "INBOX", 1, "Retired account must stay separate");
+        var fixture = new CombinedInboxChecks { window = this, primary = primary, work = work, archive = archive };
+        fixture.SaveSample(work, "Provider inbox", 1, "Combined work letter one");
+        fixture.SaveSample(work, "Provider inbox", 2, "Combined work letter two");
+        fixture.SaveSample(work, "Sent", 3, "Sent must stay out of the combined inbox");
+        fixture.SaveSample(archive, "INBOX", 1, "Retired account must stay separate");
         accounts = [primary, work, archive];
         vault.Save(accounts);
         settings.Offline = true;
@@ -247,9 +248,9 @@ public sealed partial class MainWindow : Window
         search.Text = ""; await Wait(() => rows.Count >= 3);
         var workRow = rows.First(row => row.AccountId == work.Id && row.Subject.Contains("Combined work"));
         table.SelectedItem = workRow;
-        await QaPick(read: true, toggleImportant: false, work.Id);
-        await QaPick(read: false, toggleImportant: true, work.Id);
-        await QaPick(read: false, toggleImportant: false, work.Id);
+        await fixture.CheckSendingAccount(true, false, work.Id);
+        await fixture.CheckSendingAccount(false, true, work.Id);
+        await fixture.CheckSendingAccount(false, false, work.Id);
         var moveTask = PickDestination(false);
         await Task.Delay(100);
         var choice = OwnedWindows.Last();

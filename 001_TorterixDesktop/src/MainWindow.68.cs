@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class AccountChecks
+    private sealed class CombinedInboxChecks
     {
         public MainWindow window = null!;
         public MailAccount work = null!;
