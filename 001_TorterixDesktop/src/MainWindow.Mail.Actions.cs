@@ -8,6 +8,8 @@ using Torterix.Core;
 using MailKit;
 using MailKit.Security;
 using MimeKit;
+using MailFolder = Torterix.Core.MailFolder;
+using MailStore = Torterix.Core.MailStore;
 
 namespace Torterix.Desktop;
 
@@ -123,11 +125,15 @@ public sealed partial class MainWindow : Window
             var receiving = accounts.ToList();
             var arrivals = new List<MailRow>();
             var aiDetected = new List<AiSpamRecord>();
-            await Task.Run(() => PrepareMailCheck(receiving, arrivals, aiDetected, progress, cancellation.Token));
+            // The per-cycle state lives in AccountSyncScope and ReceivingScope (MainWindow.66.cs):
+            // queued folder actions run first, then each account is checked through them.
+            var sync = new AccountSyncScope { Owner = this, arrivalAccount = arrivalAccount, force = force, cancellation = cancellation, progress = progress };
+            var check = new ReceivingScope { receiving = receiving, arrivals = arrivals, aiDetected = aiDetected, SyncScope = sync };
+            await Task.Run(check.RunActionsAsync);
             var cycle = await Torterix.Core.AccountChecks.Run(
                 receiving.Where(account => account.DesktopUsesGraph() && MailboxCanReceive(account)),
                 arrivalAccount,
-                (account, token) => CheckAccount(account, arrivalAccount, force, arrivals, aiDetected, progress, token),
+                check.CheckAccountAsync,
                 cancellation.Token);
             // An interactive action that started during the check suppresses the summary. The
             // finally block still runs.
@@ -152,7 +158,7 @@ public sealed partial class MainWindow : Window
             // Messages already announced by the courier are subtracted so they are not notified
             // twice. The count is clamped at zero so it never goes negative.
             var notifications = Math.Max(0, cycle.Notifications - courierArrivalMessages.Count);
-            ShowArrivalNotifier(notifications, arrivals.Where(row => !courierArrivalMessages.Contains(row.LocalMessageId)).ToList());
+            ShowArrivalNotifier(notifications, arrivals.Where(row => !courierArrivalMessages.Contains(row.Id)).ToList());
             foreach (var record in aiDetected) ShowAiSpamNotice(record, false);
         }
         catch (OperationCanceledException)
@@ -319,7 +325,7 @@ public sealed partial class MainWindow : Window
         notifier?.Close(); syncCancel?.Cancel(); await StopListening();
         // Waits for any running mail operation to release the lock, so settings and accounts are
         // saved while nothing else writes to the store.
-        await operation.WaitAsync(default, "CloseSafely");
+        await operation.WaitAsync(CancellationToken.None, "CloseSafely");
         try
         {
             vault.Save(accounts); store.Settings = settings;
@@ -356,4 +362,11 @@ public sealed partial class MainWindow : Window
     }
 
     void UpdateMembershipBadge() => membershipBadge?.Update(MembershipView, settings.Theme == "dark");
+}
+
+static class MailAccountChecks
+{
+    // The accounts the desktop's check cycle covers: every mailbox with a server behind it (IMAP,
+    // Gmail and Graph alike). An offline archive has none.
+    internal static bool DesktopUsesGraph(this MailAccount account) => !account.LocalOnly;
 }
