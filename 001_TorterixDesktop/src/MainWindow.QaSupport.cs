@@ -167,6 +167,12 @@ public sealed partial class MainWindow : Window
     /// </summary>
     static readonly PackPreview[] HollywoodPreviews = JsonSerializer.Deserialize<PackPreview[]>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "assets/pack-previews/hollywood.json")), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
 
+    /// <summary>
+    /// The checks gathered by a run whose Assert and Check below record into it.
+    /// </summary>
+    struct QaReport { public List<string> checks; }
+    struct PolishReport { public List<string> checks; }
+
     static void Assert(bool value, string name, ref QaReport report)
     {
         // The check throws before recording, so the report lists only checks that passed. The same
@@ -308,6 +314,12 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(input, 1); grid.Children.Add(input);
         if (extra != null) { Grid.SetColumn(extra, 2); grid.Children.Add(extra); }
         return Ui.LineBorder(grid);
+    }
+
+    static void Check(bool valid, string label, List<string> checks)
+    {
+        if (!valid) throw new Exception(label);
+        checks.Add(label);
     }
 
     static void Check(bool valid, string label, ref PolishReport report)
