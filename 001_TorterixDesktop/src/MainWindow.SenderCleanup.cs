@@ -21,7 +21,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class vp
+    private sealed partial class SenderCleanupDialogState
     {
         /// <summary>
         /// Builds a cleanup preview without changing any mail. The busy flag and the disabled
@@ -41,7 +41,7 @@ public sealed partial class MainWindow
                 // An empty account list is passed on when neither "all" nor a single account is
                 // chosen.
                 var accountIds = all.IsChecked == true
-                    ? hga.accounts.Select(a => a.Id).ToList()
+                    ? owner.accounts.Select(a => a.Id).ToList()
                     : account.SelectedItem is MailAccount selected ? new List<string> { selected.Id } : new List<string>();
                 var scope = new SenderCleanupScope(sender.Text ?? "", accountIds, inbox.IsChecked == true, starred.IsChecked == true)
                 {
@@ -50,9 +50,9 @@ public sealed partial class MainWindow
                 };
                 // The account list is copied so the background preview does not see later changes
                 // to it.
-                var snapshot = hga.accounts.ToList();
-                var plan = await Task.Run(() => hga.store.PreviewSenderCleanup(scope, snapshot, null, null));
-                if (version != revision || generation != hga.profileGeneration) return;
+                var snapshot = owner.accounts.ToList();
+                var plan = await Task.Run(() => owner.store.PreviewSenderCleanup(scope, snapshot, null, null));
+                if (version != revision || generation != owner.profileGeneration) return;
                 preview = plan;
                 result.Children.Clear();
                 var count = Ui.Text(Localization.F($"{plan.Items.Count:N0} emails ready to clear"), 23, null);
@@ -60,8 +60,8 @@ public sealed partial class MainWindow
                 result.Children.Add(count);
                 foreach (var group in plan.Items.GroupBy(i => (i.Row.AccountId, i.Row.Folder)))
                 {
-                    var email = hga.accounts.FirstOrDefault(a => a.Id == group.Key.AccountId)?.Email ?? group.Key.AccountId;
-                    var folder = hga.store.Folders(group.Key.AccountId).FirstOrDefault(f => f.Path == group.Key.Folder)?.Name ?? group.Key.Folder;
+                    var email = owner.accounts.FirstOrDefault(a => a.Id == group.Key.AccountId)?.Email ?? group.Key.AccountId;
+                    var folder = owner.store.Folders(group.Key.AccountId).FirstOrDefault(f => f.Path == group.Key.Folder)?.Name ?? group.Key.Folder;
                     result.Children.Add(Ui.Text(Localization.F($"{email}  /  {folder}  ·  {group.Count():N0}"), 12, null));
                 }
                 var summary = Ui.Text(Localization.F($"{plan.Protected:N0} protected · {plan.Busy:N0} already queued or awaiting another action"), 11, Ui.Muted);
@@ -104,37 +104,37 @@ public sealed partial class MainWindow
         /// </summary>
         internal async void OnMoveClick(object? source, RoutedEventArgs args)
         {
-            if (busy || preview is null || generation != hga.profileGeneration) return;
+            if (busy || preview is null || generation != owner.profileGeneration) return;
             busy = true;
             move.IsEnabled = false;
             previewButton.IsEnabled = false;
             try
             {
                 var plan = preview;
-                if (plan.Scope.Permanent && !await hga.ConfirmCleanupDeletion(plan, dialog)) return;
-                var snapshot = hga.accounts.ToList();
+                if (plan.Scope.Permanent && !await owner.ConfirmCleanupDeletion(plan, dialog)) return;
+                var snapshot = owner.accounts.ToList();
                 // Waits for the shared operation lock, then checks the profile generation and
                 // quiescing again, because either may have changed while waiting.
-                await hga.operation.WaitAsync(CancellationToken.None, "SenderCleanupDialog");
+                await owner.operation.WaitAsync(CancellationToken.None, "SenderCleanupDialog");
                 try
                 {
-                    if (generation != hga.profileGeneration || hga.quiescing) return;
-                    await Task.Run(() => hga.store.QueueSenderCleanup(plan, snapshot));
+                    if (generation != owner.profileGeneration || owner.quiescing) return;
+                    await Task.Run(() => owner.store.QueueSenderCleanup(plan, snapshot));
                 }
                 finally
                 {
-                    hga.operation.Release();
+                    owner.operation.Release();
                 }
                 // The preview is cleared after queuing so the same plan cannot be queued twice.
                 preview = null;
                 result.Children.Clear();
                 tabs.SelectedIndex = 1;
-                hint.Text = hga.settings.Offline
+                hint.Text = owner.settings.Offline
                     ? Localization.T("Cleanup queued. Local mail can move now; server mail waits until you go online.")
                     : Localization.T("Cleanup queued. You can keep using TORTERIX while the reviewed action finishes.");
-                hgm();
+                RefreshHistory();
                 // Refreshes the history, then wakes the cleanup worker so it picks up the new job.
-                hga.WakeSenderCleanup();
+                owner.WakeSenderCleanup();
             }
             catch (Exception ex)
             {
@@ -156,7 +156,7 @@ public sealed partial class MainWindow
 
         internal void OnRefreshTick(object? source, EventArgs args)
         {
-            hgm();
+            RefreshHistory();
         }
 
         internal void OnDialogClosed(object? source, EventArgs args)
@@ -164,7 +164,7 @@ public sealed partial class MainWindow
             // Stops the refresh timer and clears the owner's reference so a later request opens a
             // new dialog.
             refresh.Stop();
-            hga.senderCleanupWindow = null;
+            owner.senderCleanupWindow = null;
         }
     }
 
@@ -172,44 +172,44 @@ public sealed partial class MainWindow
     /// Per-job actions for the history list. Each one refreshes the history display after changing
     /// the job's status.
     /// </summary>
-    private sealed class SenderCleanupJobActions
+    private sealed class CleanupJobRow
     {
         public SenderCleanupJob job;
-        public vp cleanup;
+        public SenderCleanupDialogState state;
 
         internal void Pause()
         {
-            cleanup.hga.store.SenderCleanupJobStatus(job.Id, "paused", "");
-            cleanup.hgm();
+            state.owner.store.SenderCleanupJobStatus(job.Id, "paused", "");
+            state.RefreshHistory();
         }
 
         internal void Resume()
         {
-            cleanup.hga.store.SenderCleanupJobStatus(job.Id, "queued", "");
-            cleanup.hgm();
+            state.owner.store.SenderCleanupJobStatus(job.Id, "queued", "");
+            state.RefreshHistory();
             // Only Resume wakes the worker; pause and cancel just record the new status.
-            cleanup.hga.WakeSenderCleanup();
+            state.owner.WakeSenderCleanup();
         }
 
-        internal void Cancel()
+        internal void CancelRemaining()
         {
-            cleanup.hga.store.SenderCleanupJobStatus(job.Id, "cancelled", "");
-            cleanup.hgm();
+            state.owner.store.SenderCleanupJobStatus(job.Id, "cancelled", "");
+            state.RefreshHistory();
         }
 
-        internal void Review()
+        internal void ReviewInterrupted()
         {
-            cleanup.hga.ReviewSenderCleanup(job, cleanup.dialog, cleanup.hgm);
+            state.owner.ReviewSenderCleanup(job, state.dialog, state.RefreshHistory);
         }
 
         internal void EmptyTrash()
         {
-            cleanup.hga.EmptyCleanupTrash(job.Scope.Accounts, cleanup.dialog, () =>
+            state.owner.EmptyCleanupTrash(job.Scope.Accounts, state.dialog, () =>
             {
                 // Clearing historySignature makes the next refresh rebuild the history list rather
                 // than treat it as unchanged.
-                cleanup.historySignature = "";
-                cleanup.hgm();
+                state.historySignature = "";
+                state.RefreshHistory();
             });
         }
 
@@ -217,40 +217,40 @@ public sealed partial class MainWindow
         /// Restores only the locally stored emails, under the shared operation lock and with the
         /// same profile and quiescing checks as queuing. Server copies stay in their Trash.
         /// </summary>
-        internal async void Restore()
+        internal async void RestoreLocal()
         {
             try
             {
                 int restored;
-                await cleanup.hga.operation.WaitAsync(CancellationToken.None, "SenderCleanupDialog");
+                await state.owner.operation.WaitAsync(CancellationToken.None, "SenderCleanupDialog");
                 try
                 {
-                    if (cleanup.generation != cleanup.hga.profileGeneration || cleanup.hga.quiescing) return;
-                    restored = await Task.Run(() => cleanup.hga.store.RestoreSenderCleanupLocal(job.Id));
+                    if (state.generation != state.owner.profileGeneration || state.owner.quiescing) return;
+                    restored = await Task.Run(() => state.owner.store.RestoreSenderCleanupLocal(job.Id));
                 }
                 finally
                 {
-                    cleanup.hga.operation.Release();
+                    state.owner.operation.Release();
                 }
-                cleanup.hgm();
-                cleanup.hint.Text = Localization.F($"Restored {restored:N0} local emails. Server emails can be restored from their account’s Trash.");
+                state.RefreshHistory();
+                state.hint.Text = Localization.F($"Restored {restored:N0} local emails. Server emails can be restored from their account’s Trash.");
                 // Rows and folders are reloaded because the restored emails move back into their
                 // folders.
-                cleanup.hga.ReloadRows();
-                cleanup.hga.RefreshFolders();
+                state.owner.ReloadRows();
+                state.owner.RefreshFolders();
             }
             catch (Exception ex)
             {
-                cleanup.hint.Text = Friendly(ex);
+                state.hint.Text = Friendly(ex);
             }
         }
 
-        internal void EmptyRemainingTrash()
+        internal void OfferEmptyTrash()
         {
-            cleanup.hga.EmptyCleanupTrash(job.Scope.Accounts, cleanup.dialog, () =>
+            state.owner.EmptyCleanupTrash(job.Scope.Accounts, state.dialog, () =>
             {
-                cleanup.historySignature = "";
-                cleanup.hgm();
+                state.historySignature = "";
+                state.RefreshHistory();
             });
         }
     }
