@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
         accounts = [primary, connectedEmpty];
         ShowWorkspace(); accountPicker.SelectedItem = primary;
         QaView("bottom", "modern", "light");
-        await Wait(() => ((IEnumerable<MailFolder>?)folders.ItemsSource)!.Any(f => f.Path == "Inbox" && f.Count == 3));
+        await Wait(() => ((IEnumerable<MailFolder>?)folders.ItemsSource)!.Any(f => f.Path == "Inbox" && f.Unread == 3));
         accountPicker.SelectedItem = allAccountsChoice;
         await Wait(() => UnifiedInboxSelected);
         await Task.Delay(120);
