@@ -105,19 +105,19 @@ public sealed partial class MainWindow : Window
             // operation still holding it before the store is counted.
             await operation.WaitAsync();
             operation.Release();
-            if (store.Inventory(account.Id, "INBOX").Count != 1205 ||
+            if (store.Inventory(account.Id, "INBOX", "17").Count != 1205 ||
                 store.Rows(account.Id, "Family notes", "", 0, 500).Count != 3)
                 throw new Exception("Opening unread mail interrupted the full initial download.");
             // The reading and searching above must share the single command connection the
             // download opened. Any extra reconnect fails the run.
-            if (engine.ConnectionCounts.Reconnects != 1)
+            if (engine.ConnectionCounts.Created != 1)
                 throw new Exception("Reading during download created unnecessary command connections: " + engine.ConnectionCounts);
             // The connection counts are snapshotted first so that the second, unchanged check can
             // be shown to add no reconnects.
             var beforeUnchanged = engine.ConnectionCounts; await CheckMail(null, false); // real unchanged check
             if (digital.Progress?.Stage != "No new emails" || digital.Progress.Active)
                 throw new Exception("The digital display stayed in receiving mode after an unchanged check.");
-            if (engine.ConnectionCounts.Reconnects != beforeUnchanged.Reconnects)
+            if (engine.ConnectionCounts.Created != beforeUnchanged.Created)
                 throw new Exception("An unchanged window check reconnected.");
             pulse.Stop(); samples.Sort();
             // This takes the nearest-rank 95th percentile of the sorted frame gaps. For example,
@@ -129,10 +129,10 @@ public sealed partial class MainWindow : Window
             if (p95 > 150 || maximum > 1000)
                 throw new Exception($"The window stalled during mail download: p95 {p95:F0}ms, max {maximum:F0}ms.");
             await NativeQa.Capture(this, profile, "download-complete");
-            report["pass"] = true; report["messages"] = store.Inventory(account.Id, "INBOX").Count +
+            report["pass"] = true; report["messages"] = store.Inventory(account.Id, "INBOX", "17").Count +
                 store.Rows(account.Id, "Family notes", "", 0, 500).Count;
-            report["commandConnections"] = engine.ConnectionCounts.Reconnects;
-            report["connectionReuses"] = engine.ConnectionCounts.Reuses;
+            report["commandConnections"] = engine.ConnectionCounts.Created;
+            report["connectionReuses"] = engine.ConnectionCounts.Reused;
             report["digitalStage"] = digital.Progress!.Stage; report["readDuringInitialDownload"] = true;
             report["searchDuringInitialDownload"] = true;
             var rejected = account with { Id = "bad-first-account", Email = "rejected@example.invalid",
@@ -143,9 +143,9 @@ public sealed partial class MainWindow : Window
             accounts = [ rejected, account, another ]; vault.Save(accounts);
             ShowWorkspace();
             await CheckMail(null, false);
-            if (store.Inventory(another.Id, "INBOX").Count != 1205 ||
+            if (store.Inventory(another.Id, "INBOX", "17").Count != 1205 ||
                 store.Rows(another.Id, "Family notes", "", 0, 500).Count != 3 ||
-                store.Inventory(rejected.Id, "INBOX").Count != 0 ||
+                store.Inventory(rejected.Id, "INBOX", "17").Count != 0 ||
                 digital.Progress?.Stage != "Account needs attention")
                 throw new Exception("A failed first account blocked other receiving accounts or hid its error.");
             accountPicker.SelectedItem = allAccountsChoice;
@@ -180,52 +180,31 @@ public sealed partial class MainWindow : Window
 
     internal async Task SoundLibrary() {
         var dialog = Dialog(Localization.T("Notification sounds"), 690, 620, true);
-        AudioPlayback? playback = null;
-        var choice = settings.NotificationSound;
-        var categories = new ComboBox { ItemsSource = new[] { "All" }
+        // The picker's state and handlers live in SoundPicker.
+        var picker = new SoundPicker { window = this, dialog = dialog, choice = settings.NotificationSound };
+        picker.categories = new ComboBox { ItemsSource = new[] { "All" }
             .Concat(notificationSounds.Select(s => s.Category).Distinct()).ToList(), SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Left };
-        var tiles = new StackPanel { Spacing = 7 };
-        var original = new RadioButton { Content = Localization.T("Use each character's original performance"), GroupName = "notification-sound", IsChecked = choice == "character" };
-        var random = new RadioButton { Content = Localization.T("Surprise me — a different library sound"), GroupName = "notification-sound", IsChecked = choice == "random" };
-        var note = Ui.Text("", 12, Ui.Muted);
-        void Items() {
-            tiles.Children.Clear();
-            string category = categories.SelectedItem as string ?? "All";
-            foreach (var sound in notificationSounds.Where(s => category == "All" || s.Category == category)) {
-                string id = sound.Id;
-                tiles.Children.Add(Ui.Clickable(new Border {
-                    Background = Ui.Row, BorderBrush = choice == id ? Ui.Accent : Ui.Border, BorderThickness = new Thickness(choice == id ? 2 : 1), Padding = new Thickness(13, 10),
-                    Child = new StackPanel { Children = {
-                        Ui.Text(sound.Title, 13.5), Ui.Text(sound.Category + " · " + sound.Description, 11, Ui.Muted),
-                        new TextBlock { Text = sound.Credit, FontSize = 9.5, Foreground = Ui.Muted, TextWrapping = TextWrapping.Wrap } }
-                    } },
-                    () => { original.IsChecked = random.IsChecked = false;
-                        // Any earlier preview is disposed before the new one starts, so only one
-                        // sound plays at a time. A failure to load or play is shown in the note
-                        // instead of closing the dialog.
-                        playback?.Dispose(); try { playback = AudioPlayback.Create(MediaPath(sound.File), settings.Volume, false); playback.Play(); note.Text = ""; }
-                        catch (Exception e) { note.Text = e.Message; } }));
-            }
-        }
-        // The radio handlers run only when their button turns on. Tile clicks clear both radios,
-        // and that must not reset the choice back to character or random.
-        original.IsCheckedChanged += (_, _) => { if (original.IsChecked == true) { playback?.Dispose(); choice = "character"; Items(); } };
-        random.IsCheckedChanged += (_, _) => { if (random.IsChecked == true) { playback?.Dispose(); choice = "random"; Items(); } };
-        categories.SelectionChanged += (_, _) => Items(); Items();
+        picker.tiles = new StackPanel { Spacing = 7 };
+        picker.original = new RadioButton { Content = Localization.T("Use each character's original performance"), GroupName = "notification-sound", IsChecked = picker.choice == "character" };
+        picker.random = new RadioButton { Content = Localization.T("Surprise me — a different library sound"), GroupName = "notification-sound", IsChecked = picker.choice == "random" };
+        picker.note = Ui.Text("", 12, Ui.Muted);
+        // The radio handlers run only when their button turns on.
+        picker.original.IsCheckedChanged += picker.OriginalChanged;
+        picker.random.IsCheckedChanged += picker.RandomChanged;
+        picker.categories.SelectionChanged += picker.CategoryChanged; picker.ShowTiles();
         var content = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,*,Auto,Auto"), RowSpacing = 12,
             Children = { Ui.Text(Localization.T("A sound for every hello."), 25), Ui.Text(Localization.T("Choose a new-mail sound. Your volume, quiet hours and sound-off settings still apply. These effects stay on your PC."), 12, Ui.Muted),
-                Ui.Column(original, random), categories, new ScrollViewer { Content = tiles }, note,
+                Ui.Column(picker.original, picker.random), picker.categories, new ScrollViewer { Content = picker.tiles }, picker.note,
                 new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = {
-                    Ui.Button(Localization.T("Cancel"), () => { playback?.Dispose(); dialog.Close(); }),
-                    Ui.Button(Localization.T("Use this sound"), () => { settings.NotificationSound = choice; playback?.Dispose(); store.Settings = settings; dialog.Close(settings); }, true) } } } };
+                    Ui.Button(Localization.T("Cancel"), picker.Cancel),
+                    Ui.Button(Localization.T("Use this sound"), picker.Save, true) } } } };
         // Each child goes into the grid row matching its position, so the order of the content
         // children must match the seven row definitions. The ScrollViewer lands on the "*" row.
         foreach (var ctrl in content.Children) { Grid.SetRow(ctrl, content.Children.IndexOf(ctrl));
             if (ctrl is TextBlock text) text.TextWrapping = TextWrapping.Wrap; }
         dialog.Content = content;
-        // Closing by any route, including the window frame, stops the preview. Cancel and "Use
-        // this sound" only cover their own buttons.
-        dialog.Closed += (_, _) => playback?.Dispose();
+        // Closing by any route, including the window frame, stops the preview.
+        dialog.Closed += picker.DialogClosed;
         await dialog.ShowDialog(this);
     }
 
