@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using System;
@@ -347,6 +348,236 @@ public sealed partial class MainWindow : Window
             heartbeat.Stop();
             packPreviewWindow?.Close();
             packDemoQaSeconds = null;
+        }
+    }
+
+    private sealed class PackFilmChecks
+    {
+        public List<string> checks;
+        public int uiTicks;
+        public AfterDarkSprite actor;
+        public PackFilm film;
+        public Func<bool> ReadyTest;
+        public Func<bool> DoneTest;
+
+        internal void Check(bool ok, string label) { if (!ok) throw new InvalidOperationException(label); checks.Add(label); }
+
+        /// <summary>Polls a condition for up to ten seconds, then records it as a check.</summary>
+        internal async Task WaitUntil(Func<bool> test, string label)
+        {
+            // The test is evaluated once more after the loop, so a condition that turns true at
+            // the deadline still passes. Polling runs every 15 ms for up to 10 000 ms.
+            var w = Stopwatch.StartNew(); while (!test() && w.ElapsedMilliseconds < 10000L) await Task.Delay(15);
+            Check(test(), label);
+        }
+
+        #region afterdark tests
+
+        /// <summary>Counts UI ticks.</summary>
+        internal void OnTick(object? sender, EventArgs e) => uiTicks++;
+
+        /// <summary>Hashes a PNG rendering of the actor.</summary>
+        internal string CaptureSpriteHash()
+        {
+            // The hash covers the exact PNG bytes, so changing the 620×790 size or the 192 DPI
+            // changes every expected signature.
+            using var bitmap = new RenderTargetBitmap(new PixelSize(620, 790), new Vector(192, 192));
+            bitmap.Render(actor);
+            using var stream = new System.IO.MemoryStream(); bitmap.Save(stream, new PngBitmapEncoderOptions());
+            return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream.ToArray()));
+        }
+
+        /// <summary>The published frame is the film's frame at 0.1 seconds.</summary>
+        internal bool IsOpeningFrameShown()
+        {
+            return film.PublishedFrame == film.FrameAt(0.1, false);
+        }
+
+        /// <summary>The published frame is the film's frame at 7.8 seconds.</summary>
+        internal bool IsMidFrameShown()
+        {
+            return film.PublishedFrame == film.FrameAt(7.8, false);
+        }
+
+        /// <summary>The published frame is the film's last frame.</summary>
+        internal bool IsFinalFrameShown()
+        {
+            return film.PublishedFrame == film.FrameCount - 1;
+        }
+
+        /// <summary>The film has completed.</summary>
+        internal bool IsCompletionDone()
+        {
+            return film.Completion.IsCompleted;
+        }
+        #endregion
+    }
+
+    private sealed class FrameTimeCheck
+    {
+        public double seconds;
+        public PackFilmChecks Checks;
+
+        /// <summary>The published frame is the film's frame at the captured time mark.</summary>
+        internal bool IsFrameShown() { return Checks.film.PublishedFrame == Checks.film.FrameAt(seconds, false); }
+    }
+
+    /// <summary>
+    /// State and handlers of the Options dialog. The keys registered through CreateCheckBox are the
+    /// ones SaveSettings reads.
+    /// </summary>
+    private sealed class OptionsState
+    {
+        public MainWindow Owner;
+        public string initialTab = "";
+        public Window dialog;
+        public Dictionary<string, CheckBox> checks;
+        public NumericUpDown minutes, readDelay, hideSeconds;
+        public Slider volume, typingVolume, sendVolume;
+        public TextBox start, end;
+        public CheckBox autoHide;
+        public ComboBox sendChoice, language;
+        public bool startupChecked;
+        public string originalLanguage = "";
+        public TextBlock error;
+
+        internal CheckBox CreateCheckBox(string key, string title, bool value)
+        {
+            var box = new CheckBox { Content = title, IsChecked = value };
+            checks[key] = box;
+            return box;
+        }
+
+        // An indeterminate (null) checkbox counts as unchecked.
+        bool Checked(string key) => checks[key].IsChecked == true;
+
+        internal bool IsInitialTab(TabItem item) => Equals(item.Header, initialTab) || Equals(item.Header, Localization.T(initialTab));
+
+        internal void ToggleAutoHide(object? sender, RoutedEventArgs e) => hideSeconds.IsEnabled = autoHide.IsChecked == true;
+
+        internal void ShowSignatures() => _ = Owner.SignaturesDialog(dialog, Owner.Active?.Id);
+
+        internal void ShowAiSpam() => _ = Owner.AiSpamDialog();
+
+        internal void ShowNotifierPreview() => Owner.ShowNotifier(1, true);
+
+        internal void ApplyAfterDarkNone() => _ = Owner.AfterDarkSettings();
+
+        internal void ApplyAfterDarkFull() => _ = Owner.AfterDarkSettings(heroes: true);
+
+        internal void ApplyAfterDarkDefaults() => _ = Owner.AfterDarkSettings(scandal: true);
+
+        internal void ShowVerificationCourier() => _ = Owner.VerificationCourierDialog();
+
+        internal void ShowSoundLibrary() => _ = Owner.SoundLibrary();
+
+        // The preview runs on a copy of the settings, so unsaved choices can be seen and heard
+        // without changing the live settings.
+        internal void PreviewSendFeedback() => Owner.PlaySendFeedback(Owner.settings with
+        {
+            SendAnimation = Checked("sendAnimation"), SendSound = Checked("sendSound"),
+            SendEffect = sendChoice.SelectedIndex == 1 ? "envelope" : "airplane", SendVolume = (int)sendVolume.Value
+        });
+
+        internal async void SaveSettings()
+        {
+            var settings = Owner.settings;
+            // Validation runs before any setting is assigned, so rejected quiet hours leave every
+            // setting untouched.
+            if (!TimeOnly.TryParse(start.Text, out _) || !TimeOnly.TryParse(end.Text, out _))
+            {
+                error.Text = Localization.T("Enter quiet hours as HH:mm.");
+                return;
+            }
+            settings.Language = (language.SelectedItem as AppLanguage)?.Code ?? "en";
+            settings.Offline = Checked("offline"); settings.AutomaticImages = Checked("images"); settings.AutoCheck = Checked("auto");
+            settings.CheckMinutes = (int)Math.Clamp(minutes.Value ?? 1, 1, 60); settings.CheckOnStartup = Checked("startupCheck");
+            settings.LiveListening = Checked("live"); settings.AutoMarkRead = Checked("markRead");
+            settings.MarkReadDelay = (int)Math.Clamp(readDelay.Value ?? 0, 0, 60); settings.RequestReceipts = Checked("receipt");
+            settings.NotifierAutoHide = Checked("autoHide");
+            settings.NotifierAutoHideSeconds = (int)Math.Clamp(hideSeconds.Value ?? 20, 5, 120);
+            settings.Notifier = Checked("notify");
+            // The random choice is written only when subscription features allow it; otherwise the
+            // stored value is kept, not overwritten by the disabled box.
+            if (checks["random"].IsEnabled && Owner.HasSubscriptionFeatures) settings.RandomNotifiers = Checked("random");
+            settings.NotifierAlwaysOnTop = Checked("ontop"); settings.Animations = Checked("animations"); settings.Sound = Checked("sound");
+            settings.Spoken = Checked("spoken"); settings.Volume = (int)volume.Value;
+            settings.Quiet = Checked("quiet"); settings.QuietHours = Checked("hours"); settings.QuietStart = start.Text ?? ""; settings.QuietEnd = end.Text ?? "";
+            settings.Typewriter = Checked("typing"); settings.TypingVolume = (int)typingVolume.Value;
+            settings.SendAnimation = Checked("sendAnimation"); settings.SendSound = Checked("sendSound");
+            settings.SendEffect = sendChoice.SelectedIndex == 1 ? "envelope" : "airplane"; settings.SendVolume = (int)sendVolume.Value;
+            settings.CloseToTray = Checked("tray"); settings.TrayOnlyWhenMinimized = Checked("trayOnly");
+            settings.AutomaticUpdates = Checked("updates"); settings.ShortDate = Checked("date");
+            try
+            {
+                // Windows startup is changed only when launch or start-in-tray differs from the
+                // values at open time, and never in QA runs.
+                if (startupChecked != Checked("launch") || settings.StartupInTray != Checked("startTray"))
+                    if (!Program.IsQa) WindowsDesktop.Startup(Checked("launch"), Checked("startTray"));
+            }
+            catch (Exception e)
+            {
+                error.Text = Localization.T("Could not change Windows startup: ") + e.Message;
+                return;
+            }
+            settings.LaunchOnStartup = Checked("launch");
+            settings.StartupInTray = Checked("startTray");
+            Owner.store.Settings = settings;
+            Owner.poll.Interval = TimeSpan.FromMinutes(settings.CheckMinutes);
+            // Going offline cancels a sync already in progress instead of letting it finish.
+            if (settings.Offline) Owner.syncCancel?.Cancel();
+            await Owner.StopListening();
+            Owner.watchPaused = false;
+            Owner.StartListening();
+            Owner.ConfigureColumns();
+            dialog.Close();
+            await Owner.ShowSelected();
+            if (settings.Language != originalLanguage) await Owner.OfferLanguageRestart();
+        }
+    }
+
+    /// <summary>
+    /// The Email accounts dialog: one card per account with its sync switch and Free choice, and
+    /// the default, order and sign-in commands.
+    /// </summary>
+    private sealed class MainContext
+    {
+        public MainWindow Owner;
+        public Window dialog;
+        public StackPanel list;
+
+        // Recreates every card and button from the current account order. It is called after each
+        // change instead of patching controls.
+        internal void RebuildList()
+        {
+            list.Children.Clear();
+            list.Children.Add(Ui.Text(Localization.T("Your mail accounts"), 24));
+            // Iterates a snapshot, so handlers that reorder accounts do not disturb the loop.
+            foreach (var account in Owner.accounts.ToList())
+            {
+                list.Children.Add(Owner.AccountSyncCard(account));
+                var actions = new WrapPanel();
+                actions.Children.Add(Ui.Button(Localization.T("Default"), () =>
+                {
+                    // Local-only accounts cannot become the default.
+                    if (account.LocalOnly) return;
+                    foreach (var item in Owner.accounts) item.Default = item == account;
+                    Owner.vault.Save(Owner.accounts);
+                    RebuildList();
+                }));
+                actions.Children.Add(Ui.Button(Localization.T("Move up"), () =>
+                {
+                    var i = Owner.accounts.IndexOf(account);
+                    if (i > 0) { Owner.accounts.RemoveAt(i); Owner.accounts.Insert(i - 1, account); Owner.vault.Save(Owner.accounts); RebuildList(); }
+                }));
+                // Properties and removal live in the account manager.
+                actions.Children.Add(Ui.Button(Localization.T("Properties"), () => { dialog.Close(); Owner.ShowAccountManager(); }));
+                actions.Children.Add(Ui.Button(Localization.T("Remove"), () => { dialog.Close(); Owner.ShowAccountManager(); }));
+                if (!account.LocalOnly) actions.Children.Add(Ui.Button(Localization.T("Sign in again"), () => { dialog.Close(); _ = Owner.AddAccount(account); }));
+                list.Children.Add(actions);
+            }
+            list.Children.Add(Ui.Button(Localization.T("Add email account"), () => { dialog.Close(); _ = Owner.AddAccount(); }, true));
+            list.Children.Add(Ui.Button(Localization.T("Close"), () => dialog.Close()));
         }
     }
 }
