@@ -1,5 +1,4 @@
 using Torterix.Core;
-using Torterix.Core.Text;
 using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Automation;
@@ -13,6 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Path = System.IO.Path;
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
@@ -441,3 +441,47 @@ public sealed partial class MainWindow : Window
         return new Expander { Header = Localization.T("Link another ZALDEREN account"), HorizontalAlignment = HorizontalAlignment.Left, HorizontalContentAlignment = HorizontalAlignment.Left, Content = box };
     }
 }
+
+/// <summary>
+/// The account-link calls of PartnerAccountLinks, on the membership service's partner-link
+/// operations (link-targets, link-start, link-complete). A refused or failed request gives a result
+/// that is not Ok, so the dialog can show it and stay usable.
+/// </summary>
+static class MembershipAccountLinks
+{
+    internal sealed record LinkResult<T>(bool Ok, string Error, T? Value);
+
+    internal static async Task<LinkResult<List<(string Slug, string Label)>>> GetLinkTargets(this MembershipClient client, CancellationToken token)
+    {
+        try
+        {
+            var data = await client.PartnerAccountLink("link-targets", "", token);
+            if (!data.TryGetProperty("targets", out var targets) || targets.ValueKind != JsonValueKind.Array || data.TryGetProperty("status", out var status) && status.GetString() == "unavailable")
+                return new(false, "Account linking is unavailable right now.", null);
+            return new(true, "", targets.EnumerateArray().Select(t => (t.GetProperty("slug").GetString() ?? "", t.TryGetProperty("label", out var label) ? label.GetString() ?? "" : t.GetProperty("slug").GetString() ?? "")).ToList());
+        }
+        catch (Exception) { return new(false, "Account linking is unavailable right now.", null); }
+    }
+
+    internal static async Task<LinkResult<string>> CreateAccountLink(this MembershipClient client, string slug, CancellationToken token)
+    {
+        try
+        {
+            var data = await client.PartnerAccountLink("link-start", slug, token);
+            return data.TryGetProperty("ticket", out var ticket) ? new(true, "", ticket.GetString()) : new(false, "", null);
+        }
+        catch (Exception) { return new(false, "", null); }
+    }
+
+    internal static async Task<LinkResult<string>> UseAccountLink(this MembershipClient client, string code, CancellationToken token)
+    {
+        try
+        {
+            var data = await client.PartnerAccountLink("link-complete", code.Trim(), token);
+            var status = data.TryGetProperty("status", out var value) ? value.GetString() ?? "" : "";
+            return new(status == "linked", status, status);
+        }
+        catch (Exception) { return new(false, "", null); }
+    }
+}
+
