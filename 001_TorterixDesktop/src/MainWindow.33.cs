@@ -142,10 +142,46 @@ public sealed partial class MainWindow : Window
             buddyPreview.Child = new BuddyBadge(iconId ?? "", string.IsNullOrWhiteSpace(address) ? "Your person" : address, 30);
         async void ChooseBuddyIcon()
         {
-            string pickedFile = await NativeDialogs.Open(Localization.T("Choose a buddy icon"));
+            string pickedFile = await BuddyPicker(dialog, buddyId, email.Text ?? "");
             if (pickedFile is null) return;
             buddyId = pickedFile;
             RefreshBuddyPreview(email.Text, buddyId);
+        }
+        // A confirmation over the address book: the action gives true; Cancel or closing gives false.
+        async Task<bool> Ask(string title, string message, string action, bool danger)
+        {
+            var prompt = Dialog(title, 460, 240, false);
+            var text = Ui.Text(message, 13); text.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+            var buttons = new WrapPanel();
+            buttons.Children.Add(Ui.Button(Localization.T("Cancel"), () => prompt.Close(false)));
+            buttons.Children.Add(Ui.Button(action, () => prompt.Close(true), !danger));
+            var content = Ui.Column(Ui.Text(title, 20), text, buttons); content.Margin = new Thickness(22);
+            prompt.Content = content;
+            return await prompt.ShowDialog<bool>(dialog);
+        }
+        // Import adds only people whose address is not already in the book, ignoring case, so
+        // existing contacts are never overwritten.
+        async Task ImportContacts()
+        {
+            var file = await Ui.File(dialog, false, Localization.T("Import contacts"), "csv");
+            if (file is null) return;
+            try
+            {
+                var imported = MailStore.ParseCsv(await File.ReadAllTextAsync(file));
+                var people = store.Contacts;
+                foreach (var person in imported)
+                    if (!people.Any(p => p.Email.Equals(person.Email, StringComparison.OrdinalIgnoreCase))) people.Add(person);
+                store.Contacts = people;
+                Render();
+            }
+            catch (Exception ex) { error.Text = Friendly(ex); }
+        }
+        async void ExportContacts()
+        {
+            var file = await Ui.File(dialog, true, Localization.T("Export contacts"), "csv");
+            if (file is null) return;
+            try { await File.WriteAllTextAsync(file, MailStore.ContactsCsv(store.Contacts)); }
+            catch (Exception ex) { error.Text = Friendly(ex); }
         }
         void Render()
         {
@@ -161,7 +197,7 @@ public sealed partial class MainWindow : Window
             selected = person;
             name.Text = person?.Name ?? "";
             email.Text = person?.Email ?? ""; company.Text = person?.Company ?? ""; phone.Text = person?.Phone ?? ""; notes.Text = person?.Notes ?? "";
-            buddyId = person?.BuddyIcon ?? "";
+            buddyId = person?.BuddyIconId ?? "";
             RefreshBuddyPreview(email.Text, buddyId);
             // The avatar shows the upper-cased first character of the name, or "+" when there is
             // no person or the name is empty.
@@ -186,9 +222,14 @@ public sealed partial class MainWindow : Window
                     // edit lands on the stored entry; if that person was removed meanwhile, a new
                     // contact is created instead.
                     var saved = selected is null ? null : people.FirstOrDefault(p => p.Id == selected.Id);
-                    if (saved is null) { saved = new Contact(Guid.NewGuid().ToString("N"), typedName, typedEmail); people.Add(saved); }
-                    saved.Name = typedName; saved.Email = typedEmail; saved.Company = company.Text ?? ""; saved.Phone = phone.Text ?? ""; saved.Notes = notes.Text ?? "";
-                    saved.BuddyIcon = buddyId;
+                    var index = saved is null ? -1 : people.IndexOf(saved);
+                    // Contact is an immutable record, so the edited entry replaces the stored one.
+                    saved = (saved ?? new Contact(Guid.NewGuid().ToString("N"), typedName, typedEmail)) with
+                    {
+                        Name = typedName, Email = typedEmail, Company = company.Text ?? "", Phone = phone.Text ?? "", Notes = notes.Text ?? "",
+                        BuddyIconId = BuddyIcons.Valid(buddyId)
+                    };
+                    if (index < 0) people.Add(saved); else people[index] = saved;
                     // Writing store.Contacts back is what persists the change; changing the list
                     // obtained from the getter is not enough by the code here.
                     store.Contacts = people;
@@ -257,13 +298,36 @@ public sealed partial class MainWindow : Window
     {
         var dialog = Dialog(Localization.T("Message rules & blocked senders"), 740, 590, true);
         var panel = new StackPanel { Spacing = 12 };
+        // A rule reads as its name, then what it matches and what it does.
+        string RuleLabel(MailRule rule) => Localization.Format("{0} · {1} “{2}” → {3}", rule.Name, Localization.T(rule.Field), rule.Contains,
+            rule.Action == "move" ? store.Folders(rule.AccountId).FirstOrDefault(f => f.Path == rule.Destination)?.Name ?? rule.Destination : Localization.T(rule.Action));
+        // Rules run in list order, so moving one swaps it with its neighbour.
+        void MoveRule(string id, int offset)
+        {
+            var rules = store.Rules; var i = rules.FindIndex(r => r.Id == id); var j = i + offset;
+            if (i < 0 || j < 0 || j >= rules.Count) return;
+            (rules[i], rules[j]) = (rules[j], rules[i]); store.Rules = rules; Render();
+        }
+        void RemoveRule(string id) { var rules = store.Rules; rules.RemoveAll(r => r.Id == id); store.Rules = rules; Render(); }
+        // The rules run over what each inbox holds now, as they would for new arrivals.
+        async void ApplyRulesToInbox()
+        {
+            try
+            {
+                foreach (var account in accounts.Where(a => !a.LocalOnly))
+                    if (store.Folders(account.Id).FirstOrDefault(f => f.Kind == "inbox") is { } inbox)
+                        await engine.ApplyRules(account, store.Rows(account.Id, inbox.Path, "", 0, 500), lifetime.Token);
+                ReloadRows(); RefreshFolders();
+            }
+            catch (Exception ex) { status.Text = Friendly(ex); }
+        }
         void Render()
         {
             panel.Children.Clear();
             panel.Children.Add(Ui.Text("Recognise their face.", 24, null));
-            panel.Children.Add(Ui.Muted("Automatic actions happen when a message arrives. Blocking moves future messages to Junk and never deletes anything."));
+            panel.Children.Add(Ui.Text(Localization.T("Automatic actions happen when a message arrives. Blocking moves future messages to Junk and never deletes anything."), 12, Ui.Muted));
             panel.Children.Add(Ui.Bold("RULES IN ORDER"));
-            foreach (MessageRule rule in store.MessageRules)
+            foreach (MailRule rule in store.Rules)
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto,Auto"), Margin = new Thickness(0, 4) };
                 var text = Ui.Text(RuleLabel(rule), 12.5); text.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis; row.Children.Add(text);
@@ -278,10 +342,10 @@ public sealed partial class MainWindow : Window
                 row.Children.Add(Ui.Text(sender, 12.5));
                 // Unblocking removes every entry matching this address in any letter case, redraws
                 // the panel, then starts a sync.
-                var unblock = Ui.Button(Localization.T("Allow"), async () => { var blocked = store.Blocked; blocked.RemoveAll(item => item.Equals(sender, StringComparison.OrdinalIgnoreCase)); store.Blocked = blocked; Render(); await Sync(); });
+                var unblock = Ui.Button(Localization.T("Allow"), async () => { var blocked = store.Blocked; blocked.RemoveAll(item => item.Equals(sender, StringComparison.OrdinalIgnoreCase)); store.Blocked = blocked; Render(); await CheckMail(); });
                 Grid.SetColumn(unblock, 1); row.Children.Add(unblock); panel.Children.Add(row);
             }
-            if (store.Blocked.Count == 0) panel.Children.Add(Ui.Muted("No blocked senders. Open a message, choose Message, then See and react."));
+            if (store.Blocked.Count == 0) panel.Children.Add(Ui.Text(Localization.T("No blocked senders. Open a message, choose Message, then See and react."), 12, Ui.Muted));
             // Rules are applied to the inbox at once and the panel is rebuilt afterwards, because
             // blocked senders or rules may have changed.
             panel.Children.Add(Ui.Button(Localization.T("Apply these rules now"), () => { ApplyRulesToInbox(); Render(); }, true));
@@ -380,7 +444,13 @@ public sealed partial class MainWindow : Window
             return Task.CompletedTask;
         // The owner is captured now, so a later sign-in change does not alter what this check
         // covers.
-        checkingPaperOrders = pending = CheckPaperOrders(membership, PaperOwner);
+        checkingPaperOrders = pending = RefreshPaperOrders(membership, PaperOwner);
         return pending;
     }
+}
+
+static class NativeMail
+{
+    // An address counts as valid when MimeKit reads it as one mailbox with an @ in it.
+    internal static bool ValidAddress(string address) => MailboxAddress.TryParse(address, out var mailbox) && mailbox.Address.Contains('@');
 }
