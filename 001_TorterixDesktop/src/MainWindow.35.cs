@@ -167,24 +167,7 @@ public sealed partial class MainWindow : Window
         // batch.
         var captured = SelectedRows().ToList();
         if (captured.Count == 0) return;
-        await PriorityMailboxAction(Localization.T("Moving emails"), async work =>
-        {
-            var ids = new HashSet<string>();
-            foreach (var row in captured)
-            {
-                if (work.StopRequested) break;
-                if (Program.IsQa) await Task.Delay(10, work.Cancellation);
-                var queued = store.ApplyAction(row.Id, kind, row.Path);
-                // Actions finished locally need no host pass.
-                if (queued.Status == "complete") continue;
-                if (Program.IsQa) await Task.Delay(10, work.Cancellation);
-                if (work.StopRequested) break;
-                ids.Add(queued.Id);
-            }
-            await ApplyPriorityActions(work, ids);
-            // Jumps to the archive folder only when the run was not stopped.
-            if (kind == "archive" && !work.StopRequested) Selected = Active?.Folders.FirstOrDefault(f => f.Kind == "archive");
-        });
+        await PriorityMailboxAction(Localization.T("Moving emails"), MoveToKindWork(captured, kind));
     }
 
     async Task PermanentDeleteSelected()
@@ -207,18 +190,7 @@ public sealed partial class MainWindow : Window
         var dialog = Dialog(Localization.T("New mail folder"), 450, 260, true);
         var name = Ui.Input(Localization.T("Folder name"));
         var error = Ui.Text("", 12, Ui.Coral);
-        dialog.Content = Ui.Column(name, error, Ui.Button(Localization.T("Create folder"), () =>
-        {
-            try
-            {
-                var folder = store.CreateFolder(account, name.Text ?? "");
-                // Pins the folder to the sidebar as "accountId:path", and reassigning Settings
-                // stores the change.
-                settings.SidebarFolderPaths.Add($"{account.Id}:{folder.Path}"); store.Settings = settings;
-                RefreshFolders(); Selected = account.Folders.First(f => f.Path == folder.Path); dialog.Close();
-            }
-            catch (Exception ex) { error.Text = ex.Message; }
-        }, true));
+        dialog.Content = Ui.Column(name, error, Ui.Button(Localization.T("Create folder"), CreateHostFolder(account, dialog, name, error), true));
         await dialog.ShowDialog(this);
     }
 
@@ -226,7 +198,7 @@ public sealed partial class MainWindow : Window
     {
         if (Active is not { } account) { await AddAccount(); return; }
         // The picker runs before the lock, so the lock is not held while the user browses.
-        var files = await StorageProvider.OpenFilePickerAsync(new() { Title = Localization.T("Import complete .eml messages"), AllowMultiple = true, FileTypeFilter = [new("Email messages") { Patterns = ["*.eml"] }] }); await operation.WaitAsync(default, nameof(ImportMessages));
+        var files = await StorageProvider.OpenFilePickerAsync(new() { Title = Localization.T("Import complete .eml messages"), AllowMultiple = true, FileTypeFilter = [new("Email messages") { Patterns = ["*.eml"] }] }); await operation.WaitAsync(CancellationToken.None, nameof(ImportMessages));
         // One failing file stops the rest; files already imported stay.
         try { await Task.Run(() => { foreach (var file in files) store.ImportEml(account, file.Path.LocalPath); }); RefreshFolders(); status.Text = Localization.F($"Imported {files.Count} message(s) locally."); } catch (Exception ex) { await Info(Localization.T("Import"), ex.Message); } finally { operation.Release(); }
     }
@@ -281,4 +253,62 @@ public sealed partial class MainWindow : Window
                Name(GetThreadDesktop(GetCurrentThreadId())).StartsWith("TORTERIX-Reader-QA-", StringComparison.Ordinal) &&
                CountClipboardFormats() == 0;
     }
+
+    /// <summary>
+    /// Builds the work for moving the chosen rows into the account's folder of the given kind. Rows
+    /// that are local, belong to an unknown account or to a local-only account are skipped, and
+    /// nothing is queued for them.
+    /// </summary>
+    Func<MailboxWorkWindow, Task> MoveToKindWork(List<MailRow> captured, string kind) => async work =>
+    {
+        // The accounts are captured on the calling thread before the background task starts, so
+        // the loop reads a fixed copy.
+        var snapshot = accounts.ToDictionary(a => a.Id);
+        var queued = await Task.Run(() =>
+        {
+            var folders = captured.Select(r => r.AccountId).Distinct().ToDictionary(id => id, id => store.Folders(id));
+            var actions = new List<PendingAction>();
+            var seen = new HashSet<string>();
+            foreach (var row in captured)
+            {
+                // When a stop is requested the loop ends early, but the actions built so far are
+                // still queued.
+                if (work.StopRequested) break;
+                if (row.Validity == "local" || !snapshot.TryGetValue(row.AccountId, out var account) || account.LocalOnly) continue;
+                // For Google accounts the key uses the remote id when the store has one, so two
+                // rows for the same remote message queue only one move. Other providers key on the
+                // row id.
+                var key = row.AccountId + ":" + (account.Provider == "google" ? store.GmailRemote(row.Id) ?? row.Id : row.Id);
+                if (!seen.Add(key)) continue;
+                // A missing folder of this kind throws and stops the whole batch, and the store
+                // never receives any of the actions built before it.
+                var target = folders[row.AccountId].FirstOrDefault(f => f.Kind == kind) ?? throw new InvalidOperationException(Localization.Format("{0} has no discovered {1} folder. Get mail to refresh its folders, or choose Move to folder.", new object[] { account.Email, kind }));
+                actions.Add(new PendingAction(Guid.NewGuid().ToString("N"), row.AccountId, row.Id, "move", target.Path, false, DateTimeOffset.UtcNow, "queued", ""));
+            }
+            // Every action goes to the store in one call, after the loop has finished. The
+            // returned ids let the next step apply only the moves queued here.
+            store.EnqueueActions(actions);
+            return actions.Select(a => a.Id).ToHashSet();
+        });
+        await ApplyPriorityActions(work, queued, 0);
+    };
+
+    Action CreateHostFolder(MailAccount account, Window dialog, TextBox name, TextBlock error) => async () =>
+    {
+        // When offline, the dialog stays open with the error and no server request is made.
+        if (settings.Offline) { error.Text = Localization.T("Go online to create a host folder."); return; }
+        var entered = name.Text ?? "";
+        // The dialog closes before the server call, and the name is read first so the text box is
+        // not touched afterwards.
+        dialog.Close();
+        await PriorityMailboxAction(Localization.T("Creating mail folder"), async work =>
+        {
+            work.Report(new MailboxWorkProgress("Creating server folder…", account.Email, 0, 1, 0, 0, 0));
+            // The server call runs on a worker thread and ends when the window's lifetime token is
+            // cancelled.
+            await Task.Run(() => engine.CreateFolder(account, entered, lifetime.Token));
+            work.Report(new MailboxWorkProgress("Creating server folder…", account.Email, 1, 1, 1, 0, 0));
+            work.Finish(true, Localization.T("The server folder is ready."), false);
+        });
+    };
 }

@@ -132,64 +132,6 @@ public sealed partial class MainWindow : Window
             } }));
     }
 
-    /// <summary>
-    /// Builds the work for moving the chosen rows into the account's folder of the given kind. Rows
-    /// that are local, belong to an unknown account or to a local-only account are skipped, and
-    /// nothing is queued for them.
-    /// </summary>
-    Func<MailboxWorkWindow, Task> MoveToKindWork(List<MailRow> captured, string kind) => async work =>
-    {
-        // The accounts are captured on the calling thread before the background task starts, so
-        // the loop reads a fixed copy.
-        var snapshot = accounts.ToDictionary(a => a.Id);
-        var queued = await Task.Run(() =>
-        {
-            var folders = captured.Select(r => r.AccountId).Distinct().ToDictionary(id => id, id => store.Folders(id));
-            var actions = new List<PendingAction>();
-            var seen = new HashSet<string>();
-            foreach (var row in captured)
-            {
-                // When a stop is requested the loop ends early, but the actions built so far are
-                // still queued.
-                if (work.StopRequested) break;
-                if (row.Validity == "local" || !snapshot.TryGetValue(row.AccountId, out var account) || account.LocalOnly) continue;
-                // For Google accounts the key uses the remote id when the store has one, so two
-                // rows for the same remote message queue only one move. Other providers key on the
-                // row id.
-                var key = row.AccountId + ":" + (account.Provider == "google" ? store.GmailRemote(row.Id) ?? row.Id : row.Id);
-                if (!seen.Add(key)) continue;
-                // A missing folder of this kind throws and stops the whole batch, and the store
-                // never receives any of the actions built before it.
-                var target = folders[row.AccountId].FirstOrDefault(f => f.Kind == kind) ?? throw new InvalidOperationException(Lc.Format("{0} has no discovered {1} folder. Get mail to refresh its folders, or choose Move to folder.", new object[] { account.Email, kind }));
-                actions.Add(new PendingAction(Guid.NewGuid().ToString("N"), row.AccountId, row.Id, "move", target.Path, false, DateTimeOffset.UtcNow, "queued", ""));
-            }
-            // Every action goes to the store in one call, after the loop has finished. The
-            // returned ids let the next step apply only the moves queued here.
-            store.EnqueueActions(actions);
-            return actions.Select(a => a.Id).ToHashSet();
-        });
-        await ApplyPriorityActions(work, queued, 0);
-    };
-
-    Action CreateHostFolder(MailAccount account, Window dialog, TextBox name, TextBlock error) => async () =>
-    {
-        // When offline, the dialog stays open with the error and no server request is made.
-        if (settings.Offline) { error.Text = Lc.T("Go online to create a host folder."); return; }
-        var entered = name.Text ?? "";
-        // The dialog closes before the server call, and the name is read first so the text box is
-        // not touched afterwards.
-        dialog.Close();
-        await PriorityMailboxAction(Lc.T("Creating mail folder"), async work =>
-        {
-            work.Report(new MailboxWorkProgress("Creating server folder…", account.Email, 0, 1, 0, 0, 0));
-            // The server call runs on a worker thread and ends when the window's lifetime token is
-            // cancelled.
-            await Task.Run(() => engine.CreateFolder(account, entered, lifetime.Token));
-            work.Report(new MailboxWorkProgress("Creating server folder…", account.Email, 1, 1, 1, 0, 0));
-            work.Finish(true, Lc.T("The server folder is ready."), false);
-        });
-    };
-
     sealed class ReaderQaSteps
     {
         readonly MainWindow owner;
