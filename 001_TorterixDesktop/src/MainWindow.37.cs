@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
             notifierQaMilliseconds = 5000;
             window.GetVisualDescendants().OfType<Button>()
                 .Single(b => Equals(b.Tag, "butler-bob-madam"))
-                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await Wait(
                 () => notifier is { CanResize: false } &&
                     retroDelivery?.Frame.Id == NotifierCatalog.RetroId("butler-bob-madam"),
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
                 var opened = notifierQaMilliseconds!.Value;
                 notifier!.GetVisualDescendants().OfType<Button>()
                     .Single(b => AutomationProperties.GetAutomationId(b) == "RetroOpenMail")
-                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 notifierQaMilliseconds = opened + 1000;
                 await Wait(() => retroDelivery?.Frame.Scene == "ReadMail" && retroDelivery.Frame.Frame > 8,
                     retro.Name + " Open mail plays the original departure");

@@ -321,7 +321,7 @@ public sealed partial class MainWindow
             NotifierEditions().SelectedIndex = 4;
             await Wait(() => PaidPackButtons().Length == 5, "After Dark portraits appear directly in Notifiers before purchase");
             Check(!afterDark.Allowed && !membership.Paid, "An account with no order starts on Free");
-            PaidPackButtons()[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            PaidPackButtons()[0].RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await Wait(() => upgradeDialog != null, "Free users receive an upgrade offer on an unowned pack");
             Check(afterDarkNotice == null && !settings.AfterDarkEnabled, "A blocked paid portrait cannot change the incoming notifier");
             // ChooseNotifier's task completes only when the picker closes, so both windows are
@@ -339,7 +339,7 @@ public sealed partial class MainWindow
                 var expected = at == 0 ? "classic" : at == 1 ? "halloween" : at == 2 ? "characters" : "showtime";
                 await Wait(() => catalog.Characters.Count(character => character.Edition == expected) == Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(notifierPicker!).OfType<Button>().Count(button => button.Tag is Character), $"The included {expected} edition keeps every thumbnail");
                 var first = catalog.Characters.First(character => character.Edition == expected);
-                Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(notifierPicker!).OfType<Button>().Single(button => Equals(button.Tag, first)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(notifierPicker!).OfType<Button>().Single(button => Equals(button.Tag, first)).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 // An empty ActiveNotifierPack means an included edition is active.
                 Check(settings.Animal == first.Id && notifier != null && ActiveNotifierPack == "", $"The included {expected} character still selects and previews correctly");
                 notifier?.Close();
