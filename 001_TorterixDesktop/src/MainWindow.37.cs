@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
                 message.From.Add(new MimeKit.MailboxAddress(uid == 1 ? "Alex Rivera" : "Morgan Chen", uid == 1 ? "alex@example.invalid" : "morgan@example.invalid"));
                 using var serialized = new MemoryStream();
                 message.WriteTo(serialized);
-                store.SaveMessage(account, "INBOX", uid, account.Id, message, serialized.ToArray());
+                store.SaveMessage(account, "INBOX", uid, account.Id, message, serialized.ToArray(), false, false);
             }
             // Sorted by Uid so rows[0] is UID 1 and rows[1] is UID 2.
             var rows = store
@@ -450,7 +450,7 @@ public sealed partial class MainWindow : Window
         senderCleanupCancel?.Dispose();
         // Linked to the app lifetime so shutdown also cancels a running cleanup.
         senderCleanupCancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-        senderCleanupWork = ProcessSenderCleanup(senderCleanupCancel.Token);
+        senderCleanupWork = ProcessSenderCleanupAsync(senderCleanupCancel.Token);
     }
 
     private async Task StopSenderCleanup()
