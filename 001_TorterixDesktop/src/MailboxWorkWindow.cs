@@ -13,7 +13,7 @@ namespace Torterix.Desktop;
 /// progress, polls StopRequested between batches and ends the window with Finish; the owner's
 /// refresh runs once when the work has finished.
 /// </summary>
-internal sealed class MailboxWorkWindow : Avalonia.Controls.Window
+internal sealed class MailboxWorkWindow : Avalonia.Controls.Window, IProgress<MailboxWorkProgress>
 {
     private readonly Action finished;
     private readonly CancellationTokenSource stop = new();
@@ -49,7 +49,7 @@ internal sealed class MailboxWorkWindow : Avalonia.Controls.Window
         Show(owner);
     }
 
-    internal void Report(MailboxWorkProgress progress)
+    public void Report(MailboxWorkProgress progress)
     {
         if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(() => Report(progress)); return; }
         if (!Busy) return;

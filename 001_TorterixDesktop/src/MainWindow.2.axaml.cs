@@ -34,12 +34,6 @@ public sealed partial class MainWindow : Window
         else restore();
     }
 
-    /// <summary>
-    /// Single throws if no account, or more than one, matches the folder's AccountId, so every
-    /// folder must belong to exactly one known account.
-    /// </summary>
-    private bool CanEmptyFolder(MailFolder f) =>
-        f.Path != "TORTERIX Local Trash" && !accounts.Single(a => a.Id == f.AccountId).LocalOnly;
 
     /// <summary>
     /// Adds the totals from earlier folders to this folder's progress so one window shows a running
@@ -49,23 +43,7 @@ public sealed partial class MainWindow : Window
     private static void ReportCombined(MailboxWorkWindow work, MailboxWorkProgress p, int done, int total, int server, int local, int skipped) =>
         work.Report(p with { Completed = done + p.Completed, Total = total, ServerConfirmed = server + p.ServerConfirmed, LocalRemoved = local + p.LocalRemoved, Skipped = skipped + p.Skipped });
 
-    /// <summary>
-    /// In QA runs a registered hook replaces the engine, letting tests script folder emptying
-    /// without a server.
-    /// </summary>
-    private Task<FolderEmptyPlan> PrepareFolderEmptying(MailAccount account, MailFolder folder, MailboxWorkWindow work, CancellationTokenSource reading) =>
-        Program.IsQa && emptyFolderPrepareQa != null
-            ? emptyFolderPrepareQa(account, folder, work, reading.Token)
-            : engine.PrepareEmptyFolder(account, folder, work, reading.Token);
 
-    /// <summary>
-    /// The stop check is a delegate, so the job polls the window's stop request while it runs
-    /// instead of reading it once at the start.
-    /// </summary>
-    private Task<FolderEmptyJob> RunFolderEmptying(MailAccount account, FolderEmptyPlan plan, InlineMailboxProgress aggregate, MailboxWorkWindow work) =>
-        Program.IsQa && emptyFolderRunQa != null
-            ? emptyFolderRunQa(account, plan, aggregate, lifetime.Token, () => work.StopRequested)
-            : engine.EmptyFolder(account, plan, aggregate, lifetime.Token, () => work.StopRequested);
 
     private sealed class QaScript
     {

@@ -67,7 +67,7 @@ public sealed partial class MainWindow:Window{
    var destinations=store.Folders(account.Id).Where(f=>SenderFolderDestinationAllowed(account,f,existing)).ToList();
    if(destinations.Count==0){await Info(Localization.T("No destination folder"),Localization.T("Create or sync a folder in this mailbox first."));return;}
    var dialog=Dialog(Localization.T("Automatically move this sender"),560,510,true);
-   var destination=new ComboBox{ItemsSource=destinations,ItemTemplate=new FuncDataTemplate<MailFolder>((folder,_)=>Ui.Text(folder?.Name??""),false),HorizontalAlignment=HorizontalAlignment.Stretch,SelectedItem=destinations.FirstOrDefault(f=>f.Path==existing?.Destination)};
+   var destination=new ComboBox{ItemsSource=destinations,ItemTemplate=new FuncDataTemplate<MailFolder>((folder,_)=>Ui.Text(folder?.Name??""),false),HorizontalAlignment=Avalonia.Layout.HorizontalAlignment.Stretch,SelectedItem=destinations.FirstOrDefault(f=>f.Path==existing?.Destination)};
    AutomationProperties.SetName(destination,"Sender rule destination");
    var enabled=new CheckBox{Content=Localization.T("Enable this rule"),IsChecked=existing?.Enabled??true};AutomationProperties.SetName(enabled,"Enable sender folder rule");
    var review=new CheckBox{Content=Localization.T("Review existing inbox messages after saving"),IsChecked=false};AutomationProperties.SetName(review,"Review existing sender messages");
@@ -163,7 +163,7 @@ public sealed partial class MainWindow:Window{
      sendFeedback=new(this,profile,effective,settings.Offline);
      SendFeedbackStarted?.Invoke(plan);
    }
-   catch(Exception ex){DiagnosticLog.Event("send.effect.unavailable",error:ex);}
+   catch(Exception ex){DiagnosticLog.Event("send.effect.unavailable",exception:ex);}
  }
 
  private async Task RepairCopies()
@@ -172,8 +172,8 @@ public sealed partial class MainWindow:Window{
    // overlapping calls also skip.
    if(DateTime.UtcNow<nextCopyRepair)return;
    nextCopyRepair=DateTime.UtcNow.AddMinutes(1);
-   // Waits at low priority and gives up quietly if the operation lock is not granted.
-   if(!await operation.WaitAsync(OperationPriority.Low,nameof(RepairCopies)))return;
+   // A zero timeout backs off rather than waiting when another operation holds the lock.
+   if(!await operation.WaitAsync(0,nameof(RepairCopies)))return;
    deliveryRunning=true;
    try
    {

@@ -89,7 +89,7 @@ namespace Torterix.Desktop
                 editorButtons.Children.Add(Ui.Button(Loc.T("Insert image…"), editor.InsertImage));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Import HTML…"), editor.ImportHtml));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Install pack…"), editor.SaveDesign));
-                editorButtons.Children.Add(Ui.Button(Loc.T("Export pack…"), editor.CloseDesigner));
+                editorButtons.Children.Add(Ui.Button(Loc.T("Export pack…"), editor.ExportPack));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Export HTML…"), editor.SaveAndUse));
                 editor.mode.SelectionChanged += editor.OnModeChanged;
                 // These handlers are attached before LoadTemplate runs below. Loading a design

@@ -18,6 +18,8 @@ using MailKit;
 using MailKit.Search;
 using Microsoft.Data.Sqlite;
 using MimeKit;
+using MailFolder = Torterix.Core.MailFolder;
+using MailStore = Torterix.Core.MailStore;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -106,7 +108,7 @@ public sealed partial class MainWindow : Window
             if(generation!=profileGeneration||quiescing||work.StopRequested)return;
             // Offline mode allows only local folders. The check runs before planning, so the
             // message that nothing was deleted holds.
-            if(settings.Offline&&scope.Any(f=>!IsLocalFolder(f.AccountId,f)))throw new InvalidOperationException(Torterix.Core.Localization.T("Go online to empty a server folder. Nothing has been deleted."));
+            if(settings.Offline&&scope.Any(CanEmptyFolder))throw new InvalidOperationException(Torterix.Core.Localization.T("Go online to empty a server folder. Nothing has been deleted."));
             var reading=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             try
             {
@@ -117,8 +119,7 @@ public sealed partial class MainWindow : Window
                 foreach(var folder in scope)
                 {
                     var account=snapshot.Single(a=>a.Id==folder.AccountId);
-                    plans.Add(await Task.Run(()=>new FolderEmptyPlanner(new MailStore(nativeDataDirectory))
-                        .Plan(account,folder.Id),reading.Token));
+                    plans.Add(await PrepareFolderEmptying(account,folder,work,reading));
                 }
                 // The read cancel hook is cleared before anything is deleted, so stopping from
                 // here on cannot cancel through the read token.
@@ -138,9 +139,9 @@ public sealed partial class MainWindow : Window
                     // before it is reported.
                     var aggregate=new InlineMailboxProgress(p=>Dispatcher.UIThread.Post(()=>work.Report(p)));
                     var account=snapshot.Single(a=>a.Id==plan.AccountId);
-                    // The executor gets CancellationToken.None, so a plan that has started runs to
-                    // its end. Stop is only honoured between plans.
-                    var job=await Task.Run(()=>new FolderEmptyExecutor().ExecuteAsync(account,plan,new MailStore(nativeDataDirectory),keyProvider,null,null,CancellationToken.None,aggregate));
+                    // The job polls the window's stop request, so Stop ends it after the current
+                    // acknowledged batch.
+                    var job=await RunFolderEmptying(account,plan,aggregate,work);
                     // With 5 items, of which 2 are complete on the server, 1 is complete locally
                     // and 1 is skipped, this adds 3 to done, 2 to server, 1 to local and 1 to
                     // skipped.
@@ -162,4 +163,29 @@ public sealed partial class MainWindow : Window
         catch(Exception e){work.Finish(false,Friendly(e)+"\n"+Torterix.Core.Localization.T("Review Outbox → Folder changes before trying again."),false);}
         finally{work.CancelRead=null;if(work.Busy)work.Finish(false,Torterix.Core.Localization.T("Mailbox operation stopped."),true);if(acquired)operation.Release();LeaveInteractiveMailbox();}
     }
+
+    /// <summary>
+    /// Single throws if no account, or more than one, matches the folder's AccountId, so every
+    /// folder must belong to exactly one known account.
+    /// </summary>
+    private bool CanEmptyFolder(MailFolder f) =>
+        f.Path != "TORTERIX Local Trash" && !accounts.Single(a => a.Id == f.AccountId).LocalOnly;
+
+    /// <summary>
+    /// In QA runs a registered hook replaces the engine, letting tests script folder emptying
+    /// without a server.
+    /// </summary>
+    private Task<FolderEmptyPlan> PrepareFolderEmptying(MailAccount account, MailFolder folder, MailboxWorkWindow work, CancellationTokenSource reading) =>
+        Program.IsQa && emptyFolderPrepareQa != null
+            ? emptyFolderPrepareQa(account, folder, work, reading.Token)
+            : engine.PrepareEmptyFolder(account, folder, work, reading.Token);
+
+    /// <summary>
+    /// The stop check is a delegate, so the job polls the window's stop request while it runs
+    /// instead of reading it once at the start.
+    /// </summary>
+    private Task<FolderEmptyJob> RunFolderEmptying(MailAccount account, FolderEmptyPlan plan, InlineMailboxProgress aggregate, MailboxWorkWindow work) =>
+        Program.IsQa && emptyFolderRunQa != null
+            ? emptyFolderRunQa(account, plan, aggregate, lifetime.Token, () => work.StopRequested)
+            : engine.EmptyFolder(account, plan, aggregate, lifetime.Token, () => work.StopRequested);
 }
