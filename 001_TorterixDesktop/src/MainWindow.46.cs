@@ -182,24 +182,14 @@ public sealed partial class MainWindow : Window
         sender.MaxWidth = signWidth - 40;
         var mailbox = Ui.Text(preview ? Localization.T("NOT A REAL SIGN-IN") : MailboxLabel(code.AccountId), 10, muted);
         mailbox.MaxWidth = signWidth - 40;
-        Button? copy = null;
-        copy = Ui.Button(Localization.T("Copy code"), async () =>
-        {
-            await Clipboard(code.Code);
-            if (copy is not null)
-            {
-                var before = copy.Content;
-                copy.Content = Localization.T("Code copied");
-                await Task.Delay(1200);
-                // The label is restored only if it still reads "Code copied", so an overlapping
-                // click cannot leave the wrong label in place.
-                if (copy.Content as string == Localization.T("Code copied")) copy.Content = before;
-            }
-        }, true);
-        var dismiss = Ui.Button(Localization.T("Dismiss"), window.Close);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { copy, dismiss } };
+        // The overlay's state and handlers live in CopyCodeScope.
+        var scope = new CopyCodeScope { Host = this, code = code, preview = preview, window = window, stage = stage, signWidth = signWidth,
+            InkBrush = ink, teal = teal, line = line, digits = digits, sender = sender, mailbox = mailbox };
+        scope.copy = scope.CreateButton(Localization.T("Copy code"), scope.CopyCode, true);
+        var dismiss = scope.CreateButton(Localization.T("Dismiss"), window.Close);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { scope.copy, dismiss } };
         var content = new StackPanel { Spacing = 5, Children = { heading, digits, sender, mailbox, actions } };
-        var sign = new Border
+        var sign = scope.sign = new Border
         {
             Width = signWidth,
             Padding = new Thickness(19, 13, 19, 14), CornerRadius = new CornerRadius(14),
@@ -209,54 +199,19 @@ public sealed partial class MainWindow : Window
         };
         root.Children.Add(sign);
         window.Content = root;
-        var clock = Stopwatch.StartNew();
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(reduced ? 200 : 25) };
-        void Layout(double elapsed)
-        {
-            const int margin = 24, signTop = 116, plaqueLift = 104;
-            var left = window.Position.X;
-            // Window.Position is in device pixels, so the width is scaled to match it.
-            var displayWidth = width * scale;
-            var surface = Planner.ForWindow(left - margin, left - margin + displayWidth, signTop - plaqueLift, 1100, 64, reduced, 2, force: preview ? 0.82 : 0);
-            var pose = surface.At(elapsed);
-            // Once the courier centre is left of about 28% of the window, it counts as off-screen
-            // and the sign fades to 0.18, except in a preview.
-            var offscreen = pose.Center.X < left - margin + displayWidth * .28;
-            // Moves the 128-unit artwork so that its centre, 64 units in, follows the pose; the
-            // rotation below uses the same centre.
-            var corner = pose.Center - new Avalonia.Point(64, margin);
-            sign.Opacity = preview || !offscreen ? 1 : .18;
-            Canvas.SetLeft(stage, corner.X); Canvas.SetTop(stage, corner.Y);
-            stage.RenderTransform = new RotateTransform(pose.Angle, 64, 64);
-        }
-        timer.Tick += (_, _) =>
-        {
-            var elapsed = clock.Elapsed.TotalMilliseconds;
-            var durationMs = reduced ? 7000 : 11500;
-            // The overlay closes by itself after 11.5 seconds, or after 7 seconds with reduced
-            // motion.
-            if (elapsed >= durationMs) { window.Close(); return; }
-            Layout(elapsed);
-        };
+        scope.clock = Stopwatch.StartNew();
+        scope.timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(reduced ? 200 : 25) };
+        scope.timer.Tick += scope.OnFrame;
         // Shutdown can fire on any thread, so the close is posted to the UI thread.
-        var cancelled = lifetime.Token.Register(() => Dispatcher.UIThread.Post(window.Close));
-        window.Closed += (_, _) =>
-        {
-            timer.Stop(); cancelled.Dispose();
-            // The fields are cleared only if they still point at this overlay, because a newer
-            // overlay may already have replaced them.
-            if (codeCourierWindow == window) codeCourierWindow = null;
-            if (visibleCode == code) visibleCode = null;
-            ShowNextVerificationCode();
-            _ = SaveSettings();
-        };
+        scope.cancelled = lifetime.Token.Register(scope.CloseLater);
+        window.Closed += scope.OnClosed;
         window.Show();
         if (screen is not null)
             window.Position = new PixelPoint(screen.WorkingArea.Right - (int)(width * scale), screen.WorkingArea.Bottom - (int)(320 * scale));
         // Lays out frame zero before the first tick so the artwork does not flash at the canvas
         // origin.
-        Layout(0);
-        timer.Start();
+        scope.PositionSign(0);
+        scope.timer.Start();
     }
 
     internal async Task VerificationCourierDialog()
