@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
         var buttons=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8}; buttons.Children.Add(Ui.Button(Localization.T("Done"),editor.Cancel,false));
         buttons.Children.Add(Ui.Button(Localization.T("Save signature"),editor.SaveClicked,true)); if(insert!=null)buttons.Children.Add(Ui.Button(Localization.T("Save & insert"),editor.UseClicked,true)); Grid.SetColumn(buttons,1); footer.Children.Add(buttons); Grid.SetRow(footer,2); root.Children.Add(footer);
         dialog.Closed+=editor.Disposed;
-        editor.Refresh(); editor.Select(owner is null&&settings.Signatures.Count>0?settings.Signatures[0]:settings.Signatures.FirstOrDefault());
+        editor.Refresh(); editor.Select(settings.Signatures.FirstOrDefault());
         dialog.Content=root; await dialog.ShowDialog(owner??this);
     }
 }
