@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
                 message.From.Add(new MimeKit.MailboxAddress(uid == 1 ? "Alex Rivera" : "Morgan Chen", uid == 1 ? "alex@example.invalid" : "morgan@example.invalid"));
                 using var serialized = new MemoryStream();
                 message.WriteTo(serialized);
-                store.SaveMessage(account, "INBOX", uid, account.Id, message, serialized.ToArray());
+                store.SaveMessage(account, "INBOX", uid, account.Id, message, serialized.ToArray(), false, false);
             }
             // Sorted by Uid so rows[0] is UID 1 and rows[1] is UID 2.
             var rows = store
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
             notifierQaMilliseconds = 5000;
             window.GetVisualDescendants().OfType<Button>()
                 .Single(b => Equals(b.Tag, "butler-bob-madam"))
-                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await Wait(
                 () => notifier is { CanResize: false } &&
                     retroDelivery?.Frame.Id == NotifierCatalog.RetroId("butler-bob-madam"),
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
                 var opened = notifierQaMilliseconds!.Value;
                 notifier!.GetVisualDescendants().OfType<Button>()
                     .Single(b => AutomationProperties.GetAutomationId(b) == "RetroOpenMail")
-                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 notifierQaMilliseconds = opened + 1000;
                 await Wait(() => retroDelivery?.Frame.Scene == "ReadMail" && retroDelivery.Frame.Frame > 8,
                     retro.Name + " Open mail plays the original departure");
@@ -450,7 +450,7 @@ public sealed partial class MainWindow : Window
         senderCleanupCancel?.Dispose();
         // Linked to the app lifetime so shutdown also cancels a running cleanup.
         senderCleanupCancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-        senderCleanupWork = ProcessSenderCleanup(senderCleanupCancel.Token);
+        senderCleanupWork = ProcessSenderCleanupAsync(senderCleanupCancel.Token);
     }
 
     private async Task StopSenderCleanup()
