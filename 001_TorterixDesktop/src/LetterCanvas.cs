@@ -33,7 +33,7 @@ internal sealed class LetterCanvas : ScrollViewer, IDisposable
     public event Action? Changed;
     public event Action? SelectionChanged;
     public LetterTextStyle CurrentStyle =>
-        (active as LetterTextBox)?.CurrentStyle ?? new();
+        (active as LetterTextBox)?.CurrentStyle ?? new(0, 0);
     public string SelectedText => (active ?? first).SelectedText ?? "";
     public string Alignment => LetterFonts.Align(style.Alignment);
     /// <summary>
