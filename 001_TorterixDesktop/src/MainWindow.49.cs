@@ -150,13 +150,13 @@ public sealed partial class MainWindow
         var root = new Grid { RowDefinitions = new("Auto,*") };
         var tools = new Grid { ColumnDefinitions = new("*,Auto"), RowDefinitions = new("Auto,Auto"), Background = Ui.Pale };
         var left = new WrapPanel { ItemSpacing = 4, LineSpacing = 4, Margin = new Thickness(8, 4), VerticalAlignment = VerticalAlignment.Center };
-        Msg(left, "archive", "Archive", () => SpecialMove("archive"));
-        Msg(left, "trash", "Delete", () => DeleteSelected());
-        Msg(left, "folder", "Move to folder", () => PickDestination(false));
+        AddIconButton(left, "archive", "Archive", () => SpecialMove("archive"));
+        AddIconButton(left, "trash", "Delete", () => DeleteSelected());
+        AddIconButton(left, "folder", "Move to folder", () => PickDestination(false));
         // Marks the selection read if any selected row is unread, otherwise unread; a mixed
         // selection therefore becomes all read.
-        Msg(left, "mail", "Mark read / unread", () => ReadSelected(SelectedRows().Any(r => !r.Read)));
-        Msg(left, "clean", "Clean up this sender", () => SenderCleanupDialog());
+        AddIconButton(left, "mail", "Mark read / unread", () => ReadSelected(SelectedRows().Any(r => !r.Read)));
+        AddIconButton(left, "clean", "Clean up this sender", () => SenderCleanupDialog());
         // The current message tools are saved and cleared from the old toolbar before
         // previewToolbar is replaced, then attached to the new one, so rebuilding the pane keeps
         // them.
@@ -166,8 +166,8 @@ public sealed partial class MainWindow
         SetPreviewMessageTools(toolButtons);
         tools.Children.Add(left);
         var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(0, 4, 8, 4), VerticalAlignment = VerticalAlignment.Top };
-        Msg(right, "download", "Save complete message", () => ExportMessage());
-        Msg(right, "file", "Message properties", () => MessageProperties());
+        AddIconButton(right, "download", "Save complete message", () => ExportMessage());
+        AddIconButton(right, "file", "Message properties", () => MessageProperties());
         Grid.SetColumn(right, 1);
         tools.Children.Add(right);
         tools.SizeChanged += (_, change) =>

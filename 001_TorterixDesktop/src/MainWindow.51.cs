@@ -196,8 +196,7 @@ public sealed partial class MainWindow : Window
             {
                 await Task.Delay(TimeSpan.FromSeconds(2), token).ConfigureAwait(false);
                 if (generation != profileGeneration || token.IsCancellationRequested) return;
-                await store.EnsureContentIndexedAsync(_ => true, settings.DateDisplay, token)
-                    .ConfigureAwait(false);
+                await Task.Run(() => store.IndexMissing(token), token).ConfigureAwait(false);
                 if (generation == profileGeneration && !token.IsCancellationRequested)
                     ReloadRows();
             }

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
             .Single(b => Equals(b.Content, label));
 
     internal static void ClickLabel(Window w, string label) =>
-        ButtonWithLabel(w, label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ButtonWithLabel(w, label).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     private bool AfterDarkDialogOpen() => afterDarkDialog != null;
     private bool PackPreviewVisible() => packPreviewWindow?.IsVisible == true;
     private bool NotifierGone() => notifier == null;
@@ -86,7 +86,7 @@ public sealed partial class MainWindow : Window
         root.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text));
 
     internal static void ClickButton(Control root, string text) =>
-        FindButton(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        FindButton(root, text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     /// <summary>
     /// Tests bit 2 of the native window state.
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
     }
 
     internal static void ClickTag(Window owner, string tag) => owner.GetVisualDescendants().OfType<Button>()
-        .Single(b => Equals(b.Tag, tag)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        .Single(b => Equals(b.Tag, tag)).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     /// <summary>
     /// Walks owned windows depth-first and returns the deepest active visible descendant. Returns
     /// null when neither this window nor any visible owned window is active.
@@ -184,14 +184,14 @@ public sealed partial class MainWindow : Window
     internal static void ClickContent(Control root, string label) =>
         root.GetVisualDescendants().OfType<Button>()
             .Single(b => Equals(b.Content, label))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     internal static Button ButtonTitled(Control c, string title) =>
         c.GetVisualDescendants().OfType<Button>()
             .Single(b => Equals(b.Content, title));
 
     internal static void ClickTitled(Control c, string title) =>
-        ButtonTitled(c, title).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ButtonTitled(c, title).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     internal static void ClickCreative(Window w, string name) => CreativeQa.Click(w, name);
 
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
     }
 
     internal static void ClickNamed(Window w, string name) =>
-        ButtonNamed(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ButtonNamed(w, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     /// <summary>
     /// Takes the first letter of up to two space-separated words. For example, "ada m lee" gives
     /// "AM"; an empty or all-space value gives "".
@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window
     internal static void ClickAutomationId(Control root, string id) =>
         root.GetVisualDescendants().OfType<Button>()
             .Single(b => AutomationProperties.GetAutomationId(b) == id)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     /// <summary>
     /// Builds a message that requests a read receipt through Disposition-Notification-To. All
@@ -325,7 +325,7 @@ public sealed partial class MainWindow : Window
     }
 
     internal static void ClickControlNamed(Window w, string name) =>
-        ControlNamed<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ControlNamed<Button>(w, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     internal static Border Card(Control content) => new()
     {
@@ -338,11 +338,11 @@ public sealed partial class MainWindow : Window
             .Single(c => AutomationProperties.GetName(c) == name);
 
     internal static void ClickAutomationControl(Window w, string name) =>
-        AutomationControl<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        AutomationControl<Button>(w, name).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     internal static void ClickButtonText(Window w, string text) =>
         w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     internal static string JoinedText(Window w) =>
         string.Join("\n", w.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));

@@ -52,10 +52,10 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Throws on the first failed check, so the report lists only the labels that passed before it.
     /// </summary>
-    private static void Check(bool value, string label, ref wk report)
+    private static void Check(bool value, string label, ref List<string> report)
     {
         if (!value) throw new Exception(label);
-        report.checks.Add(label);
+        report.Add(label);
     }
     internal static async Task WaitUntil(Func<bool> ready)
     {
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
     /// off screen.
     /// </summary>
     internal static void ClickByAutomationName(Window window, string name) => FindByAutomationName<Button>(window, name)
-        .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     internal static MenuItem Menu(string name, params object[] items) => new()
     { Header = name, ItemsSource = items };
     internal static void AddIconButton(Panel panel, string icon, string label, Action action) => panel.Children.Add(
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
     internal static Button FindButton(Window window, string text) =>
         window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text));
     internal static void ClickButton(Window window, string text) =>
-        FindButton(window, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        FindButton(window, text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
     internal static TextBox FindTextBox(Window window, string placeholder) =>
         window.GetVisualDescendants().OfType<TextBox>().Single(b => b.PlaceholderText == placeholder);
     internal static bool IsInsideWindow(Window window, Control control)

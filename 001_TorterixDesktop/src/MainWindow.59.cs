@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window
         {
             var button = FindButton(window, name);
             Verify(button.IsEnabled, name + " enabled");
-            button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         }
 
         internal bool CorporateDialogVisible() => main.corporateDialog?.IsVisible ?? false;

@@ -11,10 +11,10 @@ public sealed partial class MainWindow : Window
     {
         // Opens the mailbox setup dialog; reconnect, when given, restricts setup to that existing
         // mailbox.
-        var dialog = Dialog(Language == "ja" ? "まず接続を確認します" : "Verify the mailbox first");
-        var email = Ui.Input(Language == "ja" ? "メールアドレス" : "Email address", "");
+        var dialog = Dialog(Localization.Language == "ja" ? "まず接続を確認します" : "Verify the mailbox first");
+        var email = Ui.Input(Localization.Language == "ja" ? "メールアドレス" : "Email address", "");
         var name = Ui.Input(Ui.L("DisplayName"), "");
-        var password = Ui.Input(Language == "ja" ? "パスワード" : "Password / app password"); password.PasswordChar = '●';
+        var password = Ui.Input(Localization.Language == "ja" ? "パスワード" : "Password / app password"); password.PasswordChar = '●';
         var panel = new StackPanel();
         var cancel = new CancellationTokenSource();
         Discovery? found = null; MailAccount? manual = null;

@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
         if (Program.Args.Contains("--qa-menu")) { await RunMenuOrganizationQa(); return; }
         if (Program.Args.Contains("--qa-localization")) { await RunLocalizationQa(); return; }
         if (Program.Args.Contains("--qa-packs-workspace")) { await OpenPackWorkspace(); return; }
-        if (Program.Args.Contains("--qa-delivery-preview")) { await RunSubscribedFixture(RunDeliveryPreviewQa); return; }
+        if (Program.Args.Contains("--qa-delivery-preview")) { await RunSubscribedFixture(RunDeliveryPreviewQaAsync); return; }
         if (Program.Args.Contains("--qa-membership-purchase")) { await RunMembershipPurchaseQa(); return; }
         if (Program.Args.Contains("--qa-membership-design")) { await RunMembershipDesignQa(); return; }
         if (Program.Args.Contains("--qa-licence-e2e")) { await RunLicenceE2e(); return; }
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception error)
         {
-            DiagnosticLog.Event("startup.failed", error: error);
+            DiagnosticLog.Event("startup.failed", exception: error);
             status.Text = Localization.Format("Startup needs attention: {0}", Friendly(error));
         }
     }

@@ -99,7 +99,7 @@ internal sealed class AfterDarkSprite : Control, IDisposable
     {
         poses = SplitPoses(png, poseCount); sourceHeight = poses.Max(p => p.PixelSize.Height); sourceWidth = poses.Max(p => p.PixelSize.Width); RenderOptions.SetBitmapInterpolationMode(this, BitmapInterpolationMode.None);
         if (filmPath != null) {
-            try { Film = new PackFilm(filmPath, InvalidateVisual); } catch (Exception ex) { DiagnosticLog.Event("pack.film-unavailable", ex: ex); }
+            try { Film = new PackFilm(filmPath, InvalidateVisual); } catch (Exception ex) { DiagnosticLog.Event("pack.film-unavailable", exception: ex); }
         }
     }
  // Splits a transparent atlas into exactly `poseCount` cropped bitmaps, ordered left to right and row by row.
