@@ -356,17 +356,17 @@ public sealed partial class MainWindow : Window
             return global::System.Linq.Enumerable.Any<global::Avalonia.Controls.Expander>(global::System.Linq.Enumerable.OfType<global::Avalonia.Controls.Expander>(global::Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this.dialog)), (global::System.Func<global::Avalonia.Controls.Expander, global::System.Boolean>)((global::Avalonia.Controls.Expander e) => { return global::System.Object.Equals(e.Header, "Start your annual membership") && e.IsExpanded; }));
         }
 
-        internal global::System.Boolean IsLicenceNotRequired() => MembershipDialogTextComponents(this.dialog).Contains("You don’t need an existing licence") && !MembershipDialogTextComponents(this.dialog).Contains("Create or sign in to your account first");
+        internal global::System.Boolean IsLicenceNotRequired() => Texts(this.dialog).Contains("You don’t need an existing licence") && !Texts(this.dialog).Contains("Create or sign in to your account first");
 
-        internal global::System.Boolean IsCodeVerifyReady() => Button(this.dialog, "Verify & continue to checkout").IsEffectivelyEnabled && MembershipDialogTextComponents(this.dialog).Contains("Request your email code first");
+        internal global::System.Boolean IsCodeVerifyReady() => Button(this.dialog, "Verify & continue to checkout").IsEffectivelyEnabled && Texts(this.dialog).Contains("Request your email code first");
 
         internal global::System.Boolean IsCodeRequestReady() => global::System.IO.File.Exists(this.local.CodeFile) && Button(this.dialog, "Email me a verification code").IsEffectivelyEnabled;
 
-        internal global::System.Boolean IsCodeMismatch() => Button(this.dialog, "Verify & continue to checkout").IsEffectivelyEnabled && MembershipDialogTextComponents(this.dialog).Contains("That code does not match");
+        internal global::System.Boolean IsCodeMismatch() => Button(this.dialog, "Verify & continue to checkout").IsEffectivelyEnabled && Texts(this.dialog).Contains("That code does not match");
 
-        internal global::System.Boolean IsCheckoutUnavailable() => this.Recorder.Host.membership.SignedIn && MembershipDialogTextComponents(this.dialog).Contains("checkout is not available") && Button(this.dialog, this.Recorder.continueLabel).IsEffectivelyEnabled;
+        internal global::System.Boolean IsCheckoutUnavailable() => this.Recorder.Host.membership.SignedIn && Texts(this.dialog).Contains("checkout is not available") && Button(this.dialog, this.Recorder.continueLabel).IsEffectivelyEnabled;
 
-        internal global::System.Boolean IsSignupOfferUsed() => MembershipDialogTextComponents(this.dialog).Contains("already used its signup offer") && Button(this.dialog, "Continue to VIP checkout · US$99/year").IsEffectivelyEnabled;
+        internal global::System.Boolean IsSignupOfferUsed() => Texts(this.dialog).Contains("already used its signup offer") && Button(this.dialog, "Continue to VIP checkout · US$99/year").IsEffectivelyEnabled;
 
         internal global::System.Boolean IsSingleLinkContinueReady() => this.Recorder.opened.Count == 1 && Button(this.dialog, this.Recorder.continueLabel).IsEffectivelyEnabled;
 
@@ -495,7 +495,7 @@ public sealed partial class MainWindow : Window
                 // exception, so the dialog cannot stay locked.
                 this.busy = false;
                 this.actions.IsEnabled = true;
-                this.gac();
+                this.AccountMenu();
             }
         }
     }

@@ -22,12 +22,14 @@ using SkiaSharp;
 namespace Torterix.Desktop;
 public sealed partial class MainWindow : Window
 {
+    private sealed partial class MembershipDialogHandler
+    {
     void AccountMenu()
     {
-        var look = MembershipView;
+        var look = Host.MembershipView;
         // While purchasing without sign-in, a synthetic purchase look replaces the membership view
         // so the pass shows the chosen tier's price; once signed in, the real view is shown again.
-        pass.Child = MembershipPass(purchasing && !look.SignedIn ? new MembershipLook("purchase", Localization.T(purchaseTier == "vip" ? "PREMIUM VIP" : "ANNUAL MEMBERSHIP"), Localization.T("Activate membership"), Localization.T("Your next year. A little happier."), Localization.T("Your TORTERIX account connects your membership to you. Verify your email, then choose your subscription in secure checkout."), purchaseTier == "vip" ? vipIntroductory ? "US$65" : "US$99" : "US$45", Localization.T(purchaseTier == "vip" && vipIntroductory ? "FIRST YEAR" : "PER YEAR"), "#287FA6", "#EFF7FC", null, false, "") : look);
+        pass.Child = Host.MembershipPass(purchasing && !look.SignedIn ? new MembershipLook("purchase", Localization.T(purchaseTier == "vip" ? "PREMIUM VIP" : "ANNUAL MEMBERSHIP"), Localization.T("Activate membership"), Localization.T("Your next year. A little happier."), Localization.T("Your TORTERIX account connects your membership to you. Verify your email, then choose your subscription in secure checkout."), purchaseTier == "vip" ? vipIntroductory ? "US$65" : "US$99" : "US$45", Localization.T(purchaseTier == "vip" && vipIntroductory ? "FIRST YEAR" : "PER YEAR"), "#287FA6", "#EFF7FC", null, false, "") : look);
         var signedIn = look.SignedIn;
         var licensed = look.Mode == "licensed";
         // Licensed and verify modes need only the short layout; the height is still capped by
@@ -43,7 +45,7 @@ public sealed partial class MainWindow : Window
         if (look.Mode == "expired" && !signedIn) accountExpander.IsExpanded = true;
         // Billing management appears only for signed-in accounts with some billing status, or in
         // the licensed design preview.
-        billing.IsVisible = client?.SignedIn == true && client.State.BillingStatus != "none" || membershipDesignPreview?.Mode == "licensed";
+        billing.IsVisible = client?.SignedIn == true && client.State.BillingStatus != "none" || Host.membershipDesignPreview?.Mode == "licensed";
         accountHelp.Text = purchasing
             ? Localization.T("1. Verify your email.  2. Continue to secure checkout.\nUse an email you can open. We’ll create your TORTERIX account if needed. You don’t need an existing licence. No charge until checkout.") + "\n" + Localization.T(purchaseTier == "vip" ? vipIntroductory ? "Premium VIP: US$65 first year, then US$99/year automatically until canceled." : "Premium VIP: US$99/year automatically until canceled." : "Standard: US$45/year. Character packs are separate.")
             : Localization.T("Your email. One simple sign-in code.");
@@ -58,7 +60,7 @@ public sealed partial class MainWindow : Window
         vipRegular.IsVisible = vipIntroductory;
         vipYear.Text = Localization.T(vipIntroductory ? "FIRST YEAR" : "PER YEAR");
         vipTerms.Text = Localization.T(vipIntroductory ? "US$65 first year, then US$99/year automatically until canceled. Manage renewal anytime." : "US$99/year automatically until canceled. Your signup offer has already been used. Manage renewal anytime.");
-        UpdateMembershipBadge();
+        Host.UpdateMembershipBadge();
     }
 
     async Task StartStandardPurchase()
@@ -108,7 +110,7 @@ public sealed partial class MainWindow : Window
         // subscription.
         if (client.Paid) { feedback.Text = Localization.T("Your licence is already active. No new subscription is needed."); return; }
         await PrepareMembershipClient();
-        var offer = await client.Billing(lifetime.Token);
+        var offer = await client.Billing(Host.lifetime.Token);
         if (purchaseTier == "vip")
         {
             var vip = offer.Vip;
@@ -127,8 +129,8 @@ public sealed partial class MainWindow : Window
                 return;
             }
             vipIntroductory = vip.Introductory;
-            var uri = await client.OpenBilling(false, lifetime.Token, "vip");
-            OpenMembershipBilling(uri); AwaitMembershipPayment();
+            var uri = await client.OpenBilling(false, Host.lifetime.Token, "vip");
+            Host.OpenMembershipBilling(uri); Host.AwaitMembershipPayment();
             feedback.Text = Localization.T(vipIntroductory
                 ? "Complete the US$65 first-year checkout. Renewal is US$99/year automatically until canceled. Your app and all character packs activate after verified payment."
                 : "Complete the US$99/year checkout. Your app and all character packs activate after verified payment.");
@@ -138,8 +140,8 @@ public sealed partial class MainWindow : Window
             // Standard checkout proceeds only for a ready yearly USD offer of exactly 4500 cents,
             // matching the US$45 label shown on the buttons.
             if (!offer.Ready || offer.Amount != 4500 || offer.Currency != "usd" || offer.Interval != "year") throw new InvalidOperationException(Localization.T($"Annual membership checkout is not available. You have not been charged."));
-            var uri = await client.OpenBilling(false, lifetime.Token, "standard");
-            OpenMembershipBilling(uri); AwaitMembershipPayment();
+            var uri = await client.OpenBilling(false, Host.lifetime.Token, "standard");
+            Host.OpenMembershipBilling(uri); Host.AwaitMembershipPayment();
             feedback.Text = Localization.T("Your account is ready. Complete the US$45/year checkout securely, then return here. Your licence refreshes automatically, or choose Refresh licence.");
         }
     }
@@ -148,8 +150,8 @@ public sealed partial class MainWindow : Window
     {
         // Membership is refreshed before the installation check so the feedback below reflects the
         // updated Paid state.
-        await RefreshMembership(true);
-        await CheckInstallation(true);
+        await Host.RefreshMembership(true);
+        await Host.CheckInstallation(true);
         feedback.Text = client?.Paid == true ? Localization.T("Licence activated. Your inbox is ready.") : Localization.T("TORTERIX Free is ready. You can use one mailbox for as long as you like.");
     }
 
@@ -157,19 +159,19 @@ public sealed partial class MainWindow : Window
     {
         if (client?.SignedIn != true) throw new InvalidOperationException(Localization.T("Sign in first."));
         // Opens the manage-subscription page rather than a new checkout.
-        var uri = await client.OpenBilling(true, lifetime.Token, "standard");
-        OpenMembershipBilling(uri);
+        var uri = await client.OpenBilling(true, Host.lifetime.Token, "standard");
+        Host.OpenMembershipBilling(uri);
     }
 
     async Task VerifyMembershipAccount()
     {
         if (client is null || challenge is null) throw new InvalidOperationException(Localization.T("Request your email code first."));
         // Licence transfer is never requested while purchasing, even if the box was left checked.
-        await client.VerifyCode(challenge, code.Text ?? "", !purchasing && transfer.IsChecked == true, lifetime.Token);
-        AccountIdentityChanged();
+        await client.VerifyCode(challenge, code.Text ?? "", !purchasing && transfer.IsChecked == true, Host.lifetime.Token);
+        Host.AccountIdentityChanged();
         feedback.Text = client.Paid ? Localization.T("Your licence is active.") : Localization.T("Account verified. Subscribe below, or refresh if you already paid.");
-        ObserveMembershipActivation();
-        await CheckInstallation(true);
+        Host.ObserveMembershipActivation();
+        await Host.CheckInstallation(true);
         // After verifying in the purchase flow, continue straight to checkout; otherwise just
         // prepare the client.
         if (purchasing) await CheckoutSignedInMember(); else await PrepareMembershipClient();
@@ -180,8 +182,8 @@ public sealed partial class MainWindow : Window
         if (client is null) throw new InvalidOperationException(Localization.T("Membership is not configured."));
         // The request is started before AccountIdentityChanged runs and awaited after, so
         // identity-dependent state resets while the code is in flight.
-        var request = client.RequestCode(email.Text ?? "", lifetime.Token);
-        AccountIdentityChanged();
+        var request = client.RequestCode(email.Text ?? "", Host.lifetime.Token);
+        Host.AccountIdentityChanged();
         challenge = await request;
         feedback.Text = purchasing ? Localization.T("Check your email for the TORTERIX code. Enter it below to continue to secure checkout.") : Localization.T("Check your email for the TORTERIX code. No password is needed.");
     }
@@ -205,13 +207,23 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Rewarded claims show a VIP celebration expiring one year from now, computed locally.
     /// </summary>
-    void ClaimRewarded() => ShowActivationCelebration(new ActivationNotice("vip", DateTimeOffset.Now.AddYears(1).ToUnixTimeMilliseconds(), false), true);
+    void ClaimRewarded() => Host.ShowActivationCelebration(new ActivationNotice("vip", DateTimeOffset.Now.AddYears(1).ToUnixTimeMilliseconds(), false), true);
     void CloseMembership() => dialog.Close();
     void CancelAccountRequest() { if (!busy) AccountMenu(); }
     /// <summary>
     /// Drops dialog references when it closes so later updates do not touch a closed window.
     /// </summary>
-    void ClearMemberDialog(object? sender, EventArgs e) { membershipChanged = null; membershipDialog = null; }
+    void ClearMemberDialog(object? sender, EventArgs e) { Host.membershipChanged = null; Host.membershipDialog = null; }
+    /// <summary>
+    /// Brings the verified client's licence up to date and shows the signed-in state in the
+    /// dialog.
+    /// </summary>
+    async Task PrepareMembershipClient()
+    {
+        await Host.RefreshMembership(true);
+        AccountMenu();
+    }
+    }
 
     List<string> checks = new();
     int networkAttempts;
