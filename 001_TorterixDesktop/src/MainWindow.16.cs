@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
                 Dictionary<string, string> query = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
                     .GroupBy(p => Uri.UnescapeDataString(p[0]), StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.Last().Length > 1 ? Uri.UnescapeDataString(g.Last()[1]) : "", StringComparer.OrdinalIgnoreCase);
-                Compose(false, draft: new Draft(Guid.NewGuid().ToString("N"), defaultAccount.Id, Uri.UnescapeDataString(value[7..].Split('?', 2)[0]), query.GetValueOrDefault("subject") ?? "", query.GetValueOrDefault("body") ?? "", []) { Cc = query.GetValueOrDefault("cc") ?? "", Bcc = query.GetValueOrDefault("bcc") ?? "" });
+                Compose(false, saved: new Draft(Guid.NewGuid().ToString("N"), defaultAccount.Id, Uri.UnescapeDataString(value[7..].Split('?', 2)[0]), query.GetValueOrDefault("subject") ?? "", query.GetValueOrDefault("body") ?? "", []) { Cc = query.GetValueOrDefault("cc") ?? "", Bcc = query.GetValueOrDefault("bcc") ?? "" });
             }
         }
     }

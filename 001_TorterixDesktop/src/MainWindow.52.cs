@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
             Check(saved.Body.Contains("TORTERIX Mac draft"), "Shared composer saves an editable Unicode draft");
             await NativeQa.Capture(composer, profile, "mac-composer");
             composer.Close();
-            Compose(draft: saved);
+            Compose(saved: saved);
             await Task.Delay(350);
             composer = OwnedWindows.Last(); body = composer.GetVisualDescendants().OfType<LetterTextBox>().Single();
             Check(body.Text?.Contains("TORTERIX Mac draft") == true, "Draft reopens in the same shared native composer");

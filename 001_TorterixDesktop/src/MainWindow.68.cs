@@ -12,13 +12,11 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class ps
-    {
         internal async Task QaOpenMenu(MenuItem item, string title)
         {
             // Snapshot of the windows owned before the click, so the new dialog is found as the
             // difference rather than by position.
-            Window[] before = gcm.OwnedWindows.ToArray();
+            Window[] before = OwnedWindows.ToArray();
             item.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
             Window? dialog = null;
             // Polls up to 100 times at 40 ms, about four seconds, because the dialog may open
@@ -26,15 +24,14 @@ public sealed partial class MainWindow : Window
             for (int attempt = 0; attempt < 100 && dialog is null; attempt++)
             {
                 await Task.Delay(40);
-                dialog = gcm.OwnedWindows.Except(before).LastOrDefault();
+                dialog = OwnedWindows.Except(before).LastOrDefault();
             }
             // The title is compared against the localized string, so the check holds in any UI
             // language.
-            gcn(dialog is not null && dialog.Title == Localization.T(title), "Menu command opens " + title);
+            Expect(dialog is not null && dialog.Title == Localization.T(title), "Menu command opens " + title);
             dialog?.Close();
             await Task.Delay(100);
         }
-    }
 
     private sealed class ReaderTools
     {

@@ -22,9 +22,10 @@ public sealed partial class MainWindow : Window
 {
     /// <summary>
     /// Opens the rule editor; a null existing creates a new rule, otherwise the saved rule with the
-    /// same Id is replaced and keeps its Id and Enabled state.
+    /// same Id is replaced and keeps its Id and Enabled state. The editor is owned by the rules
+    /// dialog, whose list render redraws after a save.
     /// </summary>
-    private async Task SaveRule(MailRule? existing)
+    private async Task SaveRule(MailRule? existing, Window dialog, Action render)
     {
         var editor = Dialog(Localization.T("Message rule"), 510, 580, true);
         var name = Ui.Input(Localization.T("Rule name"), existing?.Name ?? "");
@@ -97,7 +98,7 @@ public sealed partial class MainWindow : Window
             var updated = store.Rules; updated.RemoveAll(r => r.Id == existing?.Id);
             // Non-move actions store an empty destination when no folder is selected.
             updated.Add(new MailRule(existing?.Id ?? Guid.NewGuid().ToString("N"), name.Text, field.SelectedItem as string ?? "subject", exact ?? contains.Text, action.SelectedItem as string ?? "read", (destination.SelectedItem as MailFolder)?.Path ?? "", existing?.Enabled ?? true) { AccountId = ruleAccount?.Id ?? "" });
-            store.Rules = updated; editor.Close(); RenderAppearance();
+            store.Rules = updated; editor.Close(); render();
         })) };
         await editor.ShowDialog(dialog);
     }

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Windows.ApplicationModel.DataTransfer;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -91,7 +90,7 @@ public sealed partial class MainWindow
             accountPicker.SelectedItem = work;
             // The window size is set after the first load, so the capture below uses the larger
             // layout no matter what size the window started at.
-            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count == 1);
+            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count == 1);
             Width = 1380;
             Height = 940;
             // Several passes catch a selection that is lost only on a later refresh, for example
@@ -112,7 +111,7 @@ public sealed partial class MainWindow
             Check(store.Settings.MailboxAccountId == work.Id,
                 "A temporary empty ComboBox selection cannot overwrite the saved mailbox");
             ShowWorkspace();
-            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count == 1);
+            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count == 1);
             Compose();
             await Task.Delay(150);
             var composer = OwnedWindows.Last();
@@ -147,7 +146,7 @@ public sealed partial class MainWindow
             accountPicker.SelectedItem = allAccountsChoice;
             // At least six columns are awaited because the combined view adds a column; two rows
             // means both accounts' Inboxes are merged.
-            await WaitForQa(() => table.Columns.Count >= 6 && rows.Count == 2);
+            await WaitUntil(() => table.Columns.Count >= 6 && rows.Count == 2);
             table.SelectedItem = rows.Single(row => row.Id == "2");
             Compose();
             await Task.Delay(120);
@@ -163,7 +162,7 @@ public sealed partial class MainWindow
             // The picker is set to home on purpose: a reopened draft must keep its own work sender
             // and must not take the open mailbox.
             accountPicker.SelectedItem = home;
-            Compose(draft: oldDraft);
+            Compose(saved: oldDraft);
             await Task.Delay(120);
             composer = OwnedWindows.Last();
             document = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
@@ -176,7 +175,7 @@ public sealed partial class MainWindow
             composer.Close();
 
             accountPicker.SelectedItem = work;
-            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count >= 1);
+            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count >= 1);
             table.SelectedItem = rows[0];
             Compose(reply: true);
             await Task.Delay(120);
@@ -239,7 +238,7 @@ public sealed partial class MainWindow
             // Reopen the actual saved working Percy design. Opening a draft must
             // preserve its words and its generic paper artwork.
             composer.Close();
-            Compose(draft: movingDraft);
+            Compose(saved: movingDraft);
             await Task.Delay(160);
             composer = OwnedWindows.Last();
             document = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
@@ -286,7 +285,7 @@ public sealed partial class MainWindow
             // A composer opened with a card and no typed text takes the card's subject and
             // greeting; the next step checks that switching cards replaces them only while they
             // are still unedited.
-            Compose(card: creativeLibrary.Find("Ecards", "All", "").Single(c => c.Id == "birthday-card"));
+            Compose(creative: creativeLibrary.Find("Ecards", "All", "").Single(c => c.Id == "birthday-card"));
             await Task.Delay(160);
             composer = OwnedWindows.Last();
             Check(composer.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "Type your letter…").Text ==
