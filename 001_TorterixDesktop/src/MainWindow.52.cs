@@ -14,6 +14,7 @@ using System.Data;
 using System.Net.Mail;
 using System.Runtime.InteropServices;
 using System.Text;
+using MailFolder = Torterix.Core.MailFolder;
 
 namespace Torterix.Desktop;
 
@@ -76,21 +77,23 @@ public sealed partial class MainWindow : Window
             var signatures = QaSignatures(); await Task.Delay(300);
             var manager = OwnedWindows.Last();
             var rich = manager.GetVisualDescendants().OfType<SignatureRichEditor>().Single();
-            await WaitFor(() => rich.NativeReady, "AppKit rich editor is hosted in the real signature window");
+            var fonts = new NativeFontQa { checks = checks, window = this };
+            var probe = new SignatureFontProbe { rich = rich, qa = fonts };
+            await fonts.WaitFor(probe.IsReady, "AppKit rich editor is hosted in the real signature window");
 
             // Without the bundled reference fonts, the platform fallback face is expected instead
             // of the Windows default.
             var referenceFace = MacReferenceFonts.Available ? "Segoe UI" : "Helvetica Neue";
             rich.LoadText("Mac default signature");
-            Check(PlainDefaults(referenceFace, 14), "Plain native signature text uses the Windows Segoe UI 14 default");
+            Check(probe.HasFont(referenceFace, 14), "Plain native signature text uses the Windows Segoe UI 14 default");
             rich.LoadHtml("<p>Mac default HTML</p>");
-            Check(PlainDefaults(referenceFace, 14), "Unstyled signature HTML inherits the Windows typeface and size");
+            Check(probe.HasFont(referenceFace, 14), "Unstyled signature HTML inherits the Windows typeface and size");
             rich.LoadHtml("<p style='font-family:Georgia;font-size:18px'>Preserved writing size</p>");
-            Check(PlainDefaults("Georgia", 18), "HTML pixels retain their actual Windows writing size in AppKit");
+            Check(probe.HasFont("Georgia", 18), "HTML pixels retain their actual Windows writing size in AppKit");
             // Repeated load-then-export cycles reveal rounding drift; 18px must still read back as
             // 18 after three passes.
             for (var i = 0; i < 3; i++) rich.LoadHtml(rich.Html);
-            Check(PlainDefaults("Georgia", 18), "Three real native HTML save/reopen cycles retain the exact font size");
+            Check(probe.HasFont("Georgia", 18), "Three real native HTML save/reopen cycles retain the exact font size");
 
             var nativeFontFiles = new Dictionary<string, (string Plain, string Rich)>
             {
@@ -114,7 +117,7 @@ public sealed partial class MainWindow : Window
                 using var plainProfile = System.Text.Json.JsonDocument.Parse(rich.NativeFont);
                 // With reference fonts, the resolved face must come from the bundled folder and
                 // match the expected file name, not a similarly named system font.
-                Check(PlainDefaults(name, 16) && (!referenceFonts
+                Check(probe.HasFont(name, 16) && (!referenceFonts
                     || plainProfile.RootElement.GetProperty("source").GetString()!.Contains("/reference-fonts/")
                     && Path.GetFileName(plainProfile.RootElement.GetProperty("source").GetString()!)
                         .Equals(nativeFontFiles[name].Plain, StringComparison.OrdinalIgnoreCase)),
@@ -128,7 +131,7 @@ public sealed partial class MainWindow : Window
                 File.WriteAllText(Path.Combine(profile, "native-font-roundtrip.html"), html);
                 rich.LoadHtml(html); // Explicit real AppKit → HTML → AppKit cycle.
                 using var richProfile = System.Text.Json.JsonDocument.Parse(rich.NativeFont);
-                Check(PlainDefaults(name, 16) && richProfile.RootElement.GetProperty("bold").GetBoolean()
+                Check(probe.HasFont(name, 16) && richProfile.RootElement.GetProperty("bold").GetBoolean()
                     && richProfile.RootElement.GetProperty("italic").GetBoolean() && rich.PlainText == "Native writing face"
                     && (!referenceFonts || Path.GetFileName(richProfile.RootElement.GetProperty("source").GetString()!)
                         .Equals(nativeFontFiles[name].Rich, StringComparison.OrdinalIgnoreCase)),
@@ -207,7 +210,7 @@ public sealed partial class MainWindow : Window
                 {
                     settings.Sound = true; settings.Typewriter = true; settings.Volume = 65; settings.TypingVolume = 45;
                     store.Settings = settings;
-                    using var player = WindowsAudio.Play(MediaPath(notificationSounds.First(s => s.Id == "kiss-sparkle").File), 65, looped: false);
+                    using var player = WindowsAudio.Play(MediaPath(notificationSounds.First(s => s.Id == "kiss-sparkle").File), 65);
                     await Task.Delay(2500);
                 }
                 Title = "TORTERIX — isolated Mac development test";
