@@ -442,8 +442,8 @@ public sealed partial class MainWindow : Window
         TextBlock result = Ui.Text("", 12, Ui.Muted);
         result.TextWrapping = TextWrapping.Wrap;
         StackPanel buttons = new() { Spacing = 10 };
-        Button create = Ui.Button(Localization.T("Create complete backup…"), () => _ = CreateBackup(dialog!, password!, confirm!, result!));
-        Button restore = Ui.Button(Localization.T("Review a backup to restore…"), () => _ = RestoreBackup(dialog), false);
+        Button create = Ui.Button(Localization.T("Create complete backup…"), () => _ = CreateBackup(dialog!, password!, confirm!, result!, buttons));
+        Button restore = Ui.Button(Localization.T("Review a backup to restore…"), () => _ = RestoreBackup(dialog, password, result, buttons), false);
         buttons.Children.Add(create);
         buttons.Children.Add(restore);
         dialog.Content = new ScrollViewer { Content = Ui.Column(Ui.Text(Localization.T("Your mail, ready to move."), 25),

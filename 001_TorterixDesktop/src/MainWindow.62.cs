@@ -18,7 +18,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private async void Backup(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async Task CreateBackup(Window dialog, TextBox password, TextBox confirm, TextBlock result, Panel buttons)
     {
         if (!HasSubscriptionFeatures) { await OfferUpgrade("Backup and restore"); return; }
         if (password.Text != confirm.Text) { result.Text = Localization.T("Backup passwords do not match."); return; }
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
         finally { buttons.IsEnabled = true; operation.Release(); }
     }
 
-    private async void RestoreBackup(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async Task RestoreBackup(Window dialog, TextBox password, TextBlock result, Panel buttons)
     {
         if (!HasSubscriptionFeatures) { await OfferUpgrade("Backup and restore"); return; }
         var path = await Ui.File(dialog, false, Localization.T("Open complete backup"), "torterixbackup");

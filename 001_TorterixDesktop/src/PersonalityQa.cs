@@ -40,7 +40,7 @@ internal static class PersonalityQa
         message.From.Add(new MailboxAddress("Morgan Bell", "morgan@example.invalid"));
         message.To.Add(MailboxAddress.Parse(account.Email));
         using var raw = new MemoryStream(); message.WriteTo(raw);
-        store.SaveMessage(account, "INBOX", 1u, "1", message, raw.ToArray(), true);
+        store.SaveMessage(account, "INBOX", 1u, "1", message, raw.ToArray(), true, false);
         // Fixed delays let the window reload and render before its visual tree is queried; if they
         // are too short, the lookups that follow find nothing or find stale controls.
         owner.QaReload(); await Task.Delay(250); owner.QaSelectFirst(); await Task.Delay(250);
