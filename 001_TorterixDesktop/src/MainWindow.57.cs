@@ -13,7 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using WindowsAudio;
+using static Torterix.Desktop.WindowsAudio;
 using Torterix.Core;
 using MimeKit;
 
@@ -23,6 +23,12 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class DesignQaScope
     {
+        public MainWindow window;
+        public Window studio;
+        public StationeryPack pack;
+        public string exported;
+        public Window composer;
+
         internal bool StudioDialogOpened()
         {
             return studio.OwnedWindows.Any();
@@ -47,7 +53,7 @@ public sealed partial class MainWindow : Window
         {
             // A pack counts as installed once there are exactly two custom stationery entries and
             // the studio has no dialogs open.
-            return ejm.session.store.Settings.CustomStationery.Count == 2 && !studio.OwnedWindows.Any();
+            return window.store.Settings.CustomStationery.Count == 2 && !studio.OwnedWindows.Any();
         }
 
         internal bool FromPack(StationeryTemplate d)
@@ -225,10 +231,10 @@ public sealed partial class MainWindow : Window
 
         internal List<MailAccount> SenderChoices(MailAccount current)
         {
-            var choice = new SenderChoice();
-            choice.compose = this;
+            var choice = new AccountFilter();
+            choice.session = this;
             choice.current = current;
-            return owner.accounts.Where(choice.Includes).ToList();
+            return owner.accounts.Where(choice.Offers).ToList();
         }
 
         internal void RefreshSenders()
@@ -501,8 +507,8 @@ public sealed partial class MainWindow : Window
             if (index < 0 || index >= greetings.Count) return;
             foreach (var character in greetings[index])
             {
-                var row = new GreetingRow();
-                row.compose = this;
+                var row = new GreetingActions();
+                row.session = this;
                 // Only the first sound of each character is offered, so every character is
                 // expected to have at least one sound.
                 var sound = character.Sounds[0];
@@ -572,7 +578,7 @@ public sealed partial class MainWindow : Window
             foreach (var path in attachments.ToList())
             {
                 var removal = new AttachmentRemoval();
-                removal.compose = this;
+                removal.session = this;
                 removal.path = path;
                 var button = Ui.Button("", removal.Remove, false);
                 var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };

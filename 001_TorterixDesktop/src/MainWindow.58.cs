@@ -23,7 +23,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-	private sealed partial class ComposeSession
+	private sealed partial class ComposeScope
 	{
 		/// <summary>
 		/// Rebuilt on every open so signatures added or renamed elsewhere appear; the fixed Remove
@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
 		internal void BuildSignatureMenu()
 		{
 			signatureMenu.Items.Clear();
-			foreach (var choice in elv.settings.Signatures)
+			foreach (var choice in owner.settings.Signatures)
 			{
 				var item = new MenuItem { Header = choice.Name };
 				item.Click += (_, _) => ApplySignature(choice);
@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
 
 		internal void ManageSignatures(object? source, RoutedEventArgs e)
 		{
-			elv.SignaturesDialog(dialog, (sender.SelectedItem as MailAccount ?? account).Id, ApplySignature);
+			owner.SignaturesDialog(dialog, (sender.SelectedItem as MailAccount ?? account).Id, ApplySignature);
 		}
 
 		internal void SignatureMenuOpening(object? source, CancelEventArgs e)
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
 				{
 					// Permission is only asked when starting a real recording; a QA recorder
 					// factory skips the prompt entirely.
-					if (recorder is null && elv.recorderForQa is null)
+					if (recorder is null && owner.recorderForQa is null)
 					{
 						// Disabled during the permission prompt so a second click cannot start a
 						// parallel request; the outer finally always re-enables it, including on
@@ -93,15 +93,15 @@ public sealed partial class MainWindow : Window
 					// The first await may resume after the window closed, the app began quiescing
 					// or the profile changed; bail out so a recorder is never started for a stale
 					// session.
-					if (!dialog.IsVisible || elv.quiescing || generation != elv.profileGeneration)
+					if (!dialog.IsVisible || owner.quiescing || generation != owner.profileGeneration)
 					{
 						return;
 					}
 
 					if (recorder is null)
 					{
-						recorder = Program.IsQa && elv.recorderForQa is not null ? elv.recorderForQa() : new VoiceRecorder();
-						record.Content = elv.ToolContent(Localization.T("Stop recording"), "stop", true);
+						recorder = Program.IsQa && owner.recorderForQa is not null ? owner.recorderForQa() : new VoiceRecorder();
+						record.Content = owner.ToolContent(Localization.T("Stop recording"), "stop", true);
 						info.Text = Localization.T("Recording (maximum 60 seconds)…");
 						limit.Start();
 					}
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
 					limit.Stop();
 					recorder?.Dispose();
 					recorder = null;
-					record.Content = elv.ToolContent(Localization.T("Voice note"), "mic", true);
+					record.Content = owner.ToolContent(Localization.T("Voice note"), "mic", true);
 					info.Text = exception.Message;
 				}
 			}
@@ -151,18 +151,18 @@ public sealed partial class MainWindow : Window
 
 		internal void OpenAnimations()
 		{
-			elv.OpenCreativeLibrary("Animations", dialog, InsertCreative);
+			owner.OpenCreativeLibrary("Animations", dialog, ApplyCreative);
 		}
 
 		internal void Preview()
 		{
-			SyncDraft();
+			CaptureDraft();
 			try
 			{
 				// The preview is composed addressed only to the sender's own address with Cc and
 				// Bcc blank, so the real recipients are not part of the preview message.
-				var message = MailEngine.Compose(sender.SelectedItem as MailAccount ?? account, draft with { To = account.Email, Cc = "", Bcc = "" }, elv.catalog.Html(draft));
-				var preview = elv.Dialog(Localization.T("Your letter — preview"), 760, 760, false);
+				var message = MailEngine.Compose(sender.SelectedItem as MailAccount ?? account, draft with { To = account.Email, Cc = "", Bcc = "" }, owner.catalog.Html(draft));
+				var preview = owner.Dialog(Localization.T("Your letter — preview"), 760, 760, false);
 				var view = new NativeHtmlView(message, null, null, false, null, null);
 				preview.Content = new ScrollViewer { Content = view };
 				// The HTML view is disposed with its preview window, not with the letter dialog.
@@ -177,12 +177,7 @@ public sealed partial class MainWindow : Window
 
 		internal void OpenSendEffects()
 		{
-			elv.Options("Send effects");
-		}
-
-		internal void SaveNow()
-		{
-			SaveDraft(false);
+			owner.Options("Send effects");
 		}
 
 		internal void AutosaveTick(object? source, EventArgs e)
@@ -201,23 +196,23 @@ public sealed partial class MainWindow : Window
 			limit.Stop();
 			recorder?.Dispose();
 			greetingPlayback?.Dispose();
-			elv.draftFlushers.Remove(dialog);
-			elv.draftEditors.Remove(draft.Id);
-			elv.creativeSessions.Remove(dialog);
-			elv.customStationerySessions.Remove(dialog);
+			owner.draftFlushers.Remove(dialog);
+			owner.draftEditors.Remove(draft.Id);
+			owner.creativeSessions.Remove(dialog);
+			owner.customStationerySessions.Remove(dialog);
 			document.Dispose();
 			// Each shelf is unregistered from the window before disposal so nothing shared still
 			// reaches a disposed shelf.
 			foreach (var shelf in shelves)
 			{
-				elv.stationeryShelves.Remove(shelf);
+				owner.stationeryShelves.Remove(shelf);
 				shelf.Dispose();
 			}
 
-			elv.RefreshDraftCounts();
-			if (elv.LocalMailboxSelected)
+			owner.RefreshDraftCounts();
+			if (owner.LocalMailboxSelected)
 			{
-				elv.ReloadRows();
+				owner.ReloadRows();
 			}
 		}
 
@@ -227,7 +222,7 @@ public sealed partial class MainWindow : Window
 			{
 				// Closing is cancelled if the draft cannot be flushed, so the error stays visible
 				// in the open window instead of the letter being lost.
-				FlushDraft();
+				FinishSaving();
 			}
 			catch (Exception exception)
 			{
@@ -250,7 +245,7 @@ public sealed partial class MainWindow : Window
 	private sealed class ReplyFilter
 	{
 		public HashSet<string> replyAddresses;
-		public ComposeSession session;
+		public ComposeScope session;
 
 		internal bool IsOtherRecipient(MailboxAddress address)
 		{
@@ -264,20 +259,20 @@ public sealed partial class MainWindow : Window
 	private sealed class AccountFilter
 	{
 		public MailAccount current;
-		public ComposeSession session;
+		public ComposeScope session;
 
 		internal bool Offers(MailAccount candidate)
 		{
 			// Local-only accounts are never offered; the current account stays listed even when
 			// its mailbox is offline.
-			return !candidate.LocalOnly && (candidate.Id == current.Id || session.elv.MailboxOnline(candidate.Id));
+			return !candidate.LocalOnly && (candidate.Id == current.Id || session.owner.MailboxOnline(candidate.Id));
 		}
 	}
 
 	private sealed class GreetingActions
 	{
 		public string path;
-		public ComposeSession session;
+		public ComposeScope session;
 
 		internal void Play()
 		{
@@ -286,7 +281,7 @@ public sealed partial class MainWindow : Window
 				// Any greeting already playing is disposed first so only one playback runs at a
 				// time.
 				session.greetingPlayback?.Dispose();
-				session.greetingPlayback = WindowsAudio.Play(path, session.elv.settings.Volume, Program.IsQa);
+				session.greetingPlayback = WindowsAudio.Play(path, session.owner.settings.Volume, Program.IsQa);
 			}
 			catch (Exception exception)
 			{
@@ -302,7 +297,7 @@ public sealed partial class MainWindow : Window
 				session.attachments.Add(path);
 			}
 
-			session.ShowAttachments();
+			session.RefreshAttachments();
 			session.SaveDraft(false);
 		}
 	}
@@ -310,12 +305,12 @@ public sealed partial class MainWindow : Window
 	private sealed class AttachmentRemoval
 	{
 		public string path;
-		public ComposeSession session;
+		public ComposeScope session;
 
 		internal void Remove()
 		{
 			session.attachments.Remove(path);
-			session.ShowAttachments();
+			session.RefreshAttachments();
 			session.SaveDraft(false);
 		}
 	}
@@ -398,7 +393,7 @@ public sealed partial class MainWindow : Window
 			// Text is offered alongside the bitmap so the check proves the image wins over a
 			// pasted file name.
 			item.SetText("filename that should not replace an image");
-			return Task.FromResult<IAsyncDataTransfer>(WrapTransfer(item));
+			return Task.FromResult<IAsyncDataTransfer>(FileTransfer(item));
 		}
 
 		internal bool HasOneIllustration()
@@ -518,17 +513,17 @@ public sealed partial class MainWindow : Window
 
 		internal void PickTextColor()
 		{
-			PickColor(false);
+			Colour(false);
 		}
 
 		internal void PickHighlight()
 		{
-			PickColor(true);
+			Colour(true);
 		}
 
 		internal void OpenLink()
 		{
-			InsertLink();
+			AddLink();
 		}
 
 		internal void ClearFormatting()
@@ -630,7 +625,7 @@ public sealed partial class MainWindow : Window
 		{
 			if (e.Key == Key.K && Ui.Command(e.KeyModifiers, false) && document.IsKeyboardFocusWithin)
 			{
-				InsertLink();
+				AddLink();
 				e.Handled = true;
 			}
 		}

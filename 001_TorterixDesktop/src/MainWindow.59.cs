@@ -15,6 +15,8 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
+    private sealed partial class FormattingBar
+    {
     private void Format(string key)
     {
         document.Format(key, null);
@@ -22,7 +24,7 @@ public sealed partial class MainWindow : Window
 
     private async void Colour(bool highlight)
     {
-        var prompt = Dialog(Localization.T(highlight ? "Highlight colour" : "Text colour"), 430, 450, false);
+        var prompt = window.Dialog(Localization.T(highlight ? "Highlight colour" : "Text colour"), 430, 450, false);
         var error = Ui.Text("", 11, Brushes.Firebrick);
         var current = highlight ? document.CurrentStyle.Highlight : document.CurrentStyle.Ink;
         // The starting value is the current style's colour when it parses, otherwise a default for
@@ -70,7 +72,7 @@ public sealed partial class MainWindow : Window
 
     private async void AddLink()
     {
-        var prompt = Dialog(Localization.T("Add a hyperlink"), 500, 400, false);
+        var prompt = window.Dialog(Localization.T("Add a hyperlink"), 500, 400, false);
         var label = Ui.Input(Localization.T("Text to display"), document.SelectedText, false);
         var address = Ui.Input("https://example.com", document.CurrentStyle.Link ?? "", false);
         var error = Ui.Text("", 11, Brushes.Firebrick);
@@ -92,6 +94,7 @@ public sealed partial class MainWindow : Window
             error, actions);
         await prompt.ShowDialog(owner);
         document.FocusSelection();
+    }
     }
 
     private sealed class QaChecks
@@ -156,15 +159,15 @@ public sealed partial class MainWindow : Window
 
         internal void Open(Uri uri) => opened = uri;
 
-        internal bool OrderLoaded() => Flatten(dialog).Contains("Being designed");
+        internal bool OrderLoaded() => Texts(dialog).Contains("Being designed");
 
         internal bool LinkOpened() => opened != null;
 
-        internal bool NoteShown() => Flatten(dialog).Contains(order.Note);
+        internal bool NoteShown() => Texts(dialog).Contains(order.Note);
 
         internal void CountDownload() => downloads++;
 
-        internal bool DownloadCompleted() => Flatten(dialog).Contains("Your collection is ready");
+        internal bool DownloadCompleted() => Texts(dialog).Contains("Your collection is ready");
 
         internal bool InstallerOpened() => dialog.OwnedWindows.Any(w => w.Title == "Install company stationery");
 
@@ -274,22 +277,22 @@ public sealed partial class MainWindow : Window
 
         internal void StartSignIn()
         {
-            _ = Run(StartSignInAsync);
+            _ = Run(RequestSignIn);
         }
 
         internal void VerifyCode()
         {
-            _ = Run(VerifyCodeAsync);
+            _ = Run(VerifySignIn);
         }
 
         internal void SubmitBrief()
         {
-            _ = Run(SubmitBriefAsync);
+            _ = Run(CorporateCheckout);
         }
 
         internal void RefreshOrders()
         {
-            _ = Run(RefreshOrdersAsync);
+            _ = Run(RefreshCorporateDesign);
         }
 
         internal void OpenLetters()
@@ -329,7 +332,7 @@ public sealed partial class MainWindow : Window
         {
             // Refresh orders only when the dialog is really active, signed in, online and idle.
             // Run would reject a busy call anyway, but this skips its status changes.
-            if (SignedIn() && !busy && dialog.IsActive && !main.settings.Offline) _ = Run(RefreshOrdersAsync);
+            if (SignedIn() && !busy && dialog.IsActive && !main.settings.Offline) _ = Run(RefreshCorporateDesign);
         }
 
         /// <summary>
@@ -343,5 +346,18 @@ public sealed partial class MainWindow : Window
             main.corporateDialog = null;
             example?.Dispose();
         }
+    }
+}
+
+internal static class PanelExtensions
+{
+    /// <summary>
+    /// Adds the children in order and returns the panel, so a dialog's content can be built in one
+    /// expression.
+    /// </summary>
+    public static T Add<T>(this T panel, params Control[] children) where T : Panel
+    {
+        foreach (var child in children) panel.Children.Add(child);
+        return panel;
     }
 }
