@@ -21,6 +21,13 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class LocalMailboxQaContext
     {
+        public MainWindow Owner;
+        public MailAccount jamie;
+        public Draft draft;
+        public Func<LocalMailEntry, bool>? AccountDraftFilter;
+
+        internal List<LocalMailEntry> LocalMailRows() => this.Owner.localMailTable?.ItemsSource?.Cast<LocalMailEntry>().ToList() ?? new List<LocalMailEntry>();
+
         internal bool HasHtmlImages()
         {
             return this.Owner.htmlView is not null && this.Owner.htmlView.GetVisualDescendants().OfType<Image>().Any();
@@ -28,7 +35,7 @@ public sealed partial class MainWindow : Window
 
         internal bool HasThreeEntries()
         {
-            return this.frv().Count == 3;
+            return this.LocalMailRows().Count == 3;
         }
 
         internal bool MatchesDraftId(LocalMailEntry r)
@@ -38,12 +45,12 @@ public sealed partial class MainWindow : Window
 
         internal bool ShowsBirthdayOnly()
         {
-            return this.frv().Count == 1 && this.frv()[0].Id == "birthday";
+            return this.LocalMailRows().Count == 1 && this.LocalMailRows()[0].Id == "birthday";
         }
 
         internal bool HasThreeEntriesInList()
         {
-            return this.frv().Count == 3;
+            return this.LocalMailRows().Count == 3;
         }
 
         internal bool IsSameDraftEntry(LocalMailEntry r)
@@ -68,17 +75,17 @@ public sealed partial class MainWindow : Window
 
         internal bool HasThreeEntriesShown()
         {
-            return this.frv().Count == 3;
+            return this.LocalMailRows().Count == 3;
         }
 
         internal bool TwoEntriesWithoutBlankDraft()
         {
-            return this.frv().Count == 2 && !this.Owner.store.Drafts().Any(d => d.Id == "blank");
+            return this.LocalMailRows().Count == 2 && !this.Owner.store.Drafts().Any(d => d.Id == "blank");
         }
 
         internal bool TwoOutgoingNotSent()
         {
-            return this.frv().Count == 2 && this.frv().All(r => r.Kind == "outgoing" && r.Id != "queue-sent");
+            return this.LocalMailRows().Count == 2 && this.LocalMailRows().All(r => r.Kind == "outgoing" && r.Id != "queue-sent");
         }
 
         internal bool HasReturnToDraftsButton()
@@ -90,7 +97,7 @@ public sealed partial class MainWindow : Window
         internal bool SingleCancelledQueue()
         {
             // A missing queue-1 gives a null Status and the check fails.
-            return this.frv().Count == 1 && this.Owner.store.GetOutgoing("queue-1")?.Status == "cancelled";
+            return this.LocalMailRows().Count == 1 && this.Owner.store.GetOutgoing("queue-1")?.Status == "cancelled";
         }
 
         internal bool IsOtherDraftSameSubject(Draft d)
@@ -105,14 +112,14 @@ public sealed partial class MainWindow : Window
 
         internal bool TwoWithQueueSent()
         {
-            return this.frv().Count == 2 && this.frv().Any(r => r.Id == "queue-sent");
+            return this.LocalMailRows().Count == 2 && this.LocalMailRows().Any(r => r.Id == "queue-sent");
         }
 
         internal bool AllDraftsOfAccountPair()
         {
             // All is true for an empty list, hence the separate count check. The filter delegate
             // is created once and cached.
-            return this.frv().All(this.AccountDraftFilter ??= new Func<LocalMailEntry, bool>(this.IsAccountDraft)) && this.frv().Count == 2;
+            return this.LocalMailRows().All(this.AccountDraftFilter ??= new Func<LocalMailEntry, bool>(this.IsAccountDraft)) && this.LocalMailRows().Count == 2;
         }
 
         internal bool IsAccountDraft(LocalMailEntry r)
@@ -128,12 +135,12 @@ public sealed partial class MainWindow : Window
         internal bool AllEntriesAreDrafts()
         {
             // The Count guard stops an empty list from passing, since All is true for none.
-            return this.frv().Count > 0 && this.frv().All(r => r.Kind == "draft");
+            return this.LocalMailRows().Count > 0 && this.LocalMailRows().All(r => r.Kind == "draft");
         }
 
         internal bool QueueSentOnlyOutgoing()
         {
-            return this.frv().Any(r => r.Id == "queue-sent") && this.frv().All(r => r.Kind == "outgoing");
+            return this.LocalMailRows().Any(r => r.Id == "queue-sent") && this.LocalMailRows().All(r => r.Kind == "outgoing");
         }
 
         internal bool HtmlPreviewHasImages()
