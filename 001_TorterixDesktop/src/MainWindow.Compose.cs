@@ -180,7 +180,7 @@ public sealed partial class MainWindow
             // Switching the sender only swaps the signature while the draft still uses an
             // automatic one, so a signature the user picked by hand is kept.
             if (!draft.SignatureAutomatic || sender.SelectedItem is not MailAccount account) return;
-            Signatures.Apply(draft, Signatures.Default(owner.settings, account.Id, reply || forward), preserveHtml: true);
+            Signatures.Apply(draft, Signatures.Default(owner.settings, account.Id, reply || forward), automatic: true);
             RefreshDocument();
         }
         public IReadOnlyList<StationeryTemplate> SavedStationery() => owner.settings.CustomStationery;
@@ -229,10 +229,10 @@ public sealed partial class MainWindow
             // the buttons are being rebuilt.
             foreach (var current in attachments.ToList())
             {
-                var removal = new wl();
-                removal.gdh = this;
+                var removal = new DraftAttachment();
+                removal.compose = this;
                 removal.path = current;
-                var button = Ui.Button("", removal.gdi, false);
+                var button = Ui.Button("", removal.Remove, false);
                 var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7 };
                 content.Children.Add(new AttachmentGlyph(AttachmentTypes.Kind(removal.path, ""), 23));
                 content.Children.Add(Ui.Text(Path.GetFileName(removal.path), 12, null));
@@ -355,11 +355,11 @@ public sealed partial class MainWindow
             signatureMenu.Items.Clear();
             foreach (var signature in owner.settings.Signatures)
             {
-                var entry = new wm();
-                entry.gdj = this;
+                var entry = new DraftSignatureChoice();
+                entry.compose = this;
                 entry.choice = signature;
                 var item = new MenuItem { Header = entry.choice.Name };
-                item.Click += entry.gdk;
+                item.Click += entry.Choose;
                 signatureMenu.Items.Add(item);
             }
             var remove = new MenuItem { Header = Localization.T("Remove signature") };
@@ -464,5 +464,26 @@ public sealed partial class MainWindow
                 info.Text = error.Message;
             }
         }
+    }
+
+    private sealed class DraftAttachment
+    {
+        public DraftContent compose;
+        public string path;
+
+        internal void Remove()
+        {
+            compose.attachments.Remove(path);
+            compose.RefreshAttachments();
+            compose.Persist();
+        }
+    }
+
+    private sealed class DraftSignatureChoice
+    {
+        public DraftContent compose;
+        public EmailSignature choice;
+
+        internal void Choose(object? source, Avalonia.Interactivity.RoutedEventArgs e) => compose.InsertSignature(choice);
     }
 }
