@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
                 Dictionary<string, string> query = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
                     .GroupBy(p => Uri.UnescapeDataString(p[0]), StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.Last().Length > 1 ? Uri.UnescapeDataString(g.Last()[1]) : "", StringComparer.OrdinalIgnoreCase);
-                Compose(false, draft: new Draft(Guid.NewGuid().ToString("N"), defaultAccount.Id, Uri.UnescapeDataString(value[7..].Split('?', 2)[0]), query.GetValueOrDefault("subject") ?? "", query.GetValueOrDefault("body") ?? "", []) { Cc = query.GetValueOrDefault("cc") ?? "", Bcc = query.GetValueOrDefault("bcc") ?? "" });
+                Compose(false, saved: new Draft(Guid.NewGuid().ToString("N"), defaultAccount.Id, Uri.UnescapeDataString(value[7..].Split('?', 2)[0]), query.GetValueOrDefault("subject") ?? "", query.GetValueOrDefault("body") ?? "", []) { Cc = query.GetValueOrDefault("cc") ?? "", Bcc = query.GetValueOrDefault("bcc") ?? "" });
             }
         }
     }
@@ -442,8 +442,8 @@ public sealed partial class MainWindow : Window
         TextBlock result = Ui.Text("", 12, Ui.Muted);
         result.TextWrapping = TextWrapping.Wrap;
         StackPanel buttons = new() { Spacing = 10 };
-        Button create = Ui.Button(Localization.T("Create complete backup…"), () => _ = CreateBackup(dialog!, password!, confirm!, result!));
-        Button restore = Ui.Button(Localization.T("Review a backup to restore…"), () => _ = RestoreBackup(dialog), false);
+        Button create = Ui.Button(Localization.T("Create complete backup…"), () => _ = CreateBackup(dialog!, password!, confirm!, result!, buttons));
+        Button restore = Ui.Button(Localization.T("Review a backup to restore…"), () => _ = RestoreBackup(dialog, password, result, buttons), false);
         buttons.Children.Add(create);
         buttons.Children.Add(restore);
         dialog.Content = new ScrollViewer { Content = Ui.Column(Ui.Text(Localization.T("Your mail, ready to move."), 25),
