@@ -7,8 +7,6 @@ using Avalonia.VisualTree;
 using Torterix.Core;
 using MimeKit;
 using System.Text;
-using DataObject = System.Windows.DataObject;
-using DataFormats = System.Windows.DataFormats;
 
 namespace Torterix.Desktop;
 
@@ -97,13 +95,13 @@ internal static class EditorQa
             var html = """
 <table><tr><td><p><strong>Jamie Chen</strong><br><span style='font-family:Georgia;color:#137CB8'>Designer · Orbit Studio</span><br><a href='https://example.invalid'>Say hello</a></p></td></tr></table>
 """;
-            var paste = new DataObject(); paste.SetData(DataFormats.Html, html);
-            await rich.Paste(paste);
+            var paste = new DataTransferItem(); paste.Set(SignatureRichEditor.HtmlFormat, html);
+            await rich.Paste(MainWindow.FileTransfer(paste));
             Require(rich.Html.Contains("Jamie Chen") && rich.Html.Contains("<table") && rich.Html.Contains("font-weight:bold") && rich.Html.Contains("#137CB8") && rich.Html.Contains("https://example.invalid"),
                 "HTML clipboard paste preserves text, tables, fonts, colours and links");
-            var richPaste = new DataObject();
-            richPaste.SetData(DataFormats.Rtf, @"{\rtf1\ansi\deff0{\fonttbl{\f0 Georgia;}}\f0\fs28\b Rich signature\b0\line \i Styled text\i0\line \ul Underlined\ulnone}");
-            rich.SelectAll(); await rich.Paste(richPaste);
+            var richPaste = new DataTransferItem();
+            richPaste.Set(SignatureRichEditor.RtfFormat, Encoding.ASCII.GetBytes(@"{\rtf1\ansi\deff0{\fonttbl{\f0 Georgia;}}\f0\fs28\b Rich signature\b0\line \i Styled text\i0\line \ul Underlined\ulnone}"));
+            rich.SelectAll(); await rich.Paste(MainWindow.FileTransfer(richPaste));
             Require(rich.Html.Contains("Rich signature") && rich.Html.Contains("font-weight:bold") && rich.Html.Contains("font-style:italic") && rich.Html.Contains("text-decoration:underline"),
                 "Rich-text clipboard paste preserves bold, italic and underline");
             rich.SelectAll();
@@ -126,10 +124,10 @@ internal static class EditorQa
             Require(rich.PlainText.Contains("Zoë · 東京") && rich.Html.Contains("#137CB8") && rich.Html.Contains("font-weight:bold"),
                 "Windows HTML clipboard byte offsets, Unicode and stylesheet classes are preserved");
             // A selected RTF range containing native picture data becomes an editable HTML image.
-            var imageRtf = new DataObject();
+            var imageRtf = new DataTransferItem();
             // The RTF picture data is the PNG bytes written as hexadecimal text.
-            imageRtf.SetData(DataFormats.Rtf, @"{\rtf1\ansi Signature picture\par{\pict\pngblip " + Convert.ToHexString(image) + "}}");
-            rich.SelectAll(); await rich.Paste(imageRtf);
+            imageRtf.Set(SignatureRichEditor.RtfFormat, Encoding.ASCII.GetBytes(@"{\rtf1\ansi Signature picture\par{\pict\pngblip " + Convert.ToHexString(image) + "}}"));
+            rich.SelectAll(); await rich.Paste(MainWindow.FileTransfer(imageRtf));
             Require(rich.ImageCount == 1 && rich.Html.Contains("data:image/png;base64,"), "Rich-text clipboard pictures become offline embedded signature images");
             await File.WriteAllBytesAsync(Path.Combine(profile, "signature-logo.png"), image);
             await rich.ImportHtml("<p>Local import</p><img src='signature-logo.png' style='width:72px;height:72px'>", profile, false);

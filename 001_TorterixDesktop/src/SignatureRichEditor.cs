@@ -3,6 +3,7 @@ using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Platform;
 using System.Runtime.CompilerServices;
 using Torterix.Core;
@@ -203,6 +204,25 @@ sealed class SignatureRichEditor : NativeControlHost, IDisposable
         Ready();
         if (data.Length > 4_000_000||MacNative.torterix_editor_rtf(native, data, data.Length,1)==0) throw new InvalidDataException("The rich text could not be pasted.");
         Changed?.Invoke();
+    }
+
+    /// <summary>
+    /// Pasteboard types for HTML and rich text, so a given transfer pastes like the pasteboard.
+    /// </summary>
+    internal static readonly DataFormat<string> HtmlFormat = DataFormat.CreateStringPlatformFormat("public.html");
+    internal static readonly DataFormat<byte[]> RtfFormat = DataFormat.CreateBytesPlatformFormat("public.rtf");
+
+    /// <summary>
+    /// Pastes a given transfer in PasteClipboard's order: RTF when it holds a picture or there is
+    /// no HTML, then HTML, then plain text.
+    /// </summary>
+    public async Task Paste(IAsyncDataTransfer data)
+    {
+        var html = await data.TryGetValueAsync(HtmlFormat) ?? "";
+        var rtf = await data.TryGetValueAsync(RtfFormat) ?? [];
+        if (rtf.Length > 0 && (html.Length == 0 || System.Text.Encoding.Latin1.GetString(rtf).Contains("\\pict"))) { PasteRtf(rtf); return; }
+        if (html.Length > 0) { await ImportHtml(html, null, true); return; }
+        if (await data.TryGetTextAsync() is { Length: > 0 } text) InsertText(text);
     }
 
     public async Task PasteClipboard()
