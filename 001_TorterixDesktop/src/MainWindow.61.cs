@@ -206,4 +206,14 @@ public sealed partial class MainWindow : Window
         Grid.SetRow(buttons, 2); layout.Children.Add(buttons);
         dialog.Content = layout; await dialog.ShowDialog(this);
     }
+
+    /// <summary>
+    /// The note under the setup form: manual settings are used exactly as they are entered.
+    /// </summary>
+    private static TextBlock ManualWarning()
+    {
+        var warning = Ui.Text(Localization.T("Manual settings connect only to the servers you enter. Check them with your email provider."), 12, Ui.Muted);
+        warning.TextWrapping = TextWrapping.Wrap;
+        return warning;
+    }
 }
