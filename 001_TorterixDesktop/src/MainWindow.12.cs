@@ -159,6 +159,17 @@ public sealed partial class MainWindow : Window
         refreshDefaults = refreshComposerToolbar;
         refreshComposerToolbar();
         return panel;
+
+        // A toolbar button whose translated tip is both its tooltip and its accessible name; it is
+        // added to the given panel.
+        Button Tool(Panel parent, string text, string tip, Action action)
+        {
+            var button = Ui.Button(text, action);
+            ToolTip.SetTip(button, Core.Localization.T(tip));
+            AutomationProperties.SetName(button, Core.Localization.T(tip));
+            parent.Children.Add(button);
+            return button;
+        }
     }
     internal Task QaSignatures() => SignaturesDialog();
     internal void QaComposeDraft(Core.Draft draft) => Compose(false, false, draft);
@@ -166,6 +177,9 @@ public sealed partial class MainWindow : Window
     /// Scripted check of the corporate window. Every outcome writes corporate-ui-report.json into
     /// the profile and ends the process, with exit code 0 on success and 1 on any exception.
     /// </summary>
+    // The corporate window is open once its single-dialog slot is filled.
+    bool CorporateQaExists => corporateDialog is not null;
+
     private async Task RunCorporateQa()
     {
         var checks = new List<string>();

@@ -30,7 +30,7 @@ namespace Torterix.Desktop
         event Action? mailboxPlanChanged;
 
         bool MailboxOnline(string? id){var plan=mailboxPlan;return id==plan.FreeId||(plan.Multiple&&HasSubscriptionFeatures);}
-        bool MailboxCanReceive(MailAccount account)=>MailboxOnline(account.Id)&&AccountChecks.CanReceive(account);
+        bool MailboxCanReceive(MailAccount account)=>MailboxOnline(account.Id)&&Torterix.Core.AccountChecks.CanReceive(account);
         /// <summary>
         /// A reconnect of the current Free mailbox is allowed even when another mailbox could not
         /// be added.
@@ -148,6 +148,8 @@ namespace Torterix.Desktop
                 throw new InvalidOperationException("Use an isolated Free edition test profile.");
             var checks=new List<string>();
             void Check(bool ok,string what){if(!ok)throw new InvalidOperationException(what);checks.Add(what);}
+            // Polls at most 160 times at 25 ms, about 4 seconds, before the final check.
+            async Task SpinUntil(Func<bool> ready,string what){for(int i=0;i<160&&!ready();i++)await Task.Delay(25);Check(ready(),what);}
             var report=Path.Combine(profile,"free-edition-report.json");
             try
             {
@@ -165,12 +167,12 @@ namespace Torterix.Desktop
                 await NativeQa.Capture(first,profile,"free-guardian-upgrade");
                 await OfferUpgrade("Notifiers");
                 Check(ReferenceEquals(first,upgradeDialog),"Repeated clicks reuse the upgrade window");
-                first.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="KeepFree").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                first.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="KeepFree").RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 await opening;
                 Check(upgradeDialog==null&&aiSpamSettingsWindow==null,"Keep using Free dismisses the offer without entering the Guardian");
                 var backup=BackupDialog();await SpinUntil(()=>upgradeDialog!=null,"Backup upgrade dialog");
                 upgradeDialog!.GetVisualDescendants().OfType<Button>().Single(b=>b.Name=="ViewPlans")
-                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 await SpinUntil(()=>membershipDialog!=null,"Membership plan choice");
                 Check(membershipDialog!.GetVisualDescendants().OfType<Button>().Any(b=>b.IsEffectivelyVisible&&(b.Content?.ToString()?.Contains("45")??false)),
                     "View plans opens the real Standard and VIP membership chooser");
@@ -196,13 +198,13 @@ namespace Torterix.Desktop
                 Check(store.Message(free).Subject=="Ordinary mail 302"&&!store.IsAiSpamPending(free),"Free receives mail without scheduling a spam scan");
                 // Scanned==0 shows that the downgrade dropped the pending item from 301 and did
                 // not move it.
-                Check(!store.IsAiSpamPending(paid)&&new AiSpamWorkflow(store).Process(account,new[]{account}).Scanned==0,
+                Check(!store.IsAiSpamPending(paid)&&new AiSpamWorkflow(store).Process(account,new[]{account},default).Scanned==0,
                     "Downgrading clears pending screening without moving messages");
                 Check(store.AiSpamOptions.Enabled&&!store.GuardianAvailable,"The member's Guardian preference survives the downgrade");
                 Check(!store.AiSpamReplyMaySend("ai-spam-reply:fixture",new[]{account})&&store.AiSpamReplyMaySend("ordinary-mail",new[]{account}),
                     "Unpaid automated spam replies cannot be sent and ordinary mail stays eligible");
                 await CheckFreeMailboxQa();
-                await CheckFreeCreativeQa();
+                await QaFreeCreative();
                 SetSubscriptionForQa(true);
                 var memberBackup=BackupDialog();await SpinUntil(()=>OwnedWindows.Any(w=>w.Title==Localization.T("Backup & restore")),"Member backup controls");
                 OwnedWindows.Single(w=>w.Title==Localization.T("Backup & restore")).Close();await memberBackup;

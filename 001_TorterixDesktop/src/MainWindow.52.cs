@@ -44,6 +44,8 @@ public sealed partial class MainWindow : Window
             });
 
             void Check(bool ok, string name) => checks.Add(name + ": " + (ok ? "PASSED" : "FAILED"));
+            // Polls at most 160 times at 25 ms, about 4 seconds, then records the final reading.
+            async Task WaitFor(Func<bool> ready, string name) { for (int i = 0; i < 160 && !ready(); i++) await Task.Delay(25); Check(ready(), name); }
             // A fresh vault instance reads from disk, so this proves the credential survives a
             // reopen and is not just held in memory.
             Check(new AccountVault(profile).Load().Single().Password == "synthetic-mac-password", "Keychain-backed vault reopens the synthetic credential");
@@ -79,7 +81,7 @@ public sealed partial class MainWindow : Window
             var rich = manager.GetVisualDescendants().OfType<SignatureRichEditor>().Single();
             var fonts = new NativeFontQa { checks = checks, window = this };
             var probe = new SignatureFontProbe { rich = rich, qa = fonts };
-            await fonts.WaitFor(probe.IsReady, "AppKit rich editor is hosted in the real signature window");
+            await WaitFor(probe.IsReady, "AppKit rich editor is hosted in the real signature window");
 
             // Without the bundled reference fonts, the platform fallback face is expected instead
             // of the Windows default.
