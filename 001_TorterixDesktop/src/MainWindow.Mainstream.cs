@@ -93,7 +93,7 @@ public sealed partial class MainWindow
             accountPicker.SelectedItem = work;
             // The window size is set after the first load, so the capture below uses the larger
             // layout no matter what size the window started at.
-            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count == 1);
+            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count == 1);
             Width = 1380;
             Height = 940;
             // Several passes catch a selection that is lost only on a later refresh, for example
@@ -114,7 +114,7 @@ public sealed partial class MainWindow
             Check(store.Settings.MailboxAccountId == work.Id,
                 "A temporary empty ComboBox selection cannot overwrite the saved mailbox");
             ShowWorkspace();
-            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count == 1);
+            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count == 1);
             Compose();
             await Task.Delay(150);
             var composer = OwnedWindows.Last();
@@ -149,7 +149,7 @@ public sealed partial class MainWindow
             accountPicker.SelectedItem = allAccountsChoice;
             // At least six columns are awaited because the combined view adds a column; two rows
             // means both accounts' Inboxes are merged.
-            await WaitUntil(() => table.Columns.Count >= 6 && rows.Count == 2);
+            await WaitForQa(() => table.Columns.Count >= 6 && rows.Count == 2);
             table.SelectedItem = rows.Single(row => row.Id == "2");
             Compose();
             await Task.Delay(120);
@@ -178,7 +178,7 @@ public sealed partial class MainWindow
             composer.Close();
 
             accountPicker.SelectedItem = work;
-            await WaitUntil(() => table.Columns.Count >= 5 && rows.Count >= 1);
+            await WaitForQa(() => table.Columns.Count >= 5 && rows.Count >= 1);
             table.SelectedItem = rows[0];
             Compose(reply: true);
             await Task.Delay(120);
