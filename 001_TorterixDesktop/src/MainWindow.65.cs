@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
         if (Program.Args.Contains("--qa-menu")) { await RunMenuOrganizationQa(); return; }
         if (Program.Args.Contains("--qa-localization")) { await RunLocalizationQa(); return; }
         if (Program.Args.Contains("--qa-packs-workspace")) { await OpenPackWorkspace(); return; }
-        if (Program.Args.Contains("--qa-delivery-preview")) { await RunSubscribedFixture(RunDeliveryPreviewQaAsync); return; }
+        if (Program.Args.Contains("--qa-delivery-preview")) { await RunSubscribedFixture(RunDeliveryPreviewQa); return; }
         if (Program.Args.Contains("--qa-membership-purchase")) { await RunMembershipPurchaseQa(); return; }
         if (Program.Args.Contains("--qa-membership-design")) { await RunMembershipDesignQa(); return; }
         if (Program.Args.Contains("--qa-licence-e2e")) { await RunLicenceE2e(); return; }

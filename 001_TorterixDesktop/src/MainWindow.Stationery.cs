@@ -119,15 +119,4 @@ public sealed partial class MainWindow
         dialog.Content = new ScrollViewer { Content = panel };
         await dialog.ShowDialog(owner);
     }
-
-    private sealed partial class ExportStationeryHandler
-    {
-        public MainWindow Owner;
-        public TextBox title;
-        public TextBox publisher;
-        public TextBox version;
-        public TextBlock problem;
-        public List<(StationeryTemplate, CheckBox)> rows;
-        public Window dialog;
-    }
 }
