@@ -5,6 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Torterix.Core;
+using Torterix.Core.Windows;
 using MimeKit;
 using System.Diagnostics;
 
