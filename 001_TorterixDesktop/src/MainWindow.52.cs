@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
             var rich = manager.GetVisualDescendants().OfType<SignatureRichEditor>().Single();
             var fonts = new NativeFontQa { checks = checks, window = this };
             var probe = new SignatureFontProbe { rich = rich, qa = fonts };
-            await fonts.WaitFor(probe.IsReady, "AppKit rich editor is hosted in the real signature window");
+            await WaitFor(probe.IsReady, "AppKit rich editor is hosted in the real signature window");
 
             // Without the bundled reference fonts, the platform fallback face is expected instead
             // of the Windows default.
