@@ -199,8 +199,8 @@ public sealed partial class MainWindow : Window
         if (updateAnnouncement != null) { updateAnnouncement.Activate(); return; }
         var dialog = updateAnnouncement = Dialog(Torterix.Core.Localization.T("A fresh TORTERIX is ready"), 610, 610, false);
         dialog.MinWidth = 480; FitCreativeWindow(dialog, 610, 610);
-        // The announcement's state and handlers live in UpdateAnnouncementSession.
-        var session = new UpdateAnnouncementSession { owner = this, release = release, dialog = dialog };
+        // The announcement's state and handlers live in UpdatePromptDialog.
+        var session = new UpdatePromptDialog { Host = this, release = release, dialog = dialog };
         var panel = new StackPanel { Margin = new Thickness(30, 24), Spacing = 16 };
         panel.Children.Add(new Border { Width = 58, Height = 58, CornerRadius = new CornerRadius(16), Background = Ui.Pale, HorizontalAlignment = HorizontalAlignment.Left, Child = Ui.Icon("download", 28, Ui.Blue) });
         panel.Children.Add(Ui.Text(Torterix.Core.Localization.T("A little newer. A little better."), 27));
@@ -212,12 +212,12 @@ public sealed partial class MainWindow : Window
         detail.TextWrapping = TextWrapping.Wrap; panel.Children.Add(detail);
         session.progress = new ProgressBar { Height = 6, Minimum = 0, Maximum = 100, IsVisible = false }; panel.Children.Add(session.progress);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
-        session.later = Ui.Button(Torterix.Core.Localization.T("Later"), session.Later, false);
-        session.now = Ui.Button(Torterix.Core.Localization.T("Update now"), session.InstallNow, true);
+        session.later = Ui.Button(Torterix.Core.Localization.T("Later"), session.DeferAndClose, false);
+        session.now = Ui.Button(Torterix.Core.Localization.T("Update now"), session.StartInstall, true);
         actions.Children.Add(session.later); actions.Children.Add(session.now); panel.Children.Add(actions); dialog.Content = panel;
-        if (updates != null) updates.Changed += session.StatusChanged;
-        dialog.Closing += session.Closing;
-        dialog.Closed += session.Closed;
+        if (updates != null) updates.Changed += session.OnUpdateStatusChanged;
+        dialog.Closing += session.OnDialogClosing;
+        dialog.Closed += session.OnDialogClosed;
         await dialog.ShowDialog(this);
     }
 
@@ -245,17 +245,17 @@ public sealed partial class MainWindow : Window
     {
         if (updates == null) StartUpdates();
         var dialog = Dialog(Torterix.Core.Localization.T("TORTERIX updates"), 600, 570, true);
-        // The dialog's state and handlers live in UpdateWindowSession.
-        var session = new UpdateWindowSession { owner = this, dialog = dialog };
+        // The dialog's state and handlers live in UpdateStatusDialog.
+        var session = new UpdateStatusDialog { Host = this, dialog = dialog };
         session.notes = Ui.Text("", 13, Ui.Muted); session.notes.TextWrapping = TextWrapping.Wrap;
         session.text = Ui.Text("", 14); session.text.TextWrapping = TextWrapping.Wrap;
         session.progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 8 };
-        session.restart = Ui.Button(Torterix.Core.Localization.T("Restart & update"), session.Restart, true);
-        session.check = Ui.Button(Torterix.Core.Localization.T("Check for updates"), session.CheckNow, false);
-        updates!.Changed += session.StatusChanged;
-        session.Show(updates.Status);
-        dialog.Closed += session.Closed;
-        dialog.Content = Ui.Column(Ui.Text(Torterix.Core.Localization.Format("TORTERIX {0}", AppVersion), 25), Ui.Text(Torterix.Core.Localization.T("Updates download quietly. Your mail stays on this PC."), 13, Ui.Muted), session.text, new ScrollViewer { Content = session.notes, MaxHeight = 180 }, session.progress, session.check, session.restart, Ui.Button(Torterix.Core.Localization.T("Close"), dialog.Close, false));
+        session.restart = Ui.Button(Torterix.Core.Localization.T("Restart & update"), session.StartRestartInstall, true);
+        session.check = Ui.Button(Torterix.Core.Localization.T("Check for updates"), session.CheckForUpdates, false);
+        updates!.Changed += session.OnStatusChanged;
+        session.ApplyStatus(updates.Status);
+        dialog.Closed += session.OnDialogClosed;
+        dialog.Content = Ui.Column(Ui.Text(Torterix.Core.Localization.Format("TORTERIX {0}", AppVersion), 25), Ui.Text(Torterix.Core.Localization.T("Updates download quietly. Your mail stays on this PC."), 13, Ui.Muted), session.text, new ScrollViewer { Content = session.notes, MaxHeight = 180 }, session.progress, session.check, session.restart, Ui.Button(Torterix.Core.Localization.T("Close"), session.CloseDialog, false));
         await dialog.ShowDialog(this);
     }
 
@@ -364,155 +364,5 @@ public sealed partial class MainWindow : Window
             } catch (OperationCanceledException) {} catch (Exception error) { Torterix.Core.DiagnosticLog.Event("verification-courier.failed", null, null, null, error); }
         }
         finally { codeWorkerRunning = false; }
-    }
-
-    private sealed class UpdateAnnouncementSession
-    {
-        public bool deferred;
-        public MainWindow owner = null!;
-        public NativeRelease release = null!;
-        public Window dialog = null!;
-        public bool installing;
-        public Button now = null!;
-        public Button later = null!;
-        public TextBlock detail = null!;
-        public ProgressBar progress = null!;
-
-        internal void Defer()
-        {
-            // Deferral is recorded at most once per session, even though both Later and Closing
-            // reach here.
-            if (deferred) return;
-            deferred = true;
-            UpdateAnnouncements.Later(owner.settings, release.Version, DateTimeOffset.UtcNow);
-            owner.store.Settings = owner.settings;
-        }
-
-        internal void Later()
-        {
-            Defer();
-            dialog.Close();
-        }
-
-        internal async void InstallNow()
-        {
-            // The installing flag blocks a second install started by a repeated click while the
-            // first is still awaiting.
-            if (installing || owner.updates == null) return;
-            installing = true;
-            now.IsEnabled = later.IsEnabled = false;
-            try
-            {
-                // Downloads again when nothing is ready yet or the available version differs from
-                // the announced release.
-                if (owner.updates.ReadyFile == null || owner.updates.Available?.Version != release.Version)
-                    await owner.updates.Download(owner.lifetime.Token);
-                detail.Text = Localization.T("Saving your drafts and preparing the update…");
-                await owner.InstallUpdate();
-            }
-            catch (Exception e)
-            {
-                detail.Text = Localization.Format("Update not installed: {0}", e.Message);
-                // On failure both buttons are enabled again so the user can retry or defer.
-                installing = false;
-                now.IsEnabled = later.IsEnabled = true;
-            }
-        }
-
-        internal void StatusChanged(UpdateStatus state)
-        {
-            Dispatcher.UIThread.Post(() =>
-            {
-                // Status posts may arrive after this dialog was replaced or closed; only the
-                // currently shown announcement is updated.
-                if (owner.updateAnnouncement != dialog) return;
-                progress.IsVisible = state.Stage is "downloading" or "verifying";
-                progress.Value = state.Percent;
-                // Outside an install, only download and verify stages overwrite the detail text,
-                // so other status messages do not replace the announcement.
-                if (installing || state.Stage is "downloading" or "verifying")
-                    detail.Text = state.Detail + (state.Stage == "downloading" ? " " + state.Percent + "%" : "");
-            });
-        }
-
-        internal void Closing(object? sender, WindowClosingEventArgs e)
-        {
-            // While installing, closing is refused unless the app is quiescing; a close during
-            // install never counts as a deferral.
-            if (installing && !owner.quiescing)
-            {
-                e.Cancel = true;
-                return;
-            }
-            if (!installing) Defer();
-        }
-
-        internal void Closed(object? sender, EventArgs e)
-        {
-            // Unsubscribes so later status changes no longer post to this closed dialog.
-            if (owner.updates != null) owner.updates.Changed -= StatusChanged;
-            owner.updateAnnouncement = null;
-            // Removing the version lets the same release be announced again later.
-            owner.announcedUpdates.Remove(release.Version);
-        }
-    }
-
-    private sealed class UpdateWindowSession
-    {
-        public Button restart = null!;
-        public Button check = null!;
-        public TextBlock text = null!;
-        public MainWindow owner = null!;
-        public TextBlock notes = null!;
-        public ProgressBar progress = null!;
-        public Window dialog = null!;
-
-        internal async void Restart()
-        {
-            try
-            {
-                restart.IsEnabled = false;
-                check.IsEnabled = false;
-                text.Text = Localization.T("Hold on, we’re updating your app. Saving drafts and finishing outgoing mail…");
-                await owner.InstallUpdate();
-            }
-            catch (Exception ex)
-            {
-                restart.IsEnabled = true;
-                check.IsEnabled = true;
-                await owner.Info(Localization.T("Update not installed"), ex.Message);
-            }
-        }
-
-        internal async void CheckNow()
-        {
-            await owner.updates.Check(true, owner.lifetime.Token);
-        }
-
-        internal void Show(UpdateStatus state)
-        {
-            text.Text = state.Detail;
-            notes.Text = owner.updates?.Available is { } available ? Localization.T("WHAT’S NEW") + "\n\n" + UpdateAnnouncements.Notes(available) : "";
-            progress.Value = state.Percent;
-            progress.IsVisible = state.Stage is "downloading" or "verifying";
-            restart.IsVisible = state.Stage == "ready";
-            // Checking is disabled while a check, download or verification is already in progress.
-            check.IsEnabled = !(state.Stage is "checking" or "downloading" or "verifying");
-        }
-
-        internal void StatusChanged(UpdateStatus state)
-        {
-            Dispatcher.UIThread.Post(() => Show(state));
-        }
-
-        internal void Closed(object? sender, EventArgs e)
-        {
-            owner.updates.Changed -= StatusChanged;
-        }
-
-        internal void Close()
-        {
-            dialog.Close();
-        }
     }
 }

@@ -111,4 +111,155 @@ public sealed partial class MainWindow
         await dialog.ShowDialog(this);
     }
 
+    // The session classes of these dialogs as MainWindow.2.axaml.cs holds them; the built copies are
+    // UpdatePromptDialog and UpdateStatusDialog in MainWindow.76.cs.
+    private sealed class UpdateAnnouncementSession
+    {
+        public bool deferred;
+        public MainWindow owner = null!;
+        public NativeRelease release = null!;
+        public Window dialog = null!;
+        public bool installing;
+        public Button now = null!;
+        public Button later = null!;
+        public TextBlock detail = null!;
+        public ProgressBar progress = null!;
+
+        internal void Defer()
+        {
+            // Deferral is recorded at most once per session, even though both Later and Closing
+            // reach here.
+            if (deferred) return;
+            deferred = true;
+            UpdateAnnouncements.Later(owner.settings, release.Version, DateTimeOffset.UtcNow);
+            owner.store.Settings = owner.settings;
+        }
+
+        internal void Later()
+        {
+            Defer();
+            dialog.Close();
+        }
+
+        internal async void InstallNow()
+        {
+            // The installing flag blocks a second install started by a repeated click while the
+            // first is still awaiting.
+            if (installing || owner.updates == null) return;
+            installing = true;
+            now.IsEnabled = later.IsEnabled = false;
+            try
+            {
+                // Downloads again when nothing is ready yet or the available version differs from
+                // the announced release.
+                if (owner.updates.ReadyFile == null || owner.updates.Available?.Version != release.Version)
+                    await owner.updates.Download(owner.lifetime.Token);
+                detail.Text = Localization.T("Saving your drafts and preparing the update…");
+                await owner.InstallUpdate();
+            }
+            catch (Exception e)
+            {
+                detail.Text = Localization.Format("Update not installed: {0}", e.Message);
+                // On failure both buttons are enabled again so the user can retry or defer.
+                installing = false;
+                now.IsEnabled = later.IsEnabled = true;
+            }
+        }
+
+        internal void StatusChanged(UpdateStatus state)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                // Status posts may arrive after this dialog was replaced or closed; only the
+                // currently shown announcement is updated.
+                if (owner.updateAnnouncement != dialog) return;
+                progress.IsVisible = state.Stage is "downloading" or "verifying";
+                progress.Value = state.Percent;
+                // Outside an install, only download and verify stages overwrite the detail text,
+                // so other status messages do not replace the announcement.
+                if (installing || state.Stage is "downloading" or "verifying")
+                    detail.Text = state.Detail + (state.Stage == "downloading" ? " " + state.Percent + "%" : "");
+            });
+        }
+
+        internal void Closing(object? sender, WindowClosingEventArgs e)
+        {
+            // While installing, closing is refused unless the app is quiescing; a close during
+            // install never counts as a deferral.
+            if (installing && !owner.quiescing)
+            {
+                e.Cancel = true;
+                return;
+            }
+            if (!installing) Defer();
+        }
+
+        internal void Closed(object? sender, EventArgs e)
+        {
+            // Unsubscribes so later status changes no longer post to this closed dialog.
+            if (owner.updates != null) owner.updates.Changed -= StatusChanged;
+            owner.updateAnnouncement = null;
+            // Removing the version lets the same release be announced again later.
+            owner.announcedUpdates.Remove(release.Version);
+        }
+    }
+
+    private sealed class UpdateWindowSession
+    {
+        public Button restart = null!;
+        public Button check = null!;
+        public TextBlock text = null!;
+        public MainWindow owner = null!;
+        public TextBlock notes = null!;
+        public ProgressBar progress = null!;
+        public Window dialog = null!;
+
+        internal async void Restart()
+        {
+            try
+            {
+                restart.IsEnabled = false;
+                check.IsEnabled = false;
+                text.Text = Localization.T("Hold on, we’re updating your app. Saving drafts and finishing outgoing mail…");
+                await owner.InstallUpdate();
+            }
+            catch (Exception ex)
+            {
+                restart.IsEnabled = true;
+                check.IsEnabled = true;
+                await owner.Info(Localization.T("Update not installed"), ex.Message);
+            }
+        }
+
+        internal async void CheckNow()
+        {
+            await owner.updates.Check(true, owner.lifetime.Token);
+        }
+
+        internal void Show(UpdateStatus state)
+        {
+            text.Text = state.Detail;
+            notes.Text = owner.updates?.Available is { } available ? Localization.T("WHAT’S NEW") + "\n\n" + UpdateAnnouncements.Notes(available) : "";
+            progress.Value = state.Percent;
+            progress.IsVisible = state.Stage is "downloading" or "verifying";
+            restart.IsVisible = state.Stage == "ready";
+            // Checking is disabled while a check, download or verification is already in progress.
+            check.IsEnabled = !(state.Stage is "checking" or "downloading" or "verifying");
+        }
+
+        internal void StatusChanged(UpdateStatus state)
+        {
+            Dispatcher.UIThread.Post(() => Show(state));
+        }
+
+        internal void Closed(object? sender, EventArgs e)
+        {
+            owner.updates.Changed -= StatusChanged;
+        }
+
+        internal void Close()
+        {
+            dialog.Close();
+        }
+    }
 }
