@@ -60,12 +60,12 @@ public sealed partial class MainWindow : Window
                 var response = await helper.PostAsync(f["launcherUrl"] + "/" + path, null);
                 return Torterix.Core.Json.Read<Dictionary<string, long>>(await response.Content.ReadAsStringAsync());
             }
-            var otaOptions = new Torterix.Core.OperationsClientOptions(f["operationsEndpoint"], f["publicKey"], "beta", true, false);
-            var options = otaOptions with { TrialRequired = false, FreeEdition = true };
+            var otaOptions = new Torterix.Core.OperationsClientOptions(f["operationsEndpoint"], f["publicKey"], "beta", true);
+            var options = otaOptions with { TrialRequired = false };
             var memberOptions = new Torterix.Core.AfterDarkOptions(f["licensingEndpoint"], new Dictionary<string, string> { ["fixture"] = f["publicKey"] }, "after-dark-1");
             // Clock is read lazily. Once installationAccess is assigned, every check sees the time
             // pinned at the trial end, so advancing the fixture makes the trial expire.
-            var root = Path.Combine(profile, "activation"); long Clock() => installationAccess!.TrialEndsAt!.Value.ToUnixTimeSeconds();
+            var root = Path.Combine(profile, "activation"); long Clock() => installationAccess!.TrialEndsAt!.Value;
             // An older client version registers the device trial first, so the current version
             // starts with an existing 30-day trial.
             using (var previous = new Torterix.Core.InstallationAccess(root, "0.12.84", otaOptions, null, true, f["deviceHash"], Clock))
