@@ -292,7 +292,7 @@ public sealed partial class MainWindow : Window
             packDemoQaSeconds = null;
 
             // Single throws unless exactly one button has this exact content.
-            demo.GetVisualDescendants().OfType<Button>()
+            demo.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Single(b => Equals(b.Content, "Replay performance"))
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             var realtime = Stopwatch.StartNew();
@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window
             await NativeQa.Capture(demo, profile, "hd-film-desktop", 2);
             images.Add("hd-film-desktop.png");
 
-            demo.GetVisualDescendants().OfType<Button>()
+            demo.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Single(b => Equals(b.Content, "Close demo"))
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await qa.WaitUntil(qa.IsCompletionDone, "Closing the notifier cancels its decoding worker without blocking the UI");

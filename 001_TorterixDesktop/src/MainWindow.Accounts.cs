@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Torterix.Core;
 
 namespace Torterix.Desktop;
@@ -37,6 +38,15 @@ public sealed partial class MainWindow
             Check(await Task.WhenAny(running, Task.Delay(10000)) == running, name);
             await running;
         }
+        // The window's own account operations, driven one at a time so each can be checked for
+        // stopping before any network or OAuth.
+        Task RunAccountCheck(MailAccount account) => RunPausableAccountCheck(account, CancellationToken.None, async token =>
+        {
+            var downloaded = await DownloadMail(account, new Progress<SyncProgress>(), token, false, false);
+            return new AccountCheckResult(downloaded.NewMessages, 0);
+        });
+        Task VerifyCandidateOrThrow(MailAccount account, string password) => (qaAccountVerification ?? engine.Verify)(account with { Password = password }, CancellationToken.None);
+        Task RunListener(MailAccount account, CancellationToken token) => engine.Watch(account, () => { }, token);
         TextBox Field(Window window, string prompt) => window.GetVisualDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == prompt);
         // Originals are captured before anything is replaced so the finally block can restore them
         // even if a check throws partway.
@@ -164,12 +174,12 @@ public sealed partial class MainWindow
             using var outgoing = MailEngine.Compose(personal, "friend@example.invalid", "Offline queue test", "Test", []);
             using var workOutgoing = MailEngine.Compose(work, "friend@example.invalid", "Offline queue test", "Test", []);
             var dormant = QueueDelivery(work, workOutgoing, draft.Id);
-            var permitted = QueueDelivery(personal, outgoing);
+            var permitted = QueueDelivery(personal, outgoing, "");
             foreach (var delivery in new[] { dormant, permitted })
             {
                 jobs.Add(delivery.Id);
                 // A minimum timestamp makes both deliveries due at once when processed.
-                store.SetState($"delivery:{delivery.Id}", new DeliveryInfo(DateTimeOffset.MinValue));
+                store.SetState($"delivery:{delivery.Id}", new DeliveryInfo(DateTimeOffset.MinValue, null!));
             }
             // This simulates lease expiry while the cached plan still reports Multiple; sends and
             // syncs must recheck entitlement themselves rather than wait for a plan refresh. It is
@@ -177,7 +187,7 @@ public sealed partial class MainWindow
             fixtureSubscription = false;
             try
             {
-                Check(mailboxPlan.Multiple && MailboxOnline(personal.Id) && !MailboxOnline(work.Id) && !CanSetUpMailbox(),
+                Check(mailboxPlan.Multiple && MailboxOnline(personal.Id) && !MailboxOnline(work.Id) && !CanSetUpMailbox(null),
                     "Lease expiry immediately restricts the cached paid plan to its Free mailbox");
                 await WithTimeout(() => ProcessDeliveries(), "A queued send rechecks entitlement between plan refreshes");
                 await WithTimeout(() => RunAccountCheck(work), "A saved OAuth mailbox rechecks entitlement between plan refreshes");
@@ -202,7 +212,7 @@ public sealed partial class MainWindow
             {
                 begun.SetResult();
                 while (!cancellation.IsCancellationRequested) await Task.Delay(10);
-                return new AccountCheckResult(0, 0, 0, 0, false);
+                return new AccountCheckResult(0, 0, false);
             });
             await begun.Task;
             SetSubscriptionForQa(false);
@@ -248,7 +258,7 @@ public sealed partial class MainWindow
                 await WithTimeout(() => RunAccountCheck(extra), provider + " sync stops before network or OAuth");
                 await WithTimeout(() => RunListener(extra, CancellationToken.None),
                     provider + " listening stops before network or OAuth");
-                await WithTimeout(() => SendOutgoing(dormant), provider + " delivery leaves the queued job unclaimed");
+                await WithTimeout(new lm { window = this, extra = extra, dormant = dormant }.Deliver, provider + " delivery leaves the queued job unclaimed");
             }
             engine.NetworkAccessPolicy = () => "External mail disabled in mailbox QA.";
             // With network blocked by policy, the permitted job is expected to fail at the
@@ -284,7 +294,7 @@ public sealed partial class MainWindow
                 return Task.CompletedTask;
             }).RunBatch(accounts, true, CancellationToken.None, 1, null, personal.Id);
             Check(changed.SequenceEqual([personal.Id])
-                  && store.SenderCleanupItems(cleanupJob, "queued").Any(item => item.AccountId == work.Id),
+                  && store.SenderCleanupItems(cleanupJob, "queued").Any(item => item.Row.AccountId == work.Id),
                 "A limited cleanup batch processes the active account and retains the dormant account for later");
 
             // Accepted copies with their sent-copy flag set stand for sends whose server copy
@@ -353,7 +363,7 @@ public sealed partial class MainWindow
             // another sender.
             SetSubscriptionForQa(true);
             await mailboxPlanWork;
-            Check(accounts.Count(MailboxCanReceive) == 2 && CanSetUpMailbox()
+            Check(accounts.Count(MailboxCanReceive) == 2 && CanSetUpMailbox(null)
                   && store.GetOutgoing(dormant.Id)?.Status == "queued",
                 "Subscription restores both connected mailboxes and keeps held work on its original sender");
             SetSubscriptionForQa(false);
