@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Torterix.Core;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -45,6 +46,17 @@ public sealed partial class MainWindow : Window
         bool IsOnScreen(Window window, Control control) => control.TranslatePoint(default, window) is { } corner
             && corner.X >= 0 && corner.Y >= 0 && corner.X + control.Bounds.Width <= window.Bounds.Width + 1 && corner.Y + control.Bounds.Height <= window.Bounds.Height + 1;
         void ClickLabelled(Window window, string label) => window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label)).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        // A fixture message from the given sender, saved unread in the account's folder; the
+        // stored row's id is returned.
+        string AddRuleMessage(MailAccount account, uint uid, string folder, string sender, string subject)
+        {
+            using var message = MailEngine.Compose(account, account.Email, subject, "Sender-folder rule fixture.", Array.Empty<string>());
+            message.From.Clear();
+            message.From.Add(MimeKit.MailboxAddress.Parse(sender));
+            using var raw = new MemoryStream();
+            message.WriteTo(raw);
+            return store.SaveMessage(account, folder, uid, "1", message, raw.ToArray(), false, false);
+        }
 
         try
         {
@@ -72,8 +84,8 @@ public sealed partial class MainWindow : Window
             // Selecting the combined inbox shows that the dialog takes its account from the
             // selected message, not from the picker.
             accountPicker.SelectedItem = allAccountsChoice;
-            await WaitFor(() => table.ItemsSource is IEnumerable<MailRow> list && list.Any(r => r.Account == work.Email && r.MessageId == first), "A message from the intended account appears in the combined inbox");
-            table.SelectedItem = rows.Single(r => r.MessageId == first);
+            await WaitFor(() => table.ItemsSource is IEnumerable<MailRow> list && list.Any(r => r.AccountId == work.Id && r.Id == first), "A message from the intended account appears in the combined inbox");
+            table.SelectedItem = rows.Single(r => r.Id == first);
             await Task.Delay(100);
             Check(table.ContextMenu.Items.OfType<MenuItem>().Any(m => Equals(m.Header, "Always move mail from this sender…")),
                 "The message context menu offers the sender-folder rule");
@@ -164,9 +176,9 @@ public sealed partial class MainWindow : Window
             // Moves are queued asynchronously, so the test polls until exactly two appear.
             await WaitFor(() => store.Actions.Count(a => a.Action == "move") == 2, "Confirming review queues the two reviewed messages");
             var queued = store.Actions.Where(a => a.Action == "move").ToList();
-            // NetworkRequired must be true because the client is offline. The moves wait in the
+            // The moves stay queued because the client is offline: they wait in the
             // queue rather than being applied.
-            Check(queued.Select(a => a.MessageId).ToHashSet().SetEquals(new[] { first, second }) && queued.All(a => a.AccountId == work.Id && a.Destination == "WorkArchive" && a.NetworkRequired),
+            Check(queued.Select(a => a.MessageId).ToHashSet().SetEquals(new[] { first, second }) && queued.All(a => a.AccountId == work.Id && a.Destination == "WorkArchive" && a.Status == "queued"),
                 "Only the two reviewed messages are queued to the correct account and folder while offline");
             Check(!queued.Any(a => a.MessageId == other || a.MessageId == elsewhere || a.MessageId == homeMessage || a.MessageId == late) && store.Row(late)?.Folder == "INBOX",
                 "A later arrival, another sender, another folder and the other mailbox are not moved");
@@ -233,8 +245,8 @@ public sealed partial class MainWindow : Window
             // The Gmail account was added after the first load, so rows are reloaded for its
             // message to appear.
             ReloadRows();
-            await WaitFor(() => table.ItemsSource is IEnumerable<MailRow> rowsList && rowsList.Any(r => r.MessageId == googleMessage), "The isolated Gmail fixture appears in the combined inbox");
-            table.SelectedItem = rows.Single(r => r.MessageId == googleMessage);
+            await WaitFor(() => table.ItemsSource is IEnumerable<MailRow> rowsList && rowsList.Any(r => r.Id == googleMessage), "The isolated Gmail fixture appears in the combined inbox");
+            table.SelectedItem = rows.Single(r => r.Id == googleMessage);
             var googleRule = CreateSenderFolderRule();
             await WaitFor(() => OwnedWindows.Any(w => w.Title == "Automatically move this sender"), "The Gmail sender-rule dialog opens");
             var googleDialog = OwnedWindows.Single(w => w.Title == "Automatically move this sender");
