@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
             // Single throws unless exactly one button has this exact content.
             demo.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Single(b => Equals(b.Content, "Replay performance"))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             var realtime = Stopwatch.StartNew();
             var playedFrames = new HashSet<int>();
             while (realtime.ElapsedMilliseconds < 2200)
@@ -314,7 +314,7 @@ public sealed partial class MainWindow : Window
 
             demo.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Single(b => Equals(b.Content, "Close demo"))
-                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                .RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await qa.WaitUntil(qa.IsCompletionDone, "Closing the notifier cancels its decoding worker without blocking the UI");
             // The check shows that closing the demo leaves packPreviewWindow null and that the
             // store holds no messages or Outbox items.

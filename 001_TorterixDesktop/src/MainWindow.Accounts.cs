@@ -47,6 +47,18 @@ public sealed partial class MainWindow
         });
         Task VerifyCandidateOrThrow(MailAccount account, string password) => (qaAccountVerification ?? engine.Verify)(account with { Password = password }, CancellationToken.None);
         Task RunListener(MailAccount account, CancellationToken token) => engine.Watch(account, () => { }, token);
+        // Waits up to ten seconds for the state, then records it as a check under its name.
+        async Task Until(Func<bool> ready, string name)
+        {
+            for (var i = 0; i < 400 && !ready(); i++) await Task.Delay(25);
+            Check(ready(), name);
+        }
+        // Everything the setup window currently says, one text per line.
+        string PickerText(Window window) => string.Join("\n", window.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text ?? ""));
+        ComboBox SenderPicker(Window window) => window.GetVisualDescendants().OfType<ComboBox>().Single(combo => combo.ItemsSource is IEnumerable<MailAccount>);
+        bool IsAccountsDialog(Window window) => window.Title == Localization.T("Email accounts");
+        bool HasFreeMailboxChoices() => OwnedWindows.Any(window => IsAccountsDialog(window)
+            && window.GetVisualDescendants().OfType<Button>().Any(button => Avalonia.Automation.AutomationProperties.GetName(button)?.EndsWith(" on Free", StringComparison.Ordinal) == true));
         TextBox Field(Window window, string prompt) => window.GetVisualDescendants().OfType<TextBox>().Single(box => box.PlaceholderText == prompt);
         // Originals are captured before anything is replaced so the finally block can restore them
         // even if a check throws partway.
@@ -104,7 +116,7 @@ public sealed partial class MainWindow
             Field(transport, "smtp.example.com").Text = "smtp.example.invalid";
             CreativeQa.Click(transport, "Use these settings");
             CreativeQa.Click(start, "Use server settings");
-            await Until(() => start.PickerText.Contains("No provider discovery"),
+            await Until(() => PickerText(start).Contains("No provider discovery"),
                 "Manual settings reach the connection step");
             Field(start, "Password or app password").Text = "synthetic-password";
             CreativeQa.Click(start, "Connect securely");
