@@ -13,6 +13,11 @@ public sealed partial class MainWindow:Window{
   // Polls up to 150 times at 40 ms, about six seconds, then checks once more so a timeout is
   // reported under the given name.
   async Task WaitForUi(Func<bool> condition,string item){for(int i=0;i<150&&!condition();i++)await Task.Delay(40);Check(condition(),item);}
+  // A fictional message that asks for a displayed receipt at reports@example.invalid; the key keeps
+  // each fixture's Message-Id distinct.
+  MimeMessage QaMessage(string key,string subject){var message=new MimeMessage();message.From.Add(new MailboxAddress("Fictional sender","sender@example.invalid"));message.To.Add(new MailboxAddress("Fixture","owner@example.invalid"));message.Subject=subject;message.MessageId=key+"@receipt.example.invalid";message.Date=DateTimeOffset.UtcNow;message.Headers.Add("Disposition-Notification-To","Reports <reports@example.invalid>");message.Body=new TextPart("plain"){Text="This fictional message body must never be copied into a receipt."};return message;}
+  // Raises Click on the one button under root that carries the automation id.
+  void ClickById(Control root,string id)=>root.GetVisualDescendants().OfType<Button>().Single(target=>AutomationProperties.GetAutomationId(target)==id).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
   try{
   // Every network request is counted and refused, so the final check can prove no mail server was
   // contacted.
