@@ -108,6 +108,8 @@ public sealed partial class MainWindow:Window
   static string[] labels(MenuItem menu)=>menu.Items.OfType<object?>().Select(item=>item is null?"---":((MenuItem)item).Header?.ToString()??"").ToArray();static MenuItem child(MenuItem menu,string header)=>menu.Items.OfType<MenuItem>().Single(m=>Equals(m.Header,Localization.T(header)));
   // The parent submenu is opened and given time to realise before the click is raised. The test
   // then waits for a modal window whose title matches the localised title exactly.
+  // Polls about five seconds for a window the finder returns and the match accepts.
+  async Task<T> WaitUntil<T>(Func<T?> find,Func<T,bool> match) where T:class{for(int i=0;i<200;i++){if(find() is {} found&&match(found))return found;await Task.Delay(25);}throw new TimeoutException("The expected dialog did not open.");}
   async Task Exercise(MenuItem parent,string header,string title){var m=child(parent,header);m.IsSubMenuOpen=true;await Task.Delay(150);m.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));var dialog=await WaitUntil(()=>OwnedWindows.LastOrDefault(),w=>string.Equals(w.Title,Localization.T(title),StringComparison.Ordinal));Check(dialog.IsVisible,title);dialog.Close();await Task.Delay(30);}
   await Exercise(rootTools,"Language…","Language");await Exercise(child(rootTools,"Notifiers & sounds"),"Notification sounds…","Notification sounds");await Exercise(child(rootTools,"Stationery & signatures"),"Signatures…","Your signatures");await Exercise(child(rootTools,"Character packs"),"After Dark pack…","After Dark — cosplay collection");
   // The window is shrunk so the captured screenshot shows the Tools menu at a small size. The
