@@ -48,6 +48,9 @@ public sealed partial class MainWindow : Window
             while (!ok() && watch.ElapsedMilliseconds < 20000) await Task.Delay(40);
             Check(ok(), label);
         }
+        // The purchase flow asks for an email first: the account email box is showing in the dialog.
+        bool EnterEmailForVerification() => membershipDialog?.GetVisualDescendants().OfType<TextBox>()
+            .Any(box => box.PlaceholderText == Localization.T("Your account email") && box.IsEffectivelyVisible) == true;
         void PressButton(Window w, string name)
         {
             var button = Button(w, name);
@@ -84,8 +87,8 @@ public sealed partial class MainWindow : Window
             var activationRoot = Path.Combine(profile, "activation");
             // A fixed 64-character fingerprint keeps the installation identity the same from run
             // to run against the fixture.
-            installationAccess = new InstallationAccess(activationRoot, AppVersion, new OperationsClientOptions(local.AdminEndpoint, local.PublicKey, "beta", AllowInsecureQaEndpoint: true), TrialReady: true, MachineFingerprintOverride: new string('a', 64));
-            membership = new MembershipClient(profile, activationRoot, new AfterDarkOptions(local.Endpoint, new() { ["fixture"] = local.PublicKey }, "after-dark-1"), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), AllowInsecureQaEndpoint: true);
+            installationAccess = new InstallationAccess(activationRoot, AppVersion, new OperationsClientOptions(local.AdminEndpoint, local.PublicKey, "beta"), allowLocalhost: true, testDeviceHash: new string('a', 64));
+            membership = new MembershipClient(profile, activationRoot, new AfterDarkOptions(local.Endpoint, new() { ["fixture"] = local.PublicKey }, "after-dark-1"), () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), test: true);
             // Billing links are captured here instead of reaching the browser, so opened counts
             // every handoff.
             membershipBillingOpenedForQa = uri => opened.Add(uri);
@@ -102,7 +105,7 @@ public sealed partial class MainWindow : Window
             PressButton(dialog, startLabel);
             await WaitForAsync(() => EnterEmailForVerification() && membershipDialog?.Title == "Annual membership · US$45/year",
                 "Annual activation opens a dedicated purchase form, not existing-licence sign-in");
-            await WaitForAsync(() => membershipDialog?.Title == "Annual membership · US$45/year" && string.Join(' ', membershipDialog.GetVisualDescendants().OfType<TextBlock>().Select(v => v.Text)).Contains(AfterDarkCopy.NewPurchaseGuidance) && button(membershipDialog, "Verify & continue to checkout").IsEnabled,
+            await WaitForAsync(() => membershipDialog?.Title == "Annual membership · US$45/year" && string.Join(' ', membershipDialog.GetVisualDescendants().OfType<TextBlock>().Select(v => v.Text)).Contains(AfterDarkCopy.NewPurchaseGuidance) && Button(membershipDialog, "Verify & continue to checkout").IsEnabled,
                 "A new buyer gets clear verification and checkout steps without an error");
             Check(!dialog.GetVisualDescendants().OfType<CheckBox>().Single().IsEffectivelyVisible, "New purchasers are not asked to transfer an existing licence");
             await Shot(dialog, "01-start-annual-membership");
@@ -349,3 +352,17 @@ public sealed partial class MainWindow : Window
         RefreshPurchasedPaperOrders(false);
     }
 }
+
+/// <summary>
+/// The texts the membership purchase flow shows, as the purchase QA looks for them.
+/// </summary>
+static class AfterDarkCopy
+{
+    internal static string NewPurchaseGuidance => Localization.T("1. Verify your email.  2. Continue to secure checkout.\nUse an email you can open. We’ll create your TORTERIX account if needed. You don’t need an existing licence. No charge until checkout.");
+    internal static string NewPurchaseSent => Localization.T("Check your email for the TORTERIX code. Enter it below to continue to secure checkout.");
+    internal static string SignInSent => Localization.T("Check your email for the TORTERIX code. No password is needed.");
+    internal static string ReturningPriceWarning => Localization.T("This account has already used its signup offer. Premium VIP is US$99/year. Choose Continue to VIP checkout to accept this price.");
+    internal static string Paying => Localization.T("Your account is ready. Complete the US$45/year checkout securely, then return here. Your licence refreshes automatically, or choose Refresh licence.");
+    internal static string Invalid => Localization.T("That code is not valid. Request a new one.");
+}
+
