@@ -71,25 +71,10 @@ public sealed partial class MainWindow
 
             // Writes a real MIME file, saves the parsed row that refers to it, and returns the
             // message key that the download hook expects.
-            string InboxArrival(MailAccount account, uint uid, string code, string subject)
-            {
-                var message = new MimeKit.MimeMessage
-                {
-                    From = { new MimeKit.MailboxAddress("TikTok", "signin@service.example") },
-                    Subject = subject,
-                    Date = DateTimeOffset.FromUnixTimeMilliseconds(StoredRead()),
-                    MessageId = $"<{account.Id}-{uid}@fixture.invalid>"
-                };
-                message.To.Add(new MimeKit.MailboxAddress(account.Name, account.Email));
-                message.Body = new MimeKit.TextPart("plain") { Text = $"Your TikTok verification code is {code}. Do not share it with anyone." };
-                var stored = BuiltInWeb.Number(store.NextId("message"));
-                // The output stream is disposed before the read-back below, so the raw bytes are
-                // complete when they are stored.
-                using (var output = store.OpenMessage(account.Id, stored)) message.WriteTo(output);
-                var raw = store.ReadMessage(account.Id, stored);
-                store.SaveMessage(new(account.Id, stored, MessageParser.Sender(message), MessageParser.Address(message.To), "", string.Empty, MessageParser.Text(message), message.Date, null, false, false, raw, "INBOX", false, "system", uid, MessageParser.PreviewText(message), true, false, false, null, null));
-                return MessageParser.MessageKey(message, uid);
-            }
+            string InboxArrival(MailAccount account, uint uid, string code, string subject) =>
+                new CourierQaChecks { checks = checks, Owner = this, images = images, copied = copied }.BuildCodeMessage(account, uid, code, subject);
+            // Everything the courier sign says, one text per line.
+            string CourierText(Window window) => string.Join("\n", Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<TextBlock>().Select(text => text.Text ?? ""));
 
             // The app already has a stored sync baseline with no courier signals.
             // This initial load must not announce an old code.
@@ -134,7 +119,7 @@ public sealed partial class MainWindow
             Check(motionTimes.Length == 88, "The real native courier renders entry, held sign and exit animation frames");
             Click(popup, "Copy code");
             await QaUntil(() => copied.Count == 1, "Copy code works only after a deliberate click");
-            Check(copied[0] == "482619" && CourierControl<Button>(popup, "Code copied").Content?.ToString() == "Copied ✓", "Copy action writes the exact code and confirms success");
+            Check(copied[0] == "482619" && Control<Button>(popup, "Code copied").Content?.ToString() == "Copied ✓", "Copy action writes the exact code and confirms success");
             var paused = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(popup).OfType<VerificationCourierStage>().Single().Pose;
             Check(paused != null && !paused.Running, "The fox pauses so the sign stays readable");
             // Render the start, entrance, pause, exit and completed frames.
@@ -283,8 +268,8 @@ public sealed partial class MainWindow
             // Membership uses the unshifted clock, so advancing clockOffset ages only the pack
             // clients.
             membership = new(profile, Path.Combine(profile, "activation"), afterDarkOptions, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), null, true);
-            var ticket = await membership.RequestCode("vip-notifier@example.invalid");
-            await membership.VerifyCode(ticket, await local.ReadCode());
+            var ticket = await membership.RequestCode("vip-notifier@example.invalid", lifetime.Token);
+            await membership.VerifyCode(ticket, (await File.ReadAllTextAsync(local.CodeFile)).Trim(), false, lifetime.Token);
             afterDark = new(profile, afterDarkOptions, null, true, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset);
             superheroes = new(profile, afterDarkOptions with { Pack = "superheroes-1" }, null, true, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset);
             hollywood = new(profile, afterDarkOptions with { Pack = "hollywood-scandals-1" }, null, true, () => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset);
@@ -329,7 +314,7 @@ public sealed partial class MainWindow
             upgradeDialog!.Close(); (notifierPicker as Window)!.Close(); await pickerTask;
 
             await Admin("/v1/admin/customer-vip", new { action = "grant", subject = membership.AccountSubject, expiresAt = until, note = "Isolated VIP notifier acceptance" });
-            await membership.Refresh();
+            await membership.Refresh(lifetime.Token);
             Check(membership.Vip, "A real Admin VIP grant activates the signed membership without another purchase");
             pickerTask = ChooseNotifier();
             await Wait(() => notifierPicker != null, "A signed VIP member opens the picker");
@@ -395,7 +380,7 @@ public sealed partial class MainWindow
 
             // A paid selection must be active before going offline, or the fallback would prove
             // nothing.
-            await SelectPaidNotifier("superheroes", "aster");
+            await SelectPaidNotifier("superheroes", "aster", lifetime.Token);
             settings.Offline = true;
             // Refreshes pack access after the offline switch so ShowNotifier sees the new state.
             await CheckAfterDark();
@@ -405,7 +390,7 @@ public sealed partial class MainWindow
             settings.Offline = false;
             // Revocation removes VIP access.
             await Admin("/v1/admin/customer-vip", new { action = "revoke", subject = membership.AccountSubject });
-            await membership.Refresh(); await CheckAfterDark();
+            await membership.Refresh(lifetime.Token); await CheckAfterDark();
             Check(!membership.Vip && !superheroes.Allowed, "Revoking VIP removes signed pack access");
             // A persisted preference must not bypass the new gate.
             var denied = false;
@@ -413,7 +398,7 @@ public sealed partial class MainWindow
             // reaches the outer catch and fails the run.
             try
             {
-                await SelectPaidNotifier("after-dark", "ruby");
+                await SelectPaidNotifier("after-dark", "ruby", lifetime.Token);
             }
             catch (InvalidOperationException)
             {
@@ -422,7 +407,7 @@ public sealed partial class MainWindow
             Check(denied && !afterDark.Allowed, "A persisted selection cannot bypass revoked VIP");
             // A standalone pack grant without VIP, checked through the same selection path.
             await Admin("/v1/admin/superheroes", new { action = "grant", subject = membership.AccountSubject, expiresAt = until, note = "Individual pack notifier acceptance" });
-            await SelectPaidNotifier("superheroes", "vela");
+            await SelectPaidNotifier("superheroes", "vela", lifetime.Token);
             Check(!membership.Vip && superheroes.State.AdminGranted && superheroes.Allowed && settings.SuperheroesCharacter == "vela", "Individual Admin pack grants also work in the unified selection path");
             Check(!HasSubscriptionFeatures && RequiredGalleryFeature(creativeLibrary.Items.First(i => i.Kind == "Letters")) == "Stationery" && CanPreviewPack(true, false) && !CanPreviewPack(false, false), "The individually verified pack unlocks only its own previews without app membership");
             ShowNotifier(1);
