@@ -23,7 +23,7 @@ namespace Torterix.Desktop;
 /// with paper art, card, signature and quote around it. Pieces always start and end with a text
 /// editor, and every image sits between two editors.
 /// </summary>
-internal sealed class LetterCanvas : ScrollViewer, IDisposable
+internal sealed partial class LetterCanvas : ScrollViewer, IDisposable
 {
     /// <summary>
     /// Reuses the stock ScrollViewer theme; without this override a subclass gets no template and

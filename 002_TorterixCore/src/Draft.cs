@@ -52,4 +52,8 @@ public sealed record Draft(
     /// </summary>
     public List<string> References { get; set; } = [];
     public QuotedLetter? Quote { get; set; }
+    /// <summary>
+    /// The OpenPGP key the composer signs with; null until one is chosen (this build keeps no keys).
+    /// </summary>
+    public string? SigningKeyId { get; set; }
 }

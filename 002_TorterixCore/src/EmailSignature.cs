@@ -6,4 +6,8 @@ public sealed record EmailSignature(string Id, string Name, string Format, strin
     /// Lists and pickers that render the object as text show only Name.
     /// </summary>
     public override string ToString() => Name;
+    /// <summary>
+    /// The one account this signature is for; null means every account.
+    /// </summary>
+    public string? AccountId { get; init; }
 }
