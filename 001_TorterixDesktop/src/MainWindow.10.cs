@@ -127,12 +127,12 @@ public sealed partial class MainWindow : Window
             canvas.Insert(new InlineCartoon("image-editing", "Fictional inline illustration", picture, 0) { Width = 240 });
             await Task.Delay(90);
             checks.Add(Gate(canvas.Body == original && canvas.IllustrationCount == 1, "An inserted image splits the letter at the cursor without deleting either text side"));
-            // The following check expects this assignment to remove the image, as Ctrl+Z would.
-            canvas.TestUndo = false;
+            // The following check expects this undo to remove the image, as Ctrl+Z would.
+            canvas.UndoEdit();
             await Task.Delay(40);
             checks.Add(Gate(canvas.IllustrationCount == 0 && canvas.Body == original, "Ctrl+Z after image insertion removes the image and restores both text sides"));
-            // The following check expects this assignment to put the image back, as Ctrl+Y would.
-            canvas.TestRedo = true;
+            // The following check expects this redo to put the image back, as Ctrl+Y would.
+            canvas.RedoEdit();
             await Task.Delay(40);
             checks.Add(Gate(canvas.IllustrationCount == 1 && canvas.Body == original, "Ctrl+Y restores the inline image without deleting the following text"));
             canvas.GetVisualDescendants().OfType<NumericUpDown>().Single().Value = width;
