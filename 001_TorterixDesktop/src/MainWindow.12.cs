@@ -22,6 +22,7 @@ public sealed partial class MainWindow : Window
     private Control ComposerToolbar(Window owner, LetterCanvas document, Func<Core.Draft> defaults,
         Action<string> notice, CheckBox receipt, CheckBox typing, out Action refreshDefaults)
     {
+        var bar = new FormattingBar { window = this, owner = owner, document = document, defaults = defaults, notice = notice };
         var panel = new StackPanel { Spacing = 5, Margin = new Thickness(15, 6) };
         var formatting = new WrapPanel { Orientation = Orientation.Horizontal };
         var display = new WrapPanel { Orientation = Orientation.Horizontal };
@@ -31,7 +32,7 @@ public sealed partial class MainWindow : Window
             "Georgia", "Segoe UI", "Tahoma", "Times New Roman", "Trebuchet MS", "Verdana" };
         // Only families that Clean accepts are offered. Names differing only in case count as one,
         // and the list is sorted for the current culture.
-        var available = MacNative.FontFamilies().Where(f => Core.LetterFonts.Clean(f) != null)
+        var available = bar.available = MacNative.FontFamilies().Where(f => Core.LetterFonts.Clean(f) != null)
             .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.CurrentCultureIgnoreCase).ToArray();
         // Builds the font list as the bundled entry first, then the preferred names that are
         // installed (in their listed order), then every installed family. Distinct keeps the first
@@ -39,12 +40,12 @@ public sealed partial class MainWindow : Window
         // {Zapfino, Arial} gives "ANIMAX FONT", Arial, Zapfino.
         var choices = new[] { "ANIMAX FONT" }.Concat(names.Where(available.Contains).Concat(available))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        var fonts = new ComboBox { Name = "ComposerFont", ItemsSource = choices,
+        var fonts = bar.fonts = new ComboBox { Name = "ComposerFont", ItemsSource = choices,
             SelectedItem = Core.LetterFonts.Native(defaults().Font), Width = 175,
             MaxDropDownHeight = 340, Margin = new Thickness(0, 0, 5, 0),
             ItemTemplate = new FuncDataTemplate<string>((value, _) =>
                 new TextBlock { Text = value, FontFamily = ComposerFonts.Family(value), FontSize = 14 }) };
-        var sizes = new ComboBox { Name = "ComposerFontSize", ItemsSource = new[] { 8, 9, 10, 11, 12, 14, 16, 17,
+        var sizes = bar.sizes = new ComboBox { Name = "ComposerFontSize", ItemsSource = new[] { 8, 9, 10, 11, 12, 14, 16, 17,
             18, 20, 22, 24, 28, 32, 36, 40, 48, 56, 64, 72 }, SelectedItem = (int)defaults().FontSize,
             Width = 65, Margin = new Thickness(0, 0, 7, 0) };
         AutomationProperties.SetName(fonts, Core.Localization.T("Font"));
@@ -55,36 +56,22 @@ public sealed partial class MainWindow : Window
         formatting.Children.Add(sizes);
         // While this is set, the selection handlers below ignore changes, so toolbar values set in
         // code are not applied back to the text.
-        var loading = false;
-        var refreshQueued = false;
-        var toggles = new Dictionary<string, Button>();
+        bar.loading = false;
+        bar.refreshQueued = false;
+        var toggles = bar.toggles = new Dictionary<string, Button>();
         foreach (var (key, symbol, tip) in new[] { ("bold", "B", "Bold (Ctrl+B)"), ("italic", "I", "Italic (Ctrl+I)"),
             ("underline", "U", "Underline (Ctrl+U)"), ("strike", "S", "Strikethrough") })
         {
-            var button = Tool(formatting, symbol, tip, () => document.RunMutation(() => document.ToggleStyle(key)));
+            var button = Tool(formatting, symbol, tip, () => document.Format(key));
             toggles[key] = button;
             if (key == "bold") button.FontWeight = FontWeight.Bold;
             if (key == "italic") button.FontStyle = FontStyle.Italic;
         }
-        Tool(formatting, Core.Localization.T("Text colour"), "Text colour", () => document.RunMutation(() => document.SetColor(
-            StyleTextColor(owner, document, document.CalculateColor(), "Text colour", "Text colour"))));
-        Tool(formatting, Core.Localization.T("Highlight"), "Highlight colour", () => document.RunMutation(() => document.SetColor(
-            StyleTextColor(owner, document, document.CalculateHighlight(), "Highlight", "Highlight colour"), true)));
-        Tool(formatting, Core.Localization.T("Link…"), "Insert or edit hyperlink (Ctrl+K)", () => document.RunMutation(() =>
-        {
-            var current = document.CalculateLinkTarget();
-            // A link that exists but is not valid skips the prompt. A null value means the prompt
-            // was cancelled and nothing changes.
-            var value = current is { Valid: false } ? null as string : Input(owner, "Hyperlink", "Website address",
-                current?.Text);
-            if (value == null) return;
-            // An empty entry passes null to SetLinkTarget, which removes the link. Any other entry
-            // must parse as a valid target, or only the notice is shown.
-            var parsed = value == "" ? null : Core.MailMarkup.OutgoingLinkTarget(value);
-            if (value != "" && parsed is not { Valid: true }) notice("Enter a complete HTTPS website address.");
-            else document.SetLinkTarget(parsed);
-        }));
-        var align = new ComboBox { Name = "ComposerAlignment", ItemsSource = new[] { Core.Localization.T("Left"),
+        // The colour and link prompts are the formatting bar's own dialogs (they await the choice).
+        Tool(formatting, Core.Localization.T("Text colour"), "Text colour", bar.PickTextColor);
+        Tool(formatting, Core.Localization.T("Highlight"), "Highlight colour", bar.PickHighlight);
+        Tool(formatting, Core.Localization.T("Link…"), "Insert or edit hyperlink (Ctrl+K)", bar.OpenLink);
+        var align = bar.align = new ComboBox { Name = "ComposerAlignment", ItemsSource = new[] { Core.Localization.T("Left"),
             Core.Localization.T("Center"), Core.Localization.T("Right"), Core.Localization.T("Justify") },
             Width = 112, Margin = new Thickness(0, 0, 7, 0) };
         AutomationProperties.SetName(align, Core.Localization.T("Message alignment"));
@@ -93,55 +80,25 @@ public sealed partial class MainWindow : Window
         Tool(display, Core.Localization.T("Undo"), "Undo (Ctrl+Z)", document.UndoEdit);
         Tool(display, Core.Localization.T("Redo"), "Redo (Ctrl+Y)", document.RedoEdit);
         Tool(display, Core.Localization.T("Clear formatting"), "Clear formatting from selected text",
-            () => document.RunMutation(document.ClearFormatting));
+            bar.ClearFormatting);
         display.Children.Add(new Border { Width = 1, Height = 20, Background = Ui.Line, Margin = new Thickness(6, 3) });
         display.Children.Add(receipt);
         display.Children.Add(typing);
-        fonts.SelectionChanged += (_, _) =>
-        {
-            // Font changes are ignored until a rich text document exists.
-            if (loading || document.RichTextDocument == null) return;
-            var font = (fonts.SelectedItem as string) ?? "Arial";
-            if (ComposerFonts.IsAnimax(font))
-            {
-                var animax = AnimaxText.RegisterBundledFont(font);
-                // If the bundled font cannot be registered, Arial is used in its place. If Clean
-                // still rejects the choice, a message is shown and the toolbar is refreshed back
-                // to the current state.
-                var choice = Core.LetterFonts.Clean(animax.Status == AnimaxFontStatus.Unavailable ? "Arial" : font);
-                if (choice == null)
-                {
-                    BusyDialog.Message(owner, Core.Localization.T("Message"),
-                        Core.Localization.T("Choose the TORTERIX Font para the selected text,or for new typing."));
-                    RefreshComposerToolbar();
-                    return;
-                }
-                // Typing effects are switched to the bundled font before the style is applied.
-                document.UpdateTypingEffects(ComposerFonts.Animax, null);
-                document.EscapeRtl();
-                document.RunMutation(() => document.ApplyStyle("FontFamily", choice));
-                return;
-            }
-            var native = Core.LetterFonts.Native(font);
-            // Picking any font other than Original clears typing effects. Original keeps the
-            // effects already set.
-            if (font != ComposerFonts.Original) document.UpdateTypingEffects(null, null);
-            document.EscapeRtl();
-            document.RunMutation(() => document.ApplyStyle("FontFamily", native));
-        };
+        fonts.SelectionChanged += bar.FontChanged;
         // Only whole sizes from the list are applied. A cleared selection is not an int, so it is
         // ignored.
-        sizes.SelectionChanged += (_, _) => { if (!loading && sizes.SelectedItem is int size)
-                document.RunMutation(() => document.ApplyStyle("FontSize", size.ToString())); };
+        sizes.SelectionChanged += (_, _) => { if (!bar.loading && sizes.SelectedItem is int size)
+                document.Format("size", size.ToString()); };
         align.SelectionChanged += (_, _) =>
         {
             // SelectedIndex is -1 when nothing is selected. The range check keeps the lookup
             // inside the four alignment names, whose order matches the displayed items.
-            if (!loading && align.SelectedIndex is >= 0 and <= 3)
-                document.RunMutation(() => document.ApplyStyle("Alignment",
-                    new[] { "Left", "Center", "Right", "Justify" }[align.SelectedIndex]));
+            if (!bar.loading && align.SelectedIndex is >= 0 and <= 3)
+                document.Format("alignment",
+                    new[] { "left", "center", "right", "justify" }[align.SelectedIndex]);
         };
-        document.SelectionChanged += refreshComposerToolbar;
+        document.SelectionChanged += bar.QueueRefresh;
+        owner.AddHandler(KeyDownEvent, bar.EditorKeyDown, RoutingStrategies.Tunnel);
         // This is registered as a tunnel handler so these shortcuts reach the window before the
         // focused editor does. It only acts while focus is inside the letter.
         owner.AddHandler(KeyDownEvent, (_, e) =>
@@ -156,8 +113,8 @@ public sealed partial class MainWindow : Window
             PasteClean(document, notice);
         }, RoutingStrategies.Tunnel, false);
         // Lets the caller refresh the toolbar again after the defaults change.
-        refreshDefaults = refreshComposerToolbar;
-        refreshComposerToolbar();
+        refreshDefaults = bar.RefreshState;
+        bar.RefreshState();
         return panel;
 
         // A toolbar button whose translated tip is both its tooltip and its accessible name; it is
@@ -170,6 +127,22 @@ public sealed partial class MainWindow : Window
             parent.Children.Add(button);
             return button;
         }
+    }
+    /// <summary>
+    /// Meta+Shift+V: the clipboard's text alone, without its formatting or pictures, at the letter's
+    /// selection.
+    /// </summary>
+    private async void PasteClean(LetterCanvas document, Action<string> notice)
+    {
+        try
+        {
+            var clipboard = TopLevel.GetTopLevel(document)?.Clipboard;
+            if (clipboard == null) return;
+            using var data = await clipboard.TryGetDataAsync();
+            var text = data == null ? null : await data.TryGetTextAsync();
+            if (!string.IsNullOrEmpty(text)) document.PasteText(text);
+        }
+        catch (Exception exception) { notice(exception.Message); }
     }
     internal Task QaSignatures() => SignaturesDialog();
     internal void QaComposeDraft(Core.Draft draft) => Compose(false, false, draft);
@@ -197,16 +170,17 @@ public sealed partial class MainWindow : Window
                 "paid", "designing", "stripe", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var requests = new List<string>();
-            Core.CorporateBrief? submitted = null;
-            Uri? opened = null;
+            // The order, the submitted brief and the opened checkout live on the fixture, which
+            // answers the client's requests.
+            var fixture = new QaCorporateFixture { requests = requests, order = order };
             // Test hooks stand in for the account client and the billing opener. Each client
             // request is recorded, so the signed-out pass can prove that no requests were made.
             corporateClientForQa = () =>
             {
                 requests.Add("client");
-                return new(Core.MembershipClient.SyncAccountBase, null);
+                return fixture.CreateClient();
             };
-            membershipBillingOpenedForQa = url => opened = url;
+            membershipBillingOpenedForQa = fixture.Open;
             corporateSignedInForQa = false;
             var first = CorporateSettings();
             await UntilAvailable(() => CorporateQaExists);
@@ -240,9 +214,9 @@ public sealed partial class MainWindow : Window
             window.GetVisualDescendants().OfType<TextBox>().Single(x => x.Name == "CorporateBrief")
                 .Text = "Navy and cream. Three letterheads and five complete cards.";
             CorporateQaClick(window, "Order corporate design · US$249 one time");
-            await UntilAvailable(() => BusyDialog.HasVisibleDialog);
-            Check(opened!.Host == "checkout.stripe.com", "Only a trusted Stripe checkout is opened");
-            Check(submitted?.Business == "Example Studio" && submitted.Brief.Contains("complete cards"),
+            await UntilAvailable(fixture.LinkOpened);
+            Check(fixture.opened!.Host == "checkout.stripe.com", "Only a trusted Stripe checkout is opened");
+            Check(fixture.submitted?.Business == "Example Studio" && fixture.submitted.Brief.Contains("complete cards"),
                 "Native form submits the customer's actual design brief");
             Check(store.GetState<Core.CorporateBrief>("corporate:brief")?.Business == "Example Studio",
                 "Unfinished corporate brief is saved in the isolated local store");
@@ -250,7 +224,7 @@ public sealed partial class MainWindow : Window
             window.UpdateLayout();
             // Records are immutable. This builds a new order value, and the refresh is then
             // expected to show the review stage.
-            order = order with { Stage = "review", Note = "Your three paper designs are ready for review." };
+            fixture.order = fixture.order with { Stage = "review", Note = "Your three paper designs are ready for review." };
             CorporateQaClick(window, "Refresh orders");
             await UntilAvailable(() => Texts(window).Contains("Ready for your review"));
             Check(Texts(window).Contains("Ready for your review"),
@@ -266,7 +240,7 @@ public sealed partial class MainWindow : Window
             var downloads = 0;
             // The fixture counts each download, so the install check can require exactly one.
             corporateDeliveryForQa = new(new CorporateDeliveryFixture(packBytes, () => downloads++));
-            order = order with { NativePackUrl = "https://messenger.cymedex.com/releases/TORTERIX-Corporate-example-studio-Stationery-1.0.0.torterixstationery",
+            fixture.order = fixture.order with { NativePackUrl = "https://messenger.cymedex.com/releases/TORTERIX-Corporate-example-studio-Stationery-1.0.0.torterixstationery",
                 NativePackSha256 = packDigest, Stage = "delivered",
                 DeliveryUrl = "https://messenger.cymedex.com/releases/TORTERIX-Corporate-example-studio-Setup-1.0.0.exe",
                 DeliverySha256 = new('a', 64), DeliveredAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
@@ -292,7 +266,7 @@ public sealed partial class MainWindow : Window
                 CreativeQa.Click(window.OwnedWindows.Single(w => w.Title == "Install company stationery"), "Install designs");
                 await UntilAvailable(() => downloads == 1);
                 Check(downloads == 1 && store.Settings.CustomStationery.Single(
-                    stationery => stationery.ExportedFrom == "Example Studio").PackVersion == pack.Version,
+                    stationery => stationery.PackPublisher == "Example Studio").PackVersion == pack.Version,
                     "Mac corporate download verifies and installs the actual delivered pack through customer review");
             }
             window.Close();
