@@ -7,14 +7,25 @@ namespace Torterix.Desktop;
 
 internal sealed class BuddyBadge : Border, IDisposable
 {
-    public string IconId { get; }
+    public string IconId { get; private set; }
+    readonly string name;
+    readonly double size;
     public BuddyBadge(string id, string name, double size = 26)
     {
-        // IconId holds the validated id, but the lookups below use the raw id.
-        IconId = BuddyIcons.Valid(id);
+        this.name = name;
+        this.size = size;
         Width = Height = size;
         HorizontalAlignment = HorizontalAlignment.Center;
         VerticalAlignment = VerticalAlignment.Center;
+        UseIcon(id);
+    }
+    /// <summary>
+    /// Draws another icon in this badge, as the picker's preview does when a choice changes.
+    /// </summary>
+    public void UseIcon(string id)
+    {
+        // IconId holds the validated id, but the lookups below use the raw id.
+        IconId = BuddyIcons.Valid(id);
         var icon = BuddyIcons.Find(id);
         ToolTip.SetTip(this, icon?.Name ?? name);
         var brand = ServiceBrands.Find(id);

@@ -95,9 +95,9 @@ public sealed partial class MainWindow : Window
             await WaitFor(() => draftEditors.TryGetValue(reply.Id, out _), "Continue writing in All accounts opens the saved reply window");
             var replyEditor = draftEditors[reply.Id];
             var writing = replyEditor.GetVisualDescendants().OfType<LetterTextBox>()
-                .Single(t => t.AccessKey == "Writing area");
+                .Single(t => Avalonia.Automation.AutomationProperties.GetAccessKey(t) == "Writing area");
             Check(replyEditor.GetVisualDescendants().OfType<ComboBox>()
-                      .Any(c => c.AccessKey == "Email account" && Equals(c.SelectedItem, second))
+                      .Any(c => Avalonia.Automation.AutomationProperties.GetAccessKey(c) == "Email account" && Equals(c.SelectedItem, second))
                   && replyEditor.GetVisualDescendants().OfType<TextBox>()
                       .Any(t => t.PlaceholderText == "Recipient" && t.Text == reply.To),
                 "The saved sender and recipient open with the quoted reply");

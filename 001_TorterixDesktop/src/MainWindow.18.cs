@@ -220,3 +220,44 @@ namespace Torterix.Desktop
         }
     }
 }
+
+/// <summary>
+/// A message handed over as its summary and body (the QA's synthetic arrivals): who sent it, the
+/// subject, when it arrived, its flags and a plain or HTML body.
+/// </summary>
+internal sealed record StoredMessage
+{
+    public string AccountId { get; init; } = "";
+    public string Folder { get; init; } = "";
+    public uint Uid { get; init; }
+    public string Envelope { get; init; } = "";
+    public string MessageId { get; init; } = "";
+    public string Subject { get; init; } = "";
+    public string Sender { get; init; } = "";
+    public DateTimeOffset Received { get; init; }
+    public bool Seen { get; init; }
+    public bool Flagged { get; init; }
+    public string Body { get; init; } = "";
+    public bool HasHtml { get; init; }
+}
+
+internal static class StoredMessages
+{
+    extension(Torterix.Core.MailStore store)
+    {
+        /// <summary>
+        /// Stores the message as a downloaded one (SaveMessage, so the search index and the AI spam
+        /// queue see it like synced mail) and gives its id. Saving the same account, folder and uid
+        /// again replaces it.
+        /// </summary>
+        public string UpsertMessage(StoredMessage item)
+        {
+            var message = new MimeMessage { Subject = item.Subject, Date = item.Received, MessageId = item.MessageId.Trim('<', '>') };
+            message.From.Add(InternetAddress.Parse(item.Sender));
+            message.Body = new TextPart(item.HasHtml ? "html" : "plain") { Text = item.Body };
+            using var raw = new MemoryStream();
+            message.WriteTo(raw);
+            return store.SaveMessage(new MailAccount { Id = item.AccountId }, item.Folder, item.Uid, "1", message, raw.ToArray(), item.Seen, item.Flagged);
+        }
+    }
+}

@@ -193,10 +193,10 @@ public sealed partial class MainWindow : Window
             await activation;
             var act = PackAct.For("oil-mail");
             Check(act.Lines.Length == 1 && File.Exists(act.Voice(0)), "Diddy Baby Oil uses the accepted spoken line");
-            // These seven sample times, divided by the act length plus 1.55, must land on exactly
+            // These seven sample times, in seconds on the six-pose schedule, must land on exactly
             // six distinct poses, so two of them share a pose.
             var moments = new[] { 0.4, 1.2, 2.4, 4.4, 6.2, 8.2, 10.8 };
-            Check(moments.Select(seconds => PackAct.Pose(seconds / (act.Length + 1.55))).Distinct().Count() == 6, "The sequence uses every supplied pose");
+            Check(moments.Select(seconds => act.Pose(seconds, 6)).Distinct().Count() == 6, "The sequence uses every supplied pose");
             foreach (var character in HollywoodPreviews)
             {
                 settings.HollywoodCharacter = character.Id;
@@ -309,8 +309,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async Task<string?> BuddyPicker(Window owner, string current, string address = "")
     {
-        // Even with modal set to false, awaiting ShowDialog still waits until the picker closes.
-        var dialog = Dialog(Localization.T("Choose a buddy icon"), 640, 590, modal: false);
+        // The picker is not branded; awaiting ShowDialog waits until it closes.
+        var dialog = Dialog(Localization.T("Choose a buddy icon"), 640, 590, branded: false);
         // This starts at the current icon, so confirming without clicking an icon keeps it.
         string? chosen = current;
         string? result = null;

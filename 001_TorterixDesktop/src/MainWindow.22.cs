@@ -153,15 +153,11 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                actions.Children.Add(Ui.Button(Loc.T("New message"), () => _ = OpenNewComposer(), highlight: true));
-                var emptyDrafts = Ui.Button(Loc.T("Delete all drafts…"), () =>
-                {
-                    var detail = Loc.T("This permanently removes every unsent draft saved on this PC, including draft attachments. Sent mail and online folders are not changed.");
-                    MessageBox("Delete all drafts?", detail, new List<MessageBoxButton> { new(Loc.T("Cancel"), null), new(Loc.T("Delete all drafts"), () => { store.ClearDrafts(); _ = ShowLocalMailbox(); }, MessageBoxButtonKind.Danger) }, Warning(), detail);
-                });
+                actions.Children.Add(Ui.Button(Loc.T("New message"), StartMessage, primary: true));
+                var emptyDrafts = Ui.Button(Loc.T("Delete all drafts…"), () => ConfirmDeleteAllDrafts(confirmation, account));
                 // The button is only enabled when the drafts in the current account scope number
-                // more than zero. Deleting is still confirmed, and ClearDrafts runs only from the
-                // dialog's Danger button.
+                // more than zero. Deleting is still confirmed in the panel above the list, which
+                // removes only the drafts it counted.
                 emptyDrafts.IsEnabled = store.DraftCounts().Where(p => AllAccountsSelected || p.Key == account).Sum(p => p.Value) > 0;
                 actions.Children.Add(emptyDrafts);
             }
@@ -206,13 +202,14 @@ public sealed partial class MainWindow : Window
                 button.IsVisible = key is "all" or "attachments";
             }
             search.PlaceholderText = drafts ? Loc.T("Search saved drafts…") : Loc.T("Search outgoing mail…");
-            list.SelectionChanged += OnLocalListSelection;
-            list.DoubleTapped += (_, _) => { if (list.SelectedItem is LocalMailEntry row) OpenLocalEntry(row); };
+            list.SelectionChanged += (_, _) => PreviewSelection(list, preview, entries, drafts, folder);
+            list.DoubleTapped += (_, _) => { if (list.SelectedItem is LocalMailEntry row) OpenSelectedDraft(list); };
             // A tunnelling handler catches Enter before the DataGrid uses it to move to the next
             // row, so Enter opens the selected row instead.
-            list.AddHandler(InputElement.KeyDownEvent, (_, e) => { if (e.Key == Avalonia.Input.Key.Enter && list.SelectedItem is LocalMailEntry row) { OpenLocalEntry(row); e.Handled = true; } }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+            list.AddHandler(InputElement.KeyDownEvent, (_, e) => { if (e.Key == Avalonia.Input.Key.Enter && list.SelectedItem is LocalMailEntry row) { OpenSelectedDraft(list); e.Handled = true; } }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
             list.SelectedItem = entries.FirstOrDefault(r => r.Id == selected) ?? entries.FirstOrDefault();
-            if (entries.Count == 0) await ShowHomePreview();
+            // With no rows nothing is selected, so the preview shows its empty-folder note.
+            if (entries.Count == 0) await PreviewLocalMail(list, preview, entries, drafts, folder);
         }
         catch (Exception exception) { DiagnosticLog.Event("local-mailbox.load", exception: exception); status.Text = Loc.Format("Could not open this folder: {0}", Friendly(exception)); }
     }
@@ -242,7 +239,7 @@ public sealed partial class MainWindow : Window
         actions.Children.Add(Ui.Button(Loc.T("Keep draft"), () => preview.Children.Remove(ask)));
         // The open-editor check runs again when the button is clicked, because a composer may have
         // opened the draft after the prompt was shown.
-        actions.Children.Add(Ui.Button(Loc.T("Delete saved draft"), () => { if (draftEditors.ContainsKey(draft.Id)) return; store.RemoveDraft(draft.Id); _ = ShowLocalMailbox(); }, highlight: true));
+        actions.Children.Add(Ui.Button(Loc.T("Delete saved draft"), () => { if (draftEditors.ContainsKey(draft.Id)) return; store.RemoveDraft(draft.Id); _ = ShowLocalMailbox(); }, primary: true));
         panel.Children.Add(actions);
         preview.Children.Insert(0, ask);
     }

@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
             var selected = await Task.Run(() => unifiedSpam
                 ? store.UnifiedAiSpam(inboxAccounts, query, 0, int.MaxValue).Rows
                 : unified
-                    ? store.UnifiedInbox(inboxAccounts, query, 0, int.MaxValue).Rows
+                    ? store.UnifiedInbox(inboxAccounts, query, 0, int.MaxValue).Messages
                     : store.Query(account.Id, folder, query, 0, int.MaxValue));
             // Several awaits can overlap, so a result is dropped when any later select-all, manual
             // tick or clear has bumped the request counter, when the search, folder or account

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
             // The pack is built off the UI thread. Merging it into an empty list leaves exactly
             // one custom design, which the Single call below relies on.
             var pack = await Task.Run(StationeryPacks.Create);
-            settings.CustomStationery = StationeryPacks.Merge([], pack); store.Settings = settings; ShowWorkspace(); Width = 1380; Height = 940;
+            settings.CustomStationery = StationeryPacks.Merge([], pack, false); store.Settings = settings; ShowWorkspace(); Width = 1380; Height = 940;
             var design = settings.CustomStationery.Single(); var originalHtml = design.Html; var watch = Stopwatch.StartNew();
             Compose(); await Task.Delay(200);
             // `previous` is reset before the timer starts, so fixture setup is not counted as the

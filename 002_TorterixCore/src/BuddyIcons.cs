@@ -25,6 +25,15 @@ static List<BuddyIcon> Build()
     return list;
 }
 public static readonly IReadOnlyList<BuddyIcon> All = Build();
+/// <summary>The explicit choice of a person's initials, which Find recognises.</summary>
+public const string Initials = "initials";
+/// <summary>No manual choice: the icon follows the address (automatic).</summary>
+public const string Default = "";
+/// <summary>
+/// The picker's caption for a choice: the icon's name, "Automatic" for no manual choice and the
+/// initials label for an id Find does not know.
+/// </summary>
+public static string CaptionFor(string? id) => string.IsNullOrEmpty(id) ? Localization.T("Automatic") : Localization.T(Find(id)?.Name ?? "Use their initials");
 /// <summary>
 /// "initials" is not in All but is still recognised as valid; each call builds a new record.
 /// </summary>

@@ -43,6 +43,15 @@ public static class StationeryPacks
             source.Publisher, source.Version, source.Description, designs));
     }
 
+    /// <summary>
+    /// A sample company pack: one MERIDIAN INK STUDIO letterhead with its mark embedded as a
+    /// picture, as the company workflow check installs it.
+    /// </summary>
+    public static StationeryPack Create() => Validate(new StationeryPack("TORTERIX.StationeryPack", 1, "meridian-ink-studio",
+        "Meridian Ink Studio stationery", "MERIDIAN INK STUDIO", "1.0.0", "Company letterheads, prepared for your team.",
+        [StationeryTemplates.Import("letterhead", "Meridian Ink Studio letterhead",
+            "<div style=\"font-family:Georgia,serif;color:#1F4E79\"><p><img alt=\"Meridian Ink Studio\" width=\"48\" height=\"48\" src=\"data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAIAAABLbSncAAAAEUlEQVR4nGOQ96vEihiGlgQAYZI5gapHhb8AAAAASUVORK5CYII=\"> MERIDIAN INK STUDIO</p><div>{{message}}</div></div>")]));
+
     /// <summary>Validates every field and design independently of what a user selects.</summary>
     public static StationeryPack Validate(StationeryPack pack)
     {

@@ -77,6 +77,8 @@ public sealed class MembershipClient : IDisposable
     MembershipClaims? CurrentLease => account.CurrentIdentity is { SignedIn: true } owner && ReferenceEquals(leaseIdentity, owner) && claims is { } current && current.Exp > now() && current.AccessUntil > now() && current.Device == owner.Device && current.Sub == owner.Subject ? current : null;
     public bool Paid => CurrentLease != null;
     public bool Vip => CurrentLease?.Features.Contains("vip") == true;
+    /// <summary>The state names an owner grant whose licence has already run out.</summary>
+    public bool StaleOwnerGrant => State.OwnerGranted && State.LicenceUntil <= now();
     public string AccountSubject => account.AccountSubject;
     public long AccessUntil => CurrentLease?.AccessUntil ?? 0;
     /// <summary>
