@@ -202,8 +202,8 @@ public sealed partial class MainWindow : Window
             Check(localMailTable?.Columns.Any(c => Equals(c.Header, Localization.T("Subject"))) == true, "Draft folder uses translated columns in the main workspace");
             await NativeQa.Capture(this, profile, $"drafts-{language}", 1);
             var backup = Path.Combine(profile, "language.torterixbackup");
-            await Task.Run(() => ProfileBackup.Create(profile, backup));
-            using (var restore = await Task.Run(() => ProfileBackup.PrepareRestore(backup)))
+            await Task.Run(() => BackupService.Create(store, accounts, backup, "localization-fixture-password", CancellationToken.None));
+            using (var restore = await Task.Run(() => BackupService.Inspect(backup, "localization-fixture-password", profile, CancellationToken.None)))
             {
                 try
                 {

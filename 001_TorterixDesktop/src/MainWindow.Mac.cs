@@ -62,24 +62,24 @@ public sealed partial class MainWindow
             };
             // Replaces real discovery with a fixed result. The counter lets the test prove that
             // discovery ran exactly once and was not repeated after the manual edits.
-            qaAccountDiscovery = (_, _) =>
+            // The answer is the one a Zoho-hosted domain gets from its MX host (paid organization).
+            qaAccountDiscovery = (email, _) =>
             {
                 discovered++;
-                return Task.FromResult(ZohoMailSetup.Discover(
-                    "Zoho Mail", "incoming.invalid", "imap.zoho.com", 993, "outgoing.invalid", "smtp.zoho.com", 465
-                ));
+                return Task.FromResult(Autoconfig.Known(email, "mx.zoho.com")!);
             };
             // The first verification fails with an incoming rejection and every later one with an
             // outgoing rejection. This drives the dialog through both error paths in order. Each
-            // attempt records the hosts and whether the vault held a password at that moment.
+            // attempt records the hosts and whether the account handed to verification carried
+            // the entered password.
             qaAccountVerification = (account, _) =>
             {
                 attempts.Add(
-                    (account.Imap, account.Smtp, !string.IsNullOrWhiteSpace(vault.Load(account).Password))
+                    (account.ImapHost, account.SmtpHost, !string.IsNullOrWhiteSpace(account.Password))
                 );
                 return attempts.Count == 1
-                    ? Task.FromException(new MessageAuthenticationException("The Zoho app password was rejected."))
-                    : Task.FromException(new MessageAuthenticationException("The Zoho app password was rejected by the outgoing server."));
+                    ? Task.FromException(new MailVerificationException("incoming", new MailKit.Security.AuthenticationException("The Zoho app password was rejected.")))
+                    : Task.FromException(new MailVerificationException("outgoing", new MailKit.Security.AuthenticationException("The Zoho app password was rejected by the outgoing server.")));
             };
 
             // Not awaited here, because the setup dialog stays open while the test drives it. The

@@ -7,13 +7,19 @@ namespace Torterix.Desktop;
 static class WindowsAudio
 {
     internal static int ClipsStarted;
-    private static int devices, buffers, errors;
+    private static int devices, buffers, errors, letters, spaces, returns;
     internal static double LastClipSeconds;
     private static Torterix.Desktop.WindowsAudio.TypingStream? typing;
     private static long retryAfter;
     private static readonly object gate = new();
-    /// <summary>Live diagnostics for the isolated typing stream.</summary>
-    internal static (int Devices, int Buffers, int Errors) TypingStats => (Volatile.Read(ref devices), Volatile.Read(ref buffers), Volatile.Read(ref errors));
+    /// <summary>Live diagnostics for the isolated typing stream, with the letter, space and return strokes it has played.</summary>
+    internal static (int Devices, int Buffers, int Errors, int Letters, int Spaces, int Returns) TypingStats => (Volatile.Read(ref devices), Volatile.Read(ref buffers), Volatile.Read(ref errors), Volatile.Read(ref letters), Volatile.Read(ref spaces), Volatile.Read(ref returns));
+    private static void Played(Torterix.Core.TypingStroke stroke)
+    {
+        if (stroke == Torterix.Core.TypingStroke.Key) Interlocked.Increment(ref letters);
+        else if (stroke == Torterix.Core.TypingStroke.Space) Interlocked.Increment(ref spaces);
+        else if (stroke == Torterix.Core.TypingStroke.Return) Interlocked.Increment(ref returns);
+    }
 
     public sealed class Playback : IDisposable
     {
@@ -102,7 +108,7 @@ static class WindowsAudio
                     while (events.TryDequeue(out var e))
                     {
                         // Strokes older than 100 ms are skipped rather than played late.
-                        if (Environment.TickCount64 - e.At < 100) engine.Press(e.Stroke, e.Volume);
+                        if (Environment.TickCount64 - e.At < 100) { engine.Press(e.Stroke, e.Volume); Played(e.Stroke); }
                     }
 
                     // After a second with no press and no sounding voice, the loop waits for a
