@@ -80,7 +80,8 @@ dlg.Content=Ui.Column(Ui.Text(Localization.T("This installation"),25),state,expl
  // Polls up to 400 times at 25 ms, about 10 seconds, then checks the condition one last time so a
  // timeout fails with this name.
  async Task WaitFor(Func<bool> done,string name){for(var n=0;n<400&&!done();n++)await Task.Delay(25);Check(done(),name);}
- string Cache(MailAccount account,string uid)=>store.CacheNew(new(account.Id,"Inbox",uid,"<"+uid+"@keyboard.qa.invalid>","Friend","Tester",new DateTimeOffset(2026,7,25,10,0,0,TimeSpan.Zero),"Delete selected letter "+uid,"A synthetic letter for keyboard deletion.",false,false,0));
+ // Stores one synthetic letter for the account, as the run's KeyboardChecks closure does.
+ string Cache(MailAccount account,string uid)=>new KeyboardChecks{checks=checks,window=this}.SaveSyntheticMessage(account,uid);
  void Release()=>deleteKeyHeld=false;
  // Raises one Delete key press on the control and returns the event, so the caller can see whether it was handled.
  KeyEventArgs PressDelete(Control target,KeyModifiers modifiers){var press=new KeyEventArgs{RoutedEvent=InputElement.KeyDownEvent,Key=Key.Delete,KeyModifiers=modifiers,Source=target};target.RaiseEvent(press);return press;}
