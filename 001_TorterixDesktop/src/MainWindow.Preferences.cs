@@ -25,12 +25,19 @@ public sealed partial class MainWindow : Window
         // changes while the dialog is open.
         int generation = profileGeneration; 
         var editions = new ComboBox();
-        if(!HasSubscriptionFeatures) foreach(var e in CreativeCatalog.Editions(catalog)) editions.Items.Add(Localization.Label(e));
+        if(!HasSubscriptionFeatures) foreach(var e in CreativeCatalog.Editions(catalog)) editions.Items.Add(EditionLabel(e));
         // IndexOf returns -1 when the current edition is not in the catalog, so the selection
         // falls back to the first entry.
         editions.SelectedIndex=Math.Max(0,CreativeCatalog.Editions(catalog).ToList().IndexOf(CurrentEdition()));
         var access=Ui.Text(""); var selected=Ui.Text(""); var feedback=Ui.Text("",12,Ui.Coral);
         var random=Ui.Check("Pick a random built-in notifier each time new mail arrives");random.IsVisible=false;
+        // The picker's state object answers which collection the list shows (PackName for an
+        // included edition, PremiumPackName for a paid pack), which character a pack has chosen,
+        // clears the tiles and saves a user's random-notifier toggle.
+        var state=new qn{window=this,editions=editions,random=random,wrap=wrap,thumbnails=thumbs,bitmaps=bitmaps};random.IsCheckedChanged+=state.RandomChanged;
+        string EditionKey()=>state.PackName();
+        string GetNotifierPack()=>state.PremiumPackName();
+        string GetNotifierCharacterId(string pack)=>state.SelectedCharacter(pack);
         bool busy=false,loading=false,closed=false;int request=0;
         var cancel=new CancellationTokenSource();
         // Declared up front because the button lambdas capture these before the window and refresh
@@ -45,23 +52,23 @@ public sealed partial class MainWindow : Window
         // Non-subscribers get a detached placeholder button, so Render can set its properties
         // without null checks.
         refresh=HasSubscriptionFeatures?Ui.Button("Refresh access",()=>_=RefreshAccess()):new Button();
-        dialog=new Window{Title="TORTERIX Notifier Character",Width=860,Height=620,MinHeight=500,Background=Ui.Paper,CanResize=true,Content=new Border{Padding=new Thickness(24),Child=new ScrollViewer{Content=Ui.Column(Ui.Text(HasSubscriptionFeatures?"Choose your notifier character":"Choose the character in Notifiers",18,Ui.Ink,FontWeight.SemiBold),Ui.Text("Move the mouse over a character to watch its notifier-sized sprite animation.",11,Ui.Muted),Ui.Row(Ui.Text(HasSubscriptionFeatures?"Premium character edition":"Character edition",12,Ui.Ink),HasSubscriptionFeatures?Ui.Text(Localization.Label(CurrentEdition()),12,Ui.Muted):editions,Ui.IconButton(ApiUri.Combine(settings.ServerUrl,"account").ToString(),15),refresh,done,manage),access,feedback,random,selected,wrap)}}};
+        dialog=new Window{Title="TORTERIX Notifier Character",Width=860,Height=620,MinHeight=500,Background=Ui.Paper,CanResize=true,Content=new Border{Padding=new Thickness(24),Child=new ScrollViewer{Content=Ui.Column(Ui.Text(HasSubscriptionFeatures?"Choose your notifier character":"Choose the character in Notifiers",18,Ui.Ink,FontWeight.SemiBold),Ui.Text("Move the mouse over a character to watch its notifier-sized sprite animation.",11,Ui.Muted),Ui.Row(Ui.Text(HasSubscriptionFeatures?"Premium character edition":"Character edition",12,Ui.Ink),HasSubscriptionFeatures?Ui.Text(EditionLabel(CurrentEdition()),12,Ui.Muted):editions,Ui.IconButton(ApiUri.Combine(ApiBase,"account").ToString(),15),refresh,done,manage),access,feedback,random,selected,wrap)}}};
         // Setting closed lets in-flight async handlers skip UI updates after their awaits. Cancel
         // aborts pending account calls, and the timer is stopped so no Tick renders into a closed
         // window.
-        var monitor=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};dialog.Opened+=(_,_)=>monitor.Start();dialog.Closed+=(_,_)=>{closed=true; cancel.Cancel(); monitor.Stop(); packPreviewWindow?.Close(); notifierPicker=null; dialog.Content=null; Dispose([],thumbs);};
-        var updatingRandom=false;string stamp="";
+        var monitor=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};dialog.Opened+=(_,_)=>monitor.Start();dialog.Closed+=(_,_)=>{closed=true; cancel.Cancel(); monitor.Stop(); packPreviewWindow?.Close(); notifierPicker=null; dialog.Content=null; state.ClearThumbnails();};
+        string stamp="";
         // Polls once a second and builds a fingerprint of access state, offline mode, the active
         // pack and the subscription. It re-renders only when the fingerprint changes and no
         // selection or refresh is running.
         monitor.Tick+=(_,_)=>{var account=NotifierPackClient(GetNotifierPack());string next=$"{account?.Allowed}:{account?.State.Eligible}:{account?.State.VipIncluded}:{settings.Offline}:{ActiveNotifierPack}:{HasSubscriptionFeatures}"; if(stamp==next)return;stamp=next;if(!busy&&!loading)Render();};
         void Render()
         {
-            // Old thumbnails are disposed before tiles are rebuilt on every render.
-            if(closed||generation!=profileGeneration)return;Dispose([],thumbs);
-            // updatingRandom marks the programmatic IsChecked write so it can be told apart from a
-            // user toggle.
-            string pack=GetNotifierPack();random.IsVisible=pack.Length==0&&HasSubscriptionFeatures;updatingRandom=true;random.IsChecked=HasSubscriptionFeatures&&settings.RandomNotifiers;updatingRandom=false;done.Content=Localization.T(pack.Length==0?"Use this notifier":"Done");done.IsEnabled=!busy;manage.IsVisible=pack.Length>0;manage.IsEnabled=!busy;refresh.IsVisible=pack.Length>0;refresh.IsEnabled=!busy&&!loading;editions.IsEnabled=!busy;
+            // Old tiles, thumbnails and bitmaps are cleared before tiles are rebuilt on every render.
+            if(closed||generation!=profileGeneration)return;state.ClearThumbnails();
+            // updatingRandom marks the programmatic IsChecked write so RandomChanged can tell it
+            // apart from a user toggle.
+            string pack=GetNotifierPack();random.IsVisible=pack.Length==0&&HasSubscriptionFeatures;state.updatingRandom=true;random.IsChecked=HasSubscriptionFeatures&&settings.RandomNotifiers;state.updatingRandom=false;done.Content=Localization.T(pack.Length==0?"Use this notifier":"Done");done.IsEnabled=!busy;manage.IsVisible=pack.Length>0;manage.IsEnabled=!busy;refresh.IsVisible=pack.Length>0;refresh.IsEnabled=!busy&&!loading;editions.IsEnabled=!busy;
             if(pack.Length==0)
             {
                 access.Text=HasSubscriptionFeatures
@@ -153,4 +160,56 @@ public sealed partial class MainWindow : Window
         Render();editions.SelectionChanged+=(_,_)=>{ if(!closed){selected.Text="";_=RefreshAccess();}};notifierPicker=dialog;await dialog.ShowDialog(this);
     }
 
+    /// <summary>
+    /// The account service's base address, as the embedded client configuration
+    /// (after-dark-client.json) names it; empty when the configuration is missing.
+    /// </summary>
+    static string ApiBase => accountApiBase.Value;
+    static readonly Lazy<string> accountApiBase = new(() =>
+    {
+        using var stream = typeof(MainWindow).Assembly.GetManifestResourceStream("Torterix.Desktop.after-dark-client.json");
+        if (stream is null) return "";
+        using var reader = new System.IO.StreamReader(stream);
+        return Json.Read<AfterDarkOptions>(reader.ReadToEnd()).Endpoint;
+    });
+
+    /// <summary>Tells the user why something cannot go ahead; an exception behind it goes to the log.</summary>
+    void Error(string message, Exception? exception)
+    {
+        if (exception is not null) DiagnosticLog.Event("notifier.picker", exception: exception);
+        _ = Info(Localization.T("Notifiers"), Localization.T(message));
+    }
+
+    /// <summary>The collection the notifier comes from: the active paid pack, else the saved edition.</summary>
+    string CurrentEdition() => ActiveNotifierPack.Length > 0 ? ActiveNotifierPack : settings.NotifierEdition;
+
+    /// <summary>The name a collection is listed under: a paid pack's own name, else the included edition's.</summary>
+    static string EditionLabel(string edition) => edition is "after-dark" or "superheroes" or "hollywood" ? NotifierPackName(edition) : BuiltInCollectionName(edition);
+
+}
+
+/// <summary>Addresses on the account service.</summary>
+internal static class ApiUri
+{
+    /// <summary>The path under the service's base address, for example "account".</summary>
+    public static Uri Combine(string server, string path) => new(new Uri(server.TrimEnd('/') + "/"), path);
+}
+
+internal static class NotifierCollections
+{
+    extension(CreativeCatalog)
+    {
+        /// <summary>
+        /// The picker's collections in the order of its list (the order its state object reads
+        /// back): the four included editions, the three paid packs, then the IncrediMail Retro
+        /// notifiers.
+        /// </summary>
+        public static IEnumerable<string> Editions(CreativeCatalog catalog) => ["classic", "halloween", "characters", "showtime", "after-dark", "superheroes", "hollywood", "incredimail-retro"];
+    }
+
+    extension(RetroNotifier notifier)
+    {
+        /// <summary>A recovered notifier whose animation files are missing: it can be shown, not played.</summary>
+        public bool PreviewOnly => !notifier.Playable;
+    }
 }

@@ -24,12 +24,12 @@ internal static class Ui
     /// </summary>
     public static readonly SolidColorBrush Ink=new(Color.Parse("#25435A")), Muted=new(Color.Parse("#688298")), Line=new(Color.Parse("#CEDDE9")), Blue=new(Color.Parse("#137CB8")), Pale=new(Color.Parse("#F0F6FC")), Coral=new(Color.Parse("#EA6549")), Canvas=new(Colors.White);
     /// <summary>
-    /// Green marks a success and Bad a problem. Teal and Cream are the quieter surfaces
+    /// Green marks a success and Bad a problem. Teal, Cream and Paper are the quieter surfaces
     /// and accents of dialogs. Accent and Border are the selected and plain outlines of a choice;
     /// they and MagpieMuted are the shared brushes above under their other names, so they follow
     /// the theme.
     /// </summary>
-    public static readonly SolidColorBrush Green=new(Color.Parse("#2E7D4F")), Bad=new(Color.Parse("#B03D30")), Teal=new(Color.Parse("#236B61")), Cream=new(Color.Parse("#FFF7E6")), Accent=Blue, Border=Line, MagpieMuted=Muted;
+    public static readonly SolidColorBrush Green=new(Color.Parse("#2E7D4F")), Bad=new(Color.Parse("#B03D30")), Teal=new(Color.Parse("#236B61")), Cream=new(Color.Parse("#FFF7E6")), Paper=new(Color.Parse("#FFFDF1")), Accent=Blue, Border=Line, MagpieMuted=Muted;
     /// <summary>
     /// The platform's command key: Command on macOS and Control elsewhere. Other modifiers, such
     /// as Shift for "reply all", may be held too unless exact is set.
@@ -42,6 +42,7 @@ internal static class Ui
     /// <summary>Text made safe to place inside HTML.</summary>
     public static string E(string text)=>System.Net.WebUtility.HtmlEncode(text);
     public static TextBlock Bold(string text)=>new(){Text=text,FontSize=12,FontWeight=FontWeight.Bold,Foreground=Ink};
+    public static CheckBox Check(string caption,bool value=false)=>new(){Content=caption,IsChecked=value,Foreground=Ink};
     public static StackPanel Row(params Control[] children){var panel=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8};foreach(var child in children)panel.Children.Add(child);return panel;}
     /// <summary>
     /// A captioned text box; every edit hands the new text to changed.
@@ -57,6 +58,10 @@ internal static class Ui
     /// instead of a fixed size.
     /// </summary>
     public static PathIcon IconGlyph(string name,double size=23,bool autoSizing=false){var icon=Icon(name,size);if(autoSizing){icon.Width=double.NaN;icon.Height=double.NaN;}return icon;}
+    /// <summary>
+    /// A flat icon button that opens the given web address.
+    /// </summary>
+    public static Button IconButton(string url,double size=23){var b=Flat("",()=>WindowsDesktop.Open(url));b.Content=Icon("settings",size);ToolTip.SetTip(b,url);Avalonia.Automation.AutomationProperties.SetName(b,url);return b;}
     /// <summary>
     /// Makes any control act as a button: a click (press and release on it) runs action.
     /// </summary>
