@@ -47,6 +47,10 @@ public sealed partial class MainWindow : Window {
 		// Linked to the app lifetime, so both shutdown and closing the dialog stop the animation
 		// loop and the polling.
 		var cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+		// The dialog's service steps (sign-in, verification, checkout, order refresh, delivered
+		// stationery) and its polling stand in CorporateDialogState (MainWindow.59.cs and .60.cs),
+		// which holds the controls built below.
+		var state = new CorporateDialogState { main = this, dialog = dialog, cancel = cancel, chooseOrders = true };
 		try {
 			var timer = new Timer { Interval = TimeSpan.FromSeconds(25) };
 			var generation = profileGeneration;
@@ -85,11 +89,13 @@ public sealed partial class MainWindow : Window {
 			Button? purchase = null;
 			var tabs = new TabControl();
 			var chooseOrders = true;
+			state.timer = timer; state.generation = generation; state.status = status; state.orders = orders; state.controls = controls; state.signIn = signIn;
+			state.business = business; state.website = website; state.brief = design; state.email = email; state.code = code; state.ready = ready; state.tabs = tabs;
 			signIn.Children.Add(CorporateText(Localization.T("Your TORTERIX account"), 16));
 			signIn.Children.Add(email);
-			signIn.Children.Add(Ui.Button(Localization.T("Email me a sign-in code"), () => _ = SendCode(), false));
+			signIn.Children.Add(Ui.Button(Localization.T("Email me a sign-in code"), state.StartSignIn, false));
 			signIn.Children.Add(code);
-			signIn.Children.Add(Ui.Button(Localization.T("Verify account"), () => _ = Verify(), false));
+			signIn.Children.Add(Ui.Button(Localization.T("Verify account"), state.VerifyCode, false));
 			var headerColumns = new Grid {
 				ColumnDefinitions = new ColumnDefinitions("*,210"),
 				ColumnSpacing = 25
@@ -105,6 +111,7 @@ public sealed partial class MainWindow : Window {
 			// The sample image is optional, and the bitmap is disposed when the dialog closes.
 			try {
 				example = new Bitmap(MediaPath("assets/corporate/adl-letterhead-example.webp"));
+				state.example = example;
 				var image = new Image { Source = example, Width = 180, Height = 245, Stretch = Stretch.Uniform };
 				Grid.SetColumn(image, 1);
 				headerColumns.Children.Add(image);
@@ -112,7 +119,7 @@ public sealed partial class MainWindow : Window {
 				// The commercial copy remains readable even if the sample image is unavailable.
 			}
 			controls.Children.Add(headerColumns);
-			controls.Children.Add(Ui.Button(Localization.T("View the BLUEHARBOR STUDIO example"), () => _ = CartoonGallery(dialog, item => _ = SendCorporateExample(item)), false));
+			controls.Children.Add(Ui.Button(Localization.T("View the BLUEHARBOR STUDIO example"), state.OpenCorporateDesignExample, false));
 			controls.Children.Add(ready);
 			controls.Children.Add(signIn);
 			var commission = Ui.Column(
@@ -121,10 +128,11 @@ public sealed partial class MainWindow : Window {
 				website,
 				design
 			);
-			purchase = Ui.Button(Localization.T("Order corporate design · US$249 one time"), () => _ = Purchase(), true);
+			purchase = Ui.Button(Localization.T("Order corporate design · US$249 one time"), state.SubmitBrief, true);
+			state.purchase = purchase;
 			commission.Children.Add(purchase);
 			commission.Children.Add(CorporateText(Localization.T("We agree the brief and delivery schedule with you. Your designs are not an instant stock-art download."), 11, Ui.Muted));
-			var orderPanel = Ui.Column(Ui.Button(Localization.T("Refresh orders"), () => _ = ReloadOrders()), orders);
+			var orderPanel = Ui.Column(Ui.Button(Localization.T("Refresh orders"), state.RefreshOrders), orders);
 			tabs.Items.Add(new TabItem { Header = Localization.T("Start a commission"), Content = commission });
 			tabs.Items.Add(new TabItem { Header = Localization.T("Your orders"), Content = orderPanel });
 			controls.Children.Add(tabs);
@@ -132,36 +140,21 @@ public sealed partial class MainWindow : Window {
 			var content = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
 			content.Children.Add(new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, Content = new Border { Padding = new Thickness(28), Child = controls } });
 			var footer = new WrapPanel { Margin = new Thickness(22, 12) };
-			footer.Children.Add(Ui.Button(Localization.T("Your company letterheads"), () => _ = CorporateLetterheads(), false));
-			footer.Children.Add(Ui.Button(Localization.T("Install delivered letterheads…"), () => _ = InstallCorporatePackZip(), false));
+			footer.Children.Add(Ui.Button(Localization.T("Your company letterheads"), state.OpenLetters, false));
+			footer.Children.Add(Ui.Button(Localization.T("Install delivered letterheads…"), state.InstallDesignerStationery, false));
 			footer.Children.Add(Ui.Button(Localization.T("Close"), dialog.Close, false));
 			var footerBorder = Ui.LineBorder(footer);
 			Grid.SetRow(footerBorder, 1);
 			content.Children.Add(footerBorder);
 			dialog.Content = content;
-			// Polls the order list every 25 s. Once the profile changes, the dialog closes or
-			// cancellation is requested, the timer stops and the reply is dropped.
-			timer.Tick += async (_, _) => {
-				var result = await W(client => client.GetAsync("/v1/corporate/orders"));
-				if (generation != profileGeneration || cancel.IsCancellationRequested || !dialog.IsVisible) {
-					if (!timer.IsEnabled) return;
-					timer.Stop();
-					return;
-				}
-				// A failed poll keeps the orders already shown. Only authentication failures lead
-				// to account maintenance.
-				if (!Request.Json(result, out var response)) {
-					if (IsAuthentication(result)) {
-						await AccountMaintenance();
-					}
-					return;
-				}
-				ready.Text = Localization.T("Signed in · submit your brief to begin the commission.");
-				RenderOrders(orders, response);
-			};
+			// Polls the order list every 25 s, while the dialog is active, signed in, online and
+			// idle; activating the dialog refreshes the same way.
+			timer.Tick += state.OnActivated;
+			dialog.Activated += state.OnActivated;
 			// Cancels work, stops polling, releases the sample bitmap and frees the single-dialog
 			// slot.
-			dialog.Closed += delegate { cancel.Cancel(); timer.Stop(); example?.Dispose(); corporateDialog = null; };
+			dialog.Closed += state.OnClosed;
+			state.Refresh();
 			_ = Animate();
 			timer.Start();
 
@@ -184,182 +177,6 @@ public sealed partial class MainWindow : Window {
 				}
 			}
 
-			async Task SendCode() {
-				// One `busy` flag is shared by `SendCode`, `Verify`, `SendCorporateExample` and
-				// `Purchase`, so only one request runs at a time.
-				if (busy) return;
-				var address = email.Text?.Trim() ?? "";
-				if (address.Length is 0) {
-					ready.Text = Localization.T("Enter the TORTERIX account email first.");
-					ready.Foreground = Ui.Coral;
-					return;
-				}
-				busy = true;
-				ready.Text = Localization.T("Preparing one private verification challenge…");
-				ready.Foreground = Ui.Muted;
-				try {
-					var result = await W(client => client.PostAsync("/v1/auth/email/request", JsonContent.Create(new { email = address, purpose = "login" })));
-					if (generation != profileGeneration) return;
-					if (!Request.Json(result, out var response)) throw new InvalidOperationException(result.error ?? $"{result.status}");
-					challenge = response.RootElement.GetProperty("challenge_token").GetString();
-					ready.Text = Localization.T("Code sent. An active session will stay active while you submit your brief.");
-					code.Focus();
-				} catch (Exception exception) {
-					if (generation != profileGeneration) return;
-					// Clearing the challenge makes `Verify` refuse until a new code is requested.
-					challenge = null;
-					ready.Text = LocalDiagnostics.Cleaned(exception.Message);
-					ready.Foreground = Ui.Coral;
-				} finally {
-					busy = false;
-				}
-			}
-			async Task Verify() {
-				if (busy) return;
-				if (string.IsNullOrWhiteSpace(challenge)) {
-					ready.Text = Localization.T("Request a sign-in code first.");
-					ready.Foreground = Ui.Coral;
-					return;
-				}
-				busy = true;
-				ready.Text = Localization.T("Signing in and loading orders…");
-				ready.Foreground = Ui.Muted;
-				try {
-					var result = await W(client => client.PostAsync("/v1/auth/email/consume", JsonContent.Create(new { challenge_token = challenge, code = code.Text })));
-					if (generation != profileGeneration) return;
-					if (!Request.Json(result, out var response)) throw new InvalidOperationException(result.error ?? $"{result.status}");
-					var payload = response.RootElement.GetProperty("payload");
-					token = payload.GetProperty("access_token")!.GetString();
-					refresh = payload.GetProperty("refresh_token")!.GetString();
-					// A missing `expires_in` makes the access time "now", so the session counts as
-					// already expired. For example, 3600 gives one hour from now.
-					access = DateTimeOffset.UtcNow.AddSeconds(payload.TryGetProperty("expires_in", out var expires) ? expires.GetInt32() : 0);
-					await SaveSession();
-					email.Text = "";
-					code.Text = "";
-					challenge = null;
-					// Restarts polling if an earlier poll stopped it.
-					if (!timer.IsEnabled) timer.Start();
-					ready.Text = Localization.T("Signed in · submit your brief to begin the commission.");
-					await ReloadOrders();
-				} catch (Exception exception) {
-					if (generation != profileGeneration) return;
-					ready.Text = LocalDiagnostics.Cleaned(exception.Message);
-					ready.Foreground = Ui.Coral;
-				} finally {
-					busy = false;
-				}
-			}
-			async Task ReloadOrders() {
-				var result = await W(client => client.GetAsync("/v1/corporate/orders"));
-				if (generation != profileGeneration) return;
-				if (Request.Json(result, out var document)) {
-					RenderOrders(orders, document);
-				} else {
-					orders.Children.Add(CorporateText(Localization.T("Sign in with your account to view your private corporate orders."), 12, Ui.Muted));
-					if (IsAuthentication(result)) {
-						await AccountMaintenance();
-					}
-				}
-			}
-			async Task SendCorporateExample(CreativeItem item) {
-				if (busy) return;
-				busy = true;
-				ready.Text = Localization.T("Sending the private Torterix Team artwork protection code…");
-				ready.Foreground = Ui.Muted;
-				try {
-					var unlock = await W(client => client.PostAsync("/v1/corporate/example/unlock", JsonContent.Create(new { edition = item.Edition })));
-					if (generation != profileGeneration) return;
-					if (!Request.Json(unlock, out var document)) {
-						ready.Text = Localization.T("Sign in to your TORTERIX account before requesting this sample.");
-						ready.Foreground = Ui.Coral;
-						return;
-					}
-					await RememberArtworkPermission(item, "torterix-team", "Torterix Team");
-					if (generation != profileGeneration) return;
-					var root = document.RootElement;
-					// This local `challenge` shadows the sign-in challenge, so unlocking the
-					// sample leaves a pending account sign-in code untouched.
-					var challenge = root.GetProperty("challenge_token").GetString()!;
-					var destination = root.GetProperty("email").GetString()!;
-					// The corporate dialog closes before the unlock flow opens. Credentials are
-					// saved only once the unlock succeeds.
-					dialog.Close();
-					var memory = new UnlockMemory(challenge, destination);
-					OpenUnlock(item, UnlockGroups.TorterixTeam, memory, unlocked => {
-						_ = SaveSecure("unlock:torterix-team:challenge", challenge);
-						_ = SaveSecure("unlock:torterix-team:email", destination);
-						ApplyCompanyPalette(unlocked.CompanyName);
-						Compose(false, false, null, false, null, unlocked);
-					}, true);
-				} catch (Exception exception) {
-					if (generation != profileGeneration) return;
-					ready.Text = LocalDiagnostics.Cleaned(exception.Message);
-					ready.Foreground = Ui.Coral;
-				} finally {
-					busy = false;
-				}
-			}
-			async Task Purchase() {
-				if (busy) return;
-				// A pending code is verified first. `Verify` sets and clears `busy` itself, which
-				// is why `busy` is not set here yet.
-				if (challenge is not null) await Verify();
-				if (!profileLoaded || string.IsNullOrWhiteSpace(token)) {
-					ready.Text = Localization.T("Request and verify your sign-in code before ordering.");
-					ready.Foreground = Ui.Coral;
-					return;
-				}
-				var brand = business.Text?.Trim() ?? "";
-				var note = design.Text?.Trim() ?? "";
-				var siteText = website.Text?.Trim() ?? "";
-				// Business name and brief are required. The website is optional, but when given it
-				// must be an absolute http or https address.
-				if (brand.Length is 0 || note.Length is 0) {
-					ready.Text = Localization.T("Add your business name and detailed design brief before ordering.");
-					ready.Foreground = Ui.Coral;
-					return;
-				}
-				if (siteText.Length > 0) {
-					if (!Uri.TryCreate(siteText, UriKind.Absolute, out var parsedWebsite) || parsedWebsite.Scheme is not ("http" or "https")) {
-						ready.Text = Localization.T("Use an http:// or https:// address, or leave the website empty.");
-						ready.Foreground = Ui.Coral;
-						return;
-					}
-				}
-				busy = true;
-				if (tabs?.Items is not null) {
-					chooseOrders = false;
-					tabs.SelectedIndex = 0;
-				}
-				ready.Text = Localization.T("Sending your private business brief…");
-				ready.Foreground = Ui.Muted;
-				try {
-					await YieldBriefly.YieldAsync();
-					if (generation != profileGeneration) return;
-					var result = await W(client => client.PostAsync("/v1/corporate/orders", JsonContent.Create(new { business = brand, website = siteText, brief = note })));
-					if (generation != profileGeneration) return;
-					if (!Request.Json(result, out var document)) throw new InvalidOperationException(result.error ?? Localization.T("Could not save the brief."));
-					// The brief is stored locally only after the server accepts it, and it
-					// prefills the fields the next time the dialog opens.
-					store.SetState("corporate:brief", new CorporateBrief(brand, siteText, note));
-					ready.Text = Localization.T("✦ Brief delivered. We will contact you by email to agree the scope, schedule and payment.");
-					ready.Foreground = Ui.Teal;
-					if (tabs?.Items is not null) {
-						chooseOrders = true;
-						tabs.SelectedIndex = 1;
-					}
-					RenderOrders(orders, document);
-				} catch (Exception exception) {
-					if (generation != profileGeneration) return;
-					ready.Text = LocalDiagnostics.Cleaned(exception.Message);
-					ready.Foreground = Ui.Coral;
-				} finally {
-					// `busy` is cleared only while the profile is unchanged. After a profile
-					// switch it stays set, so this dialog refuses every further request.
-					if (generation == profileGeneration) busy = false;
-				}
-			}
 		} finally {
 			cancel.Dispose();
 		}
@@ -522,7 +339,7 @@ public sealed partial class MainWindow : Window {
 		foreach (var kind in new[] { "Letters", "Ecards", "Stickers", "Animations" }) {
 			// A chosen design goes to `apply` when given, otherwise to a new letter. Stationery
 			// goes to the parent's custom stationery handler when one is registered.
-			var shelf = new CreativeShelf(creativeLibrary, kind, item => { if (apply is { }) apply(item); else Compose(false, false, null, false, null, item); dialog.Close(); }, requiredFeature: RequiredGalleryFeature, upgrade: OfferCreativeUpgrade, stationery: () => settings.CustomStationery, chooseStationery: template => { if (parent is not null && customStationerySessions.TryGetValue(parent, out var accepted)) accepted(template); else Compose(false, false, null, false, null, null, template); dialog.Close(); }, canUseStationery: CanUsePaper);
+			var shelf = new CreativeShelf(creativeLibrary, kind, item => { if (apply is { }) apply(item); else Compose(false, false, null, false, null, item); dialog.Close(); }, compact: false, requiredFeature: RequiredGalleryFeature, offerUpgrade: OfferCreativeUpgrade, custom: () => settings.CustomStationery, applyCustom: template => { if (parent is not null && customStationerySessions.TryGetValue(parent, out var accepted)) accepted(template); else Compose(false, false, null, false, null, null, template); dialog.Close(); }, paperAvailable: CanUsePaper);
 			shelves.Add(shelf);
 			stationeryShelves.Add(shelf);
 			tabs.Items.Add(new TabItem { Header = Localization.T(kind), Content = shelf });

@@ -98,7 +98,7 @@ public sealed partial class MainWindow : Window
         Refresh();
     }
 
-    private async void OpenCorporateDesignExample()
+    internal async void OpenCorporateDesignExample()
     {
         var letterhead = main.Dialog(Localization.T("HARBORLINE STUDIO — letterhead example"), 660, 760, false);
         // The bitmap is disposed when this method returns, which is after the modal dialog has
