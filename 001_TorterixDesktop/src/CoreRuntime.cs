@@ -612,8 +612,9 @@ private sealed class LoginFlow
 				new MailAddress(email.Text?.Trim() ?? "");
 				explanation.Text = Localization.T("Finding secure incoming and outgoing settings…");
 				// Manual settings from the advanced form take precedence over autoconfig, so an
-				// entered server is never replaced by a lookup result.
-				found = ((manual != null) ? new Discovery(manual, "Manual settings", "Use your provider's password or app password.", false) : (await Autoconfig.Find(email.Text.Trim(), cancel.Token)));
+				// entered server is never replaced by a lookup result. A QA run's discovery stands
+				// in for autoconfig when one is set.
+				found = ((manual != null) ? new Discovery(manual, "Manual settings", "Use your provider's password or app password.", false) : (await (owner.qaAccountDiscovery ?? Autoconfig.Find)(email.Text.Trim(), cancel.Token)));
 				if (found == null)
 				{
 					explanation.Text = Localization.T("Automatic settings were not found. Choose manual settings below.");
@@ -818,7 +819,8 @@ private sealed partial class LoginAttempt
 	/// </summary>
 	internal bool IsSameMailbox(MailAccount a) => a.Email.Equals(account.Email, StringComparison.OrdinalIgnoreCase);
 
-	internal Task VerifyConnection() => login.owner.engine.Verify(account, login.cancel.Token);
+	/// <summary>A QA run's verification stands in for the engine's when one is set.</summary>
+	internal Task VerifyConnection() => (login.owner.qaAccountVerification ?? login.owner.engine.Verify)(account, login.cancel.Token);
 
 	internal bool HasSameId(MailAccount a) => a.Id == account.Id;
 }

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         TrayIcon.SetIcons(Application.Current!, new TrayIcons { tray });
         // Logs 1 only when a native menu exporter exists. MinimizeToTray checks the same property
         // before hiding the window.
-        DiagnosticLog.Event("desktop.tray.attached", number: tray.NativeMenuExporter is null ? 0 : 1);
+        DiagnosticLog.Event("desktop.tray.attached", count: tray.NativeMenuExporter is null ? 0 : 1);
         // Activation callbacks are posted to the UI thread because the handler touches controls.
         // Any exception inside the posted lambda is caught below and shown in the status bar.
         activation = NativeActivation.Listen(profile, args => Dispatcher.UIThread.Post(async () =>
@@ -275,145 +275,18 @@ public sealed partial class MainWindow : Window
         StackPanel panel = new() { Spacing = 6 };
         TextBlock error = Ui.Text("", 12, Brush.Parse("#B03D30"));
         error.TextWrapping = TextWrapping.Wrap;
-        ProviderProfile.Result? found = null;
-        ManualServersControl? manual = null;
         using CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         accountSetupCancellation = cancel;
         // Closing the dialog cancels any lookup in progress. ObjectDisposedException is ignored in
         // case the source was already disposed when this method's using scope ended.
         dialog.Closed += (_, _) => { try { cancel.Cancel(); } catch (ObjectDisposedException) { } };
-        Button? next = null;
-        next = Ui.Button(Localization.T("Find settings"), async () =>
-        {
-            if (manual is not null)
-            {
-                await ReturnToAutomatic();
-                return;
-            }
-            if (found is not null)
-            {
-                if (!IsCurrentMailboxCredentialSetup(dialog, password))
-                {
-                    return;
-                }
-                string emailAddress = email.Text!.Trim();
-                string mailboxPassword = password.Text ?? "";
-                try
-                {
-                    await FinishAccount(dialog, found.Profile, name.Text ?? "", emailAddress, mailboxPassword, reconnect, found.Incoming, found.Outgoing, found.AutoConfigured);
-                }
-                finally
-                {
-                    clearSensitiveText(password);
-                }
-                return;
-            }
-            // The lambda captures next before it is assigned, so it is null-checked here.
-            if (next is null) { return; }
-            next.IsVisible = false;
-            error.Text = "";
-            password.IsEnabled = false;
-            // Input stays disabled during discovery, so a second click cannot start a parallel
-            // lookup.
-            next.IsEnabled = false;
-            string? automaticPassword = null;
-            // Set once FinishAccount has been given the password. The finally block then leaves
-            // the password box uncleared.
-            bool deferAutomaticStart = false;
-            try
-            {
-                if (!IsCurrentMailboxCredentialSetup(dialog, password))
-                {
-                    return;
-                }
-                string mailbox = email.Text!.Trim();
-                automaticPassword = password.Text ?? "";
-                ProviderProfile? provider = ProviderProfile.Detect(mailbox, name.Text ?? "");
-                if (provider is not null)
-                {
-                    // Checked again right before the password is handed on, in case the setup is
-                    // no longer current.
-                    if (!IsCurrentMailboxCredentialSetup(dialog, password))
-                    {
-                        automaticPassword = null;
-                        return;
-                    }
-                    await FinishAccount(dialog, ProviderProfile.Patch(provider, reconnect), name.Text ?? "", mailbox, automaticPassword, reconnect, ProviderProfile.PatchServer(provider.Incoming, reconnect, true), ProviderProfile.PatchServer(provider.Outgoing, reconnect, false));
-                    deferAutomaticStart = true;
-                    return;
-                }
-                AutoConfigCancellation.Link lookupLink = new(cancel.Token);
-                ProviderProfile.ServerDescription? probabilistic = null;
-                try
-                {
-                    ProviderProfile.Result automatic = await engine.ProviderDetector.Detect(mailbox);
-                    // The probe runs only when detection is probabilistic, and it can be cancelled
-                    // through lookupLink.
-                    probabilistic = automatic.Probabilistic ? await HighConfidenceMailboxProbe.Probe(engine.Transport, mailbox, lookupLink.Token) : null;
-                    // A cancellation that arrives late still takes the cancelled path, so no
-                    // account is finished after the dialog closes.
-                    lookupLink.ThrowIfCancelled();
-                }
-                catch (OperationCanceledException)
-                {
-                    return;
-                }
-                finally
-                {
-                    lookupLink.Dispose();
-                }
-                // When the setup is no longer current, the password reference is dropped instead
-                // of being used.
-                if (!IsCurrentMailboxCredentialSetup(dialog, password)) { automaticPassword = null; }
-                else if (probabilistic is not null)
-                {
-                    await FinishAccount(dialog, ProviderProfile.Patch(ProviderProfile.FallbackProfile(mailbox), reconnect), name.Text ?? "", mailbox, automaticPassword, reconnect, ProviderProfile.PatchServer(probabilistic, reconnect, true), ProviderProfile.FallbackServer(mailbox, "", true, SecuritySecret.None, "993", AccountSecurityMode.Ssl), true);
-                    deferAutomaticStart = true;
-                }
-                else
-                {
-                    error.Text = Localization.T("We could not discover your mail settings. Manual setup may also help with custom or corporate servers.");
-                    manual = new ManualServersControl(mailbox, AddStationeryPack);
-                    panel.Children.Add(manual);
-                    next.Content = Localization.T("Try settings automatically again");
-                }
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                error.Text = ex.Message;
-            }
-            finally
-            {
-                // The finally block also runs on cancellation: the password is cleared unless it
-                // was handed on. The controls are re-enabled only while the manual form is not
-                // shown.
-                if (!deferAutomaticStart) { clearSensitiveText(password); }
-                if (manual is null)
-                {
-                    next.IsVisible = true;
-                    password.IsEnabled = true;
-                    next.IsEnabled = true;
-                }
-            }
-        });
-        Button manualButton = Ui.Button(Localization.T("Enter server settings manually…"), async () =>
-        {
-            if (manual is null)
-            {
-                error.Text = "";
-                manual = new ManualServersControl(email.Text ?? "", AddStationeryPack);
-                panel.Children.Add(manual);
-                next!.Content = Localization.T("Back to automatic setup");
-            }
-            else
-            {
-                await ReturnToAutomatic();
-            }
-        }, false);
+        // Discovery, the manual server form and the secure sign-in, verification and save run in
+        // the setup's LoginFlow (CoreRuntime.cs), which holds this dialog's controls: the first
+        // press finds the settings and shows the password box, a later press signs in.
+        LoginFlow flow = new() { owner = this, dialog = dialog, cancel = cancel, name = name, email = email, password = password, explanation = explanation, panel = panel, error = error };
+        Button next = Ui.Button(Localization.T("Find settings"), flow.Advance);
+        flow.next = next;
+        Button manualButton = Ui.Button(Localization.T("Enter server settings manually…"), flow.ShowAdvanced, false);
         fields.Children.Add(panel);
         WrapPanel footer = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
         next!.Margin = new Thickness(0, 0, 8, 4);
