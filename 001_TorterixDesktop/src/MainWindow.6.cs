@@ -212,7 +212,7 @@ public sealed partial class MainWindow : Window
             // decode failure itself.
             var broken = new ImageAttachmentPreview([Attachment("Broken.jpg", "bad"u8.ToArray(), "application/octet-stream")], null, static (_, _, _) => Task.CompletedTask, null);
             broken.Show(this);
-            await Wait(() => broken.Error is not null && !string.IsNullOrWhiteSpace(broken.Error.Text), "Unreadable image shows a useful inline error rather than crashing");
+            await Wait(() => broken.Error is not null && !string.IsNullOrWhiteSpace(broken.Error), "Unreadable image shows a useful inline error rather than crashing");
             Check(broken.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Save attachment").IsEnabled,
                 "The original can still be saved when preview fails");
             broken.Close();
