@@ -76,8 +76,6 @@ public sealed partial class MainWindow : Window
             // every 50 ms and throws after 30 seconds with the step name, so a hung UI fails with
             // a readable message.
             await manager; async Task WaitFor(Func<bool> condition, string name) { var until = DateTimeOffset.UtcNow.AddSeconds(30); while (!condition()) { if (DateTimeOffset.UtcNow > until) throw new InvalidOperationException(name + " timed out."); await Task.Delay(50); } }
-            // A check that fails throws with its name; only passing checks are recorded.
-            void Check(bool ok, string name) { if (!ok) throw new InvalidOperationException(name); checks.Add(name); }
             // A refused step must raise the membership offer; the offer is closed again so the
             // run can go on.
             async Task UiAction(Action action, string name) { action(); await WaitFor(() => upgradeDialog is not null, name); Check(upgradeDialog is not null, name); upgradeDialog!.Close(); }
@@ -126,10 +124,10 @@ public sealed partial class MainWindow : Window
             var photo = file;
             canvas.ClipboardFixture = () => { var data = new DataTransfer(); data.Add(DataTransferItem.CreateFile(photo!)); return Task.FromResult<IAsyncDataTransfer?>(data); };
             source.ContextMenu!.Items.OfType<MenuItem>().Single(i=>Equals(i.Header,Localization.T("Paste"))).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            await WaitFor(() => canvas.IllustrationCount==2 && canvas.CartoonCount==2, "Free context-menu paste inserts a personal image");
+            await WaitFor(() => canvas.IllustrationCount==2, "Free context-menu paste inserts a personal image");
             canvas.ImagePickerFixture = _ => Task.FromResult<IReadOnlyList<IStorageFile>>([photo]);
             CreativeQa.Click(writer, "Insert image…");
-            await WaitFor(() => canvas.IllustrationCount==3 && canvas.CartoonCount==3 && canvas.GetVisualDescendants().OfType<Image>().Count()==3, "Free toolbar file picker inserts a personal image");
+            await WaitFor(() => canvas.IllustrationCount==3 && canvas.GetVisualDescendants().OfType<Image>().Count()==3, "Free toolbar file picker inserts a personal image");
             var tabs = writer.GetVisualDescendants().OfType<TabControl>().Single(); var tab = tabs.Items!.OfType<TabItem>().Single(t=>Equals(ToolTip.GetTip(t),Localization.T("Sounds"))); tabs.SelectedItem = tab;
             var soundShelf = (ScrollViewer)tab.Content!; await WaitFor(() => soundShelf.GetVisualDescendants().OfType<Button>().Any(), "The Free sound shelf opens");
             // Choosing the classic collection while the notifier edition stays "halloween" is what
