@@ -382,7 +382,7 @@ public sealed partial class MainWindow : Window
             }
             foreach (var job in jobs)
             {
-                var row = new SenderCleanupJobActions { cleanup = this, job = job };
+                var row = new CleanupJobRow { state = this, job = job };
                 var title = Ui.Text(row.job.Scope.TrashOnly ? Localization.T("Empty Trash") : row.job.Sender, 17, null);
                 title.TextWrapping = TextWrapping.Wrap;
                 var created = Ui.Text(row.job.Status.ToUpperInvariant() + " · " + DateTimeOffset.Parse(row.job.Created).LocalDateTime.ToString("g", Localization.Culture), 10, Ui.Muted);
@@ -398,10 +398,10 @@ public sealed partial class MainWindow : Window
                 var actions = new WrapPanel();
                 if (row.job.Status == "queued") actions.Children.Add(Ui.Button(Localization.T("Pause"), row.Pause, false));
                 if (row.job.Status is "paused" or "held") actions.Children.Add(Ui.Button(Localization.T("Resume remaining"), row.Resume, false));
-                if (row.job.Remaining > 0 && row.job.Status is not ("cancelled" or "complete")) actions.Children.Add(Ui.Button(Localization.T("Cancel remaining"), row.Cancel, false));
-                if (row.job.Uncertain > 0) actions.Children.Add(Ui.Button(Localization.T(row.job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), row.Review, false));
+                if (row.job.Remaining > 0 && row.job.Status is not ("cancelled" or "complete")) actions.Children.Add(Ui.Button(Localization.T("Cancel remaining"), row.CancelRemaining, false));
+                if (row.job.Uncertain > 0) actions.Children.Add(Ui.Button(Localization.T(row.job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), row.ReviewInterrupted, false));
                 if (row.job.Status == "complete") actions.Children.Add(Ui.Button(Localization.T("Empty Trash…"), row.EmptyTrash, false));
-                if (row.job.LocalDone > 0 && !row.job.Scope.Permanent) actions.Children.Add(Ui.Button(Localization.T("Restore local emails"), row.Restore, false));
+                if (row.job.LocalDone > 0 && !row.job.Scope.Permanent) actions.Children.Add(Ui.Button(Localization.T("Restore local emails"), row.RestoreLocal, false));
                 var detail = Ui.Text(row.job.Detail, 11, Ui.Muted);
                 detail.TextWrapping = TextWrapping.Wrap;
                 detail.IsVisible = row.job.Detail.Length > 0;
@@ -413,7 +413,7 @@ public sealed partial class MainWindow : Window
                 if (historyVisible && row.job.Status == "complete" && row.job.Scope.ReviewEmptyTrash && !row.job.Scope.Permanent)
                 {
                     owner.store.ConsumeTrashReview(row.job.Id);
-                    Dispatcher.UIThread.Post(row.EmptyRemainingTrash);
+                    Dispatcher.UIThread.Post(row.OfferEmptyTrash);
                 }
             }
         }

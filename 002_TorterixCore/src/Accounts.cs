@@ -23,6 +23,13 @@ public static class AccountChecks
     public static bool CanReceive(MailAccount account) =>
         account.Receive && !account.SyncPaused && !account.LocalOnly;
 
+    /// <summary>
+    /// True when the account's last completed check lies further back than maximum; without a
+    /// maximum, or before the first check, it never elapses.
+    /// </summary>
+    public static bool ScheduledCheckElapsed(MailAccount account, TimeSpan? maximum = null) =>
+        maximum is { } limit && account.Syncs > 0 && DateTimeOffset.UtcNow - account.LastSynced > limit;
+
     public static IEnumerable<MailAccount> Receiving(
         IEnumerable<MailAccount> accounts, string? arrivalAccount = null) =>
         accounts.Where(a => CanReceive(a) && (arrivalAccount is null || a.Id == arrivalAccount));
@@ -51,6 +58,7 @@ public static class AccountChecks
                     continue;
                 }
                 completed++;
+                account.Syncs++; account.LastSynced = DateTimeOffset.UtcNow;
                 added += result.NewMessages;
                 notify += result.Notifications;
             }

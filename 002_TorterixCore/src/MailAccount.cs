@@ -31,6 +31,20 @@ public sealed record MailAccount
     public bool LocalOnly { get; set; }
     public bool Receive { get; set; } = true;
     public bool SyncPaused { get; set; }
+    /// <summary>Days for which scheduled checks of this account rest; 0 means they run as usual.</summary>
+    public int RestDays { get; set; }
+    /// <summary>Completed checks of this account, counted by AccountChecks.Run with the time of the last.</summary>
+    public int Syncs { get; set; }
+    public DateTimeOffset LastSynced { get; set; }
+    /// <summary>Whole days since the last completed check; -1 before the first.</summary>
+    [JsonIgnore] public int LastSyncDays => Syncs < 1 ? -1 : (int)(DateTimeOffset.UtcNow - LastSynced).TotalDays;
+    /// <summary>The last completed check in words, for "Last synced {0}."</summary>
+    [JsonIgnore] public string LastSyncSummary => LastSyncDays switch
+    {
+        0 => Localization.T("today"),
+        1 => Localization.T("yesterday"),
+        var days => Localization.Format("{0} days ago", days)
+    };
     public bool Enabled { get; set; } = true;
     public bool Default { get; set; }
     public string ReplyAddress { get; set; } = "";
