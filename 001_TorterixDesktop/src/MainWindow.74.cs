@@ -14,6 +14,14 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class ExportStationeryHandler
     {
+        public MainWindow Owner = default!;
+        public Window dialog = default!;
+        public TextBox title = default!;
+        public TextBox publisher = default!;
+        public TextBox version = default!;
+        public TextBlock problem = default!;
+        public List<(StationeryTemplate, CheckBox)> rows = default!;
+
         internal async void ExportCompanyStationery()
         {
             if (!Owner.AllowCreative(null)) return;
