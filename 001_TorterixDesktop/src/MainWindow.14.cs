@@ -101,31 +101,6 @@ public sealed partial class MainWindow : Window
 
     private void OpenPlatformHelp() => MacHelpDialog();
 
-    /// <summary>
-    /// The help guide, with the platform's own key names. It opens above the window that asked for
-    /// it (the About window when opened from there), and its Close button sits below the scrolling
-    /// instructions so it stays visible.
-    /// </summary>
-    internal async Task MacHelpDialog()
-    {
-        Window owner = OwnedWindows.LastOrDefault(w => w.IsActive) ?? this;
-        var dialog = Dialog(Localization.T("Mac help…"), 620, 560, false);
-        string key = OperatingSystem.IsMacOS() ? "⌘" : "Ctrl+";
-        var body = Ui.Column(Ui.Text(Localization.T("Mac help…"), 23),
-            Ui.Text(Localization.T("Get mail"), 16), Ui.Text(Localization.T("Choose Get mail or press F5. New mail is downloaded and saved on this computer."), 13, Ui.Muted),
-            Ui.Text(Localization.T("Write and answer"), 16), Ui.Text(Localization.F($"New message {key}N · Reply {key}R · Reply all {(OperatingSystem.IsMacOS() ? "⇧⌘R" : "Ctrl+Shift+R")} · Forward {key}F"), 13, Ui.Muted),
-            Ui.Text(Localization.T("Find mail"), 16), Ui.Text(Localization.F($"Press {key}K to search your downloaded mail."), 13, Ui.Muted),
-            Ui.Text(Localization.T("Keep your mail"), 16), Ui.Text(Localization.T("Backup & restore in the File menu saves your mail, accounts and settings in one password-protected file."), 13, Ui.Muted));
-        foreach (var text in body.Children.OfType<TextBlock>()) text.TextWrapping = TextWrapping.Wrap;
-        body.Margin = new Thickness(26, 22);
-        var root = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
-        root.Children.Add(new ScrollViewer { Content = body });
-        var close = Ui.Button(Localization.T("Close"), dialog.Close, true);
-        var footer = new Border { Padding = new Thickness(26, 12), Child = close };
-        Grid.SetRow(footer, 1); root.Children.Add(footer);
-        dialog.Content = root;
-        await dialog.ShowDialog(owner);
-    }
 
     private static Control DialogSurface(string title, Control content)
     {
