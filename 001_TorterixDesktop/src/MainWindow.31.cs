@@ -27,57 +27,22 @@ public sealed partial class MainWindow : Window
 {
     void AnimatePack(Window window, Canvas canvas, AfterDarkSprite sprite, Border sign, string id, int variation, double target, bool demo, Func<bool> permitted)
     {
-        PackAct act = PackAct.For(id);
-        var effects = new PackEffects(act) { Width = 330, Height = 430, IsHitTestVisible = false };
-        canvas.Children.Add(effects); effects.ZIndex = 1;
-        Stopwatch watch = Stopwatch.StartNew();
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
-        AudioSession? audio = null;
-        bool spoken = false, reportedAudio = false, manualReview = Program.IsQa && Program.Args.Contains("--qa-film-show");
-        void restart()
+        // The performance's state and its clock, voice and close handlers live in PackPreview.
+        var preview = new PackPreview
         {
-            window.Title = act.Lines[variation] + (act.EffectsOnly ? " · creative review" : " · subscription performance");
-            sprite.Frame = act.Pose(0, sprite.PoseCount); effects.PerformanceStarted(watch.Elapsed.TotalSeconds);
-            audio?.Stop(); audio = null; spoken = reportedAudio = false;
-            if (demo) window.Activate(); watch.Restart();
-        }
-        replayPackPerformance = restart;
-        timer.Tick += (_, _) =>
-        {
-            // When QA pins packDemoQaSeconds, the timeline follows that value instead of the
-            // stopwatch. This lets checks sample exact instants.
-            double seconds = packDemoQaSeconds is double demoSeconds ? demoSeconds : watch.Elapsed.TotalSeconds;
-            // The sign content fades over the first 0.18 s. At 0.09 s opacity is 1 - 0.5^4 =
-            // 0.9375, and from 0.18 s on it is 0.
-            sign.Child!.Opacity = 1 - Math.Pow(Math.Min(seconds / .18, 1), 4);
-            // Permission is re-checked on every tick, so revoking access or losing
-            // private-notification display closes the preview.
-            if (!permitted()) { timer.Stop(); window.Close(); return; }
-            bool reducedMotion = settings.Animations != true;
-            // The sprite slides from 0 to target, and the sign from 18 to 48, over the first 2.8
-            // s.
-            double x = target * Math.Min(seconds / 2.8, 1); Canvas.SetLeft(sprite, x); Canvas.SetLeft(sign, 18 + 30 * Math.Min(seconds / 2.8, 1));
-            sprite.Frame = act.Pose(seconds, sprite.PoseCount); effects.Tick(seconds, reducedMotion);
-            if (settings.Animations != true) sprite.SetReducedMotion();
-            else if (sprite.Frame != (variation + 5) % sprite.PoseCount) sprite.SetReducedMotion(false);
-            // The voice starts once, when the clock first passes 3 s. Math.Max(1, ...) keeps the
-            // modulo from dividing by zero when the act has no voices.
-            if (!spoken && seconds >= 3d) { spoken = true; int clip = variation % Math.Max(1, act.VoiceCount); if (!act.EffectsOnly) audio = PackPerformanceAudio.Play(PackAct.MediaPath(act.Voice(variation))); else MessageSounds.Play(new MessageSound("audio", act.Lines[clip], variation, act.EffectsOnly ? "effects-only character review · Q&V highsecure replacement recording required" : "Q & V prerecorded TTS placeholder · micro High Secure replacement recording required")); }
-            // playing is null when no audio session exists, so the finished message is reported
-            // only for a session that ran and stopped.
-            bool? playing = audio?.IsPlaying; if (!reportedAudio && playing is false) { reportedAudio = true; MessageSounds.Play(new MessageSound("audio", act.Lines[variation % Math.Max(1, act.VoiceCount)], variation, act.EffectsOnly ? "effects-only character review · Q&V highsecure replacement recording required" : "Q & V voice recording finished")); }
-            // The clock restarts when the voice ends or the act's duration passes. spoken stays
-            // set, so later loops are silent until restart or Play voice. Manual review turns off
-            // this looping.
-            if (!manualReview && (playing is false || seconds >= act.Duration)) { audio?.Stop(); audio = null; watch.Restart(); }
+            owner = this, id = id, act = PackAct.For(id), variation = variation, demo = demo, permitted = permitted, window = window, sign = sign, sprite = sprite, target = target,
+            manualReview = Program.IsQa && Program.Args.Contains("--qa-film-show"), watch = Stopwatch.StartNew()
         };
+        preview.effects = new PackEffects(preview.act) { Width = 330, Height = 430, IsHitTestVisible = false };
+        canvas.Children.Add(preview.effects); preview.effects.ZIndex = 1;
+        preview.timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+        preview.timer.Tick += preview.Tick;
+        replayPackPerformance = preview.RestartQuietly;
         var replay = Ui.Button(Localization.T("Replay performance"), () => replayPackPerformance?.Invoke(), false);
-        var voice = Ui.Button(act.EffectsOnly ? "Play sound" : Localization.T("Play voice"), () => { if (act.EffectsOnly) MessageSounds.Play(new MessageSound("audio", act.Lines[variation], variation, act.EffectsOnly ? "effects-only character review · Q&V highsecure replacement recording required" : "Q & V prerecorded TTS placeholder · micro High Secure replacement recording required")); else { audio?.Stop(); audio = PackPerformanceAudio.Play(PackAct.MediaPath(act.Voice(variation))); spoken = reportedAudio = false; } }, false);
+        var voice = Ui.Button(preview.act.EffectsOnly ? "Play sound" : Localization.T("Play voice"), preview.RestartWithSound, false);
         var controlRow = new WrapPanel { Children = { replay, voice } };
         if (sign.Child is StackPanel panel) panel.Children.Add(controlRow);
-        // Delegate equality compares method and closure. A newer preview's replay action is
-        // therefore left in place when an older window closes.
-        timer.Start(); window.Closed += (_, _) => { audio?.Stop(); if (replayPackPerformance == (Action)restart) replayPackPerformance = null; };
+        preview.timer.Start(); window.Closed += preview.Closed;
     }
     async Task CheckPackPerformance(string id, Window demo, List<string> checks)
     {
@@ -309,6 +274,106 @@ public sealed partial class MainWindow : Window
             // waits.
             File.WriteAllText(Path.Combine(profile, "workspace-error.json"), Json.Write(new { ready = false, error = x.ToString() }));
             await Info(Localization.T("Local test workspace could not open"), Friendly(x));
+        }
+    }
+
+    sealed class PackPreview
+    {
+        public bool manualReview;
+        public WindowsAudio.Playback? audio;
+        public MainWindow owner;
+        public string id;
+        public Stopwatch watch;
+        public bool spoken;
+        public bool reportedAudio;
+        public PackAct act;
+        public int variation;
+        public bool demo;
+        public Func<bool> permitted;
+        public Window window;
+        public Border sign;
+        public AfterDarkSprite sprite;
+        public double target;
+        public PackEffects effects;
+        public DispatcherTimer timer;
+
+        internal void FinishManualReview(bool completed)
+        {
+            // The report is written only during manual review with live audio. It is written with
+            // completed false when playback starts and again with true when it ends.
+            if (!manualReview || audio is null) return;
+            var file = Path.Combine(owner.profile, "hd-preview-audio.json");
+            File.WriteAllText(file, JsonSerializer.Serialize(new { manual = true, completed, seconds = audio.Duration, volume = owner.settings.Volume, character = id, declaration = false }));
+        }
+
+        /// <summary>Restarts the sequence clock and, when asked, plays the voice at once.</summary>
+        internal void Restart(bool explicitSound = false)
+        {
+            watch.Restart(); spoken = false; reportedAudio = false; audio?.Dispose(); audio = null;
+            if (explicitSound)
+            {
+                spoken = true;
+                // A requested replay plays at no less than volume 35, even when the setting is
+                // lower.
+                try { audio = WindowsAudio.Play(act.Voice(variation), Math.Max(owner.settings.Volume, 35), Program.IsQa && !manualReview); FinishManualReview(false); }
+                catch (Exception error) { DiagnosticLog.Event("pack.voice-unavailable", exception: error); }
+            }
+        }
+
+        internal void RestartQuietly() => Restart(false);
+
+        internal void Tick(object? sender, EventArgs e)
+        {
+            // Under QA the preview can run on a fixed clock value instead of the stopwatch, which
+            // makes frames reproducible.
+            double elapsed = Program.IsQa && (demo ? owner.packDemoQaSeconds : owner.addonQaSeconds) is { } qa ? qa : watch.Elapsed.TotalSeconds;
+            // A demo closes after 18 s unless the QA film-show flag is given. Auto-hide closes
+            // other previews after 12 s plus the setting clamped to 5–120; a setting of 30 closes
+            // at 42 s.
+            if (!permitted() || demo && elapsed > 18 && !(Program.IsQa && Program.Args.Contains("--qa-film-show")) || !demo && owner.settings.NotifierAutoHide && elapsed > 12 + Math.Clamp(owner.settings.NotifierAutoHideSeconds, 5, 120)) { window.Close(); return; }
+            bool reduced = !owner.settings.Animations || WindowsDesktop.ReducedMotion;
+            if (act.EffectsOnly || act.HideSignDuringEntrance) sign!.IsVisible = reduced || elapsed >= 1.25;
+            // Film sprites slide in from 220 px left of the target between 1 s and 3 s, with a
+            // fixed vertical offset of 18. At 2 s the sprite sits 110 px short of the target.
+            // Reduced motion places it at the target at once.
+            var movement = sprite.Film != null ? (target - (reduced ? 0 : 220 * (1 - Math.Clamp((elapsed - 1) / 2, 0, 1))), 18.0) : act.Position(elapsed, target, reduced);
+            var top = window.Height - sprite.Height + movement.Item2 - 18;
+            Canvas.SetLeft(sprite, movement.Item1); Canvas.SetTop(sprite, top);
+            Canvas.SetLeft(effects, movement.Item1 - 45); Canvas.SetTop(effects, top);
+            WindowsDesktop.SetNotifierHitTest(window, new(movement.Item1, top, sprite.Width, sprite.Height), sign!.Bounds);
+            sprite.Character = id; sprite.Seconds = elapsed; sprite.ReducedMotion = reduced;
+            // With reduced motion a static pose is shown: index 11 for 12-pose sprites, otherwise
+            // index 1.
+            sprite.Frame = reduced ? sprite.PoseCount == 12 ? 11 : 1 : act.Pose(elapsed, sprite.PoseCount); sprite.InvalidateVisual();
+            effects.Seconds = elapsed; effects.ReducedMotion = reduced; effects.InvalidateVisual(); sprite.Film?.Seek(elapsed, reduced);
+            effects.IsVisible = sprite.Film == null;
+            // Ticks run at 16 ms for films and 33 ms otherwise during the first 11 s, then drop to
+            // 100 ms once the motion is over.
+            timer.Interval = TimeSpan.FromMilliseconds(elapsed < 11 ? sprite.Film != null ? 16 : 33 : 100);
+            // The voice starts at 0.8 s, or at 3 s for films, so it lands after the entrance. It
+            // is attempted only once even if sound is off or playback fails.
+            if (!spoken && elapsed >= (sprite.Film == null ? 0.8 : 3))
+            {
+                spoken = true;
+                if (owner.settings.Sound && !owner.settings.Quiet && !CreativeCatalog.QuietAt(owner.settings, TimeOnly.FromDateTime(DateTime.Now)))
+                { try { audio = WindowsAudio.Play(owner.NotificationAudioFile(act.Voice(variation)), owner.settings.Volume, Program.IsQa && !manualReview); FinishManualReview(false); } catch (Exception error) { DiagnosticLog.Event("pack.voice-unavailable", exception: error); } }
+            }
+            // Completion is reported once per run, and Restart resets the flag.
+            if (!reportedAudio && audio?.Complete == true) { reportedAudio = true; FinishManualReview(true); }
+        }
+
+        internal void RestartSilently() => Restart(false);
+
+        internal void RestartWithSound() => Restart(true);
+
+        internal void Closed(object? sender, EventArgs e)
+        {
+            timer.Stop();
+            audio?.Dispose();
+            // Content is detached on close so the sprite and effects are released from the closed
+            // window.
+            window.Content = null;
+            owner.replayPackPerformance = null;
         }
     }
 }
