@@ -27,8 +27,8 @@ public sealed partial class MainWindow : Window
 {
     void AnimatePack(Window window, Canvas canvas, AfterDarkSprite sprite, Border sign, string id, int variation, double target, bool demo, Func<bool> permitted)
     {
-        // The performance's state and its clock, voice and close handlers live in PackPreview.
-        var preview = new PackPreview
+        // The performance's state and its clock, voice and close handlers live in PackPerformance.
+        var preview = new PackPerformance
         {
             owner = this, id = id, act = PackAct.For(id), variation = variation, demo = demo, permitted = permitted, window = window, sign = sign, sprite = sprite, target = target,
             manualReview = Program.IsQa && Program.Args.Contains("--qa-film-show"), watch = Stopwatch.StartNew()
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : Window
                 MimeMessage message = MailEngine.Compose(workspace, workspace.Email, "Your private pack test workspace", "This is fictional local mail. No real mail account, payment or identity check is used.\n\n1. In the local Admin window, select a pack and grant access to pack-workspace@example.invalid.\n2. In this mail app, open Tools → Character packs → Superheroes or After Dark and choose Refresh eligibility.\n3. Confirm activation, then select a character to preview it.\n4. Revoke the grant in Admin and refresh here to confirm that access disappears.\n\nBoth collections use a subscription or owner grant; no identity verification is required.", []);
                 using MemoryStream stream = new(); message.WriteTo(stream); store.SaveMessage(workspace, "INBOX", 1, "test", message, stream.ToArray(), true, false);
             }
-            _ = QaReload(); QaSelectFirst();
+            QaReload(); QaSelectFirst();
             // Any real network mail access in this workspace is refused with this message.
             engine.NetworkAccessPolicy = () => "Real mail access is disabled in the local pack test workspace.";
             AfterDarkOptions baseAfterDark = new(fixture.Endpoint, new Dictionary<string, string> { ["qa"] = fixture.PublicKey }, "after-dark-1");
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    sealed class PackPreview
+    sealed class PackPerformance
     {
         public bool manualReview;
         public WindowsAudio.Playback? audio;
@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window
             // completed false when playback starts and again with true when it ends.
             if (!manualReview || audio is null) return;
             var file = Path.Combine(owner.profile, "hd-preview-audio.json");
-            File.WriteAllText(file, JsonSerializer.Serialize(new { manual = true, completed, seconds = audio.Duration, volume = owner.settings.Volume, character = id, declaration = false }));
+            File.WriteAllText(file, System.Text.Json.JsonSerializer.Serialize(new { manual = true, completed, seconds = audio.Duration, volume = owner.settings.Volume, character = id, declaration = false }));
         }
 
         /// <summary>Restarts the sequence clock and, when asked, plays the voice at once.</summary>
