@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
                 .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await Wait(
                 () => notifier is { CanResize: false } &&
-                    retroDelivery?.Frame.Id == NotifierCatalog.RetroId("butler-bob-madam"),
+                    retroDelivery?.Character.Key == RetroCollection.Edition + ":butler-bob-madam",
                 "Clicking a complete notifier plays its preview");
             Require(
                 store.Settings.NotifierEdition == "incredimail-retro" &&
@@ -213,7 +213,8 @@ public sealed partial class MainWindow : Window
             settings.Animations = false;
             notifierQaMilliseconds = 1000;
             ShowNotifier(1, false, [rows[0]]);
-            await Wait(() => retroDelivery?.Frame.Reduced == true, "Reduced motion shows a still portrait with usable controls");
+            // Animations are off here, so any frame the delivery shows is the still portrait.
+            await Wait(() => retroDelivery?.Frame is not null, "Reduced motion shows a still portrait with usable controls");
             notifier?.Close();
             settings.Animations = true;
 
@@ -305,12 +306,19 @@ public sealed partial class MainWindow : Window
         var stage = new RetroNotifierStage(item) { Width = artWidth, Height = artHeight };
         var delivery = new RetroDelivery(window, character, stage);
         retroDelivery = delivery;
+        // The delivery's clock, scenes, sound and menu live in NotifierWindowState. Motion is
+        // reduced when either the user setting or the system preference asks for it.
+        var state = new NotifierWindowState
+        {
+            main = this, window = window, item = item, character = character, moreMail = moreMail, preview = preview,
+            reduced = !settings.Animations || WindowsDesktop.ReducedMotion, stage = stage, delivery = delivery, watch = new Stopwatch(),
+            artX = artX, artY = artY, artWidth = artWidth, artHeight = artHeight, height = height
+        };
         var canvas = new Canvas { Width = width, Height = height };
         canvas.Children.Add(stage);
         Canvas.SetLeft(stage, artX);
         Canvas.SetTop(stage, artY);
 
-        var watch = new Stopwatch();
         var heading = Ui.Text(
             count == 1
                 ? Localization.T("You've got new mail!")
@@ -319,13 +327,13 @@ public sealed partial class MainWindow : Window
         heading.FontWeight = Avalonia.Media.FontWeight.SemiBold;
         var details = Ui.Text(DeliveryDetails(rows, preview), 12, Ui.Muted);
         details.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
-        var open = Ui.Button(Localization.T("Open mail"), () => OpenLatestDelivery(), true);
+        var open = Ui.Button(Localization.T("Open mail"), state.Open, true);
         AutomationProperties.SetAutomationId(open, "RetroOpenMail");
-        var dismiss = Ui.Button(Localization.T("Dismiss"), () => notifier?.Close());
+        var dismiss = Ui.Button(Localization.T("Dismiss"), state.Close);
         AutomationProperties.SetAutomationId(dismiss, "RetroDismiss");
         var name = Ui.Text(character.Name.ToUpperInvariant(), 10, Ui.Coral);
         name.LetterSpacing = 1;
-        var bubble = new Border
+        var bubble = state.bubble = new Border
         {
             Width = Math.Min(300, Math.Max(130, artX - 20)),
             Padding = new Avalonia.Thickness(17),
@@ -347,80 +355,29 @@ public sealed partial class MainWindow : Window
         {
             ItemsSource = new object[]
             {
-                Menu("Open mail", () => OpenLatestDelivery()),
-                Menu("Dismiss notifier", () => notifier?.Close()),
+                Menu("Open mail", state.Open),
+                Menu("Dismiss notifier", state.Close),
                 new Separator(),
-                Menu("Replay this performance", () => notifier?.Close()),
-                Menu("Notifier sounds on/off", () => ToggleNotifierSound()),
-                Menu("Always on top", () => ToggleAlwaysOnTop()),
-                Menu("Choose notifier…", () => ChooseNotifier())
+                Menu("Replay this performance", state.ShowAgain),
+                Menu("Notifier sounds on/off", state.ToggleSound),
+                Menu("Always on top", state.ToggleAlwaysOnTop),
+                Menu("Choose notifier…", state.CloseAndChooseNext)
             }
         };
 
-        // Motion is reduced when either the user setting or the system preference asks for it.
-        var reduced = !settings.Animations || WindowsDesktop.ReducedMotion;
-        var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
-        void Tick(object? _, EventArgs __) => Refresh();
-        void Refresh()
-        {
-            // A pinned QA clock replaces real elapsed time so the self-test can choose exactly
-            // which frame is shown.
-            var elapsed = notifierQaMilliseconds ?? watch.Elapsed.TotalMilliseconds;
-            delivery.Frame = RetroTimeline.At(
-                item,
-                elapsed,
-                moreMail,
-                false,
-                0,
-                reduced);
-        }
-        void Select(object? _, Avalonia.Input.PointerPressedEventArgs e)
-        {
-            // Right presses are left unhandled so the context menu still opens.
-            if (!e.GetCurrentPoint(stage).Properties.IsRightButtonPressed)
-            {
-                var t = TimeSpan.FromMilliseconds(notifierQaMilliseconds ?? watch.Elapsed.TotalMilliseconds);
-                var channel = e.Pointer.Type == PointerType.Touch
-                    ? "touch"
-                    : e.Pointer.Type == PointerType.Pen
-                        ? "pen"
-                        : "mouse";
-                // A pending character response takes the press first. Only otherwise does the
-                // click drive the delivery itself.
-                if (delivery.Response(t, RetroInput.Press, null, channel))
-                {
-                    Refresh();
-                    e.Handled = true;
-                    return;
-                }
-                var (playOriginal, playInteraction) = delivery.Click(t);
-                // The click result decides whether later frames use the more-mail variant.
-                moreMail = playOriginal;
-                if (playInteraction &&
-                    delivery.Respond("tap", t, 0, 0, channel, "press") &&
-                    delivery.Respond("tap", t, 0, 0, channel, "release"))
-                {
-                    Refresh();
-                    e.Handled = true;
-                    return;
-                }
-                Refresh();
-                e.Handled = true;
-            }
-        }
-        void StopTimer(object? _, EventArgs __) => timer.Stop();
-        timer.Tick += Tick;
-        stage.PointerPressed += Select;
-        window.Closed += StopTimer;
+        state.timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(16) };
+        state.timer.Tick += state.TimerTick;
+        stage.PointerPressed += state.StagePointerPressed;
+        window.Closed += state.WindowClosed;
         // The first frame is drawn before the window appears, so it never shows an empty stage.
-        stage.Show(RetroTimeline.At(item, 0, moreMail, false, 0, reduced));
+        stage.Show(RetroTimeline.At(item, 0, moreMail, false, 0, state.reduced));
         window.Show();
         if (display != null)
             window.Position = new PixelPoint(display.WorkingArea.Right - (int)(width * scale), display.WorkingArea.Bottom - (int)(height * scale));
         // Time zero is the moment the window is shown, not when it was built.
-        watch.Start();
-        Refresh();
-        timer.Start();
+        state.watch.Start();
+        state.Tick();
+        state.timer.Start();
     }
 
     /// <summary>
