@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
     bool membershipRefreshing;
     Action? membershipChanged;
     Func<Window, string, string, Task<string?>>? chooseExportFile = (owner, title, extension) => Ui.File(owner, true, title, extension);
-    Func<Window, string, Task>? writeMessageClipboard = async (owner, text) => { if (TopLevel.GetTopLevel(owner)?.Clipboard is { } clipboard) await clipboard.SetTextAsync(text); };
+    Func<Window, string, Task>? writeMessageClipboard = async (owner, text) => { if (TopLevel.GetTopLevel(owner)?.Clipboard is { } clipboard) await Avalonia.Input.Platform.ClipboardExtensions.SetTextAsync(clipboard, text); };
     WrapPanel? previewToolbar;
     IReadOnlyList<Button> previewTools = [];
     readonly IReadOnlyList<NotificationSound> notificationSounds;
