@@ -428,7 +428,7 @@ public sealed partial class MainWindow : Window
         var papers = new StackPanel { Spacing = 8, Margin = new Thickness(20) };
         // Ownership is checked again on click, because the owner or receipts may change while the
         // dialog is open; with no callback the paper opens in a new message.
-        foreach (var paper in owned) papers.Children.Add(Ui.Button(paper.Name, () => { if (!AllowPaper(paper)) return; dialog.Close(); if (use is null) Compose(stationery: paper); else use(paper); }));
+        foreach (var paper in owned) papers.Children.Add(Ui.Button(paper.Name, () => { if (!AllowPaper(paper)) return; dialog.Close(); if (use is null) Compose(customStationery: paper); else use(paper); }));
         papers.Children.Add(Ui.Button(Localization.T("Close"), () => dialog.Close()));
         dialog.Content = new ScrollViewer { Content = papers };
         await dialog.ShowDialog(owner ?? this);
