@@ -540,7 +540,7 @@ public sealed partial class MainWindow : Window
     /// The Email accounts dialog: one card per account with its sync switch and Free choice, and
     /// the default, order and sign-in commands.
     /// </summary>
-    private sealed class MainContext
+    private sealed partial class MainContext
     {
         public MainWindow Owner;
         public Window dialog;
@@ -552,32 +552,204 @@ public sealed partial class MainWindow : Window
         {
             list.Children.Clear();
             list.Children.Add(Ui.Text(Localization.T("Your mail accounts"), 24));
-            // Iterates a snapshot, so handlers that reorder accounts do not disturb the loop.
+            // Iterates a snapshot, so handlers that reorder or remove accounts do not disturb the
+            // loop.
             foreach (var account in Owner.accounts.ToList())
             {
                 list.Children.Add(Owner.AccountSyncCard(account));
+                var row = new AccountRow { account = account, scope = this };
                 var actions = new WrapPanel();
-                actions.Children.Add(Ui.Button(Localization.T("Default"), () =>
-                {
-                    // Local-only accounts cannot become the default.
-                    if (account.LocalOnly) return;
-                    foreach (var item in Owner.accounts) item.Default = item == account;
-                    Owner.vault.Save(Owner.accounts);
-                    RebuildList();
-                }));
-                actions.Children.Add(Ui.Button(Localization.T("Move up"), () =>
-                {
-                    var i = Owner.accounts.IndexOf(account);
-                    if (i > 0) { Owner.accounts.RemoveAt(i); Owner.accounts.Insert(i - 1, account); Owner.vault.Save(Owner.accounts); RebuildList(); }
-                }));
-                // Properties and removal live in the account manager.
-                actions.Children.Add(Ui.Button(Localization.T("Properties"), () => { dialog.Close(); Owner.ShowAccountManager(); }));
-                actions.Children.Add(Ui.Button(Localization.T("Remove"), () => { dialog.Close(); Owner.ShowAccountManager(); }));
+                actions.Children.Add(Ui.Button(Localization.T("Properties"), row.Edit));
+                actions.Children.Add(Ui.Button(Localization.T("Default"), row.MakeDefault));
+                actions.Children.Add(Ui.Button(Localization.T("Move up"), row.MoveUp));
+                actions.Children.Add(Ui.Button(Localization.T("Remove"), row.Remove));
                 if (!account.LocalOnly) actions.Children.Add(Ui.Button(Localization.T("Sign in again"), () => { dialog.Close(); _ = Owner.AddAccount(account); }));
                 list.Children.Add(actions);
             }
             list.Children.Add(Ui.Button(Localization.T("Add email account"), () => { dialog.Close(); _ = Owner.AddAccount(); }, true));
             list.Children.Add(Ui.Button(Localization.T("Close"), () => dialog.Close()));
         }
+
+        /// <summary>The account's server settings; AccountEditor saves them while listening is paused.</summary>
+        internal async void EditAccount(MailAccount account)
+        {
+            var editor = Owner.Dialog(Localization.T("Account properties"), 570, 650, true);
+            var form = new AccountEditor
+            {
+                scope = this, account = account, editor = editor,
+                name = Ui.Input(Localization.T("Display name"), account.Name, false),
+                reply = Ui.Input(Localization.T("Reply address (optional)"), account.ReplyAddress, false),
+                incoming = Ui.Input(Localization.T("Incoming server"), account.ImapHost, false),
+                ip = new NumericUpDown { Minimum = 1, Maximum = 65535, Value = account.ImapPort },
+                tls = new CheckBox { Content = Localization.T("Incoming requires STARTTLS"), IsChecked = account.ImapStartTls },
+                outgoing = Ui.Input(Localization.T("Outgoing server"), account.SmtpHost, false),
+                sp = new NumericUpDown { Minimum = 1, Maximum = 65535, Value = account.SmtpPort },
+                stls = new CheckBox { Content = Localization.T("Outgoing requires STARTTLS"), IsChecked = account.SmtpStartTls },
+                user = Ui.Input(Localization.T("Server username"), account.Username, false),
+                smtpUser = Ui.Input(Localization.T("Outgoing username (blank uses incoming username)"), account.SmtpUsername, false),
+                copyMode = new ComboBox
+                {
+                    ItemsSource = new[] { Localization.T("Automatic (recommended)"), Localization.T("My provider saves Sent copies"), Localization.T("Save a client copy after checking") },
+                    SelectedIndex = account.SentCopyMode == "server" ? 1 : account.SentCopyMode == "client" ? 2 : 0, IsEnabled = !account.OAuth
+                },
+                password = Ui.Input(Localization.T("Leave blank to keep saved password"), "", true),
+                error = Ui.Text("", 12, Ui.Coral)
+            };
+            editor.Content = new ScrollViewer { Content = Ui.Column(new Control[]
+            {
+                Ui.Text(account.Email, 20), form.name, form.reply, form.incoming, form.ip, form.tls, form.outgoing, form.sp, form.stls,
+                form.user, form.smtpUser, form.password, Ui.Text(Localization.T("Sent-folder copies"), 12), form.copyMode, form.error,
+                Ui.Button(Localization.T("Save account"), form.Save, true)
+            }) };
+            await editor.ShowDialog(dialog);
+        }
+    }
+
+    private sealed partial class MainContext
+    {
+        /// <summary>Asks how to remove an account: keep its downloaded mail as an offline archive or delete it locally, optionally revoking Google access.</summary>
+        public async Task RemoveAccount(MailAccount account)
+        {
+            var keep = new CheckBox { Content = Localization.T("Keep downloaded mail as an offline archive"), IsChecked = true };
+            // Revocation is offered, and ticked by default, only for Google accounts that are not
+            // already local-only.
+            var revoke = new CheckBox { Content = Localization.T("Also revoke TORTERIX access at Google"), IsChecked = account.Provider == "google", IsVisible = account.Provider == "google" && !account.LocalOnly };
+            var result = Ui.Text("", 12, Ui.Coral); result.TextWrapping = TextWrapping.Wrap;
+            var consent = Ui.Text(Localization.T("Untick Keep downloaded mail to remove this account's local messages, drafts, queued mail and learned examples. Shared remote-image cache is cleared. Your saved backups and exports are separate copies. Nothing is deleted from the email host."), 12, Ui.Muted); consent.TextWrapping = TextWrapping.Wrap;
+            // The dialog is widened for non-English languages.
+            var confirm = Owner.Dialog(Localization.T("Remove email account"), Localization.Language == "en" ? 600 : 740, 550, true);
+            async void Confirm()
+            {
+                // Sync is cancelled, the listener stopped and the operation lock taken, in that
+                // order, before connections close. No background work can use the account while it
+                // is changed or deleted.
+                Owner.syncCancel?.Cancel();
+                await Owner.StopListening();
+                await Owner.operation.WaitAsync(default, "AccountsDialog");
+                try
+                {
+                    Owner.engine.CloseConnections();
+                    // The box's visibility is checked as well as its tick. A local-only Google
+                    // account starts ticked but hidden, and must not be revoked.
+                    if (revoke.IsVisible && revoke.IsChecked == true)
+                    {
+                        // Revocation needs the network, so offline mode throws here. The dialog
+                        // stays open with the message, and nothing has been archived or deleted
+                        // yet.
+                        if (Owner.settings.Offline) throw new InvalidOperationException(Localization.T("Go online to revoke Google access, or untick revocation and remove it manually from your Google Account connections page."));
+                        await Owner.google.Revoke(account, Owner.lifetime.Token);
+                    }
+                    // Keeping the mail turns the account into a local-only archive. It stops
+                    // receiving, loses default status and has every stored credential blanked. The
+                    // suffix is appended, so removing an archive again adds a second suffix.
+                    if (keep.IsChecked == true) { account.LocalOnly = true; account.Receive = false; account.Default = false; account.Password = account.RefreshToken = account.AccessToken = account.MicrosoftCache = ""; account.Name += " (offline archive)"; }
+                    else { await Task.Run(() => Owner.store.DeleteAccountData(account.Id), Owner.lifetime.Token); Owner.accounts.Remove(account); }
+                    // The vault is saved after either branch. The selected folder is cleared
+                    // because it may belong to the removed or archived account.
+                    Owner.vault.Save(Owner.accounts); Owner.selectedFolder = null; confirm.Close(); RebuildList(); Owner.ShowWorkspace();
+                }
+                catch (Exception error) { result.Text = error.Message; }
+                finally { Owner.operation.Release(); Owner.watchPaused = false; Owner.StartListening(); }
+            }
+            var confirmButton = Ui.Button(Localization.T("Remove account"), Confirm, true);
+            confirm.Content = new ScrollViewer { Content = Ui.Column(Ui.Text(Localization.Format("Remove {0} from receiving?", account.Email), 17),
+                keep, revoke, consent, Ui.Button(Localization.T("Google Account connections"), () => WindowsDesktop.Open("https://myaccount.google.com/connections")), result,
+                confirmButton, Ui.Button(Localization.T("Cancel"), confirm.Close)) };
+            await confirm.ShowDialog(dialog);
+        }
+    }
+
+    private sealed class AccountEditor
+    {
+        public TextBox reply;
+        public MailAccount account;
+        public TextBox name;
+        public TextBox incoming;
+        public TextBox outgoing;
+        public NumericUpDown ip;
+        public NumericUpDown sp;
+        public CheckBox tls;
+        public CheckBox stls;
+        public TextBox user;
+        public TextBox smtpUser;
+        public ComboBox copyMode;
+        public TextBox password;
+        public Window editor;
+        public TextBlock error;
+        public MainContext scope;
+
+        /// <summary>Validates the reply address, then stores the edited settings while listening is paused and refreshes the account list.</summary>
+        internal async void Save()
+        {
+            try
+            {
+                // An invalid reply address throws here, before sync is stopped or the lock taken.
+                // Nothing needs undoing on that path, and an empty field skips the check.
+                if (!string.IsNullOrWhiteSpace(reply.Text)) _ = MailboxAddress.Parse(reply.Text);
+                scope.Owner.syncCancel?.Cancel();
+                await scope.Owner.StopListening();
+                // Same pause order as account removal: cancel sync, stop listening, take the lock,
+                // then close connections.
+                await scope.Owner.operation.WaitAsync(default, "AccountsDialog");
+                try
+                {
+                    scope.Owner.engine.CloseConnections();
+                    account.Name = name.Text ?? "";
+                    account.ReplyAddress = reply.Text ?? "";
+                    account.ImapHost = incoming.Text?.Trim() ?? "";
+                    account.SmtpHost = outgoing.Text?.Trim() ?? "";
+                    // An empty numeric box yields null, which falls back to 993 for IMAP and 465
+                    // for SMTP.
+                    account.ImapPort = (int)(ip.Value ?? 993);
+                    account.SmtpPort = (int)(sp.Value ?? 465);
+                    account.ImapStartTls = tls.IsChecked == true;
+                    account.SmtpStartTls = stls.IsChecked == true;
+                    // The email is used only when Text is null. An empty string is stored as is.
+                    account.Username = user.Text ?? account.Email;
+                    account.SmtpUsername = smtpUser.Text?.Trim() ?? "";
+                    // Index 1 maps to "server" and 2 to "client". Anything else, including -1 for
+                    // no selection, maps to "auto".
+                    account.SentCopyMode = copyMode.SelectedIndex == 1 ? "server" : copyMode.SelectedIndex == 2 ? "client" : "auto";
+                    // An empty password field keeps the stored password rather than clearing it.
+                    if (!string.IsNullOrEmpty(password.Text)) account.Password = password.Text;
+                    scope.Owner.vault.Save(scope.Owner.accounts);
+                }
+                finally { scope.Owner.operation.Release(); scope.Owner.watchPaused = false; scope.Owner.StartListening(); }
+                // Reached only if saving succeeded. The finally block has already released the
+                // lock and resumed listening, and any failure leaves the editor open with the
+                // message shown.
+                editor.Close();
+                scope.RebuildList();
+            }
+            catch (Exception failure) { error.Text = failure.Message; }
+        }
+    }
+
+    private sealed class AccountRow
+    {
+        public MailAccount account;
+        public MainContext scope;
+
+        internal void Edit() => scope.EditAccount(account);
+
+        /// <summary>Makes this account the default one; offline archives cannot be the default.</summary>
+        internal void MakeDefault()
+        {
+            if (account.LocalOnly) return;
+            // Exactly one account ends up flagged as default.
+            foreach (var other in scope.Owner.accounts) other.Default = other == account;
+            scope.Owner.vault.Save(scope.Owner.accounts);
+            scope.RebuildList();
+        }
+
+        internal void MoveUp()
+        {
+            int index = scope.Owner.accounts.IndexOf(account);
+            // Index 0 is already at the top, and -1 means the account is no longer listed. Both
+            // are no-ops.
+            if (index > 0) { scope.Owner.accounts.RemoveAt(index); scope.Owner.accounts.Insert(index - 1, account); scope.Owner.vault.Save(scope.Owner.accounts); scope.RebuildList(); }
+        }
+
+        internal void Remove() { scope.RemoveAccount(account); }
     }
 }
