@@ -625,7 +625,7 @@ public sealed partial class MainWindow : Window
                 // is changed or deleted.
                 Owner.syncCancel?.Cancel();
                 await Owner.StopListening();
-                await Owner.operation.WaitAsync(default, "AccountsDialog");
+                await Owner.operation.WaitAsync(CancellationToken.None, "AccountsDialog");
                 try
                 {
                     Owner.engine.CloseConnections();
@@ -685,12 +685,12 @@ public sealed partial class MainWindow : Window
             {
                 // An invalid reply address throws here, before sync is stopped or the lock taken.
                 // Nothing needs undoing on that path, and an empty field skips the check.
-                if (!string.IsNullOrWhiteSpace(reply.Text)) _ = MailboxAddress.Parse(reply.Text);
+                if (!string.IsNullOrWhiteSpace(reply.Text)) _ = MimeKit.MailboxAddress.Parse(reply.Text);
                 scope.Owner.syncCancel?.Cancel();
                 await scope.Owner.StopListening();
                 // Same pause order as account removal: cancel sync, stop listening, take the lock,
                 // then close connections.
-                await scope.Owner.operation.WaitAsync(default, "AccountsDialog");
+                await scope.Owner.operation.WaitAsync(CancellationToken.None, "AccountsDialog");
                 try
                 {
                     scope.Owner.engine.CloseConnections();
