@@ -39,6 +39,74 @@ internal sealed class AttachmentPreviewWindow : Avalonia.Controls.Window
         return item;
     }
 
+    internal AttachmentPreviewWindow(MimeEntity part, Func<MimeEntity, string, Window, Task> save,
+        Func<Window, Task>? open = null)
+    {
+        this.part = part;
+        this.save = save;
+        this.open = open ?? (_ => Task.CompletedTask);
+        kind = AttachmentPreviewData.Kind(part);
+        Title = Localization.T("Attachment preview") + " — " + ImageAttachmentPreview.AttachmentName(part);
+        Width = 960;
+        Height = 720;
+        MinWidth = 580;
+        MinHeight = 420;
+        Background = Ui.Canvas;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        var name = Ui.Text(ImageAttachmentPreview.AttachmentName(part), 18);
+        name.TextWrapping = TextWrapping.Wrap; name.MaxLines = 2;
+        status.TextWrapping = TextWrapping.Wrap;
+        var header = new StackPanel { Spacing = 8, Margin = new(22, 18), Children = { name, status } };
+        play = Action("Play", () => media?.Play());
+        pause = Action("Pause", () => media?.Pause());
+        stop = Action("Stop", () => media?.Stop());
+        foreach (var button in new[] { play, pause, stop }) button.IsEnabled = false;
+        seek = new Slider { Minimum = 0, Maximum = 1, IsEnabled = false, MinWidth = 220, VerticalAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(seek, "Seek");
+        // Programmatic updates from UpdateMedia set updating, so only user moves seek the player.
+        seek.ValueChanged += (_, e) => { if (!updating) media?.Seek(e.NewValue); };
+        volume = new Slider { Minimum = 0, Maximum = 1, Value = 1, Width = 110, VerticalAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(volume, "Volume");
+        volume.ValueChanged += (_, e) => media?.Volume(e.NewValue);
+        time.VerticalAlignment = VerticalAlignment.Center;
+        var controls = new Grid { ColumnDefinitions = new("Auto,Auto,Auto,*,Auto,Auto"), Margin = new(22, 10), ColumnSpacing = 10, IsVisible = kind is "audio" or "video" };
+        foreach (var (control, column) in new (Control, int)[] { (play, 0), (pause, 1), (stop, 2), (seek, 3), (time, 4), (volume, 5) })
+        {
+            Grid.SetColumn(control, column);
+            controls.Children.Add(control);
+        }
+        body.Background = Ui.Pale;
+        // Save errors are shown in the status line rather than escaping the async handler.
+        var saveButton = Action("Save attachment", async () => { try { await save(part, ImageAttachmentPreview.AttachmentName(part), this); } catch { status.Text = Localization.T("The attachment could not be saved. Try again."); } });
+        var left = new WrapPanel { Children = { saveButton } };
+        if (open != null) left.Children.Add(Action("Open in another app", () => this.open(this)));
+        var footer = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new(22, 12), Children = { left } };
+        var close = Action("Close", Close);
+        Grid.SetColumn(close, 1);
+        footer.Children.Add(close);
+        var surface = new Grid { RowDefinitions = new("Auto,*,Auto,Auto"), Children = { Ui.LineBorder(header), body, controls, footer } };
+        Grid.SetRow(body, 1);
+        Grid.SetRow(controls, 2);
+        Grid.SetRow(footer, 3);
+        Content = surface;
+        timer.Tick += (_, _) => UpdateMedia();
+        KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape) { Close(); e.Handled = true; }
+        };
+        Opened += (_, _) => _ = Load();
+        // Closing marks the window disposed and cancels the read before the player and its private
+        // stream are released.
+        Closed += (_, _) =>
+        {
+            disposed = true;
+            timer.Stop();
+            closed.Cancel();
+            media?.Dispose();
+            stream?.Dispose();
+        };
+    }
+
     private async Task Load()
     {
         status.Text = Localization.T("Opening attachment…");

@@ -42,6 +42,63 @@ internal sealed class ImageAttachmentPreview : Window {
     internal const int MaxEncodedBytes = 26_214_400;
     internal const long MaxPixels = 32_000_000L;
 
+    internal Bitmap? Bitmap => bitmap;
+
+    internal ImageAttachmentPreview(IReadOnlyList<MimePart> pictures, MimePart? first, Func<MimeEntity, string, Window, Task> save, Func<Window, Task>? openElsewhere = null) {
+        this.pictures = pictures;
+        this.save = save;
+        // Without a current part the gallery opens at its first picture.
+        index = first is null ? 0 : Math.Max(0, pictures.ToList().IndexOf(first));
+        Title = Localization.T("Image preview");
+        Width = 1000; Height = 760; MinWidth = 580; MinHeight = 440;
+        Background = Ui.Canvas;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        filename.FontSize = 18; filename.Foreground = Ui.Ink;
+        foreach (var text in new[] { detail, position, zoomLabel }) { text.FontSize = 12; text.Foreground = Ui.Muted; }
+        notice.FontSize = 13; notice.Foreground = Ui.Ink; notice.TextWrapping = TextWrapping.Wrap;
+        previous = CreateButton("Previous image", () => Navigate(-1));
+        next = CreateButton("Next image", () => Navigate(1));
+        minus = CreateButton("Zoom out", () => SetZoom(zoom / 1.25));
+        plus = CreateButton("Zoom in", () => SetZoom(zoom * 1.25));
+        fitButton = CreateButton("Fit to window", () => { fit = true; ResizePicture(); });
+        rotateButton = CreateButton("Rotate right", () => { rotation = (rotation + 90) % 360; ResizePicture(); });
+        saveButton = CreateButton("Save attachment", () => _ = SaveOriginal());
+        var facts = new WrapPanel { Children = { position, new TextBlock { Text = " · ", FontSize = 12, Foreground = Ui.Muted }, detail, new TextBlock { Text = " · ", FontSize = 12, Foreground = Ui.Muted }, zoomLabel } };
+        var controls = new WrapPanel { Children = { previous, next, minus, plus, fitButton, rotateButton } };
+        var toolbar = new StackPanel { Spacing = 10, Margin = new Thickness(22, 18), Children = { filename, facts, controls, notice } };
+        frame.Children.Add(image);
+        viewport.Background = Ui.Pale;
+        viewport.HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto;
+        viewport.VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto;
+        viewport.Content = frame;
+        // Fit mode follows the viewport, so resizing the window refits the picture.
+        viewport.SizeChanged += (_, _) => { if (fit) ResizePicture(); };
+        var left = new WrapPanel { Children = { saveButton } };
+        if (openElsewhere is not null) left.Children.Add(CreateButton("Open in another app", () => openElsewhere(this)));
+        var footer = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new Thickness(22, 12), Children = { left } };
+        var close = CreateButton("Close", Close);
+        Grid.SetColumn(close, 1);
+        footer.Children.Add(close);
+        var surface = new Grid { RowDefinitions = new("Auto,*,Auto"), Children = { Ui.LineBorder(toolbar), viewport, footer } };
+        Grid.SetRow(viewport, 1);
+        Grid.SetRow(footer, 2);
+        Content = surface;
+        KeyDown += (_, e) => {
+            if (e.Key == Key.Escape) { Close(); e.Handled = true; }
+            else if (e.Key == Key.Left) { Navigate(-1); e.Handled = true; }
+            else if (e.Key == Key.Right) { Navigate(1); e.Handled = true; }
+        };
+        Opened += (_, _) => _ = Load();
+        // Closing marks the window disposed and cancels a running decode before the bitmap is
+        // released.
+        Closed += (_, _) => {
+            disposed = true;
+            closed.Cancel();
+            image.Source = null;
+            bitmap?.Dispose(); bitmap = null;
+        };
+    }
+
     internal static string AttachmentName(MimeEntity entity) => entity.ContentDisposition?.FileName ?? entity.ContentType.Name ?? Localization.T("Picture");
     internal static List<MimePart> Pictures(MimeMessage message) => message.Attachments.OfType<MimePart>().Where(p => AttachmentTypes.Kind(p) == "image").ToList();
 
