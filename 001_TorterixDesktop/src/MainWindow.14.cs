@@ -101,6 +101,7 @@ public sealed partial class MainWindow : Window
 
     private void OpenPlatformHelp() => MacHelpDialog();
 
+
     private static Control DialogSurface(string title, Control content)
     {
         // The header and footer rows take only the height they need, and the content row takes all
