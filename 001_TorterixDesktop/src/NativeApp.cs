@@ -41,7 +41,8 @@ public sealed class NativeApp : Application
             // Main locked.
             lifetime.MainWindow = new MainWindow(Profile.Resolve(Program.Args));
         }
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime classicLifetime &&
+        // The hooks are macOS system events and activation; other systems have none of them.
+        if (OperatingSystem.IsMacOS() && ApplicationLifetime is IClassicDesktopStyleApplicationLifetime classicLifetime &&
             classicLifetime.MainWindow is MainWindow main)
         {
             MacApplicationHooks.Install(this, main);
