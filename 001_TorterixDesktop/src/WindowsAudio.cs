@@ -48,17 +48,18 @@ static class WindowsAudio
         }
     }
 
+    // Playback goes through the macOS bridge; other systems play nothing, as the Windows copy does off Windows.
     public static Playback? Play(string file, int volume, bool test = false) =>
-        !test || (Program.Args.Contains("--qa-audible")) ? new Playback(file, volume) : null;
+        OperatingSystem.IsMacOS() && (!test || Program.Args.Contains("--qa-audible")) ? new Playback(file, volume) : null;
 
     public static Playback? Play(byte[] wav, int volume, bool test = false) =>
-        !test || (Program.Args.Contains("--qa-audible")) ? new Playback(wav, volume) : null;
+        OperatingSystem.IsMacOS() && (!test || Program.Args.Contains("--qa-audible")) ? new Playback(wav, volume) : null;
 
     public static void Type(Torterix.Core.TypingStroke stroke, int volume)
     {
         // After a device failure no stroke starts a new stream until the three-second retry time
         // has passed.
-        if (volume <= 0 || Environment.TickCount64 < Interlocked.Read(ref retryAfter)) return;
+        if (!OperatingSystem.IsMacOS() || volume <= 0 || Environment.TickCount64 < Interlocked.Read(ref retryAfter)) return;
         lock (gate)
         {
             // A finished stream is replaced, so typing after a failure or a stop creates a new

@@ -16,6 +16,8 @@ internal sealed class VoiceRecorder : IDisposable
 
     internal static async System.Threading.Tasks.Task<bool> RequestPermission()
     {
+        // The microphone bridge is macOS's; elsewhere no permission can be granted.
+        if (!OperatingSystem.IsMacOS()) return false;
         var status = MacNative.torterix_microphone_status();
         if (status == 3) return true;
         if (status != 0) return false;
@@ -60,13 +62,14 @@ internal sealed class VoiceRecorder : IDisposable
 }
 internal static class WindowsDesktop
 {
-    public static bool CanShowPrivateNotification => MacNative.torterix_can_notify() != 0;
-    public static bool ReducedMotion => MacNative.torterix_reduced_motion() != 0;
+    // The native bridge is macOS's; other systems answer false and skip the hit test, as the Windows copy does off Windows.
+    public static bool CanShowPrivateNotification => OperatingSystem.IsMacOS() && MacNative.torterix_can_notify() != 0;
+    public static bool ReducedMotion => OperatingSystem.IsMacOS() && MacNative.torterix_reduced_motion() != 0;
 
     public static void SetNotifierHitTest(Window window, Rect character, Rect balloon)
     {
         var handle = window.TryGetPlatformHandle()?.Handle ?? 0;
-        if (handle == 0) return;
+        if (handle == 0 || !OperatingSystem.IsMacOS()) return;
         MacNative.torterix_notifier_hit_test(handle, character.X, character.Y, character.Width, character.Height,
             balloon.X, balloon.Y, balloon.Width, balloon.Height, window.ContextMenu?.IsOpen == true ? 1 : 0);
     }
@@ -78,7 +81,7 @@ internal static class WindowsDesktop
         var supported = Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
             uri.Scheme is "https" or "http" or "mailto" or "x-apple.systempreferences";
         if (supported) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
-        else if (url.StartsWith("ms-settings:", StringComparison.Ordinal) && MacNative.torterix_default_mail() != 0)
+        else if (url.StartsWith("ms-settings:", StringComparison.Ordinal) && OperatingSystem.IsMacOS() && MacNative.torterix_default_mail() != 0)
             throw new InvalidOperationException("macOS could not change the default email app. Choose TORTERIX in your default email settings.");
     }
 
