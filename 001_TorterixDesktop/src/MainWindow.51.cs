@@ -197,8 +197,9 @@ public sealed partial class MainWindow : Window
                 await Task.Delay(TimeSpan.FromSeconds(2), token).ConfigureAwait(false);
                 if (generation != profileGeneration || token.IsCancellationRequested) return;
                 await Task.Run(() => store.IndexMissing(token), token).ConfigureAwait(false);
+                // The awaits above resume off the UI thread, so the list is reloaded on it.
                 if (generation == profileGeneration && !token.IsCancellationRequested)
-                    ReloadRows();
+                    Avalonia.Threading.Dispatcher.UIThread.Post(ReloadRows);
             }
             catch (OperationCanceledException) { }
             catch (Exception ex) { Trace.WriteLine(ex); }

@@ -206,7 +206,7 @@ public sealed partial class MainWindow : Window
     double? codeCourierQaTime;
     Func<bool>? privateCodeDesktop;
     Func<string, Task>? codeClipboardWriter;
-    MailQuery mailQuery;
+    MailQuery mailQuery = new();
     NativeHtmlView? htmlView;
     readonly ListBox cardList;
     readonly Dictionary<string, Button> filterButtons = [];
