@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
     readonly List<VerificationCodeNotice> waitingCodes = [];
     readonly HashSet<string> courierArrivalMessages = [];
     CancellationTokenSource? codeCancellation;
-    Task? codeWorker;
+    Task? codeWorker = Task.CompletedTask;
     bool codeWorkerRunning;
     int codeEpoch;
     int ordinaryMailWaiting;
