@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
     CancellationTokenSource? accountSetupCancellation;
     bool accountSetupOpen;
     bool mailboxPlanChanging;
-    Task? mailboxPlanWork;
+    Task? mailboxPlanWork = Task.CompletedTask;
     int mailboxPlanRevision;
     List<Contact> buddyPeople = null!;
     InstallationAccess installationAccess = null!;
