@@ -209,6 +209,7 @@ internal sealed class LetterTextBox : TextBox
         From(placeholder, TextBlock.TextWrappingProperty, TextWrappingProperty);
         From(placeholder, HorizontalAlignmentProperty, HorizontalContentAlignmentProperty);
         From(placeholder, VerticalAlignmentProperty, VerticalContentAlignmentProperty);
+        placeholder.Bind(IsVisibleProperty, new TemplateBinding(TextProperty) { Converter = Avalonia.Data.Converters.StringConverters.IsNullOrEmpty });
         var presenter = new LetterTextPresenter { Name = "PART_TextPresenter" };
         From(presenter, TextPresenter.TextProperty, TextProperty, BindingMode.TwoWay);
         From(presenter, TextPresenter.CaretIndexProperty, CaretIndexProperty);
