@@ -1,0 +1,108 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Torterix.Core;
+
+namespace Torterix.Desktop.Tests;
+
+// The tests that open windows share one process-wide headless platform (Avalonia holds one application a process)
+// and run their steps on its UI thread, one test at a time.
+[CollectionDefinition("Desktop")]
+public sealed class DesktopCollection;
+
+// The program's start with the headless platform in place of the desktop one: Program.Main's steps before the UI,
+// then NativeApp creates the first MainWindow from Program.Args; a later profile gets its window from the same
+// constructor NativeApp calls.
+public static class HeadlessDesktop
+{
+    static readonly BlockingCollection<Action> steps = new();
+    static ClassicDesktopStyleApplicationLifetime? lifetime;
+    static DiagnosticLog? diagnostics;
+
+    static HeadlessDesktop()
+    {
+        new Thread(() => { foreach (var step in steps.GetConsumingEnumerable()) step(); }) { IsBackground = true }.Start();
+    }
+
+    // Runs a test's steps on the UI thread and hands back what they return (or throw).
+    public static T Run<T>(Func<T> step)
+    {
+        var done = new TaskCompletionSource<T>();
+        steps.Add(() => { try { done.SetResult(step()); } catch (Exception e) { done.SetException(e); } });
+        return done.Task.GetAwaiter().GetResult();
+    }
+
+    public static void Run(Action step) => Run(() => { step(); return 0; });
+
+    public static string NewProfile(string name) =>
+        Path.Combine(Directory.CreateTempSubdirectory("torterix-" + name + "-").FullName, "profile");
+
+    // On the UI thread: opens the program's window on the profile, as Program.Main and NativeApp do.
+    public static MainWindow Open(string profile)
+    {
+        Program.Args = ["--profile", profile];
+        Directory.CreateDirectory(profile);
+        diagnostics?.Dispose();
+        diagnostics = DiagnosticLog.TryStart(profile, "0.0.0");
+        BackupService.Recover(profile);
+        StorageStartup.Prepare(profile);
+        Localization.SetLanguage(new MailStore(profile).Settings.Language);
+        MainWindow window;
+        if (lifetime == null)
+        {
+            lifetime = new ClassicDesktopStyleApplicationLifetime();
+            AppBuilder.Configure<NativeApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithLifetime(lifetime);
+            window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        }
+        else window = new MainWindow(Profile.Resolve(Program.Args));
+        window.Show();
+        return window;
+    }
+
+    // The diagnostic log of the profile opened last, closed first so that all of it is written.
+    public static string Log(string profile)
+    {
+        diagnostics?.Dispose();
+        diagnostics = null;
+        return DiagnosticLog.ReadText(Path.Combine(profile, "diagnostics", "torterix.log"));
+    }
+
+    // The test's own way behind the installation check: an installation access with no configured service, as a
+    // build without the vendor's endpoint has (the licence stand-in refuses every installation by design).
+    public static void BehindTheCheck(MainWindow window)
+    {
+        var access = typeof(MainWindow).GetField("installationAccess", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        access.SetValue(window, new InstallationAccess(Path.Combine(Path.GetTempPath(), "torterix-tests-installation"), "0.0.0",
+            new OperationsClientOptions("", "", "beta", false)));
+        typeof(MainWindow).GetField("installationConfigurationError", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, null);
+    }
+
+    // On the UI thread: runs the dispatcher until the condition holds or the time is up; tells whether it holds.
+    public static bool Until(Func<bool> condition, int seconds = 10)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) return false;
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    // Every open window of the program, the main window and its dialogs.
+    public static IEnumerable<Window> Windows() =>
+        lifetime?.Windows ?? [];
+
+    public static IEnumerable<TextBlock> Shown(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible);
+
+    public static bool Shows(Visual root, string text) =>
+        Shown(root).Any(t => t.Text?.Replace("\n", " ") == text);
+}
