@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
     readonly (CreativeCatalog Catalog, RetroCollection Retro) deliveryCollections;
     Window? notifier;
     double? notifierQaMilliseconds;
-    IReadOnlyList<MailRow>? notifierRows;
+    IReadOnlyList<MailRow>? notifierRows = [];
     readonly Dictionary<string, int> previousSound = [];
     readonly Dictionary<string, int> packVoiceVersions = [];
     Action? replayPackPerformance;
