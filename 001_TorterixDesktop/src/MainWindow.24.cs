@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
         catalog=CreativeCatalog.Load(Path.Combine(AppContext.BaseDirectory,"assets/catalog.json"));
         creativeLibrary=CreativeLibrary.Load(Path.Combine(AppContext.BaseDirectory,"assets/creative-library.json"));
         notificationSounds=NotificationSounds.Load(AppContext.BaseDirectory);
-        deliveryCollections=(catalog,RetroCollection.Load(Path.Combine(AppContext.BaseDirectory,"assets/notifiers/incredimail-retro/collection.json")));
+        deliveryCollections=(catalog,RetroCollection.Load(Path.Combine(AppContext.BaseDirectory,"assets/notifiers/incredimail-retro/collection.json")));catalog=deliveryCollections.Retro.AddTo(catalog);
         // Notifier selection is normalized right after the settings load, before anything below
         // reads it.
         this.profile=profile; store=new(profile); vault=new(profile); accounts=vault.Load(); settings=store.Settings; NormalizeNotifierSelection();

@@ -44,12 +44,14 @@ public sealed partial class MainWindow
         // New rows are merged with rows still pending from the previous notifier, with duplicate
         // Ids removed and the total capped at 100.
         rows = preview ? new List<MailRow>() : (rows ?? Array.Empty<MailRow>()).Concat(notifierRows).DistinctBy(r => r.Id).Take(100).ToList();
+        var pool = catalog.Characters.Where(c => c.Edition == settings.NotifierEdition).ToList();
+        var character = settings.RandomNotifiers ? pool[Random.Shared.Next(pool.Count)] : catalog.Select(settings);
+        // A retro character plays in its own window (ShowRetroNotifier), which replaces the open notifier.
+        if (character.Retro is not null) { ShowRetroNotifier(character, Math.Max(count, rows.Count), preview, rows); return; }
         notifier?.Close();
         notifierRows = rows;
         // The headline count is never lower than the number of distinct rows shown.
         count = Math.Max(count, rows.Count);
-        var pool = catalog.Characters.Where(c => c.Edition == settings.NotifierEdition).ToList();
-        var character = settings.RandomNotifiers ? pool[Random.Shared.Next(pool.Count)] : catalog.Select(settings);
         // The sound played last time for this character is excluded. With only one sound the
         // candidate list is empty, so index 0 plays again.
         var previous = previousSound.GetValueOrDefault(character.Key, -1);
