@@ -44,8 +44,8 @@ public sealed partial class MainWindow
         // New rows are merged with rows still pending from the previous notifier, with duplicate
         // Ids removed and the total capped at 100.
         rows = preview ? new List<MailRow>() : (rows ?? Array.Empty<MailRow>()).Concat(notifierRows).DistinctBy(r => r.Id).Take(100).ToList();
-        var pool = catalog.Characters.Where(c => c.Edition == settings.NotifierEdition).ToList();
-        var character = settings.RandomNotifiers ? pool[Random.Shared.Next(pool.Count)] : catalog.Select(settings);
+        // Unsubscribed users get the original Butler Bob; members their saved (or rotated) character.
+        var character = CreativeAccess.DeliveryCharacter(catalog, settings, HasSubscriptionFeatures)!;
         // A retro character plays in its own window (ShowRetroNotifier), which replaces the open notifier.
         if (character.Retro is not null) { ShowRetroNotifier(character, Math.Max(count, rows.Count), preview, rows); return; }
         notifier?.Close();
