@@ -4,14 +4,14 @@ using Avalonia.LogicalTree;
 
 namespace Torterix.Desktop.Tests;
 
-// The shipped character catalogue and its placeholder art, through the menu's Animate notifier.
+// The shipped character catalogue and its placeholder art, through Help → About (its three mascots).
 [Collection("Desktop")]
-public sealed class NotifierArtTests
+public sealed class CatalogueArtTests
 {
     [Fact]
-    public void AnimateNotifierShowsTheSavedCharacter()
+    public void AboutShowsTheCataloguesMascots()
     {
-        var profile = HeadlessDesktop.NewProfile("animate");
+        var profile = HeadlessDesktop.NewProfile("about");
         HeadlessDesktop.Run(() =>
         {
             var window = HeadlessDesktop.Open(profile);
@@ -19,10 +19,9 @@ public sealed class NotifierArtTests
             static IEnumerable<MenuItem> Entries(IEnumerable<object?>? items) =>
                 items?.OfType<MenuItem>().SelectMany(m => Entries(m.ItemsSource?.Cast<object?>()).Prepend(m)) ?? [];
             var menu = window.GetLogicalDescendants().OfType<Menu>().First();
-            var animate = Entries(menu.ItemsSource?.Cast<object?>()).Single(m => (m.Header as string) == "Animate notifier");
-            animate.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            // A new profile's notifier is Pip of the classic edition (UserSettings).
-            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Windows().Any(w => w.Title == "Pip — TORTERIX")), "no notifier shows");
+            var about = Entries(menu.ItemsSource?.Cast<object?>()).Single(m => (m.Header as string) == "About TORTERIX");
+            about.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Windows().Any(w => w.Title == "About TORTERIX" && w.GetLogicalDescendants().OfType<Image>().Count() >= 3)), "About does not open");
             foreach (var w in HeadlessDesktop.Windows().ToList()) w.Close();
         });
     }
