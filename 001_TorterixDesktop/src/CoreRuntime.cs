@@ -642,7 +642,7 @@ private sealed class LoginFlow
 				email.IsReadOnly = true;
 				return;
 			}
-			attempt.account = found.Account;
+			attempt.account = found.Account with { Id = owner.store.CreateId() };
 			// Matching an existing mailbox keeps its Id and Default flag, so re-adding an account
 			// replaces the stored entry instead of duplicating it, and turns it back into a
 			// receiving, non-local account.
@@ -658,6 +658,7 @@ private sealed class LoginFlow
 				};
 			}
 			attempt.account.Name = name.Text?.Trim() ?? "";
+			owner.verifyingMailboxId = attempt.account.Id;
 			if (attempt.account.OAuth)
 			{
 				explanation.Text = Localization.T("Complete sign-in in your browser, then return here.");

@@ -7,6 +7,8 @@ namespace Torterix.Core;
 
 public sealed partial class MailStore
 {
+    /// <summary>The id a new account gets when it is set up (AddAccount).</summary>
+    public string CreateId() => Guid.NewGuid().ToString("N");
     public void DeleteAccountData(string account)
     {
         // Drafts are removed before the transaction opens, so a rollback below does not bring them
