@@ -62,8 +62,8 @@ internal sealed class VoiceRecorder : IDisposable
 }
 internal static class WindowsDesktop
 {
-    // The native bridge is macOS's; other systems answer false and skip the hit test, as the Windows copy does off Windows.
-    public static bool CanShowPrivateNotification => OperatingSystem.IsMacOS() && MacNative.torterix_can_notify() != 0;
+    // The native bridge is macOS's; Linux, with no session-lock query, counts as unlocked; other systems answer false and skip the hit test, as the Windows copy does off Windows.
+    public static bool CanShowPrivateNotification => OperatingSystem.IsMacOS() ? MacNative.torterix_can_notify() != 0 : OperatingSystem.IsLinux();
     public static bool ReducedMotion => OperatingSystem.IsMacOS() && MacNative.torterix_reduced_motion() != 0;
 
     public static void SetNotifierHitTest(Window window, Rect character, Rect balloon)
