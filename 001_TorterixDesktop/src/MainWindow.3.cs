@@ -197,10 +197,10 @@ public sealed partial class MainWindow : Window
         string? challenge=null;
         void ApplyControlState()
         {
-            // Activation needs all three: not busy, Allowed plus Eligible, and consent ticked.
+            // Activation needs all three: not busy, Eligible, and consent ticked; the grant (Allowed) follows the consent.
             bool eligible=client?.Allowed==true&&client.State.Eligible;
             email.IsEnabled=code.IsEnabled=transfer.IsEnabled=!busy;
-            if(activate!=null)activate.IsEnabled=!busy&&eligible&&consent.IsChecked==true;
+            if(activate!=null)activate.IsEnabled=!busy&&client?.State.Eligible==true&&consent.IsChecked==true;
             // The status is overwritten only while the pack is switched on and not fully usable.
             // Otherwise the last message stays.
             if(enabled.IsChecked==true&&(!eligible||client?.Available!=true))status.Text=client?.UnavailableAnswer switch
@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
         // Verification is two steps: VERIFIED with a token, then linking the device. The colour is
         // chosen by matching the exact success sentence, so that text and the comparison must
         // change together.
-        var verify=Ui.Button(Localization.T("Verify account sign-in"),async()=>{busy=true;ApplyControlState();var response=await(client!.VerifyPaidCustomerAsync(email.Text??"",code.Text??"",challenge,transfer.IsChecked==true));busy=false;status.Text=response.Answer=="VERIFIED"&&response.AccessToken!=null?(await(client.ConnectPaidAccountAsync(response.AccessToken,response.User!))).Answer switch { "LINKED" => "Account verified and device key linked.", "CODE_USED" => "That sign-in code was already used.", "HARDWARE_LIMIT" => "That account is already linked to another computer. Confirm transfer or ask an administrator.", _ => "Connection pending — please try again." } : response.Answer=="VERIFIED"?"Connection pending — please try again.":response.Answer=="TRANSFER_REQUIRED"?"This account is linked to another computer. Tick Transfer this licence, then verify with a fresh code.":response.Answer=="OFFLINE"?"Service offline. Please try again shortly.":"That code is incorrect or expired.";status.Foreground=status.Text=="Account verified and device key linked."?Ui.Green:Ui.Coral;ApplyControlState();});
+        var verify=Ui.Button(Localization.T("Verify account sign-in"),async()=>{busy=true;ApplyControlState();var response=await(client!.VerifyPaidCustomerAsync(email.Text??"",code.Text??"",challenge,transfer.IsChecked==true));await RefreshMembership(true);busy=false;status.Text=response.Answer=="VERIFIED"&&response.AccessToken!=null?(await(client.ConnectPaidAccountAsync(response.AccessToken,response.User!))).Answer switch { "LINKED" => "Account verified and device key linked.", "CODE_USED" => "That sign-in code was already used.", "HARDWARE_LIMIT" => "That account is already linked to another computer. Confirm transfer or ask an administrator.", _ => "Connection pending — please try again." } : response.Answer=="VERIFIED"?"Connection pending — please try again.":response.Answer=="TRANSFER_REQUIRED"?"This account is linked to another computer. Tick Transfer this licence, then verify with a fresh code.":response.Answer=="OFFLINE"?"Service offline. Please try again shortly.":"That code is incorrect or expired.";status.Foreground=status.Text=="Account verified and device key linked."?Ui.Green:Ui.Coral;ApplyControlState();});
         var purchase=Ui.Button(Localization.T("Subscribe to this pack…"),async()=>{busy=true;ApplyControlState();status.Text="Opening the separately priced checkout…";var response=await(client!.StartStripeCheckoutAsync());busy=false;ApplyControlState();message.Text=response.Answer=="OPENED"&&!string.IsNullOrWhiteSpace(response.SessionId)?Localization.Format("Stripe opened. After payment, return here and check entitlements with session {0}.", response.SessionId):Localization.T("Checkout is unavailable right now. Normal mail remains available.");status.Text=message.Text;status.Foreground=response.Answer=="OPENED"?Ui.Green:Ui.Coral;},false);
         var portal=Ui.Button(Localization.T("Manage subscriptions…"),async()=>{busy=true;var response=await(client!.BillingPortalAsync());busy=false;ApplyControlState();status.Text=response.Answer=="OPENED"?Localization.T("The secure Stripe portal has been opened."):Localization.T("No paid account is connected to this computer yet.");status.Foreground=response.Answer=="OPENED"?Ui.Green:Ui.Coral;},false);
         billingPanel.Children.Add(Ui.Column(price,Ui.Text(Localization.T("Each pack is purchased separately. Owner grants do not create a paid subscription."),12),purchase,portal));
@@ -247,6 +247,7 @@ public sealed partial class MainWindow : Window
             if(before!=after)status.Text=after.Item1&&after.Item2?Localization.T("Collection available. The response is verified locally and can still expire safely."):after.Item1?Localization.T("Collection unavailable for this account. Ordinary animal notifiers stay available."):Localization.T("Connection pending. The last confirmed collection reply stays primary for one protected grace period.");
         }
         var refresh=Ui.Button(Localization.T("Refresh eligibility"),RefreshConnectionAsync);
+        consent.IsCheckedChanged+=(_,_)=>ApplyControlState();
         // Only the flag for this dialog's pack is written, and assigning store.Settings saves it
         // immediately.
         enabled.IsCheckedChanged+=(_,_)=>{var on=enabled.IsChecked==true;if(scandal)settings.HollywoodEnabled=on;else if(heroes)settings.SuperheroesEnabled=on;else settings.AfterDarkEnabled=on;store.Settings=settings;if(!on){status.Text=Localization.T("Outgoing mail stays on ordinary animal notifiers.");status.Foreground=Ui.Muted;}ApplyControlState();};
