@@ -331,10 +331,11 @@ public sealed partial class MainWindow : Window
             {
                 var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto,Auto"), Margin = new Thickness(0, 4) };
                 var text = Ui.Text(RuleLabel(rule), 12.5); text.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis; row.Children.Add(text);
-                var up = Ui.Button("↑", () => MoveRule(rule.Id, -1)); var down = Ui.Button("↓", () => MoveRule(rule.Id, 1)); var remove = Ui.Button("✕", () => RemoveRule(rule.Id));
-                Grid.SetColumn(up, 1); Grid.SetColumn(down, 2); Grid.SetColumn(remove, 3);
-                row.Children.Add(up); row.Children.Add(down); row.Children.Add(remove); panel.Children.Add(row);
+                var up = Ui.Button("↑", () => MoveRule(rule.Id, -1)); var down = Ui.Button("↓", () => MoveRule(rule.Id, 1)); var remove = Ui.Button("✕", () => RemoveRule(rule.Id)); var edit = Ui.Button(Localization.T("Edit"), () => SaveRule(rule, dialog, Render));
+                Grid.SetColumn(up, 1); Grid.SetColumn(down, 2); Grid.SetColumn(remove, 3); Grid.SetColumn(edit, 4);
+                row.Children.Add(up); row.Children.Add(down); row.Children.Add(remove); row.Children.Add(edit); panel.Children.Add(row);
             }
+            panel.Children.Add(Ui.Button(Localization.T("Add rule"), () => SaveRule(null, dialog, Render)));
             panel.Children.Add(Ui.Bold("BLOCKED SENDERS"));
             foreach (string sender in store.Blocked)
             {
