@@ -334,6 +334,7 @@ public sealed partial class MailEngine : IDisposable
         // Manual and automatic checks must share one server session per account. Several outstanding
         // keep-alive commands can make strict servers return BAD even though the shared client will recover.
         var last = new SyncProgress("Checking mail", "", 0, 0, 0, 0);
+        if (!AccountChecks.CanReceive(account)) return last;
         var relay = new InlineProgress(p => { last = p; progress?.Report(p); });
         while (true)
         {
