@@ -104,6 +104,7 @@ sealed class SignatureRichEditor : NativeControlHost, IDisposable
     protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
     {
         if (disposed) throw new ObjectDisposedException(nameof(SignatureRichEditor));
+        if (!OperatingSystem.IsMacOS()) return base.CreateNativeControlCore(parent);
         native = MacNative.torterix_editor_create(callback);
         if (native == 0) throw new InvalidOperationException("The native Mac text editor could not be created.");
         LoadHtml(pendingHtml);
