@@ -1,0 +1,73 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using MimeKit;
+using Torterix.Core;
+
+namespace Torterix.Desktop.Tests;
+
+// Jobs of the workspace as a user reaches them: the composer, the code courier, advanced search and the address book
+// (HeadlessDesktop: the program's window behind the installation check, on a profile made beforehand).
+[Collection("Desktop")]
+public sealed class WorkspaceJobTests
+{
+    static MailAccount Box(string user) => new()
+    {
+        Id = "acct-" + user, Name = user, Email = user + "@example.invalid", Username = user, Password = "-",
+        ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid"
+    };
+
+    static string Letter(MailStore store, MailAccount account, uint uid, string subject, string body)
+    {
+        var message = new MimeMessage { Subject = subject, Date = DateTimeOffset.Now, MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId() };
+        message.From.Add(new MailboxAddress("Service", "service@example.net"));
+        message.To.Add(new MailboxAddress(account.Name, account.Email));
+        message.Body = new TextPart("plain") { Text = body };
+        using var raw = new MemoryStream();
+        message.WriteTo(raw);
+        return store.SaveMessage(account, "INBOX", uid, "1", message, raw.ToArray(), false, false);
+    }
+
+    static MainWindow Open(string profile)
+    {
+        var window = HeadlessDesktop.Open(profile);
+        HeadlessDesktop.BehindTheCheck(window);
+        return window;
+    }
+
+    static Window Dialog(string title)
+    {
+        Window? dialog = null;
+        Assert.True(HeadlessDesktop.Until(() => (dialog = HeadlessDesktop.Windows().LastOrDefault(w => w.Title == title && w.IsVisible)) != null), title + " is not shown");
+        return dialog!;
+    }
+
+    static void Click(Window dialog, string caption) =>
+        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static object? Call(MainWindow window, string name, params object[] args) =>
+        typeof(MainWindow).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, args);
+
+    [Fact]
+    public void AComposerStaysOpenWhenTheMailboxPlanChanges()
+    {
+        var profile = HeadlessDesktop.NewProfile("plan");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([Box("ann"), Box("ben")]);
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            window.ComposeNewMail();
+            var composer = Dialog("Write a little joy");
+            // "Use on Free" on the second mailbox changes the plan, as a membership change does; the composer's sender
+            // list is built again.
+            Call(window, "UseFreeMailbox", window.GetAccounts()[1]);
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.True(composer.IsVisible);
+            Assert.True(HeadlessDesktop.Shows(composer, "ann@example.invalid"));
+            composer.Close();
+        });
+    }
+}
