@@ -44,8 +44,8 @@ public sealed partial class MainWindow : Window
         buttons.IsEnabled = false;
         try
         {
-            result.Text = Localization.T("Creating encrypted backup…");
-            await Task.Run(() => BackupService.Create(store, accounts, path, password.Text!, lifetime.Token));
+            result.Text = Localization.T("Creating encrypted backup…"); var secret = password.Text!;
+            await Task.Run(() => BackupService.Create(store, accounts, path, secret, lifetime.Token));
             result.Text = Localization.T("Backup complete. Store the password separately; it cannot be recovered.");
         }
         catch (Exception x) { result.Text = Friendly(x); }
@@ -61,10 +61,10 @@ public sealed partial class MainWindow : Window
         buttons.IsEnabled = false;
         try
         {
-            result.Text = Localization.T("Authenticating and checking backup…");
+            result.Text = Localization.T("Authenticating and checking backup…"); var secret = password.Text ?? "";
             // Inspect reads the file with the typed password and builds the review; nothing in the
             // profile is replaced until the user approves.
-            using var prepared = await Task.Run(() => BackupService.Inspect(path, password.Text ?? "", profile, lifetime.Token));
+            using var prepared = await Task.Run(() => BackupService.Inspect(path, secret, profile, lifetime.Token));
             var review = Dialog(Localization.T("Review restore"), 550, 440, true);
             var r = prepared.Review;
             var approved = new CheckBox { Content = Localization.T("Replace this native profile with the backup") };
