@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
         // The test CA is read from the profile only when --qa-sync is passed. Otherwise null is
         // passed to the engine.
         engine=new(store,google,Program.Args.Contains("--qa-sync")?System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(profile,"fixture-ca.pem"))):null);
-        engine.InboxDownloaded+=VerificationInboxDownloaded;
+        engine.InboxDownloaded+=VerificationInboxDownloaded;privateCodeDesktop=()=>WindowsDesktop.CanShowPrivateNotification;
         engine.AccountsForSpamProtection=()=>accounts.Where(account=>account.Receive).ToArray();
         PrepareInstallationAccess();
         store.GuardianAccess=HasSubscription;

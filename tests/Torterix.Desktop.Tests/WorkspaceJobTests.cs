@@ -70,4 +70,34 @@ public sealed class WorkspaceJobTests
             composer.Close();
         });
     }
+
+    [Fact]
+    public void AVerificationCodeThatArrivesShowsTheCourierWhichCopiesIt()
+    {
+        var profile = HeadlessDesktop.NewProfile("courier");
+        var account = Box("cora");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        // The mailbox has been checked before (a first check shows no codes), and a displayed letter stays unread.
+        var store = new MailStore(profile);
+        store.SetState("synced:" + account.Id, true);
+        var settings = store.Settings;
+        settings.AutoMarkRead = false;
+        store.Settings = settings;
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            // The letter arrives while the program runs: the engine stores it and tells the window (InboxDownloaded).
+            var id = Letter(store, account, 1, "Your sign-in", "Your verification code is 482913");
+            Call(window, "VerificationInboxDownloaded", account, new[] { id });
+            var courier = Dialog("Verification courier — TORTERIX");
+            Assert.True(HeadlessDesktop.Shows(courier, "482913"));
+            Click(courier, "Copy code");
+            Assert.True(HeadlessDesktop.Until(() => courier.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Copied ✓")));
+            var copied = courier.Clipboard!.TryGetTextAsync();
+            Assert.True(HeadlessDesktop.Until(() => copied.IsCompleted));
+            Assert.Equal("482913", copied.Result);
+            courier.Close();
+        });
+    }
 }
