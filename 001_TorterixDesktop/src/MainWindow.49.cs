@@ -130,6 +130,7 @@ public sealed partial class MainWindow
                         Until = until.SelectedDate?.DateTime.Date.AddDays(1).AddTicks(-1),
                         AllFolders = all.IsChecked == true
                     };
+                    search.Text = words.Text;
                     dialog.Close();
                     ReloadRows();
                 }, true),

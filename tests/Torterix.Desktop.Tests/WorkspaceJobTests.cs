@@ -100,4 +100,27 @@ public sealed class WorkspaceJobTests
             courier.Close();
         });
     }
+
+    [Fact]
+    public void AdvancedSearchFindsTheWords()
+    {
+        var profile = HeadlessDesktop.NewProfile("search");
+        var account = Box("sam");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        var store = new MailStore(profile);
+        Letter(store, account, 1, "Garden party", "Bring the lemon tart.");
+        Letter(store, account, 2, "Book club", "We read on Tuesday.");
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Book club")));
+            _ = Call(window, "AdvancedSearch");
+            var dialog = Dialog("Search downloaded mail");
+            dialog.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Words in subject, sender or body").Text = "lemon";
+            Click(dialog, "Search");
+            Assert.True(HeadlessDesktop.Until(() => !HeadlessDesktop.Shows(window, "Book club")), "a letter without the words is still listed");
+            Assert.True(HeadlessDesktop.Shows(window, "Garden party"));
+        });
+    }
 }
