@@ -39,6 +39,7 @@ public sealed partial class MainWindow : Window
         finder.Children.Add(search);
         var list = new ListBox();
         list.Background = BrushesAvalonia.Transparent; list.BorderThickness = new Thickness(0); list.Padding = new Thickness(8);
+        list.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Contact>((c, _) => c is null ? new Border() : new Border { Padding = new(10), Child = new Grid { ColumnDefinitions = new("44,*"), Children = { new BuddyBadge(c.BuddyIconId, c.Name, 34), new StackPanel { Spacing = 2, [Grid.ColumnProperty] = 1, Children = { Ui.Text(c.Name, 13, ink), Ui.Text(c.Company + "  •  " + c.Email + (c.Notes is { Length: > 0 } ? "  •  " + c.Notes : ""), 11, muted) } } } } });
 
         var name = Ui.Input(Localization.T("Name"));
         var email = Ui.Input(Localization.T("Email"));

@@ -123,4 +123,24 @@ public sealed class WorkspaceJobTests
             Assert.True(HeadlessDesktop.Shows(window, "Garden party"));
         });
     }
+
+    [Fact]
+    public void TheAddressBookListsPeopleByName()
+    {
+        var profile = HeadlessDesktop.NewProfile("people");
+        new MailStore(profile).Contacts = [new Contact("1", "Ann Smith", "ann@example.net") { Company = "Acme" }, new Contact("2", "Bob Brown", "bob@example.net")];
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            window.OpenContacts();
+            var people = Dialog("Your people — address book");
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(people, "Ann Smith")), "the list does not show the name");
+            Assert.True(HeadlessDesktop.Shows(people, "Acme  •  ann@example.net"));
+            // Finding a person lists the matches again.
+            people.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Find a person…").Text = "bob";
+            Assert.True(HeadlessDesktop.Until(() => !HeadlessDesktop.Shows(people, "Ann Smith")), "the list is not filtered");
+            Assert.True(HeadlessDesktop.Shows(people, "Bob Brown"));
+            people.Close();
+        });
+    }
 }
