@@ -1,0 +1,146 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using MimeKit;
+using Torterix.Core;
+
+namespace Torterix.Desktop.Tests;
+
+// Jobs of the workspace as a user reaches them: the composer, the code courier, advanced search and the address book
+// (HeadlessDesktop: the program's window behind the installation check, on a profile made beforehand).
+[Collection("Desktop")]
+public sealed class WorkspaceJobTests
+{
+    static MailAccount Box(string user) => new()
+    {
+        Id = "acct-" + user, Name = user, Email = user + "@example.invalid", Username = user, Password = "-",
+        ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid"
+    };
+
+    static string Letter(MailStore store, MailAccount account, uint uid, string subject, string body)
+    {
+        var message = new MimeMessage { Subject = subject, Date = DateTimeOffset.Now, MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId() };
+        message.From.Add(new MailboxAddress("Service", "service@example.net"));
+        message.To.Add(new MailboxAddress(account.Name, account.Email));
+        message.Body = new TextPart("plain") { Text = body };
+        using var raw = new MemoryStream();
+        message.WriteTo(raw);
+        return store.SaveMessage(account, "INBOX", uid, "1", message, raw.ToArray(), false, false);
+    }
+
+    static MainWindow Open(string profile)
+    {
+        var window = HeadlessDesktop.Open(profile);
+        HeadlessDesktop.BehindTheCheck(window);
+        return window;
+    }
+
+    static Window Dialog(string title)
+    {
+        Window? dialog = null;
+        Assert.True(HeadlessDesktop.Until(() => (dialog = HeadlessDesktop.Windows().LastOrDefault(w => w.Title == title && w.IsVisible)) != null), title + " is not shown");
+        return dialog!;
+    }
+
+    static void Click(Window dialog, string caption) =>
+        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    static object? Call(MainWindow window, string name, params object[] args) =>
+        typeof(MainWindow).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, args);
+
+    [Fact]
+    public void AComposerStaysOpenWhenTheMailboxPlanChanges()
+    {
+        var profile = HeadlessDesktop.NewProfile("plan");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([Box("ann"), Box("ben")]);
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            window.ComposeNewMail();
+            var composer = Dialog("Write a little joy");
+            // "Use on Free" on the second mailbox changes the plan, as a membership change does; the composer's sender
+            // list is built again.
+            Call(window, "UseFreeMailbox", window.GetAccounts()[1]);
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.True(composer.IsVisible);
+            Assert.True(HeadlessDesktop.Shows(composer, "ann@example.invalid"));
+            composer.Close();
+        });
+    }
+
+    [Fact]
+    public void AVerificationCodeThatArrivesShowsTheCourierWhichCopiesIt()
+    {
+        var profile = HeadlessDesktop.NewProfile("courier");
+        var account = Box("cora");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        // The mailbox has been checked before (a first check shows no codes), and a displayed letter stays unread.
+        var store = new MailStore(profile);
+        store.SetState("synced:" + account.Id, true);
+        var settings = store.Settings;
+        settings.AutoMarkRead = false;
+        store.Settings = settings;
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            // The letter arrives while the program runs: the engine stores it and tells the window (InboxDownloaded).
+            var id = Letter(store, account, 1, "Your sign-in", "Your verification code is 482913");
+            Call(window, "VerificationInboxDownloaded", account, new[] { id });
+            var courier = Dialog("Verification courier — TORTERIX");
+            Assert.True(HeadlessDesktop.Shows(courier, "482913"));
+            Click(courier, "Copy code");
+            Assert.True(HeadlessDesktop.Until(() => courier.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Copied ✓")));
+            var copied = courier.Clipboard!.TryGetTextAsync();
+            Assert.True(HeadlessDesktop.Until(() => copied.IsCompleted));
+            Assert.Equal("482913", copied.Result);
+            courier.Close();
+        });
+    }
+
+    [Fact]
+    public void AdvancedSearchFindsTheWords()
+    {
+        var profile = HeadlessDesktop.NewProfile("search");
+        var account = Box("sam");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        var store = new MailStore(profile);
+        Letter(store, account, 1, "Garden party", "Bring the lemon tart.");
+        Letter(store, account, 2, "Book club", "We read on Tuesday.");
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Book club")));
+            _ = Call(window, "AdvancedSearch");
+            var dialog = Dialog("Search downloaded mail");
+            dialog.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Words in subject, sender or body").Text = "lemon";
+            Click(dialog, "Search");
+            Assert.True(HeadlessDesktop.Until(() => !HeadlessDesktop.Shows(window, "Book club")), "a letter without the words is still listed");
+            Assert.True(HeadlessDesktop.Shows(window, "Garden party"));
+        });
+    }
+
+    [Fact]
+    public void TheAddressBookListsPeopleByName()
+    {
+        var profile = HeadlessDesktop.NewProfile("people");
+        new MailStore(profile).Contacts = [new Contact("1", "Ann Smith", "ann@example.net") { Company = "Acme" }, new Contact("2", "Bob Brown", "bob@example.net")];
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            window.OpenContacts();
+            var people = Dialog("Your people — address book");
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(people, "Ann Smith")), "the list does not show the name");
+            Assert.True(HeadlessDesktop.Shows(people, "Acme  •  ann@example.net"));
+            // Finding a person lists the matches again.
+            people.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Find a person…").Text = "bob";
+            Assert.True(HeadlessDesktop.Until(() => !HeadlessDesktop.Shows(people, "Ann Smith")), "the list is not filtered");
+            Assert.True(HeadlessDesktop.Shows(people, "Bob Brown"));
+            people.Close();
+        });
+    }
+}
