@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 
 namespace Torterix.Desktop.Tests;
@@ -16,11 +15,7 @@ public sealed class CatalogueArtTests
         {
             var window = HeadlessDesktop.Open(profile);
             HeadlessDesktop.BehindTheCheck(window);
-            static IEnumerable<MenuItem> Entries(IEnumerable<object?>? items) =>
-                items?.OfType<MenuItem>().SelectMany(m => Entries(m.ItemsSource?.Cast<object?>()).Prepend(m)) ?? [];
-            var menu = window.GetLogicalDescendants().OfType<Menu>().First();
-            var about = Entries(menu.ItemsSource?.Cast<object?>()).Single(m => (m.Header as string) == "About TORTERIX");
-            about.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            HeadlessDesktop.Pick(window, "About TORTERIX");
             Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Windows().Any(w => w.Title == "About TORTERIX" && w.GetLogicalDescendants().OfType<Image>().Count() >= 3)), "About does not open");
             foreach (var w in HeadlessDesktop.Windows().ToList()) w.Close();
         });

@@ -1,9 +1,11 @@
 using System.Collections.Concurrent;
+using System.Net.Http.Json;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Torterix.Core;
@@ -76,11 +78,38 @@ public static class HeadlessDesktop
     // build without the vendor's endpoint has (the licence stand-in refuses every installation by design).
     public static void BehindTheCheck(MainWindow window)
     {
-        var access = typeof(MainWindow).GetField("installationAccess", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        access.SetValue(window, new InstallationAccess(Path.Combine(Path.GetTempPath(), "torterix-tests-installation"), "0.0.0",
+        FieldOf("installationAccess").SetValue(window, new InstallationAccess(Path.Combine(Path.GetTempPath(), "torterix-tests-installation"), "0.0.0",
             new OperationsClientOptions("", "", "beta", false)));
-        typeof(MainWindow).GetField("installationConfigurationError", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, null);
+        FieldOf("installationConfigurationError").SetValue(window, null);
     }
+
+    static FieldInfo FieldOf(string name) => typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+
+    // A part of the window that the program keeps to itself.
+    public static object? Field(MainWindow window, string name) => FieldOf(name).GetValue(window);
+
+    // On the UI thread: the task's result, the dispatcher running while it works.
+    public static T Wait<T>(Task<T> task) { Until(() => task.IsCompleted, 30); return task.GetAwaiter().GetResult(); }
+    public static void Wait(Task task) { Until(() => task.IsCompleted, 30); task.GetAwaiter().GetResult(); }
+
+    // The membership stand-in (scripts/stubs.sh; its fixture key and sign-in codes read from its state folder, as root):
+    // the window's membership signs in by e-mailed code, then the test's own call with the fixture key grants the products.
+    public static void GrantThroughStandIn(MembershipClient membership, string email, params string[] products)
+    {
+        Wait(membership.VerifyCode(Wait(membership.RequestCode(email, default)), SignInCode(email), false, default));
+        using var endpoint = new StreamReader(typeof(MainWindow).Assembly.GetManifestResourceStream("Torterix.Desktop.after-dark-client.json")!);
+        using var admin = new HttpClient { BaseAddress = new Uri(Json.Read<AfterDarkOptions>(endpoint.ReadToEnd()).Endpoint) };
+        admin.DefaultRequestHeaders.Add("X-Fixture-Key", File.ReadAllText(Path.Combine(StandInState, "fixture-key")).Trim());
+        long until = DateTimeOffset.UtcNow.AddDays(30).ToUnixTimeMilliseconds();
+        foreach (var product in products)
+            Wait(admin.PostAsJsonAsync("/v1/admin/" + product, new { action = "grant", subject = membership.AccountSubject, until })).EnsureSuccessStatusCode();
+        Wait(membership.Refresh(default));
+    }
+
+    // The last sign-in code the stand-in sent to the address.
+    public static string SignInCode(string email) => File.ReadAllText(Path.Combine(StandInState, "codes", email)).Trim();
+
+    static readonly string StandInState = Environment.GetEnvironmentVariable("TORTERIX_STUBS_DIR") ?? "/var/lib/torterix-stubs";
 
     // On the UI thread: runs the dispatcher until the condition holds or the time is up; tells whether it holds.
     public static bool Until(Func<bool> condition, int seconds = 10)
@@ -94,6 +123,24 @@ public static class HeadlessDesktop
             Thread.Sleep(20);
         }
         return true;
+    }
+
+    // On the UI thread: the program's window of that title once it shows (dialogs are windows of their own).
+    public static Window Dialog(string title)
+    {
+        Window? dialog = null;
+        Assert.True(Until(() => (dialog = Windows().LastOrDefault(w => w.Title == title && w.IsVisible)) != null), title + " is not shown");
+        return dialog!;
+    }
+
+    public static void Click(Window dialog, string caption) =>
+        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    // Picks the menu bar's entry with that header, as a user does.
+    public static void Pick(MainWindow window, string header)
+    {
+        static IEnumerable<MenuItem> Items(ItemsControl menu) => menu.Items.OfType<MenuItem>().SelectMany(m => Items(m).Prepend(m));
+        Items(window.GetVisualDescendants().OfType<Menu>().First()).Single(m => m.Header as string == header).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
     }
 
     // Every open window of the program, the main window and its dialogs.

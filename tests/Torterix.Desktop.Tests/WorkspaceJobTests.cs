@@ -1,7 +1,6 @@
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using MimeKit;
 using Torterix.Core;
@@ -37,16 +36,6 @@ public sealed class WorkspaceJobTests
         return window;
     }
 
-    static Window Dialog(string title)
-    {
-        Window? dialog = null;
-        Assert.True(HeadlessDesktop.Until(() => (dialog = HeadlessDesktop.Windows().LastOrDefault(w => w.Title == title && w.IsVisible)) != null), title + " is not shown");
-        return dialog!;
-    }
-
-    static void Click(Window dialog, string caption) =>
-        dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     static object? Call(MainWindow window, string name, params object[] args) =>
         typeof(MainWindow).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, args);
 
@@ -60,7 +49,7 @@ public sealed class WorkspaceJobTests
         {
             var window = Open(profile);
             window.ComposeNewMail();
-            var composer = Dialog("Write a little joy");
+            var composer = HeadlessDesktop.Dialog("Write a little joy");
             // "Use on Free" on the second mailbox changes the plan, as a membership change does; the composer's sender
             // list is built again.
             Call(window, "UseFreeMailbox", window.GetAccounts()[1]);
@@ -90,9 +79,9 @@ public sealed class WorkspaceJobTests
             // The letter arrives while the program runs: the engine stores it and tells the window (InboxDownloaded).
             var id = Letter(store, account, 1, "Your sign-in", "Your verification code is 482913");
             Call(window, "VerificationInboxDownloaded", account, new[] { id });
-            var courier = Dialog("Verification courier — TORTERIX");
+            var courier = HeadlessDesktop.Dialog("Verification courier — TORTERIX");
             Assert.True(HeadlessDesktop.Shows(courier, "482913"));
-            Click(courier, "Copy code");
+            HeadlessDesktop.Click(courier, "Copy code");
             Assert.True(HeadlessDesktop.Until(() => courier.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Copied ✓")));
             var copied = courier.Clipboard!.TryGetTextAsync();
             Assert.True(HeadlessDesktop.Until(() => copied.IsCompleted));
@@ -116,9 +105,9 @@ public sealed class WorkspaceJobTests
             var window = Open(profile);
             Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Book club")));
             _ = Call(window, "AdvancedSearch");
-            var dialog = Dialog("Search downloaded mail");
+            var dialog = HeadlessDesktop.Dialog("Search downloaded mail");
             dialog.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "Words in subject, sender or body").Text = "lemon";
-            Click(dialog, "Search");
+            HeadlessDesktop.Click(dialog, "Search");
             Assert.True(HeadlessDesktop.Until(() => !HeadlessDesktop.Shows(window, "Book club")), "a letter without the words is still listed");
             Assert.True(HeadlessDesktop.Shows(window, "Garden party"));
         });
@@ -133,7 +122,7 @@ public sealed class WorkspaceJobTests
         {
             var window = Open(profile);
             window.OpenContacts();
-            var people = Dialog("Your people — address book");
+            var people = HeadlessDesktop.Dialog("Your people — address book");
             Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(people, "Ann Smith")), "the list does not show the name");
             Assert.True(HeadlessDesktop.Shows(people, "Acme  •  ann@example.net"));
             // Finding a person lists the matches again.
