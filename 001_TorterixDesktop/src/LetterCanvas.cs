@@ -891,7 +891,7 @@ internal sealed partial class LetterCanvas : ScrollViewer, IDisposable
         // Avalonia exposes no Finder/file-manager TIFF. On macOS, read the
         // native pasteboard representation and let SkiaSharp normalize it
         // before it is embedded in the letter.
-        if (images is null)
+        if (images is null && OperatingSystem.IsMacOS())
         {
             // A negative size means the native pasteboard image was over the native limit.
             var native = MacNative.torterix_clipboard_read(4, out var size);
