@@ -27,9 +27,9 @@ public sealed record UserSettings
     public bool Sound { get; set; } = true;
     public string NotificationSound { get; set; } = "character";
     public bool Typewriter { get; set; }
-    public string Animal { get; set; } = "pip";
+    public string Animal { get; set; } = CreativeAccess.ButlerBobId;
     public bool SetupComplete { get; set; }
-    public string NotifierEdition { get; set; } = "classic";
+    public string NotifierEdition { get; set; } = RetroCollection.Edition;
     public bool RandomNotifiers { get; set; }
     public bool NotifierAlwaysOnTop { get; set; } = true;
     public bool NotifierAutoHide { get; set; }
