@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         // changes while the dialog is open.
         int generation = profileGeneration; 
         var editions = new ComboBox();
-        if(!HasSubscriptionFeatures) foreach(var e in CreativeCatalog.Editions(catalog)) editions.Items.Add(EditionLabel(e));
+        foreach(var e in CreativeCatalog.Editions(catalog)) editions.Items.Add(EditionLabel(e));
         // IndexOf returns -1 when the current edition is not in the catalog, so the selection
         // falls back to the first entry.
         editions.SelectedIndex=Math.Max(0,CreativeCatalog.Editions(catalog).ToList().IndexOf(CurrentEdition()));
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window
         // Non-subscribers get a detached placeholder button, so Render can set its properties
         // without null checks.
         refresh=HasSubscriptionFeatures?Ui.Button("Refresh access",()=>_=RefreshAccess()):new Button();
-        dialog=new Window{Title="TORTERIX Notifier Character",Width=860,Height=620,MinHeight=500,Background=Ui.Paper,CanResize=true,Content=new Border{Padding=new Thickness(24),Child=new ScrollViewer{Content=Ui.Column(Ui.Text(HasSubscriptionFeatures?"Choose your notifier character":"Choose the character in Notifiers",18,Ui.Ink,FontWeight.SemiBold),Ui.Text("Move the mouse over a character to watch its notifier-sized sprite animation.",11,Ui.Muted),Ui.Row(Ui.Text(HasSubscriptionFeatures?"Premium character edition":"Character edition",12,Ui.Ink),HasSubscriptionFeatures?Ui.Text(EditionLabel(CurrentEdition()),12,Ui.Muted):editions,Ui.IconButton(ApiUri.Combine(ApiBase,"account").ToString(),15),refresh,done,manage),access,feedback,random,selected,wrap)}}};
+        dialog=new Window{Title="TORTERIX Notifier Character",Width=860,Height=620,MinHeight=500,Background=Ui.Paper,CanResize=true,Content=new Border{Padding=new Thickness(24),Child=new ScrollViewer{Content=Ui.Column(Ui.Text(HasSubscriptionFeatures?"Choose your notifier character":"Choose the character in Notifiers",18,Ui.Ink,FontWeight.SemiBold),Ui.Text("Move the mouse over a character to watch its notifier-sized sprite animation.",11,Ui.Muted),Ui.Row(Ui.Text(HasSubscriptionFeatures?"Premium character edition":"Character edition",12,Ui.Ink),editions,Ui.IconButton(ApiUri.Combine(ApiBase,"account").ToString(),15),refresh,done,manage),access,feedback,random,selected,wrap)}}};
         // Setting closed lets in-flight async handlers skip UI updates after their awaits. Cancel
         // aborts pending account calls, and the timer is stopped so no Tick renders into a closed
         // window.
