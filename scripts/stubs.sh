@@ -82,7 +82,7 @@ start() {
     local keys=()
     [ -d "$ROOT/stubs/keys" ] && keys=(--keys "$ROOT/stubs/keys")
     (cd "$STATE/app" && exec setsid dotnet Torterix.Stubs.dll --cert "$ca/stubs.crt" --key "$ca/stubs.key" --state "$STATE" \
-        "${keys[@]}" </dev/null >"$LOG" 2>&1) &
+        "${keys[@]}" --assets "$ROOT/001_TorterixDesktop/assets" </dev/null >"$LOG" 2>&1) &
     echo $! > "$PID_FILE"
     for _ in $(seq 150); do
         if answers; then

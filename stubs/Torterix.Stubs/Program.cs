@@ -2,6 +2,7 @@
 // reaches by host name (the host names are pointed here by scripts/stubs.sh). Each service is in its own file:
 //   Installations.cs  the vendor installation/licence service (always refuses)
 //   Membership.cs     membership, billing, packs, corporate orders and e-mail code sign-in (answers unpaid)
+//   Packs.cs          the packs' characters (from the desktop's pack files) and their placeholder artwork
 //   Updates.cs        the update feed at updates.example
 //   SignIn.cs         Google and Microsoft sign-in (OAuth 2.0 authorization code + PKCE)
 //   Gmail.cs          the Gmail API;  Graph.cs  Microsoft Graph mail;  PostOffice.cs  delivery between them
@@ -9,7 +10,8 @@
 //
 // Options (command line, --name value): --cert/--key PEM files of the server certificate, --port (443),
 // --state folder for what the stand-in keeps (/var/lib/torterix-stubs), --feed folder of update feed files
-// (<state>/feed), --keys folder of the private keys that sign membership leases (none: nothing is signed).
+// (<state>/feed), --keys folder of the private keys that sign membership leases (none: nothing is signed), --assets the
+// desktop's assets folder, whose pack files name the packs' characters (none: the packs have none).
 using System.Security.Cryptography.X509Certificates;
 using Torterix.Stubs;
 
@@ -45,7 +47,7 @@ app.Use(async (context, next) =>
 });
 app.MapGet("/stubs/health", () => Results.Ok(new { ok = true }));
 Installations.Map(app);
-Membership.Map(app, new MembershipStore(state, config["keys"], office, app.Logger), fixture);
+Membership.Map(app, new MembershipStore(state, config["keys"], office, app.Logger), fixture, new PackCatalogue(config["assets"]));
 Updates.Map(app, Path.GetFullPath(config["feed"] ?? Path.Combine(state, "feed")));
 SignIn.Map(app, google, microsoft);
 Gmail.Map(app, office, google);
