@@ -163,6 +163,9 @@ internal sealed partial class LetterCanvas : ScrollViewer, IDisposable
         box.AcceptsReturn = true; box.TextWrapping = TextWrapping.Wrap; box.BorderThickness = new(0);
         box.CornerRadius = new(0); box.Background = Brushes.Transparent; box.Padding = new(0, 4);
         box.MinHeight = 30; box.VerticalContentAlignment = VerticalAlignment.Top;
+        // The selection outlives focus moving to the toolbar's lists and colour prompts, so their
+        // choice formats the selected words rather than only the next typing.
+        box.ClearSelectionOnLostFocus = false;
         box.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled);
         var editMenu = new ContextMenu();
         void edit(string label, Action action)
@@ -183,7 +186,8 @@ internal sealed partial class LetterCanvas : ScrollViewer, IDisposable
         // instead of text.
         box.PastingFromClipboard += (_, e) => { e.Handled = true; _ = PasteInLetter(box); };
         box.Classes.Add("letterrun");
-        box.GotFocus += (_, _) => { active = box; SelectionChanged?.Invoke(); };
+        // Selections outlive focus (above), so the piece left behind drops its own: one shows at a time.
+        box.GotFocus += (_, _) => { if (active != box) active?.ClearSelection(); active = box; SelectionChanged?.Invoke(); };
         box.PropertyChanged += (_, e) =>
         {
             // Edits the user types clear redo and raise Changed. Programmatic edits under changing

@@ -118,15 +118,8 @@ public sealed partial class MainWindow : Window
         return panel;
 
         // A toolbar button whose translated tip is both its tooltip and its accessible name; it is
-        // added to the given panel.
-        Button Tool(Panel parent, string text, string tip, Action action)
-        {
-            var button = Ui.Button(text, action);
-            ToolTip.SetTip(button, Core.Localization.T(tip));
-            AutomationProperties.SetName(button, Core.Localization.T(tip));
-            parent.Children.Add(button);
-            return button;
-        }
+        // added to the given panel, unfocusable so the letter keeps its selection.
+        Button Tool(Panel parent, string text, string tip, Action action) => bar.AddTool(parent, text, tip, action);
     }
     /// <summary>
     /// Meta+Shift+V: the clipboard's text alone, without its formatting or pictures, at the letter's
