@@ -11,17 +11,9 @@ public sealed class ComposerFontTests
     [Fact]
     public void TheFontListOpensAndTheBundledFaceIsChosenForTheLetter()
     {
-        var profile = HeadlessDesktop.NewProfile("font");
-        Directory.CreateDirectory(profile);
-        new AccountVault(profile).Save([new MailAccount { Id = "acct-fay", Name = "fay", Email = "fay@example.invalid", Username = "fay", Password = "-",
-            ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid" }]);
         HeadlessDesktop.Run(() =>
         {
-            var window = HeadlessDesktop.Open(profile);
-            HeadlessDesktop.BehindTheCheck(window);
-            window.ComposeNewMail();
-            var composer = HeadlessDesktop.Dialog("Write a little joy");
-            var canvas = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
+            var (composer, canvas) = HeadlessDesktop.Write("font");
             var words = canvas.GetVisualDescendants().OfType<LetterTextBox>().Single();
             words.Text = "Hello Bob";
             // The list shows each name in its own face; then the bundled face is chosen for the selected words.

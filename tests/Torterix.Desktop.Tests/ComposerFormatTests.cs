@@ -14,17 +14,9 @@ public sealed class ComposerFormatTests
     [Fact]
     public void AFontFromTheListAndBoldRestyleTheSelectedWords()
     {
-        var profile = HeadlessDesktop.NewProfile("format");
-        Directory.CreateDirectory(profile);
-        new AccountVault(profile).Save([new MailAccount { Id = "acct-fay", Name = "fay", Email = "fay@example.invalid", Username = "fay", Password = "-",
-            ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid" }]);
         HeadlessDesktop.Run(() =>
         {
-            var window = HeadlessDesktop.Open(profile);
-            HeadlessDesktop.BehindTheCheck(window);
-            window.ComposeNewMail();
-            var composer = HeadlessDesktop.Dialog("Write a little joy");
-            var canvas = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
+            var (composer, canvas) = HeadlessDesktop.Write("format");
             var words = canvas.GetVisualDescendants().OfType<LetterTextBox>().Single();
             words.Text = "Hello brave world";
             words.Focus();

@@ -1,7 +1,6 @@
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
-using Torterix.Core;
 
 namespace Torterix.Desktop.Tests;
 
@@ -13,16 +12,9 @@ public sealed class ComposerPasteTests
     [Fact]
     public void TextOnTheClipboardIsPastedIntoTheLetter()
     {
-        var profile = HeadlessDesktop.NewProfile("paste");
-        Directory.CreateDirectory(profile);
-        new AccountVault(profile).Save([new MailAccount { Id = "pia", Name = "Pia", Email = "pia@example.invalid", Username = "pia", Password = "-", ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid" }]);
         HeadlessDesktop.Run(() =>
         {
-            var window = HeadlessDesktop.Open(profile);
-            HeadlessDesktop.BehindTheCheck(window);
-            window.ComposeNewMail();
-            var composer = HeadlessDesktop.Dialog("Write a little joy");
-            var canvas = composer.GetVisualDescendants().OfType<LetterCanvas>().Single();
+            var (composer, canvas) = HeadlessDesktop.Write("paste");
             var editor = canvas.GetVisualDescendants().OfType<LetterTextBox>().First();
             var notes = new List<string>(); canvas.Notice += notes.Add;
             editor.Focus();

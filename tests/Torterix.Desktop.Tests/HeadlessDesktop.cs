@@ -133,6 +133,20 @@ public static class HeadlessDesktop
         return dialog!;
     }
 
+    // On the UI thread: a new profile with one offline mailbox (fay), its window behind the check, and Write's composer.
+    internal static (Window Composer, LetterCanvas Letter) Write(string name)
+    {
+        var profile = NewProfile(name);
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([new MailAccount { Id = "acct-fay", Name = "fay", Email = "fay@example.invalid", Username = "fay", Password = "-",
+            ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid" }]);
+        var window = Open(profile);
+        BehindTheCheck(window);
+        window.ComposeNewMail();
+        var composer = Dialog("Write a little joy");
+        return (composer, composer.GetVisualDescendants().OfType<LetterCanvas>().Single());
+    }
+
     public static void Click(Window dialog, string caption) =>
         dialog.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == caption).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
