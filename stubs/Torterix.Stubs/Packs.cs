@@ -4,10 +4,8 @@
 // count the desktop cuts that pack's artwork into (6, 12 and 4, as its pack previews do) and blank placeholder artwork:
 // a PNG of that many plain opaque figures on a transparent ground, one to each cell of the grid AfterDarkSprite reads
 // (rows of four, left to right; three columns and two rows for six).
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text;
 using System.Text.Json;
+using SkiaSharp;
 
 namespace Torterix.Stubs;
 
@@ -32,36 +30,17 @@ public sealed class PackCatalogue
     public IReadOnlyList<Character> Characters(string pack) => packs.GetValueOrDefault(pack) ?? [];
     public byte[] Artwork(Character character) => artwork[character.PoseCount];
 
-    /// <summary>An 8-bit RGBA PNG of `poses` grey 64 by 160 pixel figures, each centred in a 96 by 192 pixel cell.</summary>
+    /// <summary>A PNG of `poses` grey 64 by 160 pixel figures, each centred in a 96 by 192 pixel cell.</summary>
     static byte[] Placeholder(int poses)
     {
-        int columns = poses == 6 ? 3 : Math.Min(poses, 4), width = columns * 96, height = (poses + columns - 1) / columns * 192, stride = width * 4 + 1;
-        var pixels = new byte[height * stride]; // each row starts with its filter byte, 0 (none)
-        for (int y = 0; y < height; y++) for (int x = 0; x < width; x++)
-            if (x % 96 is >= 16 and < 80 && y % 192 is >= 16 and < 176 && y / 192 * columns + x / 96 < poses)
-                new byte[] { 0xC8, 0xC8, 0xC8, 0xFF }.CopyTo(pixels, y * stride + 1 + x * 4);
-        using var png = new MemoryStream();
-        png.Write([0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);
-        void Chunk(string type, byte[] data)
+        int columns = poses == 6 ? 3 : Math.Min(poses, 4);
+        using var bitmap = new SKBitmap(columns * 96, (poses + columns - 1) / columns * 192, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+        using (var canvas = new SKCanvas(bitmap))
+        using (var grey = new SKPaint { Color = new SKColor(0xC8, 0xC8, 0xC8) })
         {
-            byte[] body = [.. Encoding.ASCII.GetBytes(type), .. data], number = new byte[4];
-            uint crc = ~0u;
-            foreach (byte b in body) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320u & (0u - (crc & 1))); }
-            BinaryPrimitives.WriteInt32BigEndian(number, data.Length); png.Write(number);
-            png.Write(body);
-            BinaryPrimitives.WriteUInt32BigEndian(number, ~crc); png.Write(number);
+            canvas.Clear(SKColors.Transparent);
+            for (int pose = 0; pose < poses; pose++) canvas.DrawRect(pose % columns * 96 + 16, pose / columns * 192 + 16, 64, 160, grey);
         }
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8; header[9] = 6; // 8 bits a sample, RGBA; deflate, no filter, no interlace
-        Chunk("IHDR", header);
-        using (var packed = new MemoryStream())
-        {
-            using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal)) zlib.Write(pixels);
-            Chunk("IDAT", packed.ToArray());
-        }
-        Chunk("IEND", []);
-        return png.ToArray();
+        return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 }
