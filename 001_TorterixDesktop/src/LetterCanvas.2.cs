@@ -64,7 +64,7 @@ sealed class LetterCanvas : ScrollViewer, IDisposable
 	private readonly Action<KeyEventArgs> typing;
 	private readonly TextBox first;
 	private TextBox active;
-	private bool changing, disposed;
+	private bool changing, disposed, firstWired;
 	private Draft style;
 	private string displayedCard = "";
 	private TextBox cardHeading;
@@ -136,6 +136,8 @@ sealed class LetterCanvas : ScrollViewer, IDisposable
 		item("Select all", box.SelectAll);
 		box.ContextMenu = editMenu;
 		box.Classes.Add("letterrun");
+		if (initial && firstWired) return box;
+		if (initial) firstWired = true;
 		box.GotFocus += (_, _) => { active = box; SelectionChanged?.Invoke(); };
 		box.PropertyChanged += (_, e) =>
 		{
@@ -274,8 +276,16 @@ sealed class LetterCanvas : ScrollViewer, IDisposable
 		Remember();
 		// The illustrations are captured with their current offsets before the body is replaced,
 		// so they keep their positions in the new text, clamped to its length.
-		var cartoons = Capture(style).Cartoons;
-		Build(value, cartoons);
+		var captured = Capture(style);
+		Build(value, captured.Cartoons);
+		var offset = 0;
+		foreach (var p in pieces)
+			if (p.Text is LetterTextBox box)
+			{
+				box.SetStyles(LetterFormatting.Slice(captured.TextStyles, offset, box.Text?.Length ?? 0));
+				box.ResetHistory();
+				offset += box.Text?.Length ?? 0;
+			}
 		// Remember already cleared redo; this clears it again after Build, in case the rebuild
 		// raised any change events.
 		redo.Clear();
