@@ -175,8 +175,9 @@ internal async Task AddAccount()
         {
             // The duplicate-address check runs on a worker thread together with resolution. A
             // match throws, and the catch below shows that message in the error text.
-            var discovered = await Task.Run(() => KnownProviders.UniqueAccounts(new MailStore(profile)) is var accounts && accounts.Any(existing => existing.Email.Equals(email.Text, StringComparison.OrdinalIgnoreCase))
-                ? throw new ArgumentException(Localization.T("That email address is already in TORTERIX.")) : KnownProviders.Resolve(email.Text, password.Text));
+            var address = email.Text; var secret = password.Text;
+            var discovered = await Task.Run(() => KnownProviders.UniqueAccounts(new MailStore(profile)) is var accounts && accounts.Any(existing => existing.Email.Equals(address, StringComparison.OrdinalIgnoreCase))
+                ? throw new ArgumentException(Localization.T("That email address is already in TORTERIX.")) : KnownProviders.Resolve(address, secret));
             // If the dialog closed while resolution was running, the result is dropped before it
             // can change any controls.
             cancel.Token.ThrowIfCancellationRequested();
@@ -241,7 +242,8 @@ internal async Task AddAccount()
             finally { operation.Release(); }
             cancel.Token.ThrowIfCancellationRequested();
             await operation.WaitAsync(cancel.Token, "AddAccount");
-            try { await Task.Run(() => store.Save(candidate, password.Text!, provider), cancel.Token); }
+            var passwordText = password.Text!;
+            try { await Task.Run(() => store.Save(candidate, passwordText, provider), cancel.Token); }
             finally { operation.Release(); }
             dialog.Close();
             // The first mail check runs without being awaited, so the dialog closes straight away.
@@ -280,7 +282,8 @@ internal async Task BackupDialog()
             result.Text = Localization.T("Checking backup safety…");
             // Export needs a real filesystem path, so storage locations without one are rejected.
             var path = file.TryGetLocalPath() ?? throw new IOException(Localization.T("Choose a local folder for the backup."));
-            var warnings = await Task.Run(() => new BackupService(profile, AppVersion.String).Export(path, password.Text!, replaceExisting: true));
+            var secret = password.Text!;
+            var warnings = await Task.Run(() => new BackupService(profile, AppVersion.String).Export(path, secret, replaceExisting: true));
             result.Text = warnings.Count == 0 ? Localization.T("Backup created safely on this PC.") : Localization.Format("Backup created. {0:N0} item could not be copied.", warnings.Count);
         }
         catch (Exception ex) { result.Text = Localization.Format("Could not create the backup: {0}", ex.Message); }
@@ -291,7 +294,7 @@ internal async Task BackupDialog()
         var local = files.FirstOrDefault()?.TryGetLocalPath(); if (local is null) return;
         // Restore reads the backup with the password in the box. The confirmation box is not
         // checked, and this dialog closes only after the preview dialog returns.
-        try { var preview = await Task.Run(() => new BackupService(profile, AppVersion.String).Preview(local, password.Text!)); await RestorePreviewDialog(preview, local); dialog.Close(); }
+        try { var secret = password.Text!; var preview = await Task.Run(() => new BackupService(profile, AppVersion.String).Preview(local, secret)); await RestorePreviewDialog(preview, local); dialog.Close(); }
         catch (Exception ex) { result.Text = Localization.Format("Could not read the backup: {0}", ex.Message); }
     }, false);
     buttons.Children.Add(create); buttons.Children.Add(restore);
