@@ -124,7 +124,7 @@ public sealed partial class MainWindow:Window
             // Deleting one draft from the preview needs two clicks, the second being a
             // confirmation.
             Click(localPreviewPanel,"Delete draft");Click(localPreviewPanel,"Delete saved draft");
-            await Wait(()=>store.Drafts().Count==1&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==1&&local.Count==1,"Single draft deletion also refreshes both counters to zero");
+            await Wait(()=>store.Drafts().Count==1&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==0&&local.Count==0,"Single draft deletion also refreshes both counters to zero");
             Check(!FindButton(mailSurface,"Delete all drafts…").IsEnabled,"Delete all is disabled when the selected account has no drafts");
             Compose();await Task.Delay(150);
             var composer=OwnedWindows.Last();
