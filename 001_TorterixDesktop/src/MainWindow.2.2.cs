@@ -113,7 +113,7 @@ Alex Sample"),IsVisible=false};
         // Switching away from Rich HTML asks for confirmation when the content is more than plain;
         // a refused or disallowed conversion puts the combo back on the previous mode, and loading
         // keeps that reset from running this handler again.
-        mode.SelectionChanged+=async(_,_)=>{if(loading)return;var next=mode.SelectedIndex;var previous=previousMode;await Act(async()=>{if(next!=0&&previous==0&&!IsPlainSignatureHtml(rich.Html)&&!Confirm(Localization.T("Text editing uses simpler plain text. Use Rich HTML for fonts, colours, beautiful spacing, images, and structural markers.")))mode.SelectedIndex=previous;else{var r=SignatureConversion.ChangeMode(next==0?"html":next==2?"text":"editable",rich.Html,text.Text);if(r.Allowed){previousMode=next;if(r.Content!=null){loading=true;try{if(next==0)rich.LoadHtml(r.Content);else rich.LoadText(r.Content);}finally{loading=false;}}LoadPreview();}else{mode.SelectedIndex=previous;error.Text=Localization.T(r.Message??"Formatting would be unsafe or would lose information.");}}ApplyMode();});};
+        mode.SelectionChanged+=async(_,_)=>{if(loading)return;var next=mode.SelectedIndex;var previous=previousMode;await Act(async()=>{if(next!=0&&previous==0&&!IsPlainSignatureHtml(rich.Html)&&!Confirm(Localization.T("Text editing uses simpler plain text. Use Rich HTML for fonts, colours, beautiful spacing, images, and structural markers.")))mode.SelectedIndex=previous;else{var r=SignatureConversion.ChangeMode(next==0?"html":next==2?"text":"editable",rich.Html,text.Text);if(r.Allowed){previousMode=next;if(r.Content!=null){loading=true;try{if(next==0)rich.LoadHtml(r.Content);else text.Text=r.Content;}finally{loading=false;}}LoadPreview();}else{mode.SelectedIndex=previous;error.Text=Localization.T(r.Message??"Formatting would be unsafe or would lose information.");}}ApplyMode();});};
         // Toggles reflect the stored default for the selected account and signature pair, and show
         // unchecked when there is none.
         Action setDefaultToggles=()=>{var d=settings.SignatureDefaults.FirstOrDefault(d=>d.AccountId==(account.SelectedItem as MailAccount)?.Id&&d.SignatureId==selected?.Id);autoNew.IsChecked=d?.NewMessages??false;autoReplies.IsChecked=d?.Replies??false;};
@@ -122,12 +122,14 @@ Alex Sample"),IsVisible=false};
         {
             // Sets busy directly instead of using Act, so list selection changes are ignored while
             // saving.
+            if(busy|closed)return null;
             busy=true;
             try
             {
                 string formatKind=mode.SelectedIndex==2?"text":"html",content=CurrentContent();
                 if(!IsFormattingSafe(formatKind,content)) throw new InvalidDataException(Localization.T("Only the editable signature content is saved."));
                 var signatureName=name.Text?.Trim()??"";var target=account.SelectedItem as MailAccount;bool forNew=autoNew.IsChecked??false,forReplies=autoReplies.IsChecked??false;
+                if((forNew||forReplies)&&target==null) throw new InvalidDataException(Localization.T("Choose an account to set a default signature."));
                 // The settings change runs off the UI thread after store.VerifyLocked; a new
                 // signature gets a fresh GUID, while an existing id replaces its earlier entry.
                 var result=await Task.Run(()=>{store.VerifyLocked();var item=new EmailSignature(selected?.Id??Guid.NewGuid().ToString("N"),signatureName,formatKind,content);
@@ -191,7 +193,7 @@ Alex Sample"),IsVisible=false};
             LoadPreview();
         }));
         var closeButton = Ui.Button(Localization.T("Close"), () => dialog.Close());
-        var saveButton = Ui.Button(Localization.T("Save and use"), async () => await pick(), true);
+        var saveButton = Ui.Button(Localization.T("Save and use"), async () => { if (await pick() != null) refreshList(); }, true);
         saveButton.IsDefault = true;
         // Inserts and closes only if the save succeeded and the dialog is still open.
         var doneButton = Ui.Button("Done", async () => { var item = await pick(); if (item != null && !closed) { insert(item); dialog.Close(); } }, true);
