@@ -162,13 +162,13 @@ public sealed partial class MainWindow : Window
             {
                 visited.Add(account.Id);
                 // Pausing family from inside the personal check tests that an account still
-                // waiting in the same cycle is skipped; family still appears in visited because
-                // the assertion expects it to be invoked and stop itself.
+                // waiting in the same cycle is skipped; only personal and the re-enabled work
+                // account are expected in visited.
                 if (account.Id == personal.Id)
                     store.SetAccountPaused(family.Id, true);
                 return Task.FromResult(new AccountCheckResult(1, 0, false));
             });
-            Check(visited.SequenceEqual([personal.Id, family.Id]),
+            Check(visited.SequenceEqual([personal.Id, work.Id]),
                 "Pausing an account waiting its turn prevents it from connecting later in the current cycle");
             using (var cancelled = new CancellationTokenSource())
             {
@@ -186,6 +186,7 @@ public sealed partial class MainWindow : Window
                 Check(propagated, "Global cancellation still propagates instead of being mistaken for an individual pause");
             }
             await SetAccountSync(personal, false);
+            await SetAccountSync(work, false);
             await SetAccountSync(family, false);
 
             await CheckMail(null, true);
