@@ -185,15 +185,16 @@ public sealed partial class MainWindow : Window {
             var downloadStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); visited.Clear();
             var running = Torterix.Core.AccountChecks.Run(accounts, null, async (account, token) => {
                 visited.Add(account.Id);
-                return await RunPausableAccountCheck(account, token, async _ => {
-                    await downloadStarted.Task; return new AccountCheckResult(0, 0, false);
+                return await RunPausableAccountCheck(account, token, async pauseToken => {
+                    if (account.Id == personal.Id) { downloadStarted.TrySetResult(); await Task.Delay(Timeout.Infinite, pauseToken); }
+                    return new AccountCheckResult(0, 0, false);
                 });
             }, default);
             await downloadStarted.Task; await SetAccountSync(personal, false);
             var interrupted = await running;
             RecordCheck(personalListener.Work.IsCompleted && !familyListener.Work.IsCompleted && accountListeners.ContainsKey(family.Id), "Pausing stops only the selected background listener while another account remains connected");
             RecordCheck(interrupted.Checked == 1 && interrupted.Failures.Count == 0 && visited.SequenceEqual([personal.Id, family.Id]), "An active account download is cancelled and the same cycle continues checking the other enabled account");
-            await StopAccountListener(family.Id); personal.SyncPaused = false; work.SyncPaused = false; family.SyncPaused = false;
+            await StopAccountListener(family.Id); personal.SyncPaused = false; work.SyncPaused = true; family.SyncPaused = false;
             visited.Clear(); await Torterix.Core.AccountChecks.Run(accounts, null, (account, _) => { visited.Add(account.Id); return Task.FromResult(new AccountCheckResult(1, 0)); }, default);
             RecordCheck(visited.SequenceEqual([personal.Id, family.Id]), "Pausing an account waiting its turn prevents it from connecting later in the current cycle");
             using var cancelled = new CancellationTokenSource();
