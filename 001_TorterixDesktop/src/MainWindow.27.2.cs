@@ -163,6 +163,8 @@ public sealed partial class MainWindow
                     AutomaticImages = checks["images"].IsChecked == true,
                     AutoCheck = checks["auto"].IsChecked == true,
                     CheckOnStartup = checks["startupCheck"].IsChecked == true,
+                    LiveListening = checks["live"].IsChecked == true,
+                    AutoMarkRead = checks["markRead"].IsChecked == true,
                     LaunchOnStartup = checks["launch"].IsChecked == true,
                     Notifier = checks["notify"].IsChecked == true,
                     RandomNotifiers = checks["random"].IsChecked == true,
