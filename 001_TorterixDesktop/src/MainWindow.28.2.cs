@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
         Button voice = Ui.Button(act.EffectsOnly ? "Play sound" : Localization.T("Play voice"), () =>
         {
             spoken = false; AudioClip? clip = PackVoice.Reserve(id, variation); if (clip == null) return;
-            audio = clip;
+            audio = clip; spoken = true; sprite.Speaking = true;
             var response = AfterDarkEffectsResponse.Prepare(permitted);
             if (response.SoundAllowed) clip.Start();
             if (response.ShowEffects) Information("Pack voice", $"{act.Action} {Environment.NewLine}{act.Lines[variation]}");
