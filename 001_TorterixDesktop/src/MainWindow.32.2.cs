@@ -60,9 +60,9 @@ public sealed partial class MainWindow : Window
 		AutomationProperties.SetName(move, Localization.T("Move sender emails to Trash"));
 		var previewButton = Ui.Button(Localization.T("Preview cleanup"), () => { }, true);
 		AutomationProperties.SetName(previewButton, Localization.T("Preview sender cleanup"));
-		// Switching the action only relabels the button; the preview keeps the command it was
-		// built with, and that command is what runs.
-		cleanupAction.SelectionChanged += (_, _) => { move.Content = SenderCleanup.ActionLabel(SelectedSenderCleanupCommand()); };
+		// Switching the action relabels the button and clears the preview, so the action stays
+		// disabled until a preview is built with the chosen command.
+		cleanupAction.SelectionChanged += (_, _) => { move.Content = SenderCleanup.ActionLabel(SelectedSenderCleanupCommand()); preview = null; move.IsEnabled = false; };
 		// Toggling the Trash review clears the preview without bumping revision, so a preview
 		// still in flight may land, but the action stays disabled until a new one arrives.
 		emptyAfter.IsCheckedChanged += (_, _) => { preview = null; move.IsEnabled = false; };
@@ -91,7 +91,8 @@ public sealed partial class MainWindow : Window
 			var cleanupScope = new SenderCleanupScope(all.IsChecked == true, inbox.IsChecked == true, starred.IsChecked == true);
 			try
 			{
-				var found = await Task.Run(() => store.PreviewSenderCleanup(all.IsChecked == true ? null : account.SelectedItem as MailAccount, sender.Text, cleanupScope));
+				var targetAccount = all.IsChecked == true ? null : account.SelectedItem as MailAccount; var senderText = sender.Text;
+				var found = await Task.Run(() => store.PreviewSenderCleanup(targetAccount, senderText, cleanupScope));
 				// The preview ran off the UI thread; if any input changed meanwhile, revision
 				// moved on and this stale result is dropped rather than shown or made confirmable.
 				if (selection != revision) return;
