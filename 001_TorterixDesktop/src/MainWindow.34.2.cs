@@ -111,7 +111,7 @@ public sealed partial class MainWindow : Window
   // Save & insert is offered only when the caller supplied an insert callback.
   if(insert!=null) rightButtons.Children.Add(Ui.Button(Localization.T("Save & insert"),()=>Save(true),true));
   Grid.SetColumn(rightButtons,1); footer.Children.Add(rightButtons); Grid.SetRow(footer,2); root.Children.Add(footer);
-  dialog.Closed += (_,_)=>{if(previousMode!=2){closed=true;debounce.Stop();}};
+  dialog.Closed += (_,_)=>{closed=true;debounce.Stop();};
   // The first stored signature, or a blank one when there are none, is loaded and previewed before
   // the content is attached and the dialog is shown modally over the owner or this window.
   Load(settings.Signatures.FirstOrDefault()); Preview(); dialog.Content=root; await dialog.ShowDialog(owner??this);
