@@ -50,6 +50,8 @@ public sealed partial class MainWindow
         // This is set once the window has closed. Work that finishes later can check it before
         // touching controls that are gone.
         bool dialogGone = false;
+        // This is set once Save changes has stored the form, so closing keeps the saved options.
+        bool saved = false;
         // The profile generation is captured now. On close, the dashboard is reloaded only if no
         // profile switch happened while the dialog was open.
         var generation = profileGeneration;
@@ -227,13 +229,13 @@ public sealed partial class MainWindow
         Button? saveButton = null;
         // An ArgumentException while saving is shown as the account-choice message. Any other
         // error is shown through Fail, and the window stays open either way.
-        saveButton = SpamButton(Localization.T("Save changes"), () => { try { store.SetAiSpamOptions(new AiSpamGuardOptions(CollectSpamForm())); Close(dialog, TorterixDialogResult.Cancelled); } catch (Exception ex) { result.Text = ex is ArgumentException ? Localization.T("Choose TORTERIX accounts before continuing.") : Fail(ex); } }, true);
+        saveButton = SpamButton(Localization.T("Save changes"), () => { try { store.SetAiSpamOptions(new AiSpamGuardOptions(CollectSpamForm())); saved = true; Close(dialog, TorterixDialogResult.Cancelled); } catch (Exception ex) { result.Text = ex is ArgumentException ? Localization.T("Choose TORTERIX accounts before continuing.") : Fail(ex); } }, true);
         Grid.SetColumn(saveButton, 2); foot.Children.Add(saveButton);
         Grid.SetRow(foot, 2); root.Children.Add(foot);
         dialog.Content = root;
         // The flag is set first so that any work still pending sees the dialog as gone. Errors
         // from the store are swallowed here, so closing itself cannot fail.
-        dialog.Closed += async (_, _) => { dialogGone = true; try { if (store.AiSpamOptions != original) store.SetAiSpamOptions(original); } catch { }
+        dialog.Closed += async (_, _) => { dialogGone = true; if (aiSpamSettingsWindow == dialog) { aiSpamSettingsWindow = null; aiSpamTabs = null; } try { if (!saved && store.AiSpamOptions != original) store.SetAiSpamOptions(original); } catch { }
             // The accounts are reloaded only if the same profile is still active and the dashboard
             // is the current view. This avoids redrawing a profile or view the user has since
             // left.
