@@ -267,10 +267,17 @@ public sealed partial class MainWindow : Window
         {
             // The first argument is true and the extension is eml; a null path, for a cancelled
             // dialog, skips writing.
-            var path = await Ui.File(window, true, Localization.T("Save complete message"), "eml");
-            if (path != null)
+            try
             {
-                await message.WriteToAsync(path);
+                var path = await Ui.File(window, true, Localization.T("Save complete message"), "eml");
+                if (path != null)
+                {
+                    await message.WriteToAsync(path);
+                }
+            }
+            catch (Exception exception)
+            {
+                await actions.main.Info(Localization.T("Save complete message"), exception.Message);
             }
         }
 
