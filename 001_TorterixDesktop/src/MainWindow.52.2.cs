@@ -47,7 +47,7 @@ namespace Torterix.Desktop
             NotifierStage stage = new(animation, NotifierSpriteCatalog.ColumnInset(character)) { Reduced = reduced, Linked = NotificationWindowLinking(), SpriteFile = CharacterSprite(character)?.FilePath, Width = width, Height = 440 };
             Border bubble = new()
             {
-                CornerRadius = new CornerRadius(18), Width = 580, Padding = new Thickness(20), IsHitTestVisible = false,
+                CornerRadius = new CornerRadius(18), Width = 298, Padding = new Thickness(20), IsHitTestVisible = false,
                 BorderThickness = new Thickness(1), BorderBrush = new SolidColorBrush(Color.FromRgb(50, 30, 158)),
                 Background = new SolidColorBrush(Color.FromRgb(255, 252, 254)),
                 Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 17, OffsetY = 9, Opacity = .11 },
@@ -413,12 +413,8 @@ namespace Torterix.Desktop
 
                             vault.Save(accounts);
                             store.CacheAccount(account);
-                            foreach (MailAccount item in accounts)
-                            {
-                                item.Default = (item == account);
-                            }
-
                             Refresh();
+                            editor.Close();
                         }
                     }, true)
                 }) };
