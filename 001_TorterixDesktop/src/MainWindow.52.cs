@@ -200,9 +200,10 @@ public sealed partial class MainWindow : Window
             InitializeDesktop();
             Check(tray?.NativeMenuExporter is not null, "Native Mac menu-bar icon and menu attach");
             await NativeQa.Capture(this, profile, "mac-main-final");
+            var allPassed = checks.All(c => c.EndsWith(": PASSED", StringComparison.Ordinal));
             File.WriteAllText(Path.Combine(profile, "macos-report.json"), Json.Write(new
             {
-                passed = true, checks, architecture = RuntimeInformation.OSArchitecture.ToString(), isolated = true, internetAccess = false, sentEmail = false, receivedEmail = false, authenticatedActions = false
+                passed = allPassed, checks, architecture = RuntimeInformation.OSArchitecture.ToString(), isolated = true, internetAccess = false, sentEmail = false, receivedEmail = false, authenticatedActions = false
             }));
             // Without --qa-hold the process exits with code 0 after a full pass; any exception
             // exits with 1 after writing a failure report.
@@ -217,7 +218,7 @@ public sealed partial class MainWindow : Window
                 }
                 Title = "TORTERIX — isolated Mac development test";
             }
-            else Environment.Exit(0);
+            else Environment.Exit(allPassed ? 0 : 1);
         }
         catch (Exception ex)
         {
