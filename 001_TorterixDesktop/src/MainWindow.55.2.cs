@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
             // Toggling rebuilds the rule list, changing only the matching rule. No refresh
             // follows, so the checkbox already shows the new state.
             check.IsCheckedChanged += (_, _) => { store.Rules = store.Rules.Select(r => r.Id == rule.Id ? r with { Enabled = check.IsChecked.GetValueOrDefault() } : r).ToList(); };
-            var actions = Ui.Row(true, check, Ui.Button(Lc.T("Edit"), () => _ = OpenRule(rule)), Ui.Button(Lc.T("Delete"), () => { store.Rules = store.Rules.Where(r => r.Id != rule.Id).ToList(); refreshAll(); }));
+            var actions = Ui.Row(true, check, Ui.Button(Lc.T("Edit"), () => _ = OpenRule(store.Rules.FirstOrDefault(r => r.Id == rule.Id) ?? rule)), Ui.Button(Lc.T("Delete"), () => { store.Rules = store.Rules.Where(r => r.Id != rule.Id).ToList(); refreshAll(); }));
             Grid.SetColumn(actions, 1);
             box.Children.Add(Card(new Grid { ColumnDefinitions = new("*,Auto"), Children = { new StackPanel { Children = { Ui.Text(rule.Name), Ui.Text($"{Lc.T(rule.Field)} — {Lc.T(rule.Contains)} → {(rule.Action == "move" ? rule.Destination : Lc.T(rule.Action))}", 12, Ui.Quiet), Ui.Text(RuleScopeText(rule), 12, Ui.Quiet) } }, actions } }));
         }
