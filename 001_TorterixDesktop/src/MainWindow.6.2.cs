@@ -184,19 +184,19 @@ public sealed partial class MainWindow : Window
         Check(imageWindow.DisplayImage.Width > 0 && imageWindow.Zoom <= 1, "Fit-to-window adapts after resizing");
         await NativeQa.Capture(imageWindow, profile, "attachment-preview-small");
         Click(imageWindow, "Next image");
-        // Next and Previous open another owned preview window instead of reusing this one, so the
-        // wait looks for a window other than imageWindow.
-        await WaitFor(() => OwnedWindows.OfType<ImageAttachmentPreview>().Any(w => w != imageWindow && w.Rotation == 0), "Next opens the second image attachment");
+        // Next and Previous navigate within this same preview window, so the
+        // wait looks at imageWindow itself.
+        await WaitFor(() => imageWindow.Rotation == 0, "Next opens the second image attachment");
         Check(imageWindow.Rotation == 0, "Rotation resets for a different image");
         Click(imageWindow, "Previous image");
-        await WaitFor(() => OwnedWindows.OfType<ImageAttachmentPreview>().Any(w => w != imageWindow && w.Rotation == 0), "Previous returns to the first photo");
+        await WaitFor(() => imageWindow.Rotation == 0, "Previous returns to the first photo");
 
         // Repeated navigation before the first background decode finishes must not
         // allow an older task to overwrite the currently selected attachment.
         imageWindow.Navigate(1); imageWindow.Navigate(-1); imageWindow.Navigate(1);
-        // Three navigations in a row end one step forward, so a window still at zoom 1 and
-        // rotation 0 shows that only the newest request was allowed to display its result.
-        await WaitFor(() => OwnedWindows.OfType<ImageAttachmentPreview>().Any(w => w != imageWindow && w.Zoom == 1 && w.Rotation == 0), "Rapid navigation cannot display an outdated decode");
+        // Three navigations in a row end one step forward, so the second picture shown once
+        // loading ends shows that only the newest request was allowed to display its result.
+        await WaitFor(() => imageWindow.PictureIndex == 1 && imageWindow.PreviewReady && imageWindow.Rotation == 0, "Rapid navigation cannot display an outdated decode");
         imageWindow.Close();
 
         // Clicking the filename is the most intuitive way to preview and must use
