@@ -108,6 +108,7 @@ public sealed partial class MainWindow : Window
         // Detections can be reported from background work; the notice builds windows, so it
         // re-posts itself to the UI thread instead of touching controls here.
         if (!Dispatcher.UIThread.CheckAccess()) { Dispatcher.UIThread.Post(() => ShowAiSpamNotice(detected, preview)); return; }
+        var previousNotice = aiSpamNoticeWindow; aiSpamNoticeWindow = null; previousNotice?.Close();
         if (preview)
         { aiSpamNoticeTitle = Loc.T("Preview only. No email was scanned or sent."); aiSpamNoticeWindow?.Close(); }
         else
@@ -378,8 +379,8 @@ public sealed partial class MainWindow : Window
             if (replies.IsChecked == true && reply.Text.Trim().Length == 0)
                 throw new InvalidOperationException(Loc.T("Enter the message AI SPAM should send."));
             // Keeps account order and includes an account only if its checkbox, matched by Tag id,
-            // is ticked.
-            var ownerIds = accounts.Where((_, index) => accountChoices.Children.OfType<CheckBox>().Any(check => check.IsChecked == true && check.Tag as string == accounts[index].Id)).Select(account => account.Id).ToList();
+            // is ticked and the catching-account option is off.
+            var ownerIds = accounts.Where((_, index) => allAccounts.IsChecked != true && accountChoices.Children.OfType<CheckBox>().Any(check => check.IsChecked == true && check.Tag as string == accounts[index].Id)).Select(account => account.Id).ToList();
             // When protection is off or no account is chosen, only the options are saved and no
             // mailbox scan happens. Reply settings and the training time stay as they were.
             if (!enabled.IsChecked.GetValueOrDefault() || ownerIds.Count == 0)
