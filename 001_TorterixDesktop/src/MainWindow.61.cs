@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window
             catch (Exception ex) { if (found is not null) explanation.Text = $"{found.Provider}\n{Localization.T(found.Note)}"; error.Text = Friendly(ex); }
             finally { verifyingMailboxId = null; if (next is not null) next.IsEnabled = true; }
         }, true);
-        var cancelButton = Ui.Button(Ui.L("Cancel"), () => dialog.Close(), false);
+        var cancelButton = Ui.Button(Ui.L("Cancel"), () => { cancel.Cancel(); dialog.Close(); }, false);
         cancelButton.Margin = new Avalonia.Thickness(0, 0, 8, 4);
         next.Margin = new Avalonia.Thickness(0, 0, 8, 4);
         buttons = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
@@ -204,7 +204,9 @@ public sealed partial class MainWindow : Window
         // Keep an error message visible below the scrollable explanation instead of hiding it far above the fixed buttons.
         error.Margin = new Avalonia.Thickness(0, 8, 0, 0); Grid.SetRow(error, 1); layout.Children.Add(error);
         Grid.SetRow(buttons, 2); layout.Children.Add(buttons);
+        dialog.Closed += (_, _) => cancel.Cancel();
         dialog.Content = layout; await dialog.ShowDialog(this);
+        cancel.Dispose();
     }
 
     /// <summary>
