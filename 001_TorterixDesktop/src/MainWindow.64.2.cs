@@ -241,7 +241,7 @@ public sealed partial class MainWindow : Window
             // Show is not modal, so the first refresh runs while the dialog is already visible. A
             // failure there is reported in the status line.
             dialog.Show();
-            await RefreshCorporate();
+            await ActionAsync(RefreshCorporate);
         }
         catch (Exception ex)
         {
