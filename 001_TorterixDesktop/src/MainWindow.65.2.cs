@@ -171,9 +171,9 @@ public sealed partial class MainWindow : Window
                 // have left the result simply drop out of the selection.
                 table.SelectedItems.Clear();
                 foreach (var message in rows.Where(r => selection.Contains(r.Id))) table.SelectedItems.Add(message);
-                // Keep the previously focused message when it is still present, otherwise fall
-                // back to the first row, or null when the list is empty.
-                table.SelectedItem = rows.FirstOrDefault(r => r.Id == selectedId) ?? rows.FirstOrDefault();
+                // Unless several rows were restored, keep the previously focused message when it is
+                // still present, otherwise fall back to the first row, or null when the list is empty.
+                if (table.SelectedItems.Count <= 1) table.SelectedItem = rows.FirstOrDefault(r => r.Id == selectedId) ?? rows.FirstOrDefault();
             }
             finally { refreshingRows = false; }
             // Avoid disposing and rebuilding a healthy HTML preview for every background refresh.
