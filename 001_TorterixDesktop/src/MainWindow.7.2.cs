@@ -70,9 +70,9 @@ public sealed partial class MainWindow : Window
             var backgrounds = composer.GetVisualDescendants().OfType<LetterCanvas>().Single().GetVisualDescendants().OfType<Border>().Where(b => b.Background is ImageBrush).ToList();
             Check(backgrounds.Count == 4 && backgrounds.Count(b => b.Bounds.Height > 100) >= 2, "The native composer gives the header and footer real height and retains both side borders");
             await NativeQa.Capture(composer, profile, "company-stationery-editable-letter");
-            // The count check needs more than one owned window, not just any, because an earlier
-            // window may still be open on the composer.
-            CreativeQa.Click(composer, "My stationery…"); await WaitUntil(() => composer.OwnedWindows.Count > 1);
+            // The earlier studio window has already closed, so any owned window on the composer is
+            // the reopened studio.
+            CreativeQa.Click(composer, "My stationery…"); await WaitUntil(() => composer.OwnedWindows.Any());
             studio = composer.OwnedWindows.Last();
             var html = Field(studio, "StationeryHtml");
             // Setting the text directly mimics a paste, so this path runs separately from the file
