@@ -97,8 +97,8 @@ public sealed partial class MainWindow : Window
                     "The native composer gives the header and footer real height and retains both side borders");
                 await NativeQa.Capture(composer, profile, "company-stationery-editable-letter");
                 CreativeQa.Click(composer, "My stationery…");
-                // The composer now owns two windows, so Last() is the newly opened studio.
-                await Until(() => composer.OwnedWindows.Count == 2);
+                // The composer now owns one window, so Last() is the newly opened studio.
+                await Until(() => composer.OwnedWindows.Count == 1);
                 studio = composer.OwnedWindows.Last();
                 var studioHtml = FindTextBox(studio, "StationeryHtml");
                 var importedHtml = await File.ReadAllTextAsync(input);
