@@ -135,7 +135,7 @@ namespace Torterix.Desktop
                 {
                     ok = true,
                     checks,
-                    network = true,
+                    network = false,
                     liveMail = false,
                     disclosurePreviewItems = 0
                 }));
