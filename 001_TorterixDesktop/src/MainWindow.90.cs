@@ -161,7 +161,7 @@ public sealed partial class MainWindow
             {
                 foreach (var tabName in new[] { "Windows & tray", "Advanced" })
                 {
-                    var tab = optionsTabs.Items.OfType<TabItem>().Single(t => Equals(t.Header, tabName));
+                    var tab = optionsTabs.Items.OfType<TabItem>().Single(t => Equals(t.Header, Localization.T(tabName)));
                     optionsTabs.SelectedItem = tab;
                     await Task.Delay(120);
                     Check(!optionsWindow.GetVisualDescendants().OfType<TextBlock>()
