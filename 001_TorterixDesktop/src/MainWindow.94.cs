@@ -494,7 +494,8 @@ public sealed partial class MainWindow : Window
                 toggle.IsChecked = MailboxCanReceive(account);
                 // The first matching branch wins. For example, a paused account with receive off
                 // shows the "Sending only" text, not "Paused".
-                if (AccountChecks.ScheduledCheckElapsed(account, maximum: account.RestDays > 0 ? TimeSpan.FromDays(7) : null))
+                if (!account.SyncPaused && !account.Receive
+                    && AccountChecks.ScheduledCheckElapsed(account, maximum: account.RestDays > 0 ? TimeSpan.FromDays(7) : null))
                     detail.Text = Localization.T("Receiving paused for this account. Send-only works; watching resumes when you switch receive on.");
                 else if (account.SyncPaused && !account.Receive)
                     detail.Text = Localization.T("Sending only. Sync and incoming mail wait for this account until you switch receive on.");
@@ -517,6 +518,7 @@ public sealed partial class MainWindow : Window
                 // offers switching instead.
                 switchTo.IsVisible = !mailboxPlan.Multiple && !settings.Offline
                     && !account.LocalOnly && account.Id != settings.MailboxAccountId;
+                toggle.IsVisible = !switchTo.IsVisible;
                 // Any verification in progress disables every switch button, not just the one for
                 // the account being verified.
                 switchTo.IsEnabled = switchTo.IsVisible && verifyingMailboxId == null;
