@@ -400,6 +400,7 @@ public sealed partial class MainWindow : Window
             detail.Text = wished ? Localization.T("Turning sync on") : Localization.T("Waiting to finish the current sync");
             toggle.IsEnabled = false;
             await SetAccountSync(account, wished);
+            toggle.IsEnabled = true;
             refresh();
             // If the receive state did not change (ignored, failed, or refused), the switch is
             // moved back to the real state. The updating flag keeps that move from starting
@@ -412,9 +413,8 @@ public sealed partial class MainWindow : Window
         void attached(object _, VisualTreeAttachmentEventArgs e) { accountSyncChanged += refresh; refresh(); }
         void detached(object _, VisualTreeAttachmentEventArgs e) => accountSyncChanged -= refresh;
         void refresh() {
-            // The paused flag is read again from settings.SyncPaused on every refresh. The state
-            // the card shows comes from that set, not from the account object.
-            account.SyncPaused = settings.SyncPaused.Contains(account.Id);
+            // The paused flag is read again from the account object on every refresh. The state
+            // the card shows comes from that object, which SetAccountSync keeps up to date.
             bool receiving = AccountChecks.CanReceive(account), transition = changingAccountSync.Contains(account.Id);
             updating = true;
             // During a change the switch is left where the user put it. Otherwise it would jump
