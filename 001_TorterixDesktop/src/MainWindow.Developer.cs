@@ -83,7 +83,7 @@ public partial class MainWindow
             // The prompt's text is saved before the assertion, so it is still on disk if the check
             // below fails.
             File.WriteAllText(Path.Combine(profile, "reset-dialog-text.json"), Json.Write(resetPrompt.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray()));
-            Assert(resetPrompt.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text.Contains("Messages, quarantine and sender controls stay unchanged")), "Reset confirmation states what it erases");
+            Assert(resetPrompt.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text != null && t.Text.Contains("Messages, quarantine and sender controls stay unchanged")), "Reset confirmation states what it erases");
             await ClickCaption(resetPrompt, "Cancel");
             // Checked right after Cancel: the learned example count must still be 1.
             Assert(store.AiSpamLearningCount == 1, "Cancelling reset preserves the learned example");
@@ -139,7 +139,7 @@ public partial class MainWindow
         var embeddedDraft = editor.TryGetPlatformHandle();
         // When bit 2 of the native window state is clear, the window is treated as not shown and
         // is shown with argument 1.
-        if (embeddedDraft is not null && (MacNative.torterix_window_state(embeddedDraft.Handle) & 2) == 0)
+        if (OperatingSystem.IsMacOS() && embeddedDraft is not null && (MacNative.torterix_window_state(embeddedDraft.Handle) & 2) == 0)
             MacNative.torterix_window_show(embeddedDraft.Handle, 1);
         // Activation comes last so focus lands on the editor after every restore step above.
         editor.Activate();
