@@ -121,7 +121,7 @@ public partial class MainWindow
             var all = store.Contacts; var item = new Contact(selected?.Id ?? Guid.NewGuid().ToString("N"), name.Text?.Trim(), em, company.Text, phone.Text, notes.Text, UpdateNow(), buddyId, selected?.State ?? Contact.StateApproved);
             // The Id decides whether the entry is replaced or appended, so two contacts may share
             // an email. The whole list is written back so the store persists the change.
-            int i = all.FindIndex(c => c.Id == item.Id); if (i < 0) all.Add(item); else all[i] = item; store.Contacts = all; Refresh();
+            int i = all.FindIndex(c => c.Id == item.Id); if (i < 0) all.Add(item); else all[i] = item; store.Contacts = all; Refresh(); ShowForm(item);
         }
         async Task Remove()
         {
