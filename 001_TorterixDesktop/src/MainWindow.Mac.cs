@@ -427,7 +427,7 @@ public sealed partial class MainWindow
             Check(
                 words.Text?.TrimEnd('\r', '\n') == "Hello from TORTERIX" &&
                     WindowsAudio.TypingStats.Spaces > before.Spaces &&
-                    WindowsAudio.TypingStats.Returns == before.Returns,
+                    WindowsAudio.TypingStats.Returns > before.Returns,
                 "Actual composer key events play the normal letter, space and carriage-return sounds"
             );
             composer.Close();
