@@ -71,8 +71,9 @@ public sealed partial class MainWindow
                 finally { if (!closed && ReferenceEquals(notifierPicker, dialog)) { busy = false; done.IsEnabled = refresh.IsEnabled = true; } }
                 return;
             }
-            // Indexes 3 and above all map to the dark edition here.
-            settings.NotifierEdition = (editions.SelectedIndex == 0 ? CreativeCatalog.CoreEdition : editions.SelectedIndex == 1 ? CreativeCatalog.HalloweenEdition : editions.SelectedIndex == 2 ? CreativeCatalog.ComedyEdition : CreativeCatalog.DarkEdition);
+            // Paid indexes fold back by subtracting 4, as in the grid, and index 3 maps to the dark edition here.
+            var chosenEdition = editions.SelectedIndex is > 3 and var paidIndex ? paidIndex - 4 : editions.SelectedIndex;
+            settings.NotifierEdition = (chosenEdition == 0 ? CreativeCatalog.CoreEdition : chosenEdition == 1 ? CreativeCatalog.HalloweenEdition : chosenEdition == 2 ? CreativeCatalog.ComedyEdition : CreativeCatalog.DarkEdition);
             settings.NotifierCharacter = ((Character)featured!.Tag!).Key; settings.RandomNotifiers = random.IsChecked == true; store.Settings = settings; dialog.Close(); notifier?.Close(); ShowNotifier(1, true);
         }), true);
         manage = Button(Localization.T("Account & pack options…"), () => _ = Run(() => ShowAfterDarkSettings(5)), false);
