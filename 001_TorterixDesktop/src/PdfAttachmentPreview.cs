@@ -99,7 +99,7 @@ internal sealed class PdfAttachmentPreview : Window
         Opened += (_, _) => _ = Open();
         // Closing marks the window disposed, invalidates pending renders and cancels running work
         // before native resources and the bitmap are released.
-        Closed += (_, _) =>
+        Closed += async (_, _) =>
         {
             disposed = true;
             ++request;
@@ -108,7 +108,10 @@ internal sealed class PdfAttachmentPreview : Window
             image.Source = null;
             bitmap?.Dispose(); bitmap = null;
             source?.Dispose(); source = null;
-            document?.Dispose(); document = null;
+            // The native document is released only once no render holds the gate.
+            await renderGate.WaitAsync();
+            try { document?.Dispose(); document = null; }
+            finally { renderGate.Release(); }
         };
     }
 
@@ -157,6 +160,7 @@ internal sealed class PdfAttachmentPreview : Window
                 throw new InvalidDataException(Localization.T("This file is not a readable PDF."));
             // A document from an earlier attempt is disposed before it is replaced.
             document?.Dispose();
+            document = null;
             document = MacPdfDocument.Open(data, pass);
             if (document.PageCount == 0) throw new InvalidDataException(Localization.T("This PDF has no pages."));
             page = 0;
