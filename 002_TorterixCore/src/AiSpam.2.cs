@@ -90,7 +90,7 @@ public sealed class AiSpamWorkflow
 			}
 			catch (OperationCanceledException) { throw; }
 			catch (FileNotFoundException) { Store.FinishAiSpamPending(id); }
-			catch (Exception exception) { DiagnosticLog.Event("ai-spam.scan.failed", exception: exception); break; }
+			catch (Exception exception) { DiagnosticLog.Event("ai-spam.scan.failed", exception: exception); continue; }
 		}
 		return new(detected, scanned);
 	}
