@@ -50,15 +50,16 @@ if(!values.Contains(account.Email,StringComparer.OrdinalIgnoreCase))throw new In
 }
 public async Task<SyncProgress> Sync(MailAccount account,IProgress<SyncProgress> progress,CancellationToken ct,bool inboxOnly=false,bool force=false){
 var kinds=new Dictionary<string,string> { ["inbox"]="inbox",["drafts"]="drafts",["sentitems"]="sent",["sentmail"]="sent",["archive"]="archive",["junkemail"]="spam",["deleteditems"]="trash" };
-var visited=new HashSet<string>(); var folders=new List<MailFolder>();
+var visited=new HashSet<string>(); var folders=new List<MailFolder>(); var kindById=new Dictionary<string,string>(StringComparer.Ordinal);
 async Task Add(string? url, int depth) {
 // The depth starts at 1 for the children of the root, so this allows up to 32 nested levels before
 // the walk is refused.
 while (url!=null) { if (depth>32) throw new System.IO.InvalidDataException(Localization.T("Mailbox folder nesting is too deep.")); using var response=await Request(account,url,HttpMethod.Get,null,ct); var doc=JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct)); try { foreach (var f in doc.RootElement.GetProperty("value").EnumerateArray()) {
       // A folder identity already seen is skipped along with its subtree, which stops cycles and
       // duplicate pages from adding a folder twice. The kind is resolved only when the identity
-      // equals a well-known name such as "inbox"; anything else becomes "folder".
-      var id=String(f,"id"); if (!visited.Add(id)) continue; folders.Add(new MailFolder(account.Id,id,String(f,"displayName"),kinds.GetValueOrDefault(id,"folder"),0));
+      // equals the identity of a well-known folder such as "inbox", or that name itself; anything else
+      // becomes "folder".
+      var id=String(f,"id"); if (!visited.Add(id)) continue; folders.Add(new MailFolder(account.Id,id,String(f,"displayName"),kindById.GetValueOrDefault(id,kinds.GetValueOrDefault(id,"folder")),0));
       if (f.TryGetProperty("childFolderCount",out var n)&&n.GetInt32()>0) await Add("https://graph.microsoft.com/v1.0/me/mailFolders/"+Uri.EscapeDataString(id)+"/childFolders?$top=100",depth+1);
     }
     url=doc.RootElement.TryGetProperty("@odata.nextLink",out var nx)?nx.GetString():null; if(url!=null)ValidateUrl(url);
@@ -66,7 +67,9 @@ while (url!=null) { if (depth>32) throw new System.IO.InvalidDataException(Local
 }
 // Discovery runs once per account per instance unless forced. After that, the stored folder list
 // is reused. CreateFolder clears the entry so the next sync rediscovers.
-if(force||!discovered.ContainsKey(account.Id)) { await Add(Base+"/me/mailFolders/msgfolderroot/childFolders?$top=100",1); store.SaveFolders(account.Id,folders); discovered[account.Id]=DateTime.UtcNow; }
+if(force||!discovered.ContainsKey(account.Id)) {
+  foreach(var (name,kind) in kinds) { try { using var wr=await Request(account,Base+"/me/mailFolders/"+name+"?$select=id",HttpMethod.Get,null,ct); using var wd=JsonDocument.Parse(await wr.Content.ReadAsStringAsync(ct)); var wid=String(wd.RootElement,"id"); if(wid.Length>0)kindById[wid]=kind; } catch(GraphError) { } }
+  await Add(Base+"/me/mailFolders/msgfolderroot/childFolders?$top=100",1); store.SaveFolders(account.Id,folders); discovered[account.Id]=DateTime.UtcNow; }
 else folders.AddRange(store.Folders(account.Id));
 int total=0,downloaded=0;var downloadedInbox=new List<string>();
 // Inbox folders are processed first, so new inbox mail is stored and reported before other folders
@@ -139,7 +142,7 @@ public async Task Send(MailAccount account,Outgoing job,CancellationToken ct){
    // "uncertain" rather than "failed", so the job is never resent automatically.
    using var response=await Request(account,Base+"/me/sendMail",HttpMethod.Post,new StringContent(Convert.ToBase64String(job.Mime),Encoding.ASCII,"text/plain"),ct,beforeSend:()=>{store.BeginDeliverySubmission(job,SpamAccounts(account));submitting=true;});
    store.Queue(job with{Status="accepted",Detail="Accepted by Microsoft. Sent copy is managed by the host."});
-  }catch(AiSpamReplyCancelledException){throw;}catch(GraphError ex){store.Queue(job with{Status="failed",Detail=ex.Message});throw;}catch(Exception ex){store.Queue(job with{Status=submitting?"uncertain":"failed",Detail=submitting?"Microsoft delivery was interrupted. Check Sent before resending.":ex.Message});throw;}
+  }catch(AiSpamReplyCancelledException){throw;}catch(GraphError ex){store.Queue(job with{Status=submitting?"uncertain":"failed",Detail=ex.Message});throw;}catch(Exception ex){store.Queue(job with{Status=submitting?"uncertain":"failed",Detail=submitting?"Microsoft delivery was interrupted. Check Sent before resending.":ex.Message});throw;}
 }
 /// <summary>
 /// Returns an empty string when the property is absent or is not a JSON string, so callers test for
