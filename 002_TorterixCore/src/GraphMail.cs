@@ -161,7 +161,8 @@ public sealed partial class GraphMail : IDisposable
                     url = identity.RootElement.TryGetProperty("@odata.nextLink", out JsonElement next) ? next.GetString() : null; if (url != null) ValidateUrl(url);
                 }
                 int ids = 0;
-                string? requestUrl = $"{Base}/me/mailFolders/{Uri.EscapeDataString(folder.Path)}/messages?$select=id,body&$top=100";
+                Dictionary<string, (bool Unread, bool Flagged)> states = new(StringComparer.Ordinal);
+                string? requestUrl = $"{Base}/me/mailFolders/{Uri.EscapeDataString(folder.Path)}/messages?$select=id,isRead,flag,body&$top=100";
                 while (requestUrl != null)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -174,6 +175,7 @@ public sealed partial class GraphMail : IDisposable
                         // Only ids seen in the first pass are downloaded. Messages that arrive
                         // between the two passes wait for the next sync.
                         one = value.EnumerateArray().Select(m => String(m, "id")).Where(id => serverPage.Contains(id)).ToArray();
+                        foreach (JsonElement m in value.EnumerateArray()) states[String(m, "id")] = (m.TryGetProperty("isRead", out JsonElement isRead) && isRead.ValueKind == JsonValueKind.False, m.TryGetProperty("flag", out JsonElement flagState) && String(flagState, "flagStatus") == "flagged");
                         foreach (JsonElement m in value.EnumerateArray()) if (m.TryGetProperty("body", out JsonElement body) && body.TryGetProperty("content", out JsonElement content))
                         {
                             UncheckedImageScan.Scan(content.GetString() ?? "");
@@ -223,10 +225,11 @@ public sealed partial class GraphMail : IDisposable
                                 MemoryStream input = new(mime[id]);
                                 MimeMessage message = await MimeMessage.LoadAsync(ParserOptions.Default, input, ct);
                                 bool unread = false, flagged = false; int attachments = 0; bool draft = false;
-                                // Read and flag state come only from these MIME headers. When a
-                                // header is absent the message is stored read and unflagged.
+                                // Read and flag state come from the server listing, falling back
+                                // to these MIME headers when the listing lacks the message.
                                 if ((message.Headers["X-Torterix-Unread"] ?? "0") == "1") unread = true;
                                 if ((message.Headers["X-Torterix-Flagged"] ?? "0") == "1") flagged = true;
+                                if (states.TryGetValue(id, out var state)) { unread = state.Unread; flagged = state.Flagged; }
                                 // A message with no Date header is stamped with the current time.
                                 DateTime reference = message.Date == default ? DateTime.UtcNow : message.Date.UtcDateTime;
                                 // inserted counts only rows that were not stored before. The other
@@ -349,9 +352,9 @@ public sealed partial class GraphMail : IDisposable
         }
         catch (GraphError e)
         {
-            // After submission, only read-receipt jobs with a 5xx status become uncertain. Every
-            // other Graph error marks the job failed.
-            bool ambiguous = job.Id.StartsWith("read-receipt:", StringComparison.Ordinal) && submitting && e.Status >= HttpStatusCode.InternalServerError;
+            // After submission, jobs with a 5xx status become uncertain. Every other Graph error
+            // marks the job failed.
+            bool ambiguous = submitting && e.Status >= HttpStatusCode.InternalServerError;
             mailStore.Queue(job with { Status = ambiguous ? "uncertain" : "failed", Detail = ambiguous ? "Microsoft delivery was interrupted. Check Sent before resending." : e.Message });
             throw;
         }
