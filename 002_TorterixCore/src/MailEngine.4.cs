@@ -114,7 +114,7 @@ public sealed partial class MailEngine:IDisposable{
         using(var imap=await Borrow(account,ct)){var client=imap.Client;var source=await client.GetFolderAsync(row.Folder,ct);
         await source.OpenAsync(MailKit.FolderAccess.ReadWrite,ct);
         if(source.UidValidity.ToString()!=row.Validity)throw new InvalidOperationException(Localization.T("Mailbox changed. Check mail before deleting."));
-        var destinationFolder=client.GetFolder(MailKit.SpecialFolder.Trash);
+        var destinationFolder=(client.Capabilities&(MailKit.Net.Imap.ImapCapabilities.SpecialUse|MailKit.Net.Imap.ImapCapabilities.XList))!=0?client.GetFolder(MailKit.SpecialFolder.Trash):null;
         // When the server advertises no special-use Trash folder, the first top-level folder in
         // each personal namespace whose name is on this list is used.
         if(destinationFolder==null)foreach(var ns in client.PersonalNamespaces)
