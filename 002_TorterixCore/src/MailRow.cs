@@ -38,9 +38,9 @@ public sealed record MailRow(string Id, string AccountId, string Folder, long Ui
         get
         {
             var local = Date.LocalDateTime;
-            // Compares the date's own calendar day, not the local one, so near midnight a message
-            // can show only the time while its local date differs, or the reverse.
-            return local.ToString(Date.Date == DateTime.Today ? "HH:mm" : "dd MMM yyyy",
+            // Compares the local calendar day with today, so a message received today locally
+            // shows only the time and any older message shows its full date.
+            return local.ToString(local.Date == DateTime.Today ? "HH:mm" : "dd MMM yyyy",
                 Localization.Culture);
         }
     }
