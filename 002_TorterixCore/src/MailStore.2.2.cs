@@ -184,7 +184,8 @@ public sealed partial class MailStore {
         Parameter(command, "$a", account.Id);
         var messages = new List<(string id, string folder)>();
         using (var reader = command.ExecuteReader()) while (reader.Read()) messages.Add((reader.GetString(0), reader.GetString(1)));
-        var actions = Actions; bool actionsChanged = false, folderMissing = false;
+        bool folderMissing = false;
+        lock (actionGate) { var actions = Actions; bool actionsChanged = false;
         // Each pre-Graph message either maps onto an existing Graph copy (its actions are
         // repointed and the old row removed) or is parked in "Local recovery" with its queued
         // actions held for review.
@@ -210,7 +211,7 @@ public sealed partial class MailStore {
                 actionsChanged = true;
             }
         }
-        if (actionsChanged) Actions = actions;
+        if (actionsChanged) Actions = actions; }
         // The recovery folder is added only when at least one message was parked there.
         if (folderMissing) SaveFolders(account.Id, Folders(account.Id).Append(new MailFolder(account.Id, "Local recovery", "Local recovery", "local", 0)));
     }
