@@ -355,7 +355,9 @@ public sealed partial class MailStore
         using(var r=q.ExecuteReader())while(r.Read())copies.Add((r.GetString(0),r.GetString(1)));
 
         // The action list is edited in memory across the loop and saved once at the end.
-        var actions=Actions;var changed=false;var lost=false;
+        var lost=false;
+        lock(actionGate){
+        var actions=Actions;var changed=false;
         foreach(var (id,folder)in copies)
         {
             var remote=GmailRemote(id);
@@ -375,6 +377,7 @@ public sealed partial class MailStore
             for(var i=0;i<actions.Count;i++)if(actions[i].MessageId==id&&actions[i].Status=="queued"){actions[i]=actions[i]with{Status="held",Error="Review this change after the account's local index was upgraded."};changed=true;}
         }
         if(changed)Actions=actions;
+        }
         // The recovery folder is appended once per migration, after all copies are moved.
         if(lost)SaveFolders(account.Id,Folders(account.Id).Append(new(account.Id,"Local recovery","Local recovery","local",0)));
     }
