@@ -253,8 +253,8 @@ public sealed partial class MailStore
     {
         using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT mime FROM native_messages WHERE id=$id";Parameter(c,"$id",id);using var r=c.ExecuteReader();if(!r.Read())throw new FileNotFoundException(Localization.T("The message is no longer stored."));
         using var s=r.GetStream(0);
-        // Only the headers are parsed.
-        using var message=MimeMessage.Load(s,headersOnly:true);return use(message);
+        // Content stays in the stream rather than being copied into memory.
+        using var message=MimeMessage.Load(s,true);return use(message);
     }
     internal AiSpamRecord?AiSpamExisting(string key){using var db=Open();using var c=db.CreateCommand();c.CommandText="SELECT value FROM native_ai_spam_records WHERE key=$key";Parameter(c,"$key",key);return c.ExecuteScalar() is string v?Json.Read<AiSpamRecord>(v):null;}
     internal void HideAiSpamSource(string id,string key){using var db=Open();using var c=db.CreateCommand();c.CommandText="INSERT OR IGNORE INTO native_ai_spam_sources VALUES($id,$key)";Parameter(c,"$id",id);Parameter(c,"$key",key);c.ExecuteNonQuery();}
