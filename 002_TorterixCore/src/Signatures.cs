@@ -337,6 +337,7 @@ public static class StationeryAssets
         // Interpret normal author CSS as inline styles before the stylesheet
         // is removed, so class-based layouts are not stripped.
         var rules = 0;
+        var applied = new Dictionary<AngleSharp.Dom.IElement, (string Css, string? Inline)>();
         foreach (var stylesheet in original.QuerySelectorAll("style"))
         {
             var css = stylesheet.TextContent;
@@ -366,8 +367,13 @@ public static class StationeryAssets
                         if (++rules > 100 || item.Length > 200) break;
                         foreach (var element in original.QuerySelectorAll(item.Trim())
                                                         .Take(2000))
-                            element.SetAttribute("style", declarations
-                                + ";" + element.GetAttribute("style"));
+                        {
+                            var entry = applied.TryGetValue(element, out var seen)
+                                ? seen : (Css: "", Inline: element.GetAttribute("style"));
+                            entry.Css += declarations + ";";
+                            applied[element] = entry;
+                            element.SetAttribute("style", entry.Css + entry.Inline);
+                        }
                     }
                     catch (AngleSharp.Dom.DomException) { }
             }
