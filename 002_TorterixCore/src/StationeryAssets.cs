@@ -56,6 +56,7 @@ public static class StationeryAssets
     public static void InlineStyles(IDocument original)
     {
         int count = 0;
+        var applied = new Dictionary<IElement, (string Rules, string Inline)>();
         foreach (IElement style in original.QuerySelectorAll("style"))
         {
             string text = style.TextContent;
@@ -87,7 +88,11 @@ public static class StationeryAssets
                         // declarations come later and take precedence. At most 2000 elements are
                         // styled per selector.
                         foreach (IElement e in original.QuerySelectorAll(part.Trim()).Take(2000))
-                            e.SetAttribute("style", declarations + ";" + e.GetAttribute("style"));
+                        {
+                            if (!applied.TryGetValue(e, out var s)) s = ("", e.GetAttribute("style") ?? "");
+                            applied[e] = s = (s.Rules + declarations + ";", s.Inline);
+                            e.SetAttribute("style", s.Rules + s.Inline);
+                        }
                     }
                     catch (DomException) { }
                 }
