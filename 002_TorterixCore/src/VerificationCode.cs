@@ -299,7 +299,7 @@ public static class VerificationCodeDetector
                     || element.HasAttribute("hidden") || element.GetAttribute("aria-hidden") == "true"
                     || style.Contains("display:none", StringComparison.Ordinal)
                     || style.Contains("visibility:hidden", StringComparison.Ordinal)
-                    || style.Contains("font-size:0", StringComparison.Ordinal))
+                    || Regex.IsMatch(style, @"font-size:0+(?:\.0+)?(?![.\d])", RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100)))
                     continue;
                 // Block elements add a newline, so text from neighbouring cells does not join into
                 // one token.
