@@ -113,6 +113,9 @@ public sealed partial class GraphMail : IDisposable
         // This inverts WellKnownFolders so a folder id looks up its kind. Unmatched ids become
         // "folder".
         Dictionary<string, string> kinds = WellKnownFolders.ToDictionary(p => p.Value, p => p.Key);
+        // Graph lists folders by opaque ids, so each well-known folder's id is also looked up by its
+        // name. A name the mailbox does not answer still matches an id equal to that name.
+        foreach ((string kind, string name) in WellKnownFolders) { try { using HttpResponseMessage response = await Request(account, $"{Base}/me/mailFolders/{name}?$select=id", HttpMethod.Get, null, ct); using JsonDocument document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct)); string id = String(document.RootElement, "id"); if (id.Length > 0) kinds[id] = kind; } catch (GraphError) { } }
         async Task Walk(string? url, int depth)
         {
             while (url != null)
