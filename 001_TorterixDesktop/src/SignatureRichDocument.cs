@@ -54,6 +54,7 @@ static class SignatureRichDocument
 	internal static string InlineStyles(string value)
 	{
 		using var document = new HtmlParser().ParseDocument(value);
+		var applied = new Dictionary<IElement, (string Rules, string Inline)>();
 		foreach (var style in document.QuerySelectorAll("style"))
 			foreach (Match rule in Regex.Matches(style.TextContent, @"([^{}]+)\{([^{}]+)\}").Cast<Match>().Take(100))
 				foreach (var selector in rule.Groups[1].Value.Split(','))
@@ -64,7 +65,11 @@ static class SignatureRichDocument
 						// ignored per selector.
 						if (selector.Length > 200 || selector.Contains('@')) continue;
 						foreach (var target in document.QuerySelectorAll(selector.Trim()).Take(2000))
-							target.SetAttribute("style", rule.Groups[2].Value + ";" + target.GetAttribute("style"));
+						{
+							if (!applied.TryGetValue(target, out var styles)) styles = ("", target.GetAttribute("style") ?? "");
+							applied[target] = styles = (styles.Rules + rule.Groups[2].Value + ";", styles.Inline);
+							target.SetAttribute("style", styles.Rules + styles.Inline);
+						}
 					} catch (AngleSharp.Dom.DomException) { }
 				}
 		foreach (var target in document.QuerySelectorAll("[style]"))
