@@ -80,4 +80,18 @@ public class MailApiTests
         Assert.False(reply.Read);
         await Arrived(store, dave, "sentitems", "From Graph " + run, () => Sync(dave));
     }
+
+    [Fact]
+    public async Task GraphMailUnreadOnTheServerIsSyncedUnread()
+    {
+        string profile = StandIn.NewProfile(), clients = StandIn.DesktopFile("oauth-clients.json"), run = Guid.NewGuid().ToString("N")[..8];
+        var store = new MailStore(profile);
+        using var google = new GoogleSignIn(clients, () => { });
+        using var engine = new MailEngine(store, google);
+        var erin = new MailAccount { Id = "graph-" + run, Email = $"erin.{run}@outlook.com", Provider = "microsoft" };
+        await Browse(() => new MicrosoftSignIn(clients, () => { }).SignIn(erin, CancellationToken.None));
+        await engine.Send(erin, Mime(erin.Email, erin.Email, "Note to self " + run), CancellationToken.None);
+        var received = await Arrived(store, erin, "inbox", "Note to self " + run, () => engine.Sync(erin, null, CancellationToken.None, force: true));
+        Assert.False(received.Read);
+    }
 }
