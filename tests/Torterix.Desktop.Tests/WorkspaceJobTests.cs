@@ -91,6 +91,15 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void ACodeInTextSmallerThanOneEmIsFound()
+    {
+        var message = new MimeMessage { Subject = "Your sign-in" };
+        message.From.Add(new MailboxAddress("Service", "service@example.net"));
+        message.Body = new TextPart("html") { Text = "<p style=\"font-size:0.875em\">Your verification code is 482913</p>" };
+        Assert.Equal("482913", VerificationCodeDetector.Detect(message));
+    }
+
+    [Fact]
     public void AdvancedSearchFindsTheWords()
     {
         var profile = HeadlessDesktop.NewProfile("search");
