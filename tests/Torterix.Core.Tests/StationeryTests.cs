@@ -60,4 +60,12 @@ public sealed class StationeryTests : IDisposable
         var manual = new StationeryTemplate("mine", "Letter", StationeryTemplates.Personal);
         Assert.Equal("Letter — acme", StationeryPacks.Merge([manual], newer, false)[1].Name);
     }
+
+    [Fact]
+    public void ALaterStylesheetRuleOverridesAnEarlierOne()
+    {
+        using var document = new AngleSharp.Html.Parser.HtmlParser().ParseDocument("<style>p{color:red} .note{color:blue}</style><p class=\"note\" style=\"margin:0\">Hi</p>");
+        StationeryAssets.InlineStyles(document);
+        Assert.Equal("color:red;color:blue;margin:0", document.QuerySelector("p")!.GetAttribute("style"));
+    }
 }
