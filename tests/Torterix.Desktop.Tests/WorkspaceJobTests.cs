@@ -123,6 +123,30 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void DeletingOneSavedDesignKeepsTheOthers()
+    {
+        var profile = HeadlessDesktop.NewProfile("designs");
+        Directory.CreateDirectory(profile);
+        var store = new MailStore(profile);
+        var settings = store.Settings;
+        settings.CustomStationery = [new("d1", "Cedar", "<p>{{message}}</p>"), new("d2", "Harbour", "<p>{{message}}</p>"), new("d3", "Meadow", "<p>{{message}}</p>")];
+        store.Settings = settings;
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            // My stationery is a member's studio: the stand-in's test route grants the licence.
+            HeadlessDesktop.GrantThroughStandIn((MembershipClient)HeadlessDesktop.Field(window, "membership")!, $"designs.{Guid.NewGuid():N}@torterix.test", "customer-licence");
+            _ = window.StationeryDialog(selectedId: "d2");
+            var studio = HeadlessDesktop.Dialog("My stationery");
+            HeadlessDesktop.Click(studio, "Delete design…");
+            HeadlessDesktop.Click(HeadlessDesktop.Dialog("Delete this design?"), "Delete design");
+            Assert.True(HeadlessDesktop.Until(() => new MailStore(profile).Settings.CustomStationery.Count < 3), "nothing was deleted");
+            Assert.Equal(["d1", "d3"], new MailStore(profile).Settings.CustomStationery.Select(d => d.Id));
+            studio.Close();
+        });
+    }
+
+    [Fact]
     public void TheAddressBookListsPeopleByName()
     {
         var profile = HeadlessDesktop.NewProfile("people");
