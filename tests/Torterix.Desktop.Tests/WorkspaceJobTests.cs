@@ -1,5 +1,7 @@
 using System.Reflection;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Input.Platform;
 using Avalonia.VisualTree;
 using MimeKit;
@@ -57,6 +59,30 @@ public sealed class WorkspaceJobTests
             Assert.True(composer.IsVisible);
             Assert.True(HeadlessDesktop.Shows(composer, "ann@example.invalid"));
             composer.Close();
+        });
+    }
+
+    [Fact]
+    public void OnTheFreePlanTheSyncPanelOffersTheOtherMailboxInsteadOfItsSwitch()
+    {
+        var profile = HeadlessDesktop.NewProfile("sync-panel");
+        Directory.CreateDirectory(profile);
+        // Ann is watched with rest days and was last checked long ago; receiving stays on.
+        var ann = Box("ann"); ann.RestDays = 3; ann.Syncs = 4; ann.LastSynced = DateTimeOffset.UtcNow.AddDays(-10);
+        new AccountVault(profile).Save([ann, Box("ben")]);
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            window.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Sync accounts")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(HeadlessDesktop.Until(() => (HeadlessDesktop.Field(window, "accountSyncFlyout") as Flyout)?.IsOpen == true));
+            var panel = (Control)((Flyout)HeadlessDesktop.Field(window, "accountSyncFlyout")!).Content!;
+            Assert.True(HeadlessDesktop.Until(() => panel.IsEffectivelyVisible));
+            var use = panel.GetVisualDescendants().OfType<Button>().Single(b => AutomationProperties.GetName(b) == "Use ben@example.invalid on Free");
+            var toggle = panel.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => Equals(t.Tag, "acct-ben"));
+            Assert.True(use.IsEffectivelyVisible);
+            Assert.False(toggle.IsEffectivelyVisible, "the switch lies under the Use on Free button");
+            Assert.False(HeadlessDesktop.Shows(panel, "Receiving paused for this account. Send-only works; watching resumes when you switch receive on."), "a receiving mailbox is called paused");
         });
     }
 
