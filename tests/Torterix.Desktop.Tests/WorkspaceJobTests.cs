@@ -87,6 +87,31 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void ContinuingADraftThatIsAlreadyOpenBringsBackItsWindow()
+    {
+        var profile = HeadlessDesktop.NewProfile("resume");
+        var account = Box("dora");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        var store = new MailStore(profile);
+        store.SaveDraft(new Draft("half-letter", account.Id, "friend@example.invalid", "Half a letter", "Dear friend,", []));
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            var draft = store.Drafts().Single();
+            Call(window, "ResumeDraft", draft);
+            var editor = HeadlessDesktop.Dialog("Write a little joy");
+            editor.WindowState = WindowState.Minimized;
+            // "Continue writing" again, while its window is still open.
+            Call(window, "ResumeDraft", draft);
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.False(HeadlessDesktop.Windows().Any(w => w.Title == "Draft needs attention" && w.IsVisible), "continuing the open draft failed");
+            Assert.Equal(WindowState.Normal, editor.WindowState);
+            editor.Close();
+        });
+    }
+
+    [Fact]
     public void AVerificationCodeThatArrivesShowsTheCourierWhichCopiesIt()
     {
         var profile = HeadlessDesktop.NewProfile("courier");
