@@ -244,11 +244,15 @@ public sealed partial class MainWindow : Window
     async Task ExportMessage()
     {
         if (table.SelectedItem is not MailRow row) return;
-        var path = await Ui.File(this, true, Localization.T("Save complete message"), "eml");
-        if (path is not null)
+        try
         {
-            await Task.Run(() => store.Message(row.Id).WriteTo(path));
+            var path = await chooseExportFile(this, Localization.T("Save complete message"), "eml");
+            if (path is not null)
+            {
+                await Task.Run(() => store.Message(row.Id).WriteTo(path));
+            }
         }
+        catch (Exception error) { await Info(Localization.T("Save complete message"), error.Message); }
     }
 
     async Task SaveAttachment(MimeEntity attachment, string name, Window? owner = null)
