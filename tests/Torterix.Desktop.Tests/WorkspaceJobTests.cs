@@ -198,6 +198,28 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void SavingAMessageWhereWritingFailsSaysSo()
+    {
+        var profile = HeadlessDesktop.NewProfile("save-eml");
+        var account = Box("sue");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        Letter(new MailStore(profile), account, 1, "Garden party", "Bring the lemon tart.");
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Garden party")));
+            var table = (DataGrid)HeadlessDesktop.Field(window, "table")!;
+            table.SelectedItem = table.ItemsSource!.Cast<MailRow>().Single();
+            // The user picks a place that cannot be written: a folder that is not there.
+            Func<Window, string, string, Task<string?>> choose = (_, _, _) => Task.FromResult<string?>(Path.Combine(profile, "gone", "letter.eml"));
+            typeof(MainWindow).GetField("chooseExportFile", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, choose);
+            HeadlessDesktop.Pick(window, "Save message as…");
+            HeadlessDesktop.Dialog("Save complete message").Close();
+        });
+    }
+
+    [Fact]
     public void TheAddressBookListsPeopleByName()
     {
         var profile = HeadlessDesktop.NewProfile("people");
