@@ -103,9 +103,9 @@ public sealed partial class MainWindow:Window
             await NativeQa.Capture(this,profile,"drafts-bulk-confirmation");
             Click(mailSurface,"Delete 2 drafts");
             // Afterwards two drafts remain: "c" from the second account and "later". The badge
-            // reads 2 because "later" belongs to the selected account. "No drafts yet" appears
+            // reads 1 because only "later" belongs to the selected account. "No drafts yet" appears
             // because the search "Birthday" matches neither remaining draft.
-            await Wait(()=>store.Drafts().Count==2&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==2&&mailSurface.GetVisualDescendants().OfType<TextBlock>().Any(t=>t.Text=="No drafts yet"),"Bulk deletion removes only the reviewed account snapshot and updates both counters");
+            await Wait(()=>store.Drafts().Count==2&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==1&&mailSurface.GetVisualDescendants().OfType<TextBlock>().Any(t=>t.Text=="No drafts yet"),"Bulk deletion removes only the reviewed account snapshot and updates both counters");
             Check(store.Drafts().Any(d=>d.Id=="c")&&store.Drafts().Any(d=>d.Id=="later"),"Another account and a newly created draft are preserved");
             using(var database=MailDatabase.Open(store.FilePath,false,false))
             using(var command=database.CreateCommand())
@@ -120,7 +120,7 @@ public sealed partial class MainWindow:Window
             // must leave it alone.
             Check(File.ReadAllText(attachment)=="Original user file must remain."&&store.Count==1,"Bulk deletion preserves original files and server drafts");
             search.Text="";
-            await Wait(()=>((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==2,"The remaining new draft stays available");
+            await Wait(()=>((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==1,"The remaining new draft stays available");
             // Deleting one draft from the preview needs two clicks, the second being a
             // confirmation.
             Click(localPreviewPanel,"Delete draft");Click(localPreviewPanel,"Delete saved draft");
@@ -131,13 +131,13 @@ public sealed partial class MainWindow:Window
             composer.GetVisualDescendants().OfType<TextBox>().Single(t=>t.PlaceholderText=="Subject").Text="A new saved letter";
             composer.GetVisualDescendants().OfType<TextBox>().Single(t=>t.PlaceholderText=="Recipient").Text="friend@example.invalid";
             Click(composer,"Save draft");
-            await Wait(()=>store.Drafts().Count==2&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==2&&local.Count==2,"Saving in the composer immediately updates the sidebar and menu");
+            await Wait(()=>store.Drafts().Count==2&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==1&&local.Count==1,"Saving in the composer immediately updates the sidebar and menu");
             // The Send button is found by its automation name and triggered by raising its click
             // event directly.
             composer.GetVisualDescendants().OfType<Button>().Single(b=>AutomationProperties.GetName(b)=="Send").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Because settings.Offline is true, the message only goes to the outbox. The sent
             // draft is removed, so both counters drop by one.
-            await Wait(()=>store.Drafts().Count==1&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==1&&local.Count==1,"Sending to the offline queue removes the draft count without sending real mail");
+            await Wait(()=>store.Drafts().Count==1&&((IEnumerable<MailFolder>)folders.ItemsSource!).Single(f=>f.Path=="__drafts").Unread==0&&local.Count==0,"Sending to the offline queue removes the draft count without sending real mail");
             accountPicker.SelectedItem=allAccountsChoice;OpenLocalFolder("__drafts");
             await Wait(()=>store.Drafts().Count==1&&local.Count==1,"All accounts includes the remaining second-account draft");
             Click(mailSurface,"Delete all drafts…");Click(mailSurface,"Delete 1 draft");
