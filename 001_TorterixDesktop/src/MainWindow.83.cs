@@ -78,10 +78,11 @@ public sealed partial class MainWindow : Window
             }
             else rows.ReplaceAll(result.rows);
             table.SelectedItems.Clear();
-            foreach (var item in rows.Where(r => selection.Contains(r.Id))) table.SelectedItems.Add(item);
-            // Keep the previously focused message if it survived the refresh, else fall back to
-            // the first row.
-            table.SelectedItem = rows.FirstOrDefault(r => r.Id == selected) ?? rows.FirstOrDefault();
+            // The focused message is added first so that it stays the grid's selected item.
+            foreach (var item in rows.Where(r => selection.Contains(r.Id)).OrderBy(r => r.Id != selected)) table.SelectedItems.Add(item);
+            // Unless several rows were restored, keep the previously focused message if it
+            // survived the refresh, else fall back to the first row.
+            if (table.SelectedItems.Count <= 1) table.SelectedItem = rows.FirstOrDefault(r => r.Id == selected) ?? rows.FirstOrDefault();
         }
         finally { refreshingRows = false; }
         // Reload the preview only when the focused message changed or the reader is empty,
