@@ -220,6 +220,43 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void SeveralSelectedLettersStaySelectedWhenTheListRefreshes()
+    {
+        var profile = HeadlessDesktop.NewProfile("selection");
+        var account = Box("tia");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        var store = new MailStore(profile);
+        var settings = store.Settings;
+        settings.Offline = true;
+        settings.AutoMarkRead = false;
+        store.Settings = settings;
+        var first = Letter(store, account, 1, "Garden party", "Bring the lemon tart.");
+        var second = Letter(store, account, 2, "Book club", "We read on Tuesday.");
+        Letter(store, account, 3, "Choir", "Practice moves to Friday.");
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Choir")));
+            var table = (DataGrid)HeadlessDesktop.Field(window, "table")!;
+            var rows = table.ItemsSource!.OfType<MailRow>().ToList();
+            table.SelectedItems.Clear();
+            table.SelectedItems.Add(rows.Single(r => r.Id == first));
+            table.SelectedItems.Add(rows.Single(r => r.Id == second));
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.Equal([first, second], table.SelectedItems.OfType<MailRow>().Select(r => r.Id).Order());
+            var focused = (table.SelectedItem as MailRow)?.Id;
+            // A letter changes on disk (read elsewhere); the list loads again with that row changed.
+            store.ReadBatch([second], true);
+            Call(window, "ReloadRows");
+            Assert.True(HeadlessDesktop.Until(() => table.ItemsSource!.OfType<MailRow>().Single(r => r.Id == second).Read));
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.Equal([first, second], table.SelectedItems.OfType<MailRow>().Select(r => r.Id).Order());
+            Assert.Equal(focused, (table.SelectedItem as MailRow)?.Id);
+        });
+    }
+
+    [Fact]
     public void TheAddressBookListsPeopleByName()
     {
         var profile = HeadlessDesktop.NewProfile("people");
