@@ -112,7 +112,7 @@ public partial class MainWindow
             await ClickCaption(removal, "Cancel");
             Assert(accounts.Count == 1 && store.Count == originalMessageCount, "Cancelling account removal preserves synthetic mail and its account");
             panel.Close(); await accountPanel;
-            File.WriteAllText(Path.Combine(profile, "compliance-ui-report.json"), Json.Write(new { pass = true, checks, network = true, unauthorized = false, listenedRequests = 0 }));
+            File.WriteAllText(Path.Combine(profile, "compliance-ui-report.json"), Json.Write(new { pass = true, checks, network = false, unauthorized = false, listenedRequests = 0 }));
             Environment.Exit(0);
         }
         catch (Exception exception)
