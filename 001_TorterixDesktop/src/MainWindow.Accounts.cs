@@ -270,7 +270,7 @@ public sealed partial class MainWindow
                 await WithTimeout(() => RunAccountCheck(extra), provider + " sync stops before network or OAuth");
                 await WithTimeout(() => RunListener(extra, CancellationToken.None),
                     provider + " listening stops before network or OAuth");
-                await WithTimeout(new lm { window = this, extra = extra, dormant = dormant }.Deliver, provider + " delivery leaves the queued job unclaimed");
+                await WithTimeout(new DormantDelivery { window = this, extra = extra, dormant = dormant }.Deliver, provider + " delivery leaves the queued job unclaimed");
             }
             engine.NetworkAccessPolicy = () => "External mail disabled in mailbox QA.";
             // With network blocked by policy, the permitted job is expected to fail at the

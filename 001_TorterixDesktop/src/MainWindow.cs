@@ -1,7 +1,7 @@
 using System.Net.Http.Json;using System.Text.RegularExpressions;using Torterix.Core;using Avalonia;using Avalonia.Controls;using Avalonia.Interactivity;using Avalonia.VisualTree;using MimeKit;namespace Torterix.Desktop;
 public sealed partial class MainWindow:Window
 {
- private sealed partial class lm
+ private sealed partial class DormantDelivery
  {
   public MainWindow window;
   public MailAccount extra;
