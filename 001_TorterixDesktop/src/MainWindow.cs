@@ -295,7 +295,7 @@ public sealed partial class MainWindow:Window
   internal bool LicenceRevoked()=>!screenshots.window.membership.Paid&&screenshots.window.InstallationProblem!=null&&Button(dialog,"Refresh licence").IsEffectivelyEnabled;
  }
 
- private sealed partial class na
+ private sealed partial class OpenedWindowChecks
  {
   public List<string> checks;
   public MainWindow window;
