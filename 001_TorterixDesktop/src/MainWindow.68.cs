@@ -328,7 +328,7 @@ public sealed partial class MainWindow : Window
         internal void DialogClosed(object? sender, EventArgs e) => playback?.Dispose();
     }
 
-    private sealed partial class qn
+    private sealed partial class NotifierPicker
     {
         public ComboBox editions = null!;
         public bool updatingRandom;

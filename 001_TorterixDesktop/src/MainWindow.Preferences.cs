@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         // The picker's state object answers which collection the list shows (PackName for an
         // included edition, PremiumPackName for a paid pack), which character a pack has chosen,
         // clears the tiles and saves a user's random-notifier toggle.
-        var state=new qn{window=this,editions=editions,random=random,wrap=wrap,thumbnails=thumbs,bitmaps=bitmaps};random.IsCheckedChanged+=state.RandomChanged;
+        var state=new NotifierPicker{window=this,editions=editions,random=random,wrap=wrap,thumbnails=thumbs,bitmaps=bitmaps};random.IsCheckedChanged+=state.RandomChanged;
         string EditionKey()=>state.PackName();
         string GetNotifierPack()=>state.PremiumPackName();
         string GetNotifierCharacterId(string pack)=>state.SelectedCharacter(pack);
