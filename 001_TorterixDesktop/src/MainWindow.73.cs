@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
         internal bool RuleEditorOpen() => rulesDialog.OwnedWindows.Any(w => w.Title == "Message rule");
     }
 
-    private sealed partial class wn
+    private sealed partial class SignatureDialogState
     {
         public string accountId;
         public MainWindow owner;
