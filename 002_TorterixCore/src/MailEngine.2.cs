@@ -14,7 +14,7 @@ public sealed partial class MailEngine:IDisposable{
  /// account's inbox. A copy, another account's row or a non-inbox folder throws instead of moving.
  /// A move onto its own folder does nothing.
  /// </summary>
- public async Task Move(MailAccount account,MailRow row,string destination,bool copy,CancellationToken ct,bool automaticSenderMove=false){AssertNetworkAccess(account);if(automaticSenderMove&&(copy||row.AccountId!=account.Id||!abn.Folders(account.Id).Any(f=>f.Path==row.Folder&&f.Kind=="inbox")))throw new SenderRuleConflictException("The automatic move no longer refers to the inbox. Review this message before moving it.");if(row.Folder==destination&&!copy)return;
+ public async Task Move(MailAccount account,MailRow row,string destination,bool copy,CancellationToken ct,bool automaticSenderMove=false){AssertNetworkAccess(account);if(automaticSenderMove&&(copy||row.AccountId!=account.Id||!store.Folders(account.Id).Any(f=>f.Path==row.Folder&&f.Kind=="inbox")))throw new SenderRuleConflictException("The automatic move no longer refers to the inbox. Review this message before moving it.");if(row.Folder==destination&&!copy)return;
   if(IsGraph(account)){await Graph.Modify(account,row,copy?"copy":"move",destination,false,ct,automaticSenderMove);return;}
   if(IsGmail(account)){await Gmail.Modify(account,row,copy?"copy":"move",destination,false,ct,automaticSenderMove);return;} // N-06: explicit no-op for source==destination
  // The checked cast throws OverflowException for a negative or oversized Uid before any server
@@ -37,24 +37,24 @@ if(automaticSenderMove&&newUid is null)throw new IOException("The mail server di
   // The cached message is serialised before the source is closed. CloseAsync(false) does not
   // expunge. The STATUS call refreshes UidValidity so the saved row records the target's current
   // value.
-  var m=abn.Message(row.Id);using var bytes=new MemoryStream();m.WriteTo(bytes);await source.CloseAsync(false,ct);await target.StatusAsync(StatusItems.UidValidity,ct);
+  var m=store.Message(row.Id);using var bytes=new MemoryStream();m.WriteTo(bytes);await source.CloseAsync(false,ct);await target.StatusAsync(StatusItems.UidValidity,ct);
  // A local row is saved only when the server returned a UID. On a move, queued actions are
  // remapped to the new row so they follow the message.
- if(newUid is {} id){var newId=abn.SaveMessage(account,destination,id.Id,target.UidValidity.ToString(),m,bytes.ToArray(),row.Read,row.Flagged);if(!copy)abn.RemapPendingMessageActions(account.Id,row.Id,newId);}
+ if(newUid is {} id){var newId=store.SaveMessage(account,destination,id.Id,target.UidValidity.ToString(),m,bytes.ToArray(),row.Read,row.Flagged);if(!copy)store.RemapPendingMessageActions(account.Id,row.Id,newId);}
 // The lease is completed only after every server and local step has succeeded.
-if(!copy)abn.Remove(row.Id);lease.Complete();
+if(!copy)store.Remove(row.Id);lease.Complete();
  }
  /// <summary>
  /// Provider dispatch comes first. Gmail skips rows marked "local", and for them only the local row
  /// is removed.
  /// </summary>
- public async Task PermanentDelete(MailAccount account,MailRow row,CancellationToken ct){AssertNetworkAccess(account);if(IsGmail(account)&&row.Validity!="local"){await Gmail.Modify(account,row,"delete",null,false,ct);return;}if(IsGraph(account)){await Graph.Modify(account,row,"delete",null,false,ct);return;}if(row.Validity=="local"){abn.Remove(row.Id);return;}
+ public async Task PermanentDelete(MailAccount account,MailRow row,CancellationToken ct){AssertNetworkAccess(account);if(IsGmail(account)&&row.Validity!="local"){await Gmail.Modify(account,row,"delete",null,false,ct);return;}if(IsGraph(account)){await Graph.Modify(account,row,"delete",null,false,ct);return;}if(row.Validity=="local"){store.Remove(row.Id);return;}
   using var lease=await Borrow(account,ct);var client=lease.Client;var folder=await client.GetFolderAsync(row.Folder,ct);await folder.OpenAsync(FolderAccess.ReadWrite,ct);VerifyIdentity(folder,row);
   // UIDPLUS is checked before any flag is set, so a host without per-UID expunge is left
   // unchanged.
   if(!client.Capabilities.HasFlag(ImapCapabilities.UidPlus))throw new NotSupportedException(Localization.T("This host does not support safe per-message permanent deletion."));
   // The local row is removed only after the server expunge has returned.
-  var uid=new UniqueId(checked((uint)row.Uid));AssertNetworkAccess(account);await folder.AddFlagsAsync(uid,MessageFlags.Deleted,true,ct);await folder.ExpungeAsync([uid],ct);abn.Remove(row.Id);await folder.CloseAsync(false,ct);lease.Complete();
+  var uid=new UniqueId(checked((uint)row.Uid));AssertNetworkAccess(account);await folder.AddFlagsAsync(uid,MessageFlags.Deleted,true,ct);await folder.ExpungeAsync([uid],ct);store.Remove(row.Id);await folder.CloseAsync(false,ct);lease.Complete();
  }
  public async Task CreateFolder(MailAccount account,string name,CancellationToken ct){
   AssertNetworkAccess(account); // B-2
@@ -66,42 +66,42 @@ if(!copy)abn.Remove(row.Id);lease.Complete();
   AssertNetworkAccess(account); // final stop before destructive server work
   var created=await parent.CreateAsync(name,true,ct)??throw new InvalidDataException("The server did not return the new folder identity.");
   // The session's folder cache is cleared so the next listing includes the new folder.
-  abn.SaveFolders(account.Id,[..abn.Folders(account.Id),new(account.Id,created.FullName,name,"folder",0)]);lease.Session.Folders=null;lease.Complete();
+  store.SaveFolders(account.Id,[..store.Folders(account.Id),new(account.Id,created.FullName,name,"folder",0)]);lease.Session.Folders=null;lease.Complete();
  }
  public Task RunActions(IReadOnlyList<MailAccount> accounts,CancellationToken ct=default,IReadOnlySet<string>? immediateActions=null,Func<bool>? shouldYield=null,IProgress<MailboxWorkProgress>? progress=null)
   =>ApplyQueuedActions(accounts,immediateActions,progress,null,ct,shouldYield);
  public void RecoverInterruptedJobs(){
-  foreach(var record in abn.DeliveryRecords())
-   if(record.Status=="submitting")abn.DeliveryStatus(record.Id,"uncertain","Delivery was interrupted. Check Sent before retrying.");
-   else if(record.Status=="connecting")abn.DeliveryStatus(record.Id,"queued","Connection interrupted before submission.");
+  foreach(var record in store.DeliveryRecords())
+   if(record.Status=="submitting")store.DeliveryStatus(record.Id,"uncertain","Delivery was interrupted. Check Sent before retrying.");
+   else if(record.Status=="connecting")store.DeliveryStatus(record.Id,"queued","Connection interrupted before submission.");
   // An action left "running" was interrupted between the server call and the local commit. A read
   // or flag is queued again; a move or copy may already have happened, so it needs review. Stale
   // sender-rule actions are re-held afterwards.
-  abn.Actions=abn.Actions.Select(action=>action.Status!="running"?action:action with{Status=action.Action is "read"or"flag"?"queued":"uncertain",Error="Interrupted operation; review host state."}).ToList();abn.HoldStaleSenderRuleActions(null,MailboxAllowed);abn.RecoverSenderRuleArrivals(false);}
+  store.Actions=store.Actions.Select(action=>action.Status!="running"?action:action with{Status=action.Action is "read"or"flag"?"queued":"uncertain",Error="Interrupted operation; review host state."}).ToList();store.HoldStaleSenderRuleActions(null,MailboxAllowed);store.RecoverSenderRuleArrivals(false);}
  public async Task ApplyRules(MailAccount account,IEnumerable<MailRow> incoming,CancellationToken ct,bool allowExactSender=true,bool deferExactSender=false){AssertNetworkAccess(account);
   // With no From mailbox, the sender is empty. It then matches only blocked or rule entries that
   // an empty string satisfies.
-  foreach(var row in incoming.ToList()){if(row.AccountId!=account.Id)continue;var sender=abn.Message(row.Id).From.Mailboxes.FirstOrDefault()?.Address??"";
+  foreach(var row in incoming.ToList()){if(row.AccountId!=account.Id)continue;var sender=store.Message(row.Id).From.Mailboxes.FirstOrDefault()?.Address??"";
    // Blocked senders skip all rules. If no junk folder exists, the message stays where it is.
-   if(abn.Blocked.Contains(sender,StringComparer.OrdinalIgnoreCase)){var junk=abn.Folders(account.Id).FirstOrDefault(f=>f.Kind=="junk");if(junk!=default&&junk.Path!=row.Folder)await Move(account,row,junk.Path,false,ct);continue;}
+   if(store.Blocked.Contains(sender,StringComparer.OrdinalIgnoreCase)){var junk=store.Folders(account.Id).FirstOrDefault(f=>f.Kind=="junk");if(junk!=default&&junk.Path!=row.Folder)await Move(account,row,junk.Path,false,ct);continue;}
    // Exact-sender rules apply only when they are bound to this account and the caller allows them.
-   foreach(var rule in abn.Rules.Where(r=>r.Enabled&&(r.AccountId.Length==0||r.AccountId==account.Id))){if(rule.Field=="sender-exact"&&(!allowExactSender||rule.AccountId.Length==0))continue;var text=rule.Field=="sender"?sender+" "+row.From:rule.Field=="subject"?row.Subject:rule.Field=="sender-exact"?sender:abn.Message(row.Id).TextBody??MailText.FromHtml(abn.Message(row.Id).HtmlBody??"");
+   foreach(var rule in store.Rules.Where(r=>r.Enabled&&(r.AccountId.Length==0||r.AccountId==account.Id))){if(rule.Field=="sender-exact"&&(!allowExactSender||rule.AccountId.Length==0))continue;var text=rule.Field=="sender"?sender+" "+row.From:rule.Field=="subject"?row.Subject:rule.Field=="sender-exact"?sender:store.Message(row.Id).TextBody??MailText.FromHtml(store.Message(row.Id).HtmlBody??"");
     // Deferring stops all later rules for this row, not only the exact-sender one.
     if(rule.Field=="sender-exact"){var address=SenderCleanup.Address(rule.Contains);if(address is null||!SenderCleanup.Matches(row.From,address))continue;}else if(!text.Contains(rule.Contains,StringComparison.OrdinalIgnoreCase))continue;if(rule.Field=="sender-exact"&&rule.Action=="move"&&deferExactSender)break;
-    var current=abn.Row(row.Id)??row;
+    var current=store.Row(row.Id)??row;
     if(rule.Action=="read"){await MarkRead(account,current,true,ct);}else if(rule.Action=="flag"||rule.Action=="star"){
      await ChangeFlag(account,current,true,ct);
-    }else if(rule.Action=="move"){if(rule.Field=="sender-exact"){if(abn.IsAiSpamHidden(current.Id))break;var destinationExists=abn.Folders(account.Id).Any(f=>f.Path==rule.Destination&&f.Kind!="local");var queued=abn.EnqueueSenderRuleMove(rule.Id,account.Id,current.Id,rule.Destination,destinationExists);
+    }else if(rule.Action=="move"){if(rule.Field=="sender-exact"){if(store.IsAiSpamHidden(current.Id))break;var destinationExists=store.Folders(account.Id).Any(f=>f.Path==rule.Destination&&f.Kind!="local");var queued=store.EnqueueSenderRuleMove(rule.Id,account.Id,current.Id,rule.Destination,destinationExists);
  if(queued is null||queued.Status!="queued")break;
- if(abn.IsAiSpamPending(current.Id)){abn.HoldSenderRuleAction(queued.Id,"Automatic move paused while AI SPAM screening is pending. Check the mailbox, cancel this change, and move it manually if still wanted.");break;}
+ if(store.IsAiSpamPending(current.Id)){store.HoldSenderRuleAction(queued.Id,"Automatic move paused while AI SPAM screening is pending. Check the mailbox, cancel this change, and move it manually if still wanted.");break;}
  HashSet<string> freshRuleActions=[queued.Id];
  // Only the freshly queued action runs. The finally block clears its hold even if the run throws.
  try{await ApplyQueuedActions(new[]{account},freshRuleActions,null,freshRuleActions,ct,null);}
- finally{abn.HoldSenderRuleAction(queued.Id,null);}
+ finally{store.HoldSenderRuleAction(queued.Id,null);}
  break;}
     // A move ends rule processing for the row. Read and flag rules fall through to later rules.
     // Archive, junk and trash rules stop only when that folder exists.
-    await Move(account,current,rule.Destination,false,ct);break;}else if(rule.Action is "archive"or"junk"or"trash"){var folder=abn.Folders(account.Id).FirstOrDefault(f=>f.Kind==rule.Action);if(folder!=default){await Move(account,current,folder.Path,false,ct);break;}}}}}
+    await Move(account,current,rule.Destination,false,ct);break;}else if(rule.Action is "archive"or"junk"or"trash"){var folder=store.Folders(account.Id).FirstOrDefault(f=>f.Kind==rule.Action);if(folder!=default){await Move(account,current,folder.Path,false,ct);break;}}}}}
  public static MimeMessage Compose(MailAccount account,Draft draft,string html){var message=Compose(account,draft.To,draft.Subject,Signatures.PlainBody(draft),draft.Attachments);
   if(!string.IsNullOrWhiteSpace(draft.Cc))message.Cc.AddRange(InternetAddressList.Parse(draft.Cc));if(!string.IsNullOrWhiteSpace(draft.Bcc))message.Bcc.AddRange(InternetAddressList.Parse(draft.Bcc));
   if(account.ReplyAddress.Length>0)message.ReplyTo.Add(MailboxAddress.Parse(account.ReplyAddress));

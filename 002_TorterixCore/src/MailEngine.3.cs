@@ -34,7 +34,7 @@ public sealed partial class MailEngine : IDisposable {
         var accountsById = accounts.ToDictionary(a => a.Id);
         var resolved = new List<(PendingAction Action, MailAccount Account, MailRow Row)>();
         foreach (var action in queued) {
-            var row = abn.Row(action.MessageId);
+            var row = store.Row(action.MessageId);
             // Any one action that cannot be resolved, is local-only, belongs to a Gmail or Graph
             // account, or is blocked ends the whole bulk attempt before anything is claimed or
             // sent.
@@ -79,7 +79,7 @@ public sealed partial class MailEngine : IDisposable {
                         !client.Capabilities.HasFlag(ImapCapabilities.UidPlus)) { lease.Complete(); continue; }
                 var source = await client.GetFolderAsync(group.Key.Folder, ct);
                 var trashPath = group.Key.Action == "trash"
-                    ? abn.Folders(account.Id).FirstOrDefault(f => f.Kind == "trash")?.Path : null;
+                    ? store.Folders(account.Id).FirstOrDefault(f => f.Kind == "trash")?.Path : null;
                 // If there is no known trash folder, or the source already is trash, the chunk is
                 // skipped unclaimed and its actions stay queued.
                 if (group.Key.Action == "trash" && (trashPath is null || trashPath == group.Key.Folder)) { lease.Complete(); continue; }
@@ -95,7 +95,7 @@ public sealed partial class MailEngine : IDisposable {
                 // Claim only after the still-validity-matched source
                 // folder is open, so a changed mailbox cannot mutate an
                 // action locally while leaving the live one pending.
-                var claimed = abn.ClaimActions(chunk.Select(c => c.Action.Id).ToHashSet());
+                var claimed = store.ClaimActions(chunk.Select(c => c.Action.Id).ToHashSet());
                 var claimedIds = claimed.Select(a => a.Id).ToHashSet();
                 var active = chunk.Where(c => claimedIds.Contains(c.Action.Id)).ToArray();
                 if (active.Length == 0) { await source.CloseAsync(cancellationToken: ct); lease.Complete(); continue; }
@@ -123,7 +123,7 @@ public sealed partial class MailEngine : IDisposable {
                         var states = summaries.ToDictionary(s => s.UniqueId.Id);
                         var completed = selected.Where(c => states.TryGetValue((uint)c.Row.Uid, out var s) && s.Flags.HasValue && s.Flags.Value.HasFlag(MessageFlags.Seen) == group.Key.Value).ToArray();
                         // The local read state changes only for server-confirmed rows.
-                        abn.FlagsBatch(completed.Select(c => (c.Row.Id, group.Key.Value, c.Row.Flagged)).ToList());
+                        store.FlagsBatch(completed.Select(c => (c.Row.Id, group.Key.Value, c.Row.Flagged)).ToList());
                         foreach (var item in selected)
                             results.Add(item.Action with { Status = completed.Any(c => c.Action.Id == item.Action.Id) ? "complete" : "held", Error = completed.Any(c => c.Action.Id == item.Action.Id) ? "" : "The server did not confirm this read status. Refresh and review the message." });
                     } else if (uids.Length != 0) {
@@ -143,18 +143,18 @@ public sealed partial class MailEngine : IDisposable {
                             // before the old row is removed. Pending actions are repointed at the
                             // new ID in between, so no later action is left referring to a deleted
                             // row.
-                            using var moved_message = abn.Message(item.Row.Id);
+                            using var moved_message = store.Message(item.Row.Id);
                             using var ms = new MemoryStream();
                             moved_message.WriteTo(ms);
-                            var id = abn.SaveMessage(account, target.FullName, destinationUid.Id, target.UidValidity.ToString(),
+                            var id = store.SaveMessage(account, target.FullName, destinationUid.Id, target.UidValidity.ToString(),
                                                      moved_message, ms.ToArray(), item.Row.Read, item.Row.Flagged);
                             remaps[item.Row.Id] = id;
                             moved.Add((item.Action, item.Row));
                         }
                         // This runs before the Remove calls below, so pending actions never point
                         // at a removed row.
-                        abn.RemapPendingMessageActions(account.Id, remaps);
-                        foreach (var item in moved) { abn.Remove(item.Row.Id); results.Add(item.Action with { Status = "complete", Error = "" }); }
+                        store.RemapPendingMessageActions(account.Id, remaps);
+                        foreach (var item in moved) { store.Remove(item.Row.Id); results.Add(item.Action with { Status = "complete", Error = "" }); }
                     }
                     await source.CloseAsync(cancellationToken: ct);
                     lease.Complete();
@@ -177,7 +177,7 @@ public sealed partial class MailEngine : IDisposable {
                 }
                 // Results are written and reported even when the operation failed, so claimed
                 // actions never stay claimed without an outcome.
-                abn.UpdateActions(results);
+                store.UpdateActions(results);
                 foreach (var action in results) processed.Add(action.Id);
                 report(results);
                 // Cancellation is checked only after the chunk's results are stored and reported.
@@ -189,7 +189,7 @@ public sealed partial class MailEngine : IDisposable {
 
     public MailEngine(MailStore store, GoogleSignIn google, X509Certificate2? additionalTrustRoot = null,
                       HttpClient? gmailHttp = null, HttpClient? graphHttp = null) {
-        abn = store; abo = google; abp = additionalTrustRoot; abq = gmailHttp; abr = graphHttp;
+        this.store = store; this.google = google; this.additionalTrustRoot = additionalTrustRoot; this.gmailHttp = gmailHttp; this.graphHttp = graphHttp;
     }
     /// <summary>Supplied by the platform layer. A non-null reason stops every
     /// network effect; Core remains testable without a runtime/preferences.</summary>
@@ -213,15 +213,15 @@ public sealed partial class MailEngine : IDisposable {
         var reason = NetworkAccessPolicy?.Invoke();
         if (reason is not null) throw new MailAccessException(reason);
     }
-    private GmailMail Gmail => gmailClient ??= new GmailMail(abn, abo, abq, inboxDownloaded: NotifyInboxDownloaded,
+    private GmailMail Gmail => gmailClient ??= new GmailMail(store, google, gmailHttp, inboxDownloaded: NotifyInboxDownloaded,
                                                             spamAccounts: () => AccountsForSpamProtection?.Invoke() ?? [],
                                                             networkAccess: () => AssertNetworkAccess());
     private static bool IsGmail(MailAccount account) => account.Provider == "google";
     // OAuth mailboxes that behave 'like Outlook through the Graph
     // API' rather than over IMAP, declared by the account, not
     // inferred from an address.
-    private GraphMail Graph => graphClient ??= new GraphMail(abn,
-        new MicrosoftSignIn(abo.ConfigFile, abo.Persist), abr, inboxDownloaded: NotifyInboxDownloaded,
+    private GraphMail Graph => graphClient ??= new GraphMail(store,
+        new MicrosoftSignIn(google.ConfigFile, google.Persist), graphHttp, inboxDownloaded: NotifyInboxDownloaded,
                                                             spamAccounts: () => AccountsForSpamProtection?.Invoke() ?? [],
                                                             mailboxAccess: AssertNetworkAccess);
     private static bool IsGraph(MailAccount account) =>
@@ -327,19 +327,19 @@ public sealed partial class MailEngine : IDisposable {
         if (errors == SslPolicyErrors.None) return true;
         // A missing certificate or a name mismatch is never accepted, even with an extra root
         // configured. Only chain problems can be overridden.
-        if (abp is null || cert is null || (errors & (SslPolicyErrors.RemoteCertificateNotAvailable | SslPolicyErrors.RemoteCertificateNameMismatch)) != 0) return false;
+        if (additionalTrustRoot is null || cert is null || (errors & (SslPolicyErrors.RemoteCertificateNotAvailable | SslPolicyErrors.RemoteCertificateNameMismatch)) != 0) return false;
         using var custom = new X509Chain();
         // CustomRootTrust makes the supplied root the only trust anchor for this chain, and the
         // system roots are not used. Revocation is not checked.
         custom.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        custom.ChainPolicy.CustomTrustStore.Add(abp);
+        custom.ChainPolicy.CustomTrustStore.Add(additionalTrustRoot);
         custom.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
         return custom.Build(new X509Certificate2(cert));
     }
     public async Task Authenticate(ImapClient client, MailAccount account, CancellationToken ct) {
         AssertNetworkAccess(account);   // covers Connect, manual probe and post-send IMAP save
         if (account.OAuth) {
-            await abo.Refresh(account, ct);     // no-op until near expiry
+            await google.Refresh(account, ct);     // no-op until near expiry
             // The refresh awaits across a network call, so access is checked again before the
             // token is sent.
             AssertNetworkAccess(account);       // a refresh crossed the trust boundary

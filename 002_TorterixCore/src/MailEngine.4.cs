@@ -26,7 +26,7 @@ public sealed partial class MailEngine:IDisposable{
         AssertNetworkAccess(account);
         using var timing=DiagnosticLog.Measure("imap.connect."+DiagnosticLog.Reference(account.Id));
         var client=new MailKit.Net.Imap.ImapClient(new ImapMetrics(role,account.Id)){Timeout=45000};
-        if(abp!=null)client.ServerCertificateValidationCallback=ValidateCertificate;
+        if(additionalTrustRoot!=null)client.ServerCertificateValidationCallback=ValidateCertificate;
         try{using(DiagnosticLog.Measure("imap.tls."+DiagnosticLog.Reference(account.Id)))
             await client.ConnectAsync(account.ImapHost,account.ImapPort,account.ImapStartTls?MailKit.Security.SecureSocketOptions.StartTls:MailKit.Security.SecureSocketOptions.SslOnConnect,ct);
             using(DiagnosticLog.Measure("imap.authenticate."+DiagnosticLog.Reference(account.Id)))
@@ -45,7 +45,7 @@ public sealed partial class MailEngine:IDisposable{
         try{using var imap=await Borrow(account,ct);imap.Complete();}catch(MailKit.Security.AuthenticationException ex){throw new MailVerificationException("incoming",ex);}
         AssertNetworkAccess(account);
         using var smtp=new MailKit.Net.Smtp.SmtpClient{Timeout=45000};
-        if(abp!=null)smtp.ServerCertificateValidationCallback=ValidateCertificate;
+        if(additionalTrustRoot!=null)smtp.ServerCertificateValidationCallback=ValidateCertificate;
         await smtp.ConnectAsync(account.SmtpHost,account.SmtpPort,account.SmtpStartTls?MailKit.Security.SecureSocketOptions.StartTls:MailKit.Security.SecureSocketOptions.SslOnConnect,ct);
         try{
             AssertNetworkAccess(account);
@@ -84,7 +84,7 @@ public sealed partial class MailEngine:IDisposable{
     public async Task MarkRead(MailAccount account,MailRow row,bool read,CancellationToken ct)
     {
         AssertNetworkAccess(account);
-        if(row.Validity=="local"){abn.Flags(row.Id,read,row.Flagged);return;}
+        if(row.Validity=="local"){store.Flags(row.Id,read,row.Flagged);return;}
         if(IsGmail(account)){await Gmail.Modify(account,row,"read",null,read,ct,false);return;}
         if(IsGraph(account)){await Graph.Modify(account,row,"read",null,read,ct,false);return;}
         using var imap=await Borrow(account,ct);var client=imap.Client;var folder=await client.GetFolderAsync(row.Folder,ct);
@@ -97,17 +97,17 @@ public sealed partial class MailEngine:IDisposable{
         // wrapping to another message's UID.
         if(read)await folder.AddFlagsAsync(new MailKit.UniqueId(checked((uint)row.Uid)),MailKit.MessageFlags.Seen,true,ct);
         else await folder.RemoveFlagsAsync(new MailKit.UniqueId(checked((uint)row.Uid)),MailKit.MessageFlags.Seen,true,ct);
-        abn.Flags(row.Id,read,row.Flagged);
+        store.Flags(row.Id,read,row.Flagged);
         await folder.CloseAsync(false,ct);
         imap.Complete();
     }
     public async Task Trash(MailAccount account,MailRow row,CancellationToken ct)
     {
         AssertNetworkAccess(account);
-        if(row.Validity=="local"){abn.Remove(row.Id);return;}
+        if(row.Validity=="local"){store.Remove(row.Id);return;}
         if(IsGmail(account)){await Gmail.Modify(account,row,"trash",null,false,ct,false);return;}
         if(IsGraph(account)){
-            var dest=abn.Folders(account.Id).First(f=>f.Kind=="trash");
+            var dest=store.Folders(account.Id).First(f=>f.Kind=="trash");
             await Graph.Modify(account,row,"move",dest.Path,false,ct,false);return;
         }
         string destination;
@@ -146,7 +146,7 @@ public sealed partial class MailEngine:IDisposable{
         OutgoingBranding.Apply(message);
         using MemoryStream raw=new();await message.WriteToAsync(raw,ct);
         var job=new Outgoing(Guid.NewGuid().ToString("N"),account.Id,raw.ToArray(),"prepared","");
-        abn.Queue(job);await Deliver(account,job,ct);
+        store.Queue(job);await Deliver(account,job,ct);
     }
     public async Task Deliver(MailAccount account,Outgoing job,CancellationToken ct)
     {
@@ -156,24 +156,24 @@ public sealed partial class MailEngine:IDisposable{
         // duplicate, so only "prepared", "failed", "queued" and similar statuses get past this
         // point.
         if(job.Status is "accepted" or "uncertain" or "submitting")throw new InvalidOperationException(Localization.T("This message must not be automatically resent."));
-        abn.EnsureAiSpamReplyEligible(job,AccountsForSpamProtection?.Invoke()??[account]);
+        store.EnsureAiSpamReplyEligible(job,AccountsForSpamProtection?.Invoke()??[account]);
         // The claim takes the current status, so two callers racing for the same job cannot both
         // deliver it. The loser gets a cancellation rather than a second send.
-        if(!abn.ClaimDelivery(job.Id,job.Status))throw new OperationCanceledException(Localization.T("This queued message was cancelled or already claimed."));
-        try{job=OutgoingBranding.Prepare(job) with{Status="connecting"};abn.Queue(job);}
-        catch(Exception ex){abn.DeliveryStatus(job.Id,"failed",ex.Message);throw;}
+        if(!store.ClaimDelivery(job.Id,job.Status))throw new OperationCanceledException(Localization.T("This queued message was cancelled or already claimed."));
+        try{job=OutgoingBranding.Prepare(job) with{Status="connecting"};store.Queue(job);}
+        catch(Exception ex){store.DeliveryStatus(job.Id,"failed",ex.Message);throw;}
         if(IsGmail(account)){await Gmail.Send(account,job,ct);return;}
         if(IsGraph(account)){await Graph.Send(account,job,ct);return;}
         using var message=MimeKit.MimeMessage.Load(new MemoryStream(job.Mime));
         using var smtp=new MailKit.Net.Smtp.SmtpClient{Timeout=45000};
-        if(abp!=null)smtp.ServerCertificateValidationCallback=ValidateCertificate;
+        if(additionalTrustRoot!=null)smtp.ServerCertificateValidationCallback=ValidateCertificate;
         bool submitting=false;
         try{AssertNetworkAccess(account);
             await smtp.ConnectAsync(account.SmtpHost,account.SmtpPort,account.SmtpStartTls?MailKit.Security.SecureSocketOptions.StartTls:MailKit.Security.SecureSocketOptions.SslOnConnect,ct);
             AssertNetworkAccess(account);
             // The OAuth token is refreshed right before authentication, because a queued job may
             // run long after the token was last refreshed.
-            if(account.OAuth){await abo.Refresh(account,ct);AssertNetworkAccess(account);await smtp.AuthenticateAsync(new MailKit.Security.SaslMechanismOAuth2(account.Email,account.AccessToken),ct);}
+            if(account.OAuth){await google.Refresh(account,ct);AssertNetworkAccess(account);await smtp.AuthenticateAsync(new MailKit.Security.SaslMechanismOAuth2(account.Email,account.AccessToken),ct);}
             else{string name=account.SmtpUsername.Length>0?account.SmtpUsername:account.Username.Length>0?account.Username:account.Email;
                 await smtp.AuthenticateAsync(name,account.Password,ct);}
             AssertNetworkAccess(account);
@@ -181,7 +181,7 @@ public sealed partial class MailEngine:IDisposable{
             // server, and submitting turns true only after that. From here on, a failure is
             // reported as "uncertain" rather than "failed", because the server may already have
             // accepted the message.
-            abn.SetState("sent-copy:"+job.Id,true);abn.BeginDeliverySubmission(job,AccountsForSpamProtection?.Invoke()??[account]);submitting=true;
+            store.SetState("sent-copy:"+job.Id,true);store.BeginDeliverySubmission(job,AccountsForSpamProtection?.Invoke()??[account]);submitting=true;
             // A read receipt is a report, so it is sent with an empty envelope sender. Replies to
             // the report then cannot start a loop of further automatic mail. The recipients come
             // from the message's To list.
@@ -190,66 +190,66 @@ public sealed partial class MailEngine:IDisposable{
             else await smtp.SendAsync(message,ct);
             // Disconnect errors are ignored because the message is already accepted. A failed QUIT
             // must not turn an "accepted" job into "uncertain".
-            abn.Queue(job with{Status="accepted",Detail="Accepted by outgoing server. Do not resend."});try{await smtp.DisconnectAsync(true,CancellationToken.None);}catch{}
+            store.Queue(job with{Status="accepted",Detail="Accepted by outgoing server. Do not resend."});try{await smtp.DisconnectAsync(true,CancellationToken.None);}catch{}
         }catch(AiSpamReplyCancelledException){throw;}
-         catch(InactiveMailboxException) when(!submitting){abn.DeliveryStatus(job.Id,"queued","");throw;}
-         catch(Exception ex){abn.Queue(job with{Status=submitting?"uncertain":"failed",Detail=submitting?"Delivery may have succeeded. Check Sent before sending again.":ex.Message});throw;}
+         catch(InactiveMailboxException) when(!submitting){store.DeliveryStatus(job.Id,"queued","");throw;}
+         catch(Exception ex){store.Queue(job with{Status=submitting?"uncertain":"failed",Detail=submitting?"Delivery may have succeeded. Check Sent before sending again.":ex.Message});throw;}
         // Filing the Sent copy runs after the delivery state is final. A failure here only changes
         // the detail text, and the status stays "accepted".
         try{await RepairSentCopy(account,job with{Status="accepted"},ct);}
         catch(Exception ex){DiagnosticLog.Event("smtp.sent-copy.pending",DiagnosticLog.Reference(job.Id),exception:ex);
-            abn.DeliveryStatus(job.Id,"accepted","Message sent. Sent-folder filing needs attention; do not resend.");}
+            store.DeliveryStatus(job.Id,"accepted","Message sent. Sent-folder filing needs attention; do not resend.");}
     }
     public async Task ProcessSenderRuleArrivals(MailAccount account,CancellationToken ct)
     {
         AssertNetworkAccess(account);
-        foreach(var arrival in abn.SenderRuleArrivals(account.Id)){
+        foreach(var arrival in store.SenderRuleArrivals(account.Id)){
             ct.ThrowIfCancellationRequested();
-            var row=abn.Row(arrival.MessageId);
-            var inbox=abn.Folders(account.Id).FirstOrDefault(f=>f.Kind=="inbox");
+            var row=store.Row(arrival.MessageId);
+            var inbox=store.Folders(account.Id).FirstOrDefault(f=>f.Kind=="inbox");
             if(inbox==null)continue;
-            var ai=abn.AiSpamOptions;
+            var ai=store.AiSpamOptions;
             bool machineWorkActive=ai.Enabled&&(ai.AccountIds.Count==0||ai.AccountIds.Contains(account.Id));
             // While machine spam checking still has this message pending, the arrival is left
             // unclaimed, so a later pass can handle it.
-            if(row!=null&&machineWorkActive&&abn.IsAiSpamPending(row.Id))continue;
-            if(!abn.ClaimSenderRuleArrival(arrival.MessageId,arrival.Rule.Id))continue;
+            if(row!=null&&machineWorkActive&&store.IsAiSpamPending(row.Id))continue;
+            if(!store.ClaimSenderRuleArrival(arrival.MessageId,arrival.Rule.Id))continue;
             try{
             // A NUL separates the parts so that different rule, account and message IDs cannot
             // join into the same text. The SHA-256 hex makes the action ID the same on every run,
             // so an action already queued is detected rather than queued twice.
             string idBasis=arrival.Rule.Id+"\0"+account.Id+"\0"+arrival.MessageId;
             string actionId="sender-rule-"+Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(idBasis)));
-            if(abn.Actions.Any(a=>a.Id==actionId)){abn.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;}
-            var liveRule=abn.Rules.FirstOrDefault(r=>r.Id==arrival.Rule.Id);
+            if(store.Actions.Any(a=>a.Id==actionId)){store.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;}
+            var liveRule=store.Rules.FirstOrDefault(r=>r.Id==arrival.Rule.Id);
             if(row==null||row.AccountId!=account.Id||row.Folder!=inbox.Path||
-                (arrival.RemoteId.Length>0&&abn.GraphRemote(row.Id)!=arrival.RemoteId)||
-                abn.IsAiSpamHidden(row.Id)||
+                (arrival.RemoteId.Length>0&&store.GraphRemote(row.Id)!=arrival.RemoteId)||
+                store.IsAiSpamHidden(row.Id)||
                 liveRule!=arrival.Rule||liveRule?.Enabled!=true||
                 !SenderCleanup.Matches(row.From,arrival.Rule.Contains)){
-                abn.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;
+                store.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;
             }
-            var rules=abn.Rules;
-            using var message=abn.Message(row.Id);
+            var rules=store.Rules;
+            using var message=store.Message(row.Id);
             bool earlierRuleMatched=MailStore.HasEarlierMatchingRule(rules,arrival.Rule,message,account.Id);
             string sender=SenderCleanup.Address(row.From);
-            bool blockedSender=sender!=null&&abn.Blocked.Contains(sender,StringComparer.OrdinalIgnoreCase);
-            bool trustedSender=abn.Folders(account.Id).Any(f=>f.Path==arrival.Rule.Destination&&f.Kind!="local");
-            var pending=abn.EnqueueSenderRuleMove(arrival.Rule.Id,account.Id,row.Id,arrival.Rule.Destination,trustedSender);
-            if(pending==null){abn.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;}
+            bool blockedSender=sender!=null&&store.Blocked.Contains(sender,StringComparer.OrdinalIgnoreCase);
+            bool trustedSender=store.Folders(account.Id).Any(f=>f.Path==arrival.Rule.Destination&&f.Kind!="local");
+            var pending=store.EnqueueSenderRuleMove(arrival.Rule.Id,account.Id,row.Id,arrival.Rule.Destination,trustedSender);
+            if(pending==null){store.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);continue;}
             // A move that is ambiguous, overlaps an earlier matching rule, or comes from a blocked
             // sender is queued but held for the user instead of run.
-            if(arrival.Ambiguous||earlierRuleMatched||blockedSender)abn.HoldSenderRuleAction(pending.Id,null);
-            abn.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);
+            if(arrival.Ambiguous||earlierRuleMatched||blockedSender)store.HoldSenderRuleAction(pending.Id,null);
+            store.CompleteSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);
             if(pending.Status=="queued"&&!arrival.Ambiguous&&!earlierRuleMatched&&!blockedSender){
                 // The rule is checked again because it may have changed while the move was being
                 // queued.
-                if(abn.Rules.FirstOrDefault(r=>r.Id==arrival.Rule.Id)!=arrival.Rule){abn.HoldSenderRuleAction(pending.Id,null);continue;}
+                if(store.Rules.FirstOrDefault(r=>r.Id==arrival.Rule.Id)!=arrival.Rule){store.HoldSenderRuleAction(pending.Id,null);continue;}
                 var completed=new HashSet<string>{pending.Id};
                 try{await ApplyQueuedActions([account],completed,null,completed,ct,null);}
-                finally{abn.HoldSenderRuleAction(pending.Id,null);}
+                finally{store.HoldSenderRuleAction(pending.Id,null);}
             }
-            }finally{abn.ReleaseSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);}
+            }finally{store.ReleaseSenderRuleArrival(arrival.MessageId,arrival.Rule.Id);}
         }
     }
     public static bool ProviderSavesSentCopy(MailAccount account)
@@ -279,14 +279,14 @@ public sealed partial class MailEngine:IDisposable{
     public async Task RepairSentCopy(MailAccount account,Outgoing job,CancellationToken ct)
     {
         AssertNetworkAccess(account);
-        var stored=abn.GetOutgoing(job.Id);
+        var stored=store.GetOutgoing(job.Id);
         // Both the caller's job and the stored job must be this account's and already "accepted".
         // The MIME that gets appended comes from the stored copy.
         if(job.AccountId!=account.Id||job.Status!="accepted"||stored?.Status!="accepted"||stored.AccountId!=account.Id)throw new InvalidOperationException(Localization.T("Only this account's already accepted delivery can repair its Sent copy."));
         if(ProviderSavesSentCopy(account)){
             // The mail provider owns its Sent copy, unlike an ordinary relay. Gmail/Zoho
             // save one automatically; re-appending could only manufacture a duplicate.
-            abn.SetState("sent-copy:"+job.Id,false);abn.DeliveryStatus(job.Id,"accepted","Message sent. The mail provider manages its Sent copy.");
+            store.SetState("sent-copy:"+job.Id,false);store.DeliveryStatus(job.Id,"accepted","Message sent. The mail provider manages its Sent copy.");
             DiagnosticLog.Event("smtp.sent-copy.provider-managed",DiagnosticLog.Reference(job.Id));return;
         }
         using var message=MimeKit.MimeMessage.Load(new MemoryStream(stored.Mime));
@@ -299,7 +299,7 @@ public sealed partial class MailEngine:IDisposable{
         // The server may still be filing a copy the provider saved itself. When no append has been
         // claimed yet, the code waits one second, refreshes with NOOP and searches again before
         // appending.
-        if(!present&&!abn.GetState<bool>("sent-copy-append:"+job.Id)){
+        if(!present&&!store.GetState<bool>("sent-copy-append:"+job.Id)){
             await Task.Delay(1000,ct);
             AssertNetworkAccess(account);
             await client.NoOpAsync(ct);
@@ -311,11 +311,11 @@ public sealed partial class MailEngine:IDisposable{
             AssertNetworkAccess(account);
             // MailKit cannot expose a server acknowledgement if the connection dies during an
             // append. Never retry an unknown outcome unless its result is proven first.
-            if(!abn.ClaimSentCopyAppend(job.Id))throw new InvalidOperationException(Localization.T("Message sent. Sent-copy status is uncertain; check your provider before saving another copy."));
+            if(!store.ClaimSentCopyAppend(job.Id))throw new InvalidOperationException(Localization.T("Message sent. Sent-copy status is uncertain; check your provider before saving another copy."));
             await sent.AppendAsync(message,MailKit.MessageFlags.Seen,ct);
             DiagnosticLog.Event("smtp.sent-copy.appended",DiagnosticLog.Reference(job.Id));
         }else DiagnosticLog.Event("smtp.sent-copy.already-present",DiagnosticLog.Reference(job.Id));
-        await sent.CloseAsync(false,ct);imap.Complete();abn.SetState("sent-copy:"+job.Id,false);abn.DeliveryStatus(job.Id,"accepted","Message accepted; host Sent copy saved.");
+        await sent.CloseAsync(false,ct);imap.Complete();store.SetState("sent-copy:"+job.Id,false);store.DeliveryStatus(job.Id,"accepted","Message accepted; host Sent copy saved.");
     }
     internal static string abs(FolderEmptyItem item)=>item.Local?"local:"+item.CachedIds.Single():"remote:"+item.Remote;
 }

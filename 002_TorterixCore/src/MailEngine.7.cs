@@ -165,30 +165,30 @@ public sealed partial class MailEngine : IDisposable {
   // C-1: process actions sequentially per account. Parallel flag↔mark
   // mutations against the same messages race (one worker's read marks a
   // message the other worker is flagging) and ricochet across syncs.
-  app.QuarantineSuspiciousPendingActions(accounts.Where(account=>account.Enabled&&AccountAllowed(account)));abn.TrimQueueOverflow();
+  app.QuarantineSuspiciousPendingActions(accounts.Where(account=>account.Enabled&&AccountAllowed(account)));store.TrimQueueOverflow();
   // This map includes allowed accounts that are disabled, so a row's own account can still be
   // resolved.
   var byId=accounts.Where(account=>AccountAllowed(account)).ToDictionary(a=>a.Id);
   foreach(var account in accounts.Where(account=>account.Enabled&&AccountAllowed(account))){MailboxWorkProgress? report=null;
    // Actions are snapshotted in creation order, so removals during the loop do not disturb
    // iteration.
-   foreach(var action in abn.Actions.Where(action=>action.AccountId==account.Id).OrderBy(action=>action.Created).ToList()){ // actions can be removed by a concurrent processor or account removal
+   foreach(var action in store.Actions.Where(action=>action.AccountId==account.Id).OrderBy(action=>action.Created).ToList()){ // actions can be removed by a concurrent processor or account removal
     // The progress total is taken once, at this account's first action.
-    report??=progress is null?null:new MailboxWorkProgress(account.Email,abn.Actions.Count(candidate=>candidate.AccountId==account.Id));
+    report??=progress is null?null:new MailboxWorkProgress(account.Email,store.Actions.Count(candidate=>candidate.AccountId==account.Id));
     ct.ThrowIfCancellationRequested(); // N-05
     // This returns rather than breaks, so the remaining accounts also wait for the next batch.
     if(shouldYield?.Invoke()==true)return; // automatic batches stop at safe action boundaries so user work can reobtain sessions
     // The attempt is recorded even when the action is then skipped as held.
-    abn.MarkActionAttempt(account.Id,action.Id);
+    store.MarkActionAttempt(account.Id,action.Id);
     // Skipped actions stay queued and are not counted in progress.
-    if(abn.HeldMessageActionIds(account.Id).Contains(action.MessageId)||abn.AwaitingSpamActionIds(!action.AllowHeldMessage).Contains(action.Id)||abn.HeldSenderActionIds(!(freshSenderRuleActions?.Contains(action.Id)??false)).Contains(action.Id))
+    if(store.HeldMessageActionIds(account.Id).Contains(action.MessageId)||store.AwaitingSpamActionIds(!action.AllowHeldMessage).Contains(action.Id)||store.HeldSenderActionIds(!(freshSenderRuleActions?.Contains(action.Id)??false)).Contains(action.Id))
      continue; // user-created actions bypass AI-held messages; automatic sender moves wait for final AI review.
-    var row=abn.Row(action.MessageId);
+    var row=store.Row(action.MessageId);
 // When the row is missing or belongs to another account, the action is removed whatever the
 // fallback move does. immediateActions must not be empty, because First() throws on an empty set.
 if(row is null||row.AccountId!=account.Id||action.AccountId!=account.Id){if(action.Kind=="move"&&!string.IsNullOrEmpty(action.Destination)){ // no local row: still try the server move
-    var fallback=abn.Row(action.MessageId);if(fallback is not null&&fallback.AccountId==account.Id)await Move(account,fallback,action.Destination,false,ct);
-    else await Task.Run(()=>IMailStoreExtensions.TryMoveByMessageId(account,action.MessageId,action.Destination,ct));}abn.RemoveAction(account.Id,action.Id);if(action.Id==immediateActions?.First())break;continue;}
+    var fallback=store.Row(action.MessageId);if(fallback is not null&&fallback.AccountId==account.Id)await Move(account,fallback,action.Destination,false,ct);
+    else await Task.Run(()=>IMailStoreExtensions.TryMoveByMessageId(account,action.MessageId,action.Destination,ct));}store.RemoveAction(account.Id,action.Id);if(action.Id==immediateActions?.First())break;continue;}
     try{var armAccount=byId.GetValueOrDefault(row.AccountId)??account;
         // Read and flag state are sent only when they differ from the row, which avoids redundant
         // server writes.
@@ -198,19 +198,19 @@ if(row is null||row.AccountId!=account.Id||action.AccountId!=account.Id){if(acti
         bool HasKeyword(string value)=>row.Keywords.Split(',').Contains(value,StringComparer.OrdinalIgnoreCase);
         // A restored message loses both markers on the server and locally. Empty keyword entries
         // are dropped at the same time.
-        if(row.Validity!="local"&&HasKeyword(restoredKeyword)){await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,changedKeyword,ct));await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,restoredKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Where(key=>key is not ""and not"$Torterix-Handled"and not"$Torterix-Inbox"))};abn.SaveRows(armAccount.Id,row.Folder,[row]);}
+        if(row.Validity!="local"&&HasKeyword(restoredKeyword)){await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,changedKeyword,ct));await Task.Run(()=>IMailStoreExtensions.RemoveKeyword(armAccount,row,restoredKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Where(key=>key is not ""and not"$Torterix-Handled"and not"$Torterix-Inbox"))};store.SaveRows(armAccount.Id,row.Folder,[row]);}
         // Marking a message unread tags it as handled once. The keyword is not appended again if
         // it is already present.
-        if(row.Validity!="local"&&action.Read==false&&!HasKeyword(changedKeyword)){await Task.Run(()=>IMailStoreExtensions.SetKeyword(armAccount,row,changedKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Concat([changedKeyword]))};abn.SaveRows(armAccount.Id,row.Folder,[row]);}
+        if(row.Validity!="local"&&action.Read==false&&!HasKeyword(changedKeyword)){await Task.Run(()=>IMailStoreExtensions.SetKeyword(armAccount,row,changedKeyword,ct));row=row with{Keywords=string.Join(',',row.Keywords.Split(',').Concat([changedKeyword]))};store.SaveRows(armAccount.Id,row.Folder,[row]);}
        if(action.Kind=="move"&&action.Destination!=null)await Move(armAccount,row,action.Destination,false,ct,action.AllowHeldMessage);
-       abn.RemoveAction(account.Id,action.Id);
-       var refreshed=abn.Row(row.Id)??row;
+       store.RemoveAction(account.Id,action.Id);
+       var refreshed=store.Row(row.Id)??row;
        // Rules are re-run on the row as it now stands. A sender-exact move can re-enter
        // RunActionsCore through ApplyRules.
        if(refreshed.AccountId==account.Id)await ApplyRules(account,[refreshed],ct);
-       abn.HoldStaleSenderRuleActions(account.Id,MailboxAllowed);if(action.Id==immediateActions?.First())break;}
+       store.HoldStaleSenderRuleActions(account.Id,MailboxAllowed);if(action.Id==immediateActions?.First())break;}
     catch(OperationCanceledException){throw;} // cooperative shutdown is not an action failure
-    catch(Exception ex){abn.MarkActionFailure(account.Id,action.Id,ex);} // action stays; next sync will retry (W1)
+    catch(Exception ex){store.MarkActionFailure(account.Id,action.Id,ex);} // action stays; next sync will retry (W1)
     if(report is not null)progress!.Report(report with{Completed=report.Completed+1});
 }}}
 }

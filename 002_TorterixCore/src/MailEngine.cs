@@ -21,8 +21,6 @@ public sealed partial class MailEngine : IDisposable
     private int connections, reuses;
     private MailStore store;
     private GoogleSignIn? google; private X509Certificate2? additionalTrustRoot; private HttpClient? gmailHttp, graphHttp; private GraphMail? graphClient; private GmailMail? gmailClient;
-    // The engine's other parts name these fields abn…abr: store, google, trust root, Gmail and Graph clients.
-    private ref MailStore abn => ref store; private ref GoogleSignIn? abo => ref google; private ref X509Certificate2? abp => ref additionalTrustRoot; private ref HttpClient? abq => ref gmailHttp; private ref HttpClient? abr => ref graphHttp;
     private (HashSet<string> Jobs, HashSet<string> Server) BusyFolderReferences(MailAccount account)
     {
         // Only pending or unresolved move, copy, trash and delete actions mark a message as busy.
