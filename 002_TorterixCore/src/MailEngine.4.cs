@@ -317,5 +317,5 @@ public sealed partial class MailEngine:IDisposable{
         }else DiagnosticLog.Event("smtp.sent-copy.already-present",DiagnosticLog.Reference(job.Id));
         await sent.CloseAsync(false,ct);imap.Complete();store.SetState("sent-copy:"+job.Id,false);store.DeliveryStatus(job.Id,"accepted","Message accepted; host Sent copy saved.");
     }
-    internal static string abs(FolderEmptyItem item)=>item.Local?"local:"+item.CachedIds.Single():"remote:"+item.Remote;
+    internal static string EmptyItemKey(FolderEmptyItem item)=>item.Local?"local:"+item.CachedIds.Single():"remote:"+item.Remote;
 }
