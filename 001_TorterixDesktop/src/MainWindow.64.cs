@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class CheckRunner2
+    private sealed class CheckRunner
     {
         public System.Collections.Generic.List<string> checks;
         public MainWindow Host;
@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Window
         public string keep;
         public MailFolder junk;
         public bool responsive;
-        public MainWindow.CheckRunner2 Checks;
+        public MainWindow.CheckRunner Checks;
 
         internal Task<FolderEmptyJob> EmptyFolderAtCheckpoint(MailAccount a, FolderEmptyPlan plan, IProgress<MailboxWorkProgress> p, CancellationToken ct, Func<bool> stop)
         {

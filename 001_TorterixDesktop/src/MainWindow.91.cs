@@ -20,7 +20,7 @@ public sealed partial class MainWindow : Window {
 	/// report and ends the process with 0 on success and 1 on any exception.
 	/// </summary>
 	private async Task RunMailboxProgressQa() {
-		var runner = new CheckRunner2 { Host = this, checks = new List<string>() };
+		var runner = new CheckRunner { Host = this, checks = new List<string>() };
 		try {
 			var harness = new EmptyFolderHarness { Checks = runner };
 			settings = new() { Offline = false, AutoCheck = false, CheckOnStartup = false,
