@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
     private sealed class QaRun
     {
         public List<string> checks = default!;
-        public MainWindow Window4 = default!;
+        public MainWindow Owner = default!;
 
         internal void Check(bool value, string name)
         {
@@ -93,12 +93,12 @@ public sealed partial class MainWindow : Window
 
         internal bool HasTwoRows()
         {
-            return Window4.rows.Count == 2;
+            return Owner.rows.Count == 2;
         }
 
         internal bool HasOneRow()
         {
-            return Window4.rows.Count == 1;
+            return Owner.rows.Count == 1;
         }
     }
 
@@ -110,12 +110,12 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSingleRowForAccount()
         {
-            return Checks.Window4.rows.Count == 1 && Checks.Window4.rows[0].AccountId == work.Id;
+            return Checks.Owner.rows.Count == 1 && Checks.Owner.rows[0].AccountId == work.Id;
         }
 
         internal bool IsAccountSelected()
         {
-            return Checks.Window4.accountPicker.SelectedItem is MailAccount a && a.Id == work.Id;
+            return Checks.Owner.accountPicker.SelectedItem is MailAccount a && a.Id == work.Id;
         }
 
         internal bool IsSameDraft(Draft d)
