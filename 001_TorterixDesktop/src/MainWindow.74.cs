@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class QaScenario2
+    private sealed class WorkMailboxDraftChecks
     {
         public MailAccount work = default!;
         public Draft white = default!;
