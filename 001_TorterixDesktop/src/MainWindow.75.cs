@@ -267,7 +267,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 var saveContext = new SaveContext();
-                saveContext.Window5 = this;
+                saveContext.Editor = this;
                 saveContext.item = BuildTemplate();
                 statusText.Text = Localization.T("Preparing stationery and embedding pictures…");
                 saveContext.captured = saveContext.item;
@@ -350,7 +350,7 @@ public sealed partial class MainWindow : Window
     {
         public StationeryTemplate captured;
         public StationeryTemplate item;
-        public DesignEditor Window5;
+        public DesignEditor Editor;
 
         internal bool IsNameTaken(StationeryTemplate s)
         {

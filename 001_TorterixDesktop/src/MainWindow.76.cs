@@ -22,7 +22,7 @@ public sealed partial class MainWindow : Window
 		internal async Task<StationeryTemplate> RequireEmbeddedImages() {
 			// The with-copy gets the embedded Html, so captured keeps its original markup and can
 			// be embedded again.
-			var current = captured with { Html = await StationeryImport.Embed(captured.Html, Window5.Owner.profile, null, Window5.lifetime.Token) };
+			var current = captured with { Html = await StationeryImport.Embed(captured.Html, Editor.Owner.profile, null, Editor.lifetime.Token) };
 			return StationeryTemplates.Validate(current);
 		}
 	}
