@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window {
         }
         // A stand-in listener that never finishes unless it is cancelled, so the checks can see
         // whether pausing retires it.
-        AccountListener StartAccountListener2(string id)
+        AccountListener StartStandInListener(string id)
         {
             var stop = new CancellationTokenSource();
             var listener = new AccountListener(stop, Task.Delay(-1, stop.Token));
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window {
             accountSyncFlyout!.Hide(); await SetAccountSync(personal, true);
             RecordCheck(!personal.SyncPaused && Torterix.Core.AccountChecks.CanReceive(personal) && resumedAccountSync.Contains(personal.Id),
                 "Resuming marks the account for a full-folder check from its saved sync state");
-            var personalListener = StartAccountListener2(personal.Id); var familyListener = StartAccountListener2(family.Id);
+            var personalListener = StartStandInListener(personal.Id); var familyListener = StartStandInListener(family.Id);
             var downloadStarted = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously); visited.Clear();
             var running = Torterix.Core.AccountChecks.Run(accounts, null, async (account, token) => {
                 visited.Add(account.Id);
