@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window {
 		OpenCreativeLibrary("Animations", parent, insert is null ? null : item => insert(item.Cartoon(AppContext.BaseDirectory)));
 }
 
-internal static class SpamUiControlExtensions {
+internal static class AlsoExtensions {
     /// <summary>
     /// Runs the setup on the control and returns the same instance so it can be configured inline.
     /// </summary>
