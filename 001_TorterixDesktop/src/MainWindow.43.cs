@@ -88,9 +88,9 @@ namespace Torterix.Desktop
                 editorButtons.Children.Add(Ui.Button(Loc.T("Writing area"), editor.InsertPlaceholder));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Insert image…"), editor.InsertImage));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Import HTML…"), editor.ImportHtml));
-                editorButtons.Children.Add(Ui.Button(Loc.T("Install pack…"), editor.SaveDesign));
+                editorButtons.Children.Add(Ui.Button(Loc.T("Install pack…"), editor.InstallPack));
                 editorButtons.Children.Add(Ui.Button(Loc.T("Export pack…"), editor.ExportPack));
-                editorButtons.Children.Add(Ui.Button(Loc.T("Export HTML…"), editor.SaveAndUse));
+                editorButtons.Children.Add(Ui.Button(Loc.T("Export HTML…"), editor.ExportHtml));
                 editor.mode.SelectionChanged += editor.OnModeChanged;
                 // These handlers are attached before LoadTemplate runs below. Loading a design
                 // therefore raises them as its fields are filled in.

@@ -456,12 +456,12 @@ public sealed partial class MainWindow : Window
             statusText.Text = Localization.T("HTML imported. Review the preview, then Save design or Save & use.");
         }
 
-        internal void SaveDesign()
+        internal void InstallPack()
         {
             RunBusy(SaveDesignAction ??= InstallPackAsync);
         }
 
-        internal void SaveAndUse()
+        internal void ExportHtml()
         {
             RunBusy(SaveAndUseAction ??= ExportHtmlAsync);
         }
