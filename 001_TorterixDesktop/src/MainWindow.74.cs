@@ -164,9 +164,9 @@ public sealed partial class MainWindow : Window
         public string? selectedId;
         public Func<Task>? InsertImageAction;
         public Func<Task>? ImportAction;
-        public Func<Task>? SaveDesignAction;
-        public Func<Task>? SaveAndUseAction;
-        public Func<Task>? PreviewAction;
+        public Func<Task>? InstallPackAction;
+        public Func<Task>? ExportHtmlAction;
+        public Func<Task>? DeleteAction;
 
         internal string GetSourceHtml()
         {
@@ -458,12 +458,12 @@ public sealed partial class MainWindow : Window
 
         internal void InstallPack()
         {
-            RunBusy(SaveDesignAction ??= InstallPackAsync);
+            RunBusy(InstallPackAction ??= InstallPackAsync);
         }
 
         internal void ExportHtml()
         {
-            RunBusy(SaveAndUseAction ??= ExportHtmlAsync);
+            RunBusy(ExportHtmlAction ??= ExportHtmlAsync);
         }
 
         internal void OnModeChanged(object? sender, SelectionChangedEventArgs e)

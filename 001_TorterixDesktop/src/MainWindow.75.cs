@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnDeleteClicked()
         {
-            _ = RunBusy(PreviewAction ??= DeleteDesignAsync);
+            _ = RunBusy(DeleteAction ??= DeleteDesignAsync);
         }
 
         internal async Task DeleteDesignAsync()
