@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             Click(block.GetVisualAncestors().OfType<Avalonia.Controls.Window>().First(), "Copy all text");
         }
         // Each owner window and file type gets its own export path in the profile.
-        string QaOpenSave(Avalonia.Controls.Window owner, string extension) =>
+        string ExportPath(Avalonia.Controls.Window owner, string extension) =>
             System.IO.Path.Combine(profile, (ReferenceEquals(owner, this) ? "reader-export" : "reader-window-export") + "." + extension);
         try
         {
@@ -311,9 +311,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // Choosing the second message is expected to bring the row count to three.
             table.SelectedItem = rows.Single(r => r.Uid == 2);
             await Eventually(() => rows.Count == 3, "The real inbox preview uses the repaired column widths and heading");
-            // Export dialogs are replaced by QaOpenSave, which gives each owner and extension a
+            // Export dialogs are replaced by ExportPath, which gives each owner and extension a
             // predictable path to check.
-            chooseExportFile = (owner, _, extension) => Task.FromResult(QaOpenSave(owner, extension));
+            chooseExportFile = (owner, _, extension) => Task.FromResult(ExportPath(owner, extension));
             Click(previewToolbar, "Copy all text");
             check(clipboardText.Contains("Dispatch update") && clipboardText.EndsWith("Delivery notes for this shipment.") &&
                   !clipboardText.Contains("Third paragraph"),
@@ -325,12 +325,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 "Copy all text in the open window still copies its own message");
             Click(popup, "Save JSON…");
             Click(previewToolbar, "Save HTML…");
-            await Eventually(() => File.Exists(QaOpenSave(popup, "json")) && File.Exists(QaOpenSave(this, "html")), "Both toolbar export commands write their selected file types");
-            using (var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(QaOpenSave(popup, "json"))))
+            await Eventually(() => File.Exists(ExportPath(popup, "json")) && File.Exists(ExportPath(this, "html")), "Both toolbar export commands write their selected file types");
+            using (var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(ExportPath(popup, "json"))))
             { check(json.RootElement.GetProperty("text").GetString()!.Contains("Third paragraph") &&
                   !json.RootElement.GetProperty("text").GetString()!.Contains("Dispatch update"),
                   "The JSON export comes from the separate window’s own email"); }
-            var htmlExport = File.ReadAllText(QaOpenSave(this, "html"));
+            var htmlExport = File.ReadAllText(ExportPath(this, "html"));
             check(htmlExport.Contains("Dispatch update") && !htmlExport.Contains("Copy all text"),
                 "The HTML export contains the sender’s content without the application toolbar");
             Click(popup, "Select text");
