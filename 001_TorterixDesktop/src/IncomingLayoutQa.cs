@@ -78,8 +78,8 @@ internal static class IncomingLayoutQa
             Check(legacy.FontSize == 18 && legacy.FontFamily.Name == "Arial" && legacy.Foreground is Avalonia.Media.ISolidColorBrush legacyBrush && legacyBrush.Color == Avalonia.Media.Color.Parse("#674221"), "HTML font tags used in replies retain their size, face and color");
             // 125 rows are generated so the last row lies past 100; the check looks for the exact
             // text of row 125.
-            using (var long130 = new MimeMessage { Body = new TextPart("html") { Text = "<table>" + string.Join(null, Enumerable.Range(1, 125).Select(i => $"<tr><td>Invoice position {i}</td></tr>")) + "</table>" } })
-            using (var longView = new NativeHtmlView(long130, null, null, false))
+            using (var longTable = new MimeMessage { Body = new TextPart("html") { Text = "<table>" + string.Join(null, Enumerable.Range(1, 125).Select(i => $"<tr><td>Invoice position {i}</td></tr>")) + "</table>" } })
+            using (var longView = new NativeHtmlView(longTable, null, null, false))
                 Check(longView.GetVisualDescendants().OfType<SelectableTextBlock>().Any(t => MailLayoutQa.Text(t) == "Invoice position 125"), "An itemized invoice includes rows beyond the former 100-row limit");
             using (var style = new MimeMessage { Body = new TextPart("html") { Text = "<div style='background: url(white.png) center / cover #20324680; color:white'>Translucent notice</div><p style='font-size:20px;line-height:1.5'><span style='font-size:80%'>Relative type</span></p>" } })
             using (var styled = new NativeHtmlView(style, null, null, false))
