@@ -116,7 +116,7 @@ public sealed partial class MailStore
         c.CommandText="SELECT uid,id FROM native_messages WHERE account=$a AND folder=$f AND validity=$v";
         Parameter(c,"$a",account);Parameter(c,"$f",folder);Parameter(c,"$v",validity);using var r=c.ExecuteReader();
         // The checked cast throws rather than wrapping if a stored uid does not fit in a uint.
-        var r2=new Dictionary<uint,string>();while(r.Read())r2[checked((uint)r.GetInt64(0))]=r.GetString(1);return r2;
+        var uids=new Dictionary<uint,string>();while(r.Read())uids[checked((uint)r.GetInt64(0))]=r.GetString(1);return uids;
     }
     public void SaveBatch(MailAccount account,string folder,string validity,IReadOnlyList<Download> batch)
     {
