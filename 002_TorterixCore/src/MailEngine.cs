@@ -356,8 +356,8 @@ public sealed partial class MailEngine : IDisposable
                     try { borrowed.Client?.Dispose(); borrowed.Client = null; } finally { borrowed.Gate.Release(); }
                 }
                 await Task.Delay(TimeSpan.FromSeconds(1), ct);
-                var again2 = last with { Stage = "Reconnecting", Detail = Localization.T("Reconnected. Resuming…") };
-                last = again2; progress?.Report(again2);
+                var reconnecting = last with { Stage = "Reconnecting", Detail = Localization.T("Reconnected. Resuming…") };
+                last = reconnecting; progress?.Report(reconnecting);
                 try { return await SyncOnce(account, relay, ct, inboxOnly, force); }
                 catch (Exception retry)
                 {
