@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
-using HtmlAngle = AngleSharp.Html.Parser.HtmlParser;
 
 namespace Torterix.Desktop;
 

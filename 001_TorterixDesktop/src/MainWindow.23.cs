@@ -17,7 +17,6 @@ using MailKit;
 using MailFolder = Torterix.Core.MailFolder;
 using MailKit.Security;
 using MimeKit;
-using DataGridControl = Avalonia.Controls.DataGrid;
 
 namespace Torterix.Desktop;
 

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using System.Net.Http.Json;
-using IOPath = System.IO.Path;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window

@@ -19,7 +19,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using PlatformStorage = Avalonia.Platform.Storage;
 using AngleSharp;
 using Avalonia.Input.Platform;
 using static Torterix.Desktop.Ui;

@@ -25,7 +25,6 @@ using System.Diagnostics;
 using MimeKit;
 using System.Threading;
 using System.Threading.Tasks;
-using Px = Avalonia.Input.Pointer;
 
 namespace Torterix.Desktop;
 

@@ -13,8 +13,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Torterix.Core;
-using MailKitSmtpClient = global::MailKit.Net.Smtp.SmtpClient;
-using MailKitSecureSocketOptions = global::MailKit.Security.SecureSocketOptions;
 using Torterix.Testing;
 
 namespace Torterix.Desktop;

@@ -24,7 +24,6 @@ using CheckBox = Avalonia.Controls.CheckBox;
 using ComboBox = Avalonia.Controls.ComboBox;
 using Control = Avalonia.Controls.Control;
 using DockPanel = Avalonia.Controls.DockPanel;
-using DropEventArgs = Avalonia.Input.DragEventArgs;
 using Grid = Avalonia.Controls.Grid;
 using GridLength = Avalonia.Controls.GridLength;
 using HorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
@@ -37,7 +36,6 @@ using ScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility;
 using TextBlock = Avalonia.Controls.TextBlock;
 using TextBox = Avalonia.Controls.TextBox;
 using TextWrapping = Avalonia.Media.TextWrapping;
-using TransitioningContentControl = Avalonia.Controls.TransitioningContentControl;
 using VerticalAlignment = Avalonia.Layout.VerticalAlignment;
 
 namespace Torterix.Desktop;
