@@ -22,7 +22,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Timer = Avalonia.Threading.DispatcherTimer;
 
 namespace Torterix.Desktop;
 
@@ -52,7 +51,7 @@ public sealed partial class MainWindow : Window {
 		// which holds the controls built below.
 		var state = new CorporateDialogState { main = this, dialog = dialog, cancel = cancel, chooseOrders = true };
 		try {
-			var timer = new Timer { Interval = TimeSpan.FromSeconds(25) };
+			var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(25) };
 			var generation = profileGeneration;
 			var status = CorporateText("", 12, Ui.Coral);
 			status.TextWrapping = TextWrapping.Wrap;

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using MimeKit;
-using BrushesAvalonia = Avalonia.Media.Brushes;
 
 namespace Torterix.Desktop;
 
@@ -26,7 +25,7 @@ public sealed partial class MainWindow : Window
         var muted = Brush.Parse("#748472");
         var line = Brush.Parse("#DDE5DB");
 
-        var outer = new Grid { RowDefinitions = new RowDefinitions("88,64,*,48"), Background = BrushesAvalonia.White };
+        var outer = new Grid { RowDefinitions = new RowDefinitions("88,64,*,48"), Background = Brushes.White };
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("58,*,Auto"), Margin = new Thickness(24, 18) };
         header.Children.Add(new Border { Child = Ui.Icon("contacts", 27, ink), Background = Brush.Parse("#E9F0E1"), CornerRadius = new CornerRadius(14), Width = 46, Height = 46 });
         var headingText = Ui.Column(Ui.Text(Localization.T("Your people"), 25, ink), Ui.Text(Localization.T("Good conversations start with a familiar name."), 12, muted));
@@ -38,7 +37,7 @@ public sealed partial class MainWindow : Window
         var finder = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto"), Margin = new Thickness(24, 8), ColumnSpacing = 8 };
         finder.Children.Add(search);
         var list = new ListBox();
-        list.Background = BrushesAvalonia.Transparent; list.BorderThickness = new Thickness(0); list.Padding = new Thickness(8);
+        list.Background = Brushes.Transparent; list.BorderThickness = new Thickness(0); list.Padding = new Thickness(8);
         list.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<Contact>((c, _) => c is null ? new Border() : new Border { Padding = new(10), Child = new Grid { ColumnDefinitions = new("44,*"), Children = { new BuddyBadge(c.BuddyIconId, c.Name, 34), new StackPanel { Spacing = 2, [Grid.ColumnProperty] = 1, Children = { Ui.Text(c.Name, 13, ink), Ui.Text(c.Company + "  •  " + c.Email + (c.Notes is { Length: > 0 } ? "  •  " + c.Notes : ""), 11, muted) } } } } });
 
         var name = Ui.Input(Localization.T("Name"));

@@ -28,7 +28,6 @@ using Grid = Avalonia.Controls.Grid;
 using GridLength = Avalonia.Controls.GridLength;
 using HorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
 using Image = Avalonia.Controls.Image;
-using MailSearchQuery = Torterix.Core.MailQuery;
 using MenuItem = Avalonia.Controls.MenuItem;
 using Panel = Avalonia.Controls.Panel;
 using RadioButton = Avalonia.Controls.RadioButton;
@@ -124,7 +123,7 @@ public sealed partial class MainWindow : Window
             // The action count must equal the selection size exactly. A duplicate entry or a
             // missed message makes the count differ from 705.
             await WaitAsync(() => store.Actions.Count(a => a.Action == "read" && a.Status == "queued" && a.Value) == 705, "Mark read queues every selected message while offline");
-            Expect(store.Query(account.Id, "INBOX", new MailSearchQuery(), 0, 1000).All(r => r.Read) && store.Row(other)?.Read == false && checkedMessages.Count == 0, "Mark read updates only the selected Inbox messages and clears their selection");
+            Expect(store.Query(account.Id, "INBOX", new MailQuery(), 0, 1000).All(r => r.Read) && store.Row(other)?.Read == false && checkedMessages.Count == 0, "Mark read updates only the selected Inbox messages and clears their selection");
             Expect(store.Actions.All(a => a.Status == "queued") && networkAttempts == 0, "Offline marking never claims a server confirmation");
 
             // The action queue is reset here so the next counts only cover the next operation.
@@ -133,7 +132,7 @@ public sealed partial class MainWindow : Window
             await WaitAsync(() => checkedMessages.Count == 705, "All messages can be selected again");
             await ReadSelected(false);
             await WaitAsync(() => store.Actions.Count(a => a.Action == "read" && a.Status == "queued" && !a.Value) == 705, "Mark unread queues all 705 messages");
-            Expect(store.Query(account.Id, "INBOX", new MailSearchQuery(), 0, 1000).All(r => !r.Read) && store.Row(other) is { Read: false }, "Mark unread applies to the same selected messages");
+            Expect(store.Query(account.Id, "INBOX", new MailQuery(), 0, 1000).All(r => !r.Read) && store.Row(other) is { Read: false }, "Mark unread applies to the same selected messages");
 
             store.Actions = new List<PendingAction>();
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
@@ -162,7 +161,7 @@ public sealed partial class MainWindow : Window
             table.RaiseEvent(ctrlA);
             // The expected count comes from the store, not from a constant, because the delete
             // step above changed which rows the Inbox still holds.
-            await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailSearchQuery(), 0, 10000).Count(), "Ctrl+A selects every downloaded message in the current view");
+            await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailQuery(), 0, 10000).Count(), "Ctrl+A selects every downloaded message in the current view");
             Expect(ctrlA.Handled, "Ctrl+A is handled by the message list");
 
             // The late message is flagged as read so the unread filter excludes it. That gives the
@@ -171,7 +170,7 @@ public sealed partial class MainWindow : Window
             filterButtons["unread"].RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
             await WaitAsync(() => checkedMessages.Count == 0, "Changing the filter clears the previous selection");
             ((CheckBox)table.Columns[0].Header!).IsChecked = true;
-            await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailSearchQuery { Filter = "unread" }, 0, 10000).Count(), "Select all respects the active unread filter");
+            await WaitAsync(() => checkedMessages.Count == store.Query(account.Id, "INBOX", new MailQuery { Filter = "unread" }, 0, 10000).Count(), "Select all respects the active unread filter");
             Expect(!checkedMessages.Contains(late), "Messages excluded by the filter are not selected");
             folders.SelectedItem = ((IEnumerable<MailFolder>)folders.ItemsSource!).First(f => f.Path == "Archive");
             await WaitAsync(() => checkedMessages.Count == 0, "Changing folders clears checked selection");

@@ -6,7 +6,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Media;
 using MimeKit;
-using ThreadingTasks = System.Threading.Tasks;
 namespace Torterix.Desktop;
 /// <summary>
 /// Shows address suggestions under a recipient box for the token at the caret, debounced, and fills
@@ -57,7 +56,7 @@ sealed class RecipientCompletion : IDisposable
         var cancel = pending.Token;
         try
         {
-            var rows = await ThreadingTasks.Task.Run(() => store.RecipientSuggestions(token.Query, addresses, cancel), cancel);
+            var rows = await Task.Run(() => store.RecipientSuggestions(token.Query, addresses, cancel), cancel);
             // Addresses already in the field, apart from the token being typed, are dropped from
             // the suggestions; when the remaining text does not parse, nothing is filtered.
             if (InternetAddressList.TryParse(text[..token.Start] + text[token.End..], out var combined))
