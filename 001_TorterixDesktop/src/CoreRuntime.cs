@@ -595,7 +595,7 @@ private sealed class LoginFlow
 		{
 			return;
 		}
-		((InputElement)next).IsEnabled = false;
+		next.IsEnabled = false;
 		error.Text = "";
 		try
 		{
@@ -732,7 +732,7 @@ private sealed class LoginFlow
 			// retry after an error or a discovery miss.
 			if (next != null)
 			{
-				((InputElement)next).IsEnabled = true;
+				next.IsEnabled = true;
 			}
 		}
 	}

@@ -102,7 +102,7 @@ public sealed partial class MainWindow:Window
   Localization.SetLanguage(original);
   // After the per-language loop, a freshly built menu no longer matters. The menu actually
   // attached to the window is used for the click tests.
-  var root=(Grid)((Panel)this.root).Children[0];var menu=root.Children.OfType<Menu>().Single();var rootTools=menu.Items.OfType<MenuItem>().Single(m=>Equals(m.Header,Localization.T("_Tools")));
+  var root=(Grid)this.root.Children[0];var menu=root.Children.OfType<Menu>().Single();var rootTools=menu.Items.OfType<MenuItem>().Single(m=>Equals(m.Header,Localization.T("_Tools")));
   // Non-MenuItem entries are rendered as "---" to match the separator markers in the expected
   // list. Any other non-null entry would fail the cast.
   static string[] labels(MenuItem menu)=>menu.Items.OfType<object?>().Select(item=>item is null?"---":((MenuItem)item).Header?.ToString()??"").ToArray();static MenuItem child(MenuItem menu,string header)=>menu.Items.OfType<MenuItem>().Single(m=>Equals(m.Header,Localization.T(header)));

@@ -26,8 +26,8 @@ public sealed partial class MainWindow : Window
         // The dialog is 660 wide for English and 800 for every other language.
         state.dialog = Dialog(Localization.T("TORTERIX options"), Localization.Language == "en" ? 660 : 800, 630, true);
         state.checks = new Dictionary<string, CheckBox>();
-        state.minutes = new NumericUpDown { Value = (decimal)settings.CheckMinutes, Minimum = 1, Maximum = 60, Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
-        state.readDelay = new NumericUpDown { Value = (decimal)settings.MarkReadDelay, Minimum = 0, Maximum = 60, Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
+        state.minutes = new NumericUpDown { Value = settings.CheckMinutes, Minimum = 1, Maximum = 60, Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
+        state.readDelay = new NumericUpDown { Value = settings.MarkReadDelay, Minimum = 0, Maximum = 60, Width = 100, HorizontalAlignment = HorizontalAlignment.Left };
         state.volume = new Slider { Minimum = 0, Maximum = 100, Value = settings.Volume };
         state.typingVolume = new Slider { Minimum = 0, Maximum = 100, Value = settings.TypingVolume };
         state.start = Ui.Input(Localization.T("Quiet start HH:mm"), settings.QuietStart, false);

@@ -189,7 +189,7 @@ public sealed partial class MainWindow
             Check(CourierText(codeCourierWindow!).Contains("PRACTICE DELIVERY") && CourierText(codeCourierWindow!).Contains("NOT A REAL SIGN-IN"), "Preview clearly labels its fictional code");
             // The preview is cleared before switching off, so the later null check reflects the
             // setting and not a leftover preview.
-            ClearVerificationCodes(); ((CheckBox)Control<CheckBox>(codeCourierSettings!, "Enable verification code courier")).IsChecked = false;
+            ClearVerificationCodes(); Control<CheckBox>(codeCourierSettings!, "Enable verification code courier").IsChecked = false;
             Click(codeCourierSettings!, "Save courier settings"); await settingsTask;
             Check(!store.Settings.VerificationCodeCourier && !settings.VerificationCodeCourier, "The settings off switch persists and closes private deliveries");
             var disabled = InboxArrival(accounts[0], 5, "482619", "Your verification code");
@@ -311,7 +311,7 @@ public sealed partial class MainWindow
             Check(afterDarkNotice == null && !settings.AfterDarkEnabled, "A blocked paid portrait cannot change the incoming notifier");
             // ChooseNotifier's task completes only when the picker closes, so both windows are
             // closed before awaiting it.
-            upgradeDialog!.Close(); (notifierPicker as Window)!.Close(); await pickerTask;
+            upgradeDialog!.Close(); notifierPicker!.Close(); await pickerTask;
 
             await Admin("/v1/admin/customer-vip", new { action = "grant", subject = membership.AccountSubject, expiresAt = until, note = "Isolated VIP notifier acceptance" });
             await membership.Refresh(lifetime.Token);

@@ -20,8 +20,8 @@ public sealed partial class MainWindow:Window
 		// The welcome page owns the full application canvas, so the command bar rows are hidden.
 		root.RowDefinitions[0].Height=new GridLength(0);
 		root.RowDefinitions[1].Height=new GridLength(0);
-		((Visual)root.Children[0]).IsVisible=false;
-		((Visual)root.Children[1]).IsVisible=false;
+		root.Children[0].IsVisible=false;
+		root.Children[1].IsVisible=false;
 
 		var ink=Brush.Parse("#294D3E");var quiet=Brush.Parse("#6D806B");
 		var page=new Grid{RowDefinitions=new RowDefinitions("86,*"), Background=Brush.Parse("#F5F7F0"), Margin=new Thickness(0)};

@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
             var active = mailQuery.Filter == filter;
             button.Classes.Set("active", active);
             button.BorderThickness = new(0,0,0,2);
-            button.BorderBrush = active ? (IBrush)Ui.Coral : Brushes.Transparent;
+            button.BorderBrush = active ? Ui.Coral : Brushes.Transparent;
             // Keep the inactive icon/label grey, not the default black.
             if (button.Content is StackPanel row && row.Children[0] is TextBlock text)
                 text.Foreground = active ? Ui.Coral : Ui.Muted;

@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window
 
         internal bool HasAnnualExpander()
         {
-            return global::System.Linq.Enumerable.Any<global::Avalonia.Controls.Expander>(global::System.Linq.Enumerable.OfType<global::Avalonia.Controls.Expander>(global::Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this.dialog)), (global::System.Func<global::Avalonia.Controls.Expander, global::System.Boolean>)((global::Avalonia.Controls.Expander e) => { return global::System.Object.Equals(e.Header, "Start your annual membership") && e.IsExpanded; }));
+            return global::System.Linq.Enumerable.Any<global::Avalonia.Controls.Expander>(global::System.Linq.Enumerable.OfType<global::Avalonia.Controls.Expander>(global::Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(this.dialog)), (global::Avalonia.Controls.Expander e) => { return global::System.Object.Equals(e.Header, "Start your annual membership") && e.IsExpanded; });
         }
 
         internal global::System.Boolean IsLicenceNotRequired() => Texts(this.dialog).Contains("You don’t need an existing licence") && !Texts(this.dialog).Contains("Create or sign in to your account first");

@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
             using var message = new MimeMessage
             {
                 Subject = subject,
-                Date = DateTimeOffset.UtcNow.AddMinutes(-(long)uid),
+                Date = DateTimeOffset.UtcNow.AddMinutes(-uid),
                 MessageId = $"sender-rule-{account.Id}-{uid}@fixture.invalid",
                 Body = new TextPart("plain") { Text = "Fictional offline message." }
             };

@@ -300,7 +300,7 @@ public sealed partial class MainWindow : Window
                     source.IsVisible = true;
                     richBorder.IsVisible = imageTools.IsVisible = toolbar.IsVisible = false;
                     font.SelectedIndex = item?.Font == "serif" ? 1 : item?.Font == "mono" ? 2 : 0;
-                    size.Value = (decimal?)(item?.FontSize ?? 16);
+                    size.Value = item?.FontSize ?? 16;
                     InkBox.Text = item?.Ink ?? "#294D3E";
                 }
                 finally

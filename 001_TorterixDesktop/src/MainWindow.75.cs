@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
             name.Text = copy.Name;
             // "serif" maps to 1, "mono" to 2, and any other font to 0.
             font.SelectedIndex = copy.Font == "serif" ? 1 : copy.Font == "mono" ? 2 : 0;
-            size.Value = (decimal)copy.FontSize;
+            size.Value = copy.FontSize;
             InkBox.Text = copy.Ink;
             MarkDirtyIfChanged();
         }

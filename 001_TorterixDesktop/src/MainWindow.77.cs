@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window {
       // An injected writer takes precedence over the system clipboard. The QA checks use this to
       // record copies.
       if (Host.codeClipboardWriter != null) await Host.codeClipboardWriter (code.Code); else {
-        IClipboard? clipboard = ((TopLevel)window).Clipboard;
+        IClipboard? clipboard = window.Clipboard;
         // If there is no clipboard, this throws into the catch below, which shows the retry
         // caption.
         if (clipboard == null) throw new InvalidOperationException();

@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
             check(words.IsFocused && Math.Abs(words.SelectionEnd - words.SelectionStart) == words.Text.Length, "Ctrl+A selects the editable letter rather than the surrounding letterhead");
             words.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "Replacement words stay editable." });
             check(words.Text == "Replacement words stay editable.", "Typing replaces only the selected letter text");
-            var wordsMenu = ((ContextMenu)words.ContextMenu!).Items.OfType<MenuItem>().Single(v => Equals(v.Header, Localization.T("Select all")));
+            var wordsMenu = words.ContextMenu!.Items.OfType<MenuItem>().Single(v => Equals(v.Header, Localization.T("Select all")));
             wordsMenu.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             check(Math.Abs(words.SelectionEnd - words.SelectionStart) == words.Text.Length, "The writing area's context menu selects its text rather than the letterhead");
             // The caret is collapsed to the end so nothing is selected. The captured copy must

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
         // list opens sorted newest first.
         store.SaveBatch(account, "Notification", "1",
             Enumerable.Range(1, 650).Select(n => { var copy = MimeMessage.Load(new MemoryStream(raw)); copy.Date = DateTimeOffset.UtcNow.AddMinutes(-n); return new MailStore.Download((uint)n, copy, raw, false, false); }).ToArray());
-        var folders = ((ItemsControl)this.folders).ItemsSource!.Cast<MailFolder>().ToList();
+        var folders = this.folders.ItemsSource!.Cast<MailFolder>().ToList();
         var inbox = folders.Single(f => f.Path == "INBOX");
         var notification = folders.Single(f => f.Path == "Notification");
         var listChanges = 0; var exposedEmpty = false;
@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window
         rows.CollectionChanged += Watch;
         try
         {
-            ((SelectingItemsControl)this.folders).SelectedItem = notification;
+            this.folders.SelectedItem = notification;
             await until(() => Complete && rows.Count == 650 && rows.All(m => m.Folder == "Notification"),
                 "Opening Notification displays its first page and its formatted email");
             // Opening the folder must publish the full list in one collection change.
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
             check(listChanges == 1 && !exposedEmpty, "A new arrival publishes the refreshed folder in one update");
             check((table.SelectedItem as MailRow)?.Id == selected && htmlView == selectedPreview,
                 "A new arrival keeps the selected message and its open preview");
-            ((SelectingItemsControl)this.folders).SelectedItem = inbox; ((SelectingItemsControl)this.folders).SelectedItem = notification; ((SelectingItemsControl)this.folders).SelectedItem = inbox;
+            this.folders.SelectedItem = inbox; this.folders.SelectedItem = notification; this.folders.SelectedItem = inbox;
             await until(() => Complete && rows.Count == 651 && rows[0].Folder == "INBOX" && htmlView is not null,
                 "Rapid folder switches finish with the last selected folder and its message preview");
         }

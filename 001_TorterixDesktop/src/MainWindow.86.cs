@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
             await WaitAsync(() => checkedMessages.Count == 705, "The header selects all 705 downloaded messages, including those beyond the first page");
             Expect(SelectedRows().Count() == 705 && allMatchingSelected && status.Text.Contains("705"), "Bulk actions see the full selection and its size is visible");
             Expect(table.GetVisualDescendants().OfType<CheckBox>().Where(c => AutomationProperties.GetAutomationId(c) == "MailRowSelection").Any(c => c.IsChecked == true), "The visible checkboxes reflect the selected snapshot");
-            var menu = ((Control)table).ContextMenu!;
+            var menu = table.ContextMenu!;
             var items = menu.Items.OfType<MenuItem>().Select(m => m.Header?.ToString()).ToList();
             Expect(items.Contains(Localization.T("Mark as read")) && items.Contains(Localization.T("Mark as unread")), "The context menu has separate read and unread commands");
             await NativeQa.Capture(this, profile, "bulk-select-all", 1.0);

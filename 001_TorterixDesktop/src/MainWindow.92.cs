@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             Ui.Theme("dark");
             try { await NativeQa.Capture(toolbarParent!, profile, "reader-toolbar-dark", 1.5); }
             finally { Ui.Theme(settings.Theme); }
-            ((Avalonia.Interactivity.Interactive)parts[0]).RaiseEvent(new Avalonia.Input.ContextRequestedEventArgs { RoutedEvent = Avalonia.Input.InputElement.ContextRequestedEvent });
+            parts[0].RaiseEvent(new Avalonia.Input.ContextRequestedEventArgs { RoutedEvent = Avalonia.Input.InputElement.ContextRequestedEvent });
             // Raising ContextRequested on the first paragraph is expected to open its menu; before
             // any selection only "Copy all text" should be offered, never "Copy".
             var menu = parts[0].ContextMenu!;
@@ -187,11 +187,11 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             var mouse = new Avalonia.Input.Pointer(8732, Avalonia.Input.PointerType.Mouse, true);
             var start = parts[0].TranslatePoint(new Avalonia.Point(42, 7), this)!.Value;
             var end = parts[2].TranslatePoint(new Avalonia.Point(80, 7), this)!.Value;
-            ((Avalonia.Interactivity.Interactive)parts[0]).RaiseEvent(new Avalonia.Input.PointerPressedEventArgs(
+            parts[0].RaiseEvent(new Avalonia.Input.PointerPressedEventArgs(
                 parts[0], mouse, this, start, 1,
                 new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.LeftMouseButton, Avalonia.Input.PointerUpdateKind.LeftButtonPressed),
                 Avalonia.Input.KeyModifiers.None, 1));
-            ((Avalonia.Interactivity.Interactive)parts[0]).RaiseEvent(new Avalonia.Input.PointerEventArgs(
+            parts[0].RaiseEvent(new Avalonia.Input.PointerEventArgs(
                 Avalonia.Input.InputElement.PointerMovedEvent, parts[0], mouse, this, end, 2,
                 new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.LeftMouseButton, Avalonia.Input.PointerUpdateKind.Other),
                 Avalonia.Input.KeyModifiers.None));
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // selection" while the drag is still in progress.
             check(wholeMessage == Button(previewToolbar, "Copy selection"),
                 "The primary action changes to Copy selection during the drag, before release");
-            ((Avalonia.Interactivity.Interactive)view).RaiseEvent(new Avalonia.Input.PointerReleasedEventArgs(
+            view.RaiseEvent(new Avalonia.Input.PointerReleasedEventArgs(
                 view, mouse, this, end, 3,
                 new Avalonia.Input.PointerPointProperties(Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PointerUpdateKind.LeftButtonReleased),
                 Avalonia.Input.KeyModifiers.None, Avalonia.Input.MouseButton.Left));
@@ -216,7 +216,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             var oldWriter = view.Selection.ClipboardWriter;
             string? copied = null;
             view.Selection.ClipboardWriter = (text) => { copied = text; return Task.CompletedTask; };
-            ((Avalonia.Interactivity.Interactive)parts[1]).RaiseEvent(new Avalonia.Input.KeyEventArgs {
+            parts[1].RaiseEvent(new Avalonia.Input.KeyEventArgs {
                 RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent,
                 Key = Avalonia.Input.Key.C,
                 KeyModifiers = OperatingSystem.IsMacOS() ? Avalonia.Input.KeyModifiers.Meta : Avalonia.Input.KeyModifiers.Control });
@@ -224,7 +224,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             // before its result is compared.
             await Task.Delay(30);
             check(copied == highlighted, "Ctrl+C copies the full cross-paragraph selection rather than the focused block");
-            ((Avalonia.Interactivity.Interactive)parts[1]).RaiseEvent(new Avalonia.Input.KeyEventArgs {
+            parts[1].RaiseEvent(new Avalonia.Input.KeyEventArgs {
                 RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent,
                 Key = Avalonia.Input.Key.A,
                 KeyModifiers = OperatingSystem.IsMacOS() ? Avalonia.Input.KeyModifiers.Meta : Avalonia.Input.KeyModifiers.Control });
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             var initialScroll = scroll.Offset;
             Click(previewToolbar, "Select text");
             await Task.Delay(60);
-            check(previewBody!.ShowingHtml && view == ((Avalonia.Controls.Decorator)previewBody).Child && initialScroll == scroll.Offset,
+            check(previewBody!.ShowingHtml && view == previewBody.Child && initialScroll == scroll.Offset,
                 "Select text keeps the same formatted layout and scroll position");
             check(view.Selection.SelectedText.Contains("Second paragraph: café ไทย.") && !view.Selection.SelectedText.Contains("base64"),
                 "Select text highlights readable words in the malformed multipart email");

@@ -544,7 +544,7 @@ public sealed partial class MainWindow
                 Path.Combine(profile, "microphone-awaiting-permission.json"),
                 Json.Write(new
                 {
-                    permissionStatus = (int)MacNative.torterix_microphone_status(),
+                    permissionStatus = MacNative.torterix_microphone_status(),
                     expectedDefaultOnlyStatus = 3,
                     syntheticInputDetected = false
                 })
@@ -569,7 +569,7 @@ public sealed partial class MainWindow
                 Json.Write(new
                 {
                     pass = passed,
-                    permissionStatus = (int)MacNative.torterix_microphone_status(),
+                    permissionStatus = MacNative.torterix_microphone_status(),
                     duration = playback.Duration,
                     wav = !File.ReadAllBytes(path).AsSpan().StartsWith("RIFF"u8),
                     commitFail = false,

@@ -159,7 +159,7 @@ public sealed partial class MainWindow : Window
             using var message = new MimeMessage
             {
                 Subject = new[] { "A small update, a little too often", "Your weekly reading list", "Something new in the neighbourhood", "This week’s little discoveries" }[(int)(uid % 4)],
-                Date = DateTimeOffset.Now.AddDays(-(long)uid),
+                Date = DateTimeOffset.Now.AddDays(-uid),
                 MessageId = $"cleanup-{account.Id}-{uid}@fixture.invalid",
                 Body = new TextPart("plain") { Text = "This is a fictional message used only for native cleanup QA." },
             };

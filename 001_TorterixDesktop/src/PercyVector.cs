@@ -132,7 +132,7 @@ internal sealed class PercyVector
             using (dc.PushTransform(tr))
             using (dc.PushOpacity(op))
             {
-                var pen = node.Stroke is null ? (Pen?)null : new Pen(node.Stroke, node.StrokeWidth, null, PenLineCap.Round, PenLineJoin.Round);
+                var pen = node.Stroke is null ? null : new Pen(node.Stroke, node.StrokeWidth, null, PenLineCap.Round, PenLineJoin.Round);
                 if (geometry is not null)
                     dc.DrawGeometry(fill, pen, geometry);
                 else if (node.Tag is "circle" or "ellipse")

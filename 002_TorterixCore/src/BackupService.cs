@@ -355,7 +355,7 @@ public static class BackupService
             using var raw = new MemoryStream(); message.WriteTo(raw);
             // Without a usable numeric uid the next number after the current message count is
             // used, for example 41 when 40 messages are stored.
-            var uid = m.TryGetProperty("uid", out var uidValue) && uidValue.ValueKind == JsonValueKind.Number && uidValue.TryGetUInt32(out var number) ? (uint)number : (uint)(store.Count + 1);
+            var uid = m.TryGetProperty("uid", out var uidValue) && uidValue.ValueKind == JsonValueKind.Number && uidValue.TryGetUInt32(out var number) ? number : (uint)(store.Count + 1);
             var read = m.TryGetProperty("read", out var readValue) && readValue.ValueKind == JsonValueKind.True;
             var starred = m.TryGetProperty("starred", out var starredValue) && starredValue.ValueKind == JsonValueKind.True;
             // Microsoft accounts with a string uid are stored by their Graph identifier, as such

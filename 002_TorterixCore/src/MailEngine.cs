@@ -446,7 +446,7 @@ public sealed partial class MailEngine : IDisposable
                 {
                     // A fetch batch closes at 25 messages or before it would pass 8 MiB (8_388_608
                     // bytes). One large message still forms a batch of its own.
-                    if (batch.Count >= 25 || (batch.Count > 0 && batchBytes + (long)(summary.Size ?? 0) > 8_388_608))
+                    if (batch.Count >= 25 || (batch.Count > 0 && batchBytes + (summary.Size ?? 0) > 8_388_608))
                     { await FetchBatch(folder); batch.Clear(); batchBytes = 0; }
                     batch.Add(summary);
                     batchBytes += summary.Size ?? 0;

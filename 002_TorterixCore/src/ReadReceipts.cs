@@ -110,7 +110,7 @@ public static class ReadReceipts {
         message.From.Add(new MailboxAddress(account.Name, sender.Address));
         // Targets are cloned so the reply does not share address objects with the original
         // message's list.
-        message.To.AddRange(targets.Select(x => (MailboxAddress)((InternetAddress)x).Clone()));
+        message.To.AddRange(targets.Select(x => (MailboxAddress)x.Clone()));
         message.Headers.Add("Auto-Submitted", "auto-replied");
         if (!string.IsNullOrWhiteSpace(original.MessageId)) {
             message.InReplyTo = original.MessageId!;
