@@ -205,7 +205,7 @@ public sealed partial class MainWindow : Window
             }
             else
             {
-                var ignored = this.CloseSafely();
+                _ = this.CloseSafely();
             }
         }
     }
@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         // F5 checks mail with no modifier required.
         if (e.Key == Avalonia.Input.Key.F5)
         {
-            var ignored = this.CheckMail(null, true);
+            _ = this.CheckMail(null, true);
             e.Handled = true;
         }
         else if (Ui.Command(e.KeyModifiers))

@@ -88,10 +88,9 @@ public sealed partial class MainWindow : Window
             mailboxWork.Finish(false, Localization.T(held.Error) + "\n" + Localization.T("Review Outbox → Folder changes before trying again."), false);
             return;
         }
-        var held2 = held;
-        if (held2 is not null)
+        if (held is not null)
         {
-            await Info(Localization.T("Mailbox change needs attention"), Localization.T(held2.Error) + "\n\n" + Localization.T("Open Outbox → Folder changes to review this change. It has not been reported as saved."));
+            await Info(Localization.T("Mailbox change needs attention"), Localization.T(held.Error) + "\n\n" + Localization.T("Open Outbox → Folder changes to review this change. It has not been reported as saved."));
         }
     }
 
