@@ -242,7 +242,7 @@ sealed class NativeHtmlView : Border, IDisposable
             using var mine = new MemoryStream();
             content.DecodeTo(mine);
             // Decoded parts above 8 MiB are ignored, and a data: URL is then tried instead.
-            if (mine.Length <= 8 * 1024 * 1024) return mine.ToArray();
+            if (mine.Length <= MailImageCache.MaxBytes) return mine.ToArray();
         }
         if (source.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase) &&
             source.Length < 8 * 1024 * 1024 && source.Contains(";base64,")) return Convert.FromBase64String(source[(source.IndexOf(',') + 1)..]);

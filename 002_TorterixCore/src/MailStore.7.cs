@@ -50,7 +50,7 @@ public sealed partial class MailStore
         using var r = cmd.ExecuteReader();
         // Bit 8 gives kind 1 and bit 16 gives kind 2; bit 8 wins. For example, flags 24 gives 1.
         return !r.Read() ? null : new(r.GetString(0), r.GetString(1), r.GetString(2), r.GetInt64(3), r.GetString(4), r.GetString(5), r.GetString(6), r.GetString(7),
-            DateTimeOffset.Parse(r.GetString(8)), r.GetBoolean(9), r.GetBoolean(10), r.GetBoolean(11)) { AttachmentKinds = r.GetString(12), ReceiptKind = (r.GetInt32(13) & 8) != 0 ? 1 : (r.GetInt32(13) & 16) != 0 ? 2 : 0 };
+            DateTimeOffset.Parse(r.GetString(8)), r.GetBoolean(9), r.GetBoolean(10), r.GetBoolean(11)) { AttachmentKinds = r.GetString(12), ReceiptKind = (r.GetInt32(13) & ReadReceipts.DisplayedFlag) != 0 ? 1 : (r.GetInt32(13) & ReadReceipts.OtherFlag) != 0 ? 2 : 0 };
     }
 
     /// <summary>
@@ -127,7 +127,7 @@ public sealed partial class MailStore
         var rows = new List<MailRow>();
         while (r.Read()) rows.Add(new(r.GetString(0), r.GetString(1), r.GetString(2), r.GetInt64(3), r.GetString(4), r.GetString(5), r.GetString(6), r.GetString(7),
             DateTimeOffset.Parse(r.GetString(8)), r.GetBoolean(9), r.GetBoolean(10), r.GetBoolean(11))
-        { AttachmentKinds = r.GetString(12), ReceiptKind = (r.GetInt32(13) & 8) != 0 ? 1 : (r.GetInt32(13) & 16) != 0 ? 2 : 0 });
+        { AttachmentKinds = r.GetString(12), ReceiptKind = (r.GetInt32(13) & ReadReceipts.DisplayedFlag) != 0 ? 1 : (r.GetInt32(13) & ReadReceipts.OtherFlag) != 0 ? 2 : 0 });
         return rows;
     }
 
@@ -181,7 +181,7 @@ public sealed partial class MailStore
         // Image sets 1, video sets 2, and any other type sets 4. A JPEG plus a PDF gives 5.
         foreach (var a in message.Attachments) media |= a.ContentType.MediaType == "image" ? 1 : a.ContentType.MediaType == "video" ? 2 : 4;
         var receipt = ReadReceipts.Kind(message);
-        if (receipt == 1) media |= 8; else if (receipt == 2) media |= 16;
+        if (receipt == 1) media |= ReadReceipts.DisplayedFlag; else if (receipt == 2) media |= ReadReceipts.OtherFlag;
         return (body, media, AttachmentTypes.Summary(message));
     }
 

@@ -217,12 +217,12 @@ public static class MessageExport
             // percent-escaping. Any other source is compared with Content-Location exactly.
             var inline = message.BodyParts.OfType<MimePart>().FirstOrDefault(p => src.StartsWith("cid:", StringComparison.OrdinalIgnoreCase) ? string.Equals(p.ContentId?.Trim('<', '>'), Uri.UnescapeDataString(src[4..]).Trim('<', '>'), StringComparison.OrdinalIgnoreCase) : p.ContentLocation?.ToString() == src);
             // Inline parts larger than 8 MiB after decoding are dropped.
-            if (inline?.Content != null) { using var memory = new MemoryStream(); await inline.Content.DecodeToAsync(memory, token); if (memory.Length <= 8 * 1024 * 1024) bytes = memory.ToArray(); }
+            if (inline?.Content != null) { using var memory = new MemoryStream(); await inline.Content.DecodeToAsync(memory, token); if (memory.Length <= MailImageCache.MaxBytes) bytes = memory.ToArray(); }
             else if (src.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase) && src.Length <= 16 * 1024 * 1024 && src.Contains(";base64,")) { try { bytes = Convert.FromBase64String(src[(src.IndexOf(',') + 1)..]); } catch (FormatException) { } }
             else if (cache != null && Uri.TryCreate(src.StartsWith("//") ? "https:" + src : src, UriKind.Absolute, out var credentiallessImageUri) && MailImageCache.Allowed(credentiallessImageUri)) bytes = await cache.Load(credentiallessImageUri, false, token);
             // An image is embedded only when the bytes are recognised as raster data. The MIME
             // type is then chosen from the first byte, with bmp as the fallback.
-            if (bytes != null && bytes.Length <= 8 * 1024 * 1024 && MailImageCache.Raster(bytes)) e.SetAttribute("src", "data:" + RasterType(bytes) + ";base64," + Convert.ToBase64String(bytes));
+            if (bytes != null && bytes.Length <= MailImageCache.MaxBytes && MailImageCache.Raster(bytes)) e.SetAttribute("src", "data:" + RasterType(bytes) + ";base64," + Convert.ToBase64String(bytes));
             else e.RemoveAttribute("src");
         }
         Func<string, string> encode = WebUtility.HtmlEncode;
