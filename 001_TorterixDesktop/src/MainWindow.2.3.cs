@@ -23,19 +23,19 @@ public sealed partial class MainWindow
     /// Collects named self-checks for attachment previews; a failing check throws with its own
     /// name.
     /// </summary>
-    private sealed class AiSpamGuardianSettingsHarness
+    private sealed class AttachmentPreviewChecks
     {
         public List<string> checks;
         public MainWindow window;
 
-        public AiSpamGuardianSettingsHarness()
+        public AttachmentPreviewChecks()
         {
         }
 
         /// <summary>
         /// A failed check throws at once with its name, so checks records only passes, in order.
         /// </summary>
-        public void firstPass(bool pass, string check)
+        public void Require(bool pass, string check)
         {
             if (!pass)
                 throw new Exception(check);
@@ -45,27 +45,27 @@ public sealed partial class MainWindow
         /// <summary>
         /// Polls up to 400 times at 30 ms, about 12 seconds, then asserts the final state once.
         /// </summary>
-        public async Task firstTo(Func<bool> pass, string check)
+        public async Task WaitUntil(Func<bool> pass, string check)
         {
             for (var n = 0; n < 400 && !pass();
             n++)
                 await Task.Delay(30);
-            firstPass(pass(), check);
+            Require(pass(), check);
         }
 
-        public bool firstReset()
+        public bool HasSixPreviewButtons()
         {
             // Expects exactly six attachment preview buttons in the reader, counted by automation
             // name prefix.
             return window.reader.GetVisualDescendants().OfType<Button>().Count(b => AutomationProperties.GetName(b)?.StartsWith("Preview attachment:") ?? false ) == 6;
         }
 
-        public bool firstPdfReady()
+        public bool HasPdfPreviewReady()
         {
             return window.OwnedWindows.OfType<PdfAttachmentPreview>().Any(v => v.Ready );
         }
 
-        public bool firstHtmlReady()
+        public bool HasHtmlPreviewReady()
         {
             return window.OwnedWindows.OfType<AttachmentPreviewWindow>().Any(v => v.Ready );
         }
@@ -75,31 +75,31 @@ public sealed partial class MainWindow
     /// Predicates for PDF, HTML and protected-message checks; zoom holds the level before zooming,
     /// to compare against.
     /// </summary>
-    private sealed class aiSpamAndStationerySettingsHarness
+    private sealed class PdfPreviewChecks
     {
         public PdfAttachmentPreview pdfView;
-        public AiSpamGuardianSettingsHarness harness;
+        public AttachmentPreviewChecks Owner;
 
-        public aiSpamAndStationerySettingsHarness()
+        public PdfPreviewChecks()
         {
         }
 
-        public bool firstLoaded()
+        public bool IsPdfLoaded()
         {
             return pdfView.Ready;
         }
 
-        public bool firstMiddle()
+        public bool IsOnPageOne()
         {
             return pdfView.Ready && pdfView.Page == 1;
         }
 
-        public bool firstRestored()
+        public bool IsPageZero()
         {
             return pdfView.Ready && pdfView.Page == 0;
         }
 
-        public bool firstZoomed()
+        public bool IsZoomedIn()
         {
             // Passes only once the zoom is strictly larger than the recorded zoom value.
             return pdfView.Ready && pdfView.Zoom > zoom;
@@ -107,129 +107,129 @@ public sealed partial class MainWindow
 
         public double zoom;
 
-        public bool firstPrinted()
+        public bool IsPdfPreviewReady()
         {
             return pdfView.Ready;
         }
 
         public AttachmentPreviewWindow htmlView;
 
-        public bool firstInteractive()
+        public bool IsHtmlReady()
         {
             return htmlView.Ready;
         }
 
         public string id;
 
-        public bool firstShielded()
+        public bool HasMatchingRow()
         {
-            return harness.window.rows.Any(r => r.Id == id );
+            return Owner.window.rows.Any(r => r.Id == id );
         }
 
-        public bool firstProtectedOpen(MailRow r)
+        public bool MatchesMessageId(MailRow r)
         {
             return r.Id == id;
         }
 
-        public bool firstProtectedReader(MailRow r)
+        public bool MatchesRowId(MailRow r)
         {
             return r.Id == id;
         }
     }
 
     /// <summary>
-    /// Same pattern as the settings harness, but with a shorter polling budget.
+    /// Same pattern as AttachmentPreviewChecks, but with a shorter polling budget.
     /// </summary>
-    private sealed class webPreviewAndInlineHarness
+    private sealed class ImagePreviewChecks
     {
         public List<string> checks;
         public MainWindow window;
 
-        public webPreviewAndInlineHarness()
+        public ImagePreviewChecks()
         {
         }
 
-        public void firstPass(bool pass, string check)
+        public void Require(bool pass, string check)
         {
             if (!pass)
                 throw new Exception(check);
             checks.Add(check);
         }
 
-        public async Task firstTo(Func<bool> pass, string check)
+        public async Task WaitUntil(Func<bool> pass, string check)
         {
             // Polls up to 200 times at 30 ms, about 6 seconds.
             for (var n = 0; n < 200 && !pass();
             n++)
                 await Task.Delay(30);
-            firstPass(pass(), check);
+            Require(pass(), check);
         }
 
-        public bool firstReply()
+        public bool HasImagePreviewButton()
         {
             return window.reader.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetName(b) == "Preview image: Holiday photo.jpg" );
         }
 
-        public bool firstWebPreviewClosed()
+        public bool HasImagePreviewWindow()
         {
             return window.OwnedWindows.OfType<ImageAttachmentPreview>().Any();
         }
 
-        public bool firstWebPreviewReady()
+        public bool IsImagePreviewReady()
         {
             return window.OwnedWindows.OfType<ImageAttachmentPreview>().Any(v => v.PreviewReady );
         }
     }
 
-    private sealed class webPreviewAndInlineHarness2
+    private sealed class ImageAttachmentChecks
     {
         public ImageAttachmentPreview viewer;
         public string id;
-        public webPreviewAndInlineHarness harness;
+        public ImagePreviewChecks Owner;
 
-        public bool firstExists()
+        public bool HasMatchingRow()
         {
-            return harness.window.rows.Any(r => r.Id == id );
+            return Owner.window.rows.Any(r => r.Id == id );
         }
 
-        public bool firstMessageMatches(MailRow r)
-        {
-            return r.Id == id;
-        }
-
-        public bool firstReaderMatches(MailRow r)
+        public bool MatchesMessageId(MailRow r)
         {
             return r.Id == id;
         }
 
-        public bool firstPreviewShowing()
+        public bool MatchesRowId(MailRow r)
+        {
+            return r.Id == id;
+        }
+
+        public bool IsViewerReady()
         {
             return viewer.PreviewReady;
         }
 
-        public bool firstSecondPictureShowing()
+        public bool IsSecondPicture()
         {
             return viewer.PreviewReady && viewer.PictureIndex == 1;
         }
 
-        public bool firstFirstPictureShowing()
+        public bool IsFirstPicture()
         {
             return viewer.PreviewReady && viewer.PictureIndex == 0;
         }
 
-        public bool firstSecondAgain()
+        public bool IsSecondPictureShown()
         {
             return viewer.PreviewReady && viewer.PictureIndex == 1;
         }
 
         public Window messageWindow;
 
-        public bool firstOpened()
+        public bool HasImagePreviewButtonInMessage()
         {
             return messageWindow.GetVisualDescendants().OfType<Button>().Any(b => AutomationProperties.GetName(b) == "Preview image: Holiday photo.jpg" );
         }
 
-        public bool firstPreviewClosed()
+        public bool HasReadyImageInMessage()
         {
             return messageWindow.OwnedWindows.OfType<ImageAttachmentPreview>().Any(v => v.PreviewReady );
         }
@@ -242,23 +242,23 @@ public sealed partial class MainWindow
         /// Save callback used by the viewer. It checks that the decoded bytes equal the source
         /// animated PNG exactly, and counts calls.
         /// </summary>
-        public Task firstSave(MimeEntity entity, string name, Window owner)
+        public Task VerifySavedOriginalBytes(MimeEntity entity, string name, Window owner)
         {
             using ( var stream = new MemoryStream())
             {
                 ((MimePart)entity).Content.DecodeTo(stream);
-                harness.firstPass(stream.ToArray().SequenceEqual(AnimatedPng(SKEncodedImageFormat.Png)), "Save callback receives the unchanged original image bytes");
+                Owner.Require(stream.ToArray().SequenceEqual(AnimatedPng(SKEncodedImageFormat.Png)), "Save callback receives the unchanged original image bytes");
                 savedOriginal++;
                 return Task.CompletedTask;
             }
         }
 
-        public bool firstDirectReady()
+        public bool IsDirectReady()
         {
             return direct.PreviewReady;
         }
 
-        public bool firstOriginalSaved()
+        public bool WasSavedOnce()
         {
             // Exactly one save is expected; a second callback would fail this check.
             return savedOriginal == 1;
@@ -267,7 +267,7 @@ public sealed partial class MainWindow
         /// <summary>
         /// Broken input must finish loading and report a non-empty error rather than a preview.
         /// </summary>
-        public bool firstBrokenFallback()
+        public bool IsBrokenViewerFailed()
         {
             return !broken.Loading && broken.Error.Length > 0;
         }
