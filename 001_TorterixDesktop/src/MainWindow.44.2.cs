@@ -24,7 +24,7 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    internal static bool bek(Control root)
+    internal static bool LogosLoaded(Control root)
     {
         // Passes only if every one of the four pixel sizes is matched by some Image whose source
         // is a Bitmap; an Image using another source type never counts, and one bitmap cannot
@@ -34,12 +34,12 @@ public sealed partial class MainWindow : Window
                 .Any(i => i.Source is Bitmap b && b.PixelSize == size));
     }
 
-    internal static TextBox bel(Window w) => w.GetVisualDescendants().OfType<TextBox>()
+    internal static TextBox AddressBox(Window w) => w.GetVisualDescendants().OfType<TextBox>()
         .Single(t => t.PlaceholderText == "Write your message…");
-    internal static void bem(TextBox box, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+    internal static void KeyDown(TextBox box, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
         box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers });
 
-    internal static async Task ben(Func<bool> test)
+    internal static async Task Until(Func<bool> test)
     {
         // Polls up to 100 times, 40 ms apart, about four seconds, and stops early once the test
         // holds.
@@ -49,16 +49,16 @@ public sealed partial class MainWindow : Window
         if (!test()) throw new Exception("Compliance UI did not reach its expected state.");
     }
 
-    internal static async Task beo(Control root, string text)
+    internal static async Task ClickCaption(Control root, string text)
     {
-        await ben(() => root.GetVisualDescendants().OfType<Button>().Any(b => Equals(b.Content, text)));
+        await Until(() => root.GetVisualDescendants().OfType<Button>().Any(b => Equals(b.Content, text)));
         // Single throws if two buttons share this content, even after the wait above has seen at
         // least one.
         root.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text))
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
-    internal static Control bep(string label, Control input, Control? extra = null)
+    internal static Control OptionRow(string label, Control input, Control? extra = null)
     {
         // The caption column is fixed at 63 so the inputs of stacked rows line up; the third
         // column sizes to the optional extra control.
@@ -75,39 +75,39 @@ public sealed partial class MainWindow : Window
         return Ui.LineBorder(g);
     }
 
-    private static void beq(bool value, string label, ref wq result)
+    private static void Check(bool value, string label, ref PolishReport result)
     {
         // Throws on the first failed check, so the labels collected before it are only those that
         // passed.
         if (!value) throw new Exception(label);
         result.checks.Add(label);
     }
-    internal static async Task ber(Func<bool> ready)
+    internal static async Task WaitForCorporateUi(Func<bool> ready)
     {
         // Returns as soon as ready holds; 200 tries 30 ms apart give about six seconds before it
         // throws.
         for (var i = 0; i < 200; i++) { if (ready()) return; await Task.Delay(30); }
         throw new Exception("Corporate UI did not become ready.");
     }
-    internal static string bes(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
-    internal static Button bet(Window w, string name) => w.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == name);
-    internal static async Task beu(Func<bool> ready)
+    internal static string AllText(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
+    internal static Button ButtonWithText(Window w, string name) => w.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == name);
+    internal static async Task WaitForStationeryUi(Func<bool> ready)
     {
         // Up to 120 tries 50 ms apart, about six seconds.
         for (var i = 0; i < 120; i++) { if (ready()) return; await Task.Delay(50); }
         throw new Exception("Custom stationery UI did not finish updating.");
     }
-    internal static TextBox bev(Window w, string name) => w.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == name);
-    internal static TextBox bew(Window w) => w.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "Write your message…");
-    internal static Button bey(Window w, string label) => w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label));
-    internal static void bez(Window w, string label) => bey(w, label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    private bool bfa() => afterDarkDialog != null;
-    private bool bfb() => packPreviewWindow?.IsVisible == true;
-    private bool bfc() => notifier == null;
-    private Control bfl(MailFolder f, INameScope scope) => FolderRow(f);
-    internal static Button bfm(Control root, string text) => root.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text));
-    internal static void bfn(Control root, string text) => bfm(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    internal static KeyEventArgs bfs(Control target, KeyModifiers modifiers = KeyModifiers.None)
+    internal static TextBox NamedTextBox(Window w, string name) => w.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == name);
+    internal static TextBox ComposeBox(Window w) => w.GetVisualDescendants().OfType<TextBox>().Single(t => t.PlaceholderText == "Write your message…");
+    internal static Button ButtonWithLabel(Window w, string label) => w.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label));
+    internal static void ClickLabel(Window w, string label) => ButtonWithLabel(w, label).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private bool AfterDarkDialogOpen() => afterDarkDialog != null;
+    private bool PackPreviewVisible() => packPreviewWindow?.IsVisible == true;
+    private bool NotifierGone() => notifier == null;
+    private Control FolderTemplate(MailFolder f, INameScope scope) => FolderRow(f);
+    internal static Button FindButton(Control root, string text) => root.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, text));
+    internal static void ClickButton(Control root, string text) => FindButton(root, text).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static KeyEventArgs PressDelete(Control target, KeyModifiers modifiers = KeyModifiers.None)
     {
         // The event is returned so the caller can read Handled after the key has been routed.
         var e = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Delete, KeyModifiers = modifiers };
@@ -115,8 +115,8 @@ public sealed partial class MainWindow : Window
         return e;
     }
 
-    internal static string bfv(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
-    internal static Button bfw(Window w, string name)
+    internal static string WindowText(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+    internal static Button ButtonShowing(Window w, string name)
     {
         // Layout is forced first so controls added since the last pass appear in the visual tree.
         w.UpdateLayout();
@@ -126,30 +126,30 @@ public sealed partial class MainWindow : Window
             b.Content as string == name || b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == name));
     }
 
-    internal static void bgg(Control root, string label) =>
+    internal static void ClickContent(Control root, string label) =>
         root.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, label)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    internal static void bgh(Window w, string name) => CreativeQa.Click(w, name);
+    internal static void ClickCreative(Window w, string name) => CreativeQa.Click(w, name);
 
-    internal static string bgl(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>()
+    internal static string VisibleText(Window w) => string.Join('\n', w.GetVisualDescendants().OfType<TextBlock>()
         .Where(t => t.IsEffectivelyVisible).Select(t => t.Text));
-    internal static Button bgm(Window w, string name)
+    internal static Button FirstButtonWithText(Window w, string name)
     {
         w.UpdateLayout(); return w.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == name);
     }
-    internal static async Task bhb(Func<bool> ready)
+    internal static async Task WaitForCombinedInbox(Func<bool> ready)
     {
         // Up to 100 tries 50 ms apart, about five seconds.
         for (var i = 0; i < 100; i++) { if (ready()) return; await Task.Delay(50); }
         throw new Exception("Combined inbox did not finish updating.");
     }
-    internal static MenuItem bhd(string text, Action action)
+    internal static MenuItem MenuEntry(string text, Action action)
     {
         var item = new MenuItem { Header = text };
         item.Click += (_, _) => action();
         return item;
     }
 
-    internal static Button bhe(Window w, string name)
+    internal static Button ButtonNamed(Window w, string name)
     {
         w.UpdateLayout();
         // Matches either the automation name or the content's text, and throws unless exactly one
@@ -157,22 +157,22 @@ public sealed partial class MainWindow : Window
         return w.GetVisualDescendants().OfType<Button>()
             .Single(b => b.GetValue(AutomationProperties.NameProperty) == name || b.Content?.ToString() == name);
     }
-    internal static void bhf(Window w, string name) => bhe(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void ClickNamed(Window w, string name) => ButtonNamed(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     /// <summary>
     /// Takes the first letter of at most two words, upper-cased; "ada  king lee" gives "AK".
     /// Repeated spaces are dropped, so no empty part reaches p[0].
     /// </summary>
-    internal static string bhg(string value) => new(value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2)
+    internal static string Initials(string value) => new(value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2)
         .Select(p => char.ToUpperInvariant(p[0])).ToArray());
 
-    internal static Button bhh(Control c, string title) => c.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, title));
-    internal static void bhi(Control c, string title) => bhh(c, title).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    internal static T bhj<T>(Window w, string name) where T : Control
+    internal static Button ButtonTitled(Control c, string title) => c.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, title));
+    internal static void ClickTitled(Control c, string title) => ButtonTitled(c, title).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static T ControlNamed<T>(Window w, string name) where T : Control
     {
         w.UpdateLayout(); return w.GetVisualDescendants().OfType<T>().Single(c => c.GetValue(AutomationProperties.NameProperty) == name);
     }
-    internal static void bhk(Window w, string name) => bhj<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    internal static Border bhm(Control content) => new()
+    internal static void ClickControlNamed(Window w, string name) => ControlNamed<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static Border Card(Control content) => new()
     {
         Padding = new(16),
         Background = Ui.Pale,
@@ -181,43 +181,43 @@ public sealed partial class MainWindow : Window
         CornerRadius = new(10),
         Child = content
     };
-    private static void bho(bool value, string label, ref pj result)
+    private static void Check(bool value, string label, ref QaReport result)
     {
         if (!value) throw new Exception(label);
         result.checks.Add(label);
     }
-    internal static async Task bhp(Func<bool> ready)
+    internal static async Task WaitUntil(Func<bool> ready)
     {
         // Up to 120 tries 40 ms apart, about 4.8 seconds.
         for (var i = 0; i < 120; i++) { if (ready()) return; await Task.Delay(40); }
         throw new Exception("Mailbox UI did not finish updating.");
     }
 
-    internal static ComboBox bhq(Window w) => w.GetVisualDescendants().OfType<ComboBox>()
+    internal static ComboBox FindAccountPicker(Window w) => w.GetVisualDescendants().OfType<ComboBox>()
         .Single(c => c.ItemsSource is System.Collections.Generic.IEnumerable<MailAccount>);
-    internal static TextBox bhr(Window w) => w.GetVisualDescendants().OfType<TextBox>()
+    internal static TextBox FindMessageBox(Window w) => w.GetVisualDescendants().OfType<TextBox>()
         .Single(t => t.PlaceholderText == "Write your message…");
-    internal static string bhw(Window window)
+    internal static string VisibleTextAfterLayout(Window window)
     {
         window.UpdateLayout();
         return string.Join('\n', window.GetVisualDescendants().OfType<TextBlock>().Select(x => x.Text));
     }
-    internal static T bhx<T>(Window window, string name) where T : Control
+    internal static T FindByAutomationName<T>(Window window, string name) where T : Control
     {
         window.UpdateLayout();
         return window.GetVisualDescendants().OfType<T>()
             .Single(x => x.GetValue(AutomationProperties.NameProperty) == name);
     }
-    internal static void bhy(Window window, string name) =>
-        bhx<Button>(window, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    internal static MenuItem bia(string name, params object[] items) => new() { Header = name, ItemsSource = items };
+    internal static void ClickByAutomationName(Window window, string name) =>
+        FindByAutomationName<Button>(window, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static MenuItem Menu(string name, params object[] items) => new() { Header = name, ItemsSource = items };
     /// <summary>
     /// Marks read when the selected row is unread, and otherwise unread; with nothing selected the
     /// test is true, so it asks to mark read.
     /// </summary>
-    private void bkc() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
-    private void bkw() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
-    internal static void bll(StackPanel panel, string icon, string label, Action action)
+    private void ToggleReadSelected() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
+    private void ToggleReadSelectedAgain() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
+    internal static void AddIconButton(StackPanel panel, string icon, string label, Action action)
     {
         // The button is made with empty text and its content is then replaced by the icon, so the
         // label lives only in the tooltip.
@@ -227,6 +227,6 @@ public sealed partial class MainWindow : Window
         // text.
         AutomationProperties.SetName(b, Localization.T(label)); panel.Children.Add(b);
     }
-    private void blp() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
+    private void ToggleReadSelectedOnceMore() => ReadSelected((table.SelectedItem as MailRow)?.Read != true);
     private sealed partial record AccountListener(CancellationTokenSource Stop, Task Work);
 }

@@ -62,19 +62,19 @@ public sealed partial class MainWindow : Window
         }
         internal bool MoveEnabled1()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
         }
         internal bool MoveEnabled2()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
         }
         internal bool MoveEnabled3()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
         }
         internal bool MoveEnabled4()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
         }
         internal bool HasRestoreButton()
         {
@@ -82,7 +82,7 @@ public sealed partial class MainWindow : Window
         }
         internal bool DeleteEnabled()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Delete sender emails permanently")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Delete sender emails permanently")).IsEnabled;
         }
         internal bool HasOwnedWindow1()
         {
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         }
         internal bool MoveEnabled5()
         {
-            return ((InputElement)MainWindow.bhj<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
+            return ((InputElement)MainWindow.ControlNamed<Button>(dialog, "Move sender emails to Trash")).IsEnabled;
         }
         internal bool HasOwnedWindow4()
         {
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window
             historySignature = signature;
             ((Panel)history).Children.Clear();
             if (jobs.Count == 0) {
-                ((Panel)history).Children.Add(MainWindow.bhm(Ui.Column(Ui.Text(Localization.T("A fresh start, whenever you need one."), 18.0, null), Ui.Text(Localization.T("Your cleanups will appear here, including progress and anything that needs attention."), 12.0, Ui.Muted))));
+                ((Panel)history).Children.Add(MainWindow.Card(Ui.Column(Ui.Text(Localization.T("A fresh start, whenever you need one."), 18.0, null), Ui.Text(Localization.T("Your cleanups will appear here, including progress and anything that needs attention."), 12.0, Ui.Muted))));
                 return;
             }
             if (historyVisible) {
@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
                 // of failing the lookup.
                 TextBlock scope = Ui.Text(string.Join(" · ", job.Scope.Accounts.Select(id => window.accounts.FirstOrDefault(a => a.Id == id)?.Email ?? "Removed account")) + "\n" + (job.Scope.TrashOnly ? "Trash only" : job.Scope.InboxOnly ? "Inbox only" : "All received folders") + (job.Scope.KeepStarred ? " · Starred mail protected" : " · Includes starred mail"), 11.0, Ui.Muted);
                 scope.TextWrapping = TextWrapping.Wrap;
-                ((Panel)history).Children.Add(MainWindow.bhm(Ui.Column(when, sender, scope, progress, bar, detail, actions)));
+                ((Panel)history).Children.Add(MainWindow.Card(Ui.Column(when, sender, scope, progress, bar, detail, actions)));
                 // The Trash review is consumed in the store before the prompt is posted, so it
                 // appears once per completed job even though the timer keeps re-rendering. Posting
                 // defers it until the current render has finished.
