@@ -11,9 +11,9 @@ using Torterix.Core;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window {
-  private sealed partial class fk {
+  private sealed partial class LoginAttempt {
     internal bool IsAccount(MailAccount a)=>a.Email.Equals(account.Email,StringComparison.OrdinalIgnoreCase);
-    internal Task Verify()=>daa.czj.engine.Verify(account,daa.cancel.Token);
+    internal Task Verify()=>login.owner.engine.Verify(account,login.cancel.Token);
     internal bool MatchesAccount(MailAccount a)=>a.Email.Equals(account.Email,StringComparison.OrdinalIgnoreCase);
   }
 
@@ -229,7 +229,7 @@ public sealed partial class MainWindow : Window {
     internal int Pose(double t)=>act.Pose(t,6);
   }
 
-  private sealed partial class gi {
+  private sealed partial class BuddyChooser {
     public string address;
     public string chosen;
     public Border preview;
