@@ -8,18 +8,18 @@ using MimeKit;
 namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window {
-    private sealed partial class iv {
+    private sealed partial class LocalMailboxQaContext {
         internal List<MainWindow.LocalMailEntry> Rows()
         {
             // Returns an empty list when the table or its source is missing, so count checks fail
             // instead of throwing.
-            return dmv.localMailTable?.ItemsSource?.Cast<MainWindow.LocalMailEntry>().ToList() ?? new List<MainWindow.LocalMailEntry>();
+            return Owner.localMailTable?.ItemsSource?.Cast<MainWindow.LocalMailEntry>().ToList() ?? new List<MainWindow.LocalMailEntry>();
         }
 
         internal bool HtmlShowsImage()
         {
-            if (dmv.htmlView != null) {
-                return dmv.htmlView.GetVisualDescendants().OfType<Image>().Any();
+            if (Owner.htmlView != null) {
+                return Owner.htmlView.GetVisualDescendants().OfType<Image>().Any();
             }
             return false;
         }
@@ -54,7 +54,7 @@ public sealed partial class MainWindow : Window {
 
         internal bool DraftEditorOpen()
         {
-            return dmv.draftEditors.ContainsKey(draft.Id);
+            return Owner.draftEditors.ContainsKey(draft.Id);
         }
 
         internal bool HasDraftSubject(TextBox t)
@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window {
 
         internal bool NoDraftEditors()
         {
-            return dmv.draftEditors.Count == 0;
+            return Owner.draftEditors.Count == 0;
         }
 
         internal bool ShowsThreeRowsAfterReturn()
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window {
         internal bool BlankDraftGone()
         {
             if (Rows().Count == 2) {
-                return !dmv.store.Drafts().Any((Torterix.Core.Draft d) => d.Id == "blank");
+                return !Owner.store.Drafts().Any((Torterix.Core.Draft d) => d.Id == "blank");
             }
             return false;
         }
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window {
 
         internal bool ShowsReturnToDrafts()
         {
-            return dmv.localPreviewPanel.GetVisualDescendants().OfType<Button>()
+            return Owner.localPreviewPanel.GetVisualDescendants().OfType<Button>()
                 .Any(
                     (Button b) => Equals(b.Content, "Return to Drafts")
                 );
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window {
         internal bool QueueCancelled()
         {
             if (Rows().Count == 1) {
-                return dmv.store.GetOutgoing("queue-1")?.Status == "cancelled";
+                return Owner.store.GetOutgoing("queue-1")?.Status == "cancelled";
             }
             return false;
         }
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window {
 
         internal bool ShowsNoRetryNotice()
         {
-            return dmv.localPreviewPanel.GetVisualDescendants().OfType<TextBlock>()
+            return Owner.localPreviewPanel.GetVisualDescendants().OfType<TextBlock>()
                 .Any(
                     (TextBlock t) => (t.Text ?? "")
                         .Contains("will not retry")
@@ -133,9 +133,9 @@ public sealed partial class MainWindow : Window {
 
         internal bool ShowsAccountDrafts()
         {
-            // Caches the predicate delegate in dmw so repeated polling does not allocate a new one
+            // Caches the predicate delegate in AccountDraftFilter so repeated polling does not allocate a new one
             // each time.
-            if (Rows().All(dmw ??= new Func<MainWindow.LocalMailEntry, bool>(IsAccountDraft))) {
+            if (Rows().All(AccountDraftFilter ??= new Func<MainWindow.LocalMailEntry, bool>(IsAccountDraft))) {
                 return Rows().Count == 2;
             }
             return false;
@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window {
 
         internal bool InboxShown()
         {
-            return dmv.mailSurface.Child == dmv.inboxSurface;
+            return Owner.mailSurface.Child == Owner.inboxSurface;
         }
 
         internal bool ShowsOnlyDrafts()
@@ -175,16 +175,16 @@ public sealed partial class MainWindow : Window {
 
         internal bool HtmlShowsImageAgain()
         {
-            if (dmv.htmlView != null) {
-                return dmv.htmlView.GetVisualDescendants().OfType<Image>().Any();
+            if (Owner.htmlView != null) {
+                return Owner.htmlView.GetVisualDescendants().OfType<Image>().Any();
             }
             return false;
         }
 
         internal bool InboxShowsImage()
         {
-            if (dmv.mailSurface.Child == dmv.inboxSurface && dmv.htmlView != null) {
-                return dmv.htmlView.GetVisualDescendants().OfType<Image>().Any();
+            if (Owner.mailSurface.Child == Owner.inboxSurface && Owner.htmlView != null) {
+                return Owner.htmlView.GetVisualDescendants().OfType<Image>().Any();
             }
             return false;
         }
@@ -353,7 +353,7 @@ public sealed partial class MainWindow : Window {
         }
     }
 
-    private sealed partial class jf {
+    private sealed partial class WindowHandlers {
         public MainWindow window;
 
         public string profile;
