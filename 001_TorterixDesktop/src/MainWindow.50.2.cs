@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ks
+    private sealed partial class CombinedInboxChecks
     {
         public MainWindow main = null!;
 
