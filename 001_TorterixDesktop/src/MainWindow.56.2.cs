@@ -19,23 +19,23 @@ namespace Torterix.Desktop;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class op
+    private sealed partial class CleanupQa
     {
         internal bool JobRestoredSix()
         {
-            return eoc.store.SenderCleanupJobs().Single().Restored == 6;
+            return owner.store.SenderCleanupJobs().Single().Restored == 6;
         }
         internal bool StoreHoldsThree()
         {
-            return eoc.store.Count == 3;
+            return owner.store.Count == 3;
         }
         internal bool StatusShowsThreeSaved()
         {
-            return eoc.status.Text?.Contains("3 messages saved on this PC") == true;
+            return owner.status.Text?.Contains("3 messages saved on this PC") == true;
         }
         internal bool StoreHoldsFour()
         {
-            return eoc.store.Count == 4;
+            return owner.store.Count == 4;
         }
     }
 
@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         public int network;
         public Window dialog;
         public string interrupted;
-        public MainWindow.op outer;
+        public MainWindow.CleanupQa outer;
         public Func<SenderCleanupJob, bool> uncertainFilter;
         public Func<SenderCleanupJob, bool> jobFilter;
         public CleanupDialogProbe()
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         }
         internal bool InterruptedJobUncertain()
         {
-            return outer.eoc.store.SenderCleanupJobs().Any(j => j.Id == interrupted && j.Uncertain == 1);
+            return outer.owner.store.SenderCleanupJobs().Any(j => j.Id == interrupted && j.Uncertain == 1);
         }
         internal bool IsInterruptedUncertain(SenderCleanupJob j)
         {
@@ -140,7 +140,7 @@ public sealed partial class MainWindow : Window
         }
         internal bool InterruptedJobResolved()
         {
-            return outer.eoc.store.SenderCleanupJobs().Single(j => j.Id == interrupted).Uncertain == 0;
+            return outer.owner.store.SenderCleanupJobs().Single(j => j.Id == interrupted).Uncertain == 0;
         }
         internal bool IsInterruptedJob(SenderCleanupJob j)
         {
@@ -196,7 +196,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ox
+    private sealed partial class SenderCleanupDialogState
     {
         public MailRow source;
         public int revision;
@@ -225,7 +225,7 @@ public sealed partial class MainWindow : Window
         public Action refreshAction;
         public Func<string, string> accountLabel;
         public Action reloadAction;
-        public ox()
+        public SenderCleanupDialogState()
         {
         }
         internal bool IsSourceAccount(MailAccount mailAccount)
@@ -303,8 +303,8 @@ public sealed partial class MainWindow : Window
                 }
             }
             foreach (SenderCleanupJob job in jobs) {
-                pa entry = new pa();
-                entry.erl = this;
+                CleanupJobRow entry = new CleanupJobRow();
+                entry.state = this;
                 entry.job = job;
                 TextBlock sender = Ui.Text(job.Scope.TrashOnly ? Localization.T("Empty Trash") : job.Sender, 17.0, null);
                 sender.TextWrapping = TextWrapping.Wrap;
@@ -323,26 +323,26 @@ public sealed partial class MainWindow : Window
                 // Only queued jobs can be paused. Paused jobs and jobs held from a backup offer
                 // Resume instead.
                 if (job.Status == "queued") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Pause"), entry.ern, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Pause"), entry.Pause, false));
                 }
                 if (job.Status == "paused" || job.Status == "held") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Resume remaining"), entry.ero, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Resume remaining"), entry.Resume, false));
                 }
                 // Cancel is offered while anything remains, unless the job is already cancelled or
                 // complete.
                 if (job.Remaining > 0 && job.Status != "cancelled" && job.Status != "complete") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Cancel remaining"), entry.erp, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Cancel remaining"), entry.CancelRemaining, false));
                 }
                 if (job.Uncertain > 0) {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T(job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), entry.erq, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T(job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), entry.ReviewInterrupted, false));
                 }
                 if (job.Status == "complete") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Empty Trash…"), entry.err, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Empty Trash…"), entry.EmptyTrash, false));
                 }
                 // Local restore is only offered for Trash moves, since permanent deletions leave
                 // nothing to restore.
                 if (job.LocalDone > 0 && !job.Scope.Permanent) {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Restore local emails"), entry.ers, false));
+                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Restore local emails"), entry.RestoreLocal, false));
                 }
                 TextBlock detail = Ui.Text(job.Detail, 11.0, Ui.Muted);
                 detail.TextWrapping = TextWrapping.Wrap;
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
                 // defers it until the current render has finished.
                 if (historyVisible && job.Status == "complete" && job.Scope.ReviewEmptyTrash && !job.Scope.Permanent) {
                     window.store.ConsumeTrashReview(job.Id);
-                    Dispatcher.UIThread.Post(entry.eru);
+                    Dispatcher.UIThread.Post(entry.OfferEmptyTrash);
                 }
             }
         }
