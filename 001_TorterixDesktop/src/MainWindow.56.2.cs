@@ -323,26 +323,26 @@ public sealed partial class MainWindow : Window
                 // Only queued jobs can be paused. Paused jobs and jobs held from a backup offer
                 // Resume instead.
                 if (job.Status == "queued") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Pause"), entry.Pause, false));
+                    actions.Children.Add(Ui.Button(Localization.T("Pause"), entry.Pause, false));
                 }
                 if (job.Status == "paused" || job.Status == "held") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Resume remaining"), entry.Resume, false));
+                    actions.Children.Add(Ui.Button(Localization.T("Resume remaining"), entry.Resume, false));
                 }
                 // Cancel is offered while anything remains, unless the job is already cancelled or
                 // complete.
                 if (job.Remaining > 0 && job.Status != "cancelled" && job.Status != "complete") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Cancel remaining"), entry.CancelRemaining, false));
+                    actions.Children.Add(Ui.Button(Localization.T("Cancel remaining"), entry.CancelRemaining, false));
                 }
                 if (job.Uncertain > 0) {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T(job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), entry.ReviewInterrupted, false));
+                    actions.Children.Add(Ui.Button(Localization.T(job.Scope.Permanent ? "Review interrupted deletions…" : "Review interrupted moves…"), entry.ReviewInterrupted, false));
                 }
                 if (job.Status == "complete") {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Empty Trash…"), entry.EmptyTrash, false));
+                    actions.Children.Add(Ui.Button(Localization.T("Empty Trash…"), entry.EmptyTrash, false));
                 }
                 // Local restore is only offered for Trash moves, since permanent deletions leave
                 // nothing to restore.
                 if (job.LocalDone > 0 && !job.Scope.Permanent) {
-                    ((AvaloniaList<Control>)((Panel)actions).Children).Add(Ui.Button(Localization.T("Restore local emails"), entry.RestoreLocal, false));
+                    actions.Children.Add(Ui.Button(Localization.T("Restore local emails"), entry.RestoreLocal, false));
                 }
                 TextBlock detail = Ui.Text(job.Detail, 11.0, Ui.Muted);
                 detail.TextWrapping = TextWrapping.Wrap;
