@@ -13,18 +13,18 @@ using System.Diagnostics.CodeAnalysis;
 
 public sealed partial class MainWindow : Window
 {
-    private sealed partial class qh
+    private sealed partial class DesignEditor
     {
-        internal async Task eyr()
+        internal async Task ImportHtmlAsync()
 {
-    // Every action that replaces the editor content first awaits eyb; a false result leaves the
+    // Every action that replaces the editor content first awaits ConfirmDiscard; a false result leaves the
     // current design untouched.
-    if (!await eyb())
+    if (!await ConfirmDiscard())
     {
         return;
     }
     StationeryTemplate? imported;
-    var path = Program.IsQa && exo.QaStationeryPicker is { } assetPath ? await assetPath() : await Ui.File(dialog, false, Localization.T("Import stationery"), "html");
+    var path = Program.IsQa && Owner.QaStationeryPicker is { } assetPath ? await assetPath() : await Ui.File(dialog, false, Localization.T("Import stationery"), "html");
     if (path is null)
     {
         statusText.Text = Localization.T("Import cancelled. Your design is unchanged.");
@@ -45,57 +45,57 @@ public sealed partial class MainWindow : Window
         var name = Path.GetFileNameWithoutExtension(path);
         // The file's own directory is passed so relative picture paths resolve next to the
         // imported HTML.
-        var html = await StationeryImport.Embed(await File.ReadAllTextAsync(path, lifetime.Token), exo.profile, Path.GetDirectoryName(path), lifetime.Token);
+        var html = await StationeryImport.Embed(await File.ReadAllTextAsync(path, lifetime.Token), Owner.profile, Path.GetDirectoryName(path), lifetime.Token);
         return StationeryTemplates.Import(id, name, html);
     }, lifetime.Token);
-    eye(null, imported.Html);
+    LoadTemplate(null, imported.Html);
     name.Text = imported.Name;
     // Font index mapping: "serif" is 1, "mono" is 2, and any other value falls back to 0.
     font.SelectedIndex = imported.Font == "serif" ? 1 : imported.Font == "mono" ? 2 : 0;
     size.Value = (decimal)imported.FontSize;
     ink.Text = imported.Ink;
-    exx();
+    MarkDirtyIfChanged();
     statusText.Text = Localization.T("HTML imported. Review the preview, then Save design or Save & use.");
 }
 
-        internal void eys()
+        internal void InstallPack()
 {
-    // The handler is cached in exr on first use, so every later call hands eyg the same delegate.
-    eyg(exr ??= eyt);
+    // The handler is cached in InstallPackAction on first use, so every later call hands RunBusy the same delegate.
+    RunBusy(InstallPackAction ??= InstallPackAsync);
 }
 
-        internal async Task eyt()
+        internal async Task InstallPackAsync()
 {
-    if (!await eyb())
+    if (!await ConfirmDiscard())
     {
         return;
     }
-    var path = Program.IsQa && exo.QaStationeryPicker is { } assetPath ? await assetPath() : await Ui.File(dialog, false, Localization.T("Install company stationery pack"), "torterixstationery");
-    if (path is not null && await exo.InstallStationeryPack(path, dialog))
+    var path = Program.IsQa && Owner.QaStationeryPicker is { } assetPath ? await assetPath() : await Ui.File(dialog, false, Localization.T("Install company stationery pack"), "torterixstationery");
+    if (path is not null && await Owner.InstallStationeryPack(path, dialog))
     {
         // The newly installed design is taken to be the last entry in CustomStationery.
-        eye(exo.settings.CustomStationery.LastOrDefault(), null);
+        LoadTemplate(Owner.settings.CustomStationery.LastOrDefault(), null);
         statusText.Text = Localization.T("Company stationery installed. Choose a design to use it.");
     }
 }
 
-        internal async void eyu()
+        internal async void ExportPack()
 {
-    var item = await eyf();
+    var item = await PickStarter();
     if (item is not null)
     {
-        await exo.ExportStationeryPack(dialog, item);
+        await Owner.ExportStationeryPack(dialog, item);
     }
 }
 
-        internal void eyv()
+        internal void ExportHtml()
 {
-    eyg(exs ??= eyw);
+    RunBusy(ExportHtmlAction ??= ExportHtmlAsync);
 }
 
-        internal async Task eyw()
+        internal async Task ExportHtmlAsync()
 {
-    var item = StationeryTemplates.Validate(exv());
+    var item = StationeryTemplates.Validate(BuildTemplate());
     var targetPath = await Ui.File(dialog, true, Localization.T("Export stationery"), "html");
     if (targetPath is not null)
     {
@@ -104,7 +104,7 @@ public sealed partial class MainWindow : Window
     }
 }
 
-        internal void eyx(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnModeChanged(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
 {
     if (loading)
     {
@@ -151,15 +151,15 @@ public sealed partial class MainWindow : Window
         // muted.
         loading = false;
     }
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void eyy(object a, global::Avalonia.Controls.TextChangedEventArgs b)
+        internal void OnNameTextChanged(object a, global::Avalonia.Controls.TextChangedEventArgs b)
 {
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void eyz(object a, global::Avalonia.Controls.TextChangedEventArgs b)
+        internal void OnSourceTextChanged(object a, global::Avalonia.Controls.TextChangedEventArgs b)
 {
     if (loading)
     {
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
                 loading = false;
             }
         }
-        exx();
+        MarkDirtyIfChanged();
     }
     catch (Exception ex)
     {
@@ -190,40 +190,40 @@ public sealed partial class MainWindow : Window
     }
 }
 
-        internal void eza(object a, global::Avalonia.Controls.TextChangedEventArgs b)
+        internal void OnInkTextChanged(object a, global::Avalonia.Controls.TextChangedEventArgs b)
 {
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void ezb(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnFontSelectionChanged(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
 {
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void ezc(object a, global::Avalonia.Controls.NumericUpDownValueChangedEventArgs b)
+        internal void OnSizeValueChanged(object a, global::Avalonia.Controls.NumericUpDownValueChangedEventArgs b)
 {
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void ezd(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
+        internal void OnTemplateSelectionChanged(object a, global::Avalonia.Controls.SelectionChangedEventArgs b)
 {
     if (loading || busy)
 {
     return;
 }
 var item = (list.SelectedItem as ListBoxItem)?.Tag as StationeryTemplate;
-// Picking the design that is already open does nothing, so eyb is not asked again.
+// Picking the design that is already open does nothing, so ConfirmDiscard is not asked again.
 if (item is null || item.Id == selected?.Id)
 {
     return;
 }
-// The switch is posted to run after the selection event, because eyb is awaited and may show a
+// The switch is posted to run after the selection event, because ConfirmDiscard is awaited and may show a
 // prompt.
 Dispatcher.UIThread.Post(async () =>
 {
-    if (await eyb())
+    if (await ConfirmDiscard())
     {
-        eye(item, null);
+        LoadTemplate(item, null);
     }
     else
     {
@@ -236,86 +236,86 @@ Dispatcher.UIThread.Post(async () =>
 });
         }
 
-        internal async void eze()
+        internal async void ApplyCompanyLetterhead()
 {
-    if (!busy && await eyb())
+    if (!busy && await ConfirmDiscard())
     {
         // Each starter layout keeps a {{message}} placeholder inside its body.
-        eye(null, "<table style=\"width:100%;border-collapse:collapse;background-color:#ffffff\"><tr><td style=\"padding:28px;border-bottom:4px solid #198499\"><h1 style=\"font-family:Arial;color:#174454\">Your company</h1><p style=\"color:#647784\">A little more personal. A lot more professional.</p></td></tr><tr><td style=\"padding:32px\">{{message}}</td></tr><tr><td style=\"padding:20px 28px;background-color:#eef6f8;color:#647784;font-size:12px\">Your company · Your website · Your contact details</td></tr></table>");
+        LoadTemplate(null, "<table style=\"width:100%;border-collapse:collapse;background-color:#ffffff\"><tr><td style=\"padding:28px;border-bottom:4px solid #198499\"><h1 style=\"font-family:Arial;color:#174454\">Your company</h1><p style=\"color:#647784\">A little more personal. A lot more professional.</p></td></tr><tr><td style=\"padding:32px\">{{message}}</td></tr><tr><td style=\"padding:20px 28px;background-color:#eef6f8;color:#647784;font-size:12px\">Your company · Your website · Your contact details</td></tr></table>");
     }
 }
 
-        internal async void ezf()
+        internal async void ApplyNoteTemplate()
 {
-    if (!busy && await eyb())
+    if (!busy && await ConfirmDiscard())
     {
-        eye(null, "<div style=\"padding:24px;background-color:#fff6e8;border:2px solid #e7b481;border-radius:12px\"><h1 style=\"font-family:Georgia;color:#a85743;text-align:center\">A little note, just for you</h1><p style=\"text-align:center;font-size:24px\">✿ ♡ ✿</p><div style=\"padding:24px;background-color:#fffdf7\">{{message}}</div><p style=\"text-align:center;color:#a85743\">Sent with a smile ♡</p></div>");
+        LoadTemplate(null, "<div style=\"padding:24px;background-color:#fff6e8;border:2px solid #e7b481;border-radius:12px\"><h1 style=\"font-family:Georgia;color:#a85743;text-align:center\">A little note, just for you</h1><p style=\"text-align:center;font-size:24px\">✿ ♡ ✿</p><div style=\"padding:24px;background-color:#fffdf7\">{{message}}</div><p style=\"text-align:center;color:#a85743\">Sent with a smile ♡</p></div>");
     }
 }
 
-        internal async void ezg()
+        internal async void ApplyPlainTemplate()
 {
-    if (!busy && await eyb())
+    if (!busy && await ConfirmDiscard())
     {
-        eye(null, "<div style=\"padding:28px\">{{message}}</div>");
+        LoadTemplate(null, "<div style=\"padding:28px\">{{message}}</div>");
     }
 }
 
-        internal void ezh()
+        internal void DuplicateDesign()
 {
     if (busy)
     {
         return;
     }
-    StationeryTemplate t = exv() with
+    StationeryTemplate t = BuildTemplate() with
     {
         Id = System.Guid.NewGuid().ToString("N"),
         Name = (name.Text ?? "Design") + " — copy"
     };
     // Passing null as the template marks the editor content as unsaved.
-    eye(null, t.Html);
+    LoadTemplate(null, t.Html);
     name.Text = t.Name;
     font.SelectedIndex = t.Font == "serif" ? 1 : t.Font == "mono" ? 2 : 0;
     size.Value = (decimal)t.FontSize;
     ink.Text = t.Ink;
-    exx();
+    MarkDirtyIfChanged();
 }
 
-        internal void ezi()
+        internal void OnDeleteClicked()
 {
-    eyg(ext ??= ezj);
+    RunBusy(DeleteAction ??= DeleteDesignAsync);
 }
 
-        internal async System.Threading.Tasks.Task ezj()
+        internal async System.Threading.Tasks.Task DeleteDesignAsync()
 {
     if (selected is not null)
 {
     var id = selected.Id;
-    if (!await eya("Delete this design?", "Existing drafts keep their own copy. This removes only the saved design from My stationery.", "Delete design"))
+    if (!await ConfirmDiscardDialog("Delete this design?", "Existing drafts keep their own copy. This removes only the saved design from My stationery.", "Delete design"))
     {
         return;
     }
     // Filtering by the captured Id builds a new list instead of editing the current one in place.
-    exo.settings.CustomStationery = exo.settings.CustomStationery.Where(i => i.Id != id).ToList();
-    exo.store.Settings = exo.settings;
-    exo.RefreshStationeryShelves();
-    eye(null, null);
+    Owner.settings.CustomStationery = Owner.settings.CustomStationery.Where(i => i.Id != id).ToList();
+    Owner.store.Settings = Owner.settings;
+    Owner.RefreshStationeryShelves();
+    LoadTemplate(null, null);
 }
         }
 
-        internal void ezk()
+        internal void CloseDialog()
 {
     dialog.Close();
 }
 
-        internal async void ezl()
+        internal async void PickTemplate()
 {
-    await eyf();
+    await PickStarter();
 }
 
-        internal async void ezm()
+        internal async void UseChosenTemplate()
 {
-    var saved = await eyf();
+    var saved = await PickStarter();
     if (saved is not null)
     {
         use(saved);
@@ -326,7 +326,7 @@ Dispatcher.UIThread.Post(async () =>
     }
 }
 
-        internal async void ezn(object a, global::Avalonia.Controls.WindowClosingEventArgs e)
+        internal async void OnWindowClosing(object a, global::Avalonia.Controls.WindowClosingEventArgs e)
 {
     if (busy)
     {
@@ -334,11 +334,11 @@ Dispatcher.UIThread.Post(async () =>
         e.Cancel = true;
         return;
     }
-    // With unsaved changes, closing is cancelled first and only goes ahead after eyb confirms.
+    // With unsaved changes, closing is cancelled first and only goes ahead after ConfirmDiscard confirms.
     if (dirty && !allowClose)
     {
         e.Cancel = true;
-        if (await eyb())
+        if (await ConfirmDiscard())
         {
             allowClose = true;
             dialog.Close();
@@ -346,7 +346,7 @@ Dispatcher.UIThread.Post(async () =>
     }
 }
 
-        internal void ezo(object a, global::System.EventArgs e)
+        internal void OnWindowClosed(object a, global::System.EventArgs e)
 {
     closed = true;
     // Cancelling lifetime stops any pending background import or save; closed keeps later status
@@ -357,9 +357,9 @@ Dispatcher.UIThread.Post(async () =>
     preview.Child = null; previewView?.Dispose(); richBorder.Child = null; rich.Dispose();
 }
 
-        internal async Task<bool> eya(string title, string message, string action)
+        internal async Task<bool> ConfirmDiscardDialog(string title, string message, string action)
 {
-    var prompt = exo.Dialog(Localization.T(title), 460d, 240d, false);
+    var prompt = Owner.Dialog(Localization.T(title), 460d, 240d, false);
     var content = Ui.Column(new Control[] { Ui.Text(Localization.T(title), 20d, null), Ui.Text(Localization.T(message), 13d, null) });
     foreach (var text in content.Children.OfType<TextBlock>())
     {
@@ -374,7 +374,7 @@ Dispatcher.UIThread.Post(async () =>
     return await prompt.ShowDialog<bool>(dialog);
 }
 
-        public async System.Threading.Tasks.Task<StationeryTemplate?> eyf()
+        public async System.Threading.Tasks.Task<StationeryTemplate?> PickStarter()
 {
     if (busy || closed)
     {
@@ -388,34 +388,34 @@ Dispatcher.UIThread.Post(async () =>
     // busy blocks re-entry, list switching, starters and closing until the save ends; it is
     // cleared in finally.
     busy = true;
-    try { var item = exv();
+    try { var item = BuildTemplate();
     statusText.Text = Localization.T("Preparing stationery and embedding pictures…");
     var captured = item;
     item = await Task.Run(async () =>
     {
-        captured = await exo.EmbedAndOptimize(captured, lifetime.Token);
+        captured = await Owner.EmbedAndOptimize(captured, lifetime.Token);
         return StationeryTemplates.Validate(captured);
     }, lifetime.Token);
     // Design names must be unique among saved designs, ignoring case; the design being saved is
     // excluded by Id.
-    if (exo.settings.CustomStationery.Any(s => s.Id != item.Id && s.Name.Equals(item.Name, System.StringComparison.OrdinalIgnoreCase)))
+    if (Owner.settings.CustomStationery.Any(s => s.Id != item.Id && s.Name.Equals(item.Name, System.StringComparison.OrdinalIgnoreCase)))
     {
         throw new InvalidDataException(Localization.T("Choose a different name for this design."));
     }
     // The limit of 100 applies only when adding a new design, not when updating an existing one.
-    if (selected is null && exo.settings.CustomStationery.Count >= 100)
+    if (selected is null && Owner.settings.CustomStationery.Count >= 100)
     {
         throw new InvalidDataException(Localization.T("You can keep up to 100 personal designs. Export or delete one first."));
     }
     // Replaces any entry with the same Id and appends the design, so an updated design moves to
     // the end.
-    var next = exo.settings.CustomStationery.Where(s => s.Id != item.Id).Append(item).ToList();
-    var previous = exo.settings.CustomStationery;
-    exo.settings.CustomStationery = next;
-    try { exo.store.Settings = exo.settings; }
-    catch { exo.settings.CustomStationery = previous; throw; }
-    exo.RefreshStationeryShelves();
-    eye(item, null);
+    var next = Owner.settings.CustomStationery.Where(s => s.Id != item.Id).Append(item).ToList();
+    var previous = Owner.settings.CustomStationery;
+    Owner.settings.CustomStationery = next;
+    try { Owner.store.Settings = Owner.settings; }
+    catch { Owner.settings.CustomStationery = previous; throw; }
+    Owner.RefreshStationeryShelves();
+    LoadTemplate(item, null);
     statusText.Text = Localization.T("Design saved. Ready for your next little hello.");
     return item; }
     catch (OperationCanceledException)
@@ -436,7 +436,7 @@ Dispatcher.UIThread.Post(async () =>
     }
         }
 
-        internal bool ezp(StationeryTemplate i)
+        internal bool IsSelectedTemplate(StationeryTemplate i)
 {
     return i.Id == selectedId;
 }
