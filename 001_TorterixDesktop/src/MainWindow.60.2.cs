@@ -291,45 +291,45 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class sw
+    private sealed class AfterDarkCharacterChoice
     {
         public AfterDarkCharacter item;
-        public sm fki;
+        public sm dialog;
 
-        public sw()
+        public AfterDarkCharacterChoice()
         {
         }
 
-        public void fkj()
+        public void Choose()
         {
-            if (fki.scandal)
+            if (dialog.scandal)
             {
-                fki.fhx.settings.HollywoodCharacter = item.Id;
+                dialog.fhx.settings.HollywoodCharacter = item.Id;
             }
-            else if (fki.heroes)
+            else if (dialog.heroes)
             {
-                fki.fhx.settings.SuperheroesCharacter = item.Id;
+                dialog.fhx.settings.SuperheroesCharacter = item.Id;
             }
             else
             {
-                fki.fhx.settings.AfterDarkCharacter = item.Id;
+                dialog.fhx.settings.AfterDarkCharacter = item.Id;
             }
 
-            fki.fhx.store.Settings = fki.fhx.settings;
-            fki.message.Text = Localization.Format("Selected {0}", item.Name);
+            dialog.fhx.store.Settings = dialog.fhx.settings;
+            dialog.message.Text = Localization.Format("Selected {0}", item.Name);
             // The dialog is shown again with the same pack flags so the selection appears at once.
             // Settings are written to the store first so the new character persists.
-            fki.fhx.ShowAfterDark(1, true, fki.heroes, null, fki.scandal);
+            dialog.fhx.ShowAfterDark(1, true, dialog.heroes, null, dialog.scandal);
         }
     }
 
-    private sealed class sx
+    private sealed class CopyCodeScope
     {
         public IBrush ink;
         public IBrush teal;
         public IBrush line;
         public bool preview;
-        public MainWindow fkk;
+        public MainWindow Host;
         public VerificationCodeNotice code;
         public Window window;
         public Button copy;
@@ -345,11 +345,11 @@ public sealed partial class MainWindow : Window
         public TextBlock sender;
         public TextBlock mailbox;
 
-        public sx()
+        public CopyCodeScope()
         {
         }
 
-        public TextBlock fkl(string value, double size, IBrush brush = null)
+        public TextBlock CreateText(string value, double size, IBrush brush = null)
         {
             return new TextBlock
             {
@@ -361,7 +361,7 @@ public sealed partial class MainWindow : Window
             };
         }
 
-        public Button fkm(string text, Action action, bool primary = false)
+        public Button CreateButton(string text, Action action, bool primary = false)
         {
             Button button = Ui.Button(text, action, false);
             button.Background = (primary ? teal : Brushes.Transparent);
@@ -376,11 +376,11 @@ public sealed partial class MainWindow : Window
         /// Copying re-checks expiry and permission, because the popup can outlive its code. Preview
         /// popups skip this check.
         /// </summary>
-        public async void fkn()
+        public async void CopyCode()
         {
             if (!preview)
             {
-                if (!fkk.CodeNoticesAllowed || code.ExpiresAt <= DateTimeOffset.UtcNow)
+                if (!Host.CodeNoticesAllowed || code.ExpiresAt <= DateTimeOffset.UtcNow)
                 {
                     window.Close();
                     return;
@@ -391,9 +391,9 @@ public sealed partial class MainWindow : Window
             {
                 // An injected writer replaces the system clipboard, which lets self-tests record
                 // copies without touching the real clipboard.
-                if (fkk.codeClipboardWriter != null)
+                if (Host.codeClipboardWriter != null)
                 {
-                    await fkk.codeClipboardWriter(code.Code);
+                    await Host.codeClipboardWriter(code.Code);
                 }
                 else
                 {
@@ -417,7 +417,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        public void fko(double elapsed)
+        public void PositionSign(double elapsed)
         {
             // One elapsed time drives both the courier drawing and the sign position. Here 102 is
             // the sign's offset from the courier and 0.28 scales the bob. With X = 40 the sign
@@ -441,11 +441,11 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        public void fkp(object source, EventArgs e)
+        public void OnFrame(object source, EventArgs e)
         {
             if (!preview)
             {
-                if (!fkk.CodeNoticesAllowed || code.ExpiresAt <= DateTimeOffset.UtcNow)
+                if (!Host.CodeNoticesAllowed || code.ExpiresAt <= DateTimeOffset.UtcNow)
                 {
                     window.Close();
                     return;
@@ -454,15 +454,15 @@ public sealed partial class MainWindow : Window
 
             // A fixed time can be injected only in self-test runs, so screenshots show a set
             // animation frame. Otherwise the stopwatch supplies the time.
-            double elapsed = ((!Program.IsQa || !fkk.codeCourierQaTime.HasValue) ? clock.Elapsed.TotalMilliseconds : fkk.codeCourierQaTime.Value);
-            fko(elapsed);
+            double elapsed = ((!Program.IsQa || !Host.codeCourierQaTime.HasValue) ? clock.Elapsed.TotalMilliseconds : Host.codeCourierQaTime.Value);
+            PositionSign(elapsed);
         }
 
         /// <summary>
         /// Close is posted rather than called, so it runs on the UI thread even when a cancellation
         /// callback fires elsewhere.
         /// </summary>
-        public void fkq()
+        public void CloseLater()
         {
             Dispatcher.UIThread.Post(window.Close);
         }
@@ -472,7 +472,7 @@ public sealed partial class MainWindow : Window
         /// screen. The next queued code is shown only if this window is still the current courier.
         /// A stale close cannot then drop a newer popup.
         /// </summary>
-        public void fkr(object source, EventArgs e)
+        public void OnClosed(object source, EventArgs e)
         {
             timer.Stop();
             cancelled.Dispose();
@@ -480,27 +480,27 @@ public sealed partial class MainWindow : Window
             sender.Text = "";
             mailbox.Text = "";
             copy.IsEnabled = false;
-            if (fkk.codeCourierWindow == window)
+            if (Host.codeCourierWindow == window)
             {
-                fkk.codeCourierWindow = null;
-                fkk.visibleCode = null;
-                Dispatcher.UIThread.Post(fkk.ShowNextVerificationCode);
+                Host.codeCourierWindow = null;
+                Host.visibleCode = null;
+                Dispatcher.UIThread.Post(Host.ShowNextVerificationCode);
             }
         }
     }
 
-    private sealed class ta
+    private sealed class CourierQaChecks
     {
         public List<string> checks;
-        public MainWindow fla;
+        public MainWindow Owner;
         public List<string> images;
         public List<string> copied;
 
-        public ta()
+        public CourierQaChecks()
         {
         }
 
-        public void flb(bool pass, string name)
+        public void Verify(bool pass, string name)
         {
             if (!pass)
             {
@@ -514,7 +514,7 @@ public sealed partial class MainWindow : Window
         /// Polls every 25 ms until done or the timeout, then checks once more. A condition that
         /// turns true at the deadline still passes.
         /// </summary>
-        public async Task flc(Func<bool> done, string name, int milliseconds = 6000)
+        public async Task WaitUntil(Func<bool> done, string name, int milliseconds = 6000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!done() && watch.ElapsedMilliseconds < milliseconds)
@@ -522,13 +522,13 @@ public sealed partial class MainWindow : Window
                 await Task.Delay(25);
             }
 
-            flb(done(), name);
+            Verify(done(), name);
         }
 
-        public async Task fld(Window window, string name)
+        public async Task CaptureShot(Window window, string name)
         {
             await Task.Delay(100);
-            await NativeQa.Capture(window, fla.profile, name, 1.0);
+            await NativeQa.Capture(window, Owner.profile, name, 1.0);
             images.Add(name + ".png");
         }
 
@@ -537,7 +537,7 @@ public sealed partial class MainWindow : Window
         /// subject decides which HTML body is used. The Date is 20 seconds in the past so the
         /// message counts as recent.
         /// </summary>
-        public string fle(MailAccount account, uint uid, string code = "482619", string subject = "Your verification code")
+        public string BuildCodeMessage(MailAccount account, uint uid, string code = "482619", string subject = "Your verification code")
         {
             string html = (subject.Contains("6-digit", StringComparison.Ordinal) ? ("<h1>TikTok 6-digit code</h1><p>Your 6-digit code is: <strong>" + code + "</strong></p><p>Use this code to log in to your TikTok account.</p>") : ("<h1>Your sign-in code</h1><p>Your verification code is <strong>" + code + "</strong>.</p><p>This code expires in 10 minutes.</p>"));
             using var message = new MimeKit.MimeMessage
@@ -561,82 +561,82 @@ public sealed partial class MainWindow : Window
             message.To.Add(new MimeKit.MailboxAddress("Fictional recipient", account.Email));
             using var stream = new MemoryStream();
             message.WriteTo(stream);
-            return (account.Provider == "google") ? fla.store.GmailSave(account, "INBOX", uid.ToString("x"), message, stream.ToArray(), false, false) : ((account.Provider == "microsoft") ? fla.store.SaveGraph(account, "fixture-inbox", "remote-" + uid, message, stream.ToArray(), false, false) : fla.store.SaveMessage(account, "INBOX", uid, "fixture-1", message, stream.ToArray(), false, false));
+            return (account.Provider == "google") ? Owner.store.GmailSave(account, "INBOX", uid.ToString("x"), message, stream.ToArray(), false, false) : ((account.Provider == "microsoft") ? Owner.store.SaveGraph(account, "fixture-inbox", "remote-" + uid, message, stream.ToArray(), false, false) : Owner.store.SaveMessage(account, "INBOX", uid, "fixture-1", message, stream.ToArray(), false, false));
         }
 
-        public Task flf(string value)
+        public Task RecordCopy(string value)
         {
             copied.Add(value);
             return Task.CompletedTask;
         }
 
-        public bool flg()
+        public bool CourierWindowExists()
         {
-            return fla.codeCourierWindow != null;
+            return Owner.codeCourierWindow != null;
         }
 
-        public bool flh()
+        public bool HasOneCopy()
         {
             return copied.Count == 1;
         }
 
-        public bool fli()
+        public bool HasTwoWaitingCodes()
         {
-            return fla.waitingCodes.Count == 2;
+            return Owner.waitingCodes.Count == 2;
         }
 
-        public bool flj()
+        public bool VisibleForAccountOne()
         {
-            return fla.visibleCode?.AccountId == fla.accounts[1].Id;
+            return Owner.visibleCode?.AccountId == Owner.accounts[1].Id;
         }
 
-        public bool flk()
+        public bool VisibleForAccountTwo()
         {
-            return fla.visibleCode?.AccountId == fla.accounts[2].Id;
+            return Owner.visibleCode?.AccountId == Owner.accounts[2].Id;
         }
 
-        public bool fll()
+        public bool VisibleCodeIs123789()
         {
-            return fla.visibleCode?.Code == "123789";
+            return Owner.visibleCode?.Code == "123789";
         }
 
-        public bool flm()
+        public bool VisibleCodeIs654321()
         {
-            return fla.visibleCode?.Code == "654321";
+            return Owner.visibleCode?.Code == "654321";
         }
 
-        public bool fln()
+        public bool CourierWindowIsOpen()
         {
-            return fla.codeCourierWindow != null;
+            return Owner.codeCourierWindow != null;
         }
 
-        public bool flo()
+        public bool CourierWindowIsClosed()
         {
-            return fla.codeCourierWindow == null;
+            return Owner.codeCourierWindow == null;
         }
 
-        public bool flp()
+        public bool HasCourierSettings()
         {
-            return fla.codeCourierSettings != null;
+            return Owner.codeCourierSettings != null;
         }
 
-        public bool flq()
+        public bool CourierWindowStillOpen()
         {
-            return fla.codeCourierWindow != null;
+            return Owner.codeCourierWindow != null;
         }
     }
 
-    private sealed class te
+    private sealed class PickerChecks
     {
         public List<string> checks;
-        public MainWindow fmb;
-        public Func<bool> fmc;
+        public MainWindow Owner;
+        public Func<bool> IsDone;
 
-        public te()
+        public PickerChecks()
         {
         }
 
-        public void fmd(bool value, string text)
+        public void Verify(bool value, string text)
         {
             if (!value)
             {
@@ -649,26 +649,26 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Waits up to 600 tries of 30 ms each, about 18 seconds, before the final check.
         /// </summary>
-        public async Task fme(Func<bool> done, string text)
+        public async Task WaitUntil(Func<bool> done, string text)
         {
             for (int i = 0; i < 600 && !done(); i++)
             {
                 await Task.Delay(30);
             }
 
-            fmd(done(), text);
+            Verify(done(), text);
         }
 
-        public ComboBox fmf()
+        public ComboBox FindNotifierCombo()
         {
             // Single throws unless exactly one collection picker exists, which also tests that the
             // picker is not duplicated.
-            return fmb.notifierPicker.GetVisualDescendants().OfType<ComboBox>().Single((ComboBox x) => AutomationProperties.GetName(x) == "Notifier collection");
+            return Owner.notifierPicker.GetVisualDescendants().OfType<ComboBox>().Single((ComboBox x) => AutomationProperties.GetName(x) == "Notifier collection");
         }
 
-        public List<Button> fmg()
+        public List<Button> PaidPackButtons()
         {
-            return (from b in fmb.notifierPicker.GetVisualDescendants().OfType<Button>()
+            return (from b in Owner.notifierPicker.GetVisualDescendants().OfType<Button>()
                     where b.Tag is string text && text.StartsWith("paid:")
                     select b).ToList();
         }
@@ -676,158 +676,158 @@ public sealed partial class MainWindow : Window
         /// <summary>
         /// Any pack other than after-dark or superheroes reads the Hollywood character.
         /// </summary>
-        public string fmh(string pack)
+        public string CharacterForPack(string pack)
         {
             if (!(pack == "after-dark"))
             {
                 if (!(pack == "superheroes"))
                 {
-                    return fmb.settings.HollywoodCharacter;
+                    return Owner.settings.HollywoodCharacter;
                 }
 
-                return fmb.settings.SuperheroesCharacter;
+                return Owner.settings.SuperheroesCharacter;
             }
 
-            return fmb.settings.AfterDarkCharacter;
+            return Owner.settings.AfterDarkCharacter;
         }
 
-        public bool fmi()
+        public bool PickerIsOpen()
         {
-            return fmb.notifierPicker != null;
+            return Owner.notifierPicker != null;
         }
 
-        public bool fmj()
+        public bool HasServerTimeAndFiveButtons()
         {
             // A ServerTime above zero shows that the state has been fetched from the server at
             // least once.
-            return fmb.afterDark.State.ServerTime > 0 && fmg().Count == 5;
+            return Owner.afterDark.State.ServerTime > 0 && PaidPackButtons().Count == 5;
         }
 
-        public bool fmk()
+        public bool PickerIsOpenAgain()
         {
-            return fmb.notifierPicker != null;
+            return Owner.notifierPicker != null;
         }
 
-        public bool fml()
+        public bool PickerIsOpenOnceMore()
         {
-            return fmb.notifierPicker != null;
+            return Owner.notifierPicker != null;
         }
     }
 
-    private sealed class tg
+    private sealed class TestHarness
     {
         public long clockOffset;
         public HttpClient admin;
         public LocalPackFixture local;
-        public te fmr;
+        public PickerChecks Picker;
 
-        public tg()
+        public TestHarness()
         {
         }
 
         /// <summary>
         /// Uses the test clock offset, so the tests can shift server time without waiting.
         /// </summary>
-        public long fms()
+        public long NowMilliseconds()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset;
         }
 
-        public long fmt()
+        public long NowMillisecondsAgain()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset;
         }
 
-        public long fmu()
+        public long NowMillisecondsOnceMore()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + clockOffset;
         }
 
-        public async Task fmv(string route, object value)
+        public async Task PostAdminRoute(string route, object value)
         {
             using HttpResponseMessage response = await admin.PostAsJsonAsync(local.AdminEndpoint + route, value);
             response.EnsureSuccessStatusCode();
         }
     }
 
-    private sealed class ti
+    private sealed class CharacterCountChecks
     {
         public string expected;
         public Character first;
-        public tg fna;
-        public Func<Character, bool> fnb;
+        public TestHarness Harness;
+        public Func<Character, bool> EditionPredicate;
 
-        public ti()
+        public CharacterCountChecks()
         {
         }
 
-        public bool fnc()
+        public bool CountsMatchEdition()
         {
-            return fna.fmr.fmb.notifierPicker.GetVisualDescendants().OfType<CharacterThumbnail>().Count() == fna.fmr.fmb.catalog.Characters.Count(fnb ?? (fnb = new Func<Character, bool>(fnd)));
+            return Harness.Picker.Owner.notifierPicker.GetVisualDescendants().OfType<CharacterThumbnail>().Count() == Harness.Picker.Owner.catalog.Characters.Count(EditionPredicate ?? (EditionPredicate = new Func<Character, bool>(IsExpectedEdition)));
         }
 
-        public bool fnd(Character c)
-        {
-            return c.Edition == expected;
-        }
-
-        public bool fne(Character c)
+        public bool IsExpectedEdition(Character c)
         {
             return c.Edition == expected;
         }
 
-        public bool fnf(Button b)
+        public bool IsExpectedEditionAgain(Character c)
+        {
+            return c.Edition == expected;
+        }
+
+        public bool TagMatchesFirst(Button b)
         {
             return b.Tag?.ToString() == first.Id;
         }
     }
 
-    private sealed class tj
+    private sealed class PackPreviewChecks
     {
         public PackPreview[] previews;
         public string pack;
         public AfterDarkClient client;
-        public tg fng;
+        public TestHarness Harness;
 
-        public tj()
+        public PackPreviewChecks()
         {
         }
 
-        public bool fnh()
+        public bool IsEverythingEnabled()
         {
-            if (client.State.VipIncluded && fng.fmr.fmg().Count == previews.Length)
+            if (client.State.VipIncluded && Harness.Picker.PaidPackButtons().Count == previews.Length)
             {
                 // All paid buttons must be usable once VIP is included. Their count must also
                 // match the previews, so a partly built picker fails.
-                return fng.fmr.fmg().All((Button b) => b.IsEffectivelyEnabled);
+                return Harness.Picker.PaidPackButtons().All((Button b) => b.IsEffectivelyEnabled);
             }
 
             return false;
         }
     }
 
-    private sealed class tk
+    private sealed class PackItemChecks
     {
         public PackPreview item;
-        public tj fni;
+        public PackPreviewChecks Previews;
 
-        public tk()
+        public PackItemChecks()
         {
         }
 
-        public bool fnj()
+        public bool IsSelectedDone()
         {
             // Passes only when the pack is active, its stored character is this preview and an
             // enabled Done button exists.
-            if (fni.fng.fmr.fmb.ActiveNotifierPack == fni.pack && fni.fng.fmr.fmh(fni.pack) == item.Id)
+            if (Previews.Harness.Picker.Owner.ActiveNotifierPack == Previews.pack && Previews.Harness.Picker.CharacterForPack(Previews.pack) == item.Id)
             {
-                return fni.fng.fmr.fmb.notifierPicker.GetVisualDescendants().OfType<Button>().Any((Button b) => b.Content?.ToString() == "Done" && b.IsEffectivelyEnabled);
+                return Previews.Harness.Picker.Owner.notifierPicker.GetVisualDescendants().OfType<Button>().Any((Button b) => b.Content?.ToString() == "Done" && b.IsEffectivelyEnabled);
             }
 
             return false;
         }
 
-        public bool fnk(AfterDarkCharacter c)
+        public bool MatchesItem(AfterDarkCharacter c)
         {
             return c.Id == item.Id;
         }
@@ -894,9 +894,9 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class ts
+    private sealed partial class SearchDialogScope
     {
-        public MainWindow fod;
+        public MainWindow Owner;
         public TextBox from;
         public TextBox subject;
         public DatePicker since;
