@@ -24,7 +24,7 @@ public sealed partial class MainWindow
             if (trustedList.SelectedItem is not ListBoxItem { Tag: string sender }) return;
             // Only future arrivals are affected; the lists are refreshed after the store change so
             // the removed sender disappears.
-            try { await AiSpamOperation(() => fsy.store.UntrustAiSpam(sender)); trustedDetail.Text = Localization.Format("{0} will be checked normally on future arrivals. Existing messages are unchanged.", sender); RefreshAll(); } catch (Exception x) { trustedDetail.Text = x.Message; }
+            try { await AiSpamOperation(() => owner.store.UntrustAiSpam(sender)); trustedDetail.Text = Localization.Format("{0} will be checked normally on future arrivals. Existing messages are unchanged.", sender); RefreshAll(); } catch (Exception x) { trustedDetail.Text = x.Message; }
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ public sealed partial class MainWindow
             // Clearing resets the selection, so Untrust is disabled until a real sender is picked
             // again.
             trustedList.Items.Clear(); untrust.IsEnabled = false;
-            foreach (var sender in fsy.store.AiSpamTrustedSenders()) trustedList.Items.Add(new ListBoxItem { Content = SpamText(sender, 13), Tag = sender, Padding = new(12, 10) });
+            foreach (var sender in owner.store.AiSpamTrustedSenders()) trustedList.Items.Add(new ListBoxItem { Content = SpamText(sender, 13), Tag = sender, Padding = new(12, 10) });
             // When no senders are stored, a disabled explanatory row fills the list so it never
             // looks blank.
             if (trustedList.Items.Count == 0) trustedList.Items.Add(new ListBoxItem { IsEnabled = false, Content = SpamEmpty(Localization.T("Room for your real people."), Localization.T("Restoring a mistake or choosing Unban & trust adds the exact address here. Your existing contacts are always protected too.")) });
@@ -94,11 +94,11 @@ public sealed partial class MainWindow
                 };
                 // original is replaced only after the store write succeeds, so a failed save
                 // leaves later saves based on the last stored state.
-                await AiSpamOperation(() => fsy.store.SaveAiSpamOptions(options)); original = options;
+                await AiSpamOperation(() => owner.store.SaveAiSpamOptions(options)); original = options;
                 result.Foreground = SpamTeal; result.Text = options.Enabled ? (options.ReplyEnabled ? Localization.T("Guardian saved. New mail will be checked; eligible senders can receive your reply.") : Localization.T("Guardian saved. New mail will be checked; automatic replies are off.")) : Localization.T("Guardian is off. Your stored detections remain available for review.");
                 // Folders are refreshed because enabling, disabling or re-scoping the guardian can
                 // change what is shown.
-                fsy.RefreshFolders();
+                owner.RefreshFolders();
             }
             catch (Exception ex) { result.Foreground = SpamCoral; result.Text = ex.Message; }
             finally { save.IsEnabled = true; }
@@ -112,7 +112,7 @@ public sealed partial class MainWindow
         {
             // Waiting for the lock can take a while; app shutdown cancels the wait through the
             // lifetime token.
-            await fsy.operation.WaitAsync(fsy.lifetime.Token, "AiSpamDialog");
+            await owner.operation.WaitAsync(owner.lifetime.Token, "AiSpamDialog");
             try
             {
                 // These checks come after acquiring the lock because the window may close or the
@@ -120,12 +120,12 @@ public sealed partial class MainWindow
                 if (dialogGone) throw new OperationCanceledException(Localization.T("The guardian window closed before the change could be saved."));
                 // A changed profile generation, or a profile that is quiescing, means this
                 // dialog's data belongs to another profile, so the change is refused.
-                if (generation != fsy.profileGeneration || fsy.quiescing) throw new InvalidOperationException(Localization.T("The mail profile changed. Reopen AI Spam Guardian before saving."));
+                if (generation != owner.profileGeneration || owner.quiescing) throw new InvalidOperationException(Localization.T("The mail profile changed. Reopen AI Spam Guardian before saving."));
                 // The lock is held until the change finishes, and it is released even when the
                 // change throws.
-                await Task.Run(change, fsy.lifetime.Token);
+                await Task.Run(change, owner.lifetime.Token);
             }
-            finally { fsy.operation.Release(); }
+            finally { owner.operation.Release(); }
         }
 
         /// <summary>
@@ -136,20 +136,20 @@ public sealed partial class MainWindow
             dialogGone = true;
             // The shared references are cleared only if they still point at this dialog, so a
             // newer window that replaced it keeps its registration.
-            if (ReferenceEquals(fsy.aiSpamSettingsWindow, dialog)) { fsy.aiSpamSettingsWindow = null; fsy.aiSpamTabs = null; }
+            if (ReferenceEquals(owner.aiSpamSettingsWindow, dialog)) { owner.aiSpamSettingsWindow = null; owner.aiSpamTabs = null; }
         }
 
         internal async void PromptResetLearning()
         {
-            var prompt = fsy.Dialog(Localization.T("Reset your AI learning"), 470, 260, true);
+            var prompt = owner.Dialog(Localization.T("Reset your AI learning"), 470, 260, true);
             // The prompt stays open when the reset fails, so the user can see the error and try
             // again.
             prompt.Content = Ui.Column(SpamText(Localization.T("Forget the examples you marked as spam or ordinary mail? Messages, quarantine and sender controls stay unchanged."), 13), SpamButton(Localization.T("Reset learned corrections"), async () => {
                 try
                 {
-                    await AiSpamOperation(fsy.store.ResetAiSpamLearning); UpdateLearning(); prompt.Close();
+                    await AiSpamOperation(owner.store.ResetAiSpamLearning); UpdateLearning(); prompt.Close();
                 }
-                catch (Exception ex) { await fsy.Info(Localization.T("AI learning"), ex.Message); }
+                catch (Exception ex) { await owner.Info(Localization.T("AI learning"), ex.Message); }
             }, true), SpamButton(Localization.T("Cancel"), prompt.Close, false));
             // The prompt is modal to the settings dialog, not to the main window.
             await prompt.ShowDialog(dialog);
@@ -161,7 +161,7 @@ public sealed partial class MainWindow
             if ((recentList.SelectedItem as ListBoxItem)?.Tag is not AiSpamRecord selected || restoreGuard) return; restoreGuard = true;
             // The true argument makes the restore also unban and trust the sender, as the success
             // text states. Folders and all lists are refreshed afterwards.
-            try { await AiSpamOperation(() => fsy.store.RestoreAiSpam(selected.Key, true)); recentDetail.Text = Localization.T("Message restored. The sender is unbanned, trusted, and the local model learned from your correction."); fsy.RefreshFolders(); RefreshAll(); }
+            try { await AiSpamOperation(() => owner.store.RestoreAiSpam(selected.Key, true)); recentDetail.Text = Localization.T("Message restored. The sender is unbanned, trusted, and the local model learned from your correction."); owner.RefreshFolders(); RefreshAll(); }
             catch (Exception ex) { recentDetail.Text = ex.Message; } finally { restoreGuard = false; }
         }
     }
