@@ -29,12 +29,12 @@ public sealed partial class MainWindow : Window
             limit.Stop();
             recorder?.Dispose();
             greetingPlayback?.Dispose();
-            gaq.draftFlushers.Remove(dialog);
-            gaq.draftEditors.Remove(draft.Id);
-            gaq.RefreshDraftCounts();
-            if (gaq.LocalMailboxSelected) gaq.ReloadRows();
-            gaq.creativeSessions.Remove(dialog);
-            gaq.customStationerySessions.Remove(dialog);
+            owner.draftFlushers.Remove(dialog);
+            owner.draftEditors.Remove(draft.Id);
+            owner.RefreshDraftCounts();
+            if (owner.LocalMailboxSelected) owner.ReloadRows();
+            owner.creativeSessions.Remove(dialog);
+            owner.customStationerySessions.Remove(dialog);
             // The document is disposed only after the session is unregistered from the shared
             // collections, so nothing that looks up the dialog still reaches the disposed canvas.
             document.Dispose();
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
             {
                 // Each shelf is taken out of the shared list before it is disposed, so the list
                 // never holds a disposed shelf.
-                gaq.stationeryShelves.Remove(shelf);
+                owner.stationeryShelves.Remove(shelf);
                 shelf.Dispose();
             }
         }
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
                 // time. A failure, such as a missing sound, is shown in the info line instead of
                 // throwing.
                 compose.greetingPlayback?.Dispose();
-                compose.greetingPlayback = WindowsAudio.Play(MediaPath(character.Sounds[0].File), compose.gaq.settings.Volume, Program.IsQa);
+                compose.greetingPlayback = WindowsAudio.Play(MediaPath(character.Sounds[0].File), compose.owner.settings.Volume, Program.IsQa);
             }
             catch (Exception ex)
             {
@@ -88,8 +88,8 @@ public sealed partial class MainWindow : Window
             var path = MediaPath(character.Sounds[0].File);
             // The same greeting sound file is attached at most once.
             if (!compose.attachments.Contains(path)) compose.attachments.Add(path);
-            compose.gbz();
-            compose.gbo(false);
+            compose.RefreshAttachments();
+            compose.SaveDraft(false);
         }
     }
 
@@ -101,8 +101,8 @@ public sealed partial class MainWindow : Window
         internal void Remove()
         {
             compose.attachments.Remove(path);
-            compose.gbz();
-            compose.gbo(false);
+            compose.RefreshAttachments();
+            compose.SaveDraft(false);
         }
     }
 
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
 
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
-            compose.gcg(choice);
+            compose.InsertSignature(choice);
         }
     }
 
