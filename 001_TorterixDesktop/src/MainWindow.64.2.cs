@@ -22,9 +22,9 @@ public sealed partial class MainWindow : Window
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
 
-        internal bool IsCorporateDialogShown() => gfz.corporateDialog?.IsVisible ?? false;
+        internal bool IsCorporateDialogShown() => main.corporateDialog?.IsVisible ?? false;
 
-        internal bool IsCorporateDialogStillShown() => gfz.corporateDialog?.IsVisible ?? false;
+        internal bool IsCorporateDialogStillShown() => main.corporateDialog?.IsVisible ?? false;
     }
 
     async Task OpenCorporateStationery()
