@@ -46,15 +46,15 @@ public sealed partial class MainWindow : Window
         /// </summary>
         internal void DragSelect(SelectableTextBlock block, int from, int to)
         {
-            ut selection;
+            DragSelection selection;
             selection.block = block;
-            Point start = gyz.gyi(from, ref selection);
-            Point end = gyz.gyi(to, ref selection);
-            selection.block.RaiseEvent(new PointerPressedEventArgs(selection.block, mouse, gyz.gyc, start, 4,
+            Point start = readerRun.PointAt(from, ref selection);
+            Point end = readerRun.PointAt(to, ref selection);
+            selection.block.RaiseEvent(new PointerPressedEventArgs(selection.block, mouse, readerRun.window, start, 4,
                 new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None, 1));
-            view.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, view, mouse, gyz.gyc, end, 5,
+            view.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, view, mouse, readerRun.window, end, 5,
                 new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.Other), KeyModifiers.None));
-            view.RaiseEvent(new PointerReleasedEventArgs(view, mouse, gyz.gyc, end, 6,
+            view.RaiseEvent(new PointerReleasedEventArgs(view, mouse, readerRun.window, end, 6,
                 new PointerPointProperties(RawInputModifiers.None, PointerUpdateKind.LeftButtonReleased), KeyModifiers.None, MouseButton.Left));
         }
 
@@ -68,9 +68,9 @@ public sealed partial class MainWindow : Window
 
         internal bool IsSecond(MailRow row) => row.Id == second;
 
-        internal bool ExportsWritten() => File.Exists(gyz.gyl(popup, "json")) && File.Exists(gyz.gyl(gyz.gyc, "html"));
+        internal bool ExportsWritten() => File.Exists(readerRun.ExportPath(popup, "json")) && File.Exists(readerRun.ExportPath(readerRun.window, "html"));
 
-        internal bool PopupViewReady() => bzm(popup.GetVisualDescendants().OfType<NativeHtmlView>().SingleOrDefault());
+        internal bool PopupViewReady() => IsHtmlViewReady(popup.GetVisualDescendants().OfType<NativeHtmlView>().SingleOrDefault());
 
         internal bool OnToolbarLine(string name)
         {
@@ -91,13 +91,13 @@ public sealed partial class MainWindow : Window
 
         internal bool NarrowToolbarReady()
         {
-            if (gyz.gyc.previewToolbar != null && gyz.gyc.previewTools.Count == toolNames.Length)
+            if (readerRun.window.previewToolbar != null && readerRun.window.previewTools.Count == toolNames.Length)
             {
-                double width = gyz.gyc.previewToolbar.Bounds.Width;
+                double width = readerRun.window.previewToolbar.Bounds.Width;
                 // Only a laid-out toolbar narrower than 260 is tested, so this checks that the
                 // tools stay inline at narrow widths.
                 if (width > 0 && width < 260)
-                    return ToolsInline(gyz.gyc.previewToolbar);
+                    return ToolsInline(readerRun.window.previewToolbar);
             }
             return false;
         }
