@@ -197,7 +197,7 @@ public sealed partial class MailStore
     /// A record with no reply job is returned unchanged. A missing outgoing job or an unknown
     /// status keeps the stored ReplyStatus.
     /// </summary>
-    AiSpamRecord rs(AiSpamRecord record) => record.ReplyJobId.Length == 0 ? record : record with
+    AiSpamRecord WithLiveReplyStatus(AiSpamRecord record) => record.ReplyJobId.Length == 0 ? record : record with
     {
         ReplyStatus = GetOutgoing(record.ReplyJobId)?.Status switch
         {
