@@ -2,7 +2,6 @@ using Torterix.Core;
 using Avalonia;
 using Avalonia.Controls;
 using System.Diagnostics;
-using ThreadingTasks = System.Threading.Tasks;
 namespace Torterix.Desktop;
 static class Program
 {
@@ -47,7 +46,7 @@ static class Program
         using var _lock = lockFile;
         using var diagnostics = DiagnosticLog.TryStart(path, typeof(Program).Assembly.GetName().Version!.ToString(3));
         AppDomain.CurrentDomain.UnhandledException += (_, e) => DiagnosticLog.Event("process.unhandled", exception: e.ExceptionObject as Exception);
-        ThreadingTasks.TaskScheduler.UnobservedTaskException += (_, e) => DiagnosticLog.Event("task.unobserved", exception: e.Exception);
+        TaskScheduler.UnobservedTaskException += (_, e) => DiagnosticLog.Event("task.unobserved", exception: e.Exception);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => diagnostics?.Dispose();
         try
         {
