@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace Torterix.Desktop;
 
-// Members the composer (MainWindow.9.cs, MainWindow.12.cs) calls on the letter.
+// Members the composer (MainWindow.Composer.cs, MainWindow.ComposerToolbar.cs) calls on the letter.
 internal sealed partial class LetterCanvas
 {
     /// <summary>

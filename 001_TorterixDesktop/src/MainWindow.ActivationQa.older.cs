@@ -14,7 +14,7 @@ using Torterix.Core;
 
 namespace Torterix.Desktop;
 
-// Older copy moved out of MainWindow.3.cs: RunActivationQa (MainWindow.84.cs holds the built one). Kept out of the build.
+// Older copy moved out of MainWindow.AfterDark.cs: RunActivationQa (MainWindow.ActivationQa.cs holds the built one). Kept out of the build.
 public sealed partial class MainWindow
 {
     async Task RunActivationQa()

@@ -13,7 +13,7 @@ namespace Torterix.Desktop;
 // The handlers of another AI Spam Guardian dialog: AiSpamService, AiSpamModel, garbled-placeholder
 // recovery, toasts and store members this program does not have. MainWindow.AiSpamGuardian.cs
 // builds the dialog, with this layout, on its compiled state class AiSpamSettingsDialog
-// (MainWindow.78.cs / .79.cs).
+// (MainWindow.NativeQaProbes.cs / MainWindow.PreviewChecks.cs).
 public sealed partial class MainWindow
 {
     public async Task AiSpamDialogOlder()

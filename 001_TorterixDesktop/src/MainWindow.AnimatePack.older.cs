@@ -25,8 +25,8 @@ namespace Torterix.Desktop;
 
 // Another AnimatePack: it plays through AudioSession/PackPerformanceAudio/MessageSounds and a
 // PackEffects/PackAct API (PerformanceStarted, Tick, VoiceCount, Duration, MediaPath) that the
-// built pack classes do not have. MainWindow.31.cs runs the performance through PackPerformance (PackPreview
-// of MainWindow.53.2.cs, moved and renamed beside the PackPreview record), which works with them.
+// built pack classes do not have. MainWindow.PackPerformance.cs runs the performance through PackPerformance (PackPreview
+// of MainWindow.DemoAndAdminQa.older.cs, moved and renamed beside the PackPreview record), which works with them.
 public sealed partial class MainWindow : Window
 {
     void AnimatePackOlder(Window window, Canvas canvas, AfterDarkSprite sprite, Border sign, string id, int variation, double target, bool demo, Func<bool> permitted)

@@ -4,13 +4,13 @@ using Avalonia.Media;
 
 namespace Torterix.Desktop;
 
-// The first-commit handlers of ConnectMailbox (MainWindow.16.cs) for "Find settings" and "Enter server
+// The first-commit handlers of ConnectMailbox (MainWindow.DesktopShell.cs) for "Find settings" and "Enter server
 // settings manually…": provider profiles, an inline manual-server control and a probing detector
 // that no file defines (ProviderProfile and its Result/ServerDescription, ManualServersControl,
 // AutoConfigCancellation, MailEngine.ProviderDetector/Transport, HighConfidenceMailboxProbe,
 // SecuritySecret, AccountSecurityMode, FinishAccount, ReturnToAutomatic,
 // IsCurrentMailboxCredentialSetup, clearSensitiveText). The built ConnectMailbox runs the same
-// dialog through its LoginFlow (CoreRuntime.cs): Autoconfig discovery, the "Secure server settings"
+// dialog through its LoginFlow (MainWindow.FiltersAndLoginFlow.cs): Autoconfig discovery, the "Secure server settings"
 // form (ManualServerForm), then the secure sign-in, verification and save.
 public sealed partial class MainWindow : Window
 {

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window {
 		// loop and the polling.
 		var cancel = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
 		// The dialog's service steps (sign-in, verification, checkout, order refresh, delivered
-		// stationery) and its polling stand in CorporateDialogState (MainWindow.59.cs and .60.cs),
+		// stationery) and its polling stand in CorporateDialogState (MainWindow.CorporateDialogState.cs and MainWindow.CorporateDialogActions.cs),
 		// which holds the controls built below.
 		var state = new CorporateDialogState { main = this, dialog = dialog, cancel = cancel, chooseOrders = true };
 		try {

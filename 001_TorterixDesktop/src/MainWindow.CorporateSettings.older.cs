@@ -6,13 +6,13 @@ using Avalonia.Media;
 
 namespace Torterix.Desktop;
 
-// The first-commit steps of CorporateSettings (MainWindow.13.cs) that talk to the account service
+// The first-commit steps of CorporateSettings (MainWindow.CorporateAndCreative.cs) that talk to the account service
 // through a raw HTTP helper and an artwork-unlock flow which no file defines (W, Request.Json,
 // IsAuthentication, AccountMaintenance, RenderOrders, LocalDiagnostics, SaveSession,
 // RememberArtworkPermission, UnlockMemory, OpenUnlock, UnlockGroups, YieldBriefly, profileLoaded,
 // token/refresh/access): the example button's sample-unlock handler, the 25-second poll, the Closed
 // handler and the local functions SendCode, Verify, ReloadOrders, SendCorporateExample and Purchase.
-// The built dialog runs the same steps through CorporateDialogState (MainWindow.59.cs, .60.cs):
+// The built dialog runs the same steps through CorporateDialogState (MainWindow.CorporateDialogState.cs, MainWindow.CorporateDialogActions.cs):
 // StartSignIn, VerifyCode, RefreshOrders, SubmitBrief, OpenCorporateDesignExample, OnActivated and
 // OnClosed, over the core's MembershipClient and CorporateClient.
 public sealed partial class MainWindow : Window {

@@ -17,7 +17,7 @@ namespace Torterix.Desktop;
 
 // The older InboxArrival fixture of the verification courier QA: it writes through a message store
 // API (NextId, OpenMessage, ReadMessage, MessageParser, BuiltInWeb) this program's store lacks.
-// MainWindow.47.cs builds the arrivals with CourierQaChecks.BuildCodeMessage (MainWindow.77.cs).
+// MainWindow.CourierAndVipQa.cs builds the arrivals with CourierQaChecks.BuildCodeMessage (MainWindow.QaScopes.cs).
 public sealed partial class MainWindow
 {
     void InboxArrivalOlder()

@@ -4,10 +4,10 @@ using Loc = Torterix.Core.Localization;
 
 namespace Torterix.Desktop;
 
-// The "Delete all drafts…" handler of ShowLocalMailbox (MainWindow.22.cs) in its first-commit form:
+// The "Delete all drafts…" handler of ShowLocalMailbox (MainWindow.LocalMailbox.cs) in its first-commit form:
 // a modal MessageBox with a Danger button that clears every draft (MessageBox, MessageBoxButton,
 // MessageBoxButtonKind and Warning stand in no file). The built ShowLocalMailbox confirms in the
-// panel above the list instead (ConfirmDeleteAllDrafts, MainWindow.63.cs), as its QA expects.
+// panel above the list instead (ConfirmDeleteAllDrafts, MainWindow.LocalMailHelpers.cs), as its QA expects.
 public sealed partial class MainWindow : Window
 {
     void DeleteAllDraftsOlder()

@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
         // case the source was already disposed when this method's using scope ended.
         dialog.Closed += (_, _) => { try { cancel.Cancel(); } catch (ObjectDisposedException) { } };
         // Discovery, the manual server form and the secure sign-in, verification and save run in
-        // the setup's LoginFlow (CoreRuntime.cs), which holds this dialog's controls: the first
+        // the setup's LoginFlow (MainWindow.FiltersAndLoginFlow.cs), which holds this dialog's controls: the first
         // press finds the settings and shows the password box, a later press signs in.
         LoginFlow flow = new() { owner = this, dialog = dialog, cancel = cancel, name = name, email = email, password = password, explanation = explanation, panel = panel, error = error };
         Button next = Ui.Button(Localization.T("Find settings"), flow.Advance);

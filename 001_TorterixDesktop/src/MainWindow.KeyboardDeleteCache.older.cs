@@ -3,7 +3,7 @@ using Avalonia.Controls;
 
 namespace Torterix.Desktop;
 
-// The first-commit form of RunKeyboardDeleteQa's Cache helper (MainWindow.20.cs): a MailStore.CacheNew
+// The first-commit form of RunKeyboardDeleteQa's Cache helper (MainWindow.Installation.cs): a MailStore.CacheNew
 // taking a twelve-field message record, which no version of the store has. The built helper stores
 // the letter through KeyboardChecks.SaveSyntheticMessage (MainWindow.cs), the run's compiled closure.
 public sealed partial class MainWindow : Window

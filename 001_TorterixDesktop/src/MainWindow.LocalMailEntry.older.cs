@@ -20,7 +20,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 
 namespace Torterix.Desktop;
 
-// Copies moved out of MainWindow.56.cs: the LocalMailEntry record (MainWindow.55.cs) and the CodeArrival record (MainWindow.45.cs) are built instead. Kept out of the build.
+// Copies moved out of MainWindow.Records.cs: the LocalMailEntry record (MainWindow.QaFindersAndRecords.cs) and the CodeArrival record (MainWindow.Updates.cs) are built instead. Kept out of the build.
 public sealed partial class MainWindow
 {
 	private sealed record LocalMailEntry(string Id, string AccountId, string Account, string To, string Subject, string Preview, string Saved, string State, string Detail, DateTimeOffset Date, Draft Draft, string Kind, bool HasAttachments);

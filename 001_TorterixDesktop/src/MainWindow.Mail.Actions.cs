@@ -125,7 +125,7 @@ public sealed partial class MainWindow : Window
             var receiving = accounts.ToList();
             var arrivals = new List<MailRow>();
             var aiDetected = new List<AiSpamRecord>();
-            // The per-cycle state lives in AccountSyncScope and ReceivingScope (MainWindow.66.cs):
+            // The per-cycle state lives in AccountSyncScope and ReceivingScope (MainWindow.MailScopes.cs):
             // queued folder actions run first, then each account is checked through them.
             var sync = new AccountSyncScope { Owner = this, arrivalAccount = arrivalAccount, force = force, cancellation = cancellation, progress = progress };
             var check = new ReceivingScope { receiving = receiving, arrivals = arrivals, aiDetected = aiDetected, SyncScope = sync };

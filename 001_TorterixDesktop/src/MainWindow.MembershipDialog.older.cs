@@ -14,8 +14,8 @@ namespace Torterix.Desktop;
 
 // Another MembershipDialog: it signs in, buys and applies referrals through an API the core's
 // MembershipClient does not have (SendSignInCodeAsync, ApiPartnerAttribution, Paddle management,
-// CompactField, ErrorSink, UserMessageException). MainWindow.27.cs builds the dialog on its compiled
-// state class MembershipDialogHandler (MainWindow.66.cs / .67.cs), which works on the core client.
+// CompactField, ErrorSink, UserMessageException). MainWindow.MembershipDialog.cs builds the dialog on its compiled
+// state class MembershipDialogHandler (MainWindow.MailScopes.cs / MainWindow.MembershipDialogHandler.cs), which works on the core client.
 public sealed partial class MainWindow:Window
 {
  private async Task MembershipDialogOlder(Window? from=null){

@@ -18,7 +18,7 @@ using Microsoft.Win32;
 namespace Torterix.Desktop;
 
 // Older MessageTools (copy through NativeClipboard, a ReceivedMessageBody with Text/Document/Plain);
-// MainWindow.28.cs builds the newer one from ReaderTools and FormattingToggle (MainWindow.68.cs).
+// MainWindow.MessageTools.cs builds the newer one from ReaderTools and FormattingToggle (MainWindow.ReaderToolsAndPickers.cs).
 public sealed partial class MainWindow : Window
 {
     private IReadOnlyList<Button> MessageTools(Window owner, MimeMessage message, ReceivedMessageBody body)

@@ -10,8 +10,8 @@ using MimeKit;
 
 namespace Torterix.Desktop;
 
-// Older copy moved out of MainWindow_QA.cs: PreviewToolbarQa is the compiled form of the local
-// functions of RunReaderQa (MainWindow.92.cs holds the built ones). Kept out of the build.
+// Older copy moved out of MainWindow.ReceiptAndNotifierQa.cs: PreviewToolbarQa is the compiled form of the local
+// functions of RunReaderQa (MainWindow.ReaderQa.cs holds the built ones). Kept out of the build.
 public sealed partial class MainWindow : Window
 {
     private sealed partial class PreviewToolbarQa

@@ -37,7 +37,7 @@ using System.IO.Compression;
 
 namespace Torterix.Desktop;
 
-// Copies moved out of MainWindow.55.cs: VisibleText and AllText (MainWindow.54.cs holds the built ones). Kept out of the build.
+// Copies moved out of MainWindow.QaFindersAndRecords.cs: VisibleText and AllText (MainWindow.QaLookups.cs holds the built ones). Kept out of the build.
 public sealed partial class MainWindow
 {
     internal static string VisibleText(Window window)

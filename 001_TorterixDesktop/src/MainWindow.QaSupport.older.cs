@@ -15,7 +15,7 @@ using static Torterix.Core.Localization;
 
 namespace Torterix.Desktop;
 
-// Copies moved out of MainWindow.QaSupport.cs: ClickButton and both WaitUntil overloads (MainWindow.54.cs / MainWindow.55.cs hold the built ones). Kept out of the build.
+// Copies moved out of MainWindow.QaSupport.cs: ClickButton and both WaitUntil overloads (MainWindow.QaLookups.cs / MainWindow.QaFindersAndRecords.cs hold the built ones). Kept out of the build.
 public sealed partial class MainWindow
 {
     internal static void ClickButton(Control root, string name)

@@ -12,8 +12,8 @@ namespace Torterix.Desktop;
 
 // The older body of ShowRetroNotifier from its window on: it answers presses through a
 // RetroDelivery API (Response, Click, Respond, RetroInput) and menu actions (OpenLatestDelivery,
-// ToggleNotifierSound) that exist nowhere. MainWindow.37.cs drives the delivery through its
-// compiled state class NotifierWindowState (MainWindow.Notifier.cs / .72.cs).
+// ToggleNotifierSound) that exist nowhere. MainWindow.RetroNotifier.cs drives the delivery through its
+// compiled state class NotifierWindowState (MainWindow.NotifierAndCleanupStates.cs / MainWindow.ReadReceiptActions.cs).
 public sealed partial class MainWindow : Window
 {
     void ShowRetroNotifierOlder(Character character, int count, bool preview, IReadOnlyList<MailRow> rows, RetroNotifier item, bool moreMail,

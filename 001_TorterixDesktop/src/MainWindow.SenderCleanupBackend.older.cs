@@ -10,8 +10,8 @@ namespace Torterix.Desktop;
 
 // Another SenderCleanupDialog: it previews and removes through a backend service (backend.PeekAsync,
 // MailGuard leases, BackendClient endpoints, WaitForBootstrapRecoveryAsync, WithFlowOwner), none of
-// which this program has. MainWindow.38.cs builds the dialog from its compiled state class
-// (SenderCleanupDialogState in MainWindow.SenderCleanup.cs and MainWindow.Notifier.cs), which works
+// which this program has. MainWindow.SenderCleanupDialog.cs builds the dialog from its compiled state class
+// (SenderCleanupDialogState in MainWindow.SenderCleanup.cs and MainWindow.NotifierAndCleanupStates.cs), which works
 // on the local store.
 public sealed partial class MainWindow
 {

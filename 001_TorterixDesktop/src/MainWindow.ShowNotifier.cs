@@ -13,7 +13,7 @@ using static Torterix.Desktop.Ui;
 
 namespace Torterix.Desktop;
 
-// Moved out of MainWindow.Notifier.2.cs (an older copy otherwise): DeliveryDetails, NotifierClock, MediaPath and ShowNotifier, which the built window calls and no built file defines. Its older ChooseNotifier picker stays there; the built one is in MainWindow.Preferences.cs.
+// Moved out of MainWindow.NotifierPacks.older.cs (an older copy otherwise): DeliveryDetails, NotifierClock, MediaPath and ShowNotifier, which the built window calls and no built file defines. Its older ChooseNotifier picker stays there; the built one is in MainWindow.ChooseNotifier.cs.
 public sealed partial class MainWindow
 {
     string DeliveryDetails(IReadOnlyList<MailRow>? rows, bool preview = false)

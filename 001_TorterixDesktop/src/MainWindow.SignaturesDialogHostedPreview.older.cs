@@ -41,8 +41,8 @@ namespace Torterix.Desktop;
 
 // Another SignaturesDialog: a WebView2 preview, a HostedEmailClient signature service and a rich
 // editor with GetHtml/SetContent/SetFont (the Windows editor of another version), none of which this
-// program has. MainWindow.41.cs builds the dialog on its compiled state class SignatureEditor
-// (MainWindow.axaml.cs), which works with SignatureRichEditor.cs.
+// program has. MainWindow.SignaturesDialog.cs builds the dialog on its compiled state class SignatureEditor
+// (MainWindow.SignatureEditor.cs), which works with SignatureRichEditor.cs.
 public sealed partial class MainWindow : Window
 {
     async Task SignaturesDialogOlder(Window? owner = null, string? accountId = null, Action<EmailSignature>? insert = null)

@@ -15,8 +15,8 @@ using Torterix.Core;
 namespace Torterix.Desktop;
 
 // Older SoundLibrary (AudioPlayback, Ui.Clickable/Row/Accent/Border, NotificationSound.Title/
-// Description/Credit, none of which exists); MainWindow.29.cs builds the newer one from its compiled
-// state class SoundPicker (MainWindow.68.cs).
+// Description/Credit, none of which exists); MainWindow.WorkspaceQaAndSounds.cs builds the newer one from its compiled
+// state class SoundPicker (MainWindow.ReaderToolsAndPickers.cs).
 public sealed partial class MainWindow : Window
 {
     internal async Task SoundLibrary() {

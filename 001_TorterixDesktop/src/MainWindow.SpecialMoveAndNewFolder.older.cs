@@ -4,8 +4,8 @@ using Torterix.Core;
 namespace Torterix.Desktop;
 
 // Older bodies of SpecialMove and of NewFolder's create action (store.ApplyAction, store.CreateFolder,
-// MailAccount.Folders, Selected and settings.SidebarFolderPaths, none of which exists); MainWindow.35.cs
-// runs MoveToKindWork and CreateHostFolder (moved from MainWindow.55.2.cs) instead.
+// MailAccount.Folders, Selected and settings.SidebarFolderPaths, none of which exists); MainWindow.MessageCommands.cs
+// runs MoveToKindWork and CreateHostFolder (moved from MainWindow.RulesAndReaderQa.older.cs) instead.
 public sealed partial class MainWindow
 {
     async Task SpecialMoveOlder(string kind)

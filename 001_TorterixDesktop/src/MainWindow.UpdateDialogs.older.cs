@@ -11,8 +11,8 @@ namespace Torterix.Desktop;
 
 // Another ShowUpdateAnnouncement and UpdateDialog: they call Onboarding, Message,
 // RestartForReadyUpdate, QueueActivationMessage, UpdateStatus.Available and a three-argument Check,
-// none of which exists. MainWindow.45.cs builds both on their compiled session classes
-// (UpdateAnnouncementSession, UpdateWindowSession, moved from MainWindow.2.axaml.cs).
+// none of which exists. MainWindow.Updates.cs builds both on their compiled session classes
+// (UpdateAnnouncementSession, UpdateWindowSession, moved from MainWindow.PackWorkspace.older.cs).
 public sealed partial class MainWindow
 {
     internal async Task ShowUpdateAnnouncementOlder(Torterix.Core.NativeRelease release)
@@ -111,8 +111,8 @@ public sealed partial class MainWindow
         await dialog.ShowDialog(this);
     }
 
-    // The session classes of these dialogs as MainWindow.2.axaml.cs holds them; the built copies are
-    // UpdatePromptDialog and UpdateStatusDialog in MainWindow.76.cs.
+    // The session classes of these dialogs as MainWindow.PackWorkspace.older.cs holds them; the built copies are
+    // UpdatePromptDialog and UpdateStatusDialog in MainWindow.DialogContexts.cs.
     private sealed class UpdateAnnouncementSession
     {
         public bool deferred;

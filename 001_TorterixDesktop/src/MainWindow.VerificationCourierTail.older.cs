@@ -27,8 +27,8 @@ using SkiaSharp;
 namespace Torterix.Desktop;
 
 // The older tail of ShowVerificationCourier: copy through Clipboard(string), a Planner-driven layout
-// and SaveSettings on close, none of which exists. MainWindow.46.cs drives the overlay through its
-// compiled state class CopyCodeScope (MainWindow.76.cs / .77.cs) and the artwork's own At.
+// and SaveSettings on close, none of which exists. MainWindow.VerificationCourier.cs drives the overlay through its
+// compiled state class CopyCodeScope (MainWindow.DialogContexts.cs / MainWindow.QaScopes.cs) and the artwork's own At.
 public sealed partial class MainWindow
 {
     void ShowVerificationCourierOlder(VerificationCodeNotice code, bool preview, Window window, Canvas root, VerificationCourierArtwork stage,

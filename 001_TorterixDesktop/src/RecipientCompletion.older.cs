@@ -5,7 +5,7 @@ using Torterix.Core;
 
 namespace Torterix.Desktop;
 
-// Repeat of RecipientCompletion moved out of MacApplicationHooks.cs (RecipientCompletion.cs is built instead). Kept out of the build.
+// Repeat of RecipientCompletion moved out of ReceivedMessageBody.cs (RecipientCompletion.cs is built instead). Kept out of the build.
 /// <summary>
 /// Shows address suggestions under a recipient box for the address at the caret, leaving out the
 /// user's own addresses and any already entered.

@@ -160,7 +160,7 @@ public sealed partial class MailEngine : IDisposable {
 		return result;
 	}
  // Queued-action runner written for another store API (PendingAction.Kind/Read/Flagged, MailRow.Keywords);
- // ApplyQueuedActions (MailEngine.6.cs) runs the queue in the build.
+ // ApplyQueuedActions (MailEngine.QueuedActions.cs) runs the queue in the build.
  async Task RunActionsCore(IReadOnlyList<MailAccount> accounts,CancellationToken ct,IReadOnlySet<string>? immediateActions,Func<bool>? shouldYield,IProgress<MailboxWorkProgress>? progress,IReadOnlySet<string>? freshSenderRuleActions){
   // C-1: process actions sequentially per account. Parallel flag↔mark
   // mutations against the same messages race (one worker's read marks a
