@@ -83,7 +83,7 @@ public static class HeadlessDesktop
         FieldOf("installationConfigurationError").SetValue(window, null);
     }
 
-    static FieldInfo FieldOf(string name) => typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+    internal static FieldInfo FieldOf(string name) => typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     // A part of the window that the program keeps to itself.
     public static object? Field(MainWindow window, string name) => FieldOf(name).GetValue(window);

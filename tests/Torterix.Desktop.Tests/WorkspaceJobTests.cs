@@ -213,7 +213,7 @@ public sealed class WorkspaceJobTests
             table.SelectedItem = table.ItemsSource!.Cast<MailRow>().Single();
             // The user picks a place that cannot be written: a folder that is not there.
             Func<Window, string, string, Task<string?>> choose = (_, _, _) => Task.FromResult<string?>(Path.Combine(profile, "gone", "letter.eml"));
-            typeof(MainWindow).GetField("chooseExportFile", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, choose);
+            HeadlessDesktop.FieldOf("chooseExportFile").SetValue(window, choose);
             HeadlessDesktop.Pick(window, "Save message as…");
             HeadlessDesktop.Dialog("Save complete message").Close();
         });
