@@ -68,7 +68,7 @@ public sealed partial class MainWindow : Window
                     var multiple = plan.Multiple && HasSubscriptionFeatures;
                     var online = !mailboxPlanChanging && !settings.Offline && InstallationProblem is null;
                     var runner = new SenderCleanupRunner(store, senderCleanupQaTrash ?? engine.Trash,
-                        () => ct.IsCancellationRequested, senderCleanupQaDelete ?? engine.PermanentDelete);
+                        () => !ct.IsCancellationRequested, senderCleanupQaDelete ?? engine.PermanentDelete);
                     processed = await Task.Run(new CleanupBatch { runner = runner, snapshot = snapshot, online = online, plan = plan, multiple = multiple, loop = new CleanupLoop { owner = this, ct = ct } }.RunBatch, ct);
                 }
                 finally { operation.Release(); }

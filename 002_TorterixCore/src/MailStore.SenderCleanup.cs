@@ -136,9 +136,7 @@ public sealed partial class MailStore
         // Accounts are de-duplicated and limited to those passed in, so the lookups into accounts
         // and folders below always find them.
         var scope = request with { Sender = sender, Accounts = request.Accounts.Distinct().Where(id => accounts.Any(a => a.Id == id)).ToList() };
-        var folders = scope.Accounts.ToDictionary(id => id, id => Folders(id).ToDictionary(
-            f => f.Kind == "trash" ? "\u00000" + f.Path : f.Kind == "archive" ? "\u00001" + f.Path : f.Path,
-            f => f.Path, StringComparer.Ordinal), StringComparer.Ordinal);
+        var folders = scope.Accounts.ToDictionary(id => id, id => Folders(id).ToDictionary(f => f.Path, f => f.Kind, StringComparer.Ordinal), StringComparer.Ordinal);
         var busy = new HashSet<string>();
         using (var db = Open())
         using (var command = db.CreateCommand())
@@ -163,7 +161,7 @@ public sealed partial class MailStore
             if (scope.TrashOnly)
             {
                 selected = copies.FirstOrDefault(m => !m.Visible 
-                    || folders[account.Id].ContainsKey("\u00000" + m.Row.Folder) && (!scope.KeepStarred || !m.Row.Flagged));
+                    || folders[account.Id].GetValueOrDefault(m.Row.Folder) == "trash" && (!scope.KeepStarred || !m.Row.Flagged));
                 if (selected == null) continue;
                 // In Trash mode a starred copy anywhere protects the whole group, even when an
                 // unstarred copy sits in Trash.
@@ -173,12 +171,11 @@ public sealed partial class MailStore
             {
                 // One protected or starred copy excludes the whole message.
                 if (copies.Any(m => !m.Visible) || scope.KeepStarred && copies.Any(m => m.Row.Flagged)) { protectedCount++; continue; }
-                // Preference: a copy already in Trash, then a local copy, then a remote copy in
-                // Archive or Trash. Groups with none of these are dropped without being counted.
-                selected = copies.FirstOrDefault(m => folders[account.Id].ContainsKey("\u00000" + m.Row.Folder))
-                    ?? copies.FirstOrDefault(m => account.LocalOnly || m.Row.Validity == "local")
-                    ?? copies.FirstOrDefault(m => m.Remote.Length > 0 && (folders[account.Id].ContainsKey("\u00001" + m.Row.Folder)
-                        || folders[account.Id].ContainsKey("\u00000" + m.Row.Folder)));
+                // The first copy in a received folder is cleared: Sent, Drafts, Trash and the local
+                // Trash are left out, and Inbox only keeps the Inbox. Groups with no such copy are
+                // dropped without being counted.
+                selected = copies.FirstOrDefault(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is var kind && m.Row.Folder != SenderCleanup.LocalTrash
+                    && (scope.InboxOnly ? kind == "inbox" : kind is not ("sent" or "drafts" or "trash")));
                 if (selected == null) continue;
             }
             // Busy groups are counted as active rather than protected.

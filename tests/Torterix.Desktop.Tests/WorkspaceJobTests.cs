@@ -275,4 +275,68 @@ public sealed class WorkspaceJobTests
             people.Close();
         });
     }
+
+    [Fact]
+    public void SenderCleanupClearsReceivedMailAndHandsTheServerCopiesToTheWorker()
+    {
+        var profile = HeadlessDesktop.NewProfile("sender-cleanup");
+        Directory.CreateDirectory(profile);
+        // The program's --qa-cleanup fixture, with the second mailbox on a server.
+        var home = new MailAccount { Id = "cleanup-home", Email = "jamie@home.example", Name = "Jamie", LocalOnly = true, Default = true };
+        var studio = Box("jamie");
+        new AccountVault(profile).Save([home, studio]);
+        var store = new MailStore(profile);
+        string Save(MailAccount account, uint uid, string folder, bool starred = false, string from = "newsletter@post.example")
+        {
+            var message = new MimeMessage { Subject = "Weekly reading " + uid, Date = DateTimeOffset.Now.AddDays(-uid), MessageId = $"cleanup-{account.Id}-{uid}@fixture.invalid" };
+            message.From.Add(new MailboxAddress("The Daily Post", from));
+            message.To.Add(new MailboxAddress(account.Name, account.Email));
+            message.Body = new TextPart("plain") { Text = "A fictional newsletter." };
+            using var raw = new MemoryStream();
+            message.WriteTo(raw);
+            return store.SaveMessage(account, folder, uid, account.LocalOnly ? "local" : "1", message, raw.ToArray(), false, starred);
+        }
+        foreach (var account in new[] { home, studio })
+            store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox"), new(account.Id, "Trash", "Trash", "trash"),
+                new(account.Id, "Archive", "Archive", "archive"), new(account.Id, "Junk", "Junk mail", "junk"), new(account.Id, "Sent", "Sent mail", "sent")]);
+        var first = Save(home, 1, "INBOX");
+        Save(home, 2, "INBOX");
+        var archived = Save(home, 3, "Archive");
+        Save(home, 4, "Junk");
+        Save(home, 5, "INBOX", starred: true);
+        var sent = Save(home, 6, "Sent");
+        Save(home, 7, "INBOX", from: "another@post.example");
+        string[] server = [Save(studio, 1, "INBOX"), Save(studio, 2, "INBOX")];
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Assert.True(HeadlessDesktop.Until(() => HeadlessDesktop.Shows(window, "Weekly reading 1")));
+            var moved = new List<string>();
+            Func<MailAccount, MailRow, CancellationToken, Task> trash = (_, row, _) => { lock (moved) moved.Add(row.Id); return Task.CompletedTask; };
+            HeadlessDesktop.FieldOf("senderCleanupQaTrash").SetValue(window, trash);
+            _ = typeof(MainWindow).GetMethod("SenderCleanupDialog", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, [store.Row(first), null]);
+            var dialog = HeadlessDesktop.Dialog("A little less clutter — sender cleanup");
+            // The dialog settles its first layout before the user reads it.
+            HeadlessDesktop.Until(() => false, 1);
+            T Named<T>(string name) where T : Control => dialog.GetVisualDescendants().OfType<T>().First(c => AutomationProperties.GetName(c) == name);
+            string? Count() => dialog.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => AutomationProperties.GetName(t) == "Cleanup preview count")?.Text;
+            void Preview(string expected)
+            {
+                Named<Button>("Preview sender cleanup").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Assert.True(HeadlessDesktop.Until(() => Count() == expected), Count());
+            }
+            // Inbox, Inbox, Archive and Junk; starred, Sent and another sender's mail are not counted.
+            Preview("4 emails ready to clear");
+            Named<CheckBox>("Cleanup all accounts").IsChecked = true;
+            Preview("6 emails ready to clear");
+            Named<CheckBox>("Cleanup Inbox only").IsChecked = true;
+            Preview("4 emails ready to clear");
+            Named<Button>("Move sender emails to Trash").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(HeadlessDesktop.Until(() => store.SenderCleanupJobs().FirstOrDefault()?.Status == "complete"), store.SenderCleanupJobs().FirstOrDefault()?.Summary);
+            Assert.Equal(server.Order(), moved.Order());
+            Assert.Equal(SenderCleanup.LocalTrash, store.Row(first)!.Folder);
+            Assert.Equal(["Archive", "Sent"], [store.Row(archived)!.Folder, store.Row(sent)!.Folder]);
+            dialog.Close();
+        });
+    }
 }
