@@ -172,11 +172,13 @@ public sealed partial class MailStore
                 // One protected or starred copy excludes the whole message.
                 if (copies.Any(m => !m.Visible) || scope.KeepStarred && copies.Any(m => m.Row.Flagged)) { protectedCount++; continue; }
                 // The first copy in a received folder is cleared: Sent, Drafts, Trash and the local
-                // Trash are left out, and Inbox only keeps the Inbox. Groups with no such copy are
-                // dropped without being counted.
+                // Trash are left out, and Inbox only keeps the Inbox. Groups with no such copy, or
+                // with any copy in Sent, Drafts or Trash (a Gmail message sent or trashed is one
+                // server message under all its labels, All Mail and Archive too), are dropped
+                // without being counted.
                 selected = copies.FirstOrDefault(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is var kind && m.Row.Folder != SenderCleanup.LocalTrash
                     && (scope.InboxOnly ? kind == "inbox" : kind is not ("sent" or "drafts" or "trash")));
-                if (selected == null) continue;
+                if (selected == null || copies.Any(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is "sent" or "drafts" or "trash")) continue;
             }
             // Busy groups are counted as active rather than protected.
             if (busy.Contains(group.Key) || copies.Any(m => pending.Contains(m.Row.Id))) { activeCount++; continue; }

@@ -44,6 +44,34 @@ public class StoreTests
     }
 
     [Fact]
+    public void SenderCleanupCountsAGmailMessageOnceAndLeavesOneInSentOrTrash()
+    {
+        var store = new MailStore(NewProfile());
+        var account = new MailAccount { Id = "gmail", Email = "jamie@gmail.example" };
+        store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox"), new(account.Id, "gmail:SENT", "Sent mail", "sent"),
+            new(account.Id, "gmail:TRASH", "Trash", "trash"), new(account.Id, "gmail:Label_1", "Receipts", "folder"),
+            new(account.Id, "gmail:ALL", "All Mail", "all"), new(account.Id, "gmail:ARCHIVE", "Archive", "archive")]);
+        // GmailMail keeps one row per label of a message, all under its Gmail id.
+        void Save(string remote, string from, params string[] labels)
+        {
+            var message = new MimeMessage { Subject = "Message " + remote, Date = DateTimeOffset.UtcNow, Body = new TextPart("plain") { Text = "Hello." } };
+            message.From.Add(MailboxAddress.Parse(from));
+            message.To.Add(MailboxAddress.Parse(account.Email));
+            using var raw = new MemoryStream();
+            message.WriteTo(raw);
+            foreach (var label in labels) store.SaveGraph(account, label, remote, message, raw.ToArray(), true, false);
+        }
+        Save("a1", "news@post.example", "INBOX", "gmail:Label_1", "gmail:ALL");
+        Save("a2", "news@post.example", "gmail:TRASH");
+        Save("a3", account.Email, "gmail:SENT", "gmail:ALL", "gmail:ARCHIVE");
+        Save("a4", account.Email, "gmail:SENT", "INBOX", "gmail:ALL");
+
+        var received = store.PreviewSenderCleanup(new("news@post.example", [account.Id]), [account]);
+        Assert.Equal(3, Assert.Single(received.Items).Copies);
+        Assert.Empty(store.PreviewSenderCleanup(new(account.Email, [account.Id]), [account]).Items);
+    }
+
+    [Fact]
     public void OnlyAStandardSqliteHeaderCountsAsAPlainDatabase()
     {
         var profile = NewProfile();
