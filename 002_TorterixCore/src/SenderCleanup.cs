@@ -44,8 +44,8 @@ public sealed class SenderCleanupRunner(
         foreach (var job in store.SenderCleanupJobs().Where(j => j.Status == "queued"))
         {
             // When offline only local items are loaded, so remote ones cannot fill the batch limit
-            // and starve local work.
-            var pending = store.SenderCleanupItems(job.Id, "queued", limit, localOnly: !online);
+            // and starve local work; likewise only the named mailbox's remote items are loaded.
+            var pending = store.SenderCleanupItems(job.Id, "queued", limit, localOnly: !online, remoteAccountId: mailboxId);
             var eligible = store.PreviewSenderCleanup(job.Scope, accounts, job.Id, pending.Select(i => i.Row.Id).ToList()).Items.ToDictionary(i => i.Key);
             foreach (var item in pending)
             {
