@@ -72,6 +72,29 @@ public class StoreTests
     }
 
     [Fact]
+    public async Task ACleanupBatchForOneMailboxIsNotFilledByAnotherMailboxsMail()
+    {
+        var store = new MailStore(NewProfile());
+        // The dormant mailbox's ids sort first, so its queued item would fill a batch of one.
+        MailAccount dormant = new() { Id = "a-dormant", Email = "jamie@dormant.example" }, active = new() { Id = "b-active", Email = "jamie@active.example" };
+        foreach (var account in new[] { dormant, active })
+        {
+            store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox")]);
+            using var message = new MimeMessage { Subject = "Offer", Date = DateTimeOffset.UtcNow, Body = new TextPart("plain") { Text = "Buy now." } };
+            message.From.Add(MailboxAddress.Parse("offers@shop.example"));
+            using var raw = new MemoryStream();
+            message.WriteTo(raw);
+            store.SaveMessage(account, "INBOX", 1, "7", message, raw.ToArray(), false, false);
+        }
+        var job = store.QueueSenderCleanup(store.PreviewSenderCleanup(new("offers@shop.example", [dormant.Id, active.Id]), [dormant, active]), [dormant, active]);
+        var moved = new List<string>();
+        await new SenderCleanupRunner(store, (account, _, _) => { moved.Add(account.Id); return Task.CompletedTask; })
+            .RunBatch([dormant, active], true, CancellationToken.None, 1, null, active.Id);
+        Assert.Equal([active.Id], moved);
+        Assert.Equal(dormant.Id, Assert.Single(store.SenderCleanupItems(job)).Row.AccountId);
+    }
+
+    [Fact]
     public void OnlyAStandardSqliteHeaderCountsAsAPlainDatabase()
     {
         var profile = NewProfile();
