@@ -171,14 +171,14 @@ public sealed partial class MailStore
             {
                 // One protected or starred copy excludes the whole message.
                 if (copies.Any(m => !m.Visible) || scope.KeepStarred && copies.Any(m => m.Row.Flagged)) { protectedCount++; continue; }
-                // The first copy in a received folder is cleared: Sent, Drafts, Trash and the local
-                // Trash are left out, and Inbox only keeps the Inbox. Groups with no such copy, or
-                // with any copy in Sent, Drafts or Trash (a Gmail message sent or trashed is one
-                // server message under all its labels, All Mail and Archive too), are dropped
-                // without being counted.
-                selected = copies.FirstOrDefault(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is var kind && m.Row.Folder != SenderCleanup.LocalTrash
-                    && (scope.InboxOnly ? kind == "inbox" : kind is not ("sent" or "drafts" or "trash")));
-                if (selected == null || copies.Any(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is "sent" or "drafts" or "trash")) continue;
+                // A message with any copy in Sent, Drafts or Trash is left out (a Gmail message sent
+                // or trashed is one server message under all its labels, All Mail and Archive too).
+                // Otherwise the first copy in a received folder is cleared: not the local Trash, and
+                // with Inbox only the Inbox. Groups with no such copy are dropped without being counted.
+                if (copies.Any(m => folders[account.Id].GetValueOrDefault(m.Row.Folder) is "sent" or "drafts" or "trash")) continue;
+                selected = copies.FirstOrDefault(m => m.Row.Folder != SenderCleanup.LocalTrash
+                    && (!scope.InboxOnly || folders[account.Id].GetValueOrDefault(m.Row.Folder) == "inbox"));
+                if (selected == null) continue;
             }
             // Busy groups are counted as active rather than protected.
             if (busy.Contains(group.Key) || copies.Any(m => pending.Contains(m.Row.Id))) { activeCount++; continue; }
