@@ -12,14 +12,14 @@ public class StoreTests
         return directory;
     }
 
-    static string Save(MailStore store, MailAccount account, uint uid, string subject, string body)
+    static string Save(MailStore store, MailAccount account, uint uid, string subject, string body, string validity = "local")
     {
         using var message = new MimeMessage { Subject = subject, Date = DateTimeOffset.UtcNow, Body = new TextPart("plain") { Text = body } };
         message.From.Add(new MailboxAddress("Robin", "robin@example.invalid"));
         message.To.Add(new MailboxAddress("Jamie", account.Email));
         using var raw = new MemoryStream();
         message.WriteTo(raw);
-        return store.SaveMessage(account, "INBOX", uid, "local", message, raw.ToArray(), false, false);
+        return store.SaveMessage(account, "INBOX", uid, validity, message, raw.ToArray(), false, false);
     }
 
     [Fact]
@@ -80,13 +80,9 @@ public class StoreTests
         foreach (var account in new[] { dormant, active })
         {
             store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox")]);
-            using var message = new MimeMessage { Subject = "Offer", Date = DateTimeOffset.UtcNow, Body = new TextPart("plain") { Text = "Buy now." } };
-            message.From.Add(MailboxAddress.Parse("offers@shop.example"));
-            using var raw = new MemoryStream();
-            message.WriteTo(raw);
-            store.SaveMessage(account, "INBOX", 1, "7", message, raw.ToArray(), false, false);
+            Save(store, account, 1, "Offer", "Buy now.", "7");
         }
-        var job = store.QueueSenderCleanup(store.PreviewSenderCleanup(new("offers@shop.example", [dormant.Id, active.Id]), [dormant, active]), [dormant, active]);
+        var job = store.QueueSenderCleanup(store.PreviewSenderCleanup(new("robin@example.invalid", [dormant.Id, active.Id]), [dormant, active]), [dormant, active]);
         var moved = new List<string>();
         await new SenderCleanupRunner(store, (account, _, _) => { moved.Add(account.Id); return Task.CompletedTask; })
             .RunBatch([dormant, active], true, CancellationToken.None, 1, null, active.Id);

@@ -20,15 +20,16 @@ public sealed class WorkspaceJobTests
         ImapHost = "imap.example.invalid", SmtpHost = "smtp.example.invalid"
     };
 
-    static string Letter(MailStore store, MailAccount account, uint uid, string subject, string body)
+    static string Letter(MailStore store, MailAccount account, uint uid, string subject, string body,
+        string folder = "INBOX", string from = "service@example.net", bool starred = false)
     {
         var message = new MimeMessage { Subject = subject, Date = DateTimeOffset.Now, MessageId = MimeKit.Utils.MimeUtils.GenerateMessageId() };
-        message.From.Add(new MailboxAddress("Service", "service@example.net"));
+        message.From.Add(new MailboxAddress("Service", from));
         message.To.Add(new MailboxAddress(account.Name, account.Email));
         message.Body = new TextPart("plain") { Text = body };
         using var raw = new MemoryStream();
         message.WriteTo(raw);
-        return store.SaveMessage(account, "INBOX", uid, "1", message, raw.ToArray(), false, false);
+        return store.SaveMessage(account, folder, uid, "1", message, raw.ToArray(), false, starred);
     }
 
     static MainWindow Open(string profile)
@@ -286,27 +287,17 @@ public sealed class WorkspaceJobTests
         var studio = Box("jamie");
         new AccountVault(profile).Save([home, studio]);
         var store = new MailStore(profile);
-        string Save(MailAccount account, uint uid, string folder, bool starred = false, string from = "newsletter@post.example")
-        {
-            var message = new MimeMessage { Subject = "Weekly reading " + uid, Date = DateTimeOffset.Now.AddDays(-uid), MessageId = $"cleanup-{account.Id}-{uid}@fixture.invalid" };
-            message.From.Add(new MailboxAddress("The Daily Post", from));
-            message.To.Add(new MailboxAddress(account.Name, account.Email));
-            message.Body = new TextPart("plain") { Text = "A fictional newsletter." };
-            using var raw = new MemoryStream();
-            message.WriteTo(raw);
-            return store.SaveMessage(account, folder, uid, account.LocalOnly ? "local" : "1", message, raw.ToArray(), false, starred);
-        }
         foreach (var account in new[] { home, studio })
             store.SaveFolders(account.Id, [new(account.Id, "INBOX", "Inbox", "inbox"), new(account.Id, "Trash", "Trash", "trash"),
                 new(account.Id, "Archive", "Archive", "archive"), new(account.Id, "Junk", "Junk mail", "junk"), new(account.Id, "Sent", "Sent mail", "sent")]);
-        var first = Save(home, 1, "INBOX");
-        Save(home, 2, "INBOX");
-        var archived = Save(home, 3, "Archive");
-        Save(home, 4, "Junk");
-        Save(home, 5, "INBOX", starred: true);
-        var sent = Save(home, 6, "Sent");
-        Save(home, 7, "INBOX", from: "another@post.example");
-        string[] server = [Save(studio, 1, "INBOX"), Save(studio, 2, "INBOX")];
+        var first = Letter(store, home, 1, "Weekly reading 1", "A newsletter.");
+        Letter(store, home, 2, "Weekly reading 2", "A newsletter.");
+        var archived = Letter(store, home, 3, "Weekly reading 3", "A newsletter.", "Archive");
+        Letter(store, home, 4, "Weekly reading 4", "A newsletter.", "Junk");
+        Letter(store, home, 5, "Weekly reading 5", "A newsletter.", starred: true);
+        var sent = Letter(store, home, 6, "Weekly reading 6", "A newsletter.", "Sent");
+        Letter(store, home, 7, "Weekly reading 7", "A newsletter.", from: "another@example.net");
+        string[] server = [Letter(store, studio, 1, "Weekly reading", "A newsletter."), Letter(store, studio, 2, "Weekly reading", "A newsletter.")];
         HeadlessDesktop.Run(() =>
         {
             var window = Open(profile);
