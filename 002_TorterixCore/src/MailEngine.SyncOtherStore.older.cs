@@ -143,6 +143,9 @@ public sealed partial class MailEngine : IDisposable {
 					bytes += candidate.Size ?? 0;
 				}
 				if (batch.Count > 0) await SaveBatch(batch);
+				downloaded += pending.Count;
+				if (folder == client.Inbox) added += pending.Count;
+				checkedCount += pending.Count;
 				progress?.Report(new SyncProgress("Checking mail", folder.FullName, checkedCount, total, downloaded, added));
 			}
 			// All pages finished, so anything still inventoried but unseen was removed on the server
