@@ -214,6 +214,6 @@ if(row is null||row.AccountId!=account.Id||action.AccountId!=account.Id){if(acti
        store.HoldStaleSenderRuleActions(account.Id,MailboxAllowed);if(action.Id==immediateActions?.First())break;}
     catch(OperationCanceledException){throw;} // cooperative shutdown is not an action failure
     catch(Exception ex){store.MarkActionFailure(account.Id,action.Id,ex);} // action stays; next sync will retry
-    if(report is not null)progress!.Report(report with{Completed=report.Completed+1});
+    if(report is not null)progress!.Report(report=report with{Completed=report.Completed+1});
 }}}
 }
