@@ -349,8 +349,8 @@ public sealed partial class MainWindow
                     dialog.Close();
                     await WaitForBootstrapRecoveryAsync();
                 };
-                content.Children.Add(Ui.Row(stop,Ui.Button(Localization.T("Keep cleaning"),()=>dialog.Close())));
                 var confirmation=Dialog(Localization.T("Stop after current action"),window:dialog);
+                content.Children.Add(Ui.Row(stop,Ui.Button(Localization.T("Keep cleaning"),()=>confirmation.Close())));
                 confirmation.Content=content;
                 await WithFlowOwner(dialog,()=>logoutDialog=confirmation);
             }finally{Interlocked.Exchange(ref senderCleanupBusy,0);}
