@@ -198,6 +198,7 @@ public sealed partial class MainWindow
                 previewButton.IsEnabled=false;
                 AutomationProperties.SetName(previewButton,Localization.T("Wait until the server has finished"));
                 busy=true;
+                UpdateCleanupBusy();
                 // Taking a new revision at confirm time makes any preview still in flight stale.
                 // Its results then cannot overwrite the batch being executed.
                 revisionAtStart=++revision;
