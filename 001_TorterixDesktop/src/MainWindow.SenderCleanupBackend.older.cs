@@ -211,7 +211,7 @@ public sealed partial class MainWindow
                 outcome=await MailGuard.WithProtectionAsync(
                     MailGuard.Operation.SenderCleanupExecution,
                     () => backend.EnrollSenderCleanupAsync(
-                        preview.Items.Select(v=>v.Row.Id),
+                        items.Select(v=>v.Row.Id),
                         new BackendClient.SenderCleanupScope(permanent,starred.IsChecked==true,
                             SenderCleanup.Address(sender.Text)),
                         CancellationToken.None),
@@ -230,7 +230,7 @@ public sealed partial class MainWindow
                 var completed=outcome.Value is null
                     ?null
                     : ids.Except([..outcome.Value.Failures.Select(v=>v.MessageId),..outcome.Value.UncertainIds])
-                        .Select(id=>preview.Items.First(v=>v.MessageId==id).Row).ToArray();
+                        .Select(id=>items.First(v=>v.MessageId==id).Row).ToArray();
                 // Applied rows are recorded only when the guard reports Completed. completed is
                 // non-null here because Value was checked.
                 if(outcome.Value is not null&&outcome.Status==MailGuardStatus.Completed)
