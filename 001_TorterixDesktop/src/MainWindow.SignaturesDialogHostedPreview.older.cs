@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         // Each change restarts the timer, so the preview runs once, 350 ms after the last change.
         // Tick stops the timer so it does not repeat.
         void schedulePreview(){debounce.Stop();debounce.Start();} debounce.Tick+=(_,_)=>{debounce.Stop();PreviewSignature();};
-        list.SelectionChanged+=(_,_)=>LoadEditor(list.SelectedItem as EmailSignature); account.SelectionChanged+=(_,_)=>LoadEditor(selected); text.TextChanged+=(_,_)=>schedulePreview();
+        list.SelectionChanged+=(_,_)=>LoadEditor(list.SelectedItem as EmailSignature); account.SelectionChanged+=(_,_)=>schedulePreview(); text.TextChanged+=(_,_)=>schedulePreview();
         // Leaving the rich editor copies its HTML into the text box. Returning to it wraps plain
         // text, escaped, in a div, but loads HTML only after a confirmation, which is skipped
         // unless the signature is an HTML file and SignatureAsHtml is not true. Switching between
