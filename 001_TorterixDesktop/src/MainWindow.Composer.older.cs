@@ -121,7 +121,8 @@ public sealed partial class MainWindow
         saveError = null;
         recorder = null;
         greetingPlayback = null;
-        dialog = Dialog(T("Write a little joy"), 1260, 930);
+        var windowDraft = draft;
+        var dialog = this.dialog = Dialog(T("Write a little joy"), 1260, 930);
         draftEditors[draft.Id] = dialog;
         dialog.MinWidth = 860;
         dialog.MinHeight = 620;
@@ -138,11 +139,11 @@ public sealed partial class MainWindow
         Grid.SetColumn(cheer, 1);
         header.Children.Add(cheer);
         root.Children.Add(Ui.LineBorder(header, Ui.Pale));
-        to = Ui.Input(T("Recipient"), draft.To);
+        var to = this.to = Ui.Input(T("Recipient"), draft.To);
         subject = Ui.Input(T("Subject"), draft.Subject);
-        cc = Ui.Input(T("Cc"), draft.Cc);
-        bcc = Ui.Input(T("Bcc"), draft.Bcc);
-        sender = new ComboBox { ItemsSource = accounts.Where(a => !a.LocalOnly).ToList(), SelectedItem = account, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var cc = this.cc = Ui.Input(T("Cc"), draft.Cc);
+        var bcc = this.bcc = Ui.Input(T("Bcc"), draft.Bcc);
+        var sender = this.sender = new ComboBox { ItemsSource = accounts.Where(a => !a.LocalOnly).ToList(), SelectedItem = account, HorizontalAlignment = HorizontalAlignment.Stretch };
         var recipientHints = new[]
         {
             new RecipientCompletion(to, root, store, RecipientSuggestions),
@@ -152,10 +153,10 @@ public sealed partial class MainWindow
         dialog.Closed += (_, _) => { foreach (var hint in recipientHints) hint.Dispose(); };
         info = Ui.Text(T("Your draft saves automatically on this PC."), 10, Ui.Muted);
         info.TextWrapping = TextWrapping.Wrap;
-        attachments = draft.Attachments.ToList();
+        var attachments = this.attachments = draft.Attachments.ToList();
         attachmentsPanel = new WrapPanel();
         var bodyBox = new LetterTextBox { PlaceholderText = T("Write your message…"), Text = draft.Body };
-        document = new LetterCanvas(draft, bodyBox, args =>
+        var document = this.document = new LetterCanvas(draft, bodyBox, args =>
         {
             if (args.Key != Key.Escape) return;
             args.Handled = true;
@@ -193,7 +194,7 @@ public sealed partial class MainWindow
             Grid.SetColumn(recipient, 2);
             addressingField.Children.Add(recipient);
         }
-        receipt = new CheckBox { Content = T("Read receipt"), IsChecked = draft.Receipt, Margin = new Thickness(9, 0) };
+        var receipt = this.receipt = new CheckBox { Content = T("Read receipt"), IsChecked = draft.Receipt, Margin = new Thickness(9, 0) };
         receipt.IsCheckedChanged += (_, _) => { draftDirty = true; draft.Receipt = receipt.IsChecked == true; };
         typing = new CheckBox { Content = T("Typewriter"), IsChecked = settings.Typewriter, Margin = new Thickness(7, 0) };
         typing.IsCheckedChanged += (_, _) => { settings.Typewriter = typing.IsChecked == true; bodyBox.Flavor = settings.Typewriter ? "typewriter" : "marker"; autosave.Start(); draftDirty = true; };
@@ -283,15 +284,15 @@ public sealed partial class MainWindow
         draftFlushers[dialog] = () =>
         {
             dialog.Focus();
-            QueueDraftSave(document.Document, draft);
+            QueueDraftSave(document.Document, windowDraft);
         };
         // Writes the draft at most every twenty seconds while the window is open.
-        autosave = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+        var saver = autosave = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         autosave.Tick += (_, _) => { foreach (var shelf in shelves) shelf.List.InvalidateVisual(); if (draftDirty) SaveNow(); };
         autosave.Start();
         dialog.Closing += (_, e) =>
         {
-            autosave.Stop(); attachments.RemoveAll(x => x.StartsWith(Profiles.Drafts, StringComparison.OrdinalIgnoreCase));
+            saver.Stop(); attachments.RemoveAll(x => x.StartsWith(Profiles.Drafts, StringComparison.OrdinalIgnoreCase));
             if (!hasSaved) return;
             foreach (var txt in new[]{to,sender.SelectedItem is MailAccount mac && mac.LocalOnly ? cc : null,sender.SelectedItem is MailAccount mail && mail.LocalOnly ? bcc : null}.OfType<TextBox>())
             {
@@ -299,10 +300,10 @@ public sealed partial class MainWindow
                 txt.Text=RecipientCorrection.Text(txt.Text, preservedFieldText);
                 txt.CaretIndex=txt.Text.Length;
             }
-            if (receipt is not null) draft.Receipt = receipt.IsChecked == true;
-            document.SaveChanges(); store.SaveDraft(draft); Raise();
+            if (receipt is not null) windowDraft.Receipt = receipt.IsChecked == true;
+            document.SaveChanges(); store.SaveDraft(windowDraft); Raise();
         };
-        dialog.Closed += (_, _) => { if (sendEffectButton is not null) sendEffectButton.IsEnabled=true; foreach (var shelf in shelves) shelf.List.InvalidateVisual(); creativeSessions.Remove(dialog); customStationerySessions.Remove(dialog); draftFlushers.Remove(dialog); if (draft.Id is {Length:>0} id && draftEditors.TryGetValue(id, out var editor) && ReferenceEquals(editor, dialog)) draftEditors.Remove(id); };
+        dialog.Closed += (_, _) => { if (sendEffectButton is not null) sendEffectButton.IsEnabled=true; foreach (var shelf in shelves) shelf.List.InvalidateVisual(); creativeSessions.Remove(dialog); customStationerySessions.Remove(dialog); draftFlushers.Remove(dialog); if (windowDraft.Id is {Length:>0} id && draftEditors.TryGetValue(id, out var editor) && ReferenceEquals(editor, dialog)) draftEditors.Remove(id); };
         RefreshPromotionOptions(); UpdateCountdown();
         Ui.LetterPalette(root); dialog.Content = root; dialog.Show(this);
     }
