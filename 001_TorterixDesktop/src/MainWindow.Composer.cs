@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
         var trust = Ui.Text(Localization.T("Every email includes “Brought to you by TORTERIX” with a download link. See Preview."), 11, Ui.Muted); trust.TextWrapping = TextWrapping.Wrap; trust.Margin = new(18, 7); Grid.SetRow(trust, 9); root.Children.Add(trust);
         var bottom = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 15, Margin = new(18, 5) }; info.VerticalAlignment = VerticalAlignment.Center; bottom.Children.Add(info);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }; buttons.Children.Add(Ui.Button(Localization.T("Save draft"), () => s.Save())); buttons.Children.Add(Ui.Button(Localization.T("Send a little joy"), s.Send, true)); Grid.SetColumn(buttons, 1); bottom.Children.Add(buttons); Grid.SetRow(bottom, 10); root.Children.Add(bottom);
-        var saver = s.autosave = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) }; saver.Tick += async (_, _) => { await s.Save(); }; dialog.Closed += async (_, _) => { if (s.draftDirty && !s.sent && (store.Drafts().Any(x => x.Id == s.draft.Id) || PersistedContent(s.draft))) await s.SaveChanged("silent"); }; dialog.Closed += s.DialogClosed;
+        var saver = s.autosave = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) }; saver.Tick += async (_, _) => { await s.Save(); }; dialog.Closed += async (_, _) => { if (s.draftDirty && !s.sent && !suppressLeaveDraftPrompt && (store.Drafts().Any(x => x.Id == s.draft.Id) || PersistedContent(s.draft))) await s.SaveChanged("silent"); }; dialog.Closed += s.DialogClosed;
         try
         {
             s.RefreshFormatControls(); Ui.LetterPalette(root); dialog.Content = root; dialog.Show(this);

@@ -113,6 +113,30 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public void LeavingAContinuedDraftWithoutSavingKeepsTheSavedDraft()
+    {
+        var profile = HeadlessDesktop.NewProfile("leave");
+        var account = Box("lena");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([account]);
+        var store = new MailStore(profile);
+        store.SaveDraft(new Draft("half-letter", account.Id, "friend@example.invalid", "Half a letter", "Dear friend,", []));
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            Call(window, "ResumeDraft", store.Drafts().Single());
+            var editor = HeadlessDesktop.Dialog("Write a little joy");
+            editor.GetVisualDescendants().OfType<TextBox>().First(t => t.Text == "Half a letter").Text = "Changed my mind";
+            HeadlessDesktop.Until(() => false, 1);
+            editor.Close();
+            HeadlessDesktop.Click(HeadlessDesktop.Dialog("Leave this draft?"), "Leave without saving");
+            Assert.True(HeadlessDesktop.Until(() => !editor.IsVisible));
+            HeadlessDesktop.Until(() => false, 1);
+            Assert.Equal("Half a letter", store.Drafts().Single().Subject);
+        });
+    }
+
+    [Fact]
     public void AVerificationCodeThatArrivesShowsTheCourierWhichCopiesIt()
     {
         var profile = HeadlessDesktop.NewProfile("courier");
