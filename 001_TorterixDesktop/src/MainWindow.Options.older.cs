@@ -232,7 +232,7 @@ public sealed partial class MainWindow
     {
         var dialog = Dialog(Localization.T("Email accounts"), 730, 590, true);
         var list = new StackPanel { Spacing = 12 };
-        BuildAccountsList();
+        new MainContext { Owner = this, dialog = dialog, list = list }.RebuildList();
         dialog.Content = new ScrollViewer { Content = list };
         await dialog.ShowDialog(this);
     }
