@@ -59,7 +59,7 @@ public partial class MainWindow
         twoFields.Children.Add(companyField); Grid.SetColumn(phoneField, 1); twoFields.Children.Add(phoneField); fields.Children.Add(twoFields);
         Field(Localization.T("NOTES — ONLY ON YOUR PC"), notes);
         Border buddyPreview = new() { Child = new BuddyBadge("", "Your person", 30) };
-        var chooseBuddy = Ui.Button(Localization.T("Choose buddy icon…"), async () => await ChooseBuddyIcon());
+        var chooseBuddy = Ui.Button(Localization.T("Choose buddy icon…"), async () => { if (await BuddyPicker(people, buddyId, email.Text ?? "") is { } chosen) { buddyId = chosen; buddyPreview.Child = new BuddyBadge(email.Text ?? "", name.Text ?? "", 30, buddyId); } });
         var buddyChooser = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         buddyChooser.Children.Add(buddyPreview); buddyChooser.Children.Add(chooseBuddy);
         email.TextChanged += (_, _) => buddyPreview.Child = new BuddyBadge(email.Text ?? "", name.Text ?? "", 30);
