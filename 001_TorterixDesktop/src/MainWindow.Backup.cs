@@ -79,6 +79,7 @@ public sealed partial class MainWindow : Window
                     foreach (var flush in draftFlushers.Values.ToArray()) flush();
                 }
                 catch (Exception x) { await Info(Localization.T("Draft needs attention"), x.Message); return; }
+                review.IsEnabled = false; // no accounts, sender cleanup, polling or sync work may run during file replacement
                 quiescing = true;
                 StopAfterDark();
                 await StopSenderCleanup();
@@ -90,7 +91,6 @@ public sealed partial class MainWindow : Window
                 // waits behind a long sync or index pass; CancellationToken.None means the wait
                 // itself cannot be abandoned.
                 await operation.WaitAsync(CancellationToken.None, "BackupDialog");
-                review.IsEnabled = false; // no accounts, sender cleanup, polling or sync work may run during file replacement
                 try
                 {
                 // The subscription is checked again after the wait, because it may have lapsed

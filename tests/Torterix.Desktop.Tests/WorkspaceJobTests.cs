@@ -354,4 +354,51 @@ public sealed class WorkspaceJobTests
             dialog.Close();
         });
     }
+
+    // The file picker's answer: one chosen file, as the desktop's open dialog gives it.
+    public class PickedFile : DispatchProxy
+    {
+        internal string file = "";
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+        {
+            "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<Avalonia.Platform.Storage.IStorageFile>>([Picker<Avalonia.Platform.Storage.IStorageFile>(file)]),
+            "get_Path" => new Uri(file),
+            _ => throw new NotSupportedException(method.Name)
+        };
+        internal static T Picker<T>(string file) where T : class { var picker = Create<T, PickedFile>(); ((PickedFile)(object)picker).file = file; return picker; }
+    }
+
+    [Fact]
+    public void RestoreCannotBeClickedAgainWhileTheFirstRestoreWaitsForTheMailWork()
+    {
+        var profile = HeadlessDesktop.NewProfile("restore");
+        var backup = Path.Combine(Path.GetDirectoryName(profile)!, "complete.torterixbackup");
+        Directory.CreateDirectory(profile);
+        new AccountVault(profile).Save([Box("ann")]);
+        BackupService.Create(new MailStore(profile), [Box("ann")], backup, "a long backup password");
+        HeadlessDesktop.Run(() =>
+        {
+            var window = Open(profile);
+            HeadlessDesktop.FieldOf("fixtureSubscription").SetValue(window, true);
+            var backupDialog = window.BackupDialog();
+            var dialog = HeadlessDesktop.Dialog("Backup & restore");
+            typeof(Avalonia.Controls.TopLevel).GetField("_storageProvider", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .SetValue(dialog, PickedFile.Picker<Avalonia.Platform.Storage.IStorageProvider>(backup));
+            dialog.GetVisualDescendants().OfType<TextBox>().First(t => t.PlaceholderText == "At least 12 characters").Text = "a long backup password";
+            HeadlessDesktop.Click(dialog, "Review a backup to restore…");
+            var review = HeadlessDesktop.Dialog("Review restore");
+            review.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
+            // A mail job holds the operation while the restore is asked for; the restore waits for it.
+            var operation = (DiagnosticGate)HeadlessDesktop.Field(window, "operation")!;
+            HeadlessDesktop.Wait(operation.WaitAsync(CancellationToken.None, "test"));
+            HeadlessDesktop.Click(review, "Restore on this PC");
+            HeadlessDesktop.Until(() => false, 1);
+            var restore = review.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Restore on this PC"));
+            var again = restore.IsEffectivelyEnabled;
+            operation.Release();
+            HeadlessDesktop.Dialog("Restore complete").Close();
+            HeadlessDesktop.Wait(backupDialog);
+            Assert.False(again, "a second restore could be started while the first waited");
+        });
+    }
 }
