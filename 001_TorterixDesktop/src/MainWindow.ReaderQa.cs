@@ -123,7 +123,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
 
             // Waits until both inboxes have merged into the combined list, one row per account.
             await Eventually(() => rows.Count == 2, "Both fixture inboxes populate the combined view");
-            table.SelectedItem = rows.Single(r => r.Uid == 1);
+            table.SelectedItem = rows.Single(r => r.Uid == 1 && r.SenderName == "jamie@example.invalid");
             // Three SelectableTextBlock controls, one per paragraph of the first fixture, are a
             // precondition: later steps index parts[0] to parts[2].
             await Eventually(() => htmlView?.GetVisualDescendants().OfType<Avalonia.Controls.SelectableTextBlock>().Count() == 3, "HTML message renders three selectable paragraphs");
@@ -308,9 +308,9 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
                 "The separate plain view uses the same clean text");
             Click(popup, "Formatted email");
             check(detached.ShowingHtml, "The separate message toolbar restores HTML");
-            // Choosing the second message is expected to bring the row count to three.
-            table.SelectedItem = rows.Single(r => r.Uid == 2);
-            await Eventually(() => rows.Count == 3, "The real inbox preview uses the repaired column widths and heading");
+            // Choosing the second message is expected to show its heading in the inbox preview.
+            table.SelectedItem = rows.Single(r => r.Uid == 1 && r.SenderName == "sam@example.invalid");
+            await Eventually(() => htmlView?.GetVisualDescendants().OfType<Avalonia.Controls.SelectableTextBlock>().Any(t => t.Inlines?.Text == "Dispatch update" && t.Bounds.Height > 0) == true, "The real inbox preview uses the repaired column widths and heading");
             // Export dialogs are replaced by ExportPath, which gives each owner and extension a
             // predictable path to check.
             chooseExportFile = (owner, _, extension) => Task.FromResult(ExportPath(owner, extension));
@@ -384,7 +384,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window
             settings.PreviewPercent = 25;
             Width = 1010;
             ShowWorkspace();
-            table.SelectedItem = rows.Single(r => r.Uid == 1 && r.SenderName == "Sam");
+            table.SelectedItem = rows.Single(r => r.Uid == 1 && r.SenderName == "sam@example.invalid");
             await Eventually(() => toolNames.All(name => htmlView!.GetVisualDescendants().OfType<Avalonia.Controls.Button>()
                 .Where(b => Avalonia.Automation.AutomationProperties.GetName(b) == name).All(b => !TooNarrow(b))),
                 "The toolbar survives a workspace rebuild into a narrow side-by-side pane");
