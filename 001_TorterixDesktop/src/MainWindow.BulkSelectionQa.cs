@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             store.Actions = new List<PendingAction>();
             ClearCheckedSelection();
             ReloadRows();
-            await WaitAsync(() => cardList.GetVisualDescendants().OfType<CheckBox>().Any(c => AutomationProperties.GetAutomationId(c) == "MailRowSelection"), "The first page is visible for individual selection");
+            await WaitAsync(() => table.GetVisualDescendants().OfType<CheckBox>().Any(c => AutomationProperties.GetAutomationId(c) == "MailRowSelection"), "The first page is visible for individual selection");
             var visibleChecks = table.GetVisualDescendants().OfType<CheckBox>().Where(c => AutomationProperties.GetAutomationId(c) == "MailRowSelection" && c.Tag is MailRow).Take(2).ToList();
             Expect(visibleChecks.Count == 2, "Individual message checkboxes are available");
             visibleChecks[0].IsChecked = true;
