@@ -184,18 +184,17 @@ public sealed partial class MainWindow : Window
             store.Settings = settings;
             ShowWorkspace();
             accountPicker.SelectedItem = allAccountsChoice;
-            // There are at least 6 checkboxes because the combined inbox shows 3 rows for each
-            // account. The first account's Inbox seems to be down to the late arrival plus two
-            // more at this point.
+            // There are at least 6 checkboxes because the combined inbox shows rows of both
+            // accounts: the offline delete only queued its Trash actions, so the first account's
+            // Inbox still holds 706 messages beside the second account's 3.
             await WaitAsync(() => cardList.GetVisualDescendants().OfType<CheckBox>().Count(c => AutomationProperties.GetAutomationId(c) == "MailRowSelection") >= 6, "The modern combined inbox loads both fictional accounts");
             var modernCtrlA = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.A, KeyModifiers = KeyModifiers.Control };
             cardList.RaiseEvent(modernCtrlA);
-            await WaitAsync(() => checkedMessages.Count == 6, "Ctrl+A selects all messages across both accounts in the modern layout");
+            await WaitAsync(() => checkedMessages.Count == 709, "Ctrl+A selects all messages across both accounts in the modern layout");
             Expect(SelectedRows().Select(r => r.AccountId).Distinct().Count() == 2 && modernCtrlA.Handled, "Modern bulk selection preserves each message's owning account");
             await ReadSelected(true);
-            // The total of 709 includes the 705 read actions still queued from the delete round,
-            // since the queue was not reset after Ctrl+A. Those 705 plus the 4 read actions from
-            // the new selection make 709.
+            // The total of 709 is one read action for each message that Ctrl+A selected: 706 in
+            // the first account's Inbox and 3 in the second's.
             Expect(store.Actions.Count(a => a.Action == "read" && a.Value) == 709 && store.Actions.Select(a => a.AccountId).Distinct().Count() == 2, "Bulk read queues messages for both correct accounts");
 
             // This separate store in its own directory keeps the trigger away from the main
