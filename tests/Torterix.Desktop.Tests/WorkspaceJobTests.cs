@@ -87,15 +87,21 @@ public sealed class WorkspaceJobTests
         });
     }
 
-    [Fact]
-    public void ContinuingADraftThatIsAlreadyOpenBringsBackItsWindow()
+    // A profile whose one mailbox has a saved draft, "Half a letter".
+    static MailStore ProfileWithAHalfLetter(string profile, MailAccount account)
     {
-        var profile = HeadlessDesktop.NewProfile("resume");
-        var account = Box("dora");
         Directory.CreateDirectory(profile);
         new AccountVault(profile).Save([account]);
         var store = new MailStore(profile);
         store.SaveDraft(new Draft("half-letter", account.Id, "friend@example.invalid", "Half a letter", "Dear friend,", []));
+        return store;
+    }
+
+    [Fact]
+    public void ContinuingADraftThatIsAlreadyOpenBringsBackItsWindow()
+    {
+        var profile = HeadlessDesktop.NewProfile("resume");
+        var store = ProfileWithAHalfLetter(profile, Box("dora"));
         HeadlessDesktop.Run(() =>
         {
             var window = Open(profile);
@@ -116,11 +122,7 @@ public sealed class WorkspaceJobTests
     public void LeavingAContinuedDraftWithoutSavingKeepsTheSavedDraft()
     {
         var profile = HeadlessDesktop.NewProfile("leave");
-        var account = Box("lena");
-        Directory.CreateDirectory(profile);
-        new AccountVault(profile).Save([account]);
-        var store = new MailStore(profile);
-        store.SaveDraft(new Draft("half-letter", account.Id, "friend@example.invalid", "Half a letter", "Dear friend,", []));
+        var store = ProfileWithAHalfLetter(profile, Box("lena"));
         HeadlessDesktop.Run(() =>
         {
             var window = Open(profile);
