@@ -90,6 +90,8 @@ public sealed class NativeUpdates {
             if (Version.Parse(release.Version) == current) { Report(new("current", "TORTERIX is up to date.")); return; }
             // Refuses to move backward from a release already offered in this session.
             if (Available is not null && Version.Parse(release.Version) < Version.Parse(Available.Version)) throw new InvalidDataException(Localization.T("The server returned a stale update."));
+            // A file made ready for an earlier release does not belong to this one.
+            if (Available?.Version != release.Version) ReadyFile = null;
             Available = release;
             Report(new("available", release.Summary, 0, release.Version));
             // DownloadCore is called directly because this method already holds the gate. Calling

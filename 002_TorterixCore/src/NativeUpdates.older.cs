@@ -76,6 +76,7 @@ public sealed class NativeUpdates
       if(Version.Parse(release.Version)==current){Report(new UpdateStatus("current","TORTERIX is up to date."));return;}
       // Refuses a version older than one already offered in this session.
       if(Available is not null&&Version.Parse(release.Version)<Version.Parse(Available.Version))throw new InvalidDataException(Localization.T("The server returned a stale update."));
+      if(Available?.Version!=release.Version)ReadyFile=null;
       Available=release;Report(new UpdateStatus("available",release.Summary,0,release.Version));
       if(download) await DownloadCore(release,ct);
     }catch(OperationCanceledException) when(ct.IsCancellationRequested){Report(new UpdateStatus("paused","Update check paused."));}

@@ -94,6 +94,45 @@ public class CommercialRulesTests
         Assert.Throws<InvalidDataException>(() => NativeUpdates.VerifyCatalog(moved, key, new Version(1, 0, 0)));
     }
 
+    sealed class FeedHandler(Func<string, byte[]?> serve) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(serve(request.RequestUri!.AbsoluteUri) is { } body
+                ? new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
+                : new HttpResponseMessage(System.Net.HttpStatusCode.NotFound));
+    }
+
+    [Fact]
+    public async Task ReadyFileOfAnOlderReleaseIsDroppedWhenACheckWithoutDownloadOffersANewerOne()
+    {
+        using var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var files = new Dictionary<string, byte[]>();
+        NativeRelease Publish(string version)
+        {
+            var installer = new byte[4096]; (OperatingSystem.IsMacOS() ? "xar!"u8 : "MZ"u8).CopyTo(installer); installer[100] = (byte)version[^1];
+            var name = OperatingSystem.IsMacOS() ? $"TORTERIX-Mac-Setup-{version}-{System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}.pkg" : $"TORTERIX-Native-Setup-{version}.exe";
+            var release = new NativeRelease("TORTERIX.Native", NativeUpdates.Runtime, version, name, "https://updates.example/releases/" + name, installer.Length,
+                Convert.ToHexString(SHA256.HashData(installer)), Convert.ToBase64String(SHA512.HashData(installer)), "Fixes");
+            files[release.Url] = installer; files[NativeUpdates.Feed] = Encoding.UTF8.GetBytes(Feed(signer, release));
+            return release;
+        }
+        var profile = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var updates = new NativeUpdates(profile, new Version(1, 0, 0), signer.ExportSubjectPublicKeyInfoPem(), new HttpClient(new FeedHandler(u => files.GetValueOrDefault(u))));
+            Publish("2.0.0");
+            await updates.Check(true, CancellationToken.None);
+            Assert.Equal("ready", updates.Status.Stage);
+            // A newer release is found by a background check that does not download: the file made
+            // ready for 2.0.0 must not stand as ready for 2.0.1, or "Update now" skips the download.
+            Publish("2.0.1");
+            await updates.Check(false, CancellationToken.None);
+            Assert.Equal(("available", "2.0.1"), (updates.Status.Stage, updates.Available?.Version));
+            Assert.Null(updates.ReadyFile);
+        }
+        finally { Directory.Delete(profile, true); }
+    }
+
     static SignedClientPolicy Policy(AsymmetricKeyParameter key, ClientVersionPolicy policy)
     {
         var payload = Encoding.UTF8.GetBytes(Json.Write(policy));
