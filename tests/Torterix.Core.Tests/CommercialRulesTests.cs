@@ -76,12 +76,16 @@ public class CommercialRulesTests
         return Json.Write(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) });
     }
 
+    // The installer name that NativeUpdates.VerifyCatalog expects for a version on this system.
+    static string InstallerName(string version) =>
+        OperatingSystem.IsMacOS() ? $"TORTERIX-Mac-Setup-{version}-{System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}.pkg" : $"TORTERIX-Native-Setup-{version}.exe";
+
     [Fact]
     public void UpdateCatalogueIsRefusedWhenNotSignedByThePinnedKey()
     {
         using var pinned = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var name = OperatingSystem.IsMacOS() ? $"TORTERIX-Mac-Setup-2.0.0-{System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}.pkg" : "TORTERIX-Native-Setup-2.0.0.exe";
+        var name = InstallerName("2.0.0");
         var release = new NativeRelease("TORTERIX.Native", NativeUpdates.Runtime, "2.0.0", name, "https://updates.example/releases/" + name,
             4096, new string('a', 64), Convert.ToBase64String(new byte[64]), "Fixes");
         var key = pinned.ExportSubjectPublicKeyInfoPem();
@@ -107,14 +111,13 @@ public class CommercialRulesTests
     {
         using var signer = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var files = new Dictionary<string, byte[]>();
-        NativeRelease Publish(string version)
+        void Publish(string version)
         {
             var installer = new byte[4096]; (OperatingSystem.IsMacOS() ? "xar!"u8 : "MZ"u8).CopyTo(installer); installer[100] = (byte)version[^1];
-            var name = OperatingSystem.IsMacOS() ? $"TORTERIX-Mac-Setup-{version}-{System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}.pkg" : $"TORTERIX-Native-Setup-{version}.exe";
+            var name = InstallerName(version);
             var release = new NativeRelease("TORTERIX.Native", NativeUpdates.Runtime, version, name, "https://updates.example/releases/" + name, installer.Length,
                 Convert.ToHexString(SHA256.HashData(installer)), Convert.ToBase64String(SHA512.HashData(installer)), "Fixes");
             files[release.Url] = installer; files[NativeUpdates.Feed] = Encoding.UTF8.GetBytes(Feed(signer, release));
-            return release;
         }
         var profile = Directory.CreateTempSubdirectory().FullName;
         try
